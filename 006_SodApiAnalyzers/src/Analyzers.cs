@@ -28,7 +28,7 @@ public sealed class InteropCastAnalyzer : DiagnosticAnalyzer
         context.EnableConcurrentExecution();
         context.RegisterCompilationStartAction(start =>
         {
-            var il2cpp = start.Compilation.GetTypeByMetadataName(Names.Il2CppObject);
+            var il2cpp = start.Compilation.GetTypeByMetadataName(Known.Il2CppObjectBase);
             // Without the interop base type in the compilation, no actions are registered and the
             // analyzer does nothing.
             if (il2cpp is null)
