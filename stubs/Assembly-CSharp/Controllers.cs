@@ -1,0 +1,634 @@
+// Stand-in for the game's controllers and UI components: the members the mods use, written from their callers.
+using System;
+using System.Runtime.CompilerServices;
+using Il2CppSystem.Collections.Generic;
+using UnityEngine;
+
+public partial class ActionController : UnityEngine.MonoBehaviour
+{
+    public static ActionController Instance { get; set; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void HandInCase(Case what) { if (what != null) what.handInValid = true; }
+    public void Return(Interactable what, NewNode where, Actor who) { }
+}
+
+public partial class AssetLoader : UnityEngine.MonoBehaviour
+{
+    public List<BuildingPreset> allBuildingData = new();
+    public List<TextAsset> allFloorData = new();
+    public List<ScriptableObject> allPresets = new();
+    public static AssetLoader Instance { get; set; }
+    public List<DoorPairPreset> GetAllDoorPairPresets() => new List<DoorPairPreset>();
+    public List<FurniturePreset> GetAllFurniture() => Toolbox.Instance != null ? Toolbox.Instance.allFurniture : new List<FurniturePreset>();
+    public List<RoomConfiguration> allRoomConfigurations = new();
+}
+
+public partial class AudioController : UnityEngine.MonoBehaviour
+{
+    public static AudioController Instance { get; set; }
+    public float GetOcculusion(NewNode listenerNode, NewNode soundNode, AudioEvent eventPreset, float volume, Actor who, Il2CppSystem.Object extra, out int occluded, out List<AudioController.ActiveListener> listeners, out bool outside, out List<NewRoom> rooms, out float distance, Il2CppSystem.Object debug = null, bool ignoreWalls = false) { occluded = 0; listeners = new List<AudioController.ActiveListener>(); outside = false; rooms = new List<NewRoom>(); distance = 0f; return 0f; }
+    public bool IsSoundPlaying(AudioController.LoopingSoundInfo info) => info != null && info.isActive;
+    public AudioController.LoopingSoundInfo Play2DLooping(AudioEvent eventPreset, Il2CppSystem.Object parameters = null, float volumeOverride = 1f) => new AudioController.LoopingSoundInfo { eventPreset = eventPreset, isActive = true };
+    [MethodImpl(MethodImplOptions.NoInlining)] public FMOD.Studio.EventInstance Play2DSound(AudioEvent eventPreset, Il2CppSystem.Object parameters = null, float volumeOverride = 1f) => default;
+    public AudioController.LoopingSoundInfo PlayWorldLoopingStatic(AudioEvent eventPreset, Actor who, NewNode location, Vector3 worldPosition, Il2CppSystem.Object parameters = null, float volumeOverride = 1f, bool forceIgnoreOcclusion = false, Il2CppSystem.Object interactable = null, Il2CppSystem.Object room = null) => new AudioController.LoopingSoundInfo { eventPreset = eventPreset, isActive = true };
+    [MethodImpl(MethodImplOptions.NoInlining)] public FMOD.Studio.EventInstance PlayWorldOneShot(AudioEvent eventPreset, Actor who, NewNode location, Vector3 worldPosition, Il2CppSystem.Object interactable = null, Il2CppSystem.Object parameters = null, float volumeOverride = 1f, Il2CppSystem.Object additionalSources = null, bool forceIgnoreOcclusion = false, Il2CppSystem.Object soundMaterialOverride = null, bool isSuspicious = false) => default;
+    public void StopSound(AudioController.LoopingSoundInfo info) { if (info != null) info.isActive = false; }
+    public partial class ActiveListener : Il2CppSystem.Object
+    {
+    }
+    public partial class LoopingSoundInfo : Il2CppSystem.Object
+    {
+        public bool isActive;
+        public float volumeOverride;
+        public AudioEvent eventPreset;
+        public void SetVolumeImmediate(float volume) { }
+        public void UpdateOcclusion(bool forceUpdate) { }
+        public void UpdateWorldPosition(Vector3 worldPosition, NewNode node) { }
+    }
+}
+
+public partial class AudioControls : UnityEngine.MonoBehaviour
+{
+    public AudioEvent computerCursorClick;
+    public AudioEvent computerInvalidPasscode;
+    public AudioEvent computerPrint;
+    public AudioEvent computerValidPasscode;
+    public static AudioControls Instance { get; set; }
+    public AudioEvent mainButton;
+    public AudioEvent mainButtonBack;
+    public AudioEvent mainButtonForward;
+    public AudioEvent tickbox;
+}
+
+public partial class BioScreenController : UnityEngine.MonoBehaviour
+{
+    public ButtonController editDecorButton;
+    public static BioScreenController Instance { get; set; }
+    public FirstPersonItemController.InventorySlot selectedSlot;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void DecorEditButton() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateDecorEditButton() { }
+}
+
+public partial class ButtonController : UnityEngine.MonoBehaviour
+{
+    public RectTransform additionalHighlightRect;
+    public UnityEngine.UI.Button button;
+    public ButtonController.ButtonAudioType buttonType;
+    public bool interactable;
+    public string menuMouseoverReference;
+    public TMPro.TextMeshProUGUI text;
+    public string textReference;
+    public bool useAutomaticText;
+    public bool useGenericAudioSounds;
+    public void SetInteractable(bool val) { if (button != null) button.interactable = val; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public virtual void OnPointerClick(UnityEngine.EventSystems.PointerEventData eventData) { }
+    public enum ButtonAudioType { BackButton, Directional, ForwardButton, TickBox }
+}
+
+public partial class BuyInterfaceController : UnityEngine.MonoBehaviour
+{
+    public Company company;
+}
+
+public partial class CameraController : UnityEngine.MonoBehaviour
+{
+    public Camera cam;
+    public static CameraController Instance { get; set; }
+}
+
+public partial class CutSceneController : UnityEngine.MonoBehaviour
+{
+    public bool cutSceneActive;
+    public static CutSceneController Instance { get; set; }
+}
+
+public partial class DropdownController : UnityEngine.MonoBehaviour
+{
+    public TMPro.TMP_Dropdown dropdown;
+    public string playerPrefsID;
+    public void SetInteractalbe(bool val) { }
+    public void AddOptions(List<string> newOptions, bool useLocalization, List<string> displayOptions = null) { }
+}
+
+public partial class FingerprintScannerController : UnityEngine.MonoBehaviour
+{
+    public partial class Print : Il2CppSystem.Object
+    {
+        public Interactable interactable;
+    }
+}
+
+public partial class FurnishingsController : UnityEngine.MonoBehaviour
+{
+    public NewRoom room;
+    public int tabState;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateListDisplay() { }
+}
+
+public partial class GameController : UnityEngine.MonoBehaviour
+{
+    public static GameController Instance { get; set; }
+    public bool IsGameplayOrDialogueActive() => SessionData.Instance != null && SessionData.Instance.play;
+    public void RestoreSimSpeed() { }
+}
+
+public partial class GameMessageController : UnityEngine.MonoBehaviour
+{
+    public enum PingOnComplete { none }
+}
+
+public partial class GameplayController : UnityEngine.MonoBehaviour
+{
+    public List<GameplayController.Passcode> acquiredPasscodes = new();
+    public List<NewBuilding> activeAlarmsBuildings = new();
+    public List<NewAddress> activeAlarmsLocations = new();
+    public Dictionary<NewRoom, List<GameplayController.Footprint>> activeFootprints = new();
+    public Dictionary<Case, float> caseProcessing = new();
+    public Dictionary<Vector3, Interactable> confirmedFootprints = new();
+    public Dictionary<Vector3, Interactable> confirmedPrints = new();
+    public List<Fact> factList = new();
+    public List<GameplayController.Footprint> footprintsList = new();
+    public static GameplayController Instance { get; set; }
+    public int lockPicks;
+    public Dictionary<int, StateSaveData.MessageThreadSave> messageThreads = new();
+    public int money;
+    public int socialCredit;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void AddMoney(int addVal, bool displayMessage, string reason) { money += addVal; }
+    public void SetMoney(int newVal) { money = newVal; }
+    public void AddLockpicks(int addVal, bool displayMessage) { lockPicks += addVal; }
+    public void SetLockpicks(int newVal) { lockPicks = newVal; }
+    public void AddPasscode(GameplayController.Passcode newCode, bool displayMessage = true) { if (!acquiredPasscodes.Contains(newCode)) acquiredPasscodes.Add(newCode); }
+    public void AddSocialCredit(int addVal, bool displayMessage, string reason) { socialCredit += addVal; }
+    public void SetSocialCredit(int newVal) { socialCredit = newVal; }
+    public int GetCurrentSocialCreditLevel() { int l = 1; while (socialCredit >= GetSocialCreditThresholdForLevel(l + 1)) l++; return l; }
+    public int GetSocialCreditThresholdForLevel(int level) => (level - 1) * (level - 1) * 100;
+    public int GetNextSocialCreditLevelThreshold() => GetSocialCreditThresholdForLevel(GetCurrentSocialCreditLevel() + 1);
+    public Dictionary<string, Evidence> evidenceDictionary = new();
+    public partial class Footprint : Il2CppSystem.Object
+    {
+        public float bl;
+        public Vector3 eU;
+        public int hID;
+        public float str;
+        public float t;
+        public Vector3 wP;
+        public Footprint(Human newHuman, Vector3 newWorldPos, Vector3 newEuler, float newStrength, float newBlood, NewRoom newRoom) { hID = newHuman != null ? newHuman.humanID : -1; wP = newWorldPos; eU = newEuler; str = newStrength; bl = newBlood; }
+        public Footprint() { }
+    }
+    public partial class Passcode : Il2CppSystem.Object
+    {
+        public List<int> digits = new();
+        public int id;
+        public GameplayController.PasscodeType type;
+        public bool used;
+        public List<int> GetDigits() => digits;
+    }
+    public enum PasscodeType {  }
+}
+
+public partial class GameplayControls : UnityEngine.MonoBehaviour
+{
+    public SpatterPatternPreset bleedingSpatter;
+    public float citizenFOV;
+    public float citizenSightRange;
+    public int dayZero;
+    public float illegalActionMinimumTime;
+    public static GameplayControls Instance { get; set; }
+    public float minimumStealthDetectionRange;
+    public int publicYearZero;
+    public int startingYear;
+    public List<float> timeMultipliers = new();
+    public int yearZeroLeapYearCycle;
+}
+
+public partial class GenerationController : UnityEngine.MonoBehaviour
+{
+    public static GenerationController Instance { get; set; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void GenerateAddressDecor(NewAddress ad) { }
+    public void UpdateWallsRoom(NewRoom room) { }
+    public void GenerateLightZones(NewRoom room) { }
+    public void FurnishRoom(NewRoom room) { }
+}
+
+public partial class HighlanderSingleton<T> : UnityEngine.MonoBehaviour where T : UnityEngine.Object
+{
+    public static T Instance { get; set; }
+}
+
+public partial class InfoWindow : UnityEngine.MonoBehaviour
+{
+    public InteractablePreset preset;
+}
+
+public partial class InputController : UnityEngine.MonoBehaviour
+{
+    public bool cursorVisible;
+    public bool enableInput;
+    public static InputController Instance { get; set; }
+    public bool mouseInputMode;
+    public Rewired.Player player;
+    public void SetCursorVisible(bool visible) { Cursor.visible = visible; }
+    public void SetCursorLock(bool locked) { Cursor.lockState = locked ? CursorLockMode.Locked : CursorLockMode.None; }
+}
+
+public partial class InterfaceController : UnityEngine.MonoBehaviour
+{
+    public List<InfoWindow> activeWindows = new();
+    public float desiredFade;
+    public bool desktopMode;
+    public float fade;
+    public CanvasRenderer fadeOverlay;
+    public AnimationCurve fadeOverlayAlphaCurve;
+    public static InterfaceController Instance { get; set; }
+    public TMPro.TextMeshProUGUI locationText;
+    public List<Objective> objectiveList = new();
+    public bool playerTextInputActive;
+    public ButtonController selectedElement;
+    public bool showDesktopMap;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Fade(float newFade, float time, bool fadeAudio = false) { fade = newFade; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void NewGameMessage(InterfaceController.GameMessageType newType, int newNumerical, string newMessage, InterfaceControls.Icon newIcon = InterfaceControls.Icon.Unset, AudioEvent additionalSFX = null, bool colourOverride = false, Color col = default, int newMessageDelay = -1, float newMessageTime = 0f, Il2CppSystem.Object moveToOnDestroy = null, Il2CppSystem.Object group = null, Il2CppSystem.Object jobRef = null) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetDesktopMode(bool val, bool showPanels) { desktopMode = val; }
+    public void DisplayLocationText(float forTime, bool onlyIfChanged) { }
+    public void SetPlayerTextInput(bool val) { }
+    public void SetShowDesktopMap(bool val, bool showPanels) { }
+    public enum GameMessageType { header, notification }
+}
+
+public partial class InterfaceControls : UnityEngine.MonoBehaviour
+{
+    public Color defaultTextColour;
+    public List<InterfaceControls.IconConfig> iconReference = new();
+    public static InterfaceControls Instance { get; set; }
+    public Color messageGreen;
+    public Color messageRed;
+    public Color messageYellow;
+    public TMPro.TextMeshProUGUI readingText;
+    public enum Icon { businessCard, home, image, tickBox, Unset }
+    public partial class IconConfig : Il2CppSystem.Object
+    {
+        public InterfaceControls.Icon iconType;
+        public Sprite sprite;
+    }
+}
+
+public partial class InteriorControls : UnityEngine.MonoBehaviour
+{
+    public InteractablePreset bookNonShelf;
+    public static InteriorControls Instance { get; set; }
+}
+
+public partial class InteriorCreator : UnityEngine.MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)] public void StartLoading() { }
+}
+
+public partial class LanguageConfigLoader : UnityEngine.MonoBehaviour
+{
+    public List<LanguageConfigLoader.LocInput> fileInputConfig = new();
+    public static LanguageConfigLoader Instance { get; set; }
+    public partial class LocInput : Il2CppSystem.Object
+    {
+        public string languageCode;
+        public int shortenedDaysLength;
+        public bool useShortenedDays;
+    }
+}
+
+public partial class MainMenuController : UnityEngine.MonoBehaviour
+{
+    public List<MainMenuController.MenuComponent> components = new();
+    public MainMenuController.MenuComponent currentComponent;
+    public ButtonController helpButton;
+    public static MainMenuController Instance { get; set; }
+    public ButtonController loadGameButton;
+    public bool mainMenuActive;
+    public ButtonController modsButton;
+    public TMPro.TextMeshProUGUI mouseOverText;
+    public MainMenuController.Component previousComponent;
+    public SaveGameEntryController selectedSave;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void DeleteCurrentSaveGame() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void DeleteSave() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnNewMouseOver(ButtonController newButton) { }
+    public void SetMenuComponent(MainMenuController.Component newComponent) { foreach (MainMenuController.MenuComponent c in components) if (c.component == newComponent) { if (currentComponent != null) previousComponent = currentComponent.component; currentComponent = c; } }
+    public enum Component { City, DisplayContent, GameMenu, Pages, Settings }
+    public partial class MenuComponent : Il2CppSystem.Object
+    {
+        public List<ButtonController> buttons = new();
+        public MainMenuController.Component component;
+        public Vector2 onscreenAnchoredPosition;
+        public RectTransform rect;
+        public bool skipMotion;
+        public int xPhase;
+    }
+}
+
+public partial class MapAddressButtonController : UnityEngine.MonoBehaviour
+{
+    public Vector3 roughWorldPosition;
+}
+
+public partial class MapController : UnityEngine.MonoBehaviour
+{
+    public static MapController Instance { get; set; }
+    public int load;
+    public RectTransform overlayAll;
+    public MapController.MapRoute playerRoute;
+    public Dictionary<Transform, List<RectTransform>> staticTrackedObjects = new();
+    public RectTransform tooltipOverride;
+    public void AddNewTrackedObject(Transform trackThis, Sprite icon, Vector2 size, Color colour, bool rotate = false, Il2CppSystem.Object evidence = null) { }
+    public void CentreOnNodeCoordinate(Vector3 nodeCoord, bool instant = false, bool showPointer = false) { }
+    public void CentreOnObject(RectTransform obj, bool instant = false, bool showPointer = false) { }
+    public void LocateEvidenceOnMap(Evidence evidence) { }
+    public void PlotPlayerRoute(NewGameLocation location, bool updateExisting = true, Il2CppSystem.Object evidence = null) { }
+    public void PlotPlayerRoute(NewNode node, bool updateExisting = true, Il2CppSystem.Object evidence = null) { }
+    public void RemovePlayerRoute() { }
+    public void SetFloorLayer(int newFloor, bool forceUpdate = false) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void PressTracked(ButtonController button) { }
+    public partial class MapRoute : Il2CppSystem.Object
+    {
+        public NewGameLocation destination;
+        public NewGameLocation GetDestinationLocation() => destination;
+        public string GetDestinationText() => destination != null ? destination.name : "";
+    }
+    public partial class TrackedObject : Il2CppSystem.Object
+    {
+    }
+}
+
+public partial class MaterialsController : UnityEngine.MonoBehaviour
+{
+    public static MaterialsController Instance { get; set; }
+    public Toolbox.MaterialKey GenerateMaterialKey(MaterialGroupPreset.MaterialVariation variation, ColourSchemePreset colourScheme, NewRoom room, bool useFurnitureColours, Il2CppSystem.Object furniture = null) => new Toolbox.MaterialKey();
+}
+
+public partial class MenuAutoTextController : UnityEngine.MonoBehaviour
+{
+}
+
+public partial class ModEntryController : UnityEngine.MonoBehaviour
+{
+    public ButtonController enableDisableButton;
+    public ModSettingsData mod;
+    public ButtonController uploadButton;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void StateRefresh() { }
+}
+
+public partial class MusicController : UnityEngine.MonoBehaviour
+{
+    public bool enableMusic;
+    public static MusicController Instance { get; set; }
+    public void StopCurrentTrack() { }
+}
+
+public partial class ObjectsCreator : UnityEngine.MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)] public void StartLoading() { }
+}
+
+public partial class PhysicsProfile : UnityEngine.MonoBehaviour
+{
+    public float mass = 1f;
+}
+
+public partial class PopupMessageController : UnityEngine.MonoBehaviour
+{
+    public bool active;
+    public float appearProgress;
+    public TMPro.TextMeshProUGUI bodyText;
+    public TMPro.TMP_InputField inputField;
+    public static PopupMessageController Instance { get; set; }
+    public ButtonController leftButton;
+    public ButtonController leftButton2;
+    public ButtonController optionButton;
+    public ButtonController rightButton;
+    public ButtonController rightButton2;
+    public TMPro.TextMeshProUGUI titleText;
+    public bool tutorialActive;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnButtonPress(int buttonVal) { active = false; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void PopupMessage(string newMsgString, bool LButton = true, bool RButton = false, string LButtonText = "Cancel", string RButtonText = "Confirm", bool anyButtonClosesMsg = true, PopupMessageController.AffectPauseState newPauseState = null, bool enableInputField = false, string inputFieldDefault = "") { active = true; }
+    public void RemoveMessage() { active = false; }
+    public partial class AffectPauseState : Il2CppSystem.Object
+    {
+    }
+}
+
+public partial class PrefabControls : UnityEngine.MonoBehaviour
+{
+    public GameObject checklistButton;
+    public GameObject dialogOption;
+    public GameObject infoWindow;
+    public static PrefabControls Instance { get; set; }
+    public Transform mapContainer;
+    public GameObject statusElement;
+}
+
+public partial class PrototypeDebugPanel : UnityEngine.MonoBehaviour
+{
+}
+
+public partial class RestartSafeController : UnityEngine.MonoBehaviour
+{
+    public string cityName;
+    public static RestartSafeController Instance { get; set; }
+    public bool loadFromDirty;
+    public bool sandbox;
+    public System.IO.FileInfo saveStateFileInfo;
+}
+
+public partial class RoomsLoader : UnityEngine.MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)] public void StartLoading() { }
+}
+
+public partial class RoutineControls : UnityEngine.MonoBehaviour
+{
+    public AIGoalPreset fleeGoal;
+    public static RoutineControls Instance { get; set; }
+}
+
+public partial class SaveGameEntryController : UnityEngine.MonoBehaviour
+{
+    public System.IO.FileInfo info;
+    public bool isInternal;
+}
+
+public partial class SaveStateController : UnityEngine.MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)] public Il2CppSystem.Threading.Tasks.Task CaptureSaveStateAsync(string path) => new Il2CppSystem.Threading.Tasks.Task();
+    [MethodImpl(MethodImplOptions.NoInlining)] public void LoadSaveState(StateSaveData load) { }
+}
+
+public partial class SecuritySystem : UnityEngine.MonoBehaviour
+{
+    public bool acquiredTarget;
+    public Interactable interactable;
+    public Dictionary<Actor, float> seesIllegal = new();
+    public Actor trackingTarget;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnInvestigate(Actor newTarget, int escalation) { }
+}
+
+public partial class SessionData : UnityEngine.MonoBehaviour
+{
+    public float cityWetness;
+    public float currentFog;
+    public float currentLightning;
+    public float currentRain;
+    public float currentSnow;
+    public float currentTimeMultiplier;
+    public SessionData.TimeSpeed currentTimeSpeed;
+    public float currentWind;
+    public int dateInt;
+    public int dayInt;
+    public float decimalClock;
+    public float desiredFog;
+    public float desiredLightning;
+    public float desiredRain;
+    public float desiredSnow;
+    public float desiredWind;
+    public float gameTime;
+    public double gameTimeDouble;
+    public double gameTimePassedThisFrame;
+    public static SessionData Instance { get; set; }
+    public bool isCityEdit;
+    public bool isDecorEdit;
+    public bool isFloorEdit;
+    public int monthInt;
+    public bool play;
+    public int publicYear;
+    public bool startedGame;
+    public List<SessionData.TelevisionChannel> televisionChannels = new();
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetGameTime(float newGameTime, bool updateTime = true) { gameTime = newGameTime; gameTimeDouble = newGameTime; if (updateTime) UpdateCalendar(); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetWeather(float newRain, float newWind, float newSnow, float newLightning, float newFog, float transitionSpeed = 1f, bool instant = false) { desiredRain = newRain; desiredWind = newWind; desiredSnow = newSnow; desiredLightning = newLightning; desiredFog = newFog; }
+    public void PauseGame(bool showPauseText, bool delayOverride = false, bool openDesktopMode = false) { play = false; }
+    public void SetTimeSpeed(SessionData.TimeSpeed newSpeed) { currentTimeSpeed = newSpeed; }
+    // Game time: one real second is currentTimeMultiplier game minutes while the game plays; the calendar follows, and companies open and close by their shifts.
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Update()
+    {
+        gameTimePassedThisFrame = 0;
+        if (!startedGame || !play) return;
+        gameTimePassedThisFrame = Time.deltaTime * currentTimeMultiplier / 60.0;
+        gameTimeDouble += gameTimePassedThisFrame;
+        gameTime = (float)gameTimeDouble;
+        UpdateCalendar();
+        if (CityData.Instance != null) foreach (Company c in CityData.Instance.companyDirectory) { bool open = StandInCity.IsShiftTime(c, decimalClock); if (open != c.openForBusinessActual) c.SetOpen(open); }
+    }
+    private void UpdateCalendar()
+    {
+        GameplayControls gc = GameplayControls.Instance;
+        int epoch = gc != null ? gc.publicYearZero + gc.startingYear : 0, leap0 = gc != null ? gc.yearZeroLeapYearCycle : 0;
+        long days = (long)Math.Floor(gameTimeDouble / 24.0);
+        decimalClock = (float)(gameTimeDouble - days * 24.0);
+        dayInt = (int)((days + (gc != null ? gc.dayZero : 0)) % 7);
+        int year = epoch;
+        while (days >= (StandInCity.IsLeap(year, epoch, leap0) ? 366 : 365)) { days -= StandInCity.IsLeap(year, epoch, leap0) ? 366 : 365; year++; }
+        int month = 0;
+        while (days >= StandInCity.MonthLength(month, StandInCity.IsLeap(year, epoch, leap0))) { days -= StandInCity.MonthLength(month, StandInCity.IsLeap(year, epoch, leap0)); month++; }
+        publicYear = year; monthInt = month; dateInt = (int)days;
+    }
+    public partial class TelevisionChannel : Il2CppSystem.Object
+    {
+        public Material broadcastMaterialInstanced;
+        public SessionData.TelevisionPreset currentBroadcastSchedule;
+        public int currentImageIndex;
+        public SessionData.TelevisionPreset currentShow;
+        public float currentShowImageProgress;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void ProcessTelevisionBroadcast() { }
+    }
+    public partial class TelevisionPreset : Il2CppSystem.Object
+    {
+        public string GetPresetName() => name;
+        public string name;
+        public int indexHeight = 1;
+        public int indexWidth = 1;
+        public Texture spriteSheet;
+    }
+    public enum TimeSpeed { slow, normal, fast, veryFast, simulation }
+    public enum WeekDay { monday, tuesday, wednesday, thursday, friday, saturday, sunday }
+}
+
+public partial class ShopSelectButtonController : UnityEngine.MonoBehaviour
+{
+    public BuyInterfaceController buyController;
+    public InteractablePreset preset;
+    public int price;
+    public Interactable sellInteractable;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Setup(InteractablePreset newPreset, int newPrice, BuyInterfaceController newBuyController, bool newSellMode = false, Interactable newSellInteractable = null) { preset = newPreset; price = newPrice; buyController = newBuyController; sellInteractable = newSellInteractable; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void PurchaseExecute() { if (GameplayController.Instance != null) GameplayController.Instance.AddMoney(-price, true, "purchase"); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SellExecute() { if (GameplayController.Instance != null) GameplayController.Instance.AddMoney(price, true, "sell"); }
+}
+
+public partial class SliderController : UnityEngine.MonoBehaviour
+{
+    public bool displayPasscodeFormat;
+    public bool displayValue;
+    public bool isPercentage;
+    public TMPro.TextMeshProUGUI label;
+    public string labelDictRef;
+    public string playerPrefsID;
+    public UnityEngine.UI.Slider slider;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateDisplayValue() { }
+    public void SetValueWithoutNotify(int newValue) { }
+}
+
+public partial class TextToImageController : UnityEngine.MonoBehaviour
+{
+    public static TextToImageController Instance { get; set; }
+    public void UpdateNewsTickerHeadline(string headline) { }
+}
+
+public partial class ToggleController : UnityEngine.MonoBehaviour
+{
+    public bool isOn;
+    public string playerPrefsID;
+    public void SetIsOnWithoutNotify(bool val) { isOn = val; }
+}
+
+public partial class Toolbox : UnityEngine.MonoBehaviour
+{
+    public int aiSightingLayerMask;
+    public List<AddressPreset> allAddressPresets = new();
+    public List<ArtPreset> allArt = new();
+    public List<BookPreset> allBooks = new();
+    public List<CharacterTrait> allCharacterTraits = new();
+    public List<ClothesPreset> allClothes = new();
+    public Dictionary<string, DDSSaveClasses.DDSBlockSave> allDDSBlocks = new();
+    public Dictionary<string, DDSSaveClasses.DDSMessageSave> allDDSMessages = new();
+    public Dictionary<string, DDSSaveClasses.DDSTreeSave> allDDSTrees = new();
+    public List<FurniturePreset> allFurniture = new();
+    public List<FurnitureCluster> allFurnitureClusters = new();
+    public List<HandwritingPreset> allHandwriting = new();
+    public List<StreetTilePreset> allStreetTiles = new();
+    public List<SyncDiskPreset> allSyncDisks = new();
+    public Dictionary<string, ClothesPreset> clothesDictionary = new();
+    public Dictionary<DesignStylePreset, List<FurniturePreset>> furnitureDesignStyleRef = new();
+    public Dictionary<Mesh, List<FurniturePreset>> furnitureMeshReference = new();
+    public Dictionary<RoomTypePreset, List<FurniturePreset>> furnitureRoomTypeRef = new();
+    public static Toolbox Instance { get; set; }
+    public Dictionary<string, InteractablePreset> objectPresetDictionary = new();
+    public int physicalObjectsLayerMask;
+    public Dictionary<Il2CppSystem.Type, Dictionary<string, ScriptableObject>> resourcesCache = new();
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Start() { Instance = this; Strings.LoadTextFiles(); StandInCity.LoadPresets(this); }
+    public NewNode FindClosestValidNodeToWorldPosition(Vector3 worldPosition, bool limitToStreets = false, bool mustBeAccessible = true, bool allowInteriors = true, Il2CppSystem.Object ignore = null, bool avoidObstacles = false, int maxSearch = 200, bool preferFloor = false, int floor = 0) => null;
+    public List<Human> GetFingerprintOwnerPool(NewRoom room, FurnitureLocation furniture, Interactable interactable, InteractablePreset.PrintsSource source, Vector3 worldPos, bool includeOutsiders = false) => new List<Human>();
+    public bool LoadDataFromResources<T>(string name, out T output) where T : UnityEngine.Object { output = null; return false; }
+    public void ProcessLoadedScriptableObject(ScriptableObject loaded) { }
+    public float Rand(float min, float max, bool useSeed = false) => UnityEngine.Random.Range(min, max);
+    public void SetLightLayer(GameObject go, NewBuilding building, bool forceStreet = false) { }
+    public void Shoot(Actor shooter, Vector3 muzzlePoint, Vector3 aimPoint, float range, float accuracy, float damage, MurderWeaponPreset weapon, bool ejectBrass, Vector3 ejectBrassPoint, bool sentryGun, bool drawTrail) { }
+    public string ToBase26(int number) { string s = ""; number++; while (number > 0) { number--; s = (char)('A' + number % 26) + s; number /= 26; } return s; }
+    public partial class MaterialKey : Il2CppSystem.Object
+    {
+    }
+}
+
+public partial class TooltipController : UnityEngine.MonoBehaviour
+{
+    public string mainText;
+    public string detailText;
+    public RectTransform parentOverride;
+}
+
+public partial class VirtualKeyboardController : UnityEngine.MonoBehaviour
+{
+    public static VirtualKeyboardController Instance { get; set; }
+    public bool isActive;
+}

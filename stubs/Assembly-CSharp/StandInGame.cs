@@ -1,0 +1,426 @@
+// Stand-in for the game's start: its scene of controllers, the main menu, and the small city a new game loads.
+using System;
+using System.Reflection;
+using Il2CppInterop.Runtime;
+using Il2CppSystem.Collections.Generic;
+using UnityEngine;
+
+/// <summary>
+/// Not a game API: the entry points a host (examples/GameHost, tests) calls to run the stand-in game.
+/// Boot() brings up the game's scene and its main menu, LoadCity() starts a new game in the small city of
+/// StandInCity (the city constructor then loads it one load state per frame), and Frame(deltaTime) runs one
+/// Unity frame, in which SessionData.Update lets game time pass.
+/// </summary>
+public static class StandInGame
+{
+    /// <summary>The game's scene: every controller with a static Instance on its own GameObject, then the main menu.</summary>
+    public static void Boot()
+    {
+        foreach (Type t in typeof(StandInGame).Assembly.GetTypes())
+        {
+            PropertyInfo p = t.GetProperty("Instance", BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy);
+            if (t.IsAbstract || t.IsGenericType || p == null || p.PropertyType != t || !typeof(MonoBehaviour).IsAssignableFrom(t) || p.GetValue(null) != null) continue;
+            p.SetValue(null, new GameObject(t.Name).AddComponent(Il2CppType.From(t)));
+        }
+        GameObject loaders = CityConstructor.Instance.gameObject;
+        loaders.AddComponent<RoomsLoader>(); loaders.AddComponent<InteriorCreator>(); loaders.AddComponent<ObjectsCreator>();
+        CityConstructor.Instance.enabled = false;
+        CityEditorController.Instance.gameObject.SetActive(false);
+        Player.Instance.isPlayer = true;
+        SessionData.Instance.currentTimeMultiplier = 1f;
+        SessionData.Instance.currentTimeSpeed = SessionData.TimeSpeed.normal;
+        MainMenuController mm = MainMenuController.Instance;
+        foreach (MainMenuController.Component c in Enum.GetValues(typeof(MainMenuController.Component)))
+            mm.components.Add(new MainMenuController.MenuComponent { component = c });
+        mm.mainMenuActive = true;
+        mm.SetMenuComponent(MainMenuController.Component.Pages);
+    }
+
+    /// <summary>A new game in the city file: the menu's city page, then the constructor's load.</summary>
+    public static void LoadCity()
+    {
+        RestartSafeController.Instance.cityName = StandInCity.Name;
+        RestartSafeController.Instance.sandbox = false;
+        MainMenuController.Instance.SetMenuComponent(MainMenuController.Component.City);
+        CityConstructor.Instance.generateNew = false;
+        CityConstructor.Instance.saveState = null;
+        CityConstructor.Instance.StartLoading();
+    }
+
+    /// <summary>One frame of the Unity loop (Time, Start, Update, LateUpdate).</summary>
+    public static void Frame(float deltaTime) => StandIn.Frame(deltaTime);
+}
+
+/// <summary>The small city the stand-in ships, built by the load states of CityConstructor.</summary>
+internal static class StandInCity
+{
+    internal const string Name = "Stand-in City";
+    private const float NodeSize = 1.8f, FloorHeight = 3.6f, StartHour = 8.5f;
+
+    // Buildings: name, street, district, floors; then per floor its addresses as "name:kind" (kind = address preset).
+    private static readonly string[][] Buildings =
+    {
+        new[] { "Rosewood Apartments", "Main Street", "Old Town", "Lobby:lobby", "Apartment 1A:apartment|Apartment 1B:apartment", "Apartment 2A:apartment|Apartment 2B:apartment" },
+        new[] { "Corner Block", "Main Street", "Old Town", "Kettle Diner:diner|Lucky Mart:shop", "Apartment 1C:apartment|Apartment 1D:apartment" },
+        new[] { "Harbour Offices", "Canal Road", "Harbour", "Lobby:lobby", "Halden & Co:office" },
+        new[] { "Dockside Houses", "Back Alley", "Harbour", "House 4A:apartment|House 4B:apartment" },
+    };
+    // Rooms per address kind.
+    private static readonly System.Collections.Generic.Dictionary<string, string[]> Rooms = new()
+    {
+        ["lobby"] = new[] { "lobby" }, ["apartment"] = new[] { "living room", "bedroom", "kitchen", "bathroom" },
+        ["diner"] = new[] { "diner", "kitchen" }, ["shop"] = new[] { "shop", "storeroom" }, ["office"] = new[] { "office", "meeting room" },
+    };
+    // Companies: address, company preset, shift start and end (decimal hours); jobs as "title:occupation preset".
+    private static readonly (string Address, string Preset, float Start, float End, string[] Jobs)[] Companies =
+    {
+        ("Kettle Diner", "Diner", 7f, 22f, new[] { "Cook:cook", "Waiter:waiter", "Manager:manager" }),
+        ("Lucky Mart", "Shop", 8f, 20f, new[] { "Owner:owner", "Cashier:cashier" }),
+        ("Halden & Co", "Office", 9f, 17f, new[] { "Manager:manager", "Clerk:clerk", "Clerk:clerk", "Receptionist:receptionist" }),
+    };
+    // Citizens: first name, surname, gender, home, job index in the city's job list (-1 none).
+    private static readonly (string First, string Sur, Human.Gender Gender, string Home, int Job)[] People =
+    {
+        ("Ada", "Moreau", Human.Gender.female, "Apartment 1A", 0), ("Bruno", "Moreau", Human.Gender.male, "Apartment 1A", 5),
+        ("Clara", "Voss", Human.Gender.female, "Apartment 1B", 1), ("Dmitri", "Okafor", Human.Gender.male, "Apartment 2A", 2),
+        ("Elena", "Brandt", Human.Gender.female, "Apartment 1C", 3), ("Felix", "Brandt", Human.Gender.male, "Apartment 1C", 4),
+        ("Greta", "Lind", Human.Gender.female, "Apartment 1D", 6), ("Hugo", "Santos", Human.Gender.male, "House 4A", 7),
+        ("Iris", "Santos", Human.Gender.female, "House 4A", -1), ("Jonas", "Ferrer", Human.Gender.male, "House 4B", 8),
+        ("Kira", "Ferrer", Human.Gender.nonBinary, "House 4B", -1), ("Leon", "Hale", Human.Gender.male, "Apartment 1B", -1),
+    };
+    private const string PlayerHome = "Apartment 2B";
+    // Items the shop sells, with prices.
+    private static readonly (string Item, int Price)[] ShopItems = { ("Soda", 3), ("Sandwich", 6), ("Newspaper", 2), ("Lockpick", 15) };
+
+    private static readonly System.Collections.Generic.Dictionary<string, ScriptableObject> Presets = new();
+    private static readonly System.Collections.Generic.List<Occupation> Jobs = new();
+    private static int _nextId;
+
+    private static T Preset<T>(string name) where T : SoCustomComparison
+    {
+        if (Presets.TryGetValue(typeof(T).Name + "/" + name, out ScriptableObject found)) return (T)found;
+        T p = ScriptableObject.CreateInstance<T>();
+        p.name = name; p.presetName = name;
+        Presets[typeof(T).Name + "/" + name] = p;
+        AssetLoader.Instance.allPresets.Add(p);
+        return p;
+    }
+
+    /// <summary>Toolbox.Start: the presets the game loads from its resources.</summary>
+    internal static void LoadPresets(Toolbox toolbox)
+    {
+        foreach (string kind in Rooms.Keys) toolbox.allAddressPresets.Add(Preset<AddressPreset>(kind));
+        foreach (var c in Companies) Preset<AddressPreset>(Kind(c.Address)).company = Preset<CompanyPreset>(c.Preset);
+        Preset<CompanyPreset>("Shop").enableSelling = true;
+        foreach (string[] b in Buildings) { BuildingPreset bp = Preset<BuildingPreset>(b[0]); bp.floorCount = b.Length - 3; AssetLoader.Instance.allBuildingData.Add(bp); }
+        foreach (string[] rooms in Rooms.Values) foreach (string r in rooms) { RoomConfiguration rc = Preset<RoomConfiguration>(r); rc.lightsOnAtStart = true; AssetLoader.Instance.allRoomConfigurations.Add(rc); }
+        foreach (string f in new[] { "Bed", "Desk", "Shelf", "Counter" })
+        {
+            FurniturePreset fp = Preset<FurniturePreset>(f);
+            fp.purchasable = true;
+            toolbox.allFurniture.Add(fp);
+        }
+        foreach (string i in new[] { "Computer", "Telephone", "Bed" }) toolbox.objectPresetDictionary[i] = Preset<InteractablePreset>(i);
+        foreach (var s in ShopItems) { InteractablePreset ip = Preset<InteractablePreset>(s.Item); ip.isInventoryItem = true; ip.spawnable = true; ip.value = new Vector2(s.Price, s.Price); toolbox.objectPresetDictionary[s.Item] = ip; }
+        GameplayControls gc = GameplayControls.Instance;
+        gc.publicYearZero = 1979; gc.startingYear = 0; gc.dayZero = 6; gc.yearZeroLeapYearCycle = 1;
+    }
+
+    /// <summary>Strings.LoadTextFiles: the game's text files, here the names of the city's places.</summary>
+    internal static Dictionary<string, Dictionary<string, Strings.DisplayString>> TextFiles()
+    {
+        Dictionary<string, Dictionary<string, Strings.DisplayString>> table = new();
+        Dictionary<string, Strings.DisplayString> names = new();
+        foreach (string[] b in Buildings) names[b[0]] = new Strings.DisplayString { displayStr = b[0] };
+        foreach (string kind in Rooms.Keys) names[kind] = new Strings.DisplayString { displayStr = kind };
+        table["names.rooms"] = names;
+        table["ui.interface"] = new Dictionary<string, Strings.DisplayString>();
+        return table;
+    }
+
+    private static string Kind(string address)
+    {
+        foreach (string[] b in Buildings) for (int f = 3; f < b.Length; f++) foreach (string a in b[f].Split('|')) if (a.Split(':')[0] == address) return a.Split(':')[1];
+        return null;
+    }
+
+    private static T Make<T>(string name, Transform parent = null) where T : Component
+    {
+        GameObject go = new GameObject(name);
+        if (parent != null) go.transform.SetParent(parent, false);
+        return go.AddComponent<T>();
+    }
+
+    internal static bool IsLeap(int year, int epoch, int leap0) => ((year - epoch + leap0) % 4 + 4) % 4 == 3;
+    internal static int MonthLength(int month, bool leap) => month == 1 ? (leap ? 29 : 28) : (month == 3 || month == 5 || month == 8 || month == 10 ? 30 : 31);
+
+    internal static bool IsShiftTime(Company c, float hour)
+    {
+        foreach (Occupation o in c.companyRoster) if (hour >= o.startTimeDecimalHour && hour < o.endTimeDecialHour) return true;
+        return false;
+    }
+
+    /// <summary>The work of one load state.</summary>
+    internal static void Build(CityConstructor cc, CityConstructor.LoadState state)
+    {
+        CityData city = CityData.Instance;
+        switch (state)
+        {
+            case CityConstructor.LoadState.parsingFile:
+                Jobs.Clear(); _nextId = 0;
+                city.cityName = Name; city.seed = Name; city.citySize = new Vector2(4, 2);
+                city.ParseFloorData();
+                break;
+            case CityConstructor.LoadState.setupCityBoundary:
+                city.boundaryLeft = 0; city.boundaryDown = 0; city.boundaryRight = 4; city.boundaryUp = 2;
+                break;
+            case CityConstructor.LoadState.generateDistricts:
+                foreach (string[] b in Buildings) District(b[2]);
+                break;
+            case CityConstructor.LoadState.generateBuildings:
+                for (int i = 0; i < Buildings.Length; i++) Building(city, i);
+                break;
+            case CityConstructor.LoadState.generateBlueprints:
+                cc.GetComponent<RoomsLoader>().StartLoading();
+                foreach (NewBuilding b in CityBuildings.Instance.buildingDirectory) Floors(city, b);
+                break;
+            case CityConstructor.LoadState.generateCompanies:
+                foreach (var c in Companies) Company(city, c);
+                foreach (NewAddress a in city.addressDirectory) a.AssignPurpose();
+                break;
+            case CityConstructor.LoadState.connectRooms:
+                foreach (NewAddress a in city.addressDirectory) Door(city, a);
+                break;
+            case CityConstructor.LoadState.generateCitizens:
+                foreach (var p in People) Citizen(city, p);
+                Home(Player.Instance, Address(city, PlayerHome));
+                Player.Instance.firstName = "Sam"; Player.Instance.surName = "Reyes"; Player.Instance.citizenName = "Sam Reyes";
+                break;
+            case CityConstructor.LoadState.generateRelationships:
+                Relationships(city);
+                break;
+            case CityConstructor.LoadState.generateEvidence:
+                foreach (Citizen c in city.citizenDirectory) c.evidenceEntry = new Evidence { evID = "citizen" + c.humanID, name = c.GetCitizenName() };
+                foreach (NewAddress a in city.addressDirectory) a.evidenceEntry = new Evidence { evID = "address" + a.id, name = a.name };
+                break;
+            case CityConstructor.LoadState.generateInteriors:
+                cc.GetComponent<InteriorCreator>().StartLoading();
+                foreach (NewAddress a in city.addressDirectory) { Interior(city, a); GenerationController.Instance.GenerateAddressDecor(a); }
+                break;
+            case CityConstructor.LoadState.prepareCitizens:
+                foreach (Citizen c in city.citizenDirectory) c.Teleport(c.home.GetDestinationNode());
+                Player.Instance.Teleport(Player.Instance.home.GetDestinationNode());
+                Player.Instance.AddToKeyring(Player.Instance.home, false);
+                break;
+            case CityConstructor.LoadState.loadObjects:
+                cc.GetComponent<ObjectsCreator>().StartLoading();
+                break;
+            case CityConstructor.LoadState.finalizing:
+                SessionData.Instance.SetGameTime(StartHour);
+                foreach (Company c in city.companyDirectory) c.openForBusinessActual = IsShiftTime(c, StartHour);
+                break;
+        }
+    }
+
+    private static DistrictController District(string name)
+    {
+        foreach (DistrictController d in CityDistricts.Instance.districtDirectory) if (d.name == name) return d;
+        DistrictController dc = Make<DistrictController>(name);
+        dc.districtID = CityDistricts.Instance.districtDirectory.Count;
+        CityDistricts.Instance.districtDirectory.Add(dc);
+        return dc;
+    }
+
+    private static StreetController Street(CityData city, string name, DistrictController district)
+    {
+        foreach (StreetController s in city.streetDirectory) if (s.name == name) return s;
+        StreetController st = Make<StreetController>(name);
+        st.streetID = city.streetDirectory.Count; st.district = district; st.isOutside = true; st.isAlley = name.Contains("Alley");
+        city.streetDirectory.Add(st);
+        NewRoom r = Room(city, st, null, null, "street", new Vector3Int(st.streetID * 10, -2, 0));
+        st.nodes.Add(r.GetNodes()[0]);
+        return st;
+    }
+
+    private static void Building(CityData city, int index)
+    {
+        string[] spec = Buildings[index];
+        CityTile tile = Make<CityTile>("Tile " + index);
+        tile.cityCoord = new Vector2Int(index, 0);
+        NewBuilding b = Make<NewBuilding>(spec[0]);
+        b.buildingID = index; b.globalTileCoords = new Vector3Int(index, 0, 0);
+        b.worldPosition = new Vector3(index * 10 * NodeSize, 0f, 0f);
+        b.transform.position = b.worldPosition;
+        b.street = Street(city, spec[1], District(spec[2]));
+        CityBuildings.Instance.buildingDirectory.Add(b);
+        b.Setup(tile, Presets["BuildingPreset/" + spec[0]] as BuildingPreset, false);
+        b.SetupModel();
+        b.SetupEmissionTexture();
+        b.UpdateColourSchemeAndMaterials();
+    }
+
+    private static void Floors(CityData city, NewBuilding b)
+    {
+        string[] spec = Buildings[b.buildingID];
+        for (int f = 3; f < spec.Length; f++)
+        {
+            NewFloor floor = Make<NewFloor>(spec[0] + " floor " + (f - 3), b.transform);
+            floor.building = b; floor.floor = f - 3; floor.floorID = city.floorDirectory.Count; floor.floorName = floor.name;
+            b.floors[floor.floor] = floor;
+            city.floorDirectory.Add(floor);
+            string[] addresses = spec[f].Split('|');
+            for (int i = 0; i < addresses.Length; i++)
+            {
+                string[] a = addresses[i].Split(':');
+                NewAddress ad = Make<NewAddress>(a[0], floor.transform);
+                ad.id = city.addressDirectory.Count + 1; ad.building = b; ad.floor = floor; ad.district = b.street.district; ad.thisAsAddress = ad;
+                ad.preset = ad.addressPreset = Presets["AddressPreset/" + a[1]] as AddressPreset;
+                ad.isLobby = a[1] == "lobby";
+                if (a[1] == "apartment") ad.residence = new ResidenceController { address = ad };
+                city.addressDirectory.Add(ad); city.addressDictionary[ad.id] = ad; floor.addresses.Add(ad);
+                string[] rooms = Rooms[a[1]];
+                for (int r = 0; r < rooms.Length; r++) Room(city, ad, b, floor, rooms[r], new Vector3Int(b.buildingID * 10 + i * 5 + r, 0, floor.floor));
+            }
+        }
+    }
+
+    private static NewRoom Room(CityData city, NewGameLocation location, NewBuilding b, NewFloor floor, string preset, Vector3Int coord)
+    {
+        NewRoom room = Make<NewRoom>(preset, location.transform);
+        room.roomID = city.roomDirectory.Count + 1; room.gameLocation = location; room.building = b; room.floor = floor;
+        room.preset = Preset<RoomConfiguration>(preset);
+        room.mainLightStatus = room.preset.lightsOnAtStart;
+        location.rooms.Add(room); city.roomDirectory.Add(room); city.roomDictionary[room.roomID] = room;
+        for (int n = 0; n < 2; n++)
+        {
+            Vector3Int c = new Vector3Int(coord.x, coord.y * 2 + n, coord.z);
+            NewNode node = new NewNode { room = room, gameLocation = location, building = b, floor = floor, nodeCoord = c, isOutside = location.isOutside, floorCoord = new Vector2(c.x, c.y) };
+            node.position = new Vector3(c.x * NodeSize, c.z * FloorHeight, c.y * NodeSize);
+            room.nodes.Add(node);
+            if (location is NewAddress ad) ad.nodes.Add(node);
+        }
+        room.middleRoomPosition = room.GetNodes()[0].position;
+        return room;
+    }
+
+    private static void Company(CityData city, (string Address, string Preset, float Start, float End, string[] Jobs) spec)
+    {
+        NewAddress ad = Address(city, spec.Address);
+        Company c = new Company { companyID = city.companyDirectory.Count + 1, name = spec.Address, address = ad, placeOfBusiness = ad, preset = ad.preset.company };
+        ad.company = c;
+        foreach (string j in spec.Jobs)
+        {
+            string[] t = j.Split(':');
+            Occupation o = new Occupation { id = Jobs.Count + 1, name = t[0], employer = c, preset = Preset<OccupationPreset>(t[1]), startTimeDecimalHour = spec.Start, endTimeDecialHour = spec.End, paygrade = 1f, isOwner = t[1] == "owner" };
+            c.companyRoster.Add(o); Jobs.Add(o);
+        }
+        if (spec.Preset == "Shop") foreach (var s in ShopItems) c.prices[Presets["InteractablePreset/" + s.Item] as InteractablePreset] = s.Price;
+        city.companyDirectory.Add(c);
+    }
+
+    private static NewAddress Address(CityData city, string name)
+    {
+        foreach (NewAddress a in city.addressDirectory) if (a.name == name) return a;
+        return null;
+    }
+
+    private static void Door(CityData city, NewAddress ad)
+    {
+        NewNode node = ad.GetDestinationNode();
+        NewWall wall = Make<NewWall>(ad.name + " wall", ad.transform);
+        wall.id = city.doorDictionary.Count + 1; wall.node = node; node.walls.Add(wall);
+        NewDoor door = Make<NewDoor>(ad.name + " door", wall.transform);
+        door.name = ad.name + " door"; door.wall = wall; wall.door = door; door.isClosed = true;
+        door.isLocked = ad.residence != null;
+        door.lockInteractableFront = Interactable(city, Preset<InteractablePreset>("Door lock"), null, node);
+        door.lockInteractableFront.locked = door.isLocked;
+        ad.doors.Add(door); city.doorDictionary[wall.id] = door;
+        NewNode outside = ad.building.street.nodes[0];
+        NewNode.NodeAccess entrance = new NewNode.NodeAccess { fromNode = outside, toNode = node, door = door, accessType = NewNode.NodeAccess.AccessType.door, position = node.position, worldAccessPoint = node.position };
+        ad.entrances.Add(entrance); node.room.entrances.Add(entrance);
+    }
+
+    private static void Citizen(CityData city, (string First, string Sur, Human.Gender Gender, string Home, int Job) p)
+    {
+        Citizen c = Make<Citizen>(p.First + " " + p.Sur);
+        c.humanID = city.citizenDirectory.Count + 1; c.firstName = p.First; c.surName = p.Sur; c.citizenName = c.name; c.casualName = p.First; c.gender = p.Gender;
+        c.descriptors = new Descriptors { heightCM = 170 };
+        c.maximumHealth = c.currentHealth = 1f; c.maxNerve = c.currentNerve = 1f;
+        c.birthday = (1 + c.humanID * 2) + "/" + (1 + c.humanID % 12); c.attractedTo.Add(p.Gender == Human.Gender.male ? Human.Gender.female : Human.Gender.male);
+        c.ai = c.gameObject.AddComponent<NewAIController>(); c.ai.human = c;
+        c.speechController = c.gameObject.AddComponent<SpeechController>();
+        Home(c, Address(city, p.Home));
+        if (p.Job >= 0) c.SetJob(Jobs[p.Job]);
+        if (c.job != null && c.job.isOwner) c.job.employer.director = c;
+        city.citizenDirectory.Add(c);
+    }
+
+    private static void Home(Human h, NewAddress home)
+    {
+        h.SetResidence(home.residence);
+        home.owners.Add(h);
+    }
+
+    private static void Relationships(CityData city)
+    {
+        foreach (Citizen a in city.citizenDirectory)
+            foreach (Citizen b in city.citizenDirectory)
+            {
+                if (a.humanID >= b.humanID) continue;
+                if (a.home == b.home && a.surName == b.surName) { a.AddAcquaintance(b, 1f, Acquaintance.ConnectionType.lover); a.partner = b; b.partner = a; }
+                else if (a.home == b.home) a.AddAcquaintance(b, 1f, Acquaintance.ConnectionType.friend);
+                else if (a.home.building == b.home.building) a.AddAcquaintance(b, 0.5f, Acquaintance.ConnectionType.neighbor);
+                else if (a.job != null && b.job != null && a.job.employer == b.job.employer) a.AddAcquaintance(b, 0.7f, Acquaintance.ConnectionType.workTeam);
+            }
+        foreach (Company c in city.companyDirectory)
+            foreach (Occupation o in c.companyRoster)
+                if (o.employee != null && c.director != null && o.employee != c.director) o.employee.AddAcquaintance(c.director, 0.6f, Acquaintance.ConnectionType.boss);
+    }
+
+    private static void Interior(CityData city, NewAddress ad)
+    {
+        string kind = Kind(ad.name);
+        Human owner = ad.inhabitants.Count > 0 ? ad.inhabitants[0] : null;
+        if (kind == "apartment") { Furnish(city, ad, "Bed", "Bed", owner); Phone(city, ad, owner); }
+        if (ad == Player.Instance.home || kind == "office") Furnish(city, ad, "Desk", "Computer", ad == Player.Instance.home ? Player.Instance : null);
+        if (kind == "office" || kind == "diner") Phone(city, ad, null);
+        if (kind == "shop") foreach (var s in ShopItems) Furnish(city, ad, "Shelf", s.Item, null);
+        if (kind == "diner") Furnish(city, ad, "Counter", null, null);
+    }
+
+    private static Interactable Furnish(CityData city, NewAddress ad, string furniture, string item, Human owner)
+    {
+        NewNode node = ad.GetDestinationNode();
+        FurnitureLocation fl = new FurnitureLocation(new List<FurnitureClass>(), 0, node, new List<NewNode>(), false, Vector2.zero, 0, Vector3.one, false, Vector3.zero);
+        fl.furniture = Presets["FurniturePreset/" + furniture] as FurniturePreset; fl.id = ++_nextId;
+        fl.coversNodes.Add(node); node.individualFurniture.Add(fl);
+        node.room.AddFurnitureCustom(fl);
+        if (item == null) return null;
+        Interactable i = Interactable(city, Presets["InteractablePreset/" + item] as InteractablePreset, owner, node);
+        i.furnitureParent = fl;
+        return i;
+    }
+
+    private static Interactable Interactable(CityData city, InteractablePreset preset, Human owner, NewNode node)
+    {
+        Interactable i = InteractableCreator.Instance.CreateWorldInteractable(preset, owner, owner, null, node.position, Vector3.zero, null, null, "");
+        i.node = node; i.worldObjectRoomParent = node.room;
+        node.interactables.Add(i); node.room.worldObjects.Add(i); city.interactableDirectory.Add(i);
+        return i;
+    }
+
+    private static void Phone(CityData city, NewAddress ad, Human owner)
+    {
+        Telephone t = Make<Telephone>(ad.name + " telephone", ad.transform);
+        t.number = 5550100 + ad.id;
+        t.interactable = Furnish(city, ad, "Desk", "Telephone", owner);
+        ad.telephones.Add(t); city.phoneDictionary[t.number] = t;
+    }
+
+    private static System.Collections.Generic.List<NewNode> GetNodes(this NewRoom room)
+    {
+        System.Collections.Generic.List<NewNode> l = new();
+        foreach (NewNode n in room.nodes) l.Add(n);
+        return l;
+    }
+}
