@@ -250,13 +250,14 @@ public partial class NewAddress : NewGameLocation
     public List<Interactable> otherSecurity = new();
     public List<Human> owners = new();
     public GameplayController.Passcode passcode;
-    public AddressPreset preset;
+    public LayoutConfiguration preset;
     public ResidenceController residence;
     public List<Interactable> securityCameras = new();
     public List<Interactable> sentryGuns = new();
     public NewBuilding.AlarmTargetMode targetMode;
     public List<Telephone> telephones = new();
-    [MethodImpl(MethodImplOptions.NoInlining)] public void AssignPurpose() { }
+    // The address's purpose: the highest scoring address preset whose compatible layouts include this address's layout.
+    [MethodImpl(MethodImplOptions.NoInlining)] public void AssignPurpose() { AddressPreset best = null; foreach (AddressPreset p in Toolbox.Instance.allAddressPresets) if (p.compatible.Contains(preset) && (best == null || p.baseScore > best.baseScore)) best = p; if (best != null) addressPreset = best; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetAlarm(bool newVal, Human target) { alarmActive = newVal; }
     public void CloseBusiness() { if (company != null) company.SetOpen(false); }
     public Interactable GetBreakerDoors() => null;
@@ -418,6 +419,8 @@ public partial class NewRoom : UnityEngine.MonoBehaviour
     public void QueueFootprintUpdate() { }
     public void SetConfiguration(RoomConfiguration newConfig) { preset = newConfig; }
     public void SetExplorationLevel(int newLevel) { explorationLevel = newLevel; }
+    public void SetupAll(NewGameLocation newGameLocation, RoomConfiguration newPreset, int newID) { gameLocation = newGameLocation; preset = newPreset; CityData city = CityData.Instance; roomID = newID >= 0 ? newID : city.roomDirectory.Count + 1; if (newGameLocation != null) { newGameLocation.rooms.Add(this); building = newGameLocation.building; floor = newGameLocation.floor; } city.roomDirectory.Add(this); city.roomDictionary[roomID] = this; }
+    public void AddNewNode(NewNode newNode) { if (newNode.room != null) newNode.room.nodes.Remove(newNode); nodes.Add(newNode); newNode.room = this; newNode.gameLocation = gameLocation; }
     public List<NewNode.NodeAccess> entrances = new();
 }
 

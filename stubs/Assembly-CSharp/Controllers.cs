@@ -600,7 +600,7 @@ public partial class Toolbox : UnityEngine.MonoBehaviour
     public List<SyncDiskPreset> allSyncDisks = new();
     public Dictionary<string, ClothesPreset> clothesDictionary = new();
     public Dictionary<DesignStylePreset, List<FurniturePreset>> furnitureDesignStyleRef = new();
-    public Dictionary<Mesh, List<FurniturePreset>> furnitureMeshReference = new();
+    public Dictionary<Mesh, FurniturePreset> furnitureMeshReference = new();
     public Dictionary<RoomTypePreset, List<FurniturePreset>> furnitureRoomTypeRef = new();
     public static Toolbox Instance { get; set; }
     public Dictionary<string, InteractablePreset> objectPresetDictionary = new();

@@ -146,12 +146,13 @@ public partial class AddressPreset : SoCustomComparison
     public int baseScore;
     public int baseScoreFrequencyPenalty;
     public CompanyPreset company;
-    public List<AddressPreset> compatible = new();
+    public List<LayoutConfiguration> compatible = new();
     public List<BuildingPreset> limitToBuildings = new();
     public int maxInstances;
     public Vector2 minMaxFloors;
     public List<RoomConfiguration> roomConfig = new();
     public bool useOwnSecuritySystem;
+    public bool forcePick;
 }
 
 public partial class ArtPreset : SoCustomComparison
@@ -221,12 +222,17 @@ public partial class BuildingPreset : SoCustomComparison
     public bool nonEnterable;
     public GameObject prefab;
     public List<BuildingPreset.InteriorFloorSetting> floorLayouts = new();
+    public BuildingPreset.ZoneType displayedZone;
+    public StairwellPreset stairwellRegular;
+    public StairwellPreset stairwellLarge;
+    public List<BuildingPreset.InteriorFloorSetting> basementLayouts = new();
     public partial class InteriorFloorSetting : Il2CppSystem.Object
     {
         public List<TextAsset> blueprints = new();
         public int floorsWithThisSetting;
     }
     public enum LandValue { veryLow, low, medium, high, veryHigh }
+    public enum ZoneType { residential, commercial, industrial, municipal, park }
 }
 
 public partial class CharacterTrait : SoCustomComparison
@@ -423,6 +429,16 @@ public partial class FurnitureCluster : SoCustomComparison
     public void UpdatePreCalculatedLimits() { }
     public partial class FurnitureClusterRule : Il2CppSystem.Object
     {
+        public FurnitureClass furnitureClass;
+        public FurnitureCluster.FurnitureClusterRule.ClusterFacing facing;
+        public float chanceOfPlacementAttempt = 1f;
+        public bool importantToCluster;
+        public List<FurnitureCluster.FurnitureClusterRule.Placement> placements = new();
+        public Vector3 positionOffset;
+        public enum ClusterFacing { any, wall, centre }
+        public partial class Placement : Il2CppSystem.Object
+        {
+        }
     }
 }
 
@@ -742,6 +758,11 @@ public partial class SoCustomComparison : UnityEngine.ScriptableObject
 
 public partial class SpatterPatternPreset : SoCustomComparison
 {
+}
+
+public partial class StairwellPreset : SoCustomComparison
+{
+    public bool featuresElevator;
 }
 
 public partial class StatusPreset : SoCustomComparison

@@ -109,7 +109,12 @@ internal static class StandInCity
     /// <summary>Toolbox.Start: the presets the game loads from its resources.</summary>
     internal static void LoadPresets(Toolbox toolbox)
     {
-        foreach (string kind in Rooms.Keys) toolbox.allAddressPresets.Add(Preset<AddressPreset>(kind));
+        foreach (string kind in Rooms.Keys)
+        {
+            AddressPreset ap = Preset<AddressPreset>(kind);
+            ap.compatible.Add(Preset<LayoutConfiguration>(kind));
+            toolbox.allAddressPresets.Add(ap);
+        }
         foreach (var c in Companies) Preset<AddressPreset>(Kind(c.Address)).company = Preset<CompanyPreset>(c.Preset);
         Preset<CompanyPreset>("Shop").enableSelling = true;
         foreach (string[] b in Buildings) { BuildingPreset bp = Preset<BuildingPreset>(b[0]); bp.floorCount = b.Length - 3; AssetLoader.Instance.allBuildingData.Add(bp); }
@@ -185,8 +190,8 @@ internal static class StandInCity
                 foreach (NewBuilding b in CityBuildings.Instance.buildingDirectory) Floors(city, b);
                 break;
             case CityConstructor.LoadState.generateCompanies:
-                foreach (var c in Companies) Company(city, c);
                 foreach (NewAddress a in city.addressDirectory) a.AssignPurpose();
+                foreach (NewAddress a in city.addressDirectory) if (a.addressPreset != null && a.addressPreset.company != null) Company(city, a);
                 break;
             case CityConstructor.LoadState.connectRooms:
                 foreach (NewAddress a in city.addressDirectory) Door(city, a);
@@ -274,7 +279,7 @@ internal static class StandInCity
                 string[] a = addresses[i].Split(':');
                 NewAddress ad = Make<NewAddress>(a[0], floor.transform);
                 ad.id = city.addressDirectory.Count + 1; ad.building = b; ad.floor = floor; ad.district = b.street.district; ad.thisAsAddress = ad;
-                ad.preset = ad.addressPreset = Presets["AddressPreset/" + a[1]] as AddressPreset;
+                ad.preset = Presets["LayoutConfiguration/" + a[1]] as LayoutConfiguration;
                 ad.isLobby = a[1] == "lobby";
                 if (a[1] == "apartment") ad.residence = new ResidenceController { address = ad };
                 city.addressDirectory.Add(ad); city.addressDictionary[ad.id] = ad; floor.addresses.Add(ad);
@@ -303,18 +308,18 @@ internal static class StandInCity
         return room;
     }
 
-    private static void Company(CityData city, (string Address, string Preset, float Start, float End, string[] Jobs) spec)
+    private static void Company(CityData city, NewAddress ad)
     {
-        NewAddress ad = Address(city, spec.Address);
-        Company c = new Company { companyID = city.companyDirectory.Count + 1, name = spec.Address, address = ad, placeOfBusiness = ad, preset = ad.preset.company };
+        var spec = Array.Find(Companies, x => x.Address == ad.name);
+        Company c = new Company { companyID = city.companyDirectory.Count + 1, name = ad.name, shortName = ad.name.Split(' ')[0], address = ad, placeOfBusiness = ad, preset = ad.addressPreset.company };
         ad.company = c;
-        foreach (string j in spec.Jobs)
+        foreach (string j in spec.Jobs ?? Array.Empty<string>())
         {
             string[] t = j.Split(':');
             Occupation o = new Occupation { id = Jobs.Count + 1, name = t[0], employer = c, preset = Preset<OccupationPreset>(t[1]), startTimeDecimalHour = spec.Start, endTimeDecialHour = spec.End, paygrade = 1f, isOwner = t[1] == "owner" };
             c.companyRoster.Add(o); Jobs.Add(o);
         }
-        if (spec.Preset == "Shop") foreach (var s in ShopItems) c.prices[Presets["InteractablePreset/" + s.Item] as InteractablePreset] = s.Price;
+        if (c.preset.enableSelling) foreach (var s in ShopItems) c.prices[Presets["InteractablePreset/" + s.Item] as InteractablePreset] = s.Price;
         city.companyDirectory.Add(c);
     }
 
@@ -335,7 +340,7 @@ internal static class StandInCity
         door.lockInteractableFront = Interactable(city, Preset<InteractablePreset>("Door lock"), null, node);
         door.lockInteractableFront.locked = door.isLocked;
         ad.doors.Add(door); city.doorDictionary[wall.id] = door;
-        NewNode outside = ad.building.street.nodes[0];
+        NewNode outside = ((StreetController)ad.building.street).nodes[0];
         NewNode.NodeAccess entrance = new NewNode.NodeAccess { fromNode = outside, toNode = node, door = door, accessType = NewNode.NodeAccess.AccessType.door, position = node.position, worldAccessPoint = node.position };
         ad.entrances.Add(entrance); node.room.entrances.Add(entrance);
     }

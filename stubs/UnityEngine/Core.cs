@@ -115,6 +115,7 @@ namespace UnityEngine
 
     public sealed class Screen
     {
+        public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
     }
 

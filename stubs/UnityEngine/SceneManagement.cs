@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.SceneManagement: one loaded scene holding every live GameObject.
+// Stand-in for UnityEngine.SceneManagement (one loaded scene holding every live GameObject), and for the
+// UnityEngine.AI and UnityEngine.TextCore namespaces the callers import.
 using System.Linq;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 

@@ -57,7 +57,11 @@ namespace UnityEngine
 
         private static List<MonoBehaviour> Running()
         {
-            lock (Gate) return LiveObjects.OfType<MonoBehaviour>().Where(b => b.isActiveAndEnabled && !ToStart.Contains(b)).ToList();
+            lock (Gate)
+            {
+                var waiting = new HashSet<MonoBehaviour>(ToStart);
+                return LiveObjects.OfType<MonoBehaviour>().Where(b => b.isActiveAndEnabled && !waiting.Contains(b)).ToList();
+            }
         }
 
         internal static void Register(Object o) { lock (Gate) LiveObjects.Add(o); }

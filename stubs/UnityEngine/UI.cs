@@ -19,8 +19,13 @@ namespace UnityEngine
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
+        private Vector2 _anchored;
+        private float _z;
 
         private Rect ParentRect => parent is RectTransform p ? p.rect : new Rect(0f, 0f, 0f, 0f);
+
+        // A root overlay canvas covers the screen, its centre at the screen's, as Unity drives it.
+        private bool ScreenRoot => parent == null && GetComponent<Canvas>() is { } c && c && c.renderMode == RenderMode.ScreenSpaceOverlay;
 
         // The point in the parent the anchors and pivot put at anchoredPosition zero.
         private Vector2 AnchorRef
@@ -33,16 +38,25 @@ namespace UnityEngine
             }
         }
 
-        public Vector2 anchoredPosition
+        // Kept as anchoredPosition, so it stays when the parent's rect changes; localPosition follows from it.
+        public Vector2 anchoredPosition { get => _anchored; set => _anchored = value; }
+
+        public override Vector3 localPosition
         {
-            get { Vector2 a = AnchorRef; return new Vector2(localPosition.x - a.x, localPosition.y - a.y); }
-            set { Vector2 a = AnchorRef; localPosition = new Vector3(a.x + value.x, a.y + value.y, localPosition.z); }
+            get
+            {
+                if (ScreenRoot) return new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
+                Vector2 a = AnchorRef;
+                return new Vector3(a.x + _anchored.x, a.y + _anchored.y, _z);
+            }
+            set { Vector2 a = AnchorRef; _anchored = new Vector2(value.x - a.x, value.y - a.y); _z = value.z; }
         }
 
         public Rect rect
         {
             get
             {
+                if (ScreenRoot) return new Rect(-Screen.width / 2f, -Screen.height / 2f, Screen.width, Screen.height);
                 Rect pr = ParentRect;
                 float w = pr.width * (anchorMax.x - anchorMin.x) + sizeDelta.x, h = pr.height * (anchorMax.y - anchorMin.y) + sizeDelta.y;
                 return new Rect(-pivot.x * w, -pivot.y * h, w, h);
@@ -82,8 +96,9 @@ namespace UnityEngine
 
         internal override void CopyTo(Transform t)
         {
-            base.CopyTo(t);
-            if (t is RectTransform r) { r.anchorMin = anchorMin; r.anchorMax = anchorMax; r.pivot = pivot; r.sizeDelta = sizeDelta; }
+            if (t is not RectTransform r) { base.CopyTo(t); return; }
+            r.anchorMin = anchorMin; r.anchorMax = anchorMax; r.pivot = pivot; r.sizeDelta = sizeDelta; r._anchored = _anchored; r._z = _z;
+            r.localRotation = localRotation; r.localScale = localScale;
         }
     }
 
