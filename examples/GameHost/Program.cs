@@ -42,11 +42,12 @@ var coop = host > 0 ? Coop.CoopTransport.Host(host) : join > 0 ? Coop.CoopTransp
 
 bool stop = false;
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop = true; };
+// The main menu settles for a few frames, then a new game loads the city, one load state per frame.
+const int MenuFrames = 10;
 StandInGame.Boot();
-StandInGame.LoadCity();
-coop?.SetWorldLive(true);
 for (int frame = 0; !stop && (frames < 0 || frame < frames); frame++)
 {
+    if (frame == MenuFrames) { StandInGame.LoadCity(); coop?.SetWorldLive(true); }
     StandInGame.Frame(1f / 60f);
     coop?.Poll();
 }

@@ -358,7 +358,7 @@ public partial class NewNode : Il2CppSystem.Object
     public NewBuilding building;
     public Il2CppSystem.Object defaultSpace;
     public NewFloor floor;
-    public Vector2 floorCoord;
+    public Vector2Int floorCoord;
     public NewNode.FloorTileType floorType;
     public NewGameLocation gameLocation;
     public List<FurnitureLocation> individualFurniture = new();

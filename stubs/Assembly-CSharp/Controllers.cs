@@ -89,6 +89,16 @@ public partial class BuyInterfaceController : UnityEngine.MonoBehaviour
     public Company company;
 }
 
+public partial class Game : UnityEngine.MonoBehaviour
+{
+    public static Game Instance { get; set; }
+    public string buildID = "0.0.0", buildDescription = "stand-in", language = "English";
+    public float fov = 70f, housePriceMultiplier = 1f;
+    public int debugPrintLevel;
+    public bool printDebug, alwaysPrintErrors, devMode, enableCityEditor, useSaveGameCompression, everywhereIllegal,
+        boostMinimumFontSize, enableNewRealtimeTimeCullingSystem = true, generateCullingInGame;
+}
+
 public partial class CameraController : UnityEngine.MonoBehaviour
 {
     public Camera cam;

@@ -87,16 +87,16 @@ public partial class FirstPersonItemController : UnityEngine.MonoBehaviour
     public List<FirstPersonItemController.InventorySlot> slots = new();
     public int smokingActive;
     public bool takeOneActive;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void EmptySlot(FirstPersonItemController.InventorySlot emptySlot, bool throwItem = false, bool destroyItem = false, bool playSound = true, bool forceDropWithoutAnimation = false) { if (emptySlot != null) emptySlot.interactableID = -1; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void EmptySlot(FirstPersonItemController.InventorySlot emptySlot, bool throwItem = false, bool destroyItem = false, bool playSound = true, bool forceDropWithoutAnimation = false) { if (emptySlot != null) emptySlot.interactableID = 0; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnConsumableFinished(Interactable consumableFinished) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnInteraction(InteractablePreset.InteractionKey input) { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public bool PickUpItem(Interactable pickUpThis, bool forceTakeOne = false, bool playSound = true, bool updateInteraction = true, bool silent = false, bool ignoreRestrictions = false) { if (pickUpThis == null) return false; FirstPersonItemController.InventorySlot s = null; foreach (var x in slots) if (s == null && x.interactableID < 0) s = x; if (s == null) return false; s.interactableID = pickUpThis.id; pickUpThis.inInventory = Player.Instance; return true; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool PickUpItem(Interactable pickUpThis, bool forceTakeOne = false, bool playSound = true, bool updateInteraction = true, bool silent = false, bool ignoreRestrictions = false) { if (pickUpThis == null) return false; FirstPersonItemController.InventorySlot s = null; foreach (var x in slots) if (s == null && x.interactableID <= 0 && x.isStatic == FirstPersonItemController.InventorySlot.StaticSlot.nonStatic) s = x; if (s == null) return false; s.interactableID = pickUpThis.id; pickUpThis.inInventory = Player.Instance; return true; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Smoke() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void TakeOne() { }
     public partial class InventorySlot : Il2CppSystem.Object
     {
         public int interactableID;
-        public Interactable GetInteractable() { Interactable i = null; if (interactableID >= 0 && CityData.Instance != null) CityData.Instance.savableInteractableDictionary.TryGetValue(interactableID, out i); return i; }
+        public Interactable GetInteractable() { Interactable i = null; if (interactableID > 0 && CityData.Instance != null) CityData.Instance.savableInteractableDictionary.TryGetValue(interactableID, out i); return i; }
         public string hotkey;
         public int index;
         public FirstPersonItemController.InventorySlot.StaticSlot isStatic;

@@ -597,7 +597,7 @@ public partial class MurderMO : SoCustomComparison
     public List<MurderPreset.MurderLeadItem> MOleads = new();
     public string monkierDDSMessageList;
     public Vector2 murdererClassRange;
-    public Vector2 murdererClassRangeBoost;
+    public int murdererClassRangeBoost;
     public List<MurderMO.CompanyModifier> murdererCompanyModifiers = new();
     public float murdererIsTenantBoost;
     public List<MurderMO.JobModifier> murdererJobModifiers = new();
@@ -609,7 +609,7 @@ public partial class MurderMO : SoCustomComparison
     public bool useMurdererSocialClassRange;
     public bool useVictimSocialClassRange;
     public Vector2 victimClassRange;
-    public Vector2 victimClassRangeBoost;
+    public int victimClassRangeBoost;
     public List<MurderMO.CompanyModifier> victimCompanyModifiers = new();
     public List<MurderMO.JobModifier> victimJobModifiers = new();
     public List<MurderPreset.MurdererModifierRule> victimTraitModifiers = new();

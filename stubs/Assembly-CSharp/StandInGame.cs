@@ -13,9 +13,13 @@ using UnityEngine;
 /// </summary>
 public static class StandInGame
 {
-    /// <summary>The game's scene: every controller with a static Instance on its own GameObject, then the main menu.</summary>
+    private static bool _booted;
+
+    /// <summary>The game's scene: every controller with a static Instance on its own GameObject, then the main menu. Once per process.</summary>
     public static void Boot()
     {
+        if (_booted) return;
+        _booted = true;
         foreach (Type t in typeof(StandInGame).Assembly.GetTypes())
         {
             PropertyInfo p = t.GetProperty("Instance", BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy);
@@ -27,6 +31,7 @@ public static class StandInGame
         CityConstructor.Instance.enabled = false;
         CityEditorController.Instance.gameObject.SetActive(false);
         Player.Instance.isPlayer = true;
+        for (int i = 0; i < 4; i++) FirstPersonItemController.Instance.slots.Add(new FirstPersonItemController.InventorySlot { index = i, hotkey = (i + 1).ToString() });
         SessionData.Instance.currentTimeMultiplier = 1f;
         SessionData.Instance.currentTimeSpeed = SessionData.TimeSpeed.normal;
         MainMenuController mm = MainMenuController.Instance;
@@ -299,7 +304,7 @@ internal static class StandInCity
         for (int n = 0; n < 2; n++)
         {
             Vector3Int c = new Vector3Int(coord.x, coord.y * 2 + n, coord.z);
-            NewNode node = new NewNode { room = room, gameLocation = location, building = b, floor = floor, nodeCoord = c, isOutside = location.isOutside, floorCoord = new Vector2(c.x, c.y) };
+            NewNode node = new NewNode { room = room, gameLocation = location, building = b, floor = floor, nodeCoord = c, isOutside = location.isOutside, floorCoord = new Vector2Int(c.x, c.y) };
             node.position = new Vector3(c.x * NodeSize, c.z * FloorHeight, c.y * NodeSize);
             room.nodes.Add(node);
             if (location is NewAddress ad) ad.nodes.Add(node);
