@@ -36,10 +36,17 @@ public partial class DecorElementController : UnityEngine.MonoBehaviour
     public FurniturePreset furniture;
 }
 
+public partial class ComputerIcon : UnityEngine.MonoBehaviour
+{
+    public CruncherAppPreset preset;
+    public TMPro.TextMeshProUGUI iconText;
+    public RectTransform rect;
+}
+
 public partial class DesktopApp : UnityEngine.MonoBehaviour
 {
     public ComputerController controller;
-    public List<GameObject> spawnedIcons = new();
+    public List<ComputerIcon> spawnedIcons = new();
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateIcons() { }
 }
 
@@ -219,6 +226,11 @@ public partial class TelephoneController : UnityEngine.MonoBehaviour
     public TelephoneController.PhoneCall CreateNewCall(Telephone from, Telephone to, Human caller, Human receiver, TelephoneController.CallSource source, float maxDuration = 0.1f, bool forceUnanswered = false) { var c = new TelephoneController.PhoneCall { fromNS = from, toNS = to, recevierNS = receiver, state = TelephoneController.CallState.Ringing }; if (to != null) to.activeCall.Add(c); return c; }
     public partial class CallSource : Il2CppSystem.Object
     {
+        public CallType callType;
+        public DialogPreset dialog;
+        public InteractionController.ConversationType dialogType;
+        public CallSource(CallType newType, DialogPreset newDialog, InteractionController.ConversationType newConvoType)
+        { callType = newType; dialog = newDialog; dialogType = newConvoType; }
     }
     public enum CallState { Idle, Ringing }
     public enum CallType { Incoming }

@@ -267,7 +267,8 @@ public partial class ClothesPreset : SoCustomComparison
 
 public partial class ColourPalettePreset : SoCustomComparison
 {
-    public List<Color> colours = new();
+    public List<PaletteColour> colours = new();
+    public partial class PaletteColour : Il2CppSystem.Object { public Color colour; }
 }
 
 public partial class ColourSchemePreset : SoCustomComparison

@@ -9,6 +9,8 @@ namespace UnityStandardAssets.Characters.FirstPerson
         public FirstPersonController() { }
         public FirstPersonController(IntPtr pointer) : base(pointer) { }
 
+        public bool enableMovement = true, enableLook = true;
+
         // The last jolt asked for: its direction, strength and speed.
         public Vector3 joltDirection { get; private set; }
         public float joltAmplitude { get; private set; }
