@@ -122,13 +122,16 @@ internal static class FixedFurniture {
 
 [HarmonyPatch(typeof(GenerationController), "GenerateAddressDecor")]
 internal static class FixedFurnitureDecorPatch {
-    private static void Prefix(NewAddress ad) {
+    private static bool Prefix(NewAddress ad) {
         // Cleared first so furniture from a previous address never carries over when this one has
         // none.
         FixedFurniture.Furnishing = null;
         List<CustomBuildings.Shared.FurnitureItem> items = FixedFurniture.For(ad);
-        if (items == null) return;
+        if (items == null) return true;
         FixedFurniture.Furnishing = ad; FixedFurniture.Items = items;
+        // The planned pieces in place of the game's own furnishing of this address.
+        FixedFurniture.Place(ad, items);
+        return false;
     }
 }
 

@@ -130,3 +130,20 @@ internal static class LoadHeartbeat
         catch { }
     }
 }
+
+/// <summary>
+/// Counts the building load calls (buildings loaded from a save) and remembers the latest, for the
+/// heartbeat of a stalled load.
+/// </summary>
+[HarmonyPatch(typeof(NewBuilding), "Load")]
+internal static class BuildingLoadTrace
+{
+    internal static int Count;
+    internal static string Last = "none yet";
+
+    private static void Prefix(NewBuilding __instance)
+    {
+        Count++;
+        Last = $"#{Count} {(__instance != null ? __instance.name : "?")}";
+    }
+}
