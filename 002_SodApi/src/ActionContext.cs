@@ -625,13 +625,56 @@ internal static partial class GameActionEngine
         try
         {
             var m = Sod.Reflect.Method(typeof(Interactable), "UpdateCurrentActions", Type.EmptyTypes);
-            _prefixUpdate = SharedHooks.Add(m, Kit.Self, "Game actions: prompts (before)", BeforePrompts, prefix: true);
-            _postfixUpdate = SharedHooks.Add(m, Kit.Self, "Game actions: prompts", AfterPrompts, prefix: false);
+            _prefixUpdate = SharedHooks.Add(m, Kit.Self, "Game actions: prompts (before)", BeforePrompts, before: true);
+            _postfixUpdate = SharedHooks.Add(m, Kit.Self, "Game actions: prompts", AfterPrompts, before: false);
             var a = Sod.Reflect.Method(typeof(Interactable), "OnInteraction", "action", "who", "allowDelays", "additionalDelay");
-            _before = SharedHooks.Add(a, Kit.Self, "Game actions: before", BeforeAction, prefix: true);
-            _after = SharedHooks.Add(a, Kit.Self, "Game actions: after", AfterAction, prefix: false);
+            _before = SharedHooks.Add(a, Kit.Self, "Game actions: before", BeforeAction, before: true);
+            _after = SharedHooks.Add(a, Kit.Self, "Game actions: after", AfterAction, before: false);
         }
         catch (Exception e) { Kit.Log?.LogWarning("Game action rules: hooks failed: " + Guard.Unwrap(e).Message); }
+    }
+
+    /// <summary>
+    /// Runs before the game builds an object's prompts: the actions a Hide rule matches for the
+    /// player go onto the object's disabled list for this one refresh, so the game builds them
+    /// switched off; AfterPrompts takes them off the list again and blanks them.
+    /// </summary>
+    private static void BeforePrompts(HookArgs a)
+    {
+        GameActionRule[] rules = _rules;
+        if (!System.Linq.Enumerable.Any(rules, r => r.HideIt)) return;
+        var i = a.InstanceAs<Interactable>();
+        if (i == null) return;
+        _hidden.Clear();
+        _hiddenPtrs.Clear();
+        _hiddenOn = i;
+        try
+        {
+            InteractablePreset? p = i.preset;
+            Il2CppSystem.Collections.Generic.List<InteractablePreset.InteractionAction>? dis = i.disabledActions;
+            if (p == null || dis == null) return;
+            // The same roles KnownNames reads.
+            for (int role = 0; role < 4; role++)
+            {
+                Il2CppSystem.Collections.Generic.List<InteractablePreset.InteractionAction>? acts;
+                try { acts = p.GetActions(role); }
+                catch { break; }
+                if (acts == null) break;
+                foreach (InteractablePreset.InteractionAction? act in acts)
+                {
+                    if (act == null || _hiddenPtrs.Contains(act.Pointer) || dis.Contains(act)) continue;
+                    foreach (GameActionRule r in rules)
+                        if (r.HideIt && r.Matches(i, act, true))
+                        {
+                            dis.Add(act);
+                            _hidden.Add(act);
+                            _hiddenPtrs.Add(act.Pointer);
+                            break;
+                        }
+                }
+            }
+        }
+        catch { }
     }
 
     private static void AfterPrompts(HookArgs a)

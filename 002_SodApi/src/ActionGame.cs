@@ -1,6 +1,6 @@
 using BepInEx.Logging;
 using HarmonyLib;
-using Sod;
+using static SodApi.Sod;
 using UnityEngine;
 
 namespace SodApi;

@@ -2,7 +2,7 @@ using System.Reflection;
 using BepInEx.Logging;
 using HarmonyLib;
 using Il2CppInterop.Runtime.InteropTypes;
-using Sod;
+using static SodApi.Sod;
 
 namespace SodApi;
 
@@ -592,6 +592,32 @@ internal static partial class ActionInjector
         slot.enabled = true;
         slot.display = true;
         slot.overrideInteractionName = over;
+    }
+
+    /// <summary>
+    /// Puts every slot an injection took back as it was, newest first. A slot the game has since
+    /// filled with something else is left to the game.
+    /// </summary>
+    internal static void Restore()
+    {
+        for (int i = _backups.Count - 1; i >= 0; i--)
+        {
+            var b = _backups[i];
+            try
+            {
+                var cur = b.Slot.currentAction;
+                if (cur == null || cur.Pointer != b.Mine)
+                {
+                    continue;
+                }
+                b.Slot.currentAction = b.PrevAction;
+                b.Slot.enabled = b.PrevEnabled;
+                b.Slot.display = b.PrevDisplay;
+                b.Slot.overrideInteractionName = b.PrevOverride;
+            }
+            catch { }
+        }
+        _backups.Clear();
     }
 
     internal static void Forget()

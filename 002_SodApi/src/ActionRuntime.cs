@@ -1,6 +1,5 @@
 using BepInEx.Logging;
 using Il2CppInterop.Runtime.InteropTypes;
-using Sod;
 using UnityEngine;
 
 namespace SodApi;
@@ -19,7 +18,7 @@ internal static class ActionRuntime
         switch (e.Kind)
         {
             case ActionRegistry.EntryKind.Stop:
-                if (!LongActions.CancelCustom(startedByPlayer: false))
+                if (!LongActions.CancelCustom(silent: false))
                 {
                     // Nothing was running: just redraw the prompt.
                     Refresh();
@@ -178,7 +177,7 @@ internal static class ActionRuntime
         // Removing the running action cancels its long action.
         if (ReferenceEquals(LongActions.RunningAction, a))
         {
-            LongActions.CancelCustom(startedByPlayer: true);
+            LongActions.CancelCustom(silent: true);
         }
 
         // Slots are restored only while the world is ready. Otherwise OnWorldGone drops them.

@@ -175,6 +175,38 @@ namespace SodApi
 
         // ------------------------------------------------------------------ injection
 
+        /// <summary>
+        /// Adds declared pictures the live Toolbox does not have yet, once it lists the game's
+        /// own art. A new Toolbox gets every picture again; a failed picture is not retried.
+        /// </summary>
+        private static void Register()
+        {
+            if (!MainThreadQueue.IsMain) return;
+            var tb = Toolbox.Instance;
+            if (tb == null || tb.allArt == null || tb.allArt.Count == 0) return;
+            if (tb.Pointer != _box) { _box = tb.Pointer; _pending = true; }
+            if (!_pending) return;
+            _pending = false;
+            int added = 0;
+            foreach (var a in All())
+            {
+                if (a.Failed || a.RegisteredIn == tb.Pointer) continue;
+                try { Add(tb, a); if (a.RegisteredIn == tb.Pointer) added++; }
+                catch (Exception e) { a.Failed = true; a.Mod.Log.Error($"Art '{a.Id}' could not be added to the game: {Guard.Unwrap(e).Message}"); }
+            }
+            Ready = true;
+            if (added == 0) return;
+            ApplyReplacements();
+            Kit.Log?.LogInfo($"Art: {added} picture(s) added to the game.");
+        }
+
+        /// <summary>Whether the picture's preset is in the Toolbox that is live now.</summary>
+        internal static bool IsLive(ArtPiece a)
+        {
+            var tb = Toolbox.Instance;
+            return a != null && a.GamePreset != null && tb != null && a.RegisteredIn == tb.Pointer;
+        }
+
         /// <summary>Put a declared picture into the game's catalogue, building its preset on first use.</summary>
         private static void Add(Toolbox tb, ArtPiece a)
         {

@@ -267,7 +267,7 @@ namespace SodApi
                 if (!mod.IsActive) { h.Done = true; return; }
 
                 // a client-side mod plays its sounds locally only
-                if (to.Who != WhoCanSee.OnlyYou && mod.Coop == CoopPolicy.ClientSide)
+                if (to.Who != Audience.Kind.Local && mod.Coop == CoopPolicy.ClientSide)
                 {
                     // The warning is logged once per mod; after it, every such sound plays only
                     // here.
@@ -277,7 +277,7 @@ namespace SodApi
 
                 // a sound another computer made arrives as that computer's order: it starts on this
                 // computer alone, and its sounds start the same way (no going back and forth)
-                if (to.Who != WhoCanSee.OnlyYou && ExecScope.InMirror) { h.Done = true; return; }
+                if (to.Who != Audience.Kind.Local && ExecScope.InMirror) { h.Done = true; return; }
 
                 bool ready = Locate(h, q);
                 // Locate returns true for any 3D request, even with no world yet; such a sound
@@ -289,7 +289,7 @@ namespace SodApi
                 if (q.Item.IsValid && !q.Position.HasValue && h.Item == null) { h.Done = true; return; }
 
                 // coop: it plays here through the bridge, and at every other client by relay
-                if (Sod.Session.IsMultiplayer && to.Who != WhoCanSee.OnlyYou) SendPlay(h, q, to);
+                if (Sod.Session.IsMultiplayer && to.Who != Audience.Kind.Local) SendPlay(h, q, to);
 
                 // The relay goes out before the local start, so other players may hear a sound
                 // that fails here, for example at the voice cap or with no audio engine ready.
@@ -410,7 +410,7 @@ namespace SodApi
         {
             // The callback is cleared before it runs, so it fires at most once.
             Action a = h.Finished; h.Finished = null;
-            if (a != null) h.Mod.Site("Sound finished")(a);
+            if (a != null) h.Mod.Site("Sound finished").Invoke(a);
         }
 
         internal static void StopMod(ModContext mod, float fade)
@@ -660,6 +660,29 @@ namespace SodApi
             catch { return false; }
         }
 
+        /// <summary>
+        /// Where a relay goes for an audience: the other machines in it. False when none is (this
+        /// machine only, or the host or player named is this one).
+        /// </summary>
+        private static bool Aim(Audience to, out Target team, out ushort only)
+        {
+            team = Target.Others; only = 0;
+            switch (to.Who)
+            {
+                case Audience.Kind.All:
+                case Audience.Kind.Others:
+                    return true;
+                case Audience.Kind.Host:
+                    team = Target.Host;
+                    return !Sod.Session.IsAuthority;
+                case Audience.Kind.Player:
+                    team = Target.Player; only = to.PlayerId;
+                    return to.PlayerId != SessionState.LocalId;
+                default:
+                    return false;
+            }
+        }
+
         private static void SendPlay(SoundHandle h, PlayReq q, Audience to)
         {
             Target team; ushort only;
@@ -742,7 +765,7 @@ namespace SodApi
         private static void RemotePlay(PlayerRef from, Msg m)
         {
             int mine = 0;
-            foreach (SoundHandle h in _active) if (h.From == from.Id) mine++;
+            foreach (SoundHandle s in _active) if (s.From == from.Id) mine++;
             // One sender may have at most 8 sounds playing here.
             if (mine >= MaxRemotePerPlayer) return;
 

@@ -262,6 +262,64 @@ internal static partial class BookEngine
 
     // ----- Seeing -----------------------------------------------------------
 
+    // Declared books the live Toolbox does not have yet are added once it lists the game's own
+    // books; a new Toolbox gets every book again. Adding the first one puts in the page patch.
+    private static void Register()
+    {
+        if (!MainThreadQueue.IsMain)
+        {
+            return;
+        }
+        var tb = Toolbox.Instance;
+        if (tb is null || tb.allBooks is null || tb.allBooks.Count == 0)
+        {
+            return;
+        }
+        if (tb.Pointer != _box)
+        {
+            _box = tb.Pointer;
+            _pending = true;
+        }
+        if (!_pending)
+        {
+            return;
+        }
+        _pending = false;
+        var added = 0;
+        foreach (var b in All())
+        {
+            if (b.RegisteredIn == tb.Pointer)
+            {
+                continue;
+            }
+            try
+            {
+                Add(tb, b);
+                if (b.RegisteredIn == tb.Pointer)
+                {
+                    added++;
+                }
+            }
+            catch (Exception e)
+            {
+                b.RegisteredIn = tb.Pointer;
+                b.Mod.Log.Error("Book '" + b.Id + "' could not be added to the game: " + Guard.Unwrap(e).Message);
+            }
+        }
+        if (added > 0)
+        {
+            EnsurePatch();
+            Kit.Log?.LogInfo($"Books: {added} book(s) added to the game.");
+        }
+    }
+
+    // Whether the book's preset is in the Toolbox that is live now.
+    internal static bool IsLive(ModBook b)
+    {
+        var tb = Toolbox.Instance;
+        return b?.GamePreset is not null && tb is not null && b.RegisteredIn == tb.Pointer;
+    }
+
     // A book the game does not have yet gets a preset copied from one of the game's books, with
     // its own title, author, spawn values and text blocks, and is added to the game's books.
     private static void Add(Toolbox tb, ModBook b)

@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text.Json;
 using Il2CppInterop.Runtime.Injection;
-using SodApi.Geometry;
 using SodApi.Net.Abstractions;
 
 namespace SodApi;
@@ -105,7 +104,7 @@ internal static class BuildEngine
     /// <summary>
     /// A null mod or tag, or a room of 0 or less, matches every piece.
     /// </summary>
-    internal static IReadOnlyList<BuildRef> List(string? mod, string? tag, int room)
+    internal static IReadOnlyList<BuildRef> List(string? mod = null, string? tag = null, int room = 0)
     {
         Dictionary<string, BuildRecord>? m = Map;
         List<BuildRef> r = new();

@@ -114,6 +114,22 @@ internal static partial class CaseEvents
         _panel = null;
     }
 
+    /// <summary>
+    /// The cases already in the file were there before tracking began: they become known without
+    /// being announced. <paramref name="except"/> is left out, so its creation is still announced.
+    /// </summary>
+    private static void Prime(Case except)
+    {
+        _known.Clear();
+        var file = Panel()?.activeCases;
+        for (int i = 0; file != null && i < file.Count; i++)
+        {
+            var c = file[i];
+            if (c != null && (except == null || c.Pointer != except.Pointer)) _known[c.Pointer] = c;
+        }
+        _primed = true;
+    }
+
     private static CasePanelController Panel()
     {
         // Frame & 63 is zero on every 64th frame (0, 64, 128, ...), so a replaced panel instance

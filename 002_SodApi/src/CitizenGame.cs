@@ -142,7 +142,7 @@ internal static class CitizenGame
     {
         switch (q.W)
         {
-            case OrderWhere.Room:
+            case OrderRequest.WhereRoom:
             {
                 var room = Lookup.RoomById(q.R);
                 if (room == null) { where = $"room {q.R} is not loaded"; return null; }
@@ -151,7 +151,7 @@ internal static class CitizenGame
                 if (n == null) where = "no free spot in " + where;
                 return n;
             }
-            case OrderWhere.Address:
+            case OrderRequest.WhereAddress:
             {
                 var a = Lookup.AddressById(q.R);
                 if (a == null) { where = $"address {q.R} is not loaded"; return null; }
@@ -162,7 +162,7 @@ internal static class CitizenGame
                 if (!WorldOps.Usable(n)) { where = "no free spot in " + where; return null; }
                 return n;
             }
-            case OrderWhere.Building:
+            case OrderRequest.WhereBuilding:
             {
                 var b = Lookup.BuildingById(q.R);
                 if (b == null) { where = $"building {q.R} is not loaded"; return null; }
@@ -171,7 +171,7 @@ internal static class CitizenGame
                 if (n == null) where = "no usable node at " + where;
                 return n;
             }
-            case OrderWhere.Point:
+            case OrderRequest.WherePosition:
             {
                 var p = q.Point;
                 where = $"({p.x:0.#}, {p.y:0.#}, {p.z:0.#})";
@@ -179,7 +179,7 @@ internal static class CitizenGame
                 if (n == null) where = "no walkable spot at " + where;
                 return n;
             }
-            case OrderWhere.Citizen:
+            case OrderRequest.WherePerson:
             {
                 var r = CitizenRef.FromRaw(q.T);
                 var t = r.Native;
@@ -367,6 +367,38 @@ internal static class CitizenGame
         // waiting for the next tick.
         if (entered) ex.Ai.AITick(true, false);
         if (IsFleeing(ex.Ai)) ex.SeenReaction = true;
+        return null;
+    }
+
+    // The start of Investigate: the game's own search at the point (NewAIController.Investigate, found by reflection),
+    // urgent when asked. Returns a reason when it cannot start.
+    internal static string StartInvestigate(OrderExec ex, Vector3 point, bool urgent)
+    {
+        var node = NodeNear(point);
+        if (node == null) return "no walkable spot near that point";
+        if (_investigate == null)
+            _investigate = Sod.Reflect.Method(typeof(NewAIController), "Investigate", "newInvestigateNode", "newInvestigatePosition");
+        if (_investigate == null) return "NewAIController.Investigate was not found on this game build";
+        Sod.Reflect.Invoke(ex.Ai, _investigate, (object)new
+        {
+            newInvestigateNode = node, newInvestigatePosition = point, setHighUrgency = urgent,
+        });
+        ex.Node = node;
+        ex.NodePtr = node.Pointer;
+        if (CitizenSenses.ReactionOf(ex.Human) != CitizenReaction.None) ex.SeenReaction = true;
+        return null;
+    }
+
+    // The start of Pursue: the game's own chase with the other as its target (NewAIController.SetPersueTarget, found by
+    // reflection). Without attack the order ends once the chaser reaches them (OrderEngine reads the flag).
+    internal static string StartPursue(OrderExec ex, Human target, bool attack)
+    {
+        var h = ex.Human;
+        if (_setPersue == null)
+            _setPersue = Sod.Reflect.Method(typeof(NewAIController), "SetPersueTarget", "newTarget");
+        if (_setPersue == null) return "NewAIController.SetPersueTarget was not found on this game build";
+        Sod.Reflect.Invoke(ex.Ai, _setPersue, (object)new { newTarget = target });
+        if (CitizenSenses.Chases(h, target)) ex.SeenReaction = true;
         return null;
     }
 

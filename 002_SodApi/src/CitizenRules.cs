@@ -64,7 +64,7 @@ internal static class CitizenRules
         if (!MainThreadQueue.IsMain) { MainThreadQueue.Post(mod, () => Set(mod, citizen, rules)); return true; }
         // A non-authority client only forwards the change; the authority applies it and the slot
         // change reaches this client through the save.
-        if (!Sod.Session.IsAuthority) return ControlEngine.Send(new() { K = 20, C = citizen, I = (int)rules, M = mod.Id });
+        if (!Sod.Session.IsAuthority) return ControlEngine.Send(new() { K = 20, C = citizen, I = (int)rules, M = mod.Id }, Net.Abstractions.Target.Host);
         ApplyRemote(mod.Id, citizen, (int)rules);
         return true;
     }

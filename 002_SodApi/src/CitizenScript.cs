@@ -53,16 +53,16 @@ namespace SodApi
         /// step is added.
         /// </summary>
         public CitizenScript With(CitizenOrderOptions options) { _options = options; return this; }
-        public CitizenScript GoTo(RoomRef room) => Add("go to room", o => OrderRequest.Of(CitizenOrderKind.GoTo, Citizen, o).At(OrderPlace.Room, room.Id), CitizenRef.None);
-        public CitizenScript GoTo(AddressRef address) => Add("go to address", o => OrderRequest.Of(CitizenOrderKind.GoTo, Citizen, o).At(OrderPlace.Address, address.Id), CitizenRef.None);
-        public CitizenScript GoTo(BuildingRef building) => Add("go to building", o => OrderRequest.Of(CitizenOrderKind.GoTo, Citizen, o).At(OrderPlace.Building, building.Id), CitizenRef.None);
+        public CitizenScript GoTo(RoomRef room) => Add("go to room", o => OrderRequest.Of(CitizenOrderKind.GoTo, Citizen, o).At(OrderRequest.WhereRoom, room.Id), CitizenRef.None);
+        public CitizenScript GoTo(AddressRef address) => Add("go to address", o => OrderRequest.Of(CitizenOrderKind.GoTo, Citizen, o).At(OrderRequest.WhereAddress, address.Id), CitizenRef.None);
+        public CitizenScript GoTo(BuildingRef building) => Add("go to building", o => OrderRequest.Of(CitizenOrderKind.GoTo, Citizen, o).At(OrderRequest.WhereBuilding, building.Id), CitizenRef.None);
         public CitizenScript GoTo(Vector3 position) => Add("go to point", o => OrderRequest.Of(CitizenOrderKind.GoTo, Citizen, o).At(position), CitizenRef.None);
-        public CitizenScript GoTo(CitizenRef person) => Add("go to person", o => OrderRequest.Of(CitizenOrderKind.GoTo, Citizen, o).At(OrderPlace.Person, 0).Person(person), person);
+        public CitizenScript GoTo(CitizenRef person) => Add("go to person", o => OrderRequest.Of(CitizenOrderKind.GoTo, Citizen, o).At(OrderRequest.WherePerson, 0).Person(person), person);
 
         public CitizenScript Wait(GameSpan duration) =>
             Add("wait", o =>
             {
-                var r = OrderRequest.Of(CitizenOrderKind.Wait, Citizen, o).At(OrderPlace.None, 0);
+                var r = OrderRequest.Of(CitizenOrderKind.Wait, Citizen, o).At(OrderRequest.WhereNone, 0);
                 // A zero or negative duration becomes one minute.
                 r.D = Math.Max(1, duration.TotalMinutes);
                 return r;
@@ -79,7 +79,7 @@ namespace SodApi
         public CitizenScript LookAt(CitizenRef person, GameSpan duration) =>
             Add("look", o =>
             {
-                var r = OrderRequest.Of(CitizenOrderKind.LookAt, Citizen, o).At(OrderPlace.Person, 0).Person(person);
+                var r = OrderRequest.Of(CitizenOrderKind.LookAt, Citizen, o).At(OrderRequest.WherePerson, 0).Person(person);
                 r.D = Math.Max(1, duration.TotalMinutes);
                 return r;
             }, person);

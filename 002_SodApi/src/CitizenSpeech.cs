@@ -33,7 +33,7 @@ internal static class CitizenSpeech
         try { ok = CitizenGame.Say(h, text.Resolve(), shout); }
         catch (Exception e) { ok = WorldGuard.Fail(e, false, "CitizenRef.Say"); }
         // Shared with the other peers unless this is a mirrored call or the mod is local-only.
-        if (!ExecScope.InMirror && mod.Coop != CoopMode.Local)
+        if (!ExecScope.InMirror && mod.Coop != CoopPolicy.ClientSide)
             CitizenSync.ShareSay(citizen.Id, text, shout, 0);
         return ok;
     }

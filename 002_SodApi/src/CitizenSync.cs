@@ -169,7 +169,7 @@ internal static class CitizenSync {
 			// A peer cancels only its own, by the ID it assigned: players start from the
 			// same small numbers, so the sender is part of the key
 			var own = OrderEngine.FindRemote(from.Id, m.I);
-			if (own != null) OrderEngine.End(own, CitizenOrderEnd.Cancelled, "cancelled by " + from.Name, sendToHost: true);
+			if (own != null) OrderEngine.End(own, CitizenOrderEnd.Cancelled, "cancelled by " + from.Name, undo: true);
 			break;
 		case OpUpdate:
 			if (!Sod.Session.IsClient || !from.IsHost) return; // a command from any other peer is not believed

@@ -363,7 +363,7 @@ namespace SodApi
             Run(command, args, rest, from, delegate(string text, bool error)
             {
                 // Each reply is sent on its own message, clipped to 1024 characters.
-                Send(new Msg { R = text.Length > MaxReply ? text.Substring(0, MaxReply) : text, E = error }, Net.Abstractions.Target.Only, from.Id);
+                Send(new Msg { R = text.Length > MaxReply ? text.Substring(0, MaxReply) : text, E = error }, Net.Abstractions.Target.Player, from.Id);
             });
         }
 

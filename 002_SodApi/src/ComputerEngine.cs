@@ -117,6 +117,62 @@ internal static partial class ComputerEngine
 
     // ----- injection ----------------------------------------------------------------------------
 
+    // Adds the declared apps to every computer preset once the game's computers are in the
+    // Toolbox; a new Toolbox gets them again.
+    private static void Pump()
+    {
+        if (!MainThreadQueue.IsMain) return;
+        var tb = Toolbox.Instance;
+        if (tb == null) return;
+        if (tb.Pointer != _box) { _box = tb.Pointer; _pending = true; }
+        if (!_pending) return;
+        var computers = new List<InteractablePreset>();
+        foreach (var p in PresetIndex.Interactables())
+            if (p != null && p.desktopApp != null) computers.Add(p);
+        // No computer preset yet: the game has not loaded its presets, so the next tick tries again.
+        if (computers.Count == 0) return;
+        _pending = false;
+        EnsureHooks();
+        var template = Template(computers);
+        var added = 0;
+        foreach (var app in All)
+        {
+            if (app.Disposed || app.RegisteredIn == tb.Pointer) continue;
+            app.RegisteredIn = tb.Pointer;
+            try { Register(app, computers, template); added++; }
+            catch (Exception ex) { app.Mod.Log.Error($"Computer app '{app.Id}' could not be added to the computers: {Guard.Unwrap(ex).Message}"); }
+        }
+        if (added > 0) Kit.Log?.LogInfo($"Computers: {added} app(s) added to the game's computers.");
+    }
+
+    // Every frame for each open screen: a screen whose computer is gone closes; the rest get the
+    // pointer (on the computer the player uses), typing, their labels twice a second, and OnFrame.
+    private static void Frame()
+    {
+        if (!MainThreadQueue.IsMain) return;
+        ComputerScreen[] open;
+        lock (_lock) { if (_screens.Count == 0) return; open = _screens.ToArray(); }
+        var relabel = KitRunner.Frame - _relabelFrame >= 30;
+        if (relabel) _relabelFrame = KitRunner.Frame;
+        foreach (var s in open)
+        {
+            if (!s.IsOpen) continue;
+            var c = s.Computer.Native;
+            if (c == null) { lock (_lock) _screens.Remove(s); Finish(s); continue; }
+            try
+            {
+                Vector3? at = null;
+                if (s.IsPlayerUsing && c.cursorRect != null) at = c.cursorRect.position + new Vector3(0, 0.0075f, 0);
+                var down = UnityEngine.Input.GetMouseButtonDown(0);
+                s.Pointer(at, down, down, UnityEngine.Input.GetMouseButton(0), UnityEngine.Input.mouseScrollDelta.y);
+                s.Poll();
+                if (relabel) s.Relabel();
+            }
+            catch (Exception ex) { s.Mod.Log.Once("pc-frame:" + s.App.Id, $"Computer app '{s.App.Id}': {Guard.Unwrap(ex).Message}", LogLevel.Warning); }
+            s.Frame();
+        }
+    }
+
     private static CruncherAppPreset Template(List<InteractablePreset> computers)
     {
         CruncherAppPreset fallback = null;
@@ -247,7 +303,7 @@ internal static partial class ComputerEngine
         try
         {
             var h = SharedHooks.Add(Sod.Reflect.Method(type, method, parameters), Kit.Self,
-                "Computers." + method, callback);
+                "Computers." + method, callback, false);
             if (!h.IsInstalled) Kit.Log?.LogWarning($"Computers: {type.Name}.{method} could not be hooked ({h.Outcome} {h.Detail}); mod apps lose that part.");
         }
         catch (Exception ex) { Kit.Log?.LogWarning($"Computers: hooking {type.Name}.{method} failed: {Guard.Unwrap(ex).Message}"); }
@@ -534,7 +590,7 @@ internal static partial class ComputerEngine
         {
             // When keep is null every screen on the computer closes. Otherwise only screens of the
             // kept preset stay open, and screens without a preset always close.
-            removed = _screens.Where(s => s.Computer.Native == c && (keep == null || s.AppPreset == null || s.AppPreset.Pointer != keep.Pointer)).ToList();
+            removed = _screens.Where(s => s.Computer.Native == c && (keep == null || s.Host == null || s.Host.Pointer != keep.Pointer)).ToList();
             foreach (var s in removed) _screens.Remove(s);
         }
         // OnClose callbacks run after the lock is released, so mod code never runs while the lock

@@ -144,7 +144,7 @@ internal static class ComputerFiles
         {
             // The mod draws its own screen; the handler runs under the mod's own name.
             var panel = area.Panel(0f, 0f, 1f, 1f, UnityEngine.Color.clear);
-            f.Mod.Site("Computer file '" + f.Id + "': OnOpen")(() =>
+            f.Mod.Site("Computer file '" + f.Id + "': OnOpen").Invoke(() =>
                 f.OpenHandler(new ComputerFileOpenArgs { File = f, Screen = s, Panel = panel, Back = back }));
         }
         else
@@ -227,7 +227,7 @@ internal static class ComputerFiles
 
         var args = new ComputerFileFoundArgs { File = f, Player = player, Address = new AddressRef(w.A), Account = CitizenRef.FromRaw(w.U) };
         args.Stamp(player.IsLocal ? Origin.Local : Origin.Remote, player);
-        if (f.FoundHandler != null) f.Mod.Site("Computer file '" + f.Id + "': OnFound")(() => f.FoundHandler(args));
+        if (f.FoundHandler != null) f.Mod.Site("Computer file '" + f.Id + "': OnFound").Invoke(() => f.FoundHandler(args));
         if (Sod.Computers.FileFoundEvent.HasSubscribers) Sod.Computers.FileFoundEvent.Raise(args);
     }
 }

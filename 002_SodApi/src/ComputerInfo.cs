@@ -38,6 +38,9 @@ public sealed partial class ComputerInfo : IEquatable<ComputerInfo>
         _ptr = controller != null ? controller.Pointer : IntPtr.Zero;
     }
 
+    /// <summary>Whether the controller this wrapper was made for still exists.</summary>
+    public bool IsAlive => _ptr != IntPtr.Zero && Il2CppExtensions.IsAlive(Controller);
+
     /// <summary>The game object, while it still exists.</summary>
     public ComputerController Native => IsAlive ? Controller : null;
 

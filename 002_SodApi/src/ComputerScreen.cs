@@ -4,7 +4,6 @@ using System.Reflection;
 using BepInEx.Logging;
 using Il2CppInterop.Runtime.InteropTypes;
 using Rewired;
-using SodApi.Ui;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -174,6 +173,18 @@ public sealed class ComputerScreen
         IsOpen = true;
     }
 
+    /// <summary>Takes the screen down: dropdowns close, nothing is tracked any more and its objects are destroyed.</summary>
+    internal void Shut()
+    {
+        if (IsOpen) CloseDropdowns();
+        IsOpen = false;
+        _hover = null; _drag = _hotSlider = null;
+        _buttons.Clear(); _fields.Clear(); _labels.Clear(); _sliders.Clear(); _lists.Clear();
+        Views.Clear();
+        if (RootObject.IsAlive()) UnityEngine.Object.Destroy(RootObject);
+        RootObject = null;
+    }
+
     internal void Track(PcButton b) => _buttons.Add(b);
     internal void Track(PcTextField f) => _fields.Add(f);
     internal void Track(PcLabel l) => _labels.Add(l);
@@ -195,19 +206,19 @@ public sealed class ComputerScreen
         {
             if (w == null || popup == null || !popup.IsAlive) return false;
             // Compared by native pointer, since two wrappers can stand for one object.
-            for (var t = w.Rect; t != null; t = t.parent)
+            for (Transform t = w.Rect; t != null; t = t.parent)
                 if (t.Pointer == popup.Rect.Pointer) return true;
         }
         catch { }
         return false;
     }
 
-    internal void BlurFields(PcTextField except)
+    internal void BlurFields(PcTextField except = null)
     {
         foreach (var f in _fields)
             if (f != except && f.IsFocused) f.Blur();
     }
-    internal void RunUser(string what, Action a) => Mod.Site($"Computer app '{App.Id}': {what}")(a);
+    internal void RunUser(string what, Action a) => Mod.Site($"Computer app '{App.Id}': {what}").Invoke(a);
 
     // The computer's pointer, in world space: hover, clicks, drags on sliders and the wheel over lists.
     internal void Pointer(Vector3? world, bool click, bool down = false, bool held = false, float wheel = 0)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using BepInEx.Logging;
 using SodApi.Net.Abstractions;
-using Sod.Game;
 using UnityEngine;
 
 namespace SodApi;
@@ -45,7 +44,7 @@ internal static class ControlEngine
         NetService.AllowClientRelay(Channel);
         // Ids from the unloaded world mean nothing in the next one, so cached speeds and rate
         // counters are dropped.
-        WorldUnloadedEvent.Subscribe(Kit.Self, _ =>
+        Sod.Game.WorldUnloadedEvent.Subscribe(Kit.Self, _ =>
         {
             _baseSpeed.Clear();
             _rate.Clear();

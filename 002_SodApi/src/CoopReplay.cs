@@ -137,7 +137,7 @@ internal static class CoopReplay
     {
         // Binding waits until the game is present. _bound is set before Bind, so a failing bind is
         // logged once and never retried.
-        if (_bound || GameState.Phase == SodPhase.Absent) return;
+        if (_bound || GameState.Phase == GamePhase.Boot) return;
         _bound = true;
         try { Bind(); }
         catch (Exception e)

@@ -156,7 +156,7 @@ internal static class CraftEngine
         if (!timed || r.Seconds <= 0) return Finish(r);
 
         _busy = true;
-        IDisposable hold = InputCapture.Acquire("crafting", block: true, hideControls: false);
+        IDisposable hold = InputCapture.Acquire("crafting");
         Sod.Hud.Notify(new LocalizedText(() => string.Format(T("Making {0}…", "Делаю: {0}…").Resolve(), r.Name.Resolve())));
         Kit.Self.Ticks.After(r.Seconds, () =>
         {

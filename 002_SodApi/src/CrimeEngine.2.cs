@@ -115,25 +115,25 @@ public sealed class CrimeRun
 
     /// <summary>Discover it now.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public bool Discover() => CrimeEngine.Discover(this, PlayerRef.None, announce: true);
+    public bool Discover() => CrimeEngine.Discover(this, PlayerRef.None, fromCode: true);
 
     /// <summary>Same as the player's right answer.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool Solve() =>
         CrimeEngine.EndRun(this, CrimeState.Solved, CrimeEnd.SolvedByCode, PlayerRef.None,
-            announce: true);
+            fromCode: true);
 
     /// <summary>Same as the player's wrong answer.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool Fail() =>
         CrimeEngine.EndRun(this, CrimeState.Failed, CrimeEnd.FailedByCode, PlayerRef.None,
-            announce: true);
+            fromCode: true);
 
     /// <summary>Tidy it away.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool Cancel() =>
         CrimeEngine.EndRun(this, CrimeState.Cancelled, CrimeEnd.Cancelled, PlayerRef.None,
-            announce: true);
+            fromCode: true);
 
     public override string ToString() => $"CrimeRun({Id} {CrimeKey}, {State}, scene {SceneName})";
 }

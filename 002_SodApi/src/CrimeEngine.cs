@@ -506,10 +506,10 @@ namespace SodApi
             try
             {
                 var m = Sod.Reflect.Method(typeof(ActionController), nameof(ActionController.HandInCase), "what");
-                _handIn = SharedHooks.Add(m, Kit.Self, "Crimes.HandIn", AfterHandIn);
+                _handIn = SharedHooks.Add(m, Kit.Self, "Crimes.HandIn", AfterHandIn, false);
                 // Objective texts are written in Objective.Setup, so the caption is put back right after it.
                 _objectiveSetup = SharedHooks.Add(Sod.Reflect.Method(typeof(Objective), nameof(Objective.Setup), "newCase"),
-                    Kit.Self, "Crimes.ObjectiveText", AfterObjectiveSetup);
+                    Kit.Self, "Crimes.ObjectiveText", AfterObjectiveSetup, false);
                 // Only the hand-in hook's outcome sets Failure; the objective-text hook is not
                 // checked.
                 if (!_handIn.IsInstalled)
@@ -787,7 +787,7 @@ namespace SodApi
         {
             var args = new CrimeEventArgs { Run = run, State = state, End = run.End, Player = by };
             // A local change is stamped as authoritative, a received one as not.
-            args = local ? args.Stamp(Origin.Local, by, isAuthority: true) : args.Stamp(Origin.Remote, by, isAuthority: false);
+            args = local ? args.Stamp(Origin.Local, by, isAuthoritative: true) : args.Stamp(Origin.Remote, by, isAuthoritative: false);
             var ev = EventFor(state);
             if (ev.HasSubscribers) ev.Raise(args);
             // Mod callbacks run only on the machine where the state changed, not for remote

@@ -163,7 +163,7 @@ namespace SodApi
             if (handler != null) Mod.Site("UI design rebuilt").Invoke(handler);
         }
 
-        internal void Fire(string id, string kind, object arg)
+        internal void Fire(string id, string kind, object arg = null)
         {
             if (id == null) return;
             switch (kind)
@@ -219,7 +219,7 @@ namespace SodApi
         /// <summary>Parses a design color: clear / none / transparent, a named theme color
         /// (panel / button / accent / text / dim / field / error / success / warning / background /
         /// titleBar) or a hex color.</summary>
-        internal static Color? ParseColor(string s, bool pc)
+        internal static Color? ParseColor(string s, bool pc = false)
         {
             // Null or empty means no colour was given, which is different from the transparent
             // names below.

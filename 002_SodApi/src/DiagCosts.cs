@@ -150,7 +150,7 @@ internal static class DiagCosts
             // Up to six mods are listed, sorted by average over the window. A mod whose window sum
             // is zero is left out.
             rows = _acc.Values.Where(a => a.LogWindowFrames > 0 && a.LogWindowSum > 0)
-                .Select(a => (a.Mod.Name, a.LogWindowSum / a.LogWindowFrames, a.LogWindowWorst))
+                .Select(a => (a.Mod.Name, Avg: a.LogWindowSum / a.LogWindowFrames, a.LogWindowWorst))
                 .OrderByDescending(r => r.Avg).Take(6).ToList();
             // Every mod's log window is reset inside the same lock, including mods not named, so
             // the next line covers only later frames.

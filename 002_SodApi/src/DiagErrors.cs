@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text;
 using BepInEx.Logging;
-using Sod.Diagnostics;
 using UnityEngine;
 
 namespace SodApi;
@@ -115,7 +114,7 @@ internal static class DiagErrors
             var head = lines.FirstOrDefault(l => l.StartsWith("Exception: ", ord));
             // The 11 skipped characters are the "Exception: " prefix.
             p.SetHeadline(head is null ? DiagBlame.FirstLine(data) : head[11..], "Exception");
-            p.AddFrames(lines, retrace: true);
+            p.AddFrames(lines, requireAt: true);
             p.Finish();
             Record(ErrorKind.PatchedMethod, p, null, key, DiagParsedError.Cap(data, 6000));
             return;
@@ -136,7 +135,7 @@ internal static class DiagErrors
             p.SetHeadline(DiagBlame.FirstLine(rest), "Exception");
             var type = PatchTypeOf(desc);
             if (type is not null) p.Consider(type + ".Patch", DiagBlame.OfFrame(type + ".Patch"));
-            p.AddFrames(rest.Split('\n'), retrace: true);
+            p.AddFrames(rest.Split('\n'), requireAt: true);
             p.Finish();
             Record(ErrorKind.WrappedPatch, p, null, key, DiagParsedError.Cap(data, 6000));
             return;
@@ -159,7 +158,7 @@ internal static class DiagErrors
             // fewer than two characters follow the bracket, the whole text is used.
             var tail = close > 0 && close + 2 < data.Length ? data[(close + 2)..].TrimStart(':', ' ') : data;
             p.SetHeadline(DiagBlame.FirstLine(tail), "LoadError");
-            p.AddFrames(tail.Split('\n'), retrace: true);
+            p.AddFrames(tail.Split('\n'), requireAt: true);
             p.Mod = new DiagModTag(module, "", false);
             p.Finish();
             Record(ErrorKind.PluginLoad, p, null, key, DiagParsedError.Cap(data, 6000));
@@ -201,7 +200,7 @@ internal static class DiagErrors
         p.AddFrames(stack.Split('\n'), false);
         // The native trace on the same message names every method of the game it crossed.
         if (condition.IndexOf("--- BEGIN IL2CPP STACK TRACE ---", System.StringComparison.Ordinal) >= 0)
-            p.AddFrames(condition.Split('\n'), retrace: true);
+            p.AddFrames(condition.Split('\n'), requireAt: true);
         p.Finish();
         Record(type == LogType.Exception ? ErrorKind.UnityException : ErrorKind.UnityError, p, null, key,
                DiagParsedError.Cap(condition + (stack.Length > 0 ? "\n" + stack : ""), 6000));
@@ -226,7 +225,7 @@ internal static class DiagErrors
             }
 
             // Failures in the error event's own handlers are kept on the site but not recorded as errors.
-            if (site.Name == ErrorRecordedEvent.Name) return;
+            if (site.Name == Sod.Diagnostics.ErrorRecordedEvent.Name) return;
 
             // One site per thrower per kind per spot, so a callback that throws every frame costs one entry.
             var sig = $"G|{site.Mod.Id}|{site.Name}|{ex?.GetType().FullName}|{DiagBlame.FirstLine(ex?.StackTrace ?? "")}";
@@ -424,7 +423,7 @@ internal static class DiagErrors
         for (var i = 0; i < 16 && _raise.TryDequeue(out var a); i++)
         {
             // Args dequeued while nobody subscribes are discarded.
-            if (ErrorRecordedEvent.HasSubscribers) { a.Stamp(Origin.Local, PlayerRef.Local, true); ErrorRecordedEvent.Raise(a); }
+            if (Sod.Diagnostics.ErrorRecordedEvent.HasSubscribers) { a.Stamp(Origin.Local, PlayerRef.Local, true); Sod.Diagnostics.ErrorRecordedEvent.Raise(a); }
         }
     }
 

@@ -129,6 +129,50 @@ namespace SodApi
             return a;
         }
 
+        /// <summary>
+        /// Every method two or more mods have something on is a Shared conflict (the shared
+        /// dispatcher counts as each of its subscribers). On such a method a prefix that can skip
+        /// the original is reported as Skipping, and transpilers of two or more mods as Transpiled.
+        /// </summary>
+        private static void FindConflicts(Analysis a)
+        {
+            foreach (MethodRow r in a.Methods)
+            {
+                List<string> mods = new List<string>();
+                foreach (string p in r.Parties)
+                    foreach (string m in p == SharedParty ? r.HookSubscribers : new List<string> { p })
+                        if (!mods.Contains(m)) mods.Add(m);
+                if (mods.Count < 2) continue;
+                a.Conflicts.Add(new PatchConflict { Kind = PatchConflictKind.Shared, Method = r.Name, Mods = mods, Detail = string.Join(", ", mods) + " all patch it" });
+                List<string> skip = r.Patches.Where(x => x.CanSkip && x.Party != SharedParty).Select(x => x.Party).Distinct().ToList();
+                if (skip.Count > 0)
+                    a.Conflicts.Add(new PatchConflict { Kind = PatchConflictKind.Skipping, Method = r.Name, Mods = mods, Detail = string.Join(", ", skip) + " can skip the original, and with it what the others expect to run" });
+                List<string> rewrite = r.Patches.Where(x => x.Kind == "transpiler").Select(x => x.Party).Distinct().ToList();
+                if (rewrite.Count > 1)
+                    a.Conflicts.Add(new PatchConflict { Kind = PatchConflictKind.Transpiled, Method = r.Name, Mods = mods, Detail = string.Join(", ", rewrite) + " each rewrite its code" });
+            }
+        }
+
+        /// <summary>The patch listing for bug reports: the conflicts, then every patched method with its patches.</summary>
+        internal static string Report()
+        {
+            Analysis a = Analyze();
+            System.Text.StringBuilder sb = new System.Text.StringBuilder();
+            sb.Append("Patched methods: ").Append(a.Methods.Count).Append(", conflicts: ").Append(a.Conflicts.Count).AppendLine();
+            foreach (PatchConflict c in a.Conflicts) sb.Append("  ").AppendLine(c.ToString());
+            foreach (MethodRow r in a.Methods)
+            {
+                sb.AppendLine().Append(r.Name);
+                if (r.Address != 0) sb.Append(" @0x").Append(((long)r.Address).ToString("x"));
+                sb.AppendLine();
+                foreach (PatchRow p in r.Patches)
+                    sb.Append("  ").Append(p.Kind).Append(' ').Append(p.Party).Append(" [").Append(p.Owner).Append("] priority ").Append(p.Priority)
+                      .Append(p.CanSkip ? ", can skip" : "").Append(p.WrapSafe ? ", wrapped" : "").Append(": ").AppendLine(p.PatchMethod);
+                if (r.HookSubscribers.Count > 0) sb.Append("  shared hook for: ").AppendLine(string.Join(", ", r.HookSubscribers));
+            }
+            return sb.ToString();
+        }
+
         private static void Add(MethodRow row, string kind, IEnumerable<Patch> patches)
         {
             if (patches == null) return;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using BepInEx.Core.Logging.Interpolation;
-using Sod;
+using static SodApi.Sod;
 using S = Il2CppSystem;
 using Il2CppInterop.Runtime;
 using UnityEngine;

@@ -2,7 +2,7 @@ using System;
 using System.Reflection;
 using BepInEx.Core.Logging.Interpolation;
 using HarmonyLib;
-using Sod;
+using static SodApi.Sod;
 using Il2CppInterop.Runtime;
 using UnityEngine;
 

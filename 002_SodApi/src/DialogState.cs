@@ -84,8 +84,8 @@ internal static class DialogState
         byte[] bytes = Encode(w);
         if (bytes == null) return;
         KitChannels.Send(Channel, bytes,
-            Sod.Session.IsAuthority ? Target.AllClients : Target.Server,
-            commandBus: true);
+            Sod.Session.IsAuthority ? Target.Others : Target.Host,
+            reliable: true);
     }
 
     private static void OnReceive(PlayerRef from, byte[] data)
@@ -110,7 +110,7 @@ internal static class DialogState
             if (!FromClient(w)) return;  // screening judges one packet at a time
             Apply(w, replace: false);
             byte[] rebroadcast = Encode(w);
-            if (rebroadcast != null) KitChannels.Send(Channel, rebroadcast, Target.AllClients, commandBus: true);
+            if (rebroadcast != null) KitChannels.Send(Channel, rebroadcast, Target.Others, reliable: true);
             return;
         }
         // Clients accept state only from the host. A snapshot (S set) replaces everything they
@@ -232,7 +232,7 @@ internal static class DialogState
         catch (Exception x)
         {
             Kit.Self?.Log.Once("dialogs-encode",
-                "Dialogs: could not encode a state change: " + Net.Guard.Unwrap(x).Message, Kit.Warn);
+                "Dialogs: could not encode a state change: " + Guard.Unwrap(x).Message, Kit.Warn);
             return null;
         }
     }
@@ -245,7 +245,7 @@ internal static class DialogState
         catch (Exception x)
         {
             Kit.Self?.Log.Once("dialogs-decode",
-                "Dialogs: a malformed state change was ignored: " + Net.Guard.Unwrap(x).Message, Kit.Warn);
+                "Dialogs: a malformed state change was ignored: " + Guard.Unwrap(x).Message, Kit.Warn);
             return null;
         }
     }

@@ -1,5 +1,4 @@
 using System;
-using Sod;
 using UnityEngine;
 
 namespace SodApi

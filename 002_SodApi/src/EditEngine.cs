@@ -90,7 +90,7 @@ internal static partial class EditEngine
         // ApplyRemote reads it back on the host.
         if (!Sod.Session.IsAuthority)
             return ControlEngine.Send(new ControlEngine.Wire
-                { K = 21, C = citizen.Id, M = mod.Id + "\n" + JsonSerializer.Serialize(e) }, Target.HostOnly);
+                { K = 21, C = citizen.Id, M = mod.Id + "\n" + JsonSerializer.Serialize(e) }, Target.Host);
         Store(mod.Id, citizen.Id, e);
         return true;
     }
@@ -105,7 +105,7 @@ internal static partial class EditEngine
         }
         if (!Sod.Session.IsAuthority)
             return ControlEngine.Send(new ControlEngine.Wire { K = 21, C = citizen.Id, M = mod.Id + "\n" },
-                Target.HostOnly);
+                Target.Host);
         Store(mod.Id, citizen.Id, null);
         return true;
     }
@@ -237,6 +237,87 @@ internal static partial class EditEngine
         // If both mods relate the citizen to W = 5, only the later mod's record for 5 is kept.
         foreach (var rel in b.R) { m.R.RemoveAll(x => x.W == rel.W); m.R.Add(rel); }
         return m;
+    }
+
+    // One citizen's merged edit laid over the game's values; what the edit leaves out keeps, or gets back, the
+    // original. A citizen not loaded on this machine is done at the next reapply.
+    private static void Apply(int id, EditDto e)
+    {
+        var h = CitizenRef.FromRaw(id).Native;
+        if (h == null) return;
+        var o = Orig(h);
+        SetNames(h, e.F != null ? new Original { F = e.F, S = e.S ?? "", C = e.C ?? e.F, Full = (e.F + " " + e.S).Trim() } : o);
+        SetJob(h, e.Jc == -1 ? Unemployed(h) : e.Jc > 0 ? SlotOf(e.Jc, e.Jo, h, e.Jr) : o.Job);
+        SetHome(h, e.H > 0 ? new AddressRef(e.H).Native?.residence : o.Home);
+        foreach (var n in e.Ta) { var t = Trait(n); if (t != null && !HasTrait(h, t)) h.AddCharacterTrait(t); }
+        foreach (var n in e.Tr) { var t = Trait(n); if (t != null && HasTrait(h, t)) h.RemoveCharacterTrait(t); }
+        foreach (var r in e.R)
+        {
+            var with = CitizenRef.FromRaw(r.W).Native;
+            if (with != null && with.Pointer != h.Pointer) Relate(h, with, r);
+        }
+        // Humility, emotionality, extraversion, agreeableness, conscientiousness, creativity.
+        if (e.P != null && e.P.Length >= 6)
+        {
+            h.humility = C01(e.P[0]); h.emotionality = C01(e.P[1]); h.extraversion = C01(e.P[2]);
+            h.agreeableness = C01(e.P[3]); h.conscientiousness = C01(e.P[4]); h.creativity = C01(e.P[5]);
+        }
+    }
+
+    // No edit names the citizen any more: the names, job and home taken before the first change come back.
+    private static void Restore(int id)
+    {
+        if (!_orig.TryGetValue(id, out var o)) return;
+        _orig.Remove(id);
+        var h = CitizenRef.FromRaw(id).Native;
+        if (h == null) return;
+        SetNames(h, o);
+        SetJob(h, o.Job);
+        SetHome(h, o.Home);
+    }
+
+    private static void SetJob(Human h, Occupation job)
+    {
+        if (job == null || (h.job != null && h.job.Pointer == job.Pointer)) return;
+        h.SetJob(job);
+    }
+
+    private static void SetHome(Human h, ResidenceController home)
+    {
+        if (home == null || (h.residence != null && h.residence.Pointer == home.Pointer)) return;
+        h.SetResidence(home);
+    }
+
+    // The slot an edit names (company and occupation id), while it is free or the citizen's, or taken when the edit
+    // may replace; null otherwise.
+    private static Occupation SlotOf(int company, int occupation, Human h, bool replace)
+    {
+        var roster = Lookup.CompanyById(company)?.companyRoster;
+        if (roster == null) return null;
+        foreach (var s in roster)
+            if (s != null && s.id == occupation)
+                return s.employee == null || s.employee.Pointer == h.Pointer || replace ? s : null;
+        return null;
+    }
+
+    // A job slot at the company for SetJob: of the named occupation (preset or job name, any case) when one is
+    // given; a free one, or with taken set one held by another citizen (never a player).
+    internal static Occupation FreeSlot(Company company, string occupation, Human citizen, bool taken)
+    {
+        var roster = company?.companyRoster;
+        if (roster == null) return null;
+        foreach (var s in roster)
+        {
+            if (s == null) continue;
+            if (!string.IsNullOrWhiteSpace(occupation)
+                && !string.Equals(s.name, occupation.Trim(), System.StringComparison.OrdinalIgnoreCase)
+                && !(s.preset != null && string.Equals(s.preset.name, occupation.Trim(), System.StringComparison.OrdinalIgnoreCase)))
+                continue;
+            var holder = s.employee;
+            bool free = holder == null || (citizen != null && holder.Pointer == citizen.Pointer);
+            if (taken ? !free && !CitizenGame.IsPlayerBody(holder) : free) return s;
+        }
+        return null;
     }
 
     private static Original Orig(Human h)

@@ -19,6 +19,7 @@ public enum ActionKey : byte
     Primary,
     Secondary,
     Alternative,
+    Automatic = Auto,
 }
 
 /// <summary>
@@ -34,6 +35,11 @@ public enum ActionTargets : int
     Citizens = 8,
     Other = 16,
     Any = 31,
+    Citizen = Citizens,
+    People = Citizens,
+    Civilians = Citizens,
+    Door = Doors,
+    Misc = Other,
 }
 
 /// <summary>
@@ -66,6 +72,8 @@ public enum GraffitiSpot : int
     Victim = 0,
 
     NearbyWall = 1,
+
+    Street = NearbyWall,
 }
 
 public enum ComputerScreenKind : int
@@ -94,6 +102,12 @@ public enum SaveScope : byte
     /// SaveSlot is 0, so a default SaveScope is SaveSlot.
     /// </summary>
     SaveSlot = 0,
+    World,
+    PerPlayer,
+    PerSave = World,
+    Location = World,
+    KeepOnReinstall = World,
+    Character = PerPlayer,
 }
 
 public enum LoadKind : byte
@@ -103,6 +117,10 @@ public enum LoadKind : byte
     NewGame = 1,
 
     NewCity = 2,
+
+    Continue = LoadSave,
+
+    Saved = LoadSave,
 }
 
 public enum BodyReport : byte
@@ -189,6 +207,8 @@ public enum CitizenOrderEnd : byte
     WorldUnloaded,
     ModUnloaded,
     NoHost,
+    Running = None,
+    Bad = Refused,
 }
 
 public enum CitizenOrderKind : byte
@@ -275,6 +295,7 @@ public enum CrimeState : byte
     Solved,
     Failed,
     Cancelled,
+    Unknown = Staged,
 }
 
 public enum DialogOnce : byte
@@ -283,6 +304,8 @@ public enum DialogOnce : byte
     PerCitizen,
     PerCitizenPerDay,
     PerWorld,
+    None = Unlimited,
+    Never = Unlimited,
 }
 
 internal enum DialogStepKind : byte
@@ -291,6 +314,7 @@ internal enum DialogStepKind : byte
     Citizen,
     Wait,
     Action,
+    Say = Player,
 }
 
 public enum ErrorKind : byte
@@ -313,6 +337,8 @@ internal enum FrameKind : byte
     State,
     Handshake,
     Chunk,
+    Kit = Internal,
+    Manifest = Handshake,
 }
 
 public enum GamePhase : byte
@@ -321,6 +347,9 @@ public enum GamePhase : byte
     MainMenu,
     Loading,
     InGame,
+    None = Boot,
+    BootLogos = Boot,
+    Startup = Boot,
 }
 
 public enum GameSpeed : byte
@@ -586,4 +615,492 @@ public enum MenuAnchor : byte
     AfterHelp,
     Top,
     Bottom,
+}
+
+// ============================================================================
+// Events, sync and settings
+// ============================================================================
+
+/// <summary>Local is 0, so a default origin is this machine.</summary>
+public enum Origin : byte
+{
+    Local,
+    Remote,
+    Restore,
+    World,
+}
+
+/// <summary>
+/// Where a handler runs. Only Everywhere, Authority and Owner filter; the other names are older
+/// spellings of those two. Any is the highest stored value.
+/// </summary>
+public enum Run : byte
+{
+    Everywhere,
+    Authority,
+    Owner,
+    Local,
+    Any,
+    Always = Everywhere,
+    Immediate = Everywhere,
+    Direct = Everywhere,
+    Play = Everywhere,
+    OnceGame = Everywhere,
+    Before = Everywhere,
+    Main = Everywhere,
+    Engine = Everywhere,
+    SessionBound = Everywhere,
+    HostOnly = Authority,
+}
+
+public enum Sync : byte
+{
+    Host,
+    Local,
+    Shared,
+}
+
+public enum TuningScope : byte
+{
+    Local,
+    Session,
+}
+
+public enum SettingKind : byte
+{
+    Toggle,
+    Number,
+    Choice,
+    Text,
+}
+
+/// <summary>Header is 0: a default row kind is a plain, non-interactive row.</summary>
+public enum RowKind : byte
+{
+    Header,
+    Text,
+    Toggle,
+    Slider,
+    Choice,
+    Button,
+    Hotkey,
+    Status,
+}
+
+public enum SlotChange : byte
+{
+    Set,
+    Loaded,
+    Remote,
+    Reset,
+}
+
+/// <summary>The first four go on the wire (0..3); the rest are other names for them.</summary>
+public enum NotifyStyle : byte
+{
+    Normal,
+    Success,
+    Warning,
+    Error,
+    Info = Normal,
+    Note = Normal,
+    Neutral = Normal,
+    Subtle = Normal,
+    Message = Normal,
+    Objective = Normal,
+    Toast = Normal,
+    Good = Success,
+    Positive = Success,
+    Warn = Warning,
+    Alert = Warning,
+    Caution = Warning,
+    Important = Warning,
+    NeedsAttention = Warning,
+    Bad = Error,
+    Negative = Error,
+    Urgent = Error,
+}
+
+public enum TimerKind : byte
+{
+    None,
+    After,
+    At,
+    Every,
+}
+
+public enum TimerState : byte
+{
+    None,
+    Pending,
+    Done,
+}
+
+// ============================================================================
+// Net
+// ============================================================================
+
+/// <summary>Numbered like the transport's NetRole; None, Single and Solo are other names for Offline.</summary>
+public enum SessionRole : byte
+{
+    Offline = 0,
+    Host = 1,
+    Client = 2,
+    None = Offline,
+    Single = Offline,
+    Solo = Offline,
+}
+
+public enum NetChange : byte
+{
+    Set,
+    Added,
+    Removed,
+    Cleared,
+    Reset,
+}
+
+/// <summary>Numbered like the transport's Delivery, which it is cast to.</summary>
+public enum NetDelivery : byte
+{
+    ReliableOrdered = 0,
+    ReliableUnordered = 1,
+    Sequenced = 2,
+    Unreliable = 3,
+    Reliable = ReliableOrdered,
+}
+
+public enum Senders : byte
+{
+    Anyone,
+    Host,
+    Clients,
+    AnyPlayer = Anyone,
+}
+
+public enum NetPeerStatus : byte
+{
+    Waiting,
+    HasSodApi,
+    NoSodApi,
+}
+
+public enum ShareMode : byte
+{
+    Shared,
+    Own,
+}
+
+// ============================================================================
+// Patching
+// ============================================================================
+
+public enum PatchOutcome : byte
+{
+    Applied,
+    Skipped,
+    TargetMissing,
+    Threw,
+    AsyncStubRefused,
+    ByRefArgument,
+    SharedBody,
+    FoldedAlias,
+}
+
+[Flags]
+public enum PatchOptions : byte
+{
+    None = 0,
+    AllowAsyncStub = 1,
+    AllowByRef = 2,
+}
+
+public enum PatchConflictKind : byte
+{
+    Shared,
+    Skipping,
+    Transpiled,
+}
+
+// ============================================================================
+// UI
+// ============================================================================
+
+/// <summary>
+/// The first five each have their own sorting band (see OverlayService.NextOrder); later values
+/// share the top band.
+/// </summary>
+public enum OverlayLayer : byte
+{
+    Background,
+    Hud,
+    Window,
+    Modal,
+    Top,
+    Screen,
+    Menu,
+    Overlay,
+    HudPop,
+}
+
+/// <summary>Always is 0, so a new overlay shows everywhere.</summary>
+public enum OverlayVisibility : byte
+{
+    Always,
+    InWorld,
+    InMenus,
+    Visible = Always,
+    InGame = InWorld,
+    WhileInGame = InWorld,
+}
+
+public enum UiAnchor : byte
+{
+    TopLeft,
+    Top,
+    TopRight,
+    Left,
+    Center,
+    Right,
+    BottomLeft,
+    Bottom,
+    BottomRight,
+    Fill,
+    TopCenter = Top,
+    TopMiddle = Top,
+    MiddleLeft = Left,
+    CenterLeft = Left,
+    BottomCenter = Bottom,
+    BottomMiddle = Bottom,
+}
+
+public enum UiDesignTarget : byte
+{
+    Overlay,
+    Computer,
+}
+
+public enum MenuScope : byte
+{
+    Always,
+    TitleScreen,
+    Both,
+}
+
+// ============================================================================
+// Content
+// ============================================================================
+
+public enum QuestGoalKind : byte
+{
+    Go,
+    GoTo,
+    Visit,
+    VisitAt,
+    Reach,
+    At,
+    Stay,
+    StayNear,
+    StayUnseen,
+    StayWatching,
+    Leave,
+    Wait,
+    Follow,
+    Tail,
+    TalkTo,
+    Ask,
+    Answer,
+    Report,
+    Get,
+    PickUp,
+    Bring,
+    Deliver,
+    Use,
+    UseIn,
+    Inspect,
+    Discover,
+    Killed,
+    KnockedOut,
+    Restrain,
+    Manual,
+    Custom,
+    CustomLocal,
+}
+
+public enum RoleKind : byte
+{
+    Citizen,
+    Item,
+    Place,
+}
+
+public enum OfferKind : byte
+{
+    Citizen,
+    Message,
+    AfterQuest,
+}
+
+public enum QuestRepeat : byte
+{
+    Once,
+    PerDay,
+    Always,
+}
+
+public enum QuestLevel : byte
+{
+    Easy,
+    Normal,
+}
+
+public enum QuestSplit : byte
+{
+    Acceptor,
+    Finisher,
+    Everyone,
+    Divided,
+}
+
+public enum QuestPlaceKind : byte
+{
+    None,
+    Address,
+    Building,
+}
+
+/// <summary>Anyone is 0: a goal left on the default rule is completed by any player.</summary>
+public enum QuestCompletion : byte
+{
+    Anyone,
+    Acceptor,
+    AllPlayers,
+}
+
+/// <summary>Read from the game's MurderController.MurderState by number.</summary>
+public enum MurderPhase : byte
+{
+    None,
+    AcquireEquipment,
+    Research,
+    TravellingTo,
+    Executing,
+    Post,
+    Escaping,
+    Unsolved,
+    Solved,
+}
+
+/// <summary>Matched to the game's MurderPreset.CaseType by number.</summary>
+public enum MurderCaseKind : byte
+{
+    Murder,
+    Kidnap,
+}
+
+[Flags]
+public enum MurderPlaces : byte
+{
+    None = 0,
+    Home = 1,
+    Work = 2,
+    Public = 4,
+    Streets = 8,
+    Den = 16,
+    Anywhere = 32,
+}
+
+public enum MurderPlanResult : byte
+{
+    Planned,
+    NotHost,
+    NotReady,
+    Busy,
+    LoopOff,
+    BadCitizen,
+    BadStyle,
+}
+
+public enum TraceKind : byte
+{
+    Fingerprint,
+    Footprint,
+    Blood,
+}
+
+[Flags]
+public enum TipDelivery : byte
+{
+    Notify = 1,
+    Phone = 2,
+}
+
+/// <summary>Read from the game's NewBuilding.AlarmTargetMode by number.</summary>
+public enum SecurityTargets : byte
+{
+    IllegalActivity,
+}
+
+public enum SecurityDeviceKind : byte
+{
+    Other,
+    Camera,
+    Sentry,
+    GasVent,
+    Laser,
+}
+
+public enum SyncDiskChange : byte
+{
+    Installed,
+    Upgraded,
+    Uninstalled,
+}
+
+public enum SyncDiskEffectReason : byte
+{
+    Installed,
+    Upgraded,
+    Uninstalled,
+    Restored,
+    ModUnloaded,
+    WorldUnloaded,
+}
+
+/// <summary>Indexes AudioBuses' levels: effects, ambience, UI, then the soundtrack.</summary>
+public enum SoundBus : byte
+{
+    Effects,
+    Ambience,
+    Ui,
+    Music,
+}
+
+/// <summary>See News: 0 main headline, 1 second article, 2 small story.</summary>
+public enum NewsSlot : byte
+{
+    MainHeadline,
+    Headline,
+    Second,
+}
+
+/// <summary>None is 0, the state with no mode running.</summary>
+public enum ModePhase : byte
+{
+    None,
+    Off,
+    Countdown,
+    Playing,
+    Break,
+}
+
+public enum WorkPcTask : byte
+{
+    None,
+    DataEntry,
+    Invoices,
+    Register,
+    Sorting,
+    Typing,
+    Custom,
 }

@@ -79,7 +79,7 @@ internal sealed class Feature
 
     /// <summary>Attach shared, restore-safe observation hooks to a native method (SPEC 9.2, 9.4.1).</summary>
     internal void Hook(Type type, string method, Action<HookArgs> before, Action<HookArgs> after,
-        bool optional, params string[] withParams)
+        bool optional = false, params string[] withParams)
     {
         string name = (type != null ? type.Name : "?") + "." + method;
         var target = Sod.Reflect.Method(type, method, withParams);
@@ -87,10 +87,10 @@ internal sealed class Feature
 
         // If the before hook fails, the after hook is not added and the method never gets half its
         // pair. Missing throws here when the hook is required.
-        if (before != null && !Add(SharedHooks.Add(target, Kit.Self, "Events " + name, before, runFirst: true), name, optional))
+        if (before != null && !Add(SharedHooks.Add(target, Kit.Self, "Events " + name, before, before: true), name, optional))
             return;
         if (after != null)
-            Add(SharedHooks.Add(target, Kit.Self, "Events " + name, after, runFirst: false), name, optional);
+            Add(SharedHooks.Add(target, Kit.Self, "Events " + name, after, before: false), name, optional);
     }
 
     /// <summary>Install a patch class's Prefix and Postfix on a native method through the kit's patcher.</summary>

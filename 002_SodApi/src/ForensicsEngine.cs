@@ -172,7 +172,7 @@ internal static class ForensicsEngine
     internal static ForensicTrace? PlantPrint(ModContext mod, InteractableRef item, CitizenRef owner, string? tag, GameSpan? lasts)
     {
         const string what = "Mod.Forensics.Print";
-        if (!WorldOps.Writable(mod, what, allowPreview: true) || !HasSpace(mod, what)) return null;
+        if (!WorldOps.Writable(mod, what, hostOnly: false) || !HasSpace(mod, what)) return null;
         try
         {
             var i = item.Native;
@@ -200,7 +200,7 @@ internal static class ForensicsEngine
     internal static ForensicTrace? PlantFootprint(ModContext mod, Vector3 position, CitizenRef owner, float yaw, float dirt, float blood, string? tag)
     {
         const string what = "Mod.Forensics.Footprint";
-        if (!WorldOps.Writable(mod, what, allowPreview: true) || !HasSpace(mod, what)) return null;
+        if (!WorldOps.Writable(mod, what, hostOnly: false) || !HasSpace(mod, what)) return null;
         // Non-finite input is refused before anything is looked up or logged.
         if (!Finite(position) || !float.IsFinite(yaw) || !float.IsFinite(dirt) || !float.IsFinite(blood)) return null;
         try
@@ -236,7 +236,7 @@ internal static class ForensicsEngine
     internal static ForensicTrace? PlantBlood(ModContext mod, Vector3 position, CitizenRef owner, float amount, Vector3? towards, string? pattern, string? tag, GameSpan? lasts)
     {
         const string what = "Mod.Forensics.Blood";
-        if (!WorldOps.Writable(mod, what, allowPreview: true) || !HasSpace(mod, what)) return null;
+        if (!WorldOps.Writable(mod, what, hostOnly: false) || !HasSpace(mod, what)) return null;
         if (!Finite(position) || !float.IsFinite(amount) || (towards.HasValue && !Finite(towards.Value))) return null;
         try
         {
@@ -332,13 +332,13 @@ internal static class ForensicsEngine
 
     internal static bool Remove(ModContext mod, int id)
     {
-        if (!WorldOps.Writable(mod, "ForensicTrace.Remove", allowPreview: true)) return false;
+        if (!WorldOps.Writable(mod, "ForensicTrace.Remove", hostOnly: false)) return false;
         bool hit = false;
         _slot.Update(p => { hit = p.L.RemoveAll(x => x.I == id) > 0; return p; });
         return hit;
     }
 
-    internal static List<ForensicTrace> Traces(string? modId)
+    internal static List<ForensicTrace> Traces(string? modId = null)
     {
         var list = new List<ForensicTrace>();
         // Walked from the end, so the newest marks come first.
@@ -791,7 +791,7 @@ internal static class ForensicsEngine
     internal static bool Identify(ModContext mod, CitizenRef citizen)
     {
         const string plumb = "Sod.Forensics.Identify";
-        if (!WorldOps.Writable(mod, plumb, allowPreview: true)) return false;
+        if (!WorldOps.Writable(mod, plumb, hostOnly: false)) return false;
         try
         {
             var w = citizen.Native?.evidenceEntry;

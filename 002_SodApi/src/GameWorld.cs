@@ -577,6 +577,34 @@ internal static class NativeFurniture
         return new();
     }
 
+    /// <summary>
+    /// Places a furniture preset at a world point: anchored on the node there (the one node it
+    /// occupies), turned to the nearest quarter turn, in that node's room with the room's
+    /// material key, then spawned. Unless forced, a spot that is not walkable or already holds
+    /// furniture is refused. Null, with the reason, when nothing was placed.
+    /// </summary>
+    internal static FurnitureLocation Place(FurniturePreset preset, Vector3 pos, float yaw, bool force, out string why)
+    {
+        why = "";
+        NewNode node = WorldOps.NodeAt(pos);
+        NewRoom room = node != null ? node.room : null;
+        if (room == null) { why = "there is no room at that position"; return null; }
+        if (!force && (!WorldOps.Usable(node) || (node.individualFurniture != null && node.individualFurniture.Count > 0)))
+        { why = "the spot is not free"; return null; }
+        var classes = new Il2CppSystem.Collections.Generic.List<FurnitureClass>();
+        foreach (FurnitureClass c in preset.classes) classes.Add(c);
+        var nodes = new Il2CppSystem.Collections.Generic.List<NewNode>();
+        nodes.Add(node);
+        var loc = new FurnitureLocation(classes, Angle(yaw), node, nodes, false, Vector2.zero, 0, Vector3.one, true, Vector3.zero);
+        loc.furniture = preset;
+        loc.matKey = MaterialKey(preset, room);
+        // The room may hand back its own location for the piece; the one built here stands otherwise.
+        FurnitureLocation added = room.AddFurnitureCustom(loc) ?? loc;
+        if (added.spawnedObject == null) added.SpawnObject(true);
+        room.decorEdit = true;
+        return added;
+    }
+
     internal static void Delete(FurnitureLocation f)
     {
         if (f == null) return;

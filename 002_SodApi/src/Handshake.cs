@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using BepInEx.Configuration;
-using Sod.Net;
 using SodApi.Net.Abstractions;
 namespace SodApi;
 
@@ -265,7 +264,7 @@ internal static class Handshake {
         // players' manifests.
         bool hostIsClient = SessionState.Role == SessionRole.Client;
         byte[] frame = FrameHeader.Build(FrameKind.Manifest, 0, 1,
-            hostIsClient ? Target.Host : Target.Direct,
+            hostIsClient ? Target.Host : Target.Player,
             Delivery.Unreliable, origin, hostIsClient ? (ushort)0 : to, raw);
         NetService.SendFrame(Kit.Self, frame, to, Delivery.Unreliable, true);
     }
@@ -335,8 +334,8 @@ internal static class Handshake {
             _peers[id] = p = new Peer { Id = id, Since = Ticks.Now, Info = NewInfo(id) };
         // ⌘12: a client can't spend more than MaxManifestBytes per second on this. The host sends
         // one to each peer on change, so the allowance is generous.
-        if (r.FromClient && !p.ManifestRate.Take(r.Payload.Length, rate: 1, burstSeconds: 5,
-                minBytes: MaxManifestBytes, maxBytes: 1024 * 1024)) {
+        if (r.FromClient && !p.ManifestRate.Take(r.Payload.Length, 1, 5,
+                MaxManifestBytes, 1024 * 1024)) {
             NetStats.Dropped(Kit.Self, $"manifest rate limit (player {id})");
             return;
         }

@@ -57,7 +57,7 @@ internal static class SharedHooks
     /// A method that cannot be patched does not throw: the returned handle reports the
     /// outcome and why, and is not installed.
     /// </remarks>
-    internal static HookHandle Add(MethodBase target, ModContext mod, string name, Action<HookArgs> callback, bool before)
+    internal static HookHandle Add(MethodBase target, ModContext mod, string name, Action<HookArgs> callback, bool before = true)
     {
         HookHandle handle = new() { Target = target };
         if (callback is null) throw new ArgumentNullException(nameof(callback));

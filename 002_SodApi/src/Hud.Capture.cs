@@ -126,6 +126,36 @@ namespace SodApi
             catch (Exception e) { Kit.Self.Log.Once("capture-keys", "InputCapture: key blocking failed: " + Guard.Unwrap(e).Message, LogLevel.Warning); }
         }
 
+        /// <summary>
+        /// Re-applies the union of every holder's claims. Movement and look are switched off on
+        /// the player's controller (their state is snapshotted when first engaged, trusted only if
+        /// the game's UI was idle then) and given back when the last claim goes.
+        /// </summary>
+        static void Apply()
+        {
+            bool mv = false, lk = false, cur = false, keys = false;
+            lock (_lock)
+                foreach (var h in _holders) { mv |= h.Movement; lk |= h.Look; cur |= h.Cursor; keys |= h.Keys; }
+            bool inWorld = GameState.WorldReady;
+            bool busy = GameUiBusy();
+            var p = inWorld ? Player.Instance : null;
+            // Another player body: nothing is applied to it yet.
+            var ptr = p != null ? p.Pointer : IntPtr.Zero;
+            if (ptr != _player) { _player = ptr; _mv = _lk = false; }
+            var fps = p != null ? SafeFps(p) : null;
+            if (fps != null)
+            {
+                if (mv && !_mv) { _savedMove = fps.enableMovement; _moveWasPlain = !busy; _mv = true; }
+                if (mv) { if (fps.enableMovement) fps.enableMovement = false; }
+                else if (_mv) { _mv = false; if (!busy) fps.enableMovement = !_moveWasPlain || _savedMove; }
+                if (lk && !_lk) { _savedLook = fps.enableLook; _lookWasPlain = !busy; _lk = true; }
+                if (lk) { if (fps.enableLook) fps.enableLook = false; }
+                else if (_lk) { _lk = false; if (!busy) fps.enableLook = !_lookWasPlain || _savedLook; }
+            }
+            ApplyCursor(cur, inWorld, busy);
+            ApplyKeys(keys);
+        }
+
         static void ApplyCursor(bool want, bool inWorld, bool uiBusy)
         {
             var ic = InputController.Instance;

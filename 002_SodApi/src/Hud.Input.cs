@@ -55,12 +55,12 @@ namespace SodApi
         public int MaxLength { get; set; }
         public Action<string> OnChanged { get; set; }
 
-        public void Submit() => TextEntryService.End(this, submitted: true, releaseOnly: false);
-        public void Cancel() => TextEntryService.End(this, submitted: false, releaseOnly: false);
+        public void Submit() => TextEntryService.End(this, submit: true, silent: false);
+        public void Cancel() => TextEntryService.End(this, submit: false, silent: false);
         /// <summary>
         /// Dispose releases silently. Neither onSubmit nor onCancel runs.
         /// </summary>
-        public void Dispose() => TextEntryService.End(this, submitted: false, releaseOnly: true);   // silent release, no callbacks
+        public void Dispose() => TextEntryService.End(this, submit: false, silent: true);   // silent release, no callbacks
 
         internal string Clip(string s) => s.Length > MaxLength ? s.Substring(0, MaxLength) : s;
 

@@ -34,7 +34,7 @@ public static partial class Sod
         /// <summary>Big location caption shown for <paramref name="seconds"/>.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void ShowLocationText(LocalizedText text, float seconds = 4f, Audience to = default) =>
-            HudService.Send(Caller(Assembly.GetCallingAssembly()), HudService.Kind.LocationText, text, NotifyStyle.Info, null, null, seconds, to);
+            HudService.Send(Caller(Assembly.GetCallingAssembly()), HudService.Kind.Location, text, NotifyStyle.Info, null, null, seconds, to);
 
         /// <summary>A spoken caption for the local player.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]

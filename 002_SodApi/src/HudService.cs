@@ -46,7 +46,7 @@ namespace SodApi
         }
 
         internal static void Send(ModContext mod, Kind kind, LocalizedText text, NotifyStyle style,
-            HudIcon? icon, Color? color, float seconds, Audience to)
+            HudIcon? icon = null, Color? color = null, float seconds = 0f, Audience to = default)
         {
             mod ??= Kit.Self;
             // A null text resolves to an empty string, and ShowLocal shows nothing for empty text.
@@ -168,7 +168,7 @@ namespace SodApi
         }
 
         internal static void ShowLocal(ModContext mod, Kind kind, LocalizedText text,
-            NotifyStyle style, HudIcon? icon, Color? color, float seconds)
+            NotifyStyle style, HudIcon? icon = null, Color? color = null, float seconds = 0f)
         {
             string msg;
             // If resolving fails or returns null, the message counts as empty and is dropped

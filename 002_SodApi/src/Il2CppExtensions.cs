@@ -37,6 +37,14 @@ public static class Il2CppExtensions
     /// <summary>Whether the object can be used as T (see As).</summary>
     public static bool Is<T>(this Il2CppObjectBase obj) where T : Il2CppObjectBase => obj.As<T>() != null;
 
+    /// <summary>Whether a Unity object is there and not destroyed; false for null, a destroyed one or a failed read.</summary>
+    public static bool IsAlive(this UnityEngine.Object obj)
+    {
+        // Unity's == reads a destroyed object as null; the pointer check catches a collected wrapper.
+        try { return obj != null && obj.Pointer != IntPtr.Zero; }
+        catch { return false; }
+    }
+
     /// <summary>The native pointer, or zero for null.</summary>
     public static nint Ptr(this Il2CppObjectBase obj) => obj != null ? obj.Pointer : IntPtr.Zero;
 

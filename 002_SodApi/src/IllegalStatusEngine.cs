@@ -88,7 +88,7 @@ internal static class IllegalStatusEngine
     /// <summary>True while the api holds the player in an illegal action.</summary>
     internal static bool IsHolding => _holdAction;
 
-    internal static bool Add(ModContext mod, string key, LocalizedText? text, IllegalKind kind, long minutes)
+    internal static bool Add(ModContext mod, string key, LocalizedText? text, IllegalKind kind, long minutes = -1L)
     {
         // A null mod is recorded under ModRegistry.Unknown.
         mod ??= ModRegistry.Unknown;

@@ -25,7 +25,7 @@ internal static class InformantEngine
     /// Time of the last accepted message from each peer id, used by the one-second limit.
     /// </summary>
     private static readonly Dictionary<ushort, double> _rate = new();
-    private static readonly Random _rng = new();
+    private static readonly System.Random _rng = new();
     /// <summary>
     /// -1 means no hour has been recorded for the current world yet.
     /// </summary>
@@ -205,7 +205,7 @@ internal static class InformantEngine
     {
         // Durable send to the host only. Serialization or send failure reports false.
         try { return KitChannels.Send(Channel, JsonSerializer.SerializeToUtf8Bytes(m),
-            Target.Host, 0, durable: true); }
+            Target.Host, 0, reliable: true); }
         catch { return false; }
     }
 
@@ -431,7 +431,7 @@ internal static class InformantEngine
     {
         // The tip text is never null in event args.
         var args = new InformantArgs { Network = n, Informant = c, Player = p, Tip = tip ?? "" }
-            .Stamp(Origin.Local, p, isHost: true);
+            .Stamp(Origin.Local, p, isAuthoritative: true);
         if (fn != null)
             n.Mod.Site($"Informants {n.Id} {what}").Invoke(() => fn(args));
         ev.Raise(args);

@@ -1,4 +1,3 @@
-using Sod;
 
 namespace SodApi;
 

@@ -4,7 +4,6 @@ using System.Reflection;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.Injection;
 using SodApi.Net.Abstractions;
-using SodApi.Shared;
 using UnityEngine;
 
 namespace SodApi;
@@ -64,7 +63,7 @@ internal static class ItemActions
 
             // Looked up once and cached; if it is not found, the item stays in the world.
             _pickUp ??= Sod.Reflect.Method(typeof(FirstPersonItemController), "PickUpItem", "pickUpThis");
-            if (_pickUp != null) Sod.Reflect.Invoke(controller, _pickUp, new TypedArg<Interactable>(interactable));
+            if (_pickUp != null) Sod.Reflect.Invoke(controller, _pickUp, new { pickUpThis = interactable });
             // A null inInventory means the pickup did not place the item in the inventory.
             if (interactable.inInventory == null)
             {

@@ -2,7 +2,6 @@ using System;
 using System.Text.Json;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.Injection;
-using SodApi.Shared;
 using UnityEngine;
 
 namespace SodApi;

@@ -194,6 +194,62 @@ namespace SodApi
         const string StandMsg = "sodapi-item-missing";
         const string StandBlock = "sodapi-item-missing-b";
 
+        /// <summary>The base an item without Like(...) is copied from: the same pick as for a missing item.</summary>
+        internal static InteractablePreset DefaultBase(Toolbox tb) => BaseFor(null, tb);
+
+        /// <summary>
+        /// Every saved object whose preset carries our prefix and is not in the game's table is
+        /// listed as missing and gets a placeholder preset under that name, so the game can build
+        /// it and the name stays in the save.
+        /// </summary>
+        static void Scan(Il2CppSystem.Collections.Generic.List<Interactable> list)
+        {
+            if (list == null) return;
+            var tb = Toolbox.Instance;
+            var dict = tb != null ? tb.objectPresetDictionary : null;
+            if (dict == null) return;
+            if (_standBox != tb.Pointer) { OnToolboxChanged(); _standBox = tb.Pointer; }
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            int scanned = 0;
+            for (int i = 0; i < list.Count; i++)
+            {
+                var it = list[i];
+                if (it == null) continue;
+                scanned++;
+                string name;
+                try { name = it.p; } catch { continue; }
+                // Only our own names can belong to a removed mod.
+                if (string.IsNullOrEmpty(name) || !name.StartsWith("sodapi.", StringComparison.Ordinal)) continue;
+                if (dict.TryGetValue(name, out var have) && have != null && !IsPlaceholder(have)) continue;
+                lock (_missing) if (!_missing.Contains(name)) _missing.Add(name);
+                if (!_stand.ContainsKey(name)) Stand(tb, name);
+            }
+            LastScanned = scanned;
+            LastScanMs = watch.Elapsed.TotalMilliseconds;
+        }
+
+        /// <summary>A placeholder for a missing item: a copy of its base that shows the missing-mod text.</summary>
+        static void Stand(Toolbox tb, string name)
+        {
+            var b = BaseFor(name, tb);
+            if (b == null)
+            {
+                if (_warned.Add(name)) Kit.Log?.LogWarning($"Items: the save holds '{name}' from a mod that is not installed, and the game has no item to stand in for it.");
+                return;
+            }
+            var p = UnityEngine.Object.Instantiate(b);
+            p.name = name;
+            p.presetName = "sodapi.item.missing";
+            p.hideFlags = UnityEngine.HideFlags.DontUnloadUnusedAsset;
+            p.summaryMessageSource = StandMsg;
+            MurderMORegistry.PutDds(tb, StandMsg, new List<string> { StandBlock });
+            tb.objectPresetDictionary[name] = p;
+            _stand[name] = p;
+            _standPtrs.Add(p.Pointer);
+            if (_warned.Add(name))
+                Kit.Log?.LogWarning($"Items: the save holds '{name}' from a mod that is not installed; it is kept as a placeholder and comes back when the mod is installed again.");
+        }
+
         internal static void OnWorldGone()
         {
             // Also drops the remembered pointer, so a freed list's address cannot match the next

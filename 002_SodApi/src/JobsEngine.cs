@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Sod;
 using SodApi.Net.Abstractions;
 using UnityEngine;
 

@@ -117,7 +117,7 @@ internal static class AchievementsEngine
 
         // The mod's callback runs inside its Site wrapper, labelled with the achievement id.
         if (a.UnlockFn != null)
-            a.Mod.Site($"Achievement {a.Id} unlocked")(() => a.UnlockFn(args));
+            a.Mod.Site($"Achievement {a.Id} unlocked").Invoke(() => a.UnlockFn(args));
 
         // Unlocked is raised last, after the notice, the reward and the callback.
         a.UnlockedEvent.Raise(args);

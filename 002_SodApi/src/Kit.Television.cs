@@ -794,6 +794,59 @@ internal static partial class TvCard
         return CreateFontW(height, 0, 0, 0, bold ? 700 : 400, 0, 0, 0, 1, 0, 0, 4, 0, "Arial");
     }
 
+    /// <summary>
+    /// Draws a card with GDI into a 32-bit DIB: the background, the band as a strip across the top
+    /// with its text in white, the title in bold below it, the body under that, both in the text
+    /// colour. Bottom-up rows, so the BGRA bytes are already in texture order. Null when GDI gives
+    /// no bitmap.
+    /// </summary>
+    private static byte[] Render(uint background, uint text, string band, string title, string body)
+    {
+        var dc = CreateCompatibleDC(IntPtr.Zero);
+        if (dc == IntPtr.Zero) return null;
+        IntPtr bmp = IntPtr.Zero, old = IntPtr.Zero, bandFont = IntPtr.Zero, titleFont = IntPtr.Zero, bodyFont = IntPtr.Zero;
+        try
+        {
+            var bih = new Bih { Size = (uint)Marshal.SizeOf<Bih>(), W = Width, H = Height, Planes = 1, Bits = 32 };
+            bmp = CreateDIBSection(dc, ref bih, 0, out IntPtr bits, IntPtr.Zero, 0);
+            if (bmp == IntPtr.Zero || bits == IntPtr.Zero) return null;
+            old = SelectObject(dc, bmp);
+            SetBkMode(dc, Transparent);
+            Fill(dc, new Rc { L = 0, T = 0, R = Width, B = Height }, background);
+            int y = 24;
+            if (band.Length > 0)
+            {
+                Fill(dc, new Rc { L = 0, T = 0, R = Width, B = 64 }, BandColour);
+                bandFont = Font(36, true);
+                Draw(dc, band, bandFont, new Rc { L = 24, T = 14, R = Width - 24, B = 60 }, White, Center);
+                y = 88;
+            }
+            titleFont = Font(44, true);
+            y = Draw(dc, title, titleFont, new Rc { L = 32, T = y, R = Width - 32, B = Height - 32 }, text, Center) + 16;
+            bodyFont = Font(28, false);
+            Draw(dc, body, bodyFont, new Rc { L = 40, T = y, R = Width - 40, B = Height - 32 }, text, 0);
+            var pixels = new byte[Width * Height * 4];
+            Marshal.Copy(bits, pixels, 0, pixels.Length);
+            // GDI leaves the alpha byte at zero; the card is opaque.
+            for (int i = 3; i < pixels.Length; i += 4) pixels[i] = 255;
+            return pixels;
+        }
+        finally
+        {
+            if (old != IntPtr.Zero) SelectObject(dc, old);
+            foreach (var o in new[] { bmp, bandFont, titleFont, bodyFont })
+                if (o != IntPtr.Zero) DeleteObject(o);
+            DeleteDC(dc);
+        }
+    }
+
+    private static void Fill(IntPtr dc, Rc r, uint color)
+    {
+        var brush = CreateSolidBrush(color);
+        FillRect(dc, ref r, brush);
+        DeleteObject(brush);
+    }
+
     internal static Texture2D Make(uint background, uint text, string band, string title, string body)
     {
         if (!Works) return null;

@@ -24,6 +24,15 @@ internal static class Kit
 
     private static string? _buildId;
 
+    /// <summary>The API level mods and peers compare; see <see cref="ApiLevel"/>.</summary>
+    internal const string ApiVersion = "0.8";
+    internal const string FrameworkAuthor = "Kestrel Vane";
+    /// <summary>The level SOD API's own warnings are logged at.</summary>
+    internal const LogLevel Warn = LogLevel.Warning;
+
+    /// <summary>This build of SOD API, as peers exchange it.</summary>
+    internal static string Version => BuildId;
+
     /// <summary>
     /// Cached after the first read. It falls back to "0.8.0" when the attribute is absent or
     /// reading fails.
@@ -89,6 +98,7 @@ internal static class Kit
             try
             {
                 module.Init();
+                Log.LogDebug($"Module {module.GetType().Name} started.");
             }
             catch (Exception ex)
             {

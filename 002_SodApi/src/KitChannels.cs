@@ -39,7 +39,7 @@ internal static class KitChannels
 
     // With a transport in a multiplayer session, the transport sends. Otherwise a send addressed to everyone, the
     // host, or the local player id is delivered locally.
-    internal static bool Send(string channel, byte[] payload, Net.Abstractions.Target to, ushort player = 0, bool reliable = true)
+    internal static bool Send(string channel, byte[] payload, Net.Abstractions.Target to = Net.Abstractions.Target.Host, ushort player = 0, bool reliable = true)
     {
         var t = Transport;
         // The transport's own result is returned as is.

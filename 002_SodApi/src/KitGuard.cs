@@ -174,7 +174,7 @@ internal static class Guard
 
     // Walks the wrappers around the real exception: TargetInvocationException, TypeInitializationException and a
     // single-inner aggregate. Anything with several inner exceptions is left as is.
-    internal static Exception? Unwrap(Exception? ex)
+    internal static Exception? Unwrap(this Exception? ex)
     {
         while (ex != null)
         {

@@ -132,7 +132,7 @@ internal static partial class ObjectiveEngine
     /// Returns a copy, so callers may iterate without the lock; the predicate runs while _lock is
     /// held.
     /// </summary>
-    internal static IReadOnlyList<CaseObjective> List(System.Func<CaseObjective, bool> @where)
+    internal static IReadOnlyList<CaseObjective> List(System.Func<CaseObjective, bool> @where = null)
     {
         var r = new List<CaseObjective>();
         lock (_lock)
@@ -361,7 +361,7 @@ internal static partial class ObjectiveEngine
         }
     }
 
-    private static bool SendTo(PlayerRef player, ObjMsgDto msg) => Send(msg, Target.Client, player.Id);
+    private static bool SendTo(PlayerRef player, ObjMsgDto msg) => Send(msg, Target.Player, player.Id);
 
     private static void DropPending(string id)
     {
@@ -530,6 +530,54 @@ internal static partial class ObjectiveEngine
         ScanList(c, c.inactiveCurrentObjectives, adoptEnded);
         // Ended objectives are taken up only while binding a save, never in the periodic scan.
         if (adoptEnded) ScanList(c, c.endedObjectives, true);
+    }
+
+    /// <summary>
+    /// Takes up the game objectives of one list that carry our entry prefix: a known record gets
+    /// its game objective and case, an unknown one is read back from the objective. An ended
+    /// objective nobody knows is taken up only when <paramref name="adoptEnded"/> is set.
+    /// </summary>
+    private static void ScanList(Case c, Il2CppSystem.Collections.Generic.List<Objective> list, bool adoptEnded)
+    {
+        for (int i = 0; list != null && i < list.Count; i++)
+        {
+            var o = list[i];
+            string entry = null;
+            try { entry = o?.queueElement?.entryRef; } catch { }
+            if (entry == null || !entry.StartsWith(EntryPrefix, System.StringComparison.Ordinal)) continue;
+            var id = entry.Substring(EntryPrefix.Length);
+            var rec = Get(id);
+            if (rec != null)
+            {
+                rec.NativeValue ??= o;
+                rec.CaseHint ??= c;
+                continue;
+            }
+            if (!adoptEnded && (o.isComplete || o.isCancelled)) continue;
+            rec = FromNative(id, o, c);
+            if (rec == null) continue;
+            rec.CaseHint = c;
+            Put(rec);
+        }
+    }
+
+    /// <summary>
+    /// A record of the same mod and key already on this case (by case object, else by its name in
+    /// any case), other than <paramref name="exceptId"/>; pending ones count only when asked.
+    /// </summary>
+    private static CaseObjective FindOnce(string modId, string key, Case c, string caseName, string exceptId, bool includePending)
+    {
+        lock (_lock)
+            foreach (var r in _order)
+            {
+                if (r.ModId != modId || r.Key != key || r.Id == exceptId) continue;
+                if (!includePending && r.State == ObjectiveState.Pending) continue;
+                bool same = r.CaseHint != null && c != null
+                    ? r.CaseHint.Pointer == c.Pointer
+                    : string.Equals((r.CaseName ?? "").Trim(), (caseName ?? "").Trim(), System.StringComparison.OrdinalIgnoreCase);
+                if (same) return r;
+            }
+        return null;
     }
 
     private static CaseObjective FromNative(string id, Objective o, Case c)

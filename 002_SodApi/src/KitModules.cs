@@ -67,7 +67,7 @@ internal static class LightSync
     {
         Remember(roomId, on);
         if (!Sod.Session.IsMultiplayer) return;
-        KitChannels.Send(Channel, Encode(new[] { new System.Collections.Generic.KeyValuePair<int, bool>(roomId, on) }), Target.ClientsOnly, 0, allowBroadcast: true);
+        KitChannels.Send(Channel, Encode(new[] { new System.Collections.Generic.KeyValuePair<int, bool>(roomId, on) }), Target.Others, 0, reliable: true);
     }
 
     internal static byte[] Capture(PlayerRef who)
@@ -154,7 +154,7 @@ internal static class WeatherSync
         // Live sends keep the caller's flag.
         _last = Encode(w, true, speed);
         if (Sod.Session.IsMultiplayer)
-            KitChannels.Send(Channel, Encode(w, instant, speed), Target.ClientsOnly, 0, allowBroadcast: true);
+            KitChannels.Send(Channel, Encode(w, instant, speed), Target.Others, 0, reliable: true);
     }
 
     internal static byte[] Capture(PlayerRef who)

@@ -91,7 +91,7 @@ internal static class KitNotices
                     ("Russian", $"{mod}: {n} функций отключено после ошибок"),
                     ("German", $"{mod}: {n} Funktionen nach Fehlern deaktiviert"));
             }
-            HudService.ShowLocal(Kit.Self, HudService.Kind.Notification, text, NotifyStyle.Error);
+            HudService.ShowLocal(Kit.Self, HudService.Kind.Notify, text, NotifyStyle.Error);
         }
     }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Logging;
-using Il2CppTMPro;
 using UnityEngine;
 
 namespace SodApi

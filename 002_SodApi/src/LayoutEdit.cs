@@ -172,7 +172,7 @@ internal static partial class LayoutEdit
     /// Groups pieces by (building, floor) and keeps the order in which each pair first appears, so
     /// floors are applied in file order.
     /// </summary>
-    private static List<List<(BuildLayer, LayoutOp)>> Group(List<(BuildLayer, LayoutOp)> ops)
+    private static List<List<(BuildLayer Layer, LayoutOp Op)>> Group(List<(BuildLayer, LayoutOp)> ops)
     {
         var keys = new Dictionary<long, List<(BuildLayer, LayoutOp)>>();
         var order = new List<long>();
@@ -242,6 +242,50 @@ internal static partial class LayoutEdit
         foreach (var (cfg, n) in count.Values)
             if (n > bi) { best = cfg; bi = n; }
         return best;
+    }
+
+    /// <summary>
+    /// One room piece: its nodes go into the room it names, an existing room of the floor by id,
+    /// or with create a room made once per file and id in the address of its first node, from the
+    /// named preset (else one the address uses). Rooms that lose or gain nodes are touched.
+    /// </summary>
+    private static bool ApplyRoom(BuildLayer l, LayoutOp op, NewFloor floor, int z, Dictionary<string, NewRoom> created, Dictionary<IntPtr, NewRoom> touched)
+    {
+        var nodes = new List<NewNode>();
+        foreach (var c in op.Cells)
+        {
+            var n = NativeFurniture.Node(new Vector3Int(c[0], c[1], z));
+            if (n != null) nodes.Add(n);
+        }
+        if (nodes.Count == 0) return false;
+        NewRoom room = null;
+        var key = l.Path + "#" + op.RoomId;
+        if (op.Create && !created.TryGetValue(key, out room))
+        {
+            var addr = nodes[0].gameLocation != null ? nodes[0].gameLocation.thisAsAddress : null;
+            var preset = addr != null ? RoomPreset(op.Preset, nodes[0].room, addr) : null;
+            if (preset == null) { l.Mod.Log.Warning($"Build file '{l.Path}': room piece '{op.Source}' has no address or room preset to build from"); return false; }
+            room = new GameObject(op.Name ?? preset.presetName).AddComponent<NewRoom>();
+            room.SetupAll(addr, preset, -1);
+            created[key] = room;
+        }
+        else if (!op.Create)
+        {
+            foreach (var a in floor.addresses)
+                if (a != null && room == null)
+                    foreach (var r in a.rooms)
+                        if (r != null && r.roomID == op.RoomId) { room = r; break; }
+            if (room == null) { l.Mod.Log.Warning($"Build file '{l.Path}': room piece '{op.Source}': no room {op.RoomId} on that floor"); return false; }
+        }
+        foreach (var n in nodes)
+        {
+            var old = n.room;
+            if (old != null && old.Pointer == room.Pointer) continue;
+            Touch(touched, old);
+            room.AddNewNode(n);
+        }
+        Touch(touched, room);
+        return true;
     }
 
     private static int ApplyWalls(BuildLayer l, LayoutOp op, NewFloor floor, int z, Dictionary<IntPtr, NewRoom> touched)

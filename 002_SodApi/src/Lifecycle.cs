@@ -124,6 +124,50 @@ namespace SodApi {
             catch (Exception e) { Kit.Self?.Log.Once("lifecycle:" + e.GetType().Name + e.Message, $"Lifecycle poller: {Guard.Unwrap(e)}", LogLevel.Warning); }
         }
 
+        /// <summary>One poll: scene and menu identity, the load and its stages, the world going
+        /// live, and the in-world edges.</summary>
+        private static void TickCore() {
+            InstallRequestedHooks();
+            int frame = Time.frameCount;
+
+            // A SessionData other than the last one seen (or none) means the gameplay scene the
+            // old one belonged to is gone.
+            SessionData sd = SessionData.Instance;
+            nint sdPtr = sd != null ? sd.Pointer : IntPtr.Zero;
+            if (sdPtr != _sdPtr) {
+                bool gone = _sdPtr != IntPtr.Zero && (GameState.WorldReady || _loadActive);
+                _sdPtr = sdPtr;
+                if (gone) { SceneGone(); _mmPending = true; _mmSeenFrame = frame; }
+            }
+
+            // A new menu instance opens the settle window; the menu counts as settled once it
+            // has stayed the instance for MenuSettleFrames ticks.
+            MainMenuController mm = MainMenuController.Instance;
+            nint mmPtr = mm != null ? mm.Pointer : IntPtr.Zero;
+            if (mmPtr != _mmPtr) { _mmPtr = mmPtr; _mmPending = mmPtr != IntPtr.Zero; _mmSeenFrame = frame; }
+            if (_mmPending && mm != null && frame - _mmSeenFrame >= MenuSettleFrames) { _mmPending = false; SettleMenu(mm); }
+
+            CityConstructor cc = CityConstructor.Instance;
+            if (cc == null) return;
+            // An enabled constructor is building a city: a load this poller has not seen yet
+            // begins here (BeginLoad ignores the one it already has, and ends a live world).
+            if (cc.enabled) BeginLoad(cc);
+            if (_loadActive) PollStage(cc);
+
+            if (!GameState.WorldReady) {
+                if (sd == null || !IsWorldLive(sd, cc)) return;
+                // The world goes live: the load ends, its record stays for GameStarted.
+                try { _cityName = CityData.Instance != null ? CityData.Instance.cityName : null; } catch { }
+                Notify(BeforeWorldReady, "BeforeWorldReady");
+                _loadActive = false;
+                _stageRaw = -1; _stage = LoadStage.None; _progress = 1f;
+                _worldFrame = frame;
+                _menuOpen = false;
+                GameState.SetWorldReady(true);
+            }
+            InWorld(mm, frame);
+        }
+
         /// <summary>The world is fully live: the engine has finished building it, the
         /// constructor's component is off, and no async work is still in flight.</summary>
         private static bool IsWorldLive(SessionData sd, CityConstructor cc) {

@@ -209,6 +209,37 @@ internal static partial class LongActions
         return true;
     }
 
+    /// <summary>
+    /// One frame of a custom long action. Its time (real seconds, or game hours for an in-game
+    /// duration) runs while the game plays; the bar and the context follow the progress and
+    /// OnProgress hears it. It completes at full progress and is cancelled when the game has
+    /// dropped the interaction or moved the lock elsewhere.
+    /// </summary>
+    private static void Drive(InteractionController ic, Run run)
+    {
+        if (!run.Started || run.Done) return;
+        var lk = ic.lockedInInteraction;
+        if (!ic.activeInteractionAction || lk == null || ((Il2CppObjectBase)lk).Pointer != run.TargetPtr) { End(run, false); return; }
+        if (ActionGame.Playing())
+        {
+            run.RealSeconds += UnityEngine.Time.deltaTime;
+            run.GameHours += GameHoursThisFrame();
+        }
+        var a = run.Action;
+        var ctx = run.Ctx;
+        double p = a.LongSeconds > 0 ? run.RealSeconds / a.LongSeconds : run.GameHours * 60.0 / Math.Max(1, a.LongMinutes);
+        ctx.Progress = (float)Math.Min(1.0, p);
+        ctx.Elapsed = Ticks.Now - run.StartedAt;
+        float th = ic.interactionActionThreshold;
+        ActionGame.WriteAmount(ic, th > 0f ? ctx.Progress * th : ctx.Progress);
+        if (a.ProgressHandler != null) a.HandlerSite.Invoke(a.ProgressHandler, ctx);
+        // The handler may have cancelled it (ActionContext.Cancel).
+        if (_run != run || ctx.Progress < 1f) return;
+        run.Done = true;
+        SafeCancel(ic);
+        End(run, true);
+    }
+
     // Game hours the update loop advanced this frame; 0 without a session.
     private static double GameHoursThisFrame()
     {

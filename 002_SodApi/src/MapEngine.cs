@@ -221,7 +221,7 @@ namespace SodApi
                 ? e.Handle : null;
         }
 
-        internal static List<MapMarker> Markers(string modId)
+        internal static List<MapMarker> Markers(string modId = null)
         {
             var r = new List<MapMarker>();
             foreach (var e in _live.Values) if (modId == null || e.D.M == modId) r.Add(e.Handle);
@@ -415,6 +415,37 @@ namespace SodApi
                 // was never handed over.
                 if (!e.Built && anchor != null) { try { UnityEngine.Object.Destroy(anchor); } catch { } }
             }
+        }
+
+        /// <summary>Takes a built marker off the map: the map stops tracking it and its objects go; the entry stays for a later Show.</summary>
+        private static void Hide(Entry e)
+        {
+            if (e.Button != IntPtr.Zero) _byButton.Remove(e.Button);
+            try
+            {
+                var mc = MapController.Instance;
+                if (mc != null && e.Anchor.IsAlive() && mc.staticTrackedObjects != null) mc.staticTrackedObjects.Remove(e.Anchor.transform);
+            }
+            catch { }
+            // The label is a child of the image, so it goes with it.
+            try { if (e.Go.IsAlive()) UnityEngine.Object.Destroy(e.Go); } catch { }
+            try { if (e.Anchor.IsAlive()) UnityEngine.Object.Destroy(e.Anchor); } catch { }
+            e.Anchor = e.Go = e.LabelGo = null;
+            e.Rect = e.LabelRect = null;
+            e.Button = IntPtr.Zero;
+            e.Built = false;
+        }
+
+        /// <summary>Raises RouteChanged when the player's route is another object than last seen (plotted, replaced or cleared).</summary>
+        private static void PollRoute(MapController mc)
+        {
+            MapController.MapRoute r = null;
+            try { r = mc.playerRoute; } catch { }
+            var ptr = r != null ? r.Pointer : IntPtr.Zero;
+            if (ptr == _route) return;
+            _route = ptr;
+            RouteEvent.Raise(new MapRouteArgs { HasRoute = r != null, Destination = RouteDestination(), Text = RouteText() }
+                .Stamp(Origin.Local, PlayerRef.Local, true));
         }
 
         private static void AddLabel(Entry e, string text)

@@ -179,6 +179,48 @@ internal static partial class MenuButtons
         catch { }
     }
 
+    /// <summary>
+    /// The UI tick, once a frame: a new menu controller drops the old clones; once the game's own
+    /// buttons exist, missing clones are built; scopes follow the run state (checked every 30
+    /// frames and whenever it flips).
+    /// </summary>
+    internal static void Poll()
+    {
+        if (!MainThreadQueue.IsMain) return;
+        int frame = KitRunner.Frame;
+        if (frame == _seenFrame) return;
+        _seenFrame = frame;
+        var mm = MainMenuController.Instance;
+        var ptr = mm != null ? mm.Pointer : IntPtr.Zero;
+        if (ptr != _mmPtr)
+        {
+            if (_mmPtr != IntPtr.Zero) MenuGone();
+            _mmPtr = ptr;
+            _dirty = true;
+        }
+        if (mm == null) return;
+        // The menu has settled once it has a game button to clone.
+        if (!_settled) { if (PickSource(mm) == null) return; _settled = true; }
+        bool inGame = UiGame.StartedGame;
+        bool flipped = inGame != InGameCached;
+        InGameCached = inGame;
+        if (_dirty && _buttons.Count > 0) { _dirty = false; Build(mm); }
+        if (!flipped && frame < _nextScope) return;
+        _nextScope = frame + 30;
+        foreach (var b in _buttons) ApplyScope(b, inGame);
+    }
+
+    /// <summary>
+    /// The anchor a button is placed by: its own while that game button is a child of the group,
+    /// else Bottom. The pointer is the game child it goes beside (zero for Top and Bottom).
+    /// </summary>
+    private static (MenuAnchor, IntPtr) Resolve(Dictionary<MenuAnchor, IntPtr> anchorChild, Transform parent, MenuAnchor a)
+    {
+        if (a is MenuAnchor.Top or MenuAnchor.Bottom) return (a, IntPtr.Zero);
+        var p = anchorChild.TryGetValue(a, out var c) ? c : IntPtr.Zero;
+        return p != IntPtr.Zero && IsChild(parent, p) ? (a, p) : (MenuAnchor.Bottom, IntPtr.Zero);
+    }
+
     // === Build / yield ======================================================
 
     private static void Build(MainMenuController mm)
@@ -517,6 +559,24 @@ internal static partial class MenuClicks
     {
         try { _byPtr.Remove(bc.Pointer); }
         catch { }
+    }
+
+    /// <summary>
+    /// Runs before the game's click handler: a click on one of our clones plays the game's click
+    /// sound and runs the mod's action instead of the cloned button's own.
+    /// </summary>
+    private static void OnClick(HookArgs a)
+    {
+        if (!a.IsMainThread) return;
+        var bc = a.InstanceAs<ButtonController>();
+        if (bc == null || !_byPtr.TryGetValue(bc.Pointer, out var b)) return;
+        a.SkipOriginal();
+        if (b.IsRemoved || !b.Interactable) return;
+        PlayClick(bc);
+        var click = b.OnClick;
+        if (click == null) return;
+        b.Site ??= b.Owner.Site("Menu button " + b.Id);
+        b.Site.Invoke(click);
     }
 
     // The game's own button click sound, replicated.

@@ -50,7 +50,7 @@ namespace SodApi
             // game's method instead of replacing it.
             var hover = SharedHooks.Add(
                 Sod.Reflect.Method(typeof(MainMenuController), "OnNewMouseOver"),
-                Kit.Self, "Settings: tooltips", OnHover, patch: false);
+                Kit.Self, "Settings: tooltips", OnHover, before: false);
             if (!hover.IsInstalled)
             {
                 Kit.Log?.LogWarning($"Mods menu: tooltips unavailable ({hover.Outcome} {hover.Detail}).");
@@ -58,7 +58,7 @@ namespace SodApi
             // Value readouts are optional.
             var label = SharedHooks.Add(
                 Sod.Reflect.Method(typeof(SliderController), "UpdateDisplayValue"),
-                Kit.Self, "Settings: slider labels", OnSliderLabel, patch: false);
+                Kit.Self, "Settings: slider labels", OnSliderLabel, before: false);
             if (!label.IsInstalled)
             {
                 Kit.Log?.LogWarning($"Mods menu: slider value labels unavailable ({label.Outcome} {label.Detail}).");

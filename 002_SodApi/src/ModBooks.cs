@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Logging;
 using Il2CppInterop.Runtime;
-using Sod;
 using UnityEngine;
 
 namespace SodApi;

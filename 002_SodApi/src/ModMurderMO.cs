@@ -41,8 +41,8 @@ public sealed class ModMurderMO
 	internal readonly List<TraitRule> KillerTraits = new List<TraitRule>(), VictimTraits = new List<TraitRule>();
 	/// <summary>Jobs for the killer and the victim, each with a score.</summary>
 	internal readonly List<(string, int)> KillerJobs = new List<(string, int)>(), VictimJobs = new List<(string, int)>();
-	internal (float, float, int)? KillerClass, VictimClass;
-	internal int? AcquaintedBoost, AttractedBoost, LikeBoost, ColleagueBoost, TenantBoost;
+	internal (float min, float max, int boost)? KillerClass, VictimClass;
+	internal float? AcquaintedBoost, AttractedBoost, LikeBoost, ColleagueBoost, TenantBoost;
 	/// <summary>Predicates over citizens for the killer and the victim.</summary>
 	internal Func<CitizenRef, bool> KillerFilter, VictimFilter;
 	/// <summary>The most victims of the style.</summary>

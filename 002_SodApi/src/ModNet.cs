@@ -69,7 +69,7 @@ public sealed class ModNet : IDisposable {
             // ClientSide, then the handshake. The result is null only when none of these apply.
             if (Mod.IsDisabled) return "the mod is disabled" + (string.IsNullOrEmpty(Mod.DisabledReason) ? "" : ": " + Mod.DisabledReason);
             if (Mod.IsSessionOff) return "the host left the mod out of this co-op session";
-            if (Mod.Coop == Sod.Net.CoopPolicy.ClientSide) return "the mod is ClientSide (no network)";
+            if (Mod.Coop == CoopPolicy.ClientSide) return "the mod is ClientSide (no network)";
             return Handshake.DisabledReason(Mod);
         }
     }

@@ -48,7 +48,7 @@ internal static class ModRegistry
         name: "Unknown mod",
         version: "0",
         plugin: null,
-        asm: null,
+        assembly: null,
         log: new ModLog(Logger.CreateLogSource("SOD API:unknown")),
         config: null);
 

@@ -41,7 +41,7 @@ namespace SodApi
 
         public string Key { get { return _key; } }
         public ModContext Owner { get { return _mod; } }
-        public bool WorldScoped { get { return _mod.Coop != CoopRole.None; } }
+        public bool WorldScoped { get { return _mod.Coop != CoopPolicy.ClientSide; } }
 
         public string Capture()
         {

@@ -6,7 +6,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Fields;
-using Sod;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -42,7 +41,7 @@ internal static class BoardEngine
 			RegisterTexts();
 			try
 			{
-				foreach (var c in CasesImpl.List(withCrimes: true))
+				foreach (var c in CasesImpl.List(true, true))
 					if (c is not null && HasOurQuestions(c)) { EnsureHandIn(); break; }
 			}
 			catch { }
@@ -187,7 +186,7 @@ internal static class BoardEngine
 		CrimeEngine.EnsureHandInHook();
 		try
 		{
-			var handle = SharedHooks.Add(Sod.Reflect.Method(typeof(ActionController), "HandInCase", new[] { "what" }), Kit.Self, "Board.HandIn", AfterHandIn);
+			var handle = SharedHooks.Add(Sod.Reflect.Method(typeof(ActionController), "HandInCase", new[] { "what" }), Kit.Self, "Board.HandIn", AfterHandIn, false);
 			if (!handle.IsInstalled) Kit.Log?.LogWarning($"Case board: ActionController.{nameof(ActionController.HandInCase)} could not be hooked ({handle.Outcome} {handle.Detail}); custom cases cannot be handed in.");
 		}
 		catch (Exception e) { Kit.Log?.LogWarning("Case board: hooking the hand-in failed: " + Guard.Unwrap(e).Message); }

@@ -3,7 +3,6 @@ using System.Text.Json;
 using BepInEx.Logging;
 using SodApi.Net;
 using SodApi.Net.Abstractions;
-using SodApi.Persistence;
 using UnityEngine;
 
 namespace SodApi;
@@ -329,7 +328,7 @@ internal static class ModesEngine
                 var payload = JsonSerializer.SerializeToUtf8Bytes(new Msg { K = m.Key, N = points });
                 // The return value says whether the message was sent, not whether the host
                 // credited it.
-                return KitChannels.Send(Channel, payload, Target.ToHost, 0, reliable: true);
+                return KitChannels.Send(Channel, payload, Target.Host, 0, reliable: true);
             }
             catch
             {

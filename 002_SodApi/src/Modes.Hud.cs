@@ -1,7 +1,6 @@
 using BepInEx.Logging;
 using SodApi.Net;
 using SodApi.Net.Abstractions;
-using SodApi.Persistence;
 using UnityEngine;
 
 namespace SodApi;

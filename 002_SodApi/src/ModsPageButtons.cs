@@ -30,7 +30,7 @@ namespace SodApi
             }
             var h = SharedHooks.Add(
                 Sod.Reflect.Method(typeof(ModEntryController), "StateRefresh"),
-                Kit.Self, "Settings: Mods page buttons", After, patch: false);
+                Kit.Self, "Settings: Mods page buttons", After, before: false);
             if (!h.IsInstalled)
             {
                 Kit.Log?.LogWarning($"Mods page 'Settings' buttons unavailable ({h.Outcome} {h.Detail}).");

@@ -91,10 +91,10 @@ static class MurderDirector
             var mk = Sod.Reflect.Method(typeof(MurderController), "PickNewMurderer");
             var vt = Sod.Reflect.Method(typeof(MurderController), "PickNewVictim");
             // The before hooks steer the pick; the after hooks put everything back.
-            _murdererBefore = SharedHooks.Add(mk, Kit.Self, "Crimes.PickKiller", BeforeKiller, transient: true);
-            _murdererAfter = SharedHooks.Add(mk, Kit.Self, "Crimes.PickKiller", _ => Restore());
-            _victimBefore = SharedHooks.Add(vt, Kit.Self, "Crimes.PickVictim", BeforeVictim, transient: true);
-            _victimAfter = SharedHooks.Add(vt, Kit.Self, "Crimes.PickVictim", _ => Restore());
+            _murdererBefore = SharedHooks.Add(mk, Kit.Self, "Crimes.PickKiller", BeforeKiller, before: true);
+            _murdererAfter = SharedHooks.Add(mk, Kit.Self, "Crimes.PickKiller", _ => Restore(), false);
+            _victimBefore = SharedHooks.Add(vt, Kit.Self, "Crimes.PickVictim", BeforeVictim, before: true);
+            _victimAfter = SharedHooks.Add(vt, Kit.Self, "Crimes.PickVictim", _ => Restore(), false);
 
             if (!_murdererBefore.IsInstalled || !_murdererAfter.IsInstalled)
                 Failure = $"MurderController.PickNewMurderer could not be hooked ({_murdererBefore.Outcome} {_murdererBefore.Detail})";
@@ -741,7 +741,7 @@ static class MurderDirector
             info.Style = mc.chosenMO?.name ?? "";
             info.StyleMod = StyleOf(mc.chosenMO);
             var mp = mc.murderPreset;
-            if (mp != null) info.CaseKind = mp.caseType;
+            if (mp != null) info.CaseKind = (MurderCaseKind)mp.caseType;
             info.PauseHours = mc.pauseBetweenMurders;
             var m = mc.GetCurrentMurder();
             // The game's state value is narrowed to a byte and read as a MurderPhase.

@@ -215,7 +215,7 @@ internal static class MurderEvents
             // 24 is six ints. OnClientReport reads them back in this order.
             KitChannels.Send(Channel, EventWire.Write(KBodyReport, 24)
                 .I(args.MurderId).I(args.Victim.Id).I(args.Murderer.Id).I((int)args.Phase)
-                .I(args.DiscoveredBy.Id).I((int)args.How).Bytes, Target.Server, 0, true);
+                .I(args.DiscoveredBy.Id).I((int)args.How).Bytes, Target.Host, 0, true);
         }
         catch (Exception ex) { Evt.Fail(ex, "Murders.report"); }
     }

@@ -55,14 +55,14 @@ internal static partial class MurderGuard {
         _hooked = true;
 
         try {
-            // run: true is passed with the hook; a handle is returned even when installing fails,
+            // before: true is passed with the hook; a handle is returned even when installing fails,
             // so its state is checked below.
             _state = SharedHooks.Add(
                 Sod.Reflect.Method(typeof(SaveStateController),
                     nameof(SaveStateController.LoadSaveState), "load"),
                 Kit.Self, "Crimes.MissingStyleGuard",
                 a => BeforeState(a.Get<StateSaveData>("load")),
-                run: true);
+                before: true);
             // Without the hook nothing breaks at once; saves are simply loaded unrepaired, and
             // Failure explains why.
             if (!_state.IsInstalled) {
@@ -143,6 +143,40 @@ internal static partial class MurderGuard {
                 Kit.Log?.LogWarning($"Crimes: murder {m.murderID} used the calling card '{card}', which does not exist in this game; the killer leaves none.");
             }
         }
+    }
+
+    /// <summary>
+    /// The killer style a save names. A name this game lacks is reported and gets a stand-in: a
+    /// disabled copy of an ordinary game style under that name, so its murders keep loading. It
+    /// leaves again when the real style is registered (Replace).
+    /// </summary>
+    static MurderMO Check(string name) {
+        if (string.IsNullOrEmpty(name)) return null;
+        var tb = Toolbox.Instance;
+        if (tb == null) return null;
+        // Stand-ins belong to the Toolbox they were put in.
+        if (_box != tb.Pointer) { _stand.Clear(); _standPtrs.Clear(); _box = tb.Pointer; }
+        var mo = PresetIndex.Get<MurderMO>(name);
+        if (mo != null && !IsStandIn(mo)) return mo;
+        lock (_missing) if (!_missing.Contains(name)) _missing.Add(name);
+        if (mo != null) return mo;
+        var b = MurderMORegistry.DefaultBase();
+        if (b == null) {
+            Kit.Log?.LogWarning($"Crimes: the save names the killer style '{name}', which does not exist in this game, and there is no game style to stand in for it.");
+            return null;
+        }
+        var s = Object.Instantiate(b);
+        s.name = name;
+        s.presetName = name;
+        s.hideFlags = HideFlags.DontUnloadUnusedAsset;
+        // Disabled, so the director never picks it for a new murder.
+        s.disabled = true;
+        var table = MurderMORegistry.Table(tb);
+        if (table != null) table[name] = s;
+        _stand[name] = s;
+        _standPtrs.Add(s.Pointer);
+        Kit.Log?.LogWarning($"Crimes: the save names the killer style '{name}', which does not exist in this game (was its mod removed?); a copy of '{b.name}' stands in so its murders keep loading.");
+        return s;
     }
 
     static bool IsWeapon(InteractablePreset p) {

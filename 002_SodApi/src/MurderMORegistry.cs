@@ -177,6 +177,31 @@ internal static partial class MurderMORegistry
     static int _firstTry = -1;
     const int WaitForItemsFrames = 600;
 
+    /// <summary>
+    /// The kit tick. A new Toolbox needs every style again; pending styles go in once the game
+    /// has its own killer styles, waiting up to WaitForItemsFrames for custom items they use.
+    /// </summary>
+    static void Pump()
+    {
+        if (!MainThreadQueue.IsMain) return;
+        var tb = Toolbox.Instance;
+        if (tb is null) return;
+        if (tb.Pointer != _box) { _box = tb.Pointer; _pending = true; _firstTry = -1; }
+        if (!_pending || PresetIndex.All<MurderMO>().Count == 0) return;
+        // The messages the declarations asked for; PutDds skips what the tables already hold.
+        lock (_lock) foreach (var (msgId, blocks) in _dds) PutDds(tb, msgId, blocks);
+        if (_firstTry < 0) _firstTry = KitRunner.Frame;
+        RegisterPending(tb, KitRunner.Frame - _firstTry >= WaitForItemsFrames);
+        if (!_pending) _firstTry = -1;
+    }
+
+    /// <summary>Whether the style is registered in the Toolbox that is live now.</summary>
+    internal static bool IsLive(ModMurderMO m)
+    {
+        var tb = Toolbox.Instance;
+        return m != null && !m.Disposed && tb is not null && m.RegisteredIn == tb.Pointer;
+    }
+
     static void RegisterPending(Toolbox tb, bool stopWaiting)
     {
         bool waiting = false; int done = 0;
@@ -378,7 +403,7 @@ internal static partial class MurderMORegistry
             foreach (var murderCase in PresetIndex.All<MurderPreset>())
             {
                 if (murderCase is null) continue;
-                try { if (m.CaseKinds.Contains(murderCase.caseType)) kinds.Add(murderCase); } catch { }
+                try { if (m.CaseKinds.Contains((MurderCaseKind)murderCase.caseType)) kinds.Add(murderCase); } catch { }
             }
             // No match keeps the base style's case types.
             if (kinds.Count == 0) Fail(m, "no game murder preset matches the case types given to Cases(); the base style's case types are kept.");
@@ -416,7 +441,7 @@ internal static partial class MurderMORegistry
         if (m.AttractedBoost is float at) p.attractedToSuitabilityBoost = at;
         if (m.LikeBoost is float l) p.likeSuitabilityBoost = l;
         if (m.ColleagueBoost is float c) p.sameWorkplaceBoost = c;
-        if (m.TenantBoost is float t) p.murdererIsTenantBoost = t;
+        if (m.TenantBoost is float tn) p.murdererIsTenantBoost = tn;
 
         // None leaves the base flags. Any other value sets all six, clearing those not in the
         // mask.
@@ -656,9 +681,9 @@ internal static partial class MurderMORegistry
             {
                 name = m.PresetName + ".lead" + i,
                 compatibleWithAllMotives = true,
-                spawnOnPhase = spec.Phase,
+                spawnOnPhase = (MurderController.MurderState)spec.Phase,
                 tryToSpawnWithEachNewMurder = true,
-                belongsTo = spec.Owner,
+                belongsTo = (MurderPreset.LeadCitizen)spec.Owner,
                 chance = spec.Chance,
                 useTraits = false,
                 useIf = false,
@@ -666,9 +691,9 @@ internal static partial class MurderMORegistry
                 itemTag = (JobPreset.JobTag)tag,
                 spawnItem = preset,
                 vmailThread = "",
-                writer = spec.Writer,
-                receiver = spec.Receiver,
-                where = spec.Where,
+                writer = (MurderPreset.LeadCitizen)spec.Writer,
+                receiver = (MurderPreset.LeadCitizen)spec.Receiver,
+                where = (MurderPreset.LeadSpawnWhere)spec.Where,
                 security = 3,
                 priority = 1,
                 ownershipRule = InteractablePreset.OwnedPlacementRule.FromContent

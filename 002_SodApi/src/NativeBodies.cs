@@ -39,6 +39,16 @@ namespace SodApi
         }
 
         /// <summary>
+        /// Whether the method is a generated wrapper over native IL2CPP code (it has a method-info
+        /// pointer field), as opposed to a managed or injected one.
+        /// </summary>
+        internal static bool IsIl2Cpp(MethodBase m)
+        {
+            try { return m != null && Il2CppInteropUtils.GetIl2CppMethodInfoPointerFieldForGeneratedMethod(m) != null; }
+            catch { return false; }
+        }
+
+        /// <summary>
         /// Start building the xref index for the game's main assembly early, off the patch
         /// path, so <see cref="SharedBodyAliases"/> usually finds it finished.
         /// </summary>

@@ -53,7 +53,7 @@ public sealed class NetCommand<T> : NetEndpoint
         }
 
         return NetService.SendFromLocal(
-            this, Target.Host, 0, Delivery.Reliable, payload!, 0, bytes =>
+            this, Target.Host, 0, Delivery.ReliableOrdered, payload!, 0, bytes =>
             {
                 // The local copy goes through Run, so Validate also applies to the host's own
                 // commands.

@@ -29,6 +29,10 @@ internal static class NetService
     }
 
     internal const ushort LoopbackPeer = 2;
+    /// <summary>The host's player id: the host is always player 1.</summary>
+    internal const ushort HostId = 1;
+    /// <summary>The client's player id in loopback, where this game plays both sides.</summary>
+    internal const ushort ClientId = LoopbackPeer;
     private const int HeldInMax = 20000;
     /// <summary>
     /// 256L &lt;&lt; 20 = 256 MiB.
@@ -282,7 +286,7 @@ internal static class NetService
         }
 
         // Without a connection, a role and a local id there is no session.
-        if (!connected || role == NetRole.None || local == 0)
+        if (!connected || role == NetRole.Offline || local == 0)
         {
             if (_sessionUp) EndSession("disconnected");
             return;
@@ -455,7 +459,7 @@ internal static class NetService
         // Type 2, payload = the ready id. It goes ReliableOrdered after the snapshots on the same
         // path, so the client can treat it as proof that its snapshots arrived
         // (OnRemotePlayerReady).
-        var announce = FrameHeader.Build(FrameKind.Handshake, 0, 2, Target.Everyone, Delivery.ReliableOrdered, 1, 0, ann);
+        var announce = FrameHeader.Build(FrameKind.Handshake, 0, 2, Target.All, Delivery.ReliableOrdered, 1, 0, ann);
         foreach (var peer in _roster)
             if (Handshake.PeerMayReceive(peer, Kit.Self))
                 SendFrame(Kit.Self, announce, peer, Delivery.ReliableOrdered, false);
@@ -727,7 +731,7 @@ internal static class NetService
             var h = r.Header;
             // Others and Everyone from a client include the host, so the host delivers those
             // locally as well as relaying them.
-            bool local = h.Target == Target.Host || h.Target == Target.Others || h.Target == Target.Everyone || h.Player == _local;
+            bool local = h.Target == Target.Host || h.Target == Target.Others || h.Target == Target.All || h.Player == _local;
             // Everything not aimed solely at the host is a relay candidate, including a Player
             // target naming another client.
             if (h.Target != Target.Host && !(h.Target == Target.Player && h.Player == _local))
@@ -807,8 +811,8 @@ internal static class NetService
         _inRates.TryGetValue(key, out var rate);
         // SOD API's own traffic gets the larger bucket. A missing key starts from default and is
         // stored after the take, so a peer's first frame creates its bucket.
-        bool ok = mod.IsSodApi ? rate.Take(bytes, rate: 600, burst: 2000, bytesPerSec: 4 << 20, bytesBurst: 16 << 20)
-                               : rate.Take(bytes, rate: 240, burst: 720, bytesPerSec: 1 << 20, bytesBurst: 4 << 20);
+        bool ok = mod.IsSodApi ? rate.Take(bytes, 600, 2000, 4 << 20, 16 << 20)
+                               : rate.Take(bytes, 240, 720, 1 << 20, 4 << 20);
         _inRates[key] = rate;
         if (!ok)
         {
@@ -857,12 +861,12 @@ internal static class NetService
         // authority.
         bool authority = SessionState.Role != SessionRole.Client || !wasClient;
 
-        bool deliverSelf = target == Target.Everyone
+        bool deliverSelf = target == Target.All
                         || (target == Target.Host && authority)
                         || (target == Target.Player && player == local);
 
         bool networked = wasClient &&
-            (target == Target.Others || target == Target.Everyone
+            (target == Target.Others || target == Target.All
             || (target == Target.Host && !authority)
             || (target == Target.Player && player != local));
         if (networked)
@@ -908,7 +912,7 @@ internal static class NetService
         used = d;
         var bytes = FrameHeader.Build(kind, ep.Channel, type, target, d, origin, target == Target.Player ? player : (ushort)0, payload);
         // The `or` pattern binds before `&&`, so the size test applies to both unreliable kinds.
-        if (d is Delivery.Unreliable or Delivery.UnreliableOrdered && bytes.Length > 900)
+        if (d is Delivery.Unreliable or Delivery.Sequenced && bytes.Length > 900)
         {
             ep.Mod.Log.Once("net-unrel:" + ep.Name, $"{ep.KindName} '{ep.Name}': {payload.Length} bytes is too big for {d} delivery; sent reliably instead.");
             used = Delivery.ReliableUnordered;
@@ -990,11 +994,11 @@ internal static class NetService
 
         ushort local = SessionState.LocalId;
         bool authority = SessionState.Role != SessionRole.Client;
-        bool deliverSelf = to == Target.Everyone
+        bool deliverSelf = to == Target.All
                         || (to == Target.Host && authority)
                         || (to == Target.Player && player == local);
         bool networked = InSession &&
-            (to == Target.Others || to == Target.Everyone
+            (to == Target.Others || to == Target.All
             || (to == Target.Host && !authority)
             || (to == Target.Player && player != local));
 
@@ -1135,7 +1139,7 @@ internal static class NetService
     {
         if (!_loopback || !_roster.Contains(LoopbackPeer)) return false;
         Target t;
-        if (target == Target.Others || target == Target.Everyone) t = Target.Others;
+        if (target == Target.Others || target == Target.All) t = Target.Others;
         else if (target == Target.Player && player == LoopbackPeer) t = Target.Host;
         else return false;
         // Account the same bytes a real remote peer would receive, so dev-time
@@ -1189,7 +1193,7 @@ internal static class NetService
         foreach (var st in NetRegistry.States())
         {
             // The revision is left unchanged on this reset.
-            try { st.ResetToInitial(incrementRevision: false); }
+            try { st.ResetToInitial(raise: false); }
             catch (Exception ex) { st.Mod.Log.Warning($"{st.KindName} '{st.Name}' reset failed: {Guard.Unwrap(ex).Message}"); }
         }
 
@@ -1207,10 +1211,10 @@ internal static class NetService
         if (p == null || !_sessionUp) return false;
         if (_role == SessionRole.Host && !_roster.Contains(to)) return false;   // the peer left
 
-        bool unreliable = d == Delivery.Unreliable || d == Delivery.UnreliableOrdered;
-        // Session frames get SessionReserved even when unreliable; other unreliable frames get
-        // LoadCritical.
-        var flags = session ? FrameFlags.SessionReserved : unreliable ? FrameFlags.LoadCritical : FrameFlags.None;
+        bool unreliable = d == Delivery.Unreliable || d == Delivery.Sequenced;
+        // Session frames get Session even when unreliable; other unreliable frames get
+        // Perishable.
+        var flags = session ? FrameFlags.Session : unreliable ? FrameFlags.Perishable : FrameFlags.None;
         var o = new Outbound(frame, to, d, flags, mod);
 
         // Once anything is held, every later non-session frame queues behind it even if the world
@@ -1291,7 +1295,7 @@ internal static class NetService
             var o = _outbox.Peek();
             // This stops at the first frame that may not go, so session frames queued behind it
             // wait as well.
-            if (!live && (o.Flags & FrameFlags.SessionReserved) == 0) break;   // bootstrap traffic may precede the map
+            if (!live && (o.Flags & FrameFlags.Session) == 0) break;   // bootstrap traffic may precede the map
             _outbox.Dequeue();
             // The budget is charged after the check, so the last frame sent may overshoot it. With
             // 10-byte chunk headers, eight full 16,394-byte chunks leave per frame: after seven,

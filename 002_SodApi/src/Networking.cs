@@ -26,16 +26,12 @@ using Il2CppInterop.Runtime.Injection;
 using Rewired;
 using Rewired.Utils;
 using SodApi;
-using SodApi.KitVendor;
 using SodApi.Net.Abstractions;
-using Sulfur;
-using Sulfur.Audio;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using SemVersion = SemanticVersioning.Version;
-using static SodApi.UiGuard;
 
 namespace SodApi;
 

@@ -9,6 +9,7 @@ public enum ObjectiveState
     Completed,
     Cancelled,
     Failed,
+    Pending = Current,
 }
 
 public sealed class CaseObjectiveArgs : SodEventArgs

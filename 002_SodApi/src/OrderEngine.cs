@@ -400,12 +400,12 @@ internal static partial class OrderEngine
     {
         if (!order.IsActive) return;
         var ex = order.Exec;
-        // Nothing is released when the world unloaded or is not ready. settle is false only for a
+        // Nothing is released when the world unloaded or is not ready. undo is false only for a
         // completed order.
         if (ex != null && undo && why != CitizenOrderEnd.WorldUnloaded && GameState.WorldReady)
         {
             // A release that throws is logged, and the order still finishes.
-            try { CitizenGame.Release(order.Kind, ex, settle: why != CitizenOrderEnd.Completed); }
+            try { CitizenGame.Release(order.Kind, ex, undo: why != CitizenOrderEnd.Completed); }
             catch (Exception e)
             {
                 Kit.Self?.Log.Once("order-release:" + order.Kind,
@@ -594,6 +594,117 @@ internal static partial class OrderEngine
             // Runs after Check so the client hears anything it changed in the same pass.
             if (o.IsActive && o.RemotePlayer != 0) SyncRemote(o);
         }
+    }
+
+    /// <summary>
+    /// One look at an order running here: the citizen (and target) still there, the time limit,
+    /// then per kind whether it has arrived, stayed long enough, or was dropped or lost.
+    /// </summary>
+    private static void Check(CitizenOrder o, OrderExec ex, double now)
+    {
+        var h = ex.Human;
+        if (!GameExtensions.IsAlive(h) || h.removedFromWorld) { Finish(o, CitizenOrderEnd.CitizenGone, "the citizen died or left the world"); return; }
+        var ai = ex.Ai;
+        if (ai == null || ai.ko || ai.restrained)
+        {
+            End(o, CitizenOrderEnd.Overridden, ai == null ? "the citizen has no AI" : ai.ko ? "the citizen was knocked out" : "the citizen was restrained", undo: false);
+            return;
+        }
+        if (o.State == CitizenOrderState.Pending) o.State = CitizenOrderState.Running;
+        float t = CitizenGame.Now;
+        if (ex.TimeoutHours > 0f && t - ex.StartTime >= ex.TimeoutHours) { End(o, CitizenOrderEnd.TimedOut, "the time limit ran out", undo: true); return; }
+        Human other = null;
+        if (o.Kind is CitizenOrderKind.Follow or CitizenOrderKind.Flee or CitizenOrderKind.Pursue
+            || (o.Kind == CitizenOrderKind.LookAt && !ex.LookAtPoint))
+        {
+            other = ex.TargetRef.Native;
+            if (!GameExtensions.IsAlive(other)) { End(o, CitizenOrderEnd.TargetGone, "the other person is gone", undo: true); return; }
+        }
+        var pos = CitizenGame.PositionOf(h);
+        float reach = o.Options.Distance;
+
+        switch (o.Kind)
+        {
+            case CitizenOrderKind.GoTo:
+            case CitizenOrderKind.Follow:
+            case CitizenOrderKind.Wait:
+            case CitizenOrderKind.LookAt:
+            {
+                // The game dropped the goal: the order has lost the citizen.
+                if (!CitizenGame.HasGoal(ai, ex.GoalPtr)) { End(o, CitizenOrderEnd.Overridden, "the citizen's own AI dropped the order", undo: false); return; }
+                o.IsSuspended = !CitizenGame.IsCurrent(ai, ex.GoalPtr);
+                if (o.IsSuspended) return;
+                // A new action of the goal gets the order's run or walk.
+                var act = ai.currentAction;
+                if ((act != null ? act.Pointer : IntPtr.Zero) != ex.LastActionPtr) ApplyActionTweaks(o, ex);
+                bool there;
+                if (o.Kind == CitizenOrderKind.Follow)
+                {
+                    var at = CitizenGame.PositionOf(other);
+                    var node = CitizenGame.NodeNear(at);
+                    if (node != null && node.Pointer != ex.NodePtr)
+                    {
+                        CitizenGame.Retarget(ex.Goal, node);
+                        ex.Node = node; ex.NodePtr = node.Pointer; o.Destination = node.position;
+                    }
+                    there = Vector3.Distance(pos, at) <= reach;
+                }
+                else if (o.Kind == CitizenOrderKind.GoTo) there = CitizenGame.IsAt(h, ex.Node) || Vector3.Distance(pos, o.Destination) <= reach;
+                else
+                {
+                    if (o.Kind == CitizenOrderKind.LookAt) CitizenGame.Face(ai, h, ex.LookAtPoint ? ex.LookPoint : CitizenGame.PositionOf(other));
+                    // Wait and LookAt arrive when their time bound has run.
+                    there = t - ex.StartTime >= ex.DurationHours;
+                }
+                if (there && ex.ArrivedTime < 0f) Arrive(o, ex, t);
+                // Once there, the order is done when the stay is over (zero: at once).
+                if (ex.ArrivedTime >= 0f && t - ex.ArrivedTime >= ex.StayHours) End(o, CitizenOrderEnd.Completed, "", undo: true);
+                return;
+            }
+
+            default:
+            {
+                // Investigate, Flee and Pursue hand the citizen to one of the game's reactions;
+                // the order lasts while that reaction does.
+                bool reacting = o.Kind switch
+                {
+                    CitizenOrderKind.Flee => CitizenGame.IsFleeing(ai),
+                    CitizenOrderKind.Pursue => CitizenSenses.Chases(h, other),
+                    _ => CitizenSenses.ReactionOf(h) != CitizenReaction.None,
+                };
+                if (other != null) o.Destination = CitizenGame.PositionOf(other);
+                if (ex.ReactionDeadline <= 0) ex.ReactionDeadline = now + ReactionGrace;
+                if (reacting)
+                {
+                    ex.SeenReaction = true;
+                    ex.Strikes = 0;
+                    // A flight has no place to reach; a search or chase arrives at its point or person.
+                    bool there = o.Kind != CitizenOrderKind.Flee && Vector3.Distance(pos, o.Destination) <= reach;
+                    if (there && ex.ArrivedTime < 0f)
+                    {
+                        Arrive(o, ex, t);
+                        // A chase without attack is over on reaching the other.
+                        if (o.Kind == CitizenOrderKind.Pursue && !ex.Flag) End(o, CitizenOrderEnd.Completed, "", undo: true);
+                    }
+                    return;
+                }
+                if (now < ex.ReactionDeadline || now - ex.LastStrike < StrikeGap) return;
+                // No reaction: counted as lost only after MaxStrikes checks a StrikeGap apart.
+                ex.LastStrike = now;
+                if (++ex.Strikes < MaxStrikes) return;
+                if (ex.SeenReaction) End(o, CitizenOrderEnd.Completed, "", undo: false);
+                else End(o, CitizenOrderEnd.Refused, "the citizen did not react", undo: true);
+                return;
+            }
+        }
+    }
+
+    private static void Arrive(CitizenOrder o, OrderExec ex, float t)
+    {
+        ex.ArrivedTime = t;
+        if (o.HasArrived) return;
+        o.HasArrived = true;
+        o.FireArrived();
     }
 
     /// <summary>

@@ -7,7 +7,6 @@ using SodApi.Net.Abstractions;
 using UnityEngine;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;
-using SodApi.Internal;
 
 namespace SodApi;
 
@@ -536,6 +535,38 @@ internal static partial class OutfitEngine
         if (!GameState.WorldReady) return;
         foreach (var e in _merged)
             if (!int.TryParse(e.Key, out _)) Apply(e.Key, e.Value);
+    }
+
+    /// <summary>Lays one merged record on its body. The game's own pieces are snapshotted the first
+    /// time (and again when the body or its outfits are new); a changed record is laid over that
+    /// snapshot, an unchanged one is left alone.</summary>
+    private static void Apply(string key, OutfitDto e)
+    {
+        var h = BodyOf(key);
+        var oc = h != null ? h.outfitController : null;
+        if (oc == null || oc.outfits == null) return;
+        var sig = JsonSerializer.Serialize(e);
+        var mark = MarkOf(oc);
+        if (!_bodies.TryGetValue(key, out var r) || r.Ptr != ((Il2CppObjectBase)h!).Pointer || r.Mark != mark)
+            _bodies[key] = r = new Body { Ptr = ((Il2CppObjectBase)h!).Pointer, Mark = mark, Snap = Snapshot(oc) };
+        else if (r.Sig == sig) return;
+        else Rewind(oc, r);
+        Dress(oc, r, e);
+        r.Sig = sig;
+        Reload(h);
+    }
+
+    /// <summary>Takes a record off: the body gets the game's own pieces back, if it still wears
+    /// the outfits they were taken from.</summary>
+    private static void Undress(string key)
+    {
+        if (!_bodies.TryGetValue(key, out var r)) return;
+        _bodies.Remove(key);
+        var h = BodyOf(key);
+        var oc = h != null ? h.outfitController : null;
+        if (oc == null || ((Il2CppObjectBase)h!).Pointer != r.Ptr || MarkOf(oc) != r.Mark) return;
+        Rewind(oc, r);
+        Reload(h);
     }
 
     /// <summary>Every outfit category's pieces as the game built them, keyed by category.</summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Sod.More;
 using UnityEngine;
 using UnityEngine.Events;
 

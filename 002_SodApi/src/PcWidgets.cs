@@ -22,6 +22,9 @@ public abstract partial class PcWidget
         Rect = go.GetComponent<RectTransform>();
     }
 
+    /// <summary>Whether the widget's object still exists (not destroyed, screen not torn down).</summary>
+    public bool IsAlive => Il2CppExtensions.IsAlive(GameObject);
+
     public bool Visible
     {
         // Any failure reading the native object counts as not visible.

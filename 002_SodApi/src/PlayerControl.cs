@@ -119,7 +119,7 @@ internal static class PlayerControl
         // are marked NoInlining. An inlined call would report the wrong assembly.
         mod ??= ModRegistry.Unknown;
         // In solo play, id 0 is accepted even when the ref is not valid.
-        if (!to.IsValid && !(SessionState.Role == PeerRole.Solo && to.Id == 0)) return false;
+        if (!to.IsValid && !(SessionState.Role == SessionRole.Solo && to.Id == 0)) return false;
         if (!Sod.Session.IsAuthority)
         {
             mod.Log.Once("playercmd-host:" + c.Op, "Player commands (" + c.Op + ") are for the host; the call was ignored.", LogLevel.Warning);
@@ -127,14 +127,14 @@ internal static class PlayerControl
         }
         // Local and solo targets run on this machine. The work is queued because this may be
         // called off the main thread.
-        if (to.IsLocal || SessionState.Role == PeerRole.Solo)
+        if (to.IsLocal || SessionState.Role == SessionRole.Solo)
         {
             MainThreadQueue.Post(mod, () => Run(c));
             return true;
         }
         try
         {
-            KitChannels.Send(Channel, JsonSerializer.SerializeToUtf8Bytes(c), Target.Client, to.Id, true);
+            KitChannels.Send(Channel, JsonSerializer.SerializeToUtf8Bytes(c), Target.Player, to.Id, true);
             return true;
         }
         catch { return false; }

@@ -112,7 +112,7 @@ internal static partial class PlayerEvents
         _player = null; _gameplay = null;
         _locPrimed = _koPrimed = _hpPrimed = _illPrimed = _moneyPrimed = false;
         _room = null; _loc = null; _building = null;
-        _roomPtr = _locPtr = _buildingPtr = nint.Zero;
+        _roomPtr = _locPtr = _buildingPtr = IntPtr.Zero;
         _ko = _koFade = false;
         // Cleared so that a board closing after a reset is not reported without a matching open.
         _boardOpen = false;
@@ -204,6 +204,36 @@ internal static partial class PlayerEvents
         if (ko) { try { PollKnockout(p); } catch (Exception ex) { Evt.Fail(ex, "Players.KO poll"); } }
         if (hp) { try { PollHealth(p); } catch (Exception ex) { Evt.Fail(ex, "Players.HealthChanged poll"); } }
         if (ill) { try { PollIllegal(p); } catch (Exception ex) { Evt.Fail(ex, "Players.IllegalStatusChanged poll"); } }
+    }
+
+    /// <summary>
+    /// The player's room, address and building, compared by native pointer (read raw from the
+    /// actor's fields where they are found, else through the wrappers), so an unchanged place
+    /// costs no wrapper. The first poll primes silently; a change raises its event.
+    /// </summary>
+    private static void PollLocation(Player p)
+    {
+        if (!_fieldsBound)
+        {
+            _fieldsBound = true;
+            _roomField = NativeField.Of<Actor>("currentRoom");
+            _locField = NativeField.Of<Actor>("currentGameLocation");
+            _buildingField = NativeField.Of<Actor>("currentBuilding");
+        }
+        nint room = _roomField.Ok ? _roomField.Read(p) : p.currentRoom.Ptr();
+        nint loc = _locField.Ok ? _locField.Read(p) : p.currentGameLocation.Ptr();
+        nint building = _buildingField.Ok ? _buildingField.Read(p) : p.currentBuilding.Ptr();
+        if (!_locPrimed)
+        {
+            _roomPtr = room; _locPtr = loc; _buildingPtr = building;
+            _room = p.currentRoom; _loc = p.currentGameLocation; _building = p.currentBuilding;
+            _locPrimed = true;
+            return;
+        }
+        // Outer to inner: a new building comes before the address and the room inside it.
+        if (building != _buildingPtr) { var prev = _building; _building = p.currentBuilding; _buildingPtr = building; OnBuilding(prev, _building); }
+        if (loc != _locPtr) { var prev = _loc; _loc = p.currentGameLocation; _locPtr = loc; OnLocation(prev, _loc); }
+        if (room != _roomPtr) { var prev = _room; _room = p.currentRoom; _roomPtr = room; OnRoom(prev, _room); }
     }
 
     private static void OnRoom(NewRoom prev, NewRoom cur)

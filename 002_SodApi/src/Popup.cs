@@ -121,8 +121,8 @@ internal static partial class PopupService
     }
 
     internal static PopupHandle Open(ModContext mod, LocalizedText title, LocalizedText body,
-        LocalizedText[] buttons, Action<int> onResult, bool input, string initial,
-        (Action<string> submit, Action cancel)? prompt)
+        LocalizedText[] buttons, Action<int> onResult, bool input = false, string initial = null,
+        (Action<string> submit, Action cancel)? prompt = null)
     {
         // No buttons at all gives one OK button, so the popup can always be dismissed.
         if (buttons == null || buttons.Length == 0) buttons = new[] { Ok };
@@ -204,6 +204,62 @@ internal static partial class PopupService
         {
             Kit.Log?.LogWarning($"Popups: hook failed: {Guard.Unwrap(e).Message}");
         }
+    }
+
+    /// <summary>
+    /// Runs before the game's button handler: a press on our popup decides its result (and takes
+    /// the typed text); the mod hears of it from the next Poll, once the game has closed it.
+    /// </summary>
+    private static void OnButtonPress(HookArgs a)
+    {
+        var r = _open;
+        if (r == null || r.Pressed || !a.IsMainThread) return;
+        var pmc = a.InstanceAs<PopupMessageController>();
+        // A popup the controller shows for someone else is left to them.
+        if (pmc == null || pmc.Pointer != r.Controller) return;
+        int v = a.Get("buttonVal", -1);
+        r.Result = v >= 0 && v < r.Buttons.Length ? v : -1;
+        if (r.HasInput)
+        {
+            try { r.InputText = pmc.inputField != null ? pmc.inputField.text : ""; }
+            catch { r.InputText = ""; }
+        }
+        r.Pressed = true;
+    }
+
+    /// <summary>
+    /// The UI tick: delivers a decided result, ends an open popup the game closed without a
+    /// button, and shows the next queued one once the game's popup controller is free.
+    /// </summary>
+    internal static void Poll()
+    {
+        if (!MainThreadQueue.IsMain) return;
+        TryHook();
+        var r = _open;
+        if (r != null)
+        {
+            if (r.Pressed) Finish(r, r.Result);
+            else
+            {
+                bool showing = false;
+                try { var c = PopupMessageController.Instance; showing = c != null && c.Pointer == r.Controller && c.active; } catch { }
+                if (!showing && KitRunner.Frame > r.OpenedFrame) Finish(r, -1);
+            }
+            if (_open != null) return;
+        }
+        PopupRequest next = null;
+        lock (_lock)
+        {
+            // Requests closed while queued are already done and are dropped here.
+            while (_queue.Count > 0 && _queue.Peek().State == PopupState.Done) _queue.Dequeue();
+            if (_queue.Count > 0) next = _queue.Peek();
+        }
+        if (next == null) return;
+        var pmc = PopupMessageController.Instance;
+        // The game's own popup goes first; ours waits until the controller is free.
+        if (pmc == null || pmc.active) return;
+        lock (_lock) _queue.Dequeue();
+        Show(pmc, next);
     }
 
     private static void Show(PopupMessageController pmc, PopupRequest r)

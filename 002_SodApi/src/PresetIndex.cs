@@ -18,6 +18,27 @@ namespace SodApi
         private static nint _box;
 
         /// <summary>
+        /// The live Toolbox, or null. A new Toolbox (another native pointer) drops every cached
+        /// projection, since they point into the old one's tables.
+        /// </summary>
+        private static Toolbox Box
+        {
+            get
+            {
+                Toolbox tb = Toolbox.Instance;
+                if (tb == null) return null;
+                if (tb.Pointer != _box)
+                {
+                    _box = tb.Pointer;
+                    _interactables = null;
+                    _interactableCount = -1;
+                    _byType.Clear(); _all.Clear(); _missAt.Clear(); _dicts.Clear(); _derived.Clear();
+                }
+                return tb;
+            }
+        }
+
+        /// <summary>
         /// Returns a new list on every call, sorted case-insensitively, with null and empty keys
         /// dropped. An unloaded Toolbox yields an empty list, not null.
         /// </summary>

@@ -3,7 +3,6 @@ using System.Reflection;
 using BepInEx.Logging;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Fields;
-using Sod;
 using UnityEngine;
 
 namespace SodApi;

@@ -266,11 +266,11 @@ namespace SodApi
         public QuestItemBuilder Preset(string presetName) { _b.Check(); _r.Preset = presetName?.Trim(); _r.Custom = null; return this; }
 
         /// <summary>Placed in the inventory of whoever takes the quest; with everyone, every player.</summary>
-        public QuestItemBuilder GiveOnStart(bool everyone = false) { _b.Check(); _r.Placement = everyone ? ItemPlacement2.GiveAll : ItemPlacement2.GiveAcceptor; return this; }
+        public QuestItemBuilder GiveOnStart(bool everyone = false) { _b.Check(); _r.Placement = everyone ? ItemDelivery.GiveAll : ItemDelivery.GiveAcceptor; return this; }
         /// <summary>Placed in a named place role.</summary>
-        public QuestItemBuilder SpawnAt(string place) { _b.Check(); _r.Placement = ItemPlacement2.SpawnAt; _r.PlaceRole = place?.Trim(); return this; }
+        public QuestItemBuilder SpawnAt(string place) { _b.Check(); _r.Placement = ItemDelivery.SpawnAt; _r.PlaceRole = place?.Trim(); return this; }
         /// <summary>Placed in a named citizen role's home.</summary>
-        public QuestItemBuilder SpawnInHomeOf(string citizen) { _b.Check(); _r.Placement = ItemPlacement2.SpawnInHome; _r.PlaceRole = citizen?.Trim(); return this; }
+        public QuestItemBuilder SpawnInHomeOf(string citizen) { _b.Check(); _r.Placement = ItemDelivery.SpawnInHome; _r.PlaceRole = citizen?.Trim(); return this; }
         /// <summary>Only placed when this stage begins.</summary>
         public QuestItemBuilder AtStage(string stage) { _b.Check(); _r.AtStage = stage?.Trim(); return this; }
         /// <summary>Left in the world when the quest ends.</summary>

@@ -62,7 +62,7 @@ namespace SodApi
                 }
                 catch (System.Exception e)
                 {
-                    Mod m = Kit.Self;
+                    ModContext m = Kit.Self;
                     m?.Log.Once("quest-close:" + run.Id, "Quests: the case of " + run.Id + " could not be closed: " + Guard.Unwrap(e).Message, BepInEx.Logging.LogLevel.Warning);
                 }
             }

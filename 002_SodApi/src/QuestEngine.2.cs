@@ -96,12 +96,12 @@ namespace SodApi
 
         internal static CitizenOrder Order(ModContext mod, CitizenRef c, AddressRef a, CitizenOrderOptions o)
         {
-            return OrderEngine.Issue(mod, OrderRequest.Of(CitizenOrderKind.GoTo, c, o).At(CitizenOrderTargetKind.Address, a.Id), CitizenRef.None, "Quest GoTo");
+            return OrderEngine.Issue(mod, OrderRequest.Of(CitizenOrderKind.GoTo, c, o).At(OrderRequest.WhereAddress, a.Id), CitizenRef.None, "Quest GoTo");
         }
 
         internal static CitizenOrder Order(ModContext mod, CitizenRef c, BuildingRef b, CitizenOrderOptions o)
         {
-            return OrderEngine.Issue(mod, OrderRequest.Of(CitizenOrderKind.GoTo, c, o).At(CitizenOrderTargetKind.Building, b.Id), CitizenRef.None, "Quest GoTo");
+            return OrderEngine.Issue(mod, OrderRequest.Of(CitizenOrderKind.GoTo, c, o).At(OrderRequest.WhereBuilding, b.Id), CitizenRef.None, "Quest GoTo");
         }
 
         /// <summary>A floor position inside a place, or none when there is no usable room.</summary>
@@ -376,7 +376,7 @@ namespace SodApi
         /// Spawns the role's item at its place and records it for cleanup. When no item model is
         /// known, the given preset is spawned instead.
         /// </summary>
-        internal static InteractableRef SpawnInto(QuestRun run, string role, ModItem item, string preset, QuestPlace place, bool stageOnly)
+        internal static InteractableRef SpawnInto(QuestRun run, string role, ModItem item, string preset, QuestPlace place, bool stageOnly = false)
         {
             // The checks run in order: place, then spot, then spawn. Nothing is recorded unless
             // the spawn succeeds.

@@ -49,6 +49,15 @@ internal static class QuestEngine
     static int _nextPoll;
     static Subscription _spottedSub;
 
+    /// <summary>
+    /// Kit tick orders: quests poll after objectives (45) and citizens (55), with the case
+    /// cleanup right behind them.
+    /// </summary>
+    static class RunOrder
+    {
+        internal const int Quests = 62, QuestCases = 63;
+    }
+
     internal static void Init()
     {
         Ticks.AddKit("Quests", Poll, RunOrder.Quests);
@@ -477,23 +486,23 @@ internal static class QuestEngine
         foreach (var role in run.Def.RoleList)
         {
             // AtStage is matched ordinally, and a null stage matches roles without one.
-            if (role.Kind != RoleKind.Item || role.Placement == ItemPlacement2.None
+            if (role.Kind != RoleKind.Item || role.Placement == ItemDelivery.None
                 || !string.Equals(role.AtStage, stage, StringComparison.Ordinal))
                 continue;
             switch (role.Placement)
             {
-                case ItemPlacement2.GiveAcceptor:
+                case ItemDelivery.GiveAcceptor:
                     SendGive(run, role.PresetName, run.Acceptor);
                     break;
-                case ItemPlacement2.GiveAll:
+                case ItemDelivery.GiveAll:
                     foreach (var p in Players())
                         SendGive(run, role.PresetName, p);
                     break;
-                case ItemPlacement2.SpawnAt:
+                case ItemDelivery.SpawnAt:
                     QuestWorld.SpawnInto(run, role.Name, role.Custom, role.Preset,
                         run.Place(role.PlaceRole));
                     break;
-                case ItemPlacement2.SpawnInHome:
+                case ItemDelivery.SpawnInHome:
                     var holder = run.Citizen(role.PlaceRole).Native;
                     var home = holder != null ? holder.Home() : default;
                     // A holder without a valid home gives a default place.
@@ -1008,7 +1017,7 @@ internal static class QuestEngine
         {
             // A wrong answer that shrugs off: the goal stays open, and
             // the person who erred hears it in text.
-            HudService.Send(run.Def.Mod, HudService.Kind.Banner, QuestText.WrongReport,
+            HudService.Send(run.Def.Mod, HudService.Kind.Header, QuestText.WrongReport,
                 NotifyStyle.Warn, null, null, 0f, Audience.Player(from));
         }
         run.Dirty = true;
@@ -1025,7 +1034,7 @@ internal static class QuestEngine
         // claim code as its reason.
         if (f != null && f.RetryStage)
         {
-            HudService.Send(run.Def.Mod, HudService.Kind.Banner, QuestText.Reason(run, code), NotifyStyle.Warn);
+            HudService.Send(run.Def.Mod, HudService.Kind.Header, QuestText.Reason(run, code), NotifyStyle.Warn);
             RetryStage(run, by);
             return;
         }
@@ -1320,7 +1329,7 @@ internal static class QuestEngine
         Send(new QuestMsg
         {
             O = OpState, R = run.D, Ev = new List<EvDto>(pending), St = st,
-        }, Target.Clients);
+        }, Target.Others);
         // Retired after the send, so clients get the final state before the run leaves the live
         // list.
         if (run.IsEnded)
@@ -1970,7 +1979,7 @@ internal static class QuestEngine
                 // The "no work" banner goes only to a player who asked a named giver (H not 0).
                 if (oq != null && HostOffer(oq, from, CitizenRef.FromRaw(m.H), ooffer) == null
                     && m.H != 0)
-                    HudService.Send(oq.Mod, HudService.Kind.Banner, QuestText.NoWork, NotifyStyle.Error, null, null, 0, Audience.Player(from));
+                    HudService.Send(oq.Mod, HudService.Kind.Header, QuestText.NoWork, NotifyStyle.Error, null, null, 0, Audience.Player(from));
                 break;
             case OpStart:
                 if (!host)

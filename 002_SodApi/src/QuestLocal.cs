@@ -41,7 +41,7 @@ internal static class QuestLocal {
 
     static void PollRun(QuestRun run) {
         // An offered run only opens the briefing; no goals are checked until it is accepted.
-        if(run.State == QuestRunState.Offered) { OpenBriefing(run); return; }
+        if(run.State == QuestState.Offered) { OpenBriefing(run); return; }
         if(!run.IsActive) return;
         ModQuest q = run.Def;
         // A locally granted job must also board its case - the Cases port only board in assignment context.
@@ -312,7 +312,7 @@ internal static class QuestLocal {
                 // popup. Index 1 is Accept, matching the button order.
                 if(run.BriefingAnswered) return;
                 run.BriefingAnswered = true;
-                if(run.State == QuestRunState.Offered) QuestEngine.AnswerBriefing(run, r == 1);
+                if(run.State == QuestState.Offered) QuestEngine.AnswerBriefing(run, r == 1);
             });
     }
 
@@ -372,7 +372,7 @@ internal static class QuestLocal {
         if(o.Who != null && !o.Who(t)) return false;
         if(!QuestEngine.InHours(o.From, o.To)) return false;
         // Only one open offer to the local player is allowed across all quests.
-        foreach(QuestRun r in QuestEngine.Live()) if(r.State == QuestRunState.Offered && r.OfferedTo.IsLocal) return false;
+        foreach(QuestRun r in QuestEngine.Live()) if(r.State == QuestState.Offered && r.OfferedTo.IsLocal) return false;
         // Availability returns null when the quest can be offered.
         return QuestEngine.Availability(q, PlayerRef.Local, t.Citizen, o) == null;
     }
@@ -516,15 +516,15 @@ internal static class QuestLocal {
             a.Stamp(origin, new PlayerRef(e.B), Sod.Session.IsAuthority);
             ModQuest q = run.Def;
             switch(e.K) {
-                case QuestMsg.Offered: Fire(q?.OfferedEvent, Sod.Content.Quests.OfferedEvent, a); break;
-                case QuestMsg.Accepted: Fire(q?.AcceptedEvent, Sod.Content.Quests.AcceptedEvent, a); break;
-                case QuestMsg.Declined: Fire(q?.DeclinedEvent, Sod.Content.Quests.DeclinedEvent, a); break;
-                case QuestMsg.StageStarted: Fire(q?.StageStartedEvent, Sod.Content.Quests.StageStartedEvent, a); break;
-                case QuestMsg.StageCompleted: Fire(q?.StageCompletedEvent, Sod.Content.Quests.StageCompletedEvent, a); break;
-                case QuestMsg.GoalCompleted: Fire(q?.GoalCompletedEvent, Sod.Content.Quests.GoalCompletedEvent, a); break;
-                case QuestMsg.Completed: Fire(q?.CompletedEvent, Sod.Content.Quests.CompletedEvent, a); break;
-                case QuestMsg.Failed: Fire(q?.FailedEvent, Sod.Content.Quests.FailedEvent, a); break;
-                case QuestMsg.Abandoned: Fire(q?.AbandonedEvent, Sod.Content.Quests.AbandonedEvent, a); break;
+                case QuestEngine.EvOffered: Fire(q?.OfferedEvent, Sod.Content.Quests.OfferedEvent, a); break;
+                case QuestEngine.EvAccepted: Fire(q?.AcceptedEvent, Sod.Content.Quests.AcceptedEvent, a); break;
+                case QuestEngine.EvDeclined: Fire(q?.DeclinedEvent, Sod.Content.Quests.DeclinedEvent, a); break;
+                case QuestEngine.EvStageStarted: Fire(q?.StageStartedEvent, Sod.Content.Quests.StageStartedEvent, a); break;
+                case QuestEngine.EvStageCompleted: Fire(q?.StageCompletedEvent, Sod.Content.Quests.StageCompletedEvent, a); break;
+                case QuestEngine.EvGoal: Fire(q?.GoalCompletedEvent, Sod.Content.Quests.GoalCompletedEvent, a); break;
+                case QuestEngine.EvCompleted: Fire(q?.CompletedEvent, Sod.Content.Quests.CompletedEvent, a); break;
+                case QuestEngine.EvFailed: Fire(q?.FailedEvent, Sod.Content.Quests.FailedEvent, a); break;
+                case QuestEngine.EvAbandoned: Fire(q?.AbandonedEvent, Sod.Content.Quests.AbandonedEvent, a); break;
             }
             // Effects run after the events fire. Their failures share one log key, so they are
             // logged once in total.
@@ -546,7 +546,7 @@ internal static class QuestLocal {
         if(q == null || (q.Personal && !run.Acceptor.IsLocal)) return;
         ModContext ctx = q.Mod;
         switch(ev.K) {
-            case QuestMsg.StageStarted:
+            case QuestEngine.EvStageStarted:
                 // A StageStarted event for a stage the run has already left shows nothing.
                 if(!run.IsActive || ev.G != run.D.G) break;
                 if(q.Personal && !run.Acceptor.IsLocal) break;
@@ -555,22 +555,22 @@ internal static class QuestLocal {
                 // Index 0, Rt 0 and N 1 mark the very first stage start, which gets the new-job
                 // banner. Later stages show a banner only when marked as a header.
                 if(s.Index == 0 && run.D.Rt == 0 && run.D.N == 1) {
-                    HudService.Send(ctx, HudService.Kind.Banner, q.Title, NotifyStyle.Info);
+                    HudService.Send(ctx, HudService.Kind.Header, q.Title, NotifyStyle.Info);
                     HudService.Send(ctx, HudService.Kind.Notify, string.Format(QuestText.NewJob.Resolve(), run.Title), NotifyStyle.Success);
                 } else if(s.Header && s.Text != null) {
-                    HudService.Send(ctx, HudService.Kind.Banner, run.Format(s.Text), NotifyStyle.Info);
+                    HudService.Send(ctx, HudService.Kind.Header, run.Format(s.Text), NotifyStyle.Info);
                 }
                 break;
-            case QuestMsg.Completed:
+            case QuestEngine.EvCompleted:
                 HudService.Send(ctx, HudService.Kind.Notify, string.Format(QuestText.JobDone.Resolve(), run.Title), NotifyStyle.Success);
                 break;
-            case QuestMsg.Failed:
+            case QuestEngine.EvFailed:
                 HudService.Send(ctx, HudService.Kind.Notify, string.Format(QuestText.JobFailed.Resolve(), run.Title, a.Reason), NotifyStyle.Error);
                 break;
-            case QuestMsg.Abandoned:
+            case QuestEngine.EvAbandoned:
                 HudService.Send(ctx, HudService.Kind.Notify, string.Format(QuestText.JobAbandoned.Resolve(), run.Title), NotifyStyle.Note);
                 break;
-            case QuestMsg.Declined:
+            case QuestEngine.EvDeclined:
                 // Marking the briefing answered before closing keeps its callback from sending a
                 // second answer.
                 if(run.Briefing != null && !run.BriefingAnswered) { run.BriefingAnswered = true; run.Briefing.Close(); }

@@ -10,7 +10,7 @@ namespace SodApi
         /// </summary>
         private readonly float _x, _y, _z;
 
-        internal QuestPlace(QuestPlaceKind kind, int id, UnityEngine.Vector3 position)
+        internal QuestPlace(QuestPlaceKind kind, int id, UnityEngine.Vector3 position = default)
         {
             Kind = kind;
             Id = id;

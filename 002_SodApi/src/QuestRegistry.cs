@@ -150,7 +150,7 @@ namespace SodApi
         /// A Custom item wins over a preset name. With neither set this is "".
         /// </summary>
         public string PresetName => Custom != null ? Custom.PresetName : (Preset ?? "");
-        public ItemPlacement2 Placement;
+        public ItemDelivery Placement;
         public string? PlaceRole;
         public string? AtStage;
         public bool Keep;

@@ -14,7 +14,7 @@ namespace SodApi;
 /// The state is cast from the stored D.S, and IsEnded treats every value from Completed on as
 /// ended, so order matters.
 /// </summary>
-public enum QuestState { Available, Active, Completed, Failed, Suspended, Abandoned }
+public enum QuestState { Available, Active, Completed, Failed, Suspended, Abandoned, Offered, Declined }
 
 /// <summary>
 /// A live quest, as other mods and the UI see it: who took it, where it is, what was found.
@@ -317,7 +317,7 @@ public sealed class QuestContext
     {
         // A null text sends nothing.
         if (text == null) return;
-        HudService.Send(Mod, text: Format(text), style: style);
+        HudService.Send(Mod, HudService.Kind.Notify, Format(text), style);
     }
     public ModLog Log => Mod.Log;
 }

@@ -41,8 +41,8 @@ namespace SodApi
                 {
                     // For SpawnAt the PlaceRole must be a place role. For SpawnInHome the same
                     // field holds a citizen role, whose home is used.
-                    if (r.Placement == ItemPlacement2.SpawnAt) NeedsRoleExists(r.PlaceRole, "item '" + r.Name + "' SpawnAt", RoleKind.Place);
-                    if (r.Placement == ItemPlacement2.SpawnInHome) NeedsRoleExists(r.PlaceRole, "item '" + r.Name + "' SpawnInHomeOf", RoleKind.Citizen);
+                    if (r.Placement == ItemDelivery.SpawnAt) NeedsRoleExists(r.PlaceRole, "item '" + r.Name + "' SpawnAt", RoleKind.Place);
+                    if (r.Placement == ItemDelivery.SpawnInHome) NeedsRoleExists(r.PlaceRole, "item '" + r.Name + "' SpawnInHomeOf", RoleKind.Citizen);
 
                     if (r.AtStage != null) NeedsStage(r.AtStage, "item '" + r.Name + "' AtStage");
                 }

@@ -34,7 +34,7 @@ public readonly struct CitizenRef : IEquatable<CitizenRef>
         // A network id maps to a player only when the session is not Offline and contains that
         // player; otherwise 200003 stays a positive NPC id. The upper bound keeps the ushort cast
         // exact: for 270000 the player part is 70000, which would wrap.
-        if (player > 0 && player <= ushort.MaxValue && SessionState.Role != MultiplayerRole.Offline
+        if (player > 0 && player <= ushort.MaxValue && SessionState.Role != SessionRole.Offline
             && SessionState.Contains((ushort)player))
             return -player;
         return humanId;                                        // native NPCs and any other human id

@@ -4,7 +4,6 @@ using System.Security;
 using System.Text.Json;
 using BepInEx.Logging;
 using HarmonyLib;
-using Il2CppCity.Serialization;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.Runtime;
 using SodApi.Net;

@@ -353,7 +353,7 @@ namespace SodApi
             try
             {
                 lock (Sidecar.IoLock)
-                    Sidecar.CopyTree(src, WorkMods, overwrite: false);
+                    Sidecar.CopyTree(src, WorkMods, gameSafe: false);
                 foreach (string dir in Directory.GetDirectories(src))
                 {
                     string name = Path.GetFileName(dir);
@@ -418,7 +418,7 @@ namespace SodApi
             if (!_active || !_restored) return;
             RestoreOne(p);
             // A late world slot on a client also gets what the host has already sent for it.
-            if (p is ISlotParticipant s && s.Scope == SlotScope.World && !Sod.Session.IsAuthority && _remote.TryGetValue(p.Key, out string json))
+            if (p is ISlotParticipant s && s.Scope == SaveScope.World && !Sod.Session.IsAuthority && _remote.TryGetValue(p.Key, out string json))
                 (p.Owner ?? Kit.Self).Site("Save remote " + p.Key).Invoke(() => s.ApplyRemote(json, snapshot: true));
         }
 
@@ -788,7 +788,7 @@ namespace SodApi
             _remote[key] = json;
             if (!_active || !_restored) return;
             foreach (ISaveParticipant p in SaveHub.All)
-                if (p.Key == key && p is ISlotParticipant s && s.Scope == SlotScope.World)
+                if (p.Key == key && p is ISlotParticipant s && s.Scope == SaveScope.World)
                     (p.Owner ?? Kit.Self).Site("Save remote " + p.Key).Invoke(() => s.ApplyRemote(json, snapshot));
         }
 
@@ -798,7 +798,7 @@ namespace SodApi
             // The authority's world is its own, so remote slots apply only on clients.
             if (_remote.Count == 0 || Sod.Session.IsAuthority) return;
             foreach (ISaveParticipant p in SaveHub.All)
-                if (p is ISlotParticipant s && s.Scope == SlotScope.World && _remote.TryGetValue(p.Key, out string json))
+                if (p is ISlotParticipant s && s.Scope == SaveScope.World && _remote.TryGetValue(p.Key, out string json))
                     (p.Owner ?? Kit.Self).Site("Save remote " + p.Key).Invoke(() => s.ApplyRemote(json, snapshot));
         }
 
@@ -873,7 +873,7 @@ namespace SodApi
             // Before the load is restored, slots hold no world yet, so an empty snapshot is sent.
             if (!_active || !_restored) return result;
             foreach (ISaveParticipant p in SaveHub.All)
-                if (p is ISlotParticipant s && s.Scope == SlotScope.World
+                if (p is ISlotParticipant s && s.Scope == SaveScope.World
                     && (p.Owner ?? Kit.Self).Site("Save capture " + p.Key).TryInvoke(p.Capture, out string json) && json != null)
                     result[p.Key] = json;
             return result;

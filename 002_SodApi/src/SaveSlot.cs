@@ -103,7 +103,7 @@ public sealed class SaveSlot<T> : ISlotParticipant, ISaveParticipant
     /// The EFFECTIVE scope: a World slot of a mod that is not co-op aware acts per player;
     /// otherwise the explicit Scope.
     /// </summary>
-    SaveScope Effective => Scope != SaveScope.World || _mod.Coop != CoopCapability.Unaware ? Scope
+    SaveScope Effective => Scope != SaveScope.World || _mod.Coop != CoopPolicy.ClientSide ? Scope
                           : SaveScope.PerPlayer;
 
     void Write(T value)

@@ -34,7 +34,7 @@ internal static class SaveSync
     {
         if (!Sod.Session.IsHost) return;
         KitChannels.Send(SlotChannel, JsonSerializer.SerializeToUtf8Bytes(new SlotMsg { K = key, D = json }),
-            Target.All, gen: 0, reliable: true);
+            Target.All, player: 0, reliable: true);
     }
 
     internal static void SendHostSaved(string name)
@@ -42,7 +42,7 @@ internal static class SaveSync
         // Saves without a name, such as autosaves, are not announced to clients.
         if (!Sod.Session.IsHost || string.IsNullOrEmpty(name)) return; // autosave etc.
         KitChannels.Send(SavedChannel, JsonSerializer.SerializeToUtf8Bytes(new SavedMsg { Name = name }),
-            Target.All, gen: 0, reliable: true);
+            Target.All, player: 0, reliable: true);
     }
 
     static byte[] CaptureWorld(PlayerRef to) =>

@@ -704,8 +704,7 @@ internal static class ScreenEngine
             if (_textUi == null)
                 _textUi = Canvas("sodapi-screen-text", OverlayLayer.Overlay, c =>
                 {
-                    // WantsShadow, so the line reads on a bright scene the way the game's own caption does.
-                    _label = WidgetFactory.Label(Kit.Self, c.Root, "", 34f, UiAnchor.Center, wantsShadow: true)
+                    _label = WidgetFactory.Label(Kit.Self, c.Root, "", 34f, UiAnchor.Center)
                                           .Frac(0.1f, 0.35f, 0.8f, 0.30f);
                 });
 

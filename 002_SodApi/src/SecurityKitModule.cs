@@ -1,4 +1,3 @@
-using SodApi.Security;
 
 namespace SodApi;
 

@@ -257,7 +257,7 @@ internal static class SessionMods
         var host = SessionState.Role != SessionRole.Client;
         Sod.Session.RuleChangedEvent.Raise(new SessionRuleChangedArgs { Key = key, Value = value }
             .Stamp(host ? Origin.Local : Origin.Remote, PlayerRef.Host,
-                   applied: host));
+                   isAuthoritative: host));
     });
 
     // --- judged cases ------------------------------------------------------------
@@ -280,7 +280,7 @@ internal static class SessionMods
             CaseType = colon > 0 ? key.Substring(0, colon) : "",
             Correct = correct,
             Reward = reward
-        }.Stamp(Origin.Local, p, applied: true);
+        }.Stamp(Origin.Local, p, isAuthoritative: true);
 
         Sod.Cases.JudgedEvent.Raise(e);
     });
@@ -414,7 +414,7 @@ internal static class SessionMods
             EnabledMods = next != null ? System.Linq.Enumerable.ToArray(next) : null,
             SwitchedOff = off?.ToArray() ?? Array.Empty<ModContext>(),
             SwitchedOn  = on?.ToArray()  ?? Array.Empty<ModContext>()
-        }.Stamp(host ? Origin.Local : Origin.Remote, PlayerRef.Host, applied: host));
+        }.Stamp(host ? Origin.Local : Origin.Remote, PlayerRef.Host, isAuthoritative: host));
     }
 }
 

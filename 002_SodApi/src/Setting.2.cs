@@ -262,7 +262,25 @@ public sealed class Setting<T> : Setting
         return this;
     }
 
+    internal Setting<T> WithRange(double min, double max, double step, string format)
+    {
+        Min_ = min; Max_ = max; Step_ = step; Format_ = format; HasRange = true;
+        // Brings the default onto the range and its grid, as WithOptions does for options.
+        _default = Normalize(_default);
+        _effective = _default; _unbound = _effective;
+        return this;
+    }
+
     // --------------- internals ---------------
+    /// <summary>A value as the settings page and the log show it.</summary>
+    string Show(T v) => Kind switch
+    {
+        SettingKind.Toggle when v is bool b => (b ? KitText.On : KitText.Off).Resolve(),
+        SettingKind.Number => FormatNumber(v, Format_),
+        SettingKind.Choice => ChoiceLabel(v),
+        _ => v?.ToString() ?? "",
+    };
+
     double Snap(double d)
     {
         if (d <= Min_) return Min_;

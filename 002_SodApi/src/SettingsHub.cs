@@ -114,6 +114,59 @@ namespace SodApi
             catch { }
         }
 
+        /// <summary>
+        /// The kit tick. A new menu controller drops what was built into the old one; once a
+        /// second the entry button is checked, and built (again) from the frame after the menu or
+        /// its loss was seen; status rows on screen are redrawn twice a second.
+        /// </summary>
+        internal static void Tick()
+        {
+            if (!MainThreadQueue.IsMain)
+                return;
+            var mm = MainMenuController.Instance;
+            var ptr = mm != null ? mm.Pointer : IntPtr.Zero;
+            if (ptr != _mm)
+            {
+                Reset();
+                _mm = ptr;
+                _seenFrame = Time.frameCount;
+            }
+            if (mm == null)
+                return;
+            var now = Ticks.Now;
+            if (now >= _nextAlive)
+            {
+                _nextAlive = now + 1d;
+                if (_built && !Il2CppExtensions.IsAlive(_entry))
+                {
+                    // The entry is gone but the menu is not: its pages go too, and all is built anew.
+                    DestroyPages(mm);
+                    Reset();
+                    _mm = ptr;
+                    _seenFrame = Time.frameCount;
+                }
+                if (!_built && Time.frameCount > _seenFrame)
+                {
+                    Build(mm);
+                    _built = Il2CppExtensions.IsAlive(_entry);
+                }
+            }
+            if (now >= _nextStatus && IsAvailable)
+            {
+                _nextStatus = now + 0.5d;
+                RefreshStatus(mm);
+            }
+        }
+
+        /// <summary>A click on one of our buttons (the game's own handling is already skipped): its registered action runs.</summary>
+        internal static void HandleClick(ButtonController bc, string name, UnityEngine.EventSystems.PointerEventData eventData)
+        {
+            if (name == null || !_clicks.TryGetValue(name, out var action))
+                return;
+            try { action(bc); }
+            catch (Exception ex) { Kit.Log?.LogWarning($"Mods menu: '{name}' failed: {Guard.Unwrap(ex).Message}"); }
+        }
+
         // ----------------------- build -----------------------
 
         private static void Build(MainMenuController mm)

@@ -63,7 +63,7 @@ internal static class SettingsSync
         // A peer that asks again within 2.0 Ticks.Now units gets no second snapshot.
         if (_lastReply.TryGetValue(from.Id, out double last) && now - last < 2.0) return;   // at most one reply per peer in that window
         _lastReply[from.Id] = now;
-        KitChannels.Send(Channel, Encode(AllHostSynced(), full: true), Target.One, from.Id);
+        KitChannels.Send(Channel, Encode(AllHostSynced(), full: true), Target.Player, from.Id);
     }
 
     /// <summary>Bind-time: do we have a host value waiting for this setting? (client + shared only).</summary>

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using BepInEx.Logging;
-using SodApi.Host;
 
 namespace SodApi;
 

@@ -1,19 +1,5 @@
 using System;
 using System.Collections.Generic;
-using SodApi.City;
-using SodApi.Core;
-using SodApi.Forensics;
-using SodApi.Gameplay;
-using SodApi.Informants;
-using SodApi.Locations;
-using SodApi.Map;
-using SodApi.People;
-using SodApi.Player;
-using SodApi.Post;
-using SodApi.Sides;
-using SodApi.Sys;
-using SodApi.Ui;
-using SodApi.World;
 using UnityEngine;
 
 #pragma warning disable CA1724
@@ -482,18 +468,18 @@ public static partial class Sod
         {
             // An unset value in the calling mod's session scope reads as 1.
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            get => TuningEngine.Mine(ModRegistry.ForAssembly(System.Reflection.Assembly.GetCallingAssembly()), "jobRewardMultiplier", Core.TuningScope.Session) ?? 1f;
+            get => TuningEngine.Mine(ModRegistry.ForAssembly(System.Reflection.Assembly.GetCallingAssembly()), "jobRewardMultiplier", TuningScope.Session) ?? 1f;
             // This writes under the same key and session scope that the getter reads, so a set
             // value is seen by a later get from the same mod.
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            set => TuningEngine.Set(ModRegistry.ForAssembly(System.Reflection.Assembly.GetCallingAssembly()), "jobRewardMultiplier", value, 'f', Core.TuningScope.Session);
+            set => TuningEngine.Set(ModRegistry.ForAssembly(System.Reflection.Assembly.GetCallingAssembly()), "jobRewardMultiplier", value, 'f', TuningScope.Session);
         }
 
         /// <summary>Creates one job of the given type now.</summary>
         public static SideJobInfo Create(string type) => JobsEngine.Create(type);
 
         /// <summary>Fires each time a side job is posted.</summary>
-        public static Core.SodEvent<SideJobArgs> Posted { get => CaseEvents.SideJobPosted; set { } }
+        public static SodEvent<SideJobArgs> Posted { get => CaseEvents.SideJobPosted; set { } }
     }
 
     /// <summary>Gps and minimap pins.</summary>

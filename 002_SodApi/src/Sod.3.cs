@@ -211,6 +211,10 @@ namespace SodApi
                 return method.Invoke(instance, args);
             }
 
+            /// Invokes with positional arguments, which must fit the method's order and count.
+            public static object Invoke(object instance, System.Reflection.MethodInfo method, object arg, params object[] more) =>
+                method.Invoke(instance, new[] { arg }.Concat(more).ToArray());
+
             /// Invokes the first overload whose parameters include these names.
             public static object Invoke(object instance, string name, object named = null)
             {

@@ -23,19 +23,22 @@ public class SodEventArgs : ISodEventArgs
     public bool IsRemote => Origin == Origin.Remote;
     public bool IsRestore => Origin == Origin.Restore;
 
-    /// <summary>
-    /// A null authoritative takes Sod.Session.IsAuthority at call time. It returns this cast to T,
-    /// so T must match the runtime type or a base.
-    /// </summary>
-    internal T Stamp<T>(Origin origin, PlayerRef by, bool? authoritative = null) where T : SodEventArgs
-    {
-        Origin = origin;
-        By = by;
-        IsAuthoritative = authoritative ?? Sod.Session.IsAuthority;
-        return (T)this;
-    }
-
     public override string ToString() => $"{GetType().Name}({Origin}, by {By}, auth={IsAuthoritative})";
+}
+
+internal static class SodEventArgsStamp
+{
+    /// <summary>
+    /// A null isAuthoritative takes Sod.Session.IsAuthority at call time. It returns the args
+    /// themselves, typed as T.
+    /// </summary>
+    internal static T Stamp<T>(this T e, Origin origin, PlayerRef by, bool? isAuthoritative = null) where T : SodEventArgs
+    {
+        e.Origin = origin;
+        e.By = by;
+        e.IsAuthoritative = isAuthoritative ?? Sod.Session.IsAuthority;
+        return e;
+    }
 }
 
 public sealed class Subscription : IDisposable, IModOwned

@@ -235,7 +235,7 @@ public static partial class Sod
             // The getter reads the calling assembly too, so NoInlining is set on the accessor
             // itself.
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            get => BuildEngine.List(owner: ModRegistry.ForAssembly(Assembly.GetCallingAssembly()).Id);
+            get => BuildEngine.List(mod: ModRegistry.ForAssembly(Assembly.GetCallingAssembly()).Id);
         }
         /// <summary>
         /// Unlike Mine and Tagged, this lists builds from every mod.
@@ -245,7 +245,7 @@ public static partial class Sod
         /// Tags are searched within the caller's own builds only, and a null tag is searched as "".
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public static IReadOnlyList<BuildRef> Tagged(string tag) => BuildEngine.List(owner: ModRegistry.ForAssembly(Assembly.GetCallingAssembly()).Id, hasTag: tag ?? "");
+        public static IReadOnlyList<BuildRef> Tagged(string tag) => BuildEngine.List(mod: ModRegistry.ForAssembly(Assembly.GetCallingAssembly()).Id, tag: tag ?? "");
         /// <summary>
         /// Only existence is checked here. The returned handle holds just the id, and default means
         /// there is no record.

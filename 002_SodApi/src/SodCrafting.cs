@@ -54,7 +54,7 @@ public sealed class ModRecipe
     /// <summary>
     /// Filled by Needs. Label is null for string presets and the item's name for ModItem inputs.
     /// </summary>
-    internal readonly List<(string Ref, LocalizedText Label, int Count)> Inputs = new();
+    internal readonly List<(string Preset, LocalizedText Name, int Count)> Inputs = new();
     internal readonly List<(string Ref, ModItem Item, int Count)> Outputs = new();
     /// <summary>The localised recipe label the crafting window shows.</summary>
     public LocalizedText Name { get; }

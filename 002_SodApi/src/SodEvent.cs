@@ -252,7 +252,7 @@ public sealed class SodEvent<T>
             // Only Run.Everywhere handlers receive non-local events inside a mirror scope;
             // Authority and Owner handlers have already been filtered by Passes.
             bool mirror = filterable != null && entry.Run == Run.Everywhere
-                && filterable.Origin != EventOrigin.Local;
+                && filterable.Origin != Origin.Local;
             if (mirror) ExecScope.EnterMirror(Name);
             try { entry.Site.Invoke(entry.Handler, args); }
             finally

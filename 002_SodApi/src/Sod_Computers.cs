@@ -26,7 +26,7 @@ public static partial class Sod
             try
             {
                 var p = account.Native?.passcode;
-                List<int>? digits = p?.GetDigits();
+                Il2CppSystem.Collections.Generic.List<int>? digits = p?.GetDigits();
                 if (digits == null || digits.Count == 0) return null;
                 var sb = new StringBuilder();
                 foreach (int d in digits) sb.Append(d);

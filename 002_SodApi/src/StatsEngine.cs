@@ -118,7 +118,7 @@ internal static class StatsEngine
                 // When RateFn fails, TryInvoke returns false and this player is skipped for this
                 // drift.
                 if (s.RateFn == null || s.Mod.Site("Stat " + s.Id + " rate").TryInvoke(() => s.RateFn(p), out rate))
-                    if (rate != 0f) Values.Change(Kit.Self, p, s.Key, rate * minutes / 60f, clamp: true, defaultValue: s.StartValue);
+                    if (rate != 0f) Values.Change(Kit.Self, p, s.Key, rate * minutes / 60f, add: true, fallback: s.StartValue);
             }
         }
     }

@@ -54,7 +54,7 @@ internal static partial class TimerSync
         {
             msg.H = true;
             KitChannels.Send(Channel, JsonSerializer.SerializeToUtf8Bytes(msg),
-                             Target.AllPlayers, 0, reliable: true);
+                             Target.All, 0, reliable: true);
         }
     }
 }

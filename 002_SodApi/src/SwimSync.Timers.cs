@@ -33,7 +33,7 @@ internal static partial class TimerSync
         {
             msg.H = Sod.Session.IsHost;
             KitChannels.Send(Channel, JsonSerializer.SerializeToUtf8Bytes(msg),
-                Sod.Session.IsHost ? Target.AllPlayers : Target.Host, 0, reliable: true);
+                Sod.Session.IsHost ? Target.All : Target.Host, 0, reliable: true);
         }
         catch (Exception ex)
         {

@@ -330,6 +330,45 @@ namespace SodApi
 
         private static void ResetKnown() => _knownCount = -1;
 
+        /// <summary>
+        /// Whether the game's sync-disk table holds a preset of this name. The name set is read
+        /// again when the Toolbox or the table's size changes, or after ResetKnown.
+        /// </summary>
+        internal static bool Known(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return false;
+            Toolbox tb = Toolbox.Instance;
+            Il2CppSystem.Collections.Generic.Dictionary<string, ScriptableObject> table = tb != null ? SyncDiskTable(tb, create: false) : null;
+            if (table == null) return false;
+            if (_known == null || _knownBox != tb.Pointer || _knownCount != table.Count)
+            {
+                var set = new HashSet<string>(StringComparer.Ordinal);
+                foreach (var kv in table)
+                    if (kv.Key != null && kv.Value != null) set.Add(kv.Key);
+                _known = set;
+                _knownBox = tb.Pointer;
+                _knownCount = table.Count;
+            }
+            return _known.Contains(name);
+        }
+
+        /// <summary>Whether the disk is registered in the Toolbox that is live now.</summary>
+        internal static bool IsLive(SyncDisk d)
+        {
+            Toolbox tb = Toolbox.Instance;
+            return d != null && !d.Disposed && tb != null && d.RegisteredIn == tb.Pointer;
+        }
+
+        /// <summary>The kit tick: a new Toolbox gets every disk again; declared disks join once the game lists its own.</summary>
+        private static void Pump()
+        {
+            if (!MainThreadQueue.IsMain) return;
+            Toolbox tb = Toolbox.Instance;
+            if (tb == null) return;
+            if (tb.Pointer != _box) { _box = tb.Pointer; _pending = true; ResetKnown(); }
+            if (_pending) RegisterPending(tb);
+        }
+
         private static Sprite IconFor(SyncDisk d, SyncDiskOption o, SyncDiskPreset template, Il2CppSystem.Collections.Generic.List<SyncDiskPreset> all)
         {
             Sprite sprite = null;

@@ -49,7 +49,7 @@ internal static class SyncDiskSync
     {
         if (!Sod.Session.IsMultiplayer) return;
         var json = Encode(false, new[] { (SessionState.LocalId, local) });
-        try { KitChannels.Send(Channel, json); } catch { }
+        try { KitChannels.Send(Channel, json, Target.Others); } catch { }
     }
 
     private static void OnPlayerReady(PlayerSessionArgs e)
@@ -61,7 +61,7 @@ internal static class SyncDiskSync
         {
             SyncDiskTracker.EnsureActive();
             var json = Encode(false, new[] { (SessionState.LocalId, SyncDiskTracker.LocalSnapshot()) });
-            try { if (who.IsLocal) KitChannels.Send(Channel, json); else KitChannels.Send(Channel, json, Target.Player, who.Id); } catch { }
+            try { if (who.IsLocal) KitChannels.Send(Channel, json, Target.Others); else KitChannels.Send(Channel, json, Target.Player, who.Id); } catch { }
         });
     }
 

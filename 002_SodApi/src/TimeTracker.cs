@@ -320,7 +320,7 @@ internal static class TimeTracker
             if (!catchUp && _timersOwed)
             {
                 _timersOwed = false;
-                TimerHub.Check(m - 1, fromCatchUp: true); // settle the timers the catch-up passed
+                TimerHub.Check(m - 1, catchUp: true); // settle the timers the catch-up passed
             }
             Step(m, catchUp);
             if (catchUp)
@@ -342,7 +342,7 @@ internal static class TimeTracker
         if (_timersOwed && _cursor >= _catchUpThrough)
         {
             _timersOwed = false;
-            TimerHub.Check(_cursor, fromCatchUp: true);
+            TimerHub.Check(_cursor, catchUp: true);
         }
     }
 
@@ -381,7 +381,7 @@ internal static class TimeTracker
         // Catch-up minutes leave the timers to the owed check in Advance.
         if (!catchUp)
         {
-            TimerHub.Check(m, fromCatchUp: false);
+            TimerHub.Check(m, catchUp: false);
         }
     }
 
@@ -395,7 +395,7 @@ internal static class TimeTracker
         ev = Sod.Time.WeekChangedEvent;
         // A week tick fires on each day boundary that starts a Monday and covers the seven days
         // before.
-        if (ev.HasSubscribers && TimeCalendar.WeekdayOf(day) == Weekday.Monday)
+        if (ev.HasSubscribers && TimeCalendar.WeekdayOf(day) == GameWeekday.Monday)
         {
             RaiseTick(ev, m - 7 * TimeCalendar.MinutesPerDay, m, elapsed: 1, catchUp);
         }
@@ -482,7 +482,7 @@ internal static class TimeTracker
         }
 
         // Timers get one catch-up check at the end of the gap, not one per minute.
-        TimerHub.Check(t, fromCatchUp: true);
+        TimerHub.Check(t, catchUp: true);
     }
 
     /// <summary>
@@ -869,7 +869,7 @@ internal static class TimeTracker
             {
                 return false;
             }
-            sd.SetTimeSpeed(speed);
+            sd.SetTimeSpeed((SessionData.TimeSpeed)speed);
             return true;
         }
         catch (Exception ex)
@@ -899,7 +899,7 @@ internal static class TimeTracker
             }
             // The step is saved so it can be restored if setting the time changes it.
             var speed = sd.currentTimeSpeed;
-            Sod.Reflect.Invoke(sd, m, (object)new ao<float, int>(when.ToGameTime(), TimeCalendar.LeapCycleOf(when.Year)));
+            Sod.Reflect.Invoke(sd, m, (object)new { newGameTime = when.ToGameTime(), newLeapCycle = TimeCalendar.LeapCycleOf(when.Year) });
             if (sd.currentTimeSpeed != speed)
             {
                 sd.SetTimeSpeed(speed);

@@ -350,7 +350,7 @@ internal static class TuningEngine
       });
    }
 
-   private static void OnReceive(Net.PlayerRef from, byte[] _)
+   private static void OnReceive(PlayerRef from, byte[] _)
    {
       //  Only the host sets session values; what another player sends is noted and ignored.
       if (from.IsLocal || !Sod.Session.IsHost)

@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
-using SodApi.UI;
 using UnityEngine;
 
 namespace SodApi

@@ -1,7 +1,5 @@
 using System;
 using HarmonyLib;
-using Sod.Facilities;
-using Sod.Managers;
 
 namespace SodApi;
 
@@ -21,8 +19,8 @@ internal sealed class UiModule : IKitModule
 
         // World unload and main menu readiness are forwarded to UiRuntime, and shutdown stops the
         // services.
-        global::Sod.Game.WorldUnloadedEvent.Subscribe(Kit.Self, (GameEventArgs _) => UiRuntime.OnWorldUnloaded());
-        global::Sod.Game.MainMenuReadyEvent.Subscribe(Kit.Self, (GameEventArgs _) => UiRuntime.OnMainMenuReady());
+        Sod.Game.WorldUnloadedEvent.Subscribe(Kit.Self, (GameEventArgs _) => UiRuntime.OnWorldUnloaded());
+        Sod.Game.MainMenuReadyEvent.Subscribe(Kit.Self, (GameEventArgs _) => UiRuntime.OnMainMenuReady());
         Kit.OnShutdown(UiRuntime.Shutdown);
     }
 }

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using HarmonyLib;
-using Sod.Facilities;
-using Sod.Managers;
 
 namespace SodApi;
 

@@ -206,7 +206,7 @@ internal static class VMailEngine
         });
     }
 
-    private static void Post(Wire w, Target to = Target.Authority)
+    private static void Post(Wire w, Target to = Target.Host)
     {
         try
         {
@@ -309,7 +309,7 @@ internal static class VMailEngine
                 continue;
             if (Sod.VMail.ArrivedEvent.HasSubscribers)
                 Sod.VMail.ArrivedEvent.Raise(new VMailEventArgs { Thread = new VMailThread(t) }
-                    .Stamp(Origin.Local, PlayerRef.Local, fromRemote: true));
+                    .Stamp(Origin.Local, PlayerRef.Local, isAuthoritative: true));
         }
     }
 
@@ -545,7 +545,7 @@ internal static class VMailEngine
         try
         {
             var hr = SharedHooks.Add(Sod.Reflect.Method(typeof(VMailApp), nameof(VMailApp.SetSelectedVmail), "newSelection"),
-                Kit.Self, "VMail.SetSelectedVmail", AfterSelect);
+                Kit.Self, "VMail.SetSelectedVmail", AfterSelect, false);
             if (!hr.IsInstalled)
             {
                 Sod.VMail.ReadEvent.IsAvailable = false;
@@ -594,7 +594,7 @@ internal static class VMailEngine
             Message = idx >= 0 && idx < applied.Dto.M.Count ? new VMailMessage(thread, idx, applied.Dto.M[idx]) : null,
             Reader = reader,
             Computer = cpu,
-        }.Stamp(Origin.Local, PlayerRef.Local, fromRemote: true));
+        }.Stamp(Origin.Local, PlayerRef.Local, isAuthoritative: true));
     }
 }
 

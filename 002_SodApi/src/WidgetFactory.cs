@@ -11,7 +11,7 @@ namespace SodApi;
 internal static class WidgetFactory {
     // A clickable toggle: a box with a pink check mark and a text label beside it. A transparent button
     // covering the whole row toggles it.
-    internal static UiCheckbox Checkbox(ModContext mod, RectTransform parent, LocalizedText label, bool value, Action<bool> onChanged) {
+    internal static UiCheckbox Checkbox(ModContext mod, RectTransform parent, LocalizedText label, bool value, Action<bool> onChanged = null) {
         // Every part of the checkbox hangs off this row node, so removing it removes the whole
         // widget.
         var row = Node("Checkbox", parent);
@@ -67,7 +67,7 @@ internal static class WidgetFactory {
     }
 
     // A horizontal float slider: a track with a fill and a knob, plus a readout to its right.
-    internal static UiSlider Slider(ModContext mod, RectTransform parent, float min, float max, float value, Action<float> onChanged) {
+    internal static UiSlider Slider(ModContext mod, RectTransform parent, float min, float max, float value, Action<float> onChanged = null) {
         var sliderNode = Node("Slider", parent);
         var sliderRt = sliderNode.GetComponent<RectTransform>();
 
@@ -120,7 +120,7 @@ internal static class WidgetFactory {
     }
 
     // A dropdown: a button showing the current selection, which opens or closes the list of options on click.
-    internal static UiDropdown Dropdown(ModContext mod, RectTransform parent, System.Collections.Generic.IEnumerable<LocalizedText> options, int selected, Action<int> onChanged) {
+    internal static UiDropdown Dropdown(ModContext mod, RectTransform parent, System.Collections.Generic.IEnumerable<LocalizedText> options, int selected, Action<int> onChanged = null) {
         var root = Node("Dropdown", parent);
         var rootRt = root.GetComponent<RectTransform>();
         var button = Button(mod, rootRt, (LocalizedText)"", null);   // opens the list on click
@@ -251,7 +251,7 @@ internal static class WidgetFactory {
         return false;
     }
 
-    internal static UiLabel Label(ModContext mod, RectTransform parent, LocalizedText text, float size, UiAnchor align, bool wrap) {
+    internal static UiLabel Label(ModContext mod, RectTransform parent, LocalizedText text, float size, UiAnchor align, bool wrap = false) {
         var go = Node("Label", parent);
         var tmp = go.AddComponent<TextMeshProUGUI>();
         UiSkin.DressLabel(tmp);
@@ -273,7 +273,7 @@ internal static class WidgetFactory {
         return label;
     }
 
-    internal static UiButton Button(ModContext mod, RectTransform parent, LocalizedText label, Action onClick) {
+    internal static UiButton Button(ModContext mod, RectTransform parent, LocalizedText label, Action onClick = null) {
         var go = Node("Button", parent);
         var image = go.AddComponent<Image>();
         image.color = UiColors.Button;          // a flat dark fill reads as a button, not a raised panel
@@ -317,7 +317,7 @@ internal static class WidgetFactory {
         return list;
     }
 
-    internal static UiTextField TextField(ModContext mod, RectTransform parent, string value, LocalizedText placeholder, Action<string> onSubmit) {
+    internal static UiTextField TextField(ModContext mod, RectTransform parent, string value, LocalizedText placeholder, Action<string> onSubmit = null) {
         var go = Node("TextField", parent);
         var image = go.AddComponent<Image>();
         image.color = UiColors.Field;

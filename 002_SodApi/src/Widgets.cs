@@ -466,12 +466,12 @@ public class PcPanel : PcWidget
 
     public PcLabel Label(LocalizedText text, float x, float y, float width, float height, float size = 9f, TextAlignmentOptions align = TextAlignmentOptions.MidlineLeft)
     {
-        return PcLayout.Placed<PcLabel>(PcFactory.Label(Screen, Rect, text, size, align, copyable: false), x, y, width, height);
+        return PcLayout.Placed<PcLabel>(PcFactory.Label(Screen, Rect, text, size, align, wrap: false), x, y, width, height);
     }
 
     public PcLabel Text(LocalizedText text, float x, float y, float width, float height, float size = 8f)
     {
-        return PcLayout.Placed<PcLabel>(PcFactory.Label(Screen, Rect, text, size, TextAlignmentOptions.TopLeft, copyable: true), x, y, width, height);
+        return PcLayout.Placed<PcLabel>(PcFactory.Label(Screen, Rect, text, size, TextAlignmentOptions.TopLeft, wrap: true), x, y, width, height);
     }
 
     public PcButton Button(LocalizedText label, System.Action onClick, float x, float y, float width, float height, float size = 8f)

@@ -67,7 +67,7 @@ namespace SodApi
             // Declaring the same job and task again replaces its kind.
             _kinds[def.Job.Key + "/" + def.Id] = kind;
             // Picking it up is the task's own business.
-            GameActionEngine.Add(new GameActionRule(def.Job.Mod, "Take", "PickUp")).On(kind.Preset).Hide();
+            GameActionEngine.Add(new GameActionRule(def.Job.Mod, new[] { "Take", "PickUp" })).On(kind.Preset).Hide();
             // One ticker serves every declared kind; later calls only add the kind and its hidden
             // pick-up rule.
             if (_ticking) return;

@@ -63,6 +63,19 @@ internal static partial class WorldCache
         _byName = null;
     }
 
+    /// <summary>
+    /// True on the main thread while a world is ready. A CityData other than the one the copies
+    /// came from drops them first, so a cache never answers for another city.
+    /// </summary>
+    private static bool Ready()
+    {
+        if (!GameState.WorldReady || !MainThreadQueue.IsMain) return false;
+        CityData city = CityData.Instance;
+        if (city == null) return false;
+        if (city.Pointer != _city) { Reset(); _city = city.Pointer; }
+        return true;
+    }
+
     // ---- full-list view ----------------------------------------------------------------------
     // The cached instance is shared between callers and is read-only.
 

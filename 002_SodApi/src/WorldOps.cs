@@ -41,7 +41,7 @@ internal static class WorldOps
     /// ready, and — in co-op — on the authority. Rate-limited diagnostics keep a mod
     /// that hammers a missing precondition from spamming the log.
     /// </summary>
-    internal static bool Writable(ModContext? mod, string what, bool hostOnly)
+    internal static bool Writable(ModContext? mod, string what, bool hostOnly = true)
     {
         // A null mod still gets its warnings, logged under the shared unknown-mod context.
         mod ??= ModRegistry.Unknown;
@@ -374,6 +374,32 @@ internal static class WorldOps
             all.Add(it);
         }
         return all;
+    }
+
+    /// <summary>
+    /// The placed interactable nearest a point within <paramref name="maxDistance"/>, of one
+    /// preset when given (matched by native pointer); null when none is that close.
+    /// </summary>
+    internal static Interactable? Nearest(Vector3 pos, float maxDistance, InteractablePreset? preset)
+    {
+        CityData? city = CityData.Instance;
+        Il2CppSystem.Collections.Generic.List<Interactable>? dir =
+            city != null ? city.interactableDirectory : null;
+        if (dir is null) return null;
+        float bestSq = maxDistance * maxDistance;
+        Interactable? best = null;
+        int count = dir.Count;
+        for (int i = 0; i < count; i++)
+        {
+            Interactable? it = dir[i];
+            if (it is null || (preset is not null && (it.preset is not { } p || p.Pointer != preset.Pointer))) continue;
+            Vector3 d = it.wPos - pos;
+            float sq = d.x * d.x + d.y * d.y + d.z * d.z;
+            if (sq > bestSq) continue;
+            bestSq = sq;
+            best = it;
+        }
+        return best;
     }
 
     internal static List<Interactable> Filter(List<Interactable> items, InteractablePreset? preset)

@@ -4,8 +4,6 @@ using System.Reflection;
 using System.Text.Json;
 using Il2CppInterop.Runtime;
 using UnityEngine;
-using Telephone = Il2CppTheFireNationGame.Telephone;
-using TelephoneController = Il2CppTheFireNationGame.TelephoneController;
 
 namespace SodApi;
 
@@ -227,7 +225,7 @@ internal static class PhoneEngine
             Incoming(m);
             return true;
         }
-        return Send(m, SodApi.Net.Abstractions.Target.Peer, player.Id);
+        return Send(m, SodApi.Net.Abstractions.Target.Player, player.Id);
     }
 
     private static void HostResult(PlayerRef from, Msg m)

@@ -42,6 +42,11 @@ var coop = host > 0 ? Coop.CoopTransport.Host(host) : join > 0 ? Coop.CoopTransp
 
 bool stop = false;
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop = true; };
+// SOD API reports the world ready through Sod.Game.IsWorldReady.
+var worldReady = chainloader.Plugins.TryGetValue("sodapi.core", out var sodApi) && sodApi.Instance != null
+    ? sodApi.Instance.GetType().Assembly.GetType("SodApi.Sod+Game")?.GetProperty("IsWorldReady") : null;
+bool ready = false;
+
 // The main menu settles for a few frames, then a new game loads the city, one load state per frame.
 const int MenuFrames = 10;
 StandInGame.Boot();
@@ -49,6 +54,7 @@ for (int frame = 0; !stop && (frames < 0 || frame < frames); frame++)
 {
     if (frame == MenuFrames) { StandInGame.LoadCity(); coop?.SetWorldLive(true); }
     StandInGame.Frame(1f / 60f);
+    if (!ready && worldReady?.GetValue(null) is true) { ready = true; log.LogInfo($"World ready at frame {frame}: {CityData.Instance.cityName}"); }
     coop?.Poll();
 }
 log.LogInfo($"Stopped after {UnityEngine.Time.frameCount} frames at game time {SessionData.Instance.gameTime:0.00} h");

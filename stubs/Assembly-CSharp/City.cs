@@ -30,7 +30,7 @@ public partial class CityConstructor : UnityEngine.MonoBehaviour
     public CityConstructor.LoadState loadState;
     public bool preSimActive;
     public StateSaveData saveState;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void StartLoading() { isLoaded = false; loadingProgress = 0f; loadState = CityConstructor.LoadState.parsingFile; enabled = true; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void StartLoading() { isLoaded = false; loadingOperationActive = true; loadingProgress = 0f; loadState = CityConstructor.LoadState.parsingFile; enabled = true; }
     // One load state per frame, as the game spreads the load over frames; a new game from a city file skips the save states.
     private void Update()
     {
@@ -92,7 +92,8 @@ public partial class CityData : UnityEngine.MonoBehaviour
     public Dictionary<int, Interactable> savableInteractableDictionary = new();
     public string seed;
     public List<StreetController> streetDirectory = new();
-    [MethodImpl(MethodImplOptions.NoInlining)] public void ParseFloorData() { }
+    // The floor plans (AssetLoader.allFloorData) by name, for the buildings' floors.
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ParseFloorData() { foreach (TextAsset t in AssetLoader.Instance.allFloorData) StandInCity.FloorData[t.name] = t.text; }
     public bool GetHuman(int id, out Human output, bool includePlayer = true) { output = null; foreach (Citizen c in citizenDirectory) if (c.humanID == id) output = c; if (output == null && includePlayer && Player.Instance != null && Player.Instance.humanID == id) output = Player.Instance; return output != null; }
     public Vector3 RealPosToNode(Vector3 realPos) => new Vector3(Mathf.Round(realPos.x / 1.8f), Mathf.Round(realPos.y / 1.8f), Mathf.Round(realPos.z / 1.8f));
     public Vector3Int RealPosToNodeInt(Vector3 realPos) => new Vector3Int(Mathf.RoundToInt(realPos.x / 1.8f), Mathf.RoundToInt(realPos.y / 1.8f), Mathf.RoundToInt(realPos.z / 1.8f));
@@ -300,7 +301,7 @@ public partial class NewBuilding : UnityEngine.MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetDisplayBuildingModel(bool val, bool lights, Il2CppSystem.Object ignore = null) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Setup(CityTile newGroundmap, BuildingPreset newpreset, bool setupExistingBuilding = false) { cityTile = newGroundmap; preset = newpreset; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetupEmissionTexture() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void SetupModel() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetupModel() { if (preset != null && preset.prefab != null) buildingModelBase = UnityEngine.Object.Instantiate(preset.prefab, transform, false); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateColourSchemeAndMaterials() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Load(CitySaveData.BuildingCitySave data, CityTile newCityTile) { cityTile = newCityTile; }
     public bool IsAlarmSystemTarget(Human human) => human != null && human != Player.Instance;
@@ -412,7 +413,12 @@ public partial class NewRoom : UnityEngine.MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void Load(CitySaveData.RoomCitySave data, NewGameLocation newGameLocation) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetMainLights(bool newVal, string debug, Actor actor = null, bool forceInstant = false, bool forceUpdate = false) { mainLightStatus = newVal; }
     public FurnitureLocation AddFurnitureCustom(FurnitureLocation furniture) { individualFurniture.Add(furniture); return furniture; }
-    public FurnitureLocation AddFurnitureCustom(PlayerApartmentController.FurniturePlacement placement) => null;
+    public FurnitureLocation AddFurnitureCustom(PlayerApartmentController.FurniturePlacement placement)
+    {
+        FurnitureLocation fl = new FurnitureLocation(placement.preset.classes, placement.angle, placement.anchorNode, placement.coversNodes, false, Vector2.zero, 0, Vector3.one, true, placement.offset) { furniture = placement.preset };
+        foreach (NewNode n in placement.coversNodes) n.individualFurniture.Add(fl);
+        return AddFurnitureCustom(fl);
+    }
     public string GetName() => name;
     public bool GetSecondaryLightStatus() => mainLightStatus;
     public bool IsOutside() => preset != null && preset.forceOutside;

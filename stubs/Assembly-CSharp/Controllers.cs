@@ -1,6 +1,7 @@
 // Stand-in for the game's controllers and UI components: the members the mods use, written from their callers.
 using System;
 using System.Runtime.CompilerServices;
+using Il2CppInterop.Runtime;
 using Il2CppSystem.Collections.Generic;
 using UnityEngine;
 
@@ -213,7 +214,7 @@ public partial class GameplayControls : UnityEngine.MonoBehaviour
 public partial class GenerationController : UnityEngine.MonoBehaviour
 {
     public static GenerationController Instance { get; set; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void GenerateAddressDecor(NewAddress ad) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void GenerateAddressDecor(NewAddress ad) { StandInCity.Interior(CityData.Instance, ad); }
     public void UpdateWallsRoom(NewRoom room) { }
     public void GenerateLightZones(NewRoom room) { }
     public void FurnishRoom(NewRoom room) { }
@@ -254,7 +255,7 @@ public partial class InterfaceController : UnityEngine.MonoBehaviour
     public bool playerTextInputActive;
     public ButtonController selectedElement;
     public bool showDesktopMap;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Fade(float newFade, float time, bool fadeAudio = false) { fade = newFade; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Fade(float fadeVal, float time, bool fadeAudio = false) { fade = fadeVal; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void NewGameMessage(InterfaceController.GameMessageType newType, int newNumerical, string newMessage, InterfaceControls.Icon newIcon = InterfaceControls.Icon.Unset, AudioEvent additionalSFX = null, bool colourOverride = false, Color col = default, int newMessageDelay = -1, float newMessageTime = 0f, Il2CppSystem.Object moveToOnDestroy = null, Il2CppSystem.Object group = null, Il2CppSystem.Object jobRef = null) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetDesktopMode(bool val, bool showPanels) { desktopMode = val; }
     public void DisplayLocationText(float forTime, bool onlyIfChanged) { }
@@ -352,7 +353,7 @@ public partial class MapController : UnityEngine.MonoBehaviour
     public void PlotPlayerRoute(NewNode node, bool updateExisting = true, Il2CppSystem.Object evidence = null) { }
     public void RemovePlayerRoute() { }
     public void SetFloorLayer(int newFloor, bool forceUpdate = false) { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void PressTracked(ButtonController button) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void PressTracked(ButtonController pressedButton) { }
     public partial class MapRoute : Il2CppSystem.Object
     {
         public NewGameLocation destination;
@@ -619,8 +620,9 @@ public partial class Toolbox : UnityEngine.MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void Start() { Instance = this; Strings.LoadTextFiles(); StandInCity.LoadPresets(this); }
     public NewNode FindClosestValidNodeToWorldPosition(Vector3 worldPosition, bool limitToStreets = false, bool mustBeAccessible = true, bool allowInteriors = true, Il2CppSystem.Object ignore = null, bool avoidObstacles = false, int maxSearch = 200, bool preferFloor = false, int floor = 0) => null;
     public List<Human> GetFingerprintOwnerPool(NewRoom room, FurnitureLocation furniture, Interactable interactable, InteractablePreset.PrintsSource source, Vector3 worldPos, bool includeOutsiders = false) => new List<Human>();
-    public bool LoadDataFromResources<T>(string name, out T output) where T : UnityEngine.Object { output = null; return false; }
-    public void ProcessLoadedScriptableObject(ScriptableObject loaded) { }
+    // The preset cache: presets by type and name, filled as the game processes the presets it loads.
+    public bool LoadDataFromResources<T>(string name, out T output) where T : UnityEngine.Object { output = resourcesCache.TryGetValue(Il2CppType.Of<T>(), out var byName) && byName.TryGetValue(name, out var found) ? found as T : null; return output != null; }
+    public void ProcessLoadedScriptableObject(ScriptableObject loaded) { Il2CppSystem.Type t = Il2CppType.From(loaded.GetType()); if (!resourcesCache.TryGetValue(t, out var byName)) resourcesCache[t] = byName = new(); byName[loaded.name] = loaded; }
     public float Rand(float min, float max, bool useSeed = false) => UnityEngine.Random.Range(min, max);
     public void SetLightLayer(GameObject go, NewBuilding building, bool forceStreet = false) { }
     public void Shoot(Actor shooter, Vector3 muzzlePoint, Vector3 aimPoint, float range, float accuracy, float damage, MurderWeaponPreset weapon, bool ejectBrass, Vector3 ejectBrassPoint, bool sentryGun, bool drawTrail) { }

@@ -58,6 +58,7 @@ public partial class FurnitureClusterLocation : Il2CppSystem.Object
 public partial class FurnitureLocation : Il2CppSystem.Object
 {
     public NewNode anchorNode;
+    public Toolbox.MaterialKey matKey;
     public int angle;
     public ArtPreset art;
     public List<NewNode> coversNodes = new();
@@ -175,8 +176,8 @@ public partial class InteractableCreator : UnityEngine.MonoBehaviour
 {
     public static InteractableCreator Instance { get; set; }
     [MethodImpl(MethodImplOptions.NoInlining)] public Interactable CreateWorldInteractable(InteractablePreset preset, Human owner, Human writer, Human receiver, Vector3 worldPos, Vector3 worldEuler, List<Interactable.Passed> passedVars, Il2CppSystem.Object passedObject, string loadGUID = "") { Interactable i = new Interactable { preset = preset, belongsTo = owner, wPos = worldPos, wEuler = worldEuler, name = preset != null ? preset.name : "", pv = passedVars ?? new List<Interactable.Passed>() }; if (CityData.Instance != null) { i.id = CityData.Instance.savableInteractableDictionary.Count + 1; CityData.Instance.savableInteractableDictionary[i.id] = i; } return i; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public Interactable CreateFingerprintInteractable(Human human, Vector3 worldPos, Vector3 worldEuler, Interactable.PrintLife life) => null;
-    [MethodImpl(MethodImplOptions.NoInlining)] public Interactable CreateFootprintInteractable(Human human, Vector3 worldPos, Vector3 worldEuler) => null;
+    [MethodImpl(MethodImplOptions.NoInlining)] public Interactable CreateFingerprintInteractable(Human belongsTo, Vector3 worldPos, Vector3 worldEuler, FingerprintScannerController.Print print) => null;
+    [MethodImpl(MethodImplOptions.NoInlining)] public Interactable CreateFootprintInteractable(Human belongsTo, Vector3 worldPos, Vector3 worldEuler) => null;
 }
 
 public partial class InteractionController : UnityEngine.MonoBehaviour
@@ -241,6 +242,7 @@ public partial class TelephoneController : UnityEngine.MonoBehaviour
         public TelephoneController.CallState state;
         public Telephone toNS;
         public Telephone fromNS;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void SetCallState(TelephoneController.CallState newState) { previousSate = state; state = newState; }
         public void EndCall() { previousSate = state; state = TelephoneController.CallState.Idle; if (toNS != null) toNS.activeCall.Remove(this); }
     }
 }

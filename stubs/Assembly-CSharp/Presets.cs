@@ -774,7 +774,7 @@ public partial class StreetTilePreset : SoCustomComparison
 {
     public List<StreetTilePreset.StreetSectionModel> prefabList = new();
     public StreetTilePreset.StreetSection sectionType;
-    public enum StreetSection { street }
+    public enum StreetSection { streetShort }
     public partial class StreetSectionModel : Il2CppSystem.Object
     {
         public Material normalMaterial;

@@ -1,6 +1,7 @@
 // Stand-in for the game's start: its scene of controllers, the main menu, and the small city a new game loads.
 using System;
 using System.Reflection;
+using System.Text.Json.Nodes;
 using Il2CppInterop.Runtime;
 using Il2CppSystem.Collections.Generic;
 using UnityEngine;
@@ -94,6 +95,13 @@ internal static class StandInCity
         ("Kira", "Ferrer", Human.Gender.nonBinary, "House 4B", -1), ("Leon", "Hale", Human.Gender.male, "Apartment 1B", -1),
     };
     private const string PlayerHome = "Apartment 2B";
+    // The coastal boundary piece along the city's bottom edge; the plot (street, district) for a building of a preset the
+    // city data lists beside the city's own (e.g. one a mod adds).
+    private const string EdgePreset = "BoundaryCoastal01";
+    private static readonly string[] ExtraPlot = { "Canal Road", "Harbour" };
+    /// <summary>The floor plans by name, as CityData.ParseFloorData reads them.</summary>
+    internal static readonly System.Collections.Generic.Dictionary<string, string> FloorData = new();
+    private static GameObject _prefabs;
     // Items the shop sells, with prices.
     private static readonly (string Item, int Price)[] ShopItems = { ("Soda", 3), ("Sandwich", 6), ("Newspaper", 2), ("Lockpick", 15) };
 
@@ -108,7 +116,24 @@ internal static class StandInCity
         p.name = name; p.presetName = name;
         Presets[typeof(T).Name + "/" + name] = p;
         AssetLoader.Instance.allPresets.Add(p);
+        Toolbox.Instance.ProcessLoadedScriptableObject(p);
         return p;
+    }
+
+    // A preset's model: a 1 m box under the inactive holder of the prefabs, so prefabs stay out of the scene.
+    private static GameObject Prefab(string name)
+    {
+        if (_prefabs == null) { _prefabs = new GameObject("Prefabs"); _prefabs.SetActive(false); }
+        GameObject go = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        go.name = name; go.transform.SetParent(_prefabs.transform, false);
+        Mesh box = go.GetComponent<MeshFilter>().sharedMesh;
+        Vector3[] corners = new Vector3[8];
+        for (int i = 0; i < 8; i++) corners[i] = new Vector3((i & 1) - 0.5f, (i >> 1) & 1, ((i >> 2) & 1) - 0.5f);
+        int[] quads = { 0, 2, 3, 1, 4, 5, 7, 6, 0, 1, 5, 4, 2, 6, 7, 3, 0, 4, 6, 2, 1, 3, 7, 5 }, tris = new int[36];
+        for (int i = 0; i < 36; i++) tris[i] = quads[i / 6 * 4 + new[] { 0, 1, 2, 0, 2, 3 }[i % 6]];
+        box.vertices = corners; box.triangles = tris; box.RecalculateNormals(); box.RecalculateBounds();
+        go.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("HDRP/Lit")) { name = name };
+        return go;
     }
 
     /// <summary>Toolbox.Start: the presets the game loads from its resources.</summary>
@@ -118,20 +143,36 @@ internal static class StandInCity
         {
             AddressPreset ap = Preset<AddressPreset>(kind);
             ap.compatible.Add(Preset<LayoutConfiguration>(kind));
+            foreach (string r in Rooms[kind]) ap.roomConfig.Add(Preset<RoomConfiguration>(r));
             toolbox.allAddressPresets.Add(ap);
         }
         foreach (var c in Companies) Preset<AddressPreset>(Kind(c.Address)).company = Preset<CompanyPreset>(c.Preset);
         Preset<CompanyPreset>("Shop").enableSelling = true;
         foreach (string[] b in Buildings) { BuildingPreset bp = Preset<BuildingPreset>(b[0]); bp.floorCount = b.Length - 3; AssetLoader.Instance.allBuildingData.Add(bp); }
-        foreach (string[] rooms in Rooms.Values) foreach (string r in rooms) { RoomConfiguration rc = Preset<RoomConfiguration>(r); rc.lightsOnAtStart = true; AssetLoader.Instance.allRoomConfigurations.Add(rc); }
+        BuildingPreset edge = Preset<BuildingPreset>(EdgePreset); edge.boundary = true; edge.nonEnterable = true; edge.prefab = Prefab("Sea wall");
+        AssetLoader.Instance.allBuildingData.Add(edge);
+        foreach (string[] rooms in Rooms.Values) foreach (string r in rooms) { RoomConfiguration rc = Preset<RoomConfiguration>(r); rc.lightsOnAtStart = true; rc.roomType = Preset<RoomTypePreset>(r); AssetLoader.Instance.allRoomConfigurations.Add(rc); }
         foreach (string f in new[] { "Bed", "Desk", "Shelf", "Counter" })
         {
             FurniturePreset fp = Preset<FurniturePreset>(f);
             fp.purchasable = true;
+            FurnitureClass fc = Preset<FurnitureClass>(f); fc.objectSize = f == "Desk" ? new Vector2(2, 1) : Vector2.one; fp.classes.Add(fc);
+            if (f == "Shelf") fp.prefab = Prefab(f);
             toolbox.allFurniture.Add(fp);
         }
-        foreach (string i in new[] { "Computer", "Telephone", "Bed" }) toolbox.objectPresetDictionary[i] = Preset<InteractablePreset>(i);
+        // The furniture each room type takes (shelves in shops).
+        toolbox.furnitureRoomTypeRef[Preset<RoomTypePreset>("shop")] = new List<FurniturePreset>();
+        toolbox.furnitureRoomTypeRef[Preset<RoomTypePreset>("shop")].Add(Presets["FurniturePreset/Shelf"] as FurniturePreset);
+        foreach (string i in new[] { "Computer", "Telephone", "Bed", "Note" }) toolbox.objectPresetDictionary[i] = Preset<InteractablePreset>(i);
         foreach (var s in ShopItems) { InteractablePreset ip = Preset<InteractablePreset>(s.Item); ip.isInventoryItem = true; ip.spawnable = true; ip.value = new Vector2(s.Price, s.Price); toolbox.objectPresetDictionary[s.Item] = ip; }
+        StreetTilePreset tile = Preset<StreetTilePreset>("StreetShort"); tile.sectionType = StreetTilePreset.StreetSection.streetShort;
+        GameObject road = Prefab("Road"); Material roadMat = road.GetComponent<MeshRenderer>().sharedMaterial;
+        tile.prefabList.Add(new StreetTilePreset.StreetSectionModel { prefab = road, normalMaterial = roadMat, rainMaterial = roadMat });
+        toolbox.allStreetTiles.Add(tile);
+        Preset<RoomConfiguration>("street").roomClass = Preset<RoomClassPreset>("Street");
+        FurnitureCluster bins = Preset<FurnitureCluster>("StreetBins"); bins.allowOnStreets = true;
+        bins.clusterElements.Add(new FurnitureCluster.FurnitureClusterRule { furnitureClass = Preset<FurnitureClass>("Bin") });
+        toolbox.allFurnitureClusters.Add(bins);
         GameplayControls gc = GameplayControls.Instance;
         gc.publicYearZero = 1979; gc.startingYear = 0; gc.dayZero = 6; gc.yearZeroLeapYearCycle = 1;
     }
@@ -142,6 +183,7 @@ internal static class StandInCity
         Dictionary<string, Dictionary<string, Strings.DisplayString>> table = new();
         Dictionary<string, Strings.DisplayString> names = new();
         foreach (string[] b in Buildings) names[b[0]] = new Strings.DisplayString { displayStr = b[0] };
+        names[EdgePreset] = new Strings.DisplayString { displayStr = "Sea wall" };
         foreach (string kind in Rooms.Keys) names[kind] = new Strings.DisplayString { displayStr = kind };
         table["names.rooms"] = names;
         table["ui.interface"] = new Dictionary<string, Strings.DisplayString>();
@@ -183,19 +225,23 @@ internal static class StandInCity
                 break;
             case CityConstructor.LoadState.setupCityBoundary:
                 city.boundaryLeft = 0; city.boundaryDown = 0; city.boundaryRight = 4; city.boundaryUp = 2;
+                for (int x = 0; x < city.boundaryRight; x++) Edge(x);
                 break;
             case CityConstructor.LoadState.generateDistricts:
                 foreach (string[] b in Buildings) District(b[2]);
                 break;
             case CityConstructor.LoadState.generateBuildings:
-                for (int i = 0; i < Buildings.Length; i++) Building(city, i);
+                for (int i = 0; i < Buildings.Length; i++) Building(city, i, Presets["BuildingPreset/" + Buildings[i][0]] as BuildingPreset, Buildings[i][1], Buildings[i][2]);
+                foreach (BuildingPreset bp in AssetLoader.Instance.allBuildingData)
+                    if (!Presets.ContainsValue(bp) && !bp.boundary && !bp.boundaryCorner) { Building(city, Buildings.Length, bp, ExtraPlot[0], ExtraPlot[1]); break; }
                 break;
             case CityConstructor.LoadState.generateBlueprints:
                 cc.GetComponent<RoomsLoader>().StartLoading();
-                foreach (NewBuilding b in CityBuildings.Instance.buildingDirectory) Floors(city, b);
+                foreach (NewBuilding b in CityBuildings.Instance.buildingDirectory) if (b.buildingID < Buildings.Length) Floors(city, b); else Blueprints(city, b);
                 break;
             case CityConstructor.LoadState.generateCompanies:
-                foreach (NewAddress a in city.addressDirectory) a.AssignPurpose();
+                // Each address its purpose, and its rooms the purpose's configuration for their room type.
+                foreach (NewAddress a in city.addressDirectory) { a.AssignPurpose(); if (a.addressPreset != null) foreach (NewRoom r in a.rooms) foreach (RoomConfiguration rc in a.addressPreset.roomConfig) if (rc.roomType == r.preset.roomType) r.SetConfiguration(rc); }
                 foreach (NewAddress a in city.addressDirectory) if (a.addressPreset != null && a.addressPreset.company != null) Company(city, a);
                 break;
             case CityConstructor.LoadState.connectRooms:
@@ -215,7 +261,7 @@ internal static class StandInCity
                 break;
             case CityConstructor.LoadState.generateInteriors:
                 cc.GetComponent<InteriorCreator>().StartLoading();
-                foreach (NewAddress a in city.addressDirectory) { Interior(city, a); GenerationController.Instance.GenerateAddressDecor(a); }
+                foreach (NewAddress a in city.addressDirectory) GenerationController.Instance.GenerateAddressDecor(a);
                 break;
             case CityConstructor.LoadState.prepareCitizens:
                 foreach (Citizen c in city.citizenDirectory) c.Teleport(c.home.GetDestinationNode());
@@ -252,18 +298,17 @@ internal static class StandInCity
         return st;
     }
 
-    private static void Building(CityData city, int index)
+    private static void Building(CityData city, int index, BuildingPreset preset, string street, string district)
     {
-        string[] spec = Buildings[index];
         CityTile tile = Make<CityTile>("Tile " + index);
         tile.cityCoord = new Vector2Int(index, 0);
-        NewBuilding b = Make<NewBuilding>(spec[0]);
+        NewBuilding b = Make<NewBuilding>(preset.presetName);
         b.buildingID = index; b.globalTileCoords = new Vector3Int(index, 0, 0);
         b.worldPosition = new Vector3(index * 10 * NodeSize, 0f, 0f);
         b.transform.position = b.worldPosition;
-        b.street = Street(city, spec[1], District(spec[2]));
+        b.street = Street(city, street, District(district));
         CityBuildings.Instance.buildingDirectory.Add(b);
-        b.Setup(tile, Presets["BuildingPreset/" + spec[0]] as BuildingPreset, false);
+        b.Setup(tile, preset, false);
         b.SetupModel();
         b.SetupEmissionTexture();
         b.UpdateColourSchemeAndMaterials();
@@ -282,29 +327,74 @@ internal static class StandInCity
             for (int i = 0; i < addresses.Length; i++)
             {
                 string[] a = addresses[i].Split(':');
-                NewAddress ad = Make<NewAddress>(a[0], floor.transform);
-                ad.id = city.addressDirectory.Count + 1; ad.building = b; ad.floor = floor; ad.district = b.street.district; ad.thisAsAddress = ad;
-                ad.preset = Presets["LayoutConfiguration/" + a[1]] as LayoutConfiguration;
-                ad.isLobby = a[1] == "lobby";
-                if (a[1] == "apartment") ad.residence = new ResidenceController { address = ad };
-                city.addressDirectory.Add(ad); city.addressDictionary[ad.id] = ad; floor.addresses.Add(ad);
+                NewAddress ad = AddAddress(city, b, floor, a[0], a[1]);
                 string[] rooms = Rooms[a[1]];
                 for (int r = 0; r < rooms.Length; r++) Room(city, ad, b, floor, rooms[r], new Vector3Int(b.buildingID * 10 + i * 5 + r, 0, floor.floor));
             }
         }
     }
 
-    private static NewRoom Room(CityData city, NewGameLocation location, NewBuilding b, NewFloor floor, string preset, Vector3Int coord)
+    private static NewAddress AddAddress(CityData city, NewBuilding b, NewFloor floor, string name, string layout)
+    {
+        NewAddress ad = Make<NewAddress>(name, floor.transform);
+        ad.id = city.addressDirectory.Count + 1; ad.building = b; ad.floor = floor; ad.district = b.street.district; ad.thisAsAddress = ad;
+        ad.preset = Preset<LayoutConfiguration>(layout);
+        ad.isLobby = layout == "lobby";
+        if (layout == "apartment") ad.residence = new ResidenceController { address = ad };
+        city.addressDirectory.Add(ad); city.addressDictionary[ad.id] = ad; floor.addresses.Add(ad);
+        return ad;
+    }
+
+    // The floors of a building of a preset from elsewhere: per floor setting from the ground up, floors of its first blueprint's
+    // plan (CityData.ParseFloorData), each unit ("a_d") an address of its type ("p_n"), each room ("r_d") on its cells ("n_d").
+    private static void Blueprints(CityData city, NewBuilding b)
+    {
+        int f = 0;
+        foreach (BuildingPreset.InteriorFloorSetting s in b.preset.floorLayouts)
+            for (int n = 0; n < s.floorsWithThisSetting; n++, f++)
+            {
+                NewFloor floor = Make<NewFloor>(b.name + " floor " + f, b.transform);
+                floor.building = b; floor.floor = f; floor.floorID = city.floorDirectory.Count; floor.floorName = s.blueprints[0].name;
+                b.floors[f] = floor;
+                city.floorDirectory.Add(floor);
+                JsonArray units = JsonNode.Parse(FloorData[floor.floorName])["a_d"].AsArray();
+                for (int i = 0; i < units.Count; i++)
+                {
+                    NewAddress ad = AddAddress(city, b, floor, b.name + " " + f + (char)('A' + i), (string)units[i]["p_n"]);
+                    foreach (JsonNode r in units[i]["vs"][0]["r_d"].AsArray())
+                    {
+                        System.Collections.Generic.List<Vector2Int> cells = new();
+                        foreach (JsonNode c in r["n_d"].AsArray()) cells.Add(new Vector2Int((int)c["f_c"]["x"], (int)c["f_c"]["y"]));
+                        Room(city, ad, b, floor, (string)r["l"], new Vector3Int(b.buildingID * 10, 0, f), cells);
+                    }
+                }
+            }
+    }
+
+    // An edge tile below the city's bottom row with the boundary piece on it, set up as the game sets up boundary buildings.
+    private static void Edge(int x)
+    {
+        CityTile tile = Make<CityTile>("Edge tile " + x);
+        tile.cityCoord = new Vector2Int(x, -1);
+        NewBuilding b = Make<NewBuilding>("Edge " + x);
+        b.globalTileCoords = new Vector3Int(x, -1, 0); b.worldPosition = new Vector3(x * 10 * NodeSize, 0f, -10 * NodeSize);
+        b.transform.position = b.worldPosition;
+        b.Setup(tile, Presets["BuildingPreset/" + EdgePreset] as BuildingPreset, false);
+        b.SetupModel();
+    }
+
+    // A room of the location; on the plan's cells when given, else on two nodes from coord.
+    private static NewRoom Room(CityData city, NewGameLocation location, NewBuilding b, NewFloor floor, string preset, Vector3Int coord, System.Collections.Generic.List<Vector2Int> cells = null)
     {
         NewRoom room = Make<NewRoom>(preset, location.transform);
         room.roomID = city.roomDirectory.Count + 1; room.gameLocation = location; room.building = b; room.floor = floor;
         room.preset = Preset<RoomConfiguration>(preset);
         room.mainLightStatus = room.preset.lightsOnAtStart;
         location.rooms.Add(room); city.roomDirectory.Add(room); city.roomDictionary[room.roomID] = room;
-        for (int n = 0; n < 2; n++)
+        for (int n = 0; n < (cells?.Count ?? 2); n++)
         {
-            Vector3Int c = new Vector3Int(coord.x, coord.y * 2 + n, coord.z);
-            NewNode node = new NewNode { room = room, gameLocation = location, building = b, floor = floor, nodeCoord = c, isOutside = location.isOutside, floorCoord = new Vector2Int(c.x, c.y) };
+            Vector3Int c = cells != null ? new Vector3Int(coord.x + cells[n].x, cells[n].y, coord.z) : new Vector3Int(coord.x, coord.y * 2 + n, coord.z);
+            NewNode node = new NewNode { room = room, gameLocation = location, building = b, floor = floor, nodeCoord = c, isOutside = location.isOutside, floorCoord = cells?[n] ?? new Vector2Int(c.x, c.y) };
             node.position = new Vector3(c.x * NodeSize, c.z * FloorHeight, c.y * NodeSize);
             room.nodes.Add(node);
             if (location is NewAddress ad) ad.nodes.Add(node);
@@ -387,14 +477,15 @@ internal static class StandInCity
                 if (o.employee != null && c.director != null && o.employee != c.director) o.employee.AddAcquaintance(c.director, 0.6f, Acquaintance.ConnectionType.boss);
     }
 
-    private static void Interior(CityData city, NewAddress ad)
+    /// <summary>GenerationController.GenerateAddressDecor: the furnishing of an address by its kind.</summary>
+    internal static void Interior(CityData city, NewAddress ad)
     {
-        string kind = Kind(ad.name);
+        string kind = ad.preset.name;
         Human owner = ad.inhabitants.Count > 0 ? ad.inhabitants[0] : null;
         if (kind == "apartment") { Furnish(city, ad, "Bed", "Bed", owner); Phone(city, ad, owner); }
         if (ad == Player.Instance.home || kind == "office") Furnish(city, ad, "Desk", "Computer", ad == Player.Instance.home ? Player.Instance : null);
         if (kind == "office" || kind == "diner") Phone(city, ad, null);
-        if (kind == "shop") foreach (var s in ShopItems) Furnish(city, ad, "Shelf", s.Item, null);
+        if (kind == "shop") { List<FurniturePreset> shelves = Toolbox.Instance.furnitureRoomTypeRef[ad.rooms[0].preset.roomType]; for (int i = 0; i < ShopItems.Length; i++) Furnish(city, ad, shelves[i % shelves.Count].name, ShopItems[i].Item, null); }
         if (kind == "diner") Furnish(city, ad, "Counter", null, null);
     }
 
@@ -402,7 +493,7 @@ internal static class StandInCity
     {
         NewNode node = ad.GetDestinationNode();
         FurnitureLocation fl = new FurnitureLocation(new List<FurnitureClass>(), 0, node, new List<NewNode>(), false, Vector2.zero, 0, Vector3.one, false, Vector3.zero);
-        fl.furniture = Presets["FurniturePreset/" + furniture] as FurniturePreset; fl.id = ++_nextId;
+        Toolbox.Instance.LoadDataFromResources(furniture, out fl.furniture); fl.id = ++_nextId;
         fl.coversNodes.Add(node); node.individualFurniture.Add(fl);
         node.room.AddFurnitureCustom(fl);
         if (item == null) return null;

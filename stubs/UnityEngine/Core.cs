@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's CoreModule/InputLegacyModule statics: Application (with the log callback), Time, Input,
-// KeyCode, Cursor, Screen, SystemInfo, Resources, and the plain enums the callers name.
+// KeyCode, Cursor, Screen, SystemInfo, Resources, TextAsset, AnimationCurve, and the plain enums the callers name.
 using System;
 using System.Diagnostics;
 using System.IO;

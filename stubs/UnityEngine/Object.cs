@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.Object and the component hierarchy (skeleton; members follow the callers).
+// Stand-in for UnityEngine.Object and the component hierarchy: Component, Behaviour, MonoBehaviour, ScriptableObject,
+// GameObject (components, activity, Unity's messages) and Transform (a real parent/child hierarchy).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -232,7 +233,7 @@ namespace UnityEngine
         {
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
                 if (GetComponent(rc.m_Type0) == null) AddComponent(rc.m_Type0);
-            if (typeof(Transform).IsAssignableFrom(type) && transform is { } old && old.GetType() == type) return old;
+            if (typeof(Transform).IsAssignableFrom(type) && transform is { } old && type.IsInstanceOfType(old)) return old;
             var c = (Component)StandIn.Construct(type);
             Attach(c);
             StandIn.Added(c);
@@ -249,7 +250,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>()
         {
             for (var t = transform; t != null; t = t.parent)
-                if (t.gameObject.activeInHierarchy && t.gameObject.GetComponent<T>() is { } found && found is not null) return found;
+                if (t.gameObject.activeInHierarchy && t.gameObject.GetComponent<T>() is { } found) return found;
             return default;
         }
         public Il2CppArrayBase<T> GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);

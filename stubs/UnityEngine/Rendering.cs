@@ -500,17 +500,11 @@ namespace UnityEngine
         public void Render() { }
     }
 
+    // Asset bundles are a binary format of Unity's that the stand-in cannot read: loading one gives null, as Unity
+    // does for a file it cannot read, so no bundle (and no asset from one) is ever had.
     public sealed class AssetBundle : Object
     {
-        private readonly Dictionary<string, Object> _assets = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
-
-        // Bundles are a binary Unity format this stand-in cannot read: a missing file gives null, as in Unity.
-        public static AssetBundle LoadFromFile(string path)
-        {
-            if (!File.Exists(path)) return null;
-            throw new NotSupportedException("AssetBundle.LoadFromFile: the stand-in cannot read Unity asset bundles.");
-        }
-
-        public Object LoadAsset(string name, Il2CppSystem.Type type) => _assets.TryGetValue(name, out var o) && StandIn.Is(o, type) ? o : null;
+        public static AssetBundle LoadFromFile(string path) => null;
+        public Object LoadAsset(string name, Il2CppSystem.Type type) => null;
     }
 }

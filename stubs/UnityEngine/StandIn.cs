@@ -13,7 +13,8 @@ namespace UnityEngine
         private static readonly object Gate = new object();
         private static readonly List<Object> LiveObjects = new List<Object>();
         private static readonly HashSet<IntPtr> Dead = new HashSet<IntPtr>();
-        private static readonly HashSet<Component> Awoken = new HashSet<Component>();
+        // By reference: Unity's == makes every destroyed object equal to every other.
+        private static readonly HashSet<Component> Awoken = new HashSet<Component>(ReferenceEqualityComparer.Instance);
         private static readonly List<MonoBehaviour> ToStart = new List<MonoBehaviour>();
         private static readonly List<(Object obj, float at)> ToDestroy = new List<(Object, float)>();
         private static readonly Dictionary<(Type, string), MethodInfo> Hooks = new Dictionary<(Type, string), MethodInfo>();
@@ -34,8 +35,8 @@ namespace UnityEngine
                 List<MonoBehaviour> starting;
                 lock (Gate) { starting = ToStart.ToList(); ToStart.Clear(); }
                 foreach (var b in starting) if (b && b.isActiveAndEnabled) RunHook(b, "Start"); else if (b) lock (Gate) ToStart.Add(b);
-                foreach (var b in Running()) RunHook(b, "Update");
-                foreach (var b in Running()) RunHook(b, "LateUpdate");
+                foreach (var b in Running()) if (b.isActiveAndEnabled && b) RunHook(b, "Update");
+                foreach (var b in Running()) if (b.isActiveAndEnabled && b) RunHook(b, "LateUpdate");
             }
             finally { _inFrame = false; }
             List<Object> ending;
@@ -59,7 +60,7 @@ namespace UnityEngine
         {
             lock (Gate)
             {
-                var waiting = new HashSet<MonoBehaviour>(ToStart);
+                var waiting = new HashSet<MonoBehaviour>(ToStart, ReferenceEqualityComparer.Instance);
                 return LiveObjects.OfType<MonoBehaviour>().Where(b => b.isActiveAndEnabled && !waiting.Contains(b)).ToList();
             }
         }
@@ -72,8 +73,8 @@ namespace UnityEngine
             lock (Gate)
             {
                 Dead.Add(o.Pointer);
-                LiveObjects.Remove(o);
-                if (o is MonoBehaviour b) ToStart.Remove(b);
+                LiveObjects.RemoveAll(x => ReferenceEquals(x, o));
+                ToStart.RemoveAll(x => ReferenceEquals(x, o));
                 if (o is Component c) Awoken.Remove(c);
             }
             o.MarkCollected();
@@ -100,7 +101,20 @@ namespace UnityEngine
             public StandInArray(T[] items) : base(items) { }
         }
 
-        internal static Type ManagedType(Il2CppSystem.Type type) => Type.GetType(type.AssemblyQualifiedName, true);
+        private static readonly Dictionary<Il2CppSystem.Type, Type> Managed = new Dictionary<Il2CppSystem.Type, Type>();
+
+        // The managed type an Il2CppSystem.Type stands for, looked up among the loaded assemblies.
+        internal static Type ManagedType(Il2CppSystem.Type type)
+        {
+            lock (Managed)
+            {
+                if (Managed.TryGetValue(type, out var t)) return t;
+                t = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(type.FullName, false))
+                    .FirstOrDefault(x => x != null && x.AssemblyQualifiedName == type.AssemblyQualifiedName)
+                    ?? throw new TypeLoadException("No loaded type " + type.AssemblyQualifiedName);
+                return Managed[type] = t;
+            }
+        }
         internal static bool Is(object o, Il2CppSystem.Type type) => ManagedType(type).IsInstanceOfType(o);
 
         // Makes an object as the engine does: through its (IntPtr) constructor when it has one, else its parameterless one.

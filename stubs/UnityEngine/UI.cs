@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's UI parts: RectTransform, RectTransformUtility, Canvas (UIModule), UnityEngine.UI (uGUI:
+// Stand-in for UnityEngine's UI parts: RectTransform, RectTransformUtility, Canvas, CanvasRenderer, UnityEngine.UI (uGUI:
 // Graphic, Image, Selectable, Button, Slider, ScrollRect, LayoutElement, RectMask2D, CanvasScaler, GraphicRaycaster),
 // UnityEngine.EventSystems and UnityEngine.Events. Layout and drawing do not run; values hold what is set.
 using System;
