@@ -45,6 +45,22 @@ internal static partial class FmodOut
     private static IntPtr _system;
 
     /// <summary>
+    /// The game's FMOD core system, taken once FMOD is up; IntPtr.Zero before that, so callers try
+    /// again later.
+    /// </summary>
+    private static IntPtr CoreSystem()
+    {
+        if (_system != IntPtr.Zero) return _system;
+        try
+        {
+            if (!FMODUnity.RuntimeManager.IsInitialized) { Info = "FMOD not started yet"; return IntPtr.Zero; }
+            _system = FMODUnity.RuntimeManager.CoreSystem.handle;
+        }
+        catch (Exception e) { Info = "core system: " + e.Message; }
+        return _system;
+    }
+
+    /// <summary>
     /// Binds the core calls at most once. After a failed search it always returns false, and
     /// Library gives the reason.
     /// </summary>

@@ -3,6 +3,15 @@ using UnityEngine;
 
 namespace NewLife;
 
+/// <summary>The screen corner a panel sits in.</summary>
+public enum Corner
+{
+    TopLeft,
+    TopRight,
+    BottomLeft,
+    BottomRight,
+}
+
 /// <summary>
 /// The identity card — the character's account: job, places, hours, partner,
 /// budget, shop, skills, codes, today's plan and tasks. Built once and toggled
@@ -72,7 +81,7 @@ internal sealed class InfoPanel
     {
         // Build runs only on the first Show, and later calls reuse the same canvas.
         _canvas ??= Overlay.Create("newlife-identity", Build);
-        _canvas.Show = OverlayVisibility.QuestsOpen;
+        _canvas.Show = OverlayVisibility.InWorld;
         _canvas.Visible = true;
         Fill();
     }
@@ -97,7 +106,7 @@ internal sealed class InfoPanel
         Place();
 
         float y = -Pad;
-        _title = UiLayout.Place(Widgets.Label(_panel, "", fontSize: 20f, anchor: UiAnchor.MiddleLeft), UiAnchor.TopLeft, Pad, y, Width - 2 * Pad, 26f);
+        _title = UiLayout.Place(Widgets.Label(_panel, "", fontSize: 20f, align: UiAnchor.MiddleLeft), UiAnchor.TopLeft, Pad, y, Width - 2 * Pad, 26f);
         _title.Bold = true;
         y -= 32f;
 
@@ -113,13 +122,13 @@ internal sealed class InfoPanel
         _businessLabel = Line("Business", ref y);
 
         y -= 4f;
-        UiLayout.Place(Widgets.Label(_panel, Lang.T("Skills"), fontSize: 15f, anchor: UiAnchor.MiddleLeft), UiAnchor.TopLeft, Pad, y, LabelW, Row).Color = UiColors.TextDim;
+        UiLayout.Place(Widgets.Label(_panel, Lang.T("Skills"), fontSize: 15f, align: UiAnchor.MiddleLeft), UiAnchor.TopLeft, Pad, y, LabelW, Row).Color = UiColors.TextDim;
         // The bar sits right of the level text: 206 + 46 = 252, leaving 390 - 252 - 12 = 126 wide.
         float barX = 206f + SkillLevelW, barW = Width - barX - Pad;
         for (int i = 0; i < SkillRows; i++)
         {
-            _skillNames[i] = UiLayout.Place(Widgets.Label(_panel, "", fontSize: 14f, anchor: UiAnchor.MiddleLeft), UiAnchor.TopLeft, 90f, y, SkillNameW, SkillRow);
-            _skillLevels[i] = UiLayout.Place(Widgets.Label(_panel, "", fontSize: 14f, anchor: UiAnchor.MiddleLeft), UiAnchor.TopLeft, 206f, y, SkillLevelW, SkillRow);
+            _skillNames[i] = UiLayout.Place(Widgets.Label(_panel, "", fontSize: 14f, align: UiAnchor.MiddleLeft), UiAnchor.TopLeft, 90f, y, SkillNameW, SkillRow);
+            _skillLevels[i] = UiLayout.Place(Widgets.Label(_panel, "", fontSize: 14f, align: UiAnchor.MiddleLeft), UiAnchor.TopLeft, 206f, y, SkillLevelW, SkillRow);
             // A 9-high bar dropped 5 below the row top is centred in the 19-high row.
             var bar = UiLayout.Place(Widgets.ProgressBar(_panel, 0f, UiColors.Success), UiAnchor.TopLeft, barX, y - 5f, barW, 9f);
             bar.BackColor = new Color(1f, 1f, 1f, 0.12f);
@@ -128,25 +137,25 @@ internal sealed class InfoPanel
         }
         y -= 6f;
 
-        UiLayout.Place(Widgets.Label(_panel, Lang.T("Codes"), fontSize: 15f, anchor: UiAnchor.MiddleLeft), UiAnchor.TopLeft, Pad, y, LabelW, Row).Color = UiColors.TextDim;
-        _codes = UiLayout.Place(Widgets.Label(_panel, "", fontSize: 15f, anchor: UiAnchor.TopLeft), UiAnchor.TopLeft, Pad + LabelW, y, Width - LabelW - 2 * Pad, 66f);
+        UiLayout.Place(Widgets.Label(_panel, Lang.T("Codes"), fontSize: 15f, align: UiAnchor.MiddleLeft), UiAnchor.TopLeft, Pad, y, LabelW, Row).Color = UiColors.TextDim;
+        _codes = UiLayout.Place(Widgets.Label(_panel, "", fontSize: 15f, align: UiAnchor.TopLeft), UiAnchor.TopLeft, Pad + LabelW, y, Width - LabelW - 2 * Pad, 66f);
         y -= 72f;
 
-        UiLayout.Place(Widgets.Label(_panel, Lang.T("Today"), fontSize: 15f, anchor: UiAnchor.MiddleLeft), UiAnchor.TopLeft, Pad, y, LabelW, Row).Color = UiColors.TextDim;
-        _today2 = UiLayout.Place(Widgets.Label(_panel, "", fontSize: 14f, anchor: UiAnchor.TopLeft), UiAnchor.TopLeft, Pad + LabelW, y, Width - LabelW - 2 * Pad, 38f);
+        UiLayout.Place(Widgets.Label(_panel, Lang.T("Today"), fontSize: 15f, align: UiAnchor.MiddleLeft), UiAnchor.TopLeft, Pad, y, LabelW, Row).Color = UiColors.TextDim;
+        _today2 = UiLayout.Place(Widgets.Label(_panel, "", fontSize: 14f, align: UiAnchor.TopLeft), UiAnchor.TopLeft, Pad + LabelW, y, Width - LabelW - 2 * Pad, 38f);
         y -= 44f;
 
-        UiLayout.Place(Widgets.Label(_panel, Lang.T("Tasks"), fontSize: 15f, anchor: UiAnchor.MiddleLeft), UiAnchor.TopLeft, Pad, y, LabelW, Row).Color = UiColors.TextDim;
-        _tasks = UiLayout.Place(Widgets.Label(_panel, "", fontSize: 14f, anchor: UiAnchor.TopLeft), UiAnchor.TopLeft, Pad + LabelW, y, Width - LabelW - 2 * Pad, MaxTaskLines * TaskRow);
+        UiLayout.Place(Widgets.Label(_panel, Lang.T("Tasks"), fontSize: 15f, align: UiAnchor.MiddleLeft), UiAnchor.TopLeft, Pad, y, LabelW, Row).Color = UiColors.TextDim;
+        _tasks = UiLayout.Place(Widgets.Label(_panel, "", fontSize: 14f, align: UiAnchor.TopLeft), UiAnchor.TopLeft, Pad + LabelW, y, Width - LabelW - 2 * Pad, MaxTaskLines * TaskRow);
         y -= MaxTaskLines * TaskRow + 6f;
 
-        _status = UiLayout.Place(Widgets.Label(_panel, "", fontSize: 14f, anchor: UiAnchor.MiddleLeft), UiAnchor.TopLeft, Pad, y, Width - 2 * Pad, 20f);
+        _status = UiLayout.Place(Widgets.Label(_panel, "", fontSize: 14f, align: UiAnchor.MiddleLeft), UiAnchor.TopLeft, Pad, y, Width - 2 * Pad, 20f);
     }
 
     private UiLabel Line(string caption, ref float y)
     {
-        UiLabel l = UiLayout.Place(Widgets.Label(_panel, Lang.T(caption), fontSize: 15f, anchor: UiAnchor.MiddleLeft), UiAnchor.TopLeft, Pad, y, LabelW, Row);
-        UiLabel v = UiLayout.Place(Widgets.Label(_panel, "", fontSize: 15f, anchor: UiAnchor.MiddleLeft), UiAnchor.TopLeft, Pad + LabelW, y, Width - LabelW - 2 * Pad, Row);
+        UiLabel l = UiLayout.Place(Widgets.Label(_panel, Lang.T(caption), fontSize: 15f, align: UiAnchor.MiddleLeft), UiAnchor.TopLeft, Pad, y, LabelW, Row);
+        UiLabel v = UiLayout.Place(Widgets.Label(_panel, "", fontSize: 15f, align: UiAnchor.MiddleLeft), UiAnchor.TopLeft, Pad + LabelW, y, Width - LabelW - 2 * Pad, Row);
         l.Color = UiColors.TextDim;
         y -= Row;
         return v;

@@ -146,7 +146,7 @@ namespace NewLife
         static readonly WorkTask ClearTable = new WorkTask
         {
             Id = "clear-table", Label = "Clear the table", Bar = "Clearing",
-            Targets = ActionTargets.Furniture | ActionTargets.Misc,
+            Targets = ActionTargets.Furniture | ActionTargets.Items | ActionTargets.Other,
             Keywords = new[] { "table", "ashtray", "menu", "ketchup", "mustard", "salt", "pepper", "vinegar" },
             Seconds = 4, PayFactor = 0.25f, CooldownMinutes = 90,
             Done = "Cleared a table"
@@ -178,7 +178,7 @@ namespace NewLife
         static readonly WorkTask WorkTill = new WorkTask
         {
             Id = "work-till", Label = "Ring up sales", Bar = "Counting the till",
-            Targets = ActionTargets.Misc,
+            Targets = ActionTargets.Items | ActionTargets.Other,
             Keywords = new[] { "shop", "counter", "cash", "register", "till" },
             Seconds = 6, PayFactor = 0.5f, CooldownMinutes = 120,
             Done = "Rang up the day's sales"
@@ -543,7 +543,7 @@ namespace NewLife
         static readonly WorkTask CarryDelivery = new WorkTask
         {
             Id = "carry-delivery", Label = "Carry it up", Bar = "Hauling",
-            Targets = ActionTargets.Misc,
+            Targets = ActionTargets.Items | ActionTargets.Other,
             Keywords = new[] { "crate", "box", "parcel", "package", "pallet", "trolley", "cardboard" },
             AnywhereInBuilding = true, Seconds = 6, PayFactor = 0.4f, CooldownMinutes = 240, MaxPerDay = 6,
             Done = "Delivered the {0}"
@@ -656,7 +656,7 @@ namespace NewLife
         static readonly WorkTask LogShipment = new WorkTask
         {
             Id = "log-shipment", Label = "Log the shipment", Bar = "Checking the manifest",
-            Targets = ActionTargets.Misc,
+            Targets = ActionTargets.Items | ActionTargets.Other,
             Keywords = new[] { "crate", "box", "pallet", "container", "barrel", "parcel", "package" },
             AnywhereInBuilding = true, Seconds = 6, PayFactor = 0.6f, CooldownMinutes = 360, MaxPerDay = 4,
             Done = "Logged a shipment"
@@ -770,7 +770,7 @@ namespace NewLife
         static readonly WorkTask RunTable = new WorkTask
         {
             Id = "run-table", Label = "Run the table", Bar = "Dealing",
-            Targets = ActionTargets.Misc,
+            Targets = ActionTargets.Items | ActionTargets.Other,
             Keywords = new[] { "table", "card", "roulette", "slot", "dice", "poker", "gambling", "arcade" },
             Seconds = 6, PayFactor = 0.5f, CooldownMinutes = 60, MaxPerDay = 6,
             Done = "The house won a round"
@@ -876,7 +876,7 @@ namespace NewLife
         static readonly WorkTask JobHunt = new WorkTask
         {
             Id = "job-hunt", Label = "Look for work", Bar = "Reading the ads",
-            Targets = ActionTargets.Misc,
+            Targets = ActionTargets.Items | ActionTargets.Other,
             Keywords = new[] { "newspaper", "news", "notice", "board", "poster", "noticeboard" },
             AnywhereInCity = true, Seconds = 5, PayFactor = 0.2f, CooldownMinutes = 720, MaxPerDay = 2,
             Done = "Found a day's casual work in the ads"
@@ -891,7 +891,7 @@ namespace NewLife
         static readonly WorkTask TendPlants = new WorkTask
         {
             Id = "tend-plants", Label = "Tend the plants", Bar = "Watering",
-            Targets = ActionTargets.Misc,
+            Targets = ActionTargets.Items | ActionTargets.Other,
             Keywords = new[] { "plant", "pot", "flower", "planter", "tree" },
             AnywhereInCity = true, Seconds = 5, PayFactor = 0.2f, CooldownMinutes = 1440, MaxPerDay = 3,
             Done = "Watered the {0} – a neighbour tipped you"

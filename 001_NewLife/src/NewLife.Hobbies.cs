@@ -241,7 +241,7 @@ namespace NewLife
                 total += removed * price; sold += removed;
             }
             // One payout for the whole sale, and none when nothing was removed.
-            if (sold > 0) OwnMoney(total, save: false);
+            if (sold > 0) OwnMoney(total, showMessage: false);
             // At most four refusals go into the line, so the log stays short.
             _sellInfo = $"{pieces} fish in pockets, {sold} sold for {total}"
                         + (refused.Count > 0 ? " – " + string.Join("; ", refused.Take(4)) : "");
@@ -324,7 +324,7 @@ namespace NewLife
             // in the same game hour pays 30%, about 5. The clamp keeps every paid set between 1
             // and 300.
             var tips = Mathf.Clamp(Mathf.RoundToInt((5 + listeners * 4) * (0.5f + skill / 100f) * Random.Range(0.8f, 1.2f) * (again ? 0.3f : 1f)), 1, 300);
-            OwnMoney(tips, save: false);
+            OwnMoney(tips, showMessage: false);
             _hobbies!.Update(h =>
             {
                 h.MusicSkill = Math.Min(CourseXp, h.MusicSkill + 1);
@@ -359,7 +359,7 @@ namespace NewLife
 
         private void DeclareHomeLife()
         {
-            Sod.Content.Action("partner-time", Lang.TL("Spend time together")).Targets(ActionTargets.People)
+            Sod.Content.Action("partner-time", Lang.TL("Spend time together")).Targets(ActionTargets.Citizens)
                 .Priority(6).When(t => IsPartner(t.Citizen))
                 .Require(_ => PTimeDay != Sod.Time.Now.DayIndex, new LocalizedText(Lang.T("You already did today")))
                 .Long(6, Lang.TL("Talking about your day"))
@@ -368,14 +368,14 @@ namespace NewLife
                     PTimeDay = Sod.Time.Now.DayIndex;
                     ChangeMood(10, Lang.F($"You and {PartnerFirstName} talked about your day."));
                 });
-            Sod.Content.Action("partner-gift", Lang.FL($"Give a gift ({25} Crows)")).Targets(ActionTargets.People)
+            Sod.Content.Action("partner-gift", Lang.FL($"Give a gift ({25} Crows)")).Targets(ActionTargets.Citizens)
                 .Priority(6).When(t => IsPartner(t.Citizen))
                 .Require(_ => PGiftDay != Sod.Time.Now.DayIndex, new LocalizedText(Lang.T("One gift a day is plenty")))
                 .Require(_ => Sod.Player.Money >= 25, new LocalizedText(Lang.F($"You need {25} Crows")))
                 .Long(3, Lang.TL("Handing it over"))
                 .OnCompleted(ctx =>
                 {
-                    OwnMoney(-25, save: false);
+                    OwnMoney(-25, showMessage: false);
                     PGiftDay = Sod.Time.Now.DayIndex;
                     // A birthday gift gives +30 mood and 20 credit; on other days a gift gives
                     // +15.

@@ -106,6 +106,18 @@ namespace NewLife
                 ids.Select(id => PetById(id)?.Name ?? "?").ToList(), n => PickCollarColour(ids[n]));
         }
 
+        /// <summary>The colour of the collar bought at the pet shop; it is paid when chosen.</summary>
+        private void PickCollarColour(string petId)
+        {
+            var keys = CollarColours.Select(c => c.Key).ToList();
+            PickFrom(Lang.T("A collar"), Lang.F($"Which colour for {PetById(petId)?.Name ?? "?"}?"), keys.Select(CollarWord).ToList(), n =>
+            {
+                if (!Pay(25)) return;
+                ChangePets(l => { var one = l.FirstOrDefault(x => x.Id == petId); if (one != null) one.Collar = keys[n]; });
+                RecolorActors(petId, keys[n]);
+            });
+        }
+
         private void ShowVet() => ShowVet(VetPrice, false);
 
         private void ShowVet(int price, bool atClinic)
@@ -187,6 +199,10 @@ namespace NewLife
 
         private void DeclarePetSounds()
         {
+            // The sound files are unpacked once a world is ready, or when the volume is turned up
+            // from 0, so the first animal call does not wait for them; at volume 0 they stay packed.
+            Sod.Game.WorldReady += _ => { if (_petVolume != null && _petVolume.Value > 0) PrepareSounds(); };
+            _petVolume?.OnChanged(v => { if (v > 0) PrepareSounds(); });
         }
 
         private void PrepareSounds()

@@ -106,4 +106,5 @@ public sealed class CityLost
     public int Reward { get; set; }
     public long Day { get; set; }
     public bool Follows { get; set; }
+    public bool Swept { get; set; }
 }

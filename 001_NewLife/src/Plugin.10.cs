@@ -31,11 +31,11 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             b.Kind = kind;
             b.Price = price;
             b.BoughtDay = Sod.Time.Now.DayIndex;
-            b.Name = L.IsActive ? Lang.F($"{L.Name.Split(' ').Last()}'s {Lang.T(k.Label)}") : Lang.F($"The {Lang.T(k.Label)}");
+            b.Name = L.IsActive ? Lang.F($"{L.Name.Split(' ').Last()}'s {Lang.T(k.label)}") : Lang.F($"The {Lang.T(k.label)}");
             b.OriginalName = a.name;
             b.OriginalCompanyName = a.company?.name ?? "";
-            b.OpenHour = k.Open;
-            b.CloseHour = k.Close;
+            b.OpenHour = k.hourOpen;
+            b.CloseHour = k.hourClose;
             // The first weekly report comes 7 days after purchase.
             b.WeekStart = Sod.Time.Now.DayIndex;
             b.RegularsSeeded = true;
@@ -44,7 +44,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         OwnedBusinessId = unit.Id;
         ApplyBusinessName();
         Mod.Log.Info($"Business: bought {unit.Name} as a {kind} for {price}");
-        Sod.Hud.Notify(Lang.F($"{unit.Name} is yours – a {Lang.T(k.Label.ToLowerInvariant())}. Order stock, then open up (Ctrl+Alt+B). Inside, Edit Decor on your bio screen redecorates it."), NotifyStyle.Success);
+        Sod.Hud.Notify(Lang.F($"{unit.Name} is yours – a {Lang.T(k.label.ToLowerInvariant())}. Order stock, then open up (Ctrl+Alt+B). Inside, Edit Decor on your bio screen redecorates it."), NotifyStyle.Success);
         _bizPopup = Sod.Hud.Prompt(Lang.T("Name your business"), Lang.T("What should it say over the door?"),
             name =>
             {
@@ -208,7 +208,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         // The spread is ±median/3, inclusive. A median of 30 gives 20..40. At the expensive level
         // with fittings the multiplier is 1.4 × 1.15 = 1.61, so 30 becomes 48. A sale is never
         // below 1.
-        int amount = EventAmount(Math.Max(1, (int)Math.Round((kind.Median + _rng.Next(-kind.Median / 3, kind.Median / 3 + 1)) * mult)));
+        int amount = EventAmount(Math.Max(1, (int)Math.Round((kind.unitPrice + _rng.Next(-kind.unitPrice / 3, kind.unitPrice / 3 + 1)) * mult)));
         _biz.Update(x =>
         {
             x.Stock--;
@@ -346,7 +346,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 
     /// <summary>What a full stocking costs: forty times the kind's median sale, at
     /// least 100, and 30% less with a supplier.</summary>
-    private int StockCost => (int)(Math.Max(CourseXp, KindOf(B.Kind).Median * CourseXp * 4 / CourierFeePercent) * (BizHas("supplier") ? 0.7 : 1));
+    private int StockCost => (int)(Math.Max(CourseXp, KindOf(B.Kind).unitPrice * CourseXp * 4 / CourierFeePercent) * (BizHas("supplier") ? 0.7 : 1));
     /// <summary>How much stock (in %) an order adds to fill the stockroom.</summary>
     private int OrderAmount => HasBusiness ? Math.Max(0, CourseXp - B.Stock - B.PendingStock - B.CrateLeft) : 0;
     private int OrderCost => StockCost * OrderAmount / CourseXp;

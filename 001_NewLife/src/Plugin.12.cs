@@ -99,18 +99,18 @@ namespace NewLife
             if (HasBranch && Br.Name != Br.OriginalName) ApplyBranchName(); });
          // After the world unloads, no branch id is kept until the data is ready again.
          Sod.Game.WorldUnloaded += _ => OwnedBranchId = -1;
-         Sod.Content.Action("biz-branch-here", Lang.TL("Open a second business here")).Targets(ActionTargets.Door)
+         Sod.Content.Action("biz-branch-here", Lang.TL("Open a second business here")).Targets(ActionTargets.Doors)
            .Priority(3)
            .When(t => HasBusiness && !HasBranch && CanOwnBusiness && t.Address.IsValid
                       && t.Address == Sod.Player.Address && t.Address.Id != B.Unit.Id && IsVacantCommercial(t.Address.Native))
            .Long(1.0, Lang.TL("Looking around"))
            .OnCompleted(_ => OfferBranch(Sod.Player.Address.Native));
-         Sod.Content.Action("biz-branch-listings", Lang.TL("Premises for a second business")).Targets(ActionTargets.SaleBoard)
+         Sod.Content.Action("biz-branch-listings", Lang.TL("Premises for a second business")).Targets(ActionTargets.Furniture | ActionTargets.Other)
            .Priority(5)
            .When(t => HasBusiness && !HasBranch && CanOwnBusiness && MatchesWords(t.PresetName, SaleBoardWords))
            .Long(1.0, Lang.TL("Reading the listings"))
            .OnCompleted(_ => ShowBranchListings());
-         Sod.Content.Action("biz-branch-door", Lang.TL("Your second business")).Targets(ActionTargets.Address)
+         Sod.Content.Action("biz-branch-door", Lang.TL("Your second business")).Targets(ActionTargets.Furniture | ActionTargets.Doors | ActionTargets.Other)
            .Priority(2)
            .When(t => HasBranch && HasBusiness && DoorTouches(t.Door, Br.Unit.Id))
            .OnCompleted(_ => { _bizTab = "branch"; ShowBusiness(); });

@@ -20,9 +20,9 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     {
         // Without a branch there is nobody to hire for, so this does nothing and shows no message.
         if (!HasBranch) return;
-        // Citizens already on the branch staff, or claimed elsewhere, are never offered the job;
-        // the first one left gets it.
-        var taken = new HashSet<int>(Br.Staff.Select(w => w.CitizenId));
+        // Citizens already on your business's staff, or claimed elsewhere, are never offered the
+        // job; the first one left gets it.
+        var taken = new HashSet<int>(B.Staff.Select(w => w.CitizenId));
         var cands = Applicants().Where(a => !taken.Contains(a) && ClaimedByOther(a) == null).ToList();
         if (cands.Count == 0) { SodApi.Sod.Hud.Notify(Lang.T("Nobody answered your ad today."), NotifyStyle.Neutral); return; }
         // A manager asks for 30 over their usual wage, with a floor of 60; asking 20 gives 60,
@@ -31,7 +31,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         _branch.Update(x => { x.ManagerId = i; x.ManagerName = NameOf(i); x.ManagerWage = wage; return x; });
         // The manager is sent to the branch only during its hours; a failed order is ignored, and
         // the hire stands anyway.
-        if (BranchOpenAt(SodApi.Sod.Time.Now.Hour)) { try { CitizenOrders.GoTo(i, Br.Unit); } catch { } }
+        if (BranchOpenAt(SodApi.Sod.Time.Now.Hour)) { try { CitizenOrders.GoTo((CitizenRef)i, Br.Unit); } catch { } }
         SodApi.Sod.Hud.Notify(Lang.F($"{Br.ManagerName} runs {Br.Name} now ({wage}/day)."), NotifyStyle.Good);
     }
 
@@ -105,7 +105,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             // with the machine's first account if that account is valid, and as the player
             // otherwise.
             Sod.Content.ComputerApp("business-login", Lang.TL("Business login"), c => c
-                .Where(IsBusinessPc).HideIcon().Replace(ComputerScreenKind.Locked)
+                .Where(IsBusinessPc).HideIcon().Replace(ComputerScreenKind.Login)
                 .LoadTime(0.3f)
                 .OnOpen(s =>
                 {
@@ -147,32 +147,31 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         var p = s.Window(B.Name).Content;
         var info = p.Text("", 0f, 0.13f, 1f, 0.34f, 8);
         var list = p.List(0f, 0.48f, 1f, 0.52f, 0.20f, 8);
+        // One row per line of the books: section, what, amount.
+        string Money(long crows) => crows == 0 ? "" : Lang.F($"{(crows > 0 ? "+" : "−")}{Math.Abs(crows):N0} Crows");
+        void Render(IEnumerable<(string, string, string)> rows)
+        {
+            list.Clear();
+            foreach (var r in rows) list.Add(string.Join(" · ", new[] { r.Item1, r.Item2, r.Item3 }.Where(x => x.Length > 0)));
+        }
 
         void today()
         {
             try
         {
             var b = B;
-            // Daily figures are estimates. The wage comes from today's paid hours, and rent, bills
-            // and tax are a seventh of the weekly amounts; rent 700 a week shows as −100.
-            double wage = SodApi.Sod.Today.PaidWorkHours(Player.Instance) * b.WageRatePerHour;
-            double rent = b.RentPerWeek / 7.0, bills = Upkeep(b) / 7.0, tax = b.PropertyTaxPerWeek / 7.0;
             info.Text = Lang.F($"Crows: {SodApi.Sod.Player.Money:N0}") + "\n"
-                      + Lang.F($"{b.Name} – {ShopLine(b)}") + "\n" + StockLine(b)
-                      + (b.Kind == "clinic" ? "\n" + Lang.T("Services today") + ": " + ServicesLine(b) : "")
-                      + "\n" + PriceNow();
+                      + Lang.F($"{b.Name} – {Lang.T(KindOf(b.Kind).label)}, {(BizOpenAt(SodApi.Sod.Time.Now.Hour) ? Lang.T("open now") : Lang.T("closed now"))}") + "\n"
+                      + Lang.F($"Stock {b.Stock}% · prices {Lang.T(PriceNames[b.PriceLevel])} · reputation {b.Reputation}/100");
             var rows = new List<(string, string, string)>
             {
-                (Lang.T("income"), Lang.T("takings"), Money(b.TodayIncome)),
-                (Lang.T("outgoings"), Lang.T("staff wage (estimate)"), Money((long)-Math.Round(wage))),
-                (Lang.T("outgoings"), Lang.T("rent"), Money((long)-Math.Round(rent))),
-                (Lang.T("outgoings"), Lang.T("power & water"), Money((long)-Math.Round(bills))),
-                (Lang.T("outgoings"), Lang.T("property tax"), Money((long)-Math.Round(tax))),
+                (Lang.T("income"), Lang.T("takings"), Money(b.TodayTakings)),
+                (Lang.T("income"), Lang.F($"{b.CustomersToday} customers, {b.SalesToday} sales"), ""),
+                (Lang.T("income"), Lang.T("in the till"), Money(b.Till)),
             };
-            if (b.Kind != "clinic") rows.Add((Lang.T("outgoings"), Lang.T("ingredients & supplies"), Money(-Ingredients(b).Sum(i => IngredientCost(b) * i)))); else rows.Add((Lang.T("income"), Lang.T("checkup"), Money(b.TodayCustomers)));
-            if (b.Staff.Count > 0) rows.Add((Lang.T("outgoings"), Lang.T("staff wages"), Money(b.Staff.Sum(w => -w.WagePerDay))));
-            foreach (var i in Ingredients(b)) rows.Add((Lang.T("stock"), Lang.F($"{NameOf(i)}  ×{b.Stocks.GetValueOrDefault(i, 0)}"), ""));
-            list.Render(from r in rows select new ScrollRow(r.Item1, r.Item2, r.Item3), null);
+            if (b.Staff.Count > 0) rows.Add((Lang.T("outgoings"), Lang.T("staff wages"), Money(b.Staff.Sum(w => -w.DailyWage))));
+            if (b.PendingStock > 0) rows.Add((Lang.T("stock"), Lang.F($"on its way: {b.PendingStock}% (day {b.DeliveryDay})"), ""));
+            Render(rows);
         }
         catch (Exception e) { Mod.Log.Info($"BUSAPP: today: {e.Message}"); }
         }
@@ -182,8 +181,9 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         {
             var b = B;
             var rows = new List<(string, string, string)>();
-            foreach (var w in b.Staff) rows.Add((Lang.T("outgoings"), NameOf(w.CitizenId), Money(-w.WagePerDay)));
-            list.Render(from r in rows select new ScrollRow(r.Item1, r.Item2, r.Item3), null);
+            foreach (var w in b.Staff) rows.Add((Lang.T("outgoings"), Lang.F($"{w.Name} ({w.Role})"), Money(-w.DailyWage)));
+            if (rows.Count == 0) rows.Add((Lang.T("No staff"), "", ""));
+            Render(rows);
         }
         catch (Exception e) { Mod.Log.Info($"BUSAPP: staff: {e.Message}"); }
         }
@@ -191,7 +191,14 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         {
             try
         {
-            list.Render(Enumerable.Empty<ScrollRow>(), null);
+            info.Text = Lang.F($"Crows: {SodApi.Sod.Player.Money:N0}");
+            list.Clear();
+            foreach (var u in BizUpgrades)
+            {
+                var up = u;
+                if (BizHas(up.Key)) list.Add("✓ " + Lang.T(up.Name) + ": " + Lang.T(up.What));
+                else list.Add(Lang.F($"> {Lang.T(up.Name)} – {UpgradeCost(up.Cost):N0} Crows: {Lang.T(up.What)}"), () => { BuyBizUpgrade(up); upgrades(); });
+            }
         }
         catch (Exception e) { Mod.Log.Info($"BUSAPP: upgrades: {e.Message}"); }
         }
@@ -201,18 +208,12 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         {
             var b = B;
             var rows = new List<(string, string, string)>();
-            double worked = 0, wage = 0;
-            foreach (var d in b.Recent) { worked += d.WorkedHours; wage += d.WorkedHours * b.WageRatePerHour; }
-            // Each recent record is charged rent, bills, tax and supplies for the days it covers.
-            // For example, 700 rent a week over 3 days gives −300.
-            double upkeep = Upkeep(b); foreach (var d in b.Recent) { rows.Add((d.GameDate, d.Notes, Money(d.Takings))); rows.Add((d.GameDate, Lang.T("this week") + " – " + Lang.T("staff wage (estimate)"), Money((long)-Math.Round(d.WorkedHours * b.WageRatePerHour)))); rows.Add((d.GameDate, Lang.T("this week") + " – " + Lang.T("rent"), Money((long)-Math.Round(b.RentPerWeek / 7.0 * d.Days)))); rows.Add((d.GameDate, Lang.T("this week") + " – " + Lang.T("power & water"), Money((long)-Math.Round(upkeep / 7.0 * d.Days)))); rows.Add((d.GameDate, Lang.T("this week") + " – " + Lang.T("property tax"), Money((long)-Math.Round(b.PropertyTaxPerWeek / 7.0 * d.Days)))); if (b.Kind != "clinic") rows.Add((d.GameDate, Lang.T("this week") + " – " + Lang.T("ingredients & supplies"), Money(-Ingredients(b).Sum(i => IngredientCost(b) * i) / 7 * d.Days))); else rows.Add((d.GameDate, Lang.T("this week") + " – " + Lang.T("clinic receptionist"), Money(-ReceptionistWage(b.Id) / 7 * d.Days))); if (b.Staff.Count > 0) rows.Add((d.GameDate, Lang.T("this week") + " – Staff wages", Money(b.Staff.Sum(w => -w.WagePerDay) / 7 * d.Days))); } if (b.Events?.Count > 0) { rows.Add(("", "", "")); rows.Add(("── " + Lang.T("this week") + " ──", "", "")); foreach (var e in b.Events) rows.Add(("", e, "")); }
-            rows.Add(("── " + Lang.T("this week") + " ──", Lang.T("worked") + $": {worked:0.0} " + Lang.T("hours"), ""));
-            rows.Add(("", Lang.T("wages for the week (estimate)"), Money((long)-Math.Round(wage))));
-            rows.Add(("", Lang.T("takings for the week"), Money(b.WeekIncome)));
-            // The week's net here takes off only the estimated wage, not the other outgoings
-            // listed above.
-            rows.Add(("── " + Lang.T("results") + " ──", Lang.T("net for the week"), Money(b.WeekIncome - (long)Math.Round(wage))));
-            list.Render(from r in rows select new ScrollRow(r.Item1, r.Item2, r.Item3), null);
+            if (b.Events?.Count > 0) { rows.Add(("── " + Lang.T("this week") + " ──", "", "")); foreach (var e in b.Events) rows.Add(("", e, "")); }
+            rows.Add(("── " + Lang.T("this week") + " ──", Lang.T("takings for the week"), Money(b.WeekTakings)));
+            rows.Add(("", Lang.T("wages for the week"), Money(-b.WeekWages)));
+            rows.Add(("", Lang.T("stock for the week"), Money(-b.WeekStock)));
+            rows.Add(("── " + Lang.T("results") + " ──", Lang.T("net for the week"), Money(b.WeekTakings - b.WeekWages - b.WeekStock)));
+            Render(rows);
         }
         catch (Exception e) { Mod.Log.Info($"BUSAPP: week: {e.Message}"); }
         }

@@ -34,7 +34,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     }
 
     /// <summary>Moves the player's own money without it counting as a spend at the shop.</summary>
-    internal static void OwnMoney(int amount, bool showMessage)
+    internal static void OwnMoney(int amount, bool showMessage = true)
     {
         // A counter rather than a flag, so nested calls stay covered; the finally keeps it
         // balanced even when AddMoney throws.
@@ -160,11 +160,11 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             var pts = FreePoints(native, 0.5f, null);
             if (pts.Count == 0) { return null; }
 
-            var named = pts.Where(p => BackRoomWords.Any(w => RoomName(p.room).Contains(w))).ToList();
+            var named = pts.Where(p => BackRoomWords.Any(w => RoomName(p.onto).Contains(w))).ToList();
             if (named.Count == 0)
             {
                 // no back room to be had - somewhere that is not where people come in
-                var rooms = pts.GroupBy(p => p.room).OrderByDescending(g => g.Count()).ToList();
+                var rooms = pts.GroupBy(p => p.onto).OrderByDescending(g => g.Count()).ToList();
                 if (rooms.Count > 1)
                 {
                     named = rooms.Skip(1).SelectMany(g => g).ToList();
@@ -184,7 +184,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             // That count includes the point itself.
             var pick = named.OrderBy(_ => _rng.Next()).Take(12)
                              .OrderBy(p => pts.Count(q => (q.pos - p.pos).sqrMagnitude < 1.2f * 1.2f)).First();
-            Mod.Log.Info($"Business: delivery crate in '{RoomName(pick.room).Trim()}' at {pick.pos}");
+            Mod.Log.Info($"Business: delivery crate in '{RoomName(pick.onto).Trim()}' at {pick.pos}");
             return pick.pos;
         }
         catch (Exception e) { Mod.Log.Info("Business: crate spot: " + e.Message); return null; }
@@ -217,7 +217,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             // The room of a free point within 2 m of the crate is used for lighting. If none is
             // found, anchor stays null.
             anchor = FreePoints(b.Unit.Native, 0.3f, pos, 2f)
-                     .Select(p => (Transform)(p.room?.transform)).FirstOrDefault(t => t != null);
+                     .Select(p => (Transform)(p.onto?.transform)).FirstOrDefault(t => t != null);
         }
         catch { }
         LightLike(go, anchor, pos);

@@ -49,7 +49,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         if (fromWallet > Sod.Player.Money) return false;
         if (fromCash > 0)
             _biz.Update(x => { x.Cash -= fromCash; return x; });
-        if (fromWallet > 0) OwnMoney(-fromWallet, msg: false);
+        if (fromWallet > 0) OwnMoney(-fromWallet, showMessage: false);
         Mod.Log.Info($"Business: paid {amount} for {what} ({fromCash} from the business, {fromWallet} from your wallet)");
         return true;
     }
@@ -71,7 +71,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                 return;
             }
         }
-        OwnMoney(take, msg: false);
+        OwnMoney(take, showMessage: false);
         // The till is zeroed only when closed, matching what went into take.
         _biz.Update(x => { x.Cash = 0; if (!BizOpenAt(Sod.Time.Now.Hour)) x.Till = 0; return x; });
         Sod.Hud.Notify(Lang.F($"You collected {take:N0} Crows from {B.Name}."), NotifyStyle.Success);
@@ -153,7 +153,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         if (s.CourierAmount > 0 && s.CourierDay >= 0 && day >= s.CourierDay && hour >= 8)
         {
             var amount = s.CourierAmount;
-            OwnMoney(amount, msg: false);
+            OwnMoney(amount, showMessage: false);
             _biz.Update(x => { x.CourierAmount = 0; x.CourierDay = -1; return x; });
             Sod.Hud.Notify(Lang.F($"The courier brought {amount:N0} Crows from {B.Name}."), NotifyStyle.Success);
         }
@@ -290,7 +290,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             // A destroyed overlay is dropped so a new one is created.
             if (_bizWindow != null && !_bizWindow.IsAlive) _bizWindow = null;
             _bizWindow ??= Overlay.Create("newlife-business", BuildBizWindow, OverlayLayer.Top);
-            _bizWindow.Show = OverlayVisibility.ActiveSlot;
+            _bizWindow.Show = OverlayVisibility.Always;
             _bizWindow.Visible = true;
             _bizWindow.BringToFront();
             _bizCapture ??= InputCapture.Acquire(Lang.T("NewLife business window"), true, true, true, false);
@@ -322,8 +322,8 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 
     private void BuildBizWindow(OverlayCanvas canvas)
     {
-        var card = UiLayout.Place(Widgets.Panel(canvas), UiAnchor.Center, width: 720, height: 600);
-        _bizTitle = UiLayout.Place(Widgets.Label(card, Lang.T("Business"), 24, UiAnchor.Center), UiAnchor.TopMiddle, y: -10, width: 680, height: 34);
+        var card = UiLayout.Place(Widgets.Panel(canvas), UiAnchor.Center, x: 0, y: 0, width: 720, height: 600);
+        _bizTitle = UiLayout.Place(Widgets.Label(card, Lang.T("Business"), 24, UiAnchor.Center), UiAnchor.TopMiddle, x: 0, y: -10, width: 680, height: 34);
         _bizTitle.Bold = true;
         const float buttonWidth = 108, pitch = 114;
         for (int i = 0; i < BizTabs.Length; i++)
@@ -335,7 +335,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                 UiAnchor.TopLeft, x: LeashPrice + i * pitch, y: -54, width: buttonWidth, height: 34);
         }
         _bizList = UiLayout.Fill(Widgets.ScrollList(card, 4, 6), 20, 100, 20, 64);
-        UiLayout.Place(Widgets.Button(card, Lang.T("Close"), CloseBizWindow), UiAnchor.BottomMiddle, y: 14, width: 180, height: 38);
+        UiLayout.Place(Widgets.Button(card, Lang.T("Close"), CloseBizWindow), UiAnchor.BottomMiddle, x: 0, y: 14, width: 180, height: 38);
     }
 
     private void BizChanged(System.Func<BusinessState, BusinessState> change)

@@ -35,7 +35,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             {
                 var open = BizOpenAt(Sod.Time.Now.Hour) ? Lang.T("open now") : Lang.T("closed now");
                 // CloseHour may be 24 or more, so it is shown modulo 24; 24 shows as 00:00.
-                _bizList.AddLabel(Lang.F($"{Lang.T(kindInfo.Type)} · {open} · hours {b.OpenHour:00}:00–{b.CloseHour % 24:00}:00"), height: FishMarkH, fontSize: 17f);
+                _bizList.AddLabel(Lang.F($"{Lang.T(kindInfo.label)} · {open} · hours {b.OpenHour:00}:00–{b.CloseHour % 24:00}:00"), height: FishMarkH, fontSize: 17f);
                 _bizList.AddLabel(Lang.F($"Stock {b.Stock}% · prices {Lang.T(PriceNames[b.PriceLevel])} · reputation {b.Reputation}/100")
                     + (b.CrateLeft > 0 ? Lang.F($" · {b.CrateLeft}% still in the crate") : ""), height: FishMarkH, fontSize: 17f);
                 _bizList.AddLabel(Lang.F($"Today: {b.CustomersToday} customers, {b.SalesToday} sales, till {b.Till} Crows")

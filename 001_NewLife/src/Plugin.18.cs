@@ -131,7 +131,7 @@ namespace NewLife
                 switch (c.Kind)
                 {
                     case "find":
-                        _objFind.AddOnceTo(board, ObjectiveGoal.TalkTo(c.TargetId), c.TargetName, c.Id);
+                        _objFind.AddOnceTo(board, ObjectiveGoal.TalkTo((CitizenRef)c.TargetId), c.TargetName, c.Id);
                         break;
                     case "visit":
                         // An unknown address id gives AddressRef.None.
@@ -157,7 +157,7 @@ namespace NewLife
                         break;
                     case "burglary":
                         _objGo.AddOnceTo(board, ObjectiveGoal.ReachAddress(AddressById(c.AddressId)), c.AddressName, c.Id);
-                        if (c.TargetId >= 0) _objFind.AddOnceTo(board, ObjectiveGoal.TalkTo(c.TargetId), c.TargetName, c.Id);
+                        if (c.TargetId >= 0) _objFind.AddOnceTo(board, ObjectiveGoal.TalkTo((CitizenRef)c.TargetId), c.TargetName, c.Id);
                         break;
                     case "pet":
                         _objGo.AddOnceTo(board, ObjectiveGoal.ReachAddress(AddressById(c.AddressId)), c.AddressName, c.Id);
@@ -166,7 +166,7 @@ namespace NewLife
                         break;
                     case "kidnap":
                         FamilyObjective(board, c);
-                        _objVictim.AddOnceTo(board, ObjectiveGoal.TalkTo(c.TargetId), c.TargetName, c.Id);
+                        _objVictim.AddOnceTo(board, ObjectiveGoal.TalkTo((CitizenRef)c.TargetId), c.TargetName, c.Id);
                         break;
                 }
             }

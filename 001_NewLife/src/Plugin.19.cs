@@ -203,8 +203,8 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         try
         {
             var now = new HashSet<int>(Others().Select(kv => kv.Value.Identity).Where(id => id >= 0));
-            foreach (int id in now.Where(i => !_hiddenForOthers.Contains(i))) { HideOriginal(id, true); _hiddenForOthers.Add(id); }
-            foreach (int id in _hiddenForOthers.Where(i => !now.Contains(i)).ToList()) { HideOriginal(id, false); _hiddenForOthers.Remove(id); }
+            foreach (int id in now.Where(i => !_hiddenForOthers.Contains(i))) { HideOriginal((CitizenRef)id, true); _hiddenForOthers.Add(id); }
+            foreach (int id in _hiddenForOthers.Where(i => !now.Contains(i)).ToList()) { HideOriginal((CitizenRef)id, false); _hiddenForOthers.Remove(id); }
         }
         catch (Exception x) { Mod.Log.Info("Co-op: identities: " + x.Message); }
     }

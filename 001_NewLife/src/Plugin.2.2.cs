@@ -23,16 +23,16 @@ public sealed partial class Plugin
         _togetherMsg = Mod.Net.Message<TogetherMsg>("together").Validate((from, m) => m != null && m.Kind != null && m.Kind.Length < 16 && Math.Abs(m.Amount) <= 1000000)
             .Handle((from, m) => OnTogetherMsg(from, m));
 
-        Sod.Content.Action("together-movein", Lang.TL("Ask them to move in with you")).Targets(ActionTargets.Citizen).Priority(8)
+        Sod.Content.Action("together-movein", Lang.TL("Ask them to move in with you")).Targets(ActionTargets.Citizens).Priority(8)
             .When(t => IsCoopPlayer(t) && MyHome().IsValid && Tg.LivesWithKey.Length == 0 && (!Tg.Housemates.ContainsKey(CoopKeyOf(t))))
             .Long(1, Lang.TL("Asking")).OnCompleted(ctx =>
             { var p = Sod.Session.PlayerOf(((ActionTarget)ctx).Citizen.Native); var h = MyHome();
               _togetherMsg.ToPlayer(p, new TogetherMsg("movein-ask", MyName, h.Id, 0, h.Name));
               Sod.Hud.Notify(Lang.F($"You asked {p.Name} to move in with you. Waiting for an answer…")); });
-        Sod.Content.Action("together-moveout", Lang.TL("Move out")).Targets(ActionTargets.Citizen).Priority(2)
+        Sod.Content.Action("together-moveout", Lang.TL("Move out")).Targets(ActionTargets.Citizens).Priority(2)
             .When(t => IsCoopPlayer(t) && Tg.LivesWithKey.Length > 0 && CoopKeyOf(t) == Tg.LivesWithKey)
             .Long(1, Lang.TL("Packing")).OnCompleted(ctx => { var p = Sod.Session.PlayerOf(((ActionTarget)ctx).Citizen.Native); _togetherMsg.ToPlayer(p, new TogetherMsg("moveout", MyName, -1, 0, "")); MoveOut(Lang.F($"You moved out of {Tg.SharedHome.Name}.")); });
-        Sod.Content.Action("together-sendout", Lang.TL("Ask them to move out")).Targets(ActionTargets.Citizen).Priority(2)
+        Sod.Content.Action("together-sendout", Lang.TL("Ask them to move out")).Targets(ActionTargets.Citizens).Priority(2)
             .When(t => IsCoopPlayer(t) && Tg.Housemates.ContainsKey(CoopKeyOf(t)))
             .Long(1, Lang.TL("Saying it")).OnCompleted(ctx =>
             { var p = Sod.Session.PlayerOf(((ActionTarget)ctx).Citizen.Native); var key = KeyOf(p);
@@ -41,12 +41,12 @@ public sealed partial class Plugin
               Sod.Hud.Notify(Lang.F($"{p.Name} moves out.")); });
 
         // A business partnership between two players, offered by the one who has a business.
-        Sod.Content.Action("together-bizpartner", Lang.TL("Offer them half of your business")).Targets(ActionTargets.Citizen).Priority(7)
+        Sod.Content.Action("together-bizpartner", Lang.TL("Offer them half of your business")).Targets(ActionTargets.Citizens).Priority(7)
             .When(t => IsCoopPlayer(t) && HasBusiness && Tg.BizPartnerKey.Length == 0)
             .Long(1, Lang.TL("Asking")).OnCompleted(ctx => { var t = (ActionTarget)ctx; var p = Sod.Session.PlayerOf(t.Citizen.Native);
                 _togetherMsg.ToPlayer(p, new TogetherMsg("bizp-ask", MyName, B.Unit.Id, 0, B.Name));
                 Sod.Hud.Notify(Lang.F($"You offered {p.Name} half of {B.Name}. Waiting for an answer…")); });
-        Sod.Content.Action("together-bizend", Lang.TL("End the business partnership")).Targets(ActionTargets.Citizen).Priority(1)
+        Sod.Content.Action("together-bizend", Lang.TL("End the business partnership")).Targets(ActionTargets.Citizens).Priority(1)
             .When(t => IsCoopPlayer(t) && (CoopKeyOf(t) == Tg.BizPartnerKey || CoopKeyOf(t) == Tg.PartnerBizOwnerKey))
             .Long(1, Lang.TL("Saying it")).OnCompleted(ctx => { var p = Sod.Session.PlayerOf(((ActionTarget)ctx).Citizen.Native);
                 _togetherMsg.ToPlayer(p, new TogetherMsg("bizp-end", MyName, -1, 0, ""));

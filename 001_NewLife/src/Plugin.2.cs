@@ -98,114 +98,97 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         var win = s.Window(HasOffice ? _office.Value.Name : Lang.T("Agency"));
         var c = win.Content;
         var info = c.Text("", 0f, 0.13f, 1f, 0.34f);
-        var list = c.List(0f, 0.48f);
+        var list = c.List(0f, 0.48f, 1f, 0.52f);
+        // A list row with its detail after a dash; a row with an action is a button.
+        void Row(string text, string detail, Action act = null) => list.Add(detail.Length > 0 ? text + " – " + detail : text, act);
+        string AgencyText() => !HasOffice ? Lang.T("No office yet.")
+            : Lang.F($"{RepLine()} · {OpenCases().Count()}/{MaxOpen} cases open · solved {_office.Value.CasesSolved}") + "\n"
+              + Lang.F($"Your money: {Sod.Player.Money:N0} Crows · wages {WageBill:N0} a day");
         // These are declared first so the buttons' lambdas can refer to all four views. Each view
         // hands the others over as delegate values.
         Action requests = null, cases = null, staff = null, reports = null;
         // These are four buttons of 0.245 each, 0.25 apart, ending at 0.995.
         float bw = 1f / 4 - 0.005f;
-        c.Button(Lang.T("Requests"), () => requests(), 0f, 0f, bw);
-        c.Button(Lang.T("Cases"), () => cases(), bw + 0.005f, 0f, bw);
-        c.Button(Lang.T("Staff"), () => staff(), 2 * (bw + 0.005f), 0f, bw);
-        c.Button(Lang.T("Reports"), () => reports(), 3 * (bw + 0.005f), 0f, bw);
+        c.Button(Lang.T("Requests"), () => requests(), 0f, 0f, bw, 0.11f);
+        c.Button(Lang.T("Cases"), () => cases(), bw + 0.005f, 0f, bw, 0.11f);
+        c.Button(Lang.T("Staff"), () => staff(), 2 * (bw + 0.005f), 0f, bw, 0.11f);
+        c.Button(Lang.T("Reports"), () => reports(), 3 * (bw + 0.005f), 0f, bw, 0.11f);
         requests = () =>
         {
-            s.Root.Label(HasOffice ? _office.Value.Name : Lang.T("Agency"), 0.05f, 0.04f, 0.55f, 0.07f);
-            // These are three buttons of about 0.313 each, 0.323 apart, ending near 0.96.
-            float rw = 1f / 3 - 0.02f;
-            c.Button(Lang.T("Requests"), requests, 0f, 0.05f, rw);
-            c.Button(Lang.T("Cases"), cases, rw + 0.01f, 0.05f, rw);
-            c.Button(Lang.T("Staff"), staff, 2 * (rw + 0.01f), 0.05f, rw);
-            info.Set(AgencyText());
+            info.Text = AgencyText();
             list.Clear();
             if (!HasOffice)
             {
-                list.Add(Lang.T("The ward out the window – you are free every weekday from 8.").Wrap(72), "");
+                Row(Lang.T("The ward out the window – you are free every weekday from 8."), "");
             }
             else
             {
                 var o = _office.Value;
                 // The soonest deadline comes first.
                 var offers = o.Offers.Where(c => c.Status == "offer").OrderBy(c => c.Deadline).ToList();
-                list.Add(offers.Count > 0 ? Lang.T("What's on offer (only the first would still report):") : Lang.T("Nobody's calling right now."),
+                Row(offers.Count > 0 ? Lang.T("What's on offer (only the first would still report):") : Lang.T("Nobody's calling right now."),
                     Lang.F($"You run {OpenCases().Count()} of your {MaxOpen} cases"));
                 foreach (var x in offers)
-                    ShowRequestOnPc(s, (t) => info.Set(t), () => list.Clear(), (t, a) => list.Add(t, "", a), x, requests);
+                    ShowRequestOnPc(s, (t) => info.Text = t, () => list.Clear(), (t, a) => list.Add(t, a), x, requests);
             }
         };
         cases = () =>
         {
-            s.Root.Label(Lang.T("Your cases"), 0.05f, 0.04f, 0.55f, 0.07f);
-            float rw = 1f / 3 - 0.02f;
-            c.Button(Lang.T("Requests"), requests, 0f, 0.05f, rw);
-            c.Button(Lang.T("Cases"), cases, rw + 0.01f, 0.05f, rw);
-            c.Button(Lang.T("Staff"), staff, 2 * (rw + 0.01f), 0.05f, rw);
-            info.Set(AgencyText());
+            info.Text = AgencyText();
             list.Clear();
             if (!HasOffice)
             {
-                list.Add(Lang.T("The ward out the window – you are free every weekday from 8.").Wrap(72), "");
+                Row(Lang.T("The ward out the window – you are free every weekday from 8."), "");
             }
             else
             {
-                var open = OpenCases();
-                list.Add(open.Count > 0 ? Lang.T("Pick a case for the full text (a page to print):") : Lang.T("Nothing open right now."), "");
+                var open = OpenCases().ToList();
+                Row(open.Count > 0 ? Lang.T("Pick a case for the full text (a page to print):") : Lang.T("Nothing open right now."), "");
                 foreach (var x in open)
-                    ShowCaseOnPc(s, (t) => info.Set(t), () => list.Clear(), (t, a) => list.Add(t, "", a), x, cases);
+                    ShowCaseOnPc(s, (t) => info.Text = t, () => list.Clear(), (t, a) => list.Add(t, a), x, cases);
             }
         };
         staff = () =>
         {
-            s.Root.Label(HasOffice ? _office.Value.Name : Lang.T("Agency"), 0.05f, 0.04f, 0.55f, 0.07f);
-            // These are four buttons of 0.24 each, 0.25 apart, ending at 0.99.
-            float rw = 1f / 4 - 0.01f;
-            c.Button(Lang.T("Requests"), requests, 0f, 0.05f, rw);
-            c.Button(Lang.T("Cases"), cases, rw + 0.01f, 0.05f, rw);
-            c.Button(Lang.T("Staff"), staff, 2 * (rw + 0.01f), 0.05f, rw);
-            c.Button(Lang.T("Reports"), reports, 3 * (rw + 0.01f), 0.05f, rw);
-            info.Set("");
+            info.Text = "";
             list.Clear();
-            if (!HasOffice) { info.Set(Lang.T("The ward out the window – you are free every weekday from 8.").Wrap(72)); return; }
+            if (!HasOffice) { info.Text = Lang.T("The ward out the window – you are free every weekday from 8."); return; }
             var o = _office.Value;
-            var takenSec = TakenPositions();
-            var free = FreePositions(takenSec);
-            list.Add(o.Staff.Count > 0 ? Lang.T("Who works the office:") : Lang.T("Nobody hired yet – the clients pile up."),
-                Lang.F($"Assistant takes {CourierFeePercent} % of assistant-made cases"));
-            foreach (var m in o.Staff)
+            Row(o.Staff.Count > 0 ? Lang.T("Who works the office:") : Lang.T("Nobody hired yet – the clients pile up."),
+                Lang.F($"Assistant takes {AssistantCutPercent} % of assistant-made cases"));
+            foreach (var m in o.Staff.Where(x => x.Status == "staff"))
             {
                 var who = m;
-                string money = who.Cut > 0 ? Lang.F($"{who.Cut} %") : "–";
-                list.Add(Lang.F($"{who.CitizenName} ({PositionName((StaffPosition)who.Position)}) – {who.Rank}, {who.Solved} cases, {who.Takings:N0} Crows, {money}"),
-                    FormatLastSeen(who), () => ShowStaffOnPc(s, staff, who));
-            }
-            if (free.Count > 0)
-            {
-                float orw = 1f / 3 - 0.02f;
-                for (int i = 0; i < Math.Min(free.Count, 5); i++)
+                Row(Lang.F($"{who.Name} ({who.Role}) – {Lang.T(XpNames[XpLevel(who)])}, mood {who.Mood}, {who.DailyWage}/day"), "", () =>
                 {
-                    var p = free[i];
-                    // There are up to five hire buttons, three per row. The fourth goes to the
-                    // second row at 0.93, in column 0.
-                    c.Button(Lang.F($"Hire: {PositionName(p)}"), () => HireStaff(p, staff), i % 3 * (orw + 0.01f), 0.88f + i / 3 * 0.05f, orw);
-                }
+                    info.Text = Lang.F($"{who.Name} – {who.Role}, {who.Hours}, {who.DailyWage} Crows a day\n") + XpLine(who) + "\n" + string.Join("\n", who.Log.TakeLast(5));
+                    list.Clear();
+                    Row(Lang.T("< Back"), "", staff);
+                });
             }
+            // Hiring goes through the applications, as at the staff board.
+            Row(Lang.T("> Hire new staff"), "", () => { s.Close(); ShowApplicants(); });
         };
         reports = () =>
         {
-            s.Root.Label(HasOffice ? _office.Value.Name : Lang.T("Agency"), 0.05f, 0.04f, 0.55f, 0.07f);
-            float rw = 1f / 4 - 0.01f;
-            c.Button(Lang.T("Requests"), requests, 0f, 0.05f, rw);
-            c.Button(Lang.T("Cases"), cases, rw + 0.01f, 0.05f, rw);
-            c.Button(Lang.T("Staff"), staff, 2 * (rw + 0.01f), 0.05f, rw);
-            c.Button(Lang.T("Reports"), reports, 3 * (rw + 0.01f), 0.05f, rw);
-            info.Set("");
+            info.Text = "";
             list.Clear();
-            if (!HasOffice) { info.Set(Lang.T("The ward out the window – you are free every weekday from 8.").Wrap(72)); return; }
-            var reps = AllReports().ToList();
-            list.Add(reps.Count > 0 ? Lang.T("The paper, and every case on file (to the police too):") : Lang.T("Nothing on file – the client book is empty."),
+            if (!HasOffice) { info.Text = Lang.T("The ward out the window – you are free every weekday from 8."); return; }
+            var reps = _office.Value.Cases.ToList();
+            Row(reps.Count > 0 ? Lang.T("The paper, and every case on file (to the police too):") : Lang.T("Nothing on file – the client book is empty."),
                 Lang.F($"{reps.Count} cases on file"));
             foreach (var x in reps)
-                list.Add(CaseLine(x), "", () => ShowReportOnPc(s, (t) => info.Set(t), () => { list.Clear(); foreach (var b in c.Widgets.OfType<Button>()) b.Destroy(); }, (t, a) => list.Add(t, "", a), x));
+            {
+                var r = x;
+                Row(Lang.F($"{CaseShort(r)} ({r.Status})"), "", () =>
+                {
+                    string text = CaseText(r) + Lang.F($"\n\nClient: {r.ClientName} · {r.Status}");
+                    info.Text = text;
+                    list.Clear();
+                    Row(Lang.T("> Print it"), "", () => s.Print(CaseShort(r), text));
+                    Row(Lang.T("< Back"), "", reports);
+                });
+            }
         };
         // This call must stay after the four assignments. The requests view passes cases and staff
         // as values, and before they are assigned it would hand null to those buttons.
@@ -268,7 +251,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     {
         // Spending is allowed outside a shared agency, for the authority, when the setting is
         // unset, or when it is Shared.
-        if (!SharedAgency || Sod.Session.IsAuthority || _coopSpending == null || _coopSpending.Value == CoopSpending.Shared) return true;
+        if (!SharedAgency || Sod.Session.IsAuthority || _coopSpending == null || _coopSpending.Value == CoopSpending.Everyone) return true;
         Sod.Hud.Notify(Lang.F($"Only the host can {what} in this shared agency (Settings → Co-op spending)."), NotifyStyle.Toast);
         return false;
     }
@@ -343,7 +326,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             var takenIds = new HashSet<int>(_office.Value.Staff.Select((x) => x.CitizenId));
             int playerId = Player.Instance != null ? Player.Instance.humanID : -1;
             foreach (var c in Sod.World.Citizens)
-                try { if (c != null && c.IsAlive && c.humanID != playerId && !takenIds.Contains(c.humanID) && c.Home().IsValid) kids.Add(c); } catch { }
+                try { if (c != null && c.IsAlive() && c.humanID != playerId && !takenIds.Contains(c.humanID) && c.Home().IsValid) kids.Add(c); } catch { }
             var targets = new List<NewAddress>();
             foreach (var a in Sod.World.Addresses)
                 try { if (a != null && (a.residence != null || a.company != null) && a.building != null && a.id != _office.Value.Unit.Id && !a.isOutside) targets.Add(a); } catch { }

@@ -115,9 +115,9 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             return;
         }
 
-        // This range relies on the phase enum's order. Cases before StartMurder or past
-        // DecideEndResult are left running.
-        if (p.IsRunning && p.Phase is >= MurderGamePhase.StartMurder and <= MurderGamePhase.DecideEndResult)
+        // This range relies on the phase enum's order. Cases before AcquireEquipment or past
+        // Escaping are left running.
+        if (p.IsRunning && p.Phase is >= MurderPhase.AcquireEquipment and <= MurderPhase.Escaping)
         {
             var byCanceling = CancelCurrentMurder();
             Mod.Log.Info($"Crimes: stopped {p.CaseKind} by {p.Killer.Name} (target {p.Victim.Name}, phase {p.Phase}) – {byCanceling}"
@@ -222,6 +222,14 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         }
         catch (Exception e) { log.Add("menu: " + (e.InnerException ?? e).Message); return null; }
     }
+    /// <summary>Whether a menu entry is one of the items the place sells (its Sells ids), matched by
+    /// preset name.</summary>
+    private static bool IsPlaceItem(object it, PlaceDef def)
+    {
+        string nm = NameOfObj(it);
+        return !string.IsNullOrEmpty(nm) && def.Sells != null && def.Sells.Any(id => Sod.Content.Items.Find(id)?.PresetName == nm);
+    }
+
     private static IEnumerable<object> EnumerateAll(object coll)
     {
         var acc = new List<object>();

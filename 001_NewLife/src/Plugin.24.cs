@@ -497,7 +497,7 @@ public sealed partial class Plugin
     static NewRoom OfficeMainRoom(NewAddress a, PlaceDef def)
     {
         var rooms = Native.Items(Native.Get(a, "rooms")).OfType<NewRoom>()
-            .Where(IsUsableRoom)
+            .Where(r => !NotForPlace(r))
             .Where(r => !NotOfficeRoom.IsMatch(r.name + " " + NameOfObj(Native.Get(r, "preset")) + " " +
                                                NameOfObj(Native.Get(r, "roomType"))))
             .ToList();

@@ -200,7 +200,7 @@ namespace NewLife
         {
             if (_reelCanvas == null)
                 _reelCanvas = Overlay.Create("newlife-fishing", BuildReelWidgets);
-            _reelCanvas.Show = OverlayVisibility.Hidden;
+            _reelCanvas.Show = OverlayVisibility.InWorld;
             // The reel reads left click through game input, so the canvas must not swallow it.
             _reelCanvas.BlocksClicks = false;
             _reelCanvas.Visible = true;
@@ -256,7 +256,7 @@ namespace NewLife
                 {
                     if (_reelCanvas == null)
                         _reelCanvas = Overlay.Create("newlife-fishing", BuildReelWidgets);
-                    _reelCanvas.Show = OverlayVisibility.Hidden;
+                    _reelCanvas.Show = OverlayVisibility.InWorld;
                     _reelCanvas.BlocksClicks = false;
                     _reelCanvas.Visible = true;
                     // During a bite only the label shows. The strip waits for the reel.

@@ -165,7 +165,7 @@ namespace NewLife
             // 13.5 and 47.5.
             tier = r < leg ? 3 : r < rare ? 2 : r < good ? 1 : 0;
             List<Fish> pool = AllFish.Where(f => f.Tier == tier
-                && f.Item != null && f.Item.IsRegistered && Enabled(Water.For(f, fresh))).ToList();
+                && f.Item != null && f.Item.IsRegistered && Water.For(f, fresh)).ToList();
             // This is a weighted pick. The last return covers rounding that leaves pick just above
             // zero after the loop.
             float total = pool.Sum(f => Weight(f));
@@ -177,6 +177,16 @@ namespace NewLife
             }
             return pool[pool.Count - 1];
         }
+
+        /// <summary>Where a fish lives: 'f' fresh water, 's' the sea, 'b' both.</summary>
+        private static class Water
+        {
+            internal static bool For(Fish f, bool fresh) => f.Water == 'b' || f.Water == (fresh ? 'f' : 's');
+        }
+
+        /// <summary>How often a fish bites within its tier: the longer the fish, the rarer; a fish of
+        /// length 0.5 bites twice as often as one of length 1.</summary>
+        private static float Weight(Fish f) => 1f / Mathf.Max(0.1f, f.Length);
 
         private static float FishKg(Fish f, int skill)
         {

@@ -170,7 +170,7 @@ public sealed partial class Plugin
             // 0.08 s.
             _nextShot = Time.time + Mathf.Max(0.08f, delay);
             try { _bangMsg.ToOthers(new(origin.x, origin.y, origin.z, held.name)); } catch { }
-            try { Sod.Player.AddIllegalStatus("gunfire", Lang.TL("Firing a gun"), GameSpan.FromMinutes(20), IllegalKind.Firearm); } catch { }
+            try { Sod.Player.AddIllegalStatus("gunfire", Lang.TL("Firing a gun"), GameSpan.FromMinutes(20), IllegalKind.Action); } catch { }
 
             // The hit is read again along the same ray, so a guest can report it to the host.
             Vector3 dir = (fwd - origin).normalized;

@@ -19,7 +19,7 @@ public sealed partial class Plugin
     private void DeclareHobbies()
     {
         // One save slot per character, so each character keeps its own hobby state.
-        _hobbies = Mod.Save.Slot("hobbies", () => new HobbyState(), 1, scope: SaveScope.PerCharacter);
+        _hobbies = Mod.Save.Slot("hobbies", () => new HobbyState(), 1, scope: SaveScope.Character);
         // Clears the fishing flag on unload so it doesn't carry into the next world.
         Sod.Game.WorldUnloaded += _ => _fishingNow = false; 
 
@@ -32,7 +32,7 @@ public sealed partial class Plugin
         _fishGolden = FishItem("fish-golden", Lang.TL("Golden carp"), Lang.TL("A rare golden carp, shining like a coin. Collectors pay a lot for one."), 250, "items/fish_golden.png");
         _gymPass = FishItem("gym-pass", Lang.TL("Gym day pass"), Lang.TL("A day at the gym: train on every machine as much as you like today."), 15, "items/gym_pass.png");
         _proteinBar = GymSnack("protein-bar", Lang.TL("Protein bar"), Lang.TL("Chewy, chocolatey, full of protein. Fills you up and gives you a bit of energy."), 8, "items/protein_bar.png",
-            ItemStat.Stamina, 0.25f, ItemStat.Energy, 0.15f);
+            ItemStat.Nourishment, 0.25f, ItemStat.Energy, 0.15f);
         _energyDrink = GymSnack("energy-drink", Lang.TL("Energy drink"), Lang.TL("A can of fizzy green energy. Wakes you up and quenches your thirst."), 6, "items/energy_drink.png",
             ItemStat.Energy, 0.30f, ItemStat.Hydration, 0.20f);
 
@@ -61,8 +61,8 @@ public sealed partial class Plugin
         DeclareOutfits();
 
         // -- selling the catch: to the fishing shop's staff or at its counter
-        ActionBuilder sell = Sod.Content.Action("fishing-sell", Lang.TL("Sell your catch"))
-            .Targets(ActionTargets.Decor | ActionTargets.Citizen | ActionTargets.Interactable | ActionTargets.Furniture)
+        ModAction sell = Sod.Content.Action("fishing-sell", Lang.TL("Sell your catch"))
+            .Targets(ActionTargets.Furniture | ActionTargets.Items | ActionTargets.Citizens | ActionTargets.Other)
             .Priority(7)
             .When(t => FishInPockets() > 0 && (t.Citizen.IsValid
                 ? WorksAt(t.Citizen.Native, "NewLifeFishingShop")
@@ -86,7 +86,7 @@ public sealed partial class Plugin
         // -- the gym: ten seconds on a machine, only while the gym is open
         // (staff in)
         Sod.Content.Action("gym-workout", Lang.TL("Work out"))
-            .Targets(ActionTargets.Decor)
+            .Targets(ActionTargets.Furniture | ActionTargets.Other)
             .Priority(5)
             .When(t => PetDecor.ItemOf(t.PresetName)?.Kind == "gym")
             .Require(t => GymOpenFor(t),
@@ -98,7 +98,7 @@ public sealed partial class Plugin
 
         // -- a set at a stage or on an instrument
         Sod.Content.Action("music-play", Lang.TL("Play a set"))
-            .Targets(ActionTargets.Decor)
+            .Targets(ActionTargets.Furniture | ActionTargets.Other)
             .Priority(5)
             .When(t => t.PresetName == "Drum Kit" || t.PresetName == "Electric Guitar" || t.PresetName == "Microphone Stand"
                        || (t.PresetName ?? "").StartsWith("Stage: "))

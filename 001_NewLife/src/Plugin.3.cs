@@ -313,7 +313,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     void DeclareTailing()
     {
         Sod.Content.Action("assistant-tail", Lang.TL("Have your assistant tail this person"))
-           .Targets(ActionTargets.Citizen)
+           .Targets(ActionTargets.Citizens)
            .Priority(2)
            .When(target => HasOffice && Assistants().Any() && target.Citizen.IsValid && CanTail(target.Citizen.Id))
            .Long(1.0, Lang.TL("Pointing them out"))
@@ -433,7 +433,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             // A slacking assistant skips the whole scan, case checks included.
             if (Slacking(s)) { Mod.Log.Info($"Assistant: {s.Name} slacked off (mood {s.Mood})"); continue; }
 
-            var human = ((Sod.CitizenRef)s.TailId).Native;
+            var human = ((CitizenRef)s.TailId).Native;
             // A person who can no longer be resolved ends the tail.
             if (human == null) { StopTail(s, Lang.T("lost them")); continue; }
             if (human.isDead)

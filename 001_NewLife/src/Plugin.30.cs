@@ -249,7 +249,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                 return false;
         }
 
-        if (t.Targets == ActionTargets.Citizen)
+        if (t.Targets == ActionTargets.Citizens)
         {
             // Never offered on L.Target itself.
             if (!target.Citizen.IsValid || target.Citizen == L.Target)
@@ -277,7 +277,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         return MatchesWords(target.PresetName, t.Keywords);
     }
 
-    internal static bool MatchesWords(string preset, string[] keywords)
+    internal static bool MatchesWords(string preset, params string[] keywords)
     {
         if (string.IsNullOrEmpty(preset))
             return false;
@@ -394,14 +394,14 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         });
 
         string who = target.Name ?? "";
-        if (t.Targets != ActionTargets.Citizen)
+        if (t.Targets != ActionTargets.Citizens)
             who = Format.Job(target.PresetName ?? "").ToLowerInvariant();
         // Runs before the general fallback below, which would otherwise name a nameless coworker
         // "someone".
-        if (t.Targets == ActionTargets.Citizen && t.StaffOnly
+        if (t.Targets == ActionTargets.Citizens && t.StaffOnly
             && (who.Length == 0 || who.StartsWith("Unknown", StringComparison.OrdinalIgnoreCase)))
             who = Lang.T("a coworker");
-        if (t.Targets == ActionTargets.Citizen
+        if (t.Targets == ActionTargets.Citizens
             && (who.Length == 0 || who.StartsWith("Unknown", StringComparison.OrdinalIgnoreCase)))
             who = t.CustomersOnly ? Lang.T("a customer") : "someone";
 
@@ -454,9 +454,9 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             : t.AroundHome ? Lang.T(" (your building)")
             : t.AnywhereInBuilding ? Lang.T(" (building)")
             : "";
-        if (t.Targets == ActionTargets.Citizen)
+        if (t.Targets == ActionTargets.Citizens)
             return (t.CustomersOnly ? Lang.T("customers") : t.StaffOnly ? Lang.T("coworkers") : Lang.T("people")) + place;
-        if (t.Targets == ActionTargets.Door)
+        if (t.Targets == ActionTargets.Doors)
             return Lang.T("doors") + place;
         // Shows the first two keywords, with an ellipsis if there are more.
         List<string> words = t.Keywords.Take(2).ToList();

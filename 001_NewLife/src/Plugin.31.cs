@@ -238,7 +238,7 @@ namespace NewLife
                 // Only loads and syncs that come after the world is ready are handled; earlier
                 // ones are covered by WorldReady. The flag merges several slots changing at once
                 // into one rerun.
-                if ((e.Reason != SlotChange.Loaded && e.Reason != SlotChange.Synced) || !Sod.Game.IsWorldReady || _lateQueued) return;
+                if ((e.Reason != SlotChange.Loaded && e.Reason != SlotChange.Remote) || !Sod.Game.IsWorldReady || _lateQueued) return;
                 _lateQueued = true;
                 Mod.Ticks.After(0.5, () =>
                 {

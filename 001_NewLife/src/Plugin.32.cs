@@ -18,7 +18,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         if (_prayedDay != today)
         {
             _prayedDay = today;
-            try { SodApi.Sod.Player.AddSocialCredit(3, notify: true); } catch { }
+            try { SodApi.Sod.Player.AddSocialCredit(3, showMessage: true); } catch { }
             SodApi.Sod.Hud.Notify(Lang.T("A moment of quiet – you feel at peace. +3 social credit."), NotifyStyle.Success);
             return;
         }
@@ -121,12 +121,12 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     void DeclareMarriageTalk()
     {
         SodApi.Sod.Content.Action("partner-propose", Lang.TL("Propose"))
-            .Targets(ActionTargets.People).Priority(9)
+            .Targets(ActionTargets.Citizens).Priority(9)
             .When(t => t.Citizen.IsValid && IsPartner(t.Citizen) && HasRing && M.EngagedTo != t.Citizen.Id && M.MarriedTo != t.Citizen.Id)
             .Long(1.0, Lang.TL("Going down on one knee"))
             .OnCompleted(ctx => ProposeTo(ctx.Citizen));
         SodApi.Sod.Content.Action("partner-church", Lang.TL("Meet me at the church"))
-            .Targets(ActionTargets.People).Priority(9)
+            .Targets(ActionTargets.Citizens).Priority(9)
             .When(t => t.Citizen.IsValid && IsPartner(t.Citizen) && M.EngagedTo == t.Citizen.Id
                     && !AtWeddingPlace(SodApi.Sod.Player.Address))
             .OnExecute(ctx => SendToChurch(ctx.Citizen));  // one notification, from the send itself (the game also confirms every menu pick)
@@ -207,7 +207,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             .When(t => IsPartner(t.Citizen) && M.MarriedTo == t.Citizen.Id)
             .Priority(1)
             .OnChosen(ctx => ctx.Say(Lang.T("I want a divorce."))
-                .Reply(Lang.T("…After everything? Fine. My lawyer will be in touch."), angry: true)
+                .Reply(Lang.T("…After everything? Fine. My lawyer will be in touch."), shout: true)
                 .Then(() => Divorce(Lang.T("You're divorced.")))
                 .End());
     }
@@ -311,7 +311,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     void DeclarePlayerMarriage()
     {
         // Propose
-        Sod.Content.Action("player-propose", Lang.TL("Propose")).Targets(ActionTargets.People).Priority(9)
+        Sod.Content.Action("player-propose", Lang.TL("Propose")).Targets(ActionTargets.Citizens).Priority(9)
             .When(t => Sod.Session.IsMultiplayer && HasRing && IsMyPlayerPartner(t) && M.PlayerEngagedKey.Length == 0 && M.PlayerSpouseKey.Length == 0)
             .Long(1.0, Lang.TL("Going down on one knee"))
             .OnCompleted(ctx =>
@@ -325,7 +325,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             });
 
         // Divorce
-        Sod.Content.Action("player-divorce", Lang.TL("Divorce")).Targets(ActionTargets.People).Priority(1)
+        Sod.Content.Action("player-divorce", Lang.TL("Divorce")).Targets(ActionTargets.Citizens).Priority(1)
             .When(t => t.Citizen.Native != null && Sod.Session.IsPlayer(t.Citizen.Native) && M.PlayerSpouseKey.Length > 0
                        && KeyOf(Sod.Session.PlayerOf(t.Citizen.Native!)) == M.PlayerSpouseKey)
             .Long(1.0, Lang.TL("Saying it"))

@@ -222,8 +222,8 @@ namespace NewLife
         {
             // The office is shared between players, while the firm memory stays local to this
             // machine.
-            _officeSlot = Mod.Save.Slot("office", () => new OfficeState(), 1, null, SaveScope.Shared);
-            _firms = Mod.Save.Slot("firms", () => new FirmMemory(), 1, null, SaveScope.Local);
+            _officeSlot = Mod.Save.Slot("office", () => new OfficeState(), 1, null, SaveScope.World);
+            _firms = Mod.Save.Slot("firms", () => new FirmMemory(), 1, null, SaveScope.PerPlayer);
             var netMemo = Mod.Net.Var<OfficeState>("agency", null, true);
             _office = new OfficeStore(_officeSlot, netMemo, () => SharedAgency);
             string seen = "";
@@ -250,13 +250,13 @@ namespace NewLife
             Sod.Game.WorldUnloaded += _ => OwnedOfficeId = -1;
 
             Sod.Content.Action("office-listings", Lang.TL("Commercial units for sale"))
-                .Targets(ActionTargets.Civilians | ActionTargets.Addresses).Priority(6)
+                .Targets(ActionTargets.Furniture | ActionTargets.Doors | ActionTargets.Citizens | ActionTargets.Other).Priority(6)
                 .When(target => IsDetective && !HasOffice && MatchesWords(target.PresetName, SaleBoardWords))
                 .Long(1.0, Lang.TL("Reading the listings"))
                 .OnCompleted(ctx => ShowListings());
 
             Sod.Content.Action("office-buy-here", Lang.TL("Buy this unit"))
-                .Targets(ActionTargets.Locations).Priority(4)
+                .Targets(ActionTargets.Furniture | ActionTargets.Doors | ActionTargets.Other).Priority(4)
                 .When(target =>
                     IsDetective && !HasOffice &&
                     target.Address.IsValid &&

@@ -71,7 +71,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             _office.Update(o => { o.Name = name.Length > 40 ? name[..40] : name; return o; });
             ApplyOfficeName(null);
             Sod.Hud.Notify(Lang.F($"Welcome to {_office.Value.Name}. Your staff board: the company roster in the office."), NotifyStyle.Success);
-        }, initialText: Lang.T("Detective Agency"));
+        }, initial: Lang.T("Detective Agency"));
     }
 
     private void SellOffice()
@@ -102,7 +102,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             SyncOffice();
             RefreshPanel();
             Sod.Hud.Notify(Lang.F($"Sold. {back} Crows are yours."));
-        }, yesText: Lang.T("Sell"), noText: Lang.T("Keep it"));
+        }, yes: Lang.T("Sell"), no: Lang.T("Keep it"));
     }
 
     /// <summary>Remembers who worked at a unit, keyed by its address (server-wide).</summary>
@@ -279,7 +279,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private void DeclareCameras()
     {
         // The feeds are shared across the session rather than kept per player.
-        _cams = Mod.Save.Slot("cameras", () => new CamState(), 1, null, SaveScope.SessionShared);
+        _cams = Mod.Save.Slot("cameras", () => new CamState(), 1, null, SaveScope.World);
         // One-time move from the office save to its own save data.
         WhenDataReady("cameras", () =>
         {
@@ -314,13 +314,13 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 
         DeclareHiddenCamera();
         Sod.Content.Action("camera-tap", Lang.TL("Tap this camera (agency)"))
-            .Targets(ActionTargets.Interactables).Priority(6)
+            .Targets(ActionTargets.Furniture | ActionTargets.Items | ActionTargets.Other).Priority(6)
             .When(t => Has("surveillance")
                 && t.Item.IsValid && IsSecurityCamera(t.PresetName) && !Tapped(t.Item.Id))
             .Long(4d, Lang.TL("Wiring in a tap"))
             .OnCompleted(ctx => AddFeed(ctx.Item, "tap", loud: true));
         Sod.Content.Action("camera-untap", Lang.TL("Remove your tap"))
-            .Targets(ActionTargets.Interactables).Priority(6)
+            .Targets(ActionTargets.Furniture | ActionTargets.Items | ActionTargets.Other).Priority(6)
             .When(t => HasOffice && t.Item.IsValid && Tapped(t.Item.Id))
             .Long(2d, Lang.TL("Removing the tap"))
             .OnCompleted(ctx => RemoveFeed(ctx.Item.Id));

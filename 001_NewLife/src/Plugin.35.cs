@@ -6,13 +6,9 @@ using UnityEngine;
 using UnityEngine.UI;
 using BepInEx;
 using SodApi;
-using SodApi.UI;
 
 namespace NewLife
 {
-    [BepInPlugin("com.example.newlife", "NewLife", "0.3.0")]
-    [BepInDependency("sodapi.core", BepInDependency.DependencyFlags.HardDependency)]
-    [SodMod(MinApi = "0.8", Coop = CoopPolicy.IndependentState)]
     public sealed partial class Plugin : SodPlugin<Plugin>
     {
         private void CameraTick()
@@ -35,7 +31,7 @@ namespace NewLife
                 // the enumerator.
                 foreach (var f in Feeds.ToList())
                 {
-                    InteractableRef cam = f.ItemId;
+                    InteractableRef cam = (InteractableRef)f.ItemId;
                     if (f.Kind == "hidden" && cam.IsValid && cam.IsInInventory) continue;     // still in your pocket
                     // A RoomId of 0 or more overrides the camera's own room. A tapped feed points
                     // at a place, not at where its item sits.
@@ -156,7 +152,7 @@ namespace NewLife
         {
             var p = s.Window(HasOffice ? _office.Value.Name + Lang.T(" – Office") : Lang.T("Office")).Content;
             var info = p.Text("", 0f, 0.13f, 1f, 0.34f, 8);
-            var list = p.List(0f, 0.48f, 1f, 0.52f, rowHeight: 0.2f, fontMax: 8);
+            var list = p.List(0f, 0.48f, 1f, 0.52f, rowHeight: 0.2f, size: 8);
             // Declared as null first so each lambda can call the others. The variables are
             // captured, so the values assigned later are what runs.
             Action upgrades = null, shop = null, feeds = null, hack = null;
@@ -165,42 +161,40 @@ namespace NewLife
             shop = () => { ShowOfficeShop(s, info, list, upgrades); };
             feeds = () =>
             {
-                info.Set(HasOffice ? Lang.T("Pick a camera to read its log.") : Lang.T("Run your office first ([O]) - the camera app needs one."));
+                info.Text = HasOffice ? Lang.T("Pick a camera to read its log.") : Lang.T("Run your office first ([O]) - the camera app needs one.");
                 list.Clear();
                 if (!Has("surveillance")) { list.Add(Lang.T("> This needs the Surveillance kit"), () => upgrades()); return; }
                 foreach (var fd in Feeds.ToList())
                 {
                     CamFeed f = fd;
                     list.Add(Lang.F($"{f.Name} ({KindName(f.Kind)}) – {f.Log.Count} sighting(s)"),
-                        () => ShowFeed(s, info.Set, list.Clear, list.Add, f, feeds));
+                        () => ShowFeed(s, t => info.Text = t, list.Clear, (t, a) => list.Add(t, a), f, feeds));
                 }
                 list.Add(Lang.T("> Listen for cameras out there"), () =>
                 {
-                    RefreshWatchable();
-                    var all = AllWatchableCameras().ToList();
+                    var all = HackableBuildings().SelectMany(b => b.Cams).ToList();
                     if (all.Count == 0) { list.Add(Lang.T("No built-in cameras I know of – rent one (business premises don't have them)."), () => { }); return; }
-                    var fresh = all.Where(x => Feeds.All(z => z.ItemId != x.Ref.Id)).ToList();
+                    var fresh = all.Where(x => Feeds.All(z => z.ItemId != x.Id)).ToList();
                     if (fresh.Count == 0) { list.Add(Lang.F($"They're all watched already ({all.Count})."), () => { }); return; }
                     list.Clear();
                     foreach (var x in fresh)
                     {
-                        CamCandidate c = x;
-                        list.Add(Lang.F($"Start watching: {c.Name}"), () =>
+                        InteractableRef c = x;
+                        list.Add(Lang.F($"Start watching: {FeedName(c)}"), () =>
                         {
-                            // Takes every candidate with this Ref.Id, not just the clicked one.
-                            foreach (CamCandidate d in AllWatchableCameras().Where(y => y.Ref.Id == c.Ref.Id).ToList()) Own(d);
+                            AddFeed(c, "tap", false);
                             // feeds() overwrites the info text, so the confirmation below must
                             // come after it. CameraTick gives the new camera a scan straight away.
-                            RestartAssets(); SyncSurveillance(); CameraTick(); feeds();
-                            info.Set(Lang.F($"Watching {c.Name} – it's in the log as they know about it."));
-                            Sod.Hud.Notify(Lang.F($"{c.Name} is on your feed log now."), NotifyStyle.Good);
+                            SyncSurveillance(); CameraTick(); feeds();
+                            info.Text = Lang.F($"Watching {FeedName(c)} – it's in the log as they know about it.");
+                            Sod.Hud.Notify(Lang.F($"{FeedName(c)} is on your feed log now."), NotifyStyle.Good);
                         });
                     }
                 });
-                list.Add(Lang.T("> Hidden a camera somewhere (click one)"), () => HideCameraScan(s, info, list.Clear, list.Add, feeds));
+                list.Add(Lang.T("> Hidden a camera somewhere (click one)"), () => { RefreshHiddenCameras(); feeds(); });
                 list.Add(Lang.T("> Buy a linked Bloodhound tracker (£250)"), () =>
                 {
-                    BuyHiddenCamera(t => info.Set(t));
+                    BuyHiddenCamera(t => info.Text = t);
                 });
                 // Scoping out a block to hack: pick the building, then its cameras.
                 list.Add(Lang.T("> Scout a block with a linked tracker"), () =>
@@ -224,7 +218,7 @@ namespace NewLife
                                     InteractableRef cam = blk.Cams[p2 - 1];
                                     // A camera already on a feed is not added twice.
                                     if (Feeds.All(z => z.ItemId != cam.Id)) Feeds.Add(new CamFeed { ItemId = cam.Id, Name = Lang.F($"{blk.Building} {p2}"), Kind = "hack", Log = new List<CamSighting>() });
-                                    RestartAssets(); SyncSurveillance(); CameraTick(); feeds();
+                                    SyncSurveillance(); CameraTick(); feeds();
                                     Sod.Hud.Notify(Lang.F($"Linked to {spots[p2 - 1]} at {blk.Building} – silent, it feeds its log from now on."), NotifyStyle.Good);
                                 });
                         });
@@ -236,27 +230,24 @@ namespace NewLife
                     if (c == null) { list.Add(Lang.T("(no open case)"), () => { }); return; }
                     // Falls back to the client's address when no home id is set.
                     AddressRef home = c.HomeId >= 0 ? (AddressRef)c.HomeId : (AddressRef)c.AddressId;
-                    if (home.IsValid && home.Native == (Address)Sod.World.Player.Native!.currentGameLocation)
-                        Sod.Hud.Notify(CamScan(s, home), NotifyStyle.Good);
+                    if (home.IsValid && Sod.Player.Address == home)
+                        Sod.Hud.Notify(CamScan(home), NotifyStyle.Good);
                     else
                     {
-                        // The deadline is stored three game minutes ahead.
-                        Sod.World.ReturnHome(); _homeTask = Sod.Time.Now.AbsoluteMinute + 3;
-                        s.Close(); Sod.Computer.Exit();
-                        Sod.Hud.Notify(Lang.T("Walking over – the scan runs once you're back in their hallway."));
+                        // The route goes on the map; the scan is run from their hallway.
+                        PlotRoute(home.Native, c.TargetName);
+                        s.Close();
+                        Sod.Hud.Notify(Lang.T("Walking over – run the scan again once you're in their hallway."));
                     }
                 });
-                list.Add(Lang.T("> Print this block's feeds"), () => s.Print(Lang.T("Cameras"), FeedsReport()));
+                list.Add(Lang.T("> Print this block's feeds"), () => s.Print(Lang.T("Cameras"), string.Join("\n\n", Feeds.Select(f => f.Name + "\n" + FeedLog(f, 60)))));
             };
             hack = () =>
             {
-                info.Set(HasOffice ? Lang.T("Work out which camera is looking at somewhere.") : Lang.T("Run your office first ([O]) – hacking works out of your own computer."));
+                info.Text = HasOffice ? Lang.T("Work out which camera is looking at somewhere.") : Lang.T("Run your office first ([O]) – hacking works out of your own computer.");
                 list.Clear();
-                var coop = Multiplayer.Current is { IsCoop: true };
-                list.Add(Lang.T("> Someone's desk: crack its password"), () => MakeStageA(s, info, hack));
                 list.Add(Lang.T("> Find a case's home camera (tapping)"), () =>
                 {
-                    MarkFoundAddresses();
                     ClientCase c = ActiveCase();
                     if (c == null) { list.Add(Lang.T("(no open case)"), () => { }); return; }
                     AddressRef addr = c.HomeId >= 0 ? (AddressRef)c.HomeId : (AddressRef)c.AddressId;
@@ -266,46 +257,16 @@ namespace NewLife
                     for (int i = 0; i < Feeds.Count && i < 6; i++)
                     {
                         int ix = i; CamFeed f = Feeds[i];
-                        list.Add(Lang.F($"> Tap {f.Name} – {(RoomOf(addr) != null ? RoomOf(addr).RoomName : "home")}"), () =>
+                        list.Add(Lang.F($"> Tap {f.Name} – {addr.Name}"), () =>
                         {
                             // This repoints an existing feed. From now on CameraTick takes the
                             // room from RoomId rather than from the item.
-                            f.RoomId = addr.Id; f.Kind = "hack";
-                            f.Name = Lang.F($"{c.ClientName}'s home {ix + 1}");
-                            RestartAssets(); CameraTick();
-                            Sod.Hud.Notify(c.ClientName + Lang.T(" – ") + f.Name + Lang.F($" is in their hallway now. Log: {Sod.Help.KeyName(Sod.Bindings.Get(Keybinds.Cams))}."), NotifyStyle.Good);
-                            s.Close(); Sod.Computer.Exit();
+                            _cams.Update(x => { f.RoomId = addr.Id; f.Kind = "hack"; f.Name = Lang.F($"{c.ClientName}'s home {ix + 1}"); return x; });
+                            CameraTick();
+                            Sod.Hud.Notify(c.ClientName + Lang.T(" – ") + f.Name + Lang.T(" is in their hallway now. Its log is under Feeds."), NotifyStyle.Good);
+                            s.Close();
                         });
                     }
-                });
-                list.Add(Lang.T("> Let a few feeds in (click one of your own)"), () => ToHack(hack));
-                list.Add(Lang.T("> The Security app"), () => SecurityApp(s, info, list.Clear, list.Add, hack));
-                // Label priority: the lockpick level comes first, then the owned exploit, then
-                // having no office, then the fallback.
-                string tools = HasOffice && Task.Level(Task.Lockpick) > 0 ? Lang.T("The lockpick and your hacking tools") : Equipment.Owns("exploit") ? Lang.T("Your hacking tools") : !HasOffice ? Lang.T("Your hacking tools – run your office first") : Lang.T("Your hacking tools – with a little help from Task Tools");
-                info.Set(tools + Lang.F($" let you work out how a camera is stuck in there.\n{Wm.Live} live feed – [{Sod.Help.KeyName(Sod.Bindings.Get(Keybinds.Cams))}] to look.\n{(Links.Jammed ? "Jammed – baby monitors won't catch a client." : Has("phone") ? Lang.F($"{(Phone.Config.DependableLine ? "Dependable line" : "Call jammers")} – [{Sod.Help.KeyName(Sod.Bindings.Get(Keybinds.Jammer))}] to jam.") : Lang.T("Want [P] to jam the building? Add the Phone app."))}") + (FlatTop.Has ? Lang.T(" [Z] for the area map") : "") + (Feeds.Count == 0 ? Lang.T("\nOpen \"Feeds\" and tap the lens in their flat – that camera becomes 'Client's home 1'.") : coop ? Lang.T("\nMore windows on someone's desk – [Break passwords], [Find cameras], [The Security app].") : Lang.T("\n[Find cameras] lists what else is in there by hand – wall, ceiling or shelf (it can't see through wood or up to other floors).")));
-                list.Add(!HasOffice ? Lang.T("> (run your office first)") : Task.Level(Task.Lockpick) > 0 ? Lang.T("> Use the lockpick standing there ([T] unless you've moved it) on the strongbox") : Equipment.Owns("exploit") ? Lang.T("> Use the hacking rig ([T] unless you've moved it) on the strongbox") : Lang.T("> (it's ruined – you'd need it fixed)"), () =>
-                {
-                    if (!HasOffice) { list.Add(Lang.T("> (run your office first)"), () => { }); return; }
-                    bool wanted = ActiveCase()?.Kind == "search";
-                    InteractableRef rig = Sod.World.InteractablesIn(_office.Value.Unit).FirstOrDefault(i =>
-                        (Task.Level(Task.Lockpick) > 0 && Equipment.Matches(i.PresetName(), "exploit") && !i.PresetName().Contains("Hack")) ||
-                        (Equipment.Owns("exploit") && i.PresetName().Contains("Hack")));
-                    // Second try: any exploit item not named Hack, whatever the lockpick level.
-                    if (!rig.IsValid) rig = Sod.World.InteractablesIn(_office.Value.Unit).FirstOrDefault(i => Equipment.Matches(i.PresetName(), "exploit") && !i.PresetName().Contains("Hack"));
-                    string out1 = Lang.T("You work at the lock for a moment...");
-                    InteractableRef box = Sod.Player.Address.Interactables.FirstOrDefault(i =>
-                        i.Room.IsValid && SafeInt(() => i.Room.Type) == RoomType.Public &&
-                        new[] { "cashregistercounter", "cashregister", "drawer" }.Any(w => i.PresetName().Contains(w)));
-                    // A three-second gap on the wall clock, not game time, keeps repeated clicks
-                    // from starting overlapping lock attempts.
-                    if (rig.IsValid && box.IsValid && DateTime.Now - _lastOpen > TimeSpan.FromSeconds(3)) { _lastOpen = DateTime.Now; Action(Keybinds.Use, () => out1 = (rig.Use(box) ? Lang.T("Click.") : Lang.T("No good.")), 0.5f, Lang.T("picking the lock"), rig.Id, box.Id, UseActionName(rig)); }
-                    Action(Keybinds.Use, () =>
-                    {
-                        // out1 is captured, so this shows the lock result if the first action has
-                        // written it by then. Otherwise it shows the opening text.
-                        StageC(out1, wanted);
-                    }, 1.5f, Lang.T("rifling for the key"));
                 });
             };
             p.Button(Lang.T("Upgrades"), () => upgrades(), 0f, 0f, 0.245f, 0.11f, 8);
@@ -317,6 +278,43 @@ namespace NewLife
             // Without the kit the app opens on Upgrades, where it can be bought.
             if (Has("surveillance")) feeds();
             else upgrades();
+        }
+
+        /// <summary>The office upgrades on the office computer: what each does, and a row to buy each one still missing.</summary>
+        private void ShowUpgrades(ComputerScreen s, PcLabel info, PcList list, Action upgrades, Action shop, Action feeds)
+        {
+            info.Text = Lang.F($"Office upgrades · your money: {Sod.Player.Money:N0} Crows");
+            list.Clear();
+            foreach (var u in Upgrades)
+            {
+                var up = u;
+                if (Has(up.Id)) list.Add(Lang.F($"✓ {up.Name}: {up.Help}"));
+                else list.Add(Lang.F($"> {up.Name} ({up.Price:N0}): {up.Help}"), () => { BuyUpgrade(up, t => { upgrades(); info.Text = t; }); });
+            }
+            list.Add(Lang.T("> The office shop"), shop);
+            if (Has("surveillance")) list.Add(Lang.T("> Camera feeds"), feeds);
+        }
+
+        /// <summary>What the office computer sells: the linked Bloodhound tracker.</summary>
+        private void ShowOfficeShop(ComputerScreen s, PcLabel info, PcList list, Action upgrades)
+        {
+            info.Text = Lang.F($"Office shop · your money: {Sod.Player.Money:N0} Crows");
+            list.Clear();
+            list.Add(Lang.F($"> A Linked Bloodhound tracker ({250} Crows)"), () => BuyHiddenCamera(t => info.Text = t));
+            list.Add(Lang.T("< Upgrades"), upgrades);
+        }
+
+        /// <summary>The open case the camera tools work on: the first one.</summary>
+        private ClientCase ActiveCase() => OpenCases().FirstOrDefault();
+
+        /// <summary>Every security camera at the address goes on the feed log.</summary>
+        private string CamScan(AddressRef home)
+        {
+            int n = 0;
+            foreach (var i in Sod.World.InteractablesIn(home))
+                if (IsSecurityCamera(i.PresetName()) && AddFeed(ToRef(i), "hack", false)) n++;
+            SyncSurveillance();
+            return n > 0 ? Lang.F($"{n} camera(s) at {home.Name} on your feed log now.") : Lang.F($"No cameras found at {home.Name}.");
         }
 
         private void ShowFeed(ComputerScreen s, Action<string> info, Action clear, Action<string, Action> add, CamFeed f, Action back)
@@ -340,7 +338,7 @@ namespace NewLife
                 sb.AppendLine("  presets: " + string.Join(", ", presets));
                 foreach (var f in Feeds)
                 {
-                    InteractableRef x = f.ItemId;
+                    InteractableRef x = (InteractableRef)f.ItemId;
                     sb.AppendLine($"  {f.Kind} {f.Name}: item {f.ItemId} valid {x.IsValid} loaded {x.IsLoaded} room {f.RoomId}, {f.Log.Count} sightings");
                 }
             }
@@ -529,7 +527,7 @@ namespace NewLife
         /// roster; the choice is applied again once a game's data is ready.</summary>
         private void DeclareOfficeKind()
         {
-            Sod.Content.Action("office-kind", Lang.TL("Change the office type")).Targets(ActionTargets.Computers).Priority(1)
+            Sod.Content.Action("office-kind", Lang.TL("Change the office type")).Targets(ActionTargets.Furniture | ActionTargets.Other).Priority(1)
                 .When(target => HasOffice && target.Address == _office.Value.Unit && MatchesWords(target.PresetName, "companyroster", "roster"))
                 .Long(1, Lang.TL("Filling in the forms"))
                 .OnCompleted(ctx => ShowUnitKinds());

@@ -3,14 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using BepInEx;
-using NewLife.Events;
-using NewLife.Personal;
 using SodApi;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using SToken = SodApi.SodToken;
 
 namespace NewLife;
 
@@ -359,7 +356,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                 int owner = OwnerId(photo);
                 // The player is never remembered as firm staff.
                 if (owner >= 0 && Player.Instance != null && owner != ((Human)Player.Instance).humanID)
-                    RememberFirmStaff(_office!.Value.Unit.Id, owner);
+                    RememberFirmStaff(_office!.Value.Unit.Id, new[] { owner });
             }
             // Checked after the delete and only logged.
             string still = FindPhoto(id) == null ? "gone" : Lang.T("STILL listed");

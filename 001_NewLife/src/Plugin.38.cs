@@ -248,13 +248,13 @@ public sealed partial class Plugin
             .OnCompleted(_ => ShowApplicants());
 
         // Renaming the office, from the staff board.
-        Sod.Content.Action("office-rename", Lang.TL("Rename your office")).Targets(ActionTargets.Walkable).Priority(1)
+        Sod.Content.Action("office-rename", Lang.TL("Rename your office")).Targets(ActionTargets.Furniture | ActionTargets.Other).Priority(1)
             .When(t => HasOffice && t.Address == _office.Value.Unit && MatchesWords(t.PresetName, StaffBoardWords))
             .Long(1, Lang.TL("Thinking of a name"))
             .OnCompleted(_ => AskOfficeName());
 
         // Talking to one of your employees.
-        Sod.Content.Action("staff-person", Lang.TL("Manage employee")).Targets(ActionTargets.Citizen).Priority(6)
+        Sod.Content.Action("staff-person", Lang.TL("Manage employee")).Targets(ActionTargets.Citizens).Priority(6)
             .When(t => HasOffice && t.Citizen.IsValid && _office.Value.Staff.Any(s => s.CitizenId == t.Citizen.Id))
             .Long(1, Lang.TL("Talking business"))
             .OnCompleted(ctx => ShowStaffMember(ctx.Citizen.Id));

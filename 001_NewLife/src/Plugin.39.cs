@@ -100,7 +100,7 @@ namespace NewLife
         }
         /// <summary>The staff board: everyone the agency has worked with, staff marked as such;
         /// a long list is split into pages.</summary>
-        void ShowStaffBoard(int page)
+        void ShowStaffBoard(int page = 0)
         {
             if (!HasOffice || PopupBusy) return;
             FindFormerStaff();
@@ -142,7 +142,7 @@ namespace NewLife
                 });
         }
         /// <summary>A staff member: wage, role, promotion, let go.</summary>
-        void ShowStaffMember(int citizenId, int fromPage)
+        void ShowStaffMember(int citizenId, int fromPage = -1)
         {
             if (PopupBusy) return;
             var s = _office.Value.Staff.FirstOrDefault(x => x.CitizenId == citizenId);

@@ -161,7 +161,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                     // Each follow lasts one game hour, so a lapsed order is issued again on a
                     // later call while the assistant is still on duty.
                     var follow = CitizenOrders.Follow((CitizenRef)s.CitizenId, (CitizenRef)s.TailId, GameSpan.FromHours(1),
-                        new CitizenOrderOptions { Distance = 8f, Priority = CitizenOrderPriority.High });
+                        new CitizenOrderOptions { Distance = 8f, Priority = CitizenOrderPriority.Urgent });
                     // A null order is not stored, so the next call tries again.
                     if (follow != null) _tailOrders[s.CitizenId] = follow;
                 }
@@ -244,7 +244,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             .Long(1, Lang.TL("Looking around the office"))
             .OnCompleted(ctx => ShowUpgrades());
         Sod.Content.Action("client-accuse", Lang.TL("Name them as the killer (client case)"))
-            .Targets(ActionTargets.Citizen).Priority(3)
+            .Targets(ActionTargets.Citizens).Priority(3)
             .When(target => !DialogsOn && target.Citizen.IsValid && OpenCases().Any(c => c.Kind == "murder" && c.TargetId != target.Citizen.Id))
             .Long(3, Lang.TL("Telling the family"))
             .OnCompleted(ctx => Accuse(ctx.Citizen.Id, null));

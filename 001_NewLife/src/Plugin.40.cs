@@ -39,7 +39,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             _office.Update(o => { foreach (var s in staff) s.UnpaidDays = 0; o.WeekWages += bill; return o; });
             if (!SharedAgency) SodApi.Sod.Hud.Notify(Lang.F($"Wages paid: {bill} Crows for {staff.Count} staff."), NotifyStyle.Info);
             Mod.Log.Info($"Staff: wages {bill} paid");
-            DailyMood(pleased: true);
+            DailyMood(paid: true);
         }
         else
         {
@@ -70,7 +70,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             foreach (var s in quit) ReleaseCasesOf(s);
             AgencyNotify(Lang.F($"You couldn't pay the wages ({bill} Crows).") + (quit.Count > 0 ? Lang.F($" {string.Join(", ", quit.Select(s => s.Name))} quit.") : Lang.T(" Your staff are unhappy.")), NotifyStyle.Warning);
             Mod.Log.Info($"Staff: wages {bill} unpaid; quit: {quit.Count}");
-            DailyMood(pleased: false);
+            DailyMood(paid: false);
         }
     }
 
@@ -229,7 +229,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         // Runs on every tick, so bought items move into the wardrobe soon after purchase.
         Mod.Ticks.Every(1, "outfits", OutfitsTick);
         // Only offered on a wardrobe at the player's own place.
-        Sod.Content.Action("outfit-change-home", Lang.TL("Change clothes")).Targets(ActionTargets.Selected).Priority(4)
+        Sod.Content.Action("outfit-change-home", Lang.TL("Change clothes")).Targets(ActionTargets.Furniture | ActionTargets.Other).Priority(4)
             .When(t => (t.PresetName ?? "").IndexOf("Wardrobe", StringComparison.OrdinalIgnoreCase) >= 0 && AtOwnPlace())
             .OnExecute(_ => OpenWardrobe());
     }

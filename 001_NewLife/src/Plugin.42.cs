@@ -3,7 +3,6 @@ using HarmonyLib;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using SodApi;
-using SodApi.Il2Cpp;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -292,7 +292,7 @@ namespace NewLife
         {
             if (a == null) { if (_petPromptCanvas != null && _petPromptCanvas.Visible) _petPromptCanvas.Visible = false; return; }
             if (_petPromptCanvas == null) _petPromptCanvas = Overlay.Create("newlife-pet-prompt", BuildPetPrompt);
-            _petPromptCanvas.Show = OverlayVisibility.Singleplayer; _petPromptCanvas.BlocksClicks = false;
+            _petPromptCanvas.Show = OverlayVisibility.InWorld; _petPromptCanvas.BlocksClicks = false;
             if (!_petPromptCanvas.Visible) _petPromptCanvas.Visible = true;
             // The labels may not be built yet, or may already be destroyed.
             if (_petPromptTitle == null || !_petPromptTitle.IsAlive) return;
@@ -338,7 +338,7 @@ namespace NewLife
         void ShowPosterPrompt(string title, string text)
         {
             if (_petPromptCanvas == null) _petPromptCanvas = Overlay.Create("newlife-pet-prompt", BuildPetPrompt);
-            _petPromptCanvas.Show = OverlayVisibility.Singleplayer; _petPromptCanvas.BlocksClicks = false;
+            _petPromptCanvas.Show = OverlayVisibility.InWorld; _petPromptCanvas.BlocksClicks = false;
             if (!_petPromptCanvas.Visible) _petPromptCanvas.Visible = true;
             if (_petPromptTitle == null || !_petPromptTitle.IsAlive) return;
             PlacePrompt(true);

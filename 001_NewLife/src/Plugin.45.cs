@@ -439,7 +439,7 @@ namespace NewLife
             if (loc == null) return;
             var free = FreePoints(loc, 0.2f, me, 40f, 0.35f);
             // Spots are 12–38 m away and within 3 m of the player's height.
-            var spots = free.Where(f => { float h = (f.P - me).magnitude; return h > 12f && h < 38f && Mathf.Abs(f.P.y - me.y) < 3f; }).Select(f => f.P).ToList();
+            var spots = free.Where(f => { float h = (f.pos - me).magnitude; return h > 12f && h < 38f && Mathf.Abs(f.pos.y - me.y) < 3f; }).Select(f => f.pos).ToList();
             if (spots.Count == 0) return;
             // This is capped by the room left under the cap. Random.Range(1, 4) on ints gives 1–3.
             int n = Mathf.Min(cap - actual, waterside ? Random.Range(1, 4) : 1);
@@ -449,7 +449,7 @@ namespace NewLife
             {
                 var at = spots[Random.Range(0, spots.Count)];
                 // Gulls wander only among free points within 6 m of where they landed.
-                SpawnBird(Gull, "gull", at, free.Where(f => (f.P - at).sqrMagnitude < 6f * 6f).Select(f => f.P).ToList(), loc);
+                SpawnBird(Gull, "gull", at, free.Where(f => (f.pos - at).sqrMagnitude < 6f * 6f).Select(f => f.pos).ToList(), loc);
                 _gulls++;
             }
         }

@@ -77,19 +77,41 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         bool home = Sod.Player.Home.IsValid && Sod.Player.Home.Id == here.Id;
         // Hashing the address id makes the choice the same on every visit. One yard in three gets
         // chickens.
-        if (yard && Hash(here.Id, 77) % 3 == 0) Native.CreateLoot(Chicken, "chicken", Hash(here.Id, 78) % 3 + 3, 0.2f, false);
+        if (yard && Hash(here.Id, 77) % 3 == 0) CreateLoot(Chicken, "chicken", Hash(here.Id, 78) % 3 + 3, 0.2f, false);
         bool roach = !home && addr.residence != null && Hash(here.Id, 91) % 7 == 0;
         // Five or more rubbish pieces nearby force roaches at home, which otherwise never gets
         // them.
         if (home && RubbishAtHome(me) >= 5) roach = true;
-        if (roach) Native.CreateLoot(Roach, "roach", NightHour(hour) ? 6 : 3, 0.03f, true);
+        if (roach) CreateLoot(Roach, "roach", NightHour(hour) ? 6 : 3, 0.03f, true);
         int home_id = -1;
         // If reading the building throws, home_id stays -1, which rules out the hashed mouse.
         try { home_id = here.Building.IsValid ? here.Building.Id : -1; } catch { }
         // This local Mouse shadows the species field, hence Plugin.Mouse below. Basements always
         // get mice; other buildings get them 1 in 4 by hash, never the player's home.
         bool Mouse = basement || (home_id >= 0 && Hash(home_id, 93) % 4 == 0 && !home);
-        if (Mouse) Native.CreateLoot(Plugin.Mouse, "mouse", basement ? 3 : 2, 0.05f, true);
+        if (Mouse) CreateLoot(Plugin.Mouse, "mouse", basement ? 3 : 2, 0.05f, true);
+    }
+
+    /// <summary>Puts n animals of one species on free floor spots (r metres of room each) of the
+    /// address you are in; pests keep to the walls. All those spots become their hide spots.</summary>
+    void CreateLoot(Species sp, string role, int n, float r, bool byWall)
+    {
+        var here = Sod.Player.Address;
+        if (!here.IsValid || here.Native == null) return;
+        // A spot is by a wall when a 0.7 m ray, 0.1 m above the floor along one of the four axes,
+        // hits something.
+        var pts = FreePoints(here.Native, r).Select(f => f.pos)
+            .Where(p => !byWall || new[] { Vector3.forward, Vector3.back, Vector3.left, Vector3.right }
+                .Any(d => Physics.Raycast(p + Vector3.up * 0.1f, d, 0.7f, -1, QueryTriggerInteraction.Ignore))).ToList();
+        for (int i = 0; i < n && pts.Count > 0; i++)
+        {
+            var go = new GameObject("NewLife " + role);
+            var a = MakeActor(sp, "", role, go, pts[UnityEngine.Random.Range(0, pts.Count)]);
+            if (a == null) { UnityEngine.Object.Destroy(go); return; }
+            a.AddressId = here.Id;
+            a.Spots.AddRange(pts);
+            if (role == "chicken") _chickens++; else if (role == "roach") _roaches++; else if (role == "mouse") _mice++;
+        }
     }
     static int RubbishAtHome(Vector3 me)
     {

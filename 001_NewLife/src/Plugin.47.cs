@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using Il2CppInterop.Runtime;
 using SodApi;
-using SodApi.Interactables;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.UI;
@@ -30,12 +29,12 @@ public sealed partial class Plugin
         if (UnityEngine.Random.value > 0.6f) return; // not everyone has the infestation
         // free floor points next to a wall
         List<Vector3> pts = FreePoints(loc, 0.08f, street ? me : null, 40, 0.35f)
-            .Where(f => { float dd = (f.p - me).magnitude; if (dd < (street ? 8f : 4f) || dd > 35f || Mathf.Abs(f.p.y - me.y) > 3f) return false;
+            .Where(f => { float dd = (f.pos - me).magnitude; if (dd < (street ? 8f : 4f) || dd > 35f || Mathf.Abs(f.pos.y - me.y) > 3f) return false;
                 // A point counts as next to a wall when a 0.7 m ray, 0.1 m above the floor along
                 // one of the four axes, hits something.
                 foreach (var d2 in new[] { Vector3.forward, Vector3.back, Vector3.left, Vector3.right })
-                    if (Physics.Raycast(f.p + Vector3.up * 0.1f, d2, 0.7f, -1, QueryTriggerInteraction.Ignore)) return true; return false; })
-            .Select(f => f.p).ToList();
+                    if (Physics.Raycast(f.pos + Vector3.up * 0.1f, d2, 0.7f, -1, QueryTriggerInteraction.Ignore)) return true; return false; })
+            .Select(f => f.pos).ToList();
         if (pts.Count == 0) return;
         Vector3 at = pts[UnityEngine.Random.Range(0, pts.Count)];
         var go = new GameObject("NewLife rat");
@@ -75,6 +74,42 @@ public sealed partial class Plugin
         // Removal is by reference, so only this actor goes.
         RemoveActors(x => ReferenceEquals(x, rat));
         _ratsCaught++;
+    }
+
+    /// <summary>Rats, mice and roaches: a dash from one hide spot by the wall to another, a pause,
+    /// and a run for the spot farthest from you when you come close.</summary>
+    private void RatMove(PetActor a, Vector3 me, float dt)
+    {
+        Transform t = a.Root.transform;
+        Vector3 pos = t.position;
+        // Scare radius in metres: 3 for a rat, 2 for the small ones; crouching halves it.
+        float scare = (a.Role == "rat" ? 3f : 2f) * (Sod.Player.IsCrouched ? 0.5f : 1f);
+        if (!a.Fleeing && a.Spots.Count > 1 && (me - pos).sqrMagnitude < scare * scare && Mathf.Abs(me.y - pos.y) < 2f)
+        {
+            a.Goal = a.Spots.OrderByDescending(s => (s - me).sqrMagnitude).First();
+            a.Moving = true; a.Fleeing = true;
+            if (a.Role != "roach") PetSay(a, "squeak", 8f, 0.6f);
+        }
+        if (a.Moving)
+        {
+            Vector3 to = a.Goal - pos; to.y = 0;
+            float rem = to.magnitude;
+            // Arriving ends the dash, and so does a blocked step; a fleeing one runs twice as fast.
+            if (rem < 0.05f || !TryStep(a, pos, pos + to / rem * Mathf.Min(rem, a.Speed * (a.Fleeing ? 3f : 1.5f) * dt), false, dt, out var nx))
+            {
+                a.Moving = false; a.Fleeing = false;
+                a.Wait = UnityEngine.Random.Range(1f, 6f);
+                return;
+            }
+            t.position = nx; Face(a, to, dt, 720f);
+            return;
+        }
+        a.Wait -= dt;
+        if (a.Wait > 0f || a.Spots.Count == 0) return;
+        // The next dash goes to a hide spot within 5 m; with none that close it waits again.
+        var near = a.Spots.Where(p => (p - pos).sqrMagnitude < 5f * 5f).ToList();
+        if (near.Count == 0) { a.Wait = 3f; return; }
+        a.Goal = near[UnityEngine.Random.Range(0, near.Count)]; a.Moving = true;
     }
 
     private static bool IsLampName(string n)
@@ -272,7 +307,7 @@ public sealed partial class Plugin
 
     /// <summary>A random perch of one of the given kinds, [min,max] m from me horizontally,
     /// optionally within a radius of a point, with a cap of perched actors per kind.</summary>
-    private (Vector3 at, string kind)? PickPerch(Vector3 me, string[] kinds, float min, float max,
+    private (Vector3 pos, string where)? PickPerch(Vector3 me, string[] kinds, float min, float max,
         Vector3? near = null, float within = 999f)
     {
         var list = _perches.Where(p => kinds.Contains(p.kind)).Where(p =>
@@ -311,7 +346,7 @@ public sealed partial class Plugin
         try
         {
             if (Native.Get(Player.Instance, "currentGameLocation") is { } l)
-                a.Spots.AddRange(FreePoints(l, 0.15f, new Vector3(at.x, me.y, at.z), 9, 0.35f).Select(f => f.p).Take(20));
+                a.Spots.AddRange(FreePoints(l, 0.15f, new Vector3(at.x, me.y, at.z), 9, 0.35f).Select(f => f.pos).Take(20));
         }
         catch { }
         _perchedSpawned++;

@@ -84,7 +84,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     /// not by the order residents happen to answer in. About a third of the
     /// addresses have one; species, name, look, size and collar all come
     /// from that same stream.</summary>
-    private (Species species, string name, float size, string look, string collar)? HomePetOf(NewAddress a)
+    private (Species Kind, string Name, float Scale, string Loadout, string Custom)? HomePetOf(NewAddress a)
     {
         if (a == null || a.residence == null || a.isOutside) return null;
         // Seeded by the address id alone, so a house always gets the same pet. The order of the

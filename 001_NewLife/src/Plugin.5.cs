@@ -12,14 +12,11 @@ using Citizen = Human;
 
 namespace NewLife;
 
-[BepInPlugin("com.alteno.newlife", "NewLife", "0.3.0")]
-[BepInDependency("sodapi.core", BepInDependency.DependencyFlags.HardDependency)]
-[SodMod(MinApi = "0.8", Coop = CoopPolicy.PerPlayer)]
 public sealed partial class Plugin : SodPlugin<Plugin>
 {
     private void CheckMurderClients()
     {
-        MurderCase m;
+        MurderPlanInfo m;
         try { m = Sod.Murders.Current; }
         catch { return; }
         if (!m.IsKnown || !m.Victim.IsValid || !m.Killer.IsValid) return;
@@ -29,10 +26,10 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         if (_office.Value.MurderOffered.Contains(victim)) return;
         Human? v = m.Victim.Native;
         if (v == null) return;
-        bool kidnap = m.CaseKind == MurderCaseKind.MissingPerson;
+        bool kidnap = m.CaseKind == MurderCaseKind.Kidnap;
         // A missing-person request comes only while the victim is alive, the case is running and
-        // the phase is past Drone. A murder request comes once the victim is dead.
-        bool due = kidnap ? !v.isDead && m.IsRunning && m.Phase > MurderCasePhase.Drone
+        // the phase is past Executing. A murder request comes once the victim is dead.
+        bool due = kidnap ? !v.isDead && m.IsRunning && m.Phase > MurderPhase.Executing
                           : v.isDead;
         if (!due) return;
         // A family member who asks: the spouse first, then any living relative
@@ -51,7 +48,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         {
             Id = $"{(kidnap ? "kidnap" : "murder")}-{victim}",
             Kind = kidnap ? "kidnap" : "murder",
-            ClientName = client != null ? client.DisplayName() : Lang.F("The family of {0}", m.Victim.Name),
+            ClientName = client != null ? client.DisplayName() : Lang.F($"The family of {m.Victim.Name}"),
             ClientId = client?.humanID ?? -1,
             TargetId = victim, TargetName = m.Victim.Name, KillerId = m.Killer.Id,
             Reward = (int)(Math.Round((kidnap ? DetectiveMoney + _rng.Next(6) * CourseXp
@@ -60,14 +57,13 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         };
         // The victim is marked before the notice and the mail go out. If either of those throws,
         // the same victim is still not offered again.
-        _office.Update(o => o with { MurderOffered = [.. o.MurderOffered, victim] });
-        Sod.Hud.Notify(Lang.F("{0} wants to hire your agency: {1} – {2:N0} Crows (Ctrl+Alt+C).",
-            c.ClientName, CaseShort(c), c.Reward), NotifyStyle.Urgent);
+        _office.Update(o => { o.MurderOffered = [.. o.MurderOffered, victim]; return o; });
+        Sod.Hud.Notify(Lang.F($"{c.ClientName} wants to hire your agency: {CaseShort(c)} – {c.Reward:N0} Crows (Ctrl+Alt+C)."), NotifyStyle.Urgent);
         // ClientId is -1 when no relative was found.
         MailPlayer(c.ClientId,
-            kidnap ? Lang.F("Please find {0}", c.TargetName) : Lang.F("Who killed {0}?", c.TargetName),
-            (kidnap ? Lang.F("Detective,\n\n{0} has been taken. The police are getting nowhere. Please find them – I will pay {1:N0} Crows.", c.TargetName, c.Reward)
-                    : Lang.F("Detective,\n\n{0} is dead, and I need to know who did this. I will pay {1:N0} Crows when you find the killer.", c.TargetName, c.Reward))
+            kidnap ? Lang.F($"Please find {c.TargetName}") : Lang.F($"Who killed {c.TargetName}?"),
+            (kidnap ? Lang.F($"Detective,\n\n{c.TargetName} has been taken. The police are getting nowhere. Please find them – I will pay {c.Reward:N0} Crows.")
+                    : Lang.F($"Detective,\n\n{c.TargetName} is dead, and I need to know who did this. I will pay {c.Reward:N0} Crows when you find the killer."))
             + "\n\n" + c.ClientName);
         Mod.Log.Info($"Clients: {c.Kind} request for {c.TargetName} from {c.ClientName} (killer #{c.KillerId})");
     }
@@ -82,7 +78,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         string who = NameOf(citizenId);
         if (citizenId == c.KillerId)
         {
-            SolveCase(c, Lang.F("You named {0} as {1}'s killer – the family believes you.", who, c.TargetName));
+            SolveCase(c, Lang.F($"You named {who} as {c.TargetName}'s killer – the family believes you."));
             return;
         }
         // The counter is changed on the case object itself, and the office value is returned
@@ -93,19 +89,19 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         if (c.WrongGuesses >= 2)
         {
             FailCase(c, -10,
-                Lang.F("Wrong again – {0} doesn't believe {1} did it and goes elsewhere.", c.ClientName, who),
+                Lang.F($"Wrong again – {c.ClientName} doesn't believe {who} did it and goes elsewhere."),
                 Lang.T("wrong killer twice"));
             return;
         }
-        ChangeReputation(-5, Lang.F("wrong killer named for {0}", CaseShort(c)));
-        Sod.Hud.Notify(Lang.F("{0} doesn't believe {1} did it. One more wrong name and they go elsewhere.", c.ClientName, who),
+        ChangeReputation(-5, Lang.F($"wrong killer named for {CaseShort(c)}"));
+        Sod.Hud.Notify(Lang.F($"{c.ClientName} doesn't believe {who} did it. One more wrong name and they go elsewhere."),
             NotifyStyle.Urgent);
     }
 
     private void AskKillerName(ClientCase c)
     {
-        _officePopup = Sod.Hud.Prompt(Lang.F("Who killed {0}?", c.TargetName),
-            Lang.F("Tell {0} the killer's name (full name, or surname):", c.ClientName), text =>
+        _officePopup = Sod.Hud.Prompt(Lang.F($"Who killed {c.TargetName}?"),
+            Lang.F($"Tell {c.ClientName} the killer's name (full name, or surname):"), text =>
             {
                 text = (text ?? "").Trim();
                 // Input under two characters is ignored. The case may have closed while the prompt
@@ -121,8 +117,8 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                 // An accusation is made only for exactly one match.
                 if (matches.Count == 1) Accuse(matches[0].humanID, c);
                 else Sod.Hud.Notify(matches.Count == 0
-                        ? Lang.F("{0}: \"Who? I've never heard that name.\"", c.ClientName)
-                        : Lang.F("{0}: \"There are {1} people called that – their full name, please.\"", c.ClientName, matches.Count),
+                        ? Lang.F($"{c.ClientName}: \"Who? I've never heard that name.\"")
+                        : Lang.F($"{c.ClientName}: \"There are {matches.Count} people called that – their full name, please.\""),
                     NotifyStyle.Urgent);
             });
     }
@@ -149,7 +145,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             // A destroyed overlay is dropped so that a new one is created.
             if (_agencyWindow is { IsAlive: false }) _agencyWindow = null;
             _agencyWindow ??= Overlay.Create("newlife-agency", BuildAgencyWindow, OverlayLayer.HudPop);
-            _agencyWindow.Show = OverlayVisibility.OnDemand;
+            _agencyWindow.Show = OverlayVisibility.Always;
             _agencyWindow.Visible = true;
             _agencyWindow.BringToFront();
             _agencyCapture ??= InputCapture.Acquire(Lang.T("NewLife agency window"), true, true, true);
@@ -181,19 +177,19 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 
     private void BuildAgencyWindow(OverlayCanvas canvas)
     {
-        var panel = canvas.Panel().Place(UiAnchor.Center, 0, 0, 720, 600);
-        _agencyTitle = panel.Label(Lang.T("Agency"), 24, UiAnchor.Center).Place(UiAnchor.Top, 0, -10, 680, 34);
+        var panel = Widgets.Panel(canvas).Place(UiAnchor.Center, 0, 0, 720, 600);
+        _agencyTitle = Widgets.Label(panel, Lang.T("Agency"), 24, UiAnchor.Center).Place(UiAnchor.Top, 0, -10, 680, 34);
         _agencyTitle.Bold = true;
         for (int i = 0; i < AgencyTabs.Length; i++)
         {
             string id = AgencyTabs[i].Id;
             // Copy the id so each button switches to its own tab. A lambda that captured i would
             // see AgencyTabs.Length by the time it is clicked.
-            panel.Button(Lang.T(AgencyTabs[i].Label), () => { _agencyTab = id; FillAgencyWindow(); })
+            Widgets.Button(panel, Lang.T(AgencyTabs[i].Label), () => { _agencyTab = id; FillAgencyWindow(); })
                 .Place(UiAnchor.TopLeft, LeashPrice + i * 136, -54, 128, 34);
         }
-        _agencyList = panel.List(spacing: 4, padding: 6).Fill(20, 100, 20, 64);
-        panel.Button(Lang.T("Close"), CloseAgencyWindow).Place(UiAnchor.Bottom, 0, 14, 180, 38);
+        _agencyList = Widgets.List(panel, spacing: 4, padding: 6).Fill(20, 100, 20, 64);
+        Widgets.Button(panel, Lang.T("Close"), CloseAgencyWindow).Place(UiAnchor.Bottom, 0, 14, 180, 38);
     }
 
     private void FillAgencyWindow()
@@ -211,13 +207,12 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             {
                 MakeOffers();
                 var offers = o.Offers.Where(c => c.Status == "offer").ToList();
-                _agencyList.AddLabel(Lang.F("{0} · {1}/{2} cases open · solved {3}",
-                    RepLine(), OpenCases().Count(), MaxOpen, o.CasesSolved));
+                _agencyList.AddLabel(Lang.F($"{RepLine()} · {OpenCases().Count()}/{MaxOpen} cases open · solved {o.CasesSolved}"));
                 if (offers.Count == 0)
                     _agencyList.AddLabel(Lang.T("No new requests today – come back tomorrow."));
                 // At most ten offers are listed.
                 foreach (var c in offers.Take(10))
-                    _agencyList.AddButton(Lang.F("{0} – {1:N0} Crows (from {2})", CaseShort(c), c.Reward, c.ClientName),
+                    _agencyList.AddButton(Lang.F($"{CaseShort(c)} – {c.Reward:N0} Crows (from {c.ClientName})"),
                         () => FromWindow(() => ShowOffer(c)));
                 break;
             }
@@ -227,8 +222,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                 if (open.Count == 0)
                     _agencyList.AddLabel(Lang.T("No open cases. Take one on the Requests tab."));
                 foreach (var c in open)
-                    _agencyList.AddButton(Lang.F("{0} – {1} left{2}",
-                            CaseShort(c), Left(c.Deadline - now), c.AssistantId >= 0 ? Lang.T(" · assistant on it") : ""),
+                    _agencyList.AddButton(Lang.F($"{CaseShort(c)} – {Left(c.Deadline - now)} left{(c.AssistantId >= 0 ? Lang.T(" · assistant on it") : "")}"),
                         () => FromWindow(() => ShowCase(c)));
                 // The last four finished cases, latest first. Any status other than "done" counts
                 // as failed.
@@ -249,7 +243,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                     string role = s.Role.Length > 0 ? RoleName(s.Role) : s.Status == "staff" ? Lang.T("no role") : Lang.T("not decided");
                     string mood = MoodOn && s.Status == "staff" ? " · " + MoodName(s.Mood) : "";
                     int id = s.CitizenId;
-                    _agencyList.AddButton(Lang.F("{0} – {1} · {2}/day{3}", s.Name, role, s.DailyWage, mood),
+                    _agencyList.AddButton(Lang.F($"{s.Name} – {role} · {s.DailyWage}/day{mood}"),
                         () => FromWindow(() => ShowStaffMember(id)));
                 }
                 _agencyList.AddButton(Lang.T("Hire new staff…"), () => FromWindow(ShowApplicants));
@@ -257,19 +251,18 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             }
             case "office":
             {
-                _agencyList.AddLabel(Lang.F("Your money: {0:N0} Crows · wages {1:N0} a day", Sod.Player.Money, WageBill));
-                _agencyList.AddLabel(Lang.F("This week: fees +{0:N0}, wages −{1:N0}, upgrades and courses −{2:N0}",
-                    o.WeekIncome, o.WeekWages, o.WeekSpent));
-                _agencyList.AddLabel(Lang.F("Cases this week: {0} solved, {1} failed", o.WeekSolved, o.WeekFailed));
+                _agencyList.AddLabel(Lang.F($"Your money: {Sod.Player.Money:N0} Crows · wages {WageBill:N0} a day"));
+                _agencyList.AddLabel(Lang.F($"This week: fees +{o.WeekIncome:N0}, wages −{o.WeekWages:N0}, upgrades and courses −{o.WeekSpent:N0}"));
+                _agencyList.AddLabel(Lang.F($"Cases this week: {o.WeekSolved} solved, {o.WeekFailed} failed"));
                 if (RivalOn) _agencyList.AddLabel(RivalLine());
                 foreach (var u in Upgrades)
                     _agencyList.AddLabel((Has(u.Id) ? "✓" : "•") + " " + u.Name + ": " + u.Help
-                        + (Has(u.Id) ? "" : Lang.F(" – {0:N0} Crows", u.Price)));
+                        + (Has(u.Id) ? "" : Lang.F($" – {u.Price:N0} Crows")));
                 _agencyList.AddButton(Lang.T("Buy upgrades…"), () => FromWindow(ShowUpgrades));
                 _agencyList.AddButton(Lang.T("Rename the office…"), () => FromWindow(AskOfficeName));
                 _agencyList.AddButton(Lang.T("Office type…"), () => FromWindow(ShowUnitKinds));
                 if (Has("surveillance"))
-                    _agencyList.AddButton(Lang.F("Buy a Linked Bloodhound tracker ({0} Crows)", 250),
+                    _agencyList.AddButton(Lang.F($"Buy a Linked Bloodhound tracker ({250} Crows)"),
                         () =>
                         {
                             // The purchase result goes to a notice, and the refill shows the new
@@ -286,8 +279,8 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                     _agencyList.AddLabel(Lang.T("Assistants and guards write reports here."));
                 foreach (var s in field)
                 {
-                    string busy = s.TailId >= 0 ? Lang.F("tailing {0}", s.TailName)
-                        : s.WatchAddressId >= 0 ? Lang.F("watching {0}", s.WatchName)
+                    string busy = s.TailId >= 0 ? Lang.F($"tailing {s.TailName}")
+                        : s.WatchAddressId >= 0 ? Lang.F($"watching {s.WatchName}")
                         : s.Role == "guard" ? Lang.T("guarding the office") : Lang.T("free");
                     _agencyList.AddLabel($"{s.Name} ({RoleName(s.Role)}, {busy}):", fontSize: 18);
                     // Shows the three newest log lines, newest first. A null log counts as empty.

@@ -212,6 +212,14 @@ namespace NewLife
             a.Follow = true; a.CaseId = caseId ?? ""; a.PetId = petId ?? "";
         }
 
+        /// <summary>[F] on a stray or an orphan: it comes along (Tame) and becomes yours once you are
+        /// home with it.</summary>
+        private void AdoptIt(PetActor a)
+        {
+            if (a.Role == "stray" && a.Follow) return;   // already coming along
+            Tame(a);
+        }
+
         /// <summary>Take a stray home with you: it follows you until you take it home, where it's yours (if there's room on your list).</summary>
         private void Tame(PetActor a)
         {
@@ -265,9 +273,9 @@ namespace NewLife
                 Lang.F($"The stray {PetWord(sp.Id)} is home with you. What do you call it?"),
                 name =>
                 {
-                    // A null name becomes empty. New pets start at hunger 0.8, except fish and
+                    // A null name becomes empty. New pets start at hunger 80, except fish and
                     // pigeons, which start at 0.
-                    SetPets(p => p.Add(new PetState { Name = (name ?? "").Trim(), Kind = sp.Id, Role = "mine", Scale = adoptedScale, Since = Sod.Time.Now.DayIndex, Look = adoptedLook, Hurt = adoptedHurt, Hunger = (sp.Kind != "fish" && sp.Kind != "pigeon") ? 0.8f : 0f, FedDay = Sod.Time.Now.DayIndex }));
+                    ChangePets(p => p.Add(new PetState { Id = NewPetId(), Name = (name ?? "").Trim(), Kind = sp.Id, Scale = adoptedScale, Since = Sod.Time.Now.DayIndex, Look = adoptedLook, Hurt = adoptedHurt, Hunger = (sp.Id != "fish" && sp.Id != "pigeon") ? 80 : 0 }));
                     // An empty name falls back to the species word.
                     Sod.Hud.Notify(Lang.F($"{(string.IsNullOrWhiteSpace(name) ? PetWord(sp.Id) : name.Trim())} is your {PetWord(sp.Id)} now."));
                 },
@@ -390,7 +398,7 @@ namespace NewLife
             // A pet you're only looking after can't be renamed, let go, leashed or collared.
             if (!p.Sitting) rest.Add((Lang.T("Rename"), () => RenamePet(p.Id)));
             if (!p.Sitting) rest.Add((Lang.F($"Let {p.Name} go"), () => ConfirmPop(Lang.T("Let them go?"), Lang.F($"{p.Name} will leave and not come back. This cannot be undone."), Lang.F($"Let {p.Name} go"), Lang.T("Keep"),
-                () => { ChangePets(l => l.RemoveAll(x => x.Id == p.Id)); _eatF.Remove(p.Id); _tFed.Remove(p.Id); _hungryNote.Remove(p.Id); _mourn.Remove(p.Id); _household.Remove(p.Id); Sod.Hud.Notify(Lang.F($"{p.Name} left.")); })));
+                () => { ChangePets(l => l.RemoveAll(x => x.Id == p.Id)); RemoveActors(a => a.PetId == p.Id); Sod.Hud.Notify(Lang.F($"{p.Name} left.")); })));
             if (!p.Sitting && (p.Kind == "cat" || p.Kind == "dog") && HaveLeash)
                 rest.Add((p.Leashed ? Lang.T("Take the leash off") : Lang.T("Put the leash on"), () => ChangePets(l => { var one = l.FirstOrDefault(x => x.Id == p.Id); if (one != null) one.Leashed = !one.Leashed; })));
             if (!p.Sitting && (p.Kind == "cat" || p.Kind == "dog"))
@@ -407,6 +415,47 @@ namespace NewLife
             labels.AddRange(acts.Select(x => x.what));
             // Index 0 is Close, so choice i runs acts[i - 1].
             _petPopup = Sod.Hud.Popup(p.Sitting ? Lang.F($"{p.Name} – {p.SitOwner}'s {PetWord(p.Kind)}") : Lang.F($"{p.Name} – your {PetWord(p.Kind)}"), where + since, labels.ToArray(), i => { if (i >= 1 && i <= acts.Count) acts[i - 1].act(); });
+        }
+
+        /// <summary>A new name for one of your pets; an empty answer keeps the old one.</summary>
+        private void RenamePet(string petId)
+        {
+            var p = PetById(petId);
+            if (p == null) return;
+            _petPopup = Sod.Hud.Prompt(Lang.F($"Rename {p.Name}"), Lang.F($"What do you call your {PetWord(p.Kind)}?"), name =>
+            {
+                if (string.IsNullOrWhiteSpace(name)) return;
+                ChangePets(l => { var one = l.FirstOrDefault(x => x.Id == petId); if (one != null) one.Name = name.Trim(); });
+                foreach (var a in _actors.Where(x => x.PetId == petId)) a.Name = name.Trim();
+            }, p.Name, () => { });
+        }
+
+        /// <summary>A yes/no window; only yes runs <paramref name="onYes"/>.</summary>
+        private void ConfirmPop(string title, string text, string yes, string no, Action onYes)
+            => _petPopup = Sod.Hud.Confirm(title, text, ok => { if (ok) onYes(); }, yes, no);
+
+        /// <summary>The collar choices: a pet without one gets the pet shop's offer, a pet with one
+        /// can wear another colour or go without.</summary>
+        private void OfferCollar(string petId)
+        {
+            var p = PetById(petId);
+            if (p == null) return;
+            if (p.Collar.Length == 0) { PickCollarColour(petId); return; }
+            var keys = CollarColours.Select(c => c.Key).Where(k => k != p.Collar).Append("").ToList();
+            PickFrom(Lang.T("Collars"), Lang.F($"{p.Name} wears a {CollarWord(p.Collar)} collar."),
+                keys.Select(k => k.Length > 0 ? CollarWord(k) : Lang.T("No collar")).ToList(), n =>
+                {
+                    ChangePets(l => { var one = l.FirstOrDefault(x => x.Id == petId); if (one != null) one.Collar = keys[n]; });
+                    RecolorActors(petId, keys[n]);
+                });
+        }
+
+        /// <summary>The choices behind More… in the pet window.</summary>
+        private void ShowPetOtherActions(string petId, List<(string what, Action act)> more)
+        {
+            var p = PetById(petId);
+            if (p == null) return;
+            PickFrom(Lang.F($"{p.Name} – your {PetWord(p.Kind)}"), "", more.Select(x => x.what).ToList(), i => more[i].act());
         }
     }
 }

@@ -189,7 +189,7 @@ namespace NewLife
             // The hash makes the guard-dog choice fixed per workplace, the same ones every night.
             // The player's own business and office never get one.
             if (!workHere || Hash(here.Id, 404) % 4 != 0 || here.Id == OwnedBusinessId || here.Id == OwnedOfficeId) return;
-            var spots = FreePoints(here.Native, minHeight: 0.3f, minSpacing: 0.2f);
+            var spots = FreePoints(here.Native, 0.3f);
             if (spots.Count < 3) return;
             // Seeded by address, so a workplace always gets the same breed.
             var rng = new System.Random(Hash(here.Id, 405));
@@ -212,7 +212,7 @@ namespace NewLife
             {
                 // Returns 0 when citizen AI isn't running here, so callers show the plain message.
                 if (!Sod.Citizens.IsAiRunningHere) return 0;
-                foreach (var r in Sod.World.CitizensIn(where, alive: false))
+                foreach (var r in Sod.World.CitizensIn(where, includeDead: true))
                 {
                     if (r == null || !r.IsAlive()) continue;
                     // Only citizens that accepted the order are counted.
@@ -256,7 +256,7 @@ namespace NewLife
         void CityLostHour(int hour)
         {
             if (!Sod.Game.IsWorldReady || _pets == null || _petsOn == null || !_petsOn.Value) return;
-            int today = Sod.Time.Now.DayIndex;
+            long today = Sod.Time.Now.DayIndex;
             // A stray not picked up on its own day is marked Swept. It is copied first because
             // Update changes the records.
             foreach (var g in LostInCity.Where(x => x.Day != today && !x.Follows).ToList())
@@ -303,7 +303,7 @@ namespace NewLife
                     // A stray only spawns when its last-seen place is within 70 units of the
                     // player.
                     var anchor = Anchor(place); if (!anchor.HasValue || (anchor.Value - me).sqrMagnitude > 70f * 70f) continue;
-                    var spots = FreePoints(place, minHeight: 0.3f, minSpacing: 0.35f);
+                    var spots = FreePoints(place, 0.3f);
                     if (spots.Count == 0) continue;
                     // Seeded by the pet id, so a respawn picks the same spot.
                     var spot = spots[new System.Random(StableHash(l.Id)).Next(spots.Count)];

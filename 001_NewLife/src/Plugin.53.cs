@@ -260,6 +260,36 @@ namespace NewLife
             };
         }
 
+        /// <summary>Now and then, at 10 in the morning, a neighbour who goes away for a few days asks
+        /// you to look after their pet. It lives with you until they are back; bring it home then
+        /// (SittingReturn) for the pay.</summary>
+        private void PetSittingHour(int hour)
+        {
+            if (hour != 10 || _petsOn == null || !_petsOn.Value || _pets == null || !Sod.Game.IsWorldReady || !Sod.Player.IsReady) return;
+            var home = Sod.Player.Home;
+            // One sitting job at a time, only with a home and room on your list, one day in six.
+            if (!home.IsValid || OwnedCount >= MaxPets || MyPets.Any(p => p.Sitting) || PopupBusy || UnityEngine.Random.value > 1f / 6f) return;
+            _residences ??= [.. SodApi.Sod.World.Addresses.Where(a => { try { return a != null && a.residence != null && !a.isOutside; } catch { return false; } })];
+            // Neighbours in your own building first, then anyone in the city.
+            var asks = _residences.Where(a => a.id != home.Id && !PetAway(a.id) && HomePetOf(a) != null && Sod.World.Residents((AddressRef)a).Count > 0)
+                .OrderBy(a => ((AddressRef)a).Building.Id == home.Building.Id ? 0 : 1).ThenBy(_ => UnityEngine.Random.value).FirstOrDefault();
+            if (asks == null) return;
+            var pet = HomePetOf(asks).Value;
+            string owner = Sod.World.Residents((AddressRef)asks)[0].DisplayName() ?? Lang.T("A neighbour");
+            int days = UnityEngine.Random.Range(2, 5), pay = 25 * days;
+            _petPopup = Sod.Hud.Confirm(Lang.T("Pet sitting"),
+                Lang.F($"{owner} ({asks.name}) is away for {days} days. Could you look after {pet.Name} the {PetWord(pet.Kind.Id)}? Feed them every day – {pay} Crows when you bring them back."),
+                ok =>
+                {
+                    if (!ok) return;
+                    ChangePets(l => l.Add(new PetState { Id = NewPetId(), Kind = pet.Kind.Id, Name = pet.Name, Scale = pet.Scale, Look = pet.Loadout, Collar = pet.Custom,
+                        Sitting = true, SitHome = asks.id, SitUntil = Sod.Time.Now.DayIndex + days, SitPay = pay, SitOwner = owner }));
+                    _retryAt.Clear();
+                    Sod.Hud.Notify(Lang.F($"{pet.Name} moves in with you until {owner} is back."), NotifyStyle.Success);
+                    Mod.Log.Info($"Pets: sitting {pet.Name} for {owner} ({days} days, {pay} Crows)");
+                }, Lang.T("Yes, bring them over"), Lang.T("Sorry, not now"));
+        }
+
         private void UsefulPetsTick(Vector3 me)
         {
             // Runs at most every 2 s. Each job is caught separately so one failure doesn't stop

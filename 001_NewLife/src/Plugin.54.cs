@@ -31,12 +31,12 @@ namespace NewLife
 
         private void SittingReturn()
         {
-            Address here = Sod.Player.Address;
+            AddressRef here = Sod.Player.Address;
             if (!here.IsValid) return;
             long today = Sod.Time.Now.DayIndex;
             // The list is copied because ChangePets removes pets from MyPets inside this loop.
-            // Only pets whose Pushchair is the current address are handled.
-            foreach (var p in MyPets.Where(q => q.Pushchair == here.Id).ToList())
+            // Only pets whose SitHome is the current address are handled.
+            foreach (var p in MyPets.Where(q => q.SitHome == here.Id).ToList())
             {
                 if (today < p.SitUntil)
                 {

@@ -6,7 +6,6 @@ using System.Text;
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
 using Il2CppInterop.Runtime.Injection;
-using NewLife.Hs;
 using SodApi;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -256,13 +255,13 @@ namespace NewLife
                 Lang.TL("Hooks, floats, weights and a few lures in a green box – more bites."), 60, "items/tackle_box.png");
 
             Sod.Content.Action("fishing-buy", Lang.TL("Buy fishing gear"))
-                .Targets(ActionTargets.Furniture | ActionTargets.Interactable | ActionTargets.Object)
+                .Targets(ActionTargets.Furniture | ActionTargets.Items | ActionTargets.Other)
                 .Priority(6)
                 .When(t => IsShopSpot(t, "NewLifeFishingShop") && SelfService("NewLifeFishingShop"))
                 .OnCompleted(ctx => ShowPlaceGoods("NewLifeFishingShop"));
 
             Sod.Content.Action("petshop-buy", Lang.TL("Buy pet supplies"))
-                .Targets(ActionTargets.Furniture | ActionTargets.Interactable | ActionTargets.Object)
+                .Targets(ActionTargets.Furniture | ActionTargets.Items | ActionTargets.Other)
                 .Priority(6)
                 .When(t => IsShopSpot(t, "NewLifePetShop") && SelfService("NewLifePetShop"))
                 .OnCompleted(ctx => ShowPlaceGoods("NewLifePetShop"));
@@ -271,7 +270,7 @@ namespace NewLife
             // missing spec makes the comparison fail. A citizen target must work at the clinic;
             // any other target must be one of the clinic's counter spots.
             Sod.Content.Action("vet-visit", Lang.TL("See the vet"))
-                .Targets(ActionTargets.Furniture | ActionTargets.Citizen | ActionTargets.Object)
+                .Targets(ActionTargets.Furniture | ActionTargets.Items | ActionTargets.Citizens | ActionTargets.Other)
                 .Priority(6)
                 .When(t => Sod.Player.Address.IsValid
                            && Sod.Player.Address.Id == (SpecOf("NewLifeVetClinic")?.AddressId ?? -2)

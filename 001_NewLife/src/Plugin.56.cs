@@ -306,7 +306,7 @@ namespace NewLife
             }
             catch { }
         }
-        int placed, left;
+        int placed, left = 0;
         string extra;
         if (joined)
         {
@@ -314,7 +314,7 @@ namespace NewLife
             var pr = PlaceMainRoom(a, spec.Def);
             ClearOwnPieces(pr, spec.Kind);
             if (!spec.InShelter) EnsureStaffBoard(a, pr);
-            placed = pr == null ? 0 : FurnishShelter(a, out left, null, pr, null, onlyAdd: true, spec.GeneratedLayout ?? spec.Layout);
+            placed = pr == null ? 0 : FurnishShelter(a, out left, null, pr, null, shop: true, spec.GeneratedLayout ?? spec.Layout);
             extra = $"the city's {a.addressPreset?.name} – its furniture and staff stay; stage: {placed} placed, {left} left out ({_layoutInfo})";
             // the firm's jobs get the place's titles
             int renamed = TitleJobs(a, spec);
@@ -330,8 +330,8 @@ namespace NewLife
             OpenPlaceDoors(a);
             int old = ClearUnit(a);
             if (!spec.InShelter) EnsureStaffBoard(a, MainRoom(a));  // the door sign names the job vacancies
-            placed = FurnishShelter(a, out left, null, MainRoom(a), null, onlyAdd: true, spec.Layout);
-            placed += FurnishMoreRooms(a, MainRoom(a), spec.Layout);
+            placed = FurnishShelter(a, out left, null, MainRoom(a), null, shop: true, spec.Layout);
+            placed += FurnishMoreRooms(a, MainRoom(a), spec.Layout, false);
             extra = $"{old} old pieces cleared, NewLife's layout: {placed} placed, {left} left out ({_layoutInfo})";
         }
         // the staff board in the place's main room
@@ -355,7 +355,7 @@ namespace NewLife
             string note = $"made by the city generator, {old} scattered pieces cleared";
             if (pr != null)
             {
-                int placed = FurnishShelter(a, out int left, null, pr, null, onlyAdd: true, shop);
+                int placed = FurnishShelter(a, out int left, null, pr, null, shop: true, shop);
                 placed += FurnishMoreRooms(a, pr, shop, true);
                 note += $" → NewLife's layout: {placed} placed, {left} left out ({_layoutInfo})";
             }

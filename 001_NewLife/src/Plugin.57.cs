@@ -64,7 +64,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     {
         Sod.Content.Dialog(
             id: "place-buy-talk",
-            npcSays: Lang.TL("What do you sell here?"))
+            text: Lang.TL("What do you sell here?"))
             .When(t => t.IsAtWork && PlaceOfWorker(t.Citizen.Native) is { } s
                 && StockOf(s).Any(g => g.Item1 != null && g.Item1.IsRegistered))
             .Priority(35)
@@ -297,7 +297,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             }
             _life.Update(l => l);       // saving re-checks that they exist
             SyncPartnerLike();
-            ApplyPerks(force: false);
+            ApplyPerks(announce: false);
             // Secrets are rolled once per life; SecretsRolled keeps a reload from rolling new
             // ones.
             if (!L.SecretsRolled && !L.Own) RollSecrets(L.Target.Native);
@@ -448,7 +448,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         if (_start.Value.Path.Length == 0) _start.Update(s => { s.Path = "life"; return s; });
 
         SyncAccess();
-        ApplyPerks(force: true);
+        ApplyPerks(announce: true);
         SyncPartnerLike();
         RollSecrets(npc);
         EnterLifeCredit(npc);
@@ -549,7 +549,8 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         // before the first apply.
         var partner = life.Partner.IsValid ? life.Partner.Native : null;
         // Keep at most one undo line per person.
-        foreach (var undo in Relationships.Apply(npc, Sod.Player.Native, partner, true, out var said))
+        var undos = Relationships.Apply(npc, Sod.Player.Native, partner, true, out var said);
+        foreach (var undo in undos)
             if (!life.Trust.Exists(t => t.HumanId == undo.HumanId)) life.Trust.Add(undo);
         Mod.Log.Info("Relationships: " + said);
         // Learn the names of everyone whose trust was changed, and of the partner.

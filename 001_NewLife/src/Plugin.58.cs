@@ -109,7 +109,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     {
         Sod.Content.Dialog("romance-chat", Lang.TL("How's your day going?"))
             .When(t => Datable(t.Citizen))
-            .Once(DialogOnce.PerSaveLoad).Priority(5)
+            .Once(DialogOnce.PerCitizen).Priority(5)
             .OnChosen(ctx =>
             {
                 var id = ctx.Citizen.Id;
@@ -120,7 +120,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 
         Sod.Content.Dialog("romance-compliment", Lang.TL("You look really nice today."))
             .When(t => Datable(t.Citizen) && Affection(t.Citizen.Id) >= 15 && Attracted(t.Citizen.Native))
-            .Once(DialogOnce.PerSaveLoad).Priority(5)
+            .Once(DialogOnce.PerCitizen).Priority(5)
             .OnChosen(ctx =>
             {
                 var id = ctx.Citizen.Id;
@@ -132,7 +132,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 
         Sod.Content.Dialog("romance-drink", Lang.TL("Can I buy you a drink? (15 Crows)"))
             .When(t => Datable(t.Citizen) && Affection(t.Citizen.Id) >= CourierFeePercent && Sod.Player.Money >= 15 && AtEatery())
-            .Once(DialogOnce.PerSaveLoad).Priority(6)
+            .Once(DialogOnce.PerCitizen).Priority(6)
             .OnChosen(ctx =>
             {
                 var id = ctx.Citizen.Id;

@@ -589,7 +589,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             .OnCompleted(ctx => PayDebt());
 
         Sod.Content.Action("secret-stash", Lang.TL("Search for the stash"))
-            .Targets(ActionTargets.Interactables | ActionTargets.Furniture)
+            .Targets(ActionTargets.Furniture | ActionTargets.Items | ActionTargets.Other)
             .Priority(7)
             .When(target =>
             {

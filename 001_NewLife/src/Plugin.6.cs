@@ -16,7 +16,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     {
         // Your assistant watches the address behind this door.
         Sod.Content.Action("assistant-watch", Lang.TL("Have your assistant watch this address"))
-            .Targets(ActionTargets.OutdoorsLock | ActionTargets.Door)
+            .Targets(ActionTargets.Doors)
             .Priority(2)
             .When(t => HasOffice && Assistants().Any() && OtherSide(t.Door) != null)
             .Long(1, Lang.TL("Giving instructions"))
@@ -24,7 +24,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 
         // The corkboard in the office opens the agency window.
         Sod.Content.Action("client-board", Lang.TL("Agency: requests, cases, staff"))
-            .Targets(ActionTargets.Message | ActionTargets.Note)
+            .Targets(ActionTargets.Furniture | ActionTargets.Items | ActionTargets.Other)
             .Priority(7)
             .When(t => HasOffice && t.Address == _office.Value.Unit &&
                        (MatchesWords(t.PresetName, CorkboardWords) ||
@@ -34,7 +34,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 
         // The request on its note.
         Sod.Content.Action("client-note", Lang.TL("Read the client's request"))
-            .Targets(ActionTargets.Message | ActionTargets.Note)
+            .Targets(ActionTargets.Furniture | ActionTargets.Items | ActionTargets.Other)
             .Priority(9)
             .When(t => HasOffice && t.Item.IsValid && _office.Value.Offers.Any(c => c.NoteId == t.Item.Id))
             .Long(1, Lang.TL("Reading"))
@@ -48,7 +48,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 
         // Find / Kidnap / Burglary: confirm the person the client is after.
         Sod.Content.Action("client-find", Lang.TL("Confirm: this is who the client is looking for"))
-            .Targets(ActionTargets.Citizen)
+            .Targets(ActionTargets.Citizens)
             .Priority(8)
             .When(t => t.Citizen.IsValid && OpenCases().Any(c => (c.Kind == "find" || c.Kind == "kidnap" || c.Kind == "burglary") && c.TargetId == t.Citizen.Id))
             .Long(2, Lang.TL("Taking a good look"))
@@ -65,7 +65,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 
         // "Ask about X": anyone but the person in question can be asked.
         Sod.Content.Action("client-ask", Lang.TL("Ask about someone (client request)"))
-            .Targets(ActionTargets.Citizen)
+            .Targets(ActionTargets.Citizens)
             .Priority(3)
             .When(t => !DialogsOn && t.Citizen.IsValid && OpenCases().Any(c => c.Kind == "ask" && c.TargetId != t.Citizen.Id))
             .Long(3, Lang.TL("Asking around"))
@@ -267,6 +267,37 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         {
             Mod.Log.Info($"Clients: couldn't label note {id}: {e.Message}");
         }
+    }
+
+    /// <summary>One pinned note per offered request on the office boards: a missing note is pinned
+    /// into a free slot and labelled, a note whose request is no longer offered comes down. If the
+    /// game won't make a note, no more are tried this session.</summary>
+    private void SyncNotes()
+    {
+        if (!HasOffice || _notesFailed) return;
+        try
+        {
+            foreach (int id in _office.Value.NoteIds.Where(id => !_office.Value.Offers.Any(c => c.NoteId == id)).ToList())
+            {
+                var old = FindPhoto(id);
+                if (old != null) CallFirst(old, new[] { "SafeDelete", "Delete" }, null);
+                _office.Update(o => { o.NoteIds.Remove(id); return o; });
+            }
+            foreach (var c in _office.Value.Offers.Where(c => c.NoteId < 0 || NoteGone(c)).ToList())
+            {
+                var slots = FreeNoteSlots();
+                var preset = NotePreset();
+                if (slots.Count == 0 || preset == null) return;
+                var into = new Dictionary<Type, object> { [GameType("FurnitureLocation")] = slots[0].Item1, [slots[0].Item2.GetType()] = slots[0].Item2 };
+                var note = Create("CreateFurnitureSpawnedInteractable", preset, (c.ClientId >= 0 ? ((CitizenRef)c.ClientId).Native : null) ?? Player.Instance, Vector3.zero, Vector3.zero, into);
+                if (note == null) { _notesFailed = true; return; }
+                CallFirst(note, new[] { "LoadInteractableToWorld" }, "spawnedObject");
+                int nid = Native.Get(note, "id") is int i ? i : -1;
+                _office.Update(o => { c.NoteId = nid; if (!o.NoteIds.Contains(nid)) o.NoteIds.Add(nid); return o; });
+                LabelNote(note, c);
+            }
+        }
+        catch (Exception e) { _notesFailed = true; Mod.Log.Warning("Clients: notes failed: " + e.Message); }
     }
 
     /// <summary>Start and end hour of a staff member's shift, from hours like "9:00–17:00".</summary>

@@ -56,8 +56,8 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             _shelterHow = $"made by the city generator, {_shelterCleared} scattered pieces cleared";
             if (main != null)
             {
-                _shelterPlaced = FurnishShelter(addr, out _shelterFailed, mainRoomRef: main);
-                _shelterPlaced += FurnishMoreRooms(addr, main, ShelterLayout, clearFirst: true);
+                _shelterPlaced = FurnishShelter(addr, out _shelterFailed, only: main);
+                _shelterPlaced += FurnishMoreRooms(addr, main, ShelterLayout, clear: true);
                 _shelterHow += $" → NewLife's layout: {_shelterPlaced} placed, {_shelterFailed} left out ({_layoutInfo})";
             }
             _shelterBuilt = true;
@@ -72,7 +72,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         string how = "";
         NewRoom? adopt = null;
         _shelterPlaced = FurnishShelter(addr, out _shelterFailed, fromAdoptRoom ? adopt : null, MainRoom(addr));
-        _shelterPlaced += FurnishMoreRooms(addr, MainRoom(addr), ShelterLayout, clearFirst: false);   // the other rooms get the shelter layout
+        _shelterPlaced += FurnishMoreRooms(addr, MainRoom(addr), ShelterLayout, clear: false);   // the other rooms get the shelter layout
         _shelterHow = fromAdoptRoom ? how : how.Length > 0 ? how + " → NewLife's own layout" : "NewLife's own layout";
 
         _shelterBuilt = true;

@@ -65,7 +65,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 		foreach (object o in Native.Items(Native.Get(main, "individualFurniture")))
 		{
 			// Furniture in _deletedNow is going away, so its cells stay free.
-			if (!(o is FurnitureLocation fl) || _deletedNow.Contains(((UnityEngine.Object)fl).Pointer)) continue;
+			if (!(o is FurnitureLocation fl) || _deletedNow.Contains(fl.Pointer)) continue;
 			// Separate try blocks, so a failure reading coversNodes still lets the anchor node
 			// count.
 			try { foreach (object k in Native.Items(fl.coversNodes)) { Vector3? kp0 = NodePos(k); if (kp0 != null) { var kp = kp0.Value; taken.Add(Cell(kp)); } } } catch { }
@@ -147,8 +147,40 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 					if (!walls.TryGetValue(c, out var ws)) walls[c] = ws = new List<(int, int)>();
 					ws.Add(dd);
 				}
+		// The grid helpers. A cell is a node's place counted in node steps from the first node,
+		// on x and z; directions are unit steps on those two axes.
+		(int, int) Cell(Vector3 p) => ((int)Mathf.Round((p.x - o0.x) / step), (int)Mathf.Round((p.z - o0.z) / step));
+		int Dot((int, int) c, (int, int) d) => c.Item1 * d.Item1 + c.Item2 * d.Item2;
+		// Axis 0 is the lateral position (along side), axis 1 the depth (along n).
+		int Tang((int, int) c, int axis) => axis == 0 ? Dot(c, side) : Dot(c, n);
+		bool Free((int, int) c) => grid.ContainsKey(c) && !taken.Contains(c);
+		(int, int)? FreeOn(List<(int, int)> cells)
+		{
+			foreach (var c in cells) if (Free(c)) return c;
+			return null;
+		}
+		// Places the piece on the cell's node, its front towards facing, and takes the cell. A
+		// taken cell or a failed placement gives null.
+		FurnitureLocation Bolt(FurniturePreset p, (int, int) c, (int, int) facing)
+		{
+			if (p == null || !Free(c)) return null;
+			FurnitureLocation fl = PlaceGameFurniture(p, grid[c].n, main, Heading(facing));
+			if (fl != null) taken.Add(c);
+			return fl;
+		}
+		// The shelf pillars placed so far; a pillar cell is a free cell right next to one.
+		var pillars = new HashSet<(int, int)>();
+		bool Pillar((int, int) c) => !pillars.Contains(c) && dirs.Any(d => pillars.Contains(Ana(c, d, 1)));
+		// Against a side wall a piece faces away from it; anywhere else it faces the front wall.
+		(int, int) FrontWall((int, int) c) => walls.TryGetValue(c, out var ws) && ws.Count == 1 && ws[0] != back && ws[0] != n ? (-ws[0].Item1, -ws[0].Item2) : n;
+		// With its back to the wall: the back wall first, else the cell's first wall.
+		(int, int) backWall((int, int) c) => !walls.TryGetValue(c, out var ws) || ws.Count == 0 || ws.Contains(back) ? n : (-ws[0].Item1, -ws[0].Item2);
+		// A citizen on the payroll of this place.
+		bool IsWorker(object npc) => npc is Human h && a.company != null && h.job?.employer != null && h.job.employer.companyID == a.company.companyID;
 		// grid is not empty here, since at least four nodes passed.
 		int frontDepth = grid.Keys.Min(c => Dot(c, n)), backDepth = grid.Keys.Max(c => Dot(c, n));
+		// The back half of the room, away from the door side.
+		bool BackBand((int, int) c) => Dot(c, n) * 2 >= frontDepth + backDepth;
 		// Depths 0 to 6 put the counter row at 5. Depths 0 to 3 leave it at 3, equal to backDepth,
 		// a case checked further on.
 		int counterDepth = backDepth - (backDepth - frontDepth >= 4 ? 1 : 0);
@@ -266,7 +298,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 							FurnitureLocation fl2 = Bolt(shelfPiece, c2, ewd2);
 							// sci counts only placed shelves, so the stocks cycle over them. Two
 							// stocks on five pillars give 0, 1, 0, 1, 0.
-							if (fl2 != null) { _surfaces.Add(new ShopSurface { Fl = fl2, Items = bShelves[sci % bShelves.Length], Face = FacePoint(grid[c2].p, ewd2), Floor = floorY, AddressId = a.id }); _shopPieces++; sci++; }
+							if (fl2 != null) { pillars.Add(c2); _surfaces.Add(new ShopSurface { Fl = fl2, Items = bShelves[sci % bShelves.Length], Face = FacePoint(grid[c2].p, ewd2), Floor = floorY, AddressId = a.id }); _shopPieces++; sci++; }
 						}
 					}
 				foreach (var c2 in grid.Keys.ToList()) if (Pillar(c2)) taken.Add(c2);
@@ -456,5 +488,12 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 		_layoutInfo = (layout.Aisles ? _aisleInfo + "; " : "") + $"main room '{main.name}' {grid.Count} nodes ({step:0.0} m), door side {n}, {doorN} ways out kept free ({winN} windows not, {insideN} inside the room not, {unverified} doorless openings not), {taken.Count} taken";
 		// Counters, tables, shelves and plants count in _shopPieces, not in the return value.
 		return placed;
+	}
+
+	/// <summary>An entrance between two parts of the same room, not a way out of it.</summary>
+	private static bool InnerEntrance(object e)
+	{
+		try { return Native.Get(Native.Get(e, "fromNode"), "room") is NewRoom from && Native.Get(Native.Get(e, "toNode"), "room") is NewRoom to && from.Pointer == to.Pointer; }
+		catch { return false; }
 	}
 }

@@ -235,6 +235,10 @@ namespace NewLife
         // ---- social credit, from how a life is lived ----
         private void DeclareSocialCredit()
         {
+            // The rate and the daily cap count from the next credit given; each change is logged
+            // with what the life has earned so far.
+            _creditPercent.OnChanged(v => Mod.Log.Info($"Credit: life credit at {Math.Max(0, v)} %{(v <= 0 ? " (off)" : "")}, {L.CreditFromLife} earned by this life"));
+            _creditCap.OnChanged(v => Mod.Log.Info($"Credit: at most {(v > 0 ? v.ToString() : "no limit")} a day, {L.CreditToday} today"));
         }
 
         /// <summary>
@@ -394,7 +398,7 @@ namespace NewLife
             if (now.Hour < startHour || now.Hour > 21) { _socialInfo = $"{now.Hour}:00 – people go out from {startHour}:00 to 21:00"; return; }
             // Finished orders are dropped so the count reflects only people still out.
             _socialOrders.RemoveAll(o => o == null || o.IsFinished);
-            var citizens = Citizens().ToList();
+            var citizens = Sod.World.Citizens.ToList();
             if (citizens.Count == 0) return;
             var planned = Math.Max(2, Math.Min(10, citizens.Count / 60));     // one per sixty citizens, between 2 and 10
             // Each outing adds one or two orders, so the limit is three times the planned count.

@@ -52,7 +52,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                         // A pin is recorded only after ConfineTo succeeds. A failed confine is
                         // tried again next tick, and the citizen is still in stillOn, so they are
                         // not released meanwhile.
-                        try { CitizenControl.ConfineTo(cid, address); _confinedAt[cid] = address.id; covered++; } catch { }
+                        try { CitizenControl.ConfineTo((CitizenRef)cid, address); _confinedAt[cid] = address.id; covered++; } catch { }
                     }
                 }
             }
@@ -61,7 +61,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             // no longer shows up.
             foreach (var cid in _confinedAt.Keys.Where(k => !stillOn.Contains(k)).ToList())
             {
-                try { CitizenControl.Unconfine(cid); } catch { }
+                try { CitizenControl.Unconfine((CitizenRef)cid); } catch { }
                 _confinedAt.Remove(cid); released++;
             }
         }
@@ -73,7 +73,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     // Releases every staff pin this mod took on.
     private void ReleaseAllStaff()
     {
-        foreach (var cid in _confinedAt.Keys.ToList()) { try { CitizenControl.Unconfine(cid); } catch { } }
+        foreach (var cid in _confinedAt.Keys.ToList()) { try { CitizenControl.Unconfine((CitizenRef)cid); } catch { } }
         _confinedAt.Clear();
     }
 
@@ -238,7 +238,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     /// <summary>
     /// Ownership evidence is tried first, then the nearest stall within 6 m.
     /// </summary>
-    private void FindStallFor(Life life, Human npc)
+    private void FindStallFor(Life life, Human npc = null)
     {
         if (life == null || life.StallChecked) return;
         var job = FindJob(life.JobTitle);

@@ -66,8 +66,8 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             AddressRef pad = Sod.Player.Address;
 
             // Tasks already at their daily maximum never produce a mark.
-            var inPlace = job.Tasks.Where(t => t.Targets != ActionTargets.Citizen && DoneToday(t) < t.MaxPerDay).ToList();
-            var withCitizens = job.Tasks.Where(t => t.Targets == ActionTargets.Citizen && DoneToday(t) < t.MaxPerDay).ToList();
+            var inPlace = job.Tasks.Where(t => t.Targets != ActionTargets.Citizens && DoneToday(t) < t.MaxPerDay).ToList();
+            var withCitizens = job.Tasks.Where(t => t.Targets == ActionTargets.Citizens && DoneToday(t) < t.MaxPerDay).ToList();
 
             if (pad.IsValid && inPlace.Count > 0)
                 foreach (Interactable obj in Sod.World.InteractablesIn(pad))
@@ -372,7 +372,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private string _gameShotInfo = "not tried";
     private string _actionsInfo = "-";
     private float _fovBefore = -1f;
-    private readonly Dictionary<nint, (string, bool, FirstPersonItem.SpecialAction, bool)> _changedActions = new();
+    private readonly Dictionary<nint, (string Name, bool Jolt, FirstPersonItem.SpecialAction Special, bool Throws)> _changedActions = new();
     private readonly List<MachineUse> _machineUses = new();
     private string _gymInfo = "";
     private string _heldItemPreset = "";
@@ -423,7 +423,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private readonly List<Vector3> _lamps = new();
     private readonly HashSet<int> _crowBodies = new();
     private string _nightInfo = "";
-    private readonly List<(Vector3, string)> _perches = new();
+    private readonly List<(Vector3 at, string kind)> _perches = new();
     private readonly List<PetActor> _actors = new();
     private readonly Dictionary<int, Vector3?> _anchors = new();
     private readonly Dictionary<int, float> _retryAt = new();
@@ -476,6 +476,6 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     /// Keyed by object id, or -1 - humanID for a citizen: the floating marker, its optional ring
     /// and the anchor the marker bobs around.
     /// </summary>
-    private readonly Dictionary<int, (GameObject, GameObject?, Vector3)> _marks = new();
+    private readonly Dictionary<int, (GameObject sign, GameObject? ring, Vector3 pos)> _marks = new();
     private string _markInfo = "";
 }

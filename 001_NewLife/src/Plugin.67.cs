@@ -37,7 +37,7 @@ namespace NewLife
         /// </summary>
         private static readonly string[] XpNames = { "Rookie", "Trained", "Expert" };
 
-        private static readonly (string Tab, string Label)[] AgencyTabs =
+        private static readonly (string Id, string Label)[] AgencyTabs =
         {
             ("requests", "Requests"), ("cases", "Cases"), ("staff", "Staff"), ("office", "Office"), ("reports", "Reports"),
         };
@@ -69,11 +69,13 @@ namespace NewLife
 
         /// <summary>
         /// Starts at -1 before any id has been assigned, as do the other id fields set to -1 here.
+        /// Static, so one value is shared by every Plugin instance, and other types in the assembly can
+        /// read and write it without an instance.
         /// </summary>
-        private static int OwnedBusinessId = -1;
+        internal static int OwnedBusinessId = -1;
 
         // kind, title, rent/day, open from, open to
-        private static readonly (string Id, string Kind, int Rent, int Open, int Close)[] BizKinds =
+        private static readonly (string key, string label, int unitPrice, int hourOpen, int hourClose)[] BizKinds =
         {
             ("shop", "Shop", 30, 9, 18),
             ("cafe", "Café", 15, 7, 16),
@@ -82,7 +84,7 @@ namespace NewLife
             ("clinic", "Sync clinic", RingPrice, 9, 18),
         };
 
-        private static int OwnedBusinessCompanyId = -1;
+        internal static int OwnedBusinessCompanyId = -1;
 
         /// <summary>
         /// There are three names, so a price index must stay within 0..2, with 1 as "normal".
@@ -92,7 +94,7 @@ namespace NewLife
         /// <summary>
         /// The fittings price is the constant DetectiveMoney and follows any change to it.
         /// </summary>
-        private static readonly (string Id, string Name, int Price, string Help)[] BizUpgrades =
+        private static readonly (string Key, string Name, int Cost, string What)[] BizUpgrades =
         {
             ("sign", "Neon sign", 800, "A bright sign over the door: one more customer every hour, +10 reputation."),
             ("fittings", "Better fittings", DetectiveMoney, "New furniture and lights: customers buy more often and spend 15% more."),
@@ -104,13 +106,13 @@ namespace NewLife
         private static readonly string[] BuyOnWords = { "companyroster", "roster" };
         private static readonly string[] TillWords = { "cashregister", "register", "till" };
 
-        private static int OwnedBranchId = -1;
+        internal static int OwnedBranchId = -1;
 
         private static readonly string[] BackRoomWords = { "stock", "storage", "storeroom", "back", "kitchen", "staff", "utility", "cellar", "pantry" };
 
         private static float _medianValue = -1f;
 
-        private static readonly (string Tab, string Label)[] BizTabs =
+        private static readonly (string Key, string Label)[] BizTabs =
         {
             ("today", "Today"), ("staff", "Staff"), ("upgrades", "Upgrades"), ("week", "Week"), ("manage", "Manage"), ("branch", "Second place"),
         };
@@ -148,9 +150,9 @@ namespace NewLife
         /// By default this answers false for every human and address. It is not readonly, so it can
         /// be replaced with a real test.
         /// </summary>
-        private static Func<Human, NewAddress, bool> AvatarOwns = (h, a) => false;
+        internal static Func<Human, NewAddress, bool> AvatarOwns = (h, a) => false;
 
-        private static int PartnerBizId = -1;
+        internal static int PartnerBizId = -1;
         /// <summary>
         /// A single shared instance stands for "none". Anything written to it is seen by every
         /// holder of this reference, not by one caller alone.
@@ -167,7 +169,7 @@ namespace NewLife
         /// In every furniture list the entries with true come before those with false, and the last
         /// number never rises from one entry to the next, starting at 9.
         /// </summary>
-        private static readonly PlaceDef ShelterDef = new PlaceDef {
+        internal static readonly PlaceDef ShelterDef = new PlaceDef {
             Id = "NewLifeAnimalShelter", BaseAddress = "PawnShop", BaseRoom = "Supermarket",
             ClusterTemplate = "CoatStand",
             Sells = new[] { "pet-food", "pet-treats", "pet-ball", "pet-leash" },
@@ -177,7 +179,7 @@ namespace NewLife
                 ("Goldfish Tank", 1, false, 5), ("Pet Bed", 3, false, 5), ("Scratching Post", 2, false, 4), ("Pet Food Bowl", 4, false, 3),
                 ("Pet Toys", 3, false, 2), ("Pet Water Bottle", 2, false, 2) } };
 
-        private static readonly PlaceDef FishingDef = new PlaceDef {
+        internal static readonly PlaceDef FishingDef = new PlaceDef {
             Id = "NewLifeFishingShop", BaseAddress = "HardwareStore", BaseRoom = "HardwareStore",
             ClusterTemplate = "CoatStand",
             Sells = new[] { "fishing-rod", "fishing-bait", "tackle-box" },
@@ -185,14 +187,14 @@ namespace NewLife
                 ("Rod Stand", 3, true, 8), ("Tackle Aisle", 3, false, 7), ("Float Display", 2, false, 7),
                 ("Bait Fridge", 1, false, 6), ("Leaping Marlin", 1, false, 6), ("Fishing Shirts Rack", 1, false, 5), ("Waders Rack", 1, false, 4) } };
 
-        private static readonly PlaceDef PetShopDef = new PlaceDef {
+        internal static readonly PlaceDef PetShopDef = new PlaceDef {
             Id = "NewLifePetShop", BaseAddress = "HardwareStore", BaseRoom = "HardwareStore",
             ClusterTemplate = "CoatStand",
             Sells = new[] { "pet-food", "pet-treats", "pet-ball", "pet-leash" },
             Furniture = new[] { ("Fish Tank Wall", 2, true, 9), ("Terrarium Wall", 2, true, 9), ("Pet Food Shelf", 2, true, 8), ("Leash Wall", 1, true, 8),
                 ("Pet Food Aisle", 2, false, 7), ("Pet Bed Display", 1, false, 6), ("Treat Baskets", 1, false, 6), ("Pet Toy Stand", 1, false, 5), ("Cat Tower", 1, false, 5) } };
 
-        private static readonly PlaceDef VetDef = new PlaceDef {
+        internal static readonly PlaceDef VetDef = new PlaceDef {
             Id = "NewLifeVetClinic", BaseAddress = "SyncClinic", BaseRoom = "SyncClinic", FallbackAddress = "HardwareStore",
             ClusterTemplate = "CoatStand",
             ExtraRooms = new[] { "NewLifeVetClinicExamRoom" },
@@ -200,7 +202,7 @@ namespace NewLife
             Furniture = new[] { ("Vet Reception", 1, true, 9), ("Surgery Table", 1, true, 9), ("Exam Table", 2, true, 8), ("Kennels", 2, false, 7),
                 ("Clinic Cupboards", 2, false, 7), ("Waiting Bench", 2, false, 6), ("Medicine Cabinet", 1, false, 5), ("Animal Scale", 1, false, 5) } };
 
-        private static readonly PlaceDef GymDef = new PlaceDef {
+        internal static readonly PlaceDef GymDef = new PlaceDef {
             Id = "NewLifeGym", BaseAddress = "HardwareStore", BaseRoom = "HardwareStore",
             ClusterTemplate = "CoatStand",
             Furniture = new[] { ("Treadmill", 3, true, 9), ("Weight Station", 2, true, 9), ("Weight Bench", 2, true, 8), ("Exercise Bike", 2, true, 8),
@@ -212,20 +214,20 @@ namespace NewLife
         /// "roof.?top" allows one optional character between the halves, so "rooftop", "roof top"
         /// and "roof_top" all fit.
         /// </summary>
-        private static readonly PlaceDef MusicBarDef = new PlaceDef {
+        internal static readonly PlaceDef MusicBarDef = new PlaceDef {
             Id = "NewLifeMusicBar", BaseAddress = "RooftopBar", BaseAddressLike = "roof.?top", BaseRoom = "RooftopBar", FallbackAddress = "Bar",
             ClusterTemplate = "CoatStand", KeepMenus = true, KeepBaseRoom = true, AllowOutside = true,
             Furniture = new[] { ("Stage: Drums", 1, true, 9), ("Stage: Piano", 1, true, 9), ("Stage: Double Bass", 1, true, 8),
                 ("Neon Sign", 1, false, 7), ("Stage Lights", 2, false, 6) } };
 
-        private static readonly PlaceDef ChurchDef = new PlaceDef {
+        internal static readonly PlaceDef ChurchDef = new PlaceDef {
             Id = "NewLifeChurch", BaseAddress = "Ballroom", BaseRoom = "Ballroom", FallbackAddress = "HardwareStore",
             ClusterTemplate = "CoatStand", OnlyReserved = true,
             Furniture = new[] { ("Altar", 1, true, 9), ("Church Pew", 12, true, 9), ("Pulpit", 1, true, 8), ("Lectern", 1, false, 8),
                 ("Stained Glass Window", 6, false, 7), ("Candle Stand", 2, false, 6), ("Church Organ", 1, false, 6), ("Baptismal Font", 1, false, 5),
                 ("Confessional", 1, false, 5), ("Hymn Board", 1, false, 4) } };
 
-        private static readonly PlaceDef ClothingDef = new PlaceDef {
+        internal static readonly PlaceDef ClothingDef = new PlaceDef {
             Id = "NewLifeClothingStore", BaseAddress = "HardwareStore", BaseRoom = "HardwareStore",
             ClusterTemplate = "CoatStand",
             Sells = new[] { "outfit-suit", "outfit-hoodie", "outfit-overalls", "outfit-coat", "engagement-ring" },
@@ -236,7 +238,7 @@ namespace NewLife
         /// This pattern is anchored at both ends. It fits "Office", "SmallOffice", "MediumOffice"
         /// and "HighriseOffice", but not a longer name such as "OfficeLobby".
         /// </summary>
-        private static readonly PlaceDef DetectiveOfficeDef = new PlaceDef {
+        internal static readonly PlaceDef DetectiveOfficeDef = new PlaceDef {
             Id = "NewLifeDetectiveOffice", BaseAddress = "MediumOffice", BaseAddressLike = "^(Medium|Small|Highrise)?Office$", BaseRoom = "MediumOffice",
             ClusterTemplate = "CoatStand", OnlyReserved = true, CloseAfterLoad = true,
             SkipRooms = "bath|toilet|washroom|kitchen|stair|lift|corridor|hall|store|storage",
@@ -250,7 +252,7 @@ namespace NewLife
         /// DetectiveOfficeDef; moved above it, Furniture would read null. Both places then hold the
         /// same array, not a copy, so editing an entry changes the furniture of both.
         /// </summary>
-        private static readonly PlaceDef RivalAgencyDef = new PlaceDef {
+        internal static readonly PlaceDef RivalAgencyDef = new PlaceDef {
             Id = "NewLifeRivalAgency", BaseAddress = "MediumOffice", BaseAddressLike = "^(Medium|Small|Highrise)?Office$", BaseRoom = "MediumOffice",
             ClusterTemplate = "CoatStand", OnlyReserved = true,
             SkipRooms = "bath|toilet|washroom|kitchen|stair|lift|corridor|hall|store|storage",
@@ -261,15 +263,15 @@ namespace NewLife
         /// stay below every PlaceDef it names. A def declared further down would appear here as
         /// null.
         /// </summary>
-        private static readonly PlaceDef[] AllPlaces = { ShelterDef, FishingDef, PetShopDef, VetDef, GymDef, MusicBarDef, ChurchDef, ClothingDef,
+        internal static readonly PlaceDef[] AllPlaces = { ShelterDef, FishingDef, PetShopDef, VetDef, GymDef, MusicBarDef, ChurchDef, ClothingDef,
             DetectiveOfficeDef, RivalAgencyDef };
-        private static readonly Dictionary<string, string> _baseRoomName = new Dictionary<string, string>();
+        internal static readonly Dictionary<string, string> _baseRoomName = new Dictionary<string, string>();
         private static readonly Dictionary<string, MenuPreset> _placeMenus = new Dictionary<string, MenuPreset>();
         /// <summary>
         /// "break ?room" covers both "breakroom" and "break room", and "null" catches a room whose
         /// name reads "null".
         /// </summary>
-        private static readonly System.Text.RegularExpressions.Regex NotPlaceRoom = new System.Text.RegularExpressions.Regex(
+        internal static readonly System.Text.RegularExpressions.Regex NotPlaceRoom = new System.Text.RegularExpressions.Regex(
             "null|bath|toilet|washroom|shower|kitchen|break ?room|cupboard|closet|stair|hallway|corridor|lift|elevator|lobby|control|security|server|boiler|plant|outside|outdoor|terrace|patio|courtyard|rooftop|street",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         /// <summary>
@@ -346,7 +348,7 @@ namespace NewLife
 
         // id, name, tier (0 common .. 3 legendary), length (m), weight range (kg), base XP,
         // water ('s' sea, 'f' fresh, 'b' both)
-        private static readonly Fish[] AllFish = {
+        internal static readonly Fish[] AllFish = {
             new Fish("herring", "Herring", 0, 0.3f, 0.1f, 0.4f, 8, 's'), new Fish("sardine", "Sardine", 0, 0.2f, 0.05f, 0.15f, 6, 's'),
             new Fish("anchovy", "Anchovy", 0, 0.15f, 0.02f, 0.06f, 5, 's'), new Fish("mackerel", "Mackerel", 0, 0.4f, 0.3f, 1f, 12, 's'),
             new Fish("sprat", "Sprat", 0, 0.14f, 0.02f, 0.05f, 5, 's'), new Fish("smelt", "Smelt", 0, 0.2f, 0.05f, 0.12f, 6, 'b'),
@@ -401,7 +403,7 @@ namespace NewLife
         private static readonly System.Text.RegularExpressions.Regex NotADrink = new System.Text.RegularExpressions.Regex(
             "machine|vend|sodapi|sign|poster|cooler|crate|box|shelf|stand|ad$|menu|matchbook|match|flyer|leaflet|wrapper|label|card|crushed|empty|poison|chemical|sweepstake",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-        private static string DrinkBaseInfo = "";
+        internal static string DrinkBaseInfo = "";
 
         /// <summary>
         /// One shared "none" instance, with the same rule as NoTogether.
@@ -423,7 +425,7 @@ namespace NewLife
         /// </summary>
         private static readonly Dictionary<string, string[]> WordCache = new Dictionary<string, string[]>();
 
-        private static bool HireRealJob = false;
+        internal static bool HireRealJob = false;
 
         /// <summary>
         /// One shared "none" instance, with the same rule as NoTogether.
@@ -432,7 +434,7 @@ namespace NewLife
 
         #region ===== OFFICES =====
 
-        private static int OwnedOfficeId = -1;
+        internal static int OwnedOfficeId = -1;
         private static readonly string[] SaleBoardWords = { "sale", "forsale", "estate", "realestate", "property", "letting", "listing" };
         /// <summary>
         /// "^$" is the only anchored alternative, so an empty name counts as not a unit. Every
@@ -445,7 +447,6 @@ namespace NewLife
             "office|emptyden|vacant|shop|retail|commercial|unit|business|studio|store|workshop|suite|agency|firm|company",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         private static float _staffedAt = -999f;
-        private static readonly HashSet<int> FreedOfficeIds = new HashSet<int>();
         private static readonly System.Text.RegularExpressions.Regex OfficeType = new System.Text.RegularExpressions.Regex(
             "^(Highrise|Medium|Small|Corporate)?Office$|^Laboratory$",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase);
@@ -456,7 +457,7 @@ namespace NewLife
         private static readonly System.Text.RegularExpressions.Regex NeverClose = new System.Text.RegularExpressions.Regex(
             "Enforcer|Hospital|CityHall|ControlRoom|Lobby|Canteen|IndustrialPlant|Ballroom|Church|Bar|Pub|Tavern|Club|Restaurant|Diner|Eatery|Cafe|Café|Fast ?Food|Burger|Pizza|Noodle|Sushi|Chinese|Italian|Food",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-        private static int _officePricePercent = 25;
+        internal static int _officePricePercent = 25;
         private static readonly (string, string)[] CamBases = { ("hidden-camera", "Tracker"), ("hidden-camera-l", "Lighter") };
         private static readonly (string, string)[] UnitKinds = { ("MediumOffice", "Office"), ("HighriseOffice", "Highrise office"), ("IndustrialOffice", "Industrial office") };
         private static int _shortcutClickFrame = -10;
@@ -468,7 +469,7 @@ namespace NewLife
         private static readonly System.Text.RegularExpressions.Regex ClothesWords = new System.Text.RegularExpressions.Regex(
             "outfit|cloth|wear|uniform|jacket|coat|shirt|trouser|shoe|hat|costume|accessor",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-        private static readonly HashSet<int> PerkAddressIds = new HashSet<int>();
+        internal static readonly HashSet<int> PerkAddressIds = new HashSet<int>();
         /// <summary>
         /// Unlike Ladder, this uses the default case-sensitive comparer with all-lower-case keys. A
         /// job id written as in Ladder, such as "HRAdministrator", must be lower-cased to find
@@ -484,7 +485,7 @@ namespace NewLife
 
         #region [14] ===== ANIMALS =====
 
-        private static readonly (string, string, bool, bool)[] Tricks = {
+        private static readonly (string Id, string Name, bool Dog, bool Cat)[] Tricks = {
             ("sit", "Sit", true, true), ("paw", "Give paw", true, false), ("roll", "Roll over", true, false),
             ("speak", "Speak", true, false), ("highfive", "High five", false, true), ("spin", "Spin", false, true) };
         private static readonly string[] LikesDog = { "What a cute dog!", "Aww, look at you!", "Can I pet him? Good dog!", "What a good boy.", "Hey there, buddy!", "Your dog is adorable." };
@@ -495,13 +496,13 @@ namespace NewLife
         /// <summary>
         /// The scales are relative to 1. Two breeds take theirs from constants defined elsewhere.
         /// </summary>
-        private static readonly (string Model, float Scale)[] DogBreeds = { ("dog_beagle", 0.85f), ("dog_lab", 1.15f), ("dog_golden", 1.15f), ("dog_dalmatian", 1.1f),
+        private static readonly (string Look, float Scale)[] DogBreeds = { ("dog_beagle", 0.85f), ("dog_lab", 1.15f), ("dog_golden", 1.15f), ("dog_dalmatian", 1.1f),
             ("dog_husky", 1.1f), ("dog_dachshund", DesktopScale), ("dog_poodle", 0.9f), ("dog_pug", OfficeSellBack) };
         /// <summary>
         /// UnityEngine.Color takes channels from 0 to 1, not 0 to 255. A byte value has to be
         /// divided by 255, so 199/255 ≈ 0.78 gives the red here.
         /// </summary>
-        private static readonly (string, Color)[] CollarColours = {
+        internal static readonly (string Key, Color Colour)[] CollarColours = {
             ("red", new Color(0.78f, 0.12f, 0.14f)), ("blue", new Color(0.16f, 0.36f, 0.85f)), ("green", new Color(0.18f, 0.62f, 0.25f)),
             ("yellow", new Color(0.92f, 0.78f, 0.15f)), ("pink", new Color(0.92f, 0.45f, 0.65f)), ("purple", new Color(0.52f, 0.25f, 0.75f)),
             ("orange", new Color(0.95f, 0.5f, 0.12f)), ("black", new Color(0.1f, 0.1f, 0.12f)) };
@@ -573,7 +574,7 @@ namespace NewLife
 
         private static readonly string[] PlaceTypeNames = { "AddressPreset", "CompanyPreset", "RoomConfiguration", "RoomTypePreset", "RoomClassPreset",
             "RoomTypeFilter", "FurnitureCluster", "FurnitureClass", "OccupationPreset", "BuildingPreset", "AddressLayoutPreset" };
-        private static readonly HashSet<int> PlaceAddressIds = new HashSet<int>();
+        internal static readonly HashSet<int> PlaceAddressIds = new HashSet<int>();
         /// <summary>
         /// "harbo" is cut short so both spellings of harbour match.
         /// </summary>
@@ -606,8 +607,10 @@ namespace NewLife
 
         private static readonly HashSet<string> _stockedPlaces = new HashSet<string>();
 
-        private static int OwnHomeId = -1, OwnWorkId = -1, OwnCompanyId = -1;
-        private static readonly HashSet<int> TrustedIds = new HashSet<int>();
+        /// <summary>
+        /// Shared the same way as OwnedBusinessId: static and internal.
+        /// </summary>
+        internal static int OwnHomeId = -1, OwnWorkId = -1, OwnCompanyId = -1;
 
         // 0 = Monday .. 6 = Sunday
         private static readonly string[] WeekdayNames = { "Monday", "Tuesday", "Wednesday", "Thursday", "Friday", "Saturday", "Sunday" };
@@ -621,7 +624,7 @@ namespace NewLife
 
         #region [45] ===== THE ANIMAL SHELTER =====
 
-        private static int ShelterAddressId = -1;
+        internal static int ShelterAddressId = -1;
 
         private static readonly string[] ShelterFloorLayout = { "Dog House", "Cat Tower", "Dog House",
             "Rabbit Hutch", "Aquarium", "Parrot Cage",
@@ -718,8 +721,6 @@ namespace NewLife
 
         private static readonly string[] SocialGreetings = { "Hey! Good to see you.", "There you are!", "Come in, come in!", "Long time no see!", "So, how've you been?" };
         private static readonly string[] SocialMeetLines = { "Over here!", "Drinks are on me tonight.", "I needed this.", "You won't believe my week." };
-
-        private static readonly Dictionary<int, HashSet<int>> _staffPlaces = new Dictionary<int, HashSet<int>>();
 
         private static readonly System.Text.RegularExpressions.Regex TargetMember = new System.Text.RegularExpressions.Regex(@"target|alarm.*mode|security.*mode", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         private static readonly System.Text.RegularExpressions.Regex IntrudersValue = new System.Text.RegularExpressions.Regex(@"trespass|intruder|illegal|onlyIllegal|criminal", System.Text.RegularExpressions.RegexOptions.IgnoreCase);

@@ -14,14 +14,14 @@ namespace NewLife;
 
 public sealed partial class Plugin : SodPlugin<Plugin>
 {
-    private bool abu(ClientCase c)
+    private bool NoteGone(ClientCase c)
     {
         // A negative NoteId means there is no note, so only a set note whose photo can't be found
         // gives true.
         return c.NoteId >= 0 && FindPhoto(c.NoteId) == null;
     }
 
-    internal static bool afc(ActionTarget t)
+    internal static bool IsCoopPlayer(ActionTarget t)
     {
         // Only a remote player in a multiplayer session counts. Single-player and non-player
         // citizens give false, and Native is checked for null before IsPlayer sees it.
@@ -33,13 +33,13 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         return false;
     }
 
-    internal static string afd(ActionTarget t)
+    internal static string CoopKeyOf(ActionTarget t)
     {
-        // Unlike afc, this runs no multiplayer or null check before looking the player up.
+        // Unlike IsCoopPlayer, this runs no multiplayer or null check before looking the player up.
         return KeyOf(Sod.Session.PlayerOf(t.Citizen.Native));
     }
 
-    internal static IEnumerable<System.Reflection.PropertyInfo> afw(object m)
+    internal static IEnumerable<System.Reflection.PropertyInfo> ChooseLists(object m)
     {
         return m.GetType().GetProperties(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public).Where((System.Reflection.PropertyInfo p) =>
         {
@@ -50,7 +50,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         });
     }
 
-    internal static string agj(object o, string n)
+    internal static string Aj(object o, string n)
     {
         try
         {
@@ -66,7 +66,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         }
     }
 
-    private void ajl(string id, LocalizedText name, LocalizedText text, int price, params string[] shoes)
+    private void AddItem(string id, LocalizedText name, LocalizedText text, int price, params string[] shoes)
     {
         OutfitDef def = new OutfitDef
         {
@@ -100,7 +100,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         return (Home: x, Spot: Anchor(x), Pet: HomePetOf(x));
     }
 
-    private bool amj(Citizen c)
+    private bool CouldCollectDebt(Citizen c)
     {
         // Null, dead citizens and the L.Target citizen never match. A missing job or preset gives
         // false, and the name test ignores case.
@@ -112,14 +112,14 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         return false;
     }
 
-    internal static (int X, int Z) ana((int, int) k, (int, int) d, int n = 1)
+    internal static (int X, int Z) Ana((int, int) k, (int, int) d, int n = 1)
     {
         // Steps n cells from k along d, for example k=(2,3), d=(1,0), n=2 gives (4,3). A negative
         // n steps backwards.
         return (k.Item1 + d.Item1 * n, k.Item2 + d.Item2 * n);
     }
 
-    internal static int anb((int, int) d)
+    internal static int Heading((int, int) d)
     {
         // Heading in whole degrees, snapped to the nearest quarter turn and measured from +Z
         // towards +X; 57.29578 turns radians into degrees. Adding 360 before the modulo keeps it
@@ -139,7 +139,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     /// Ranks hooks by name prefix: "GameplayControls" is 0, "FirstPersonController" is 1, and
     /// anything else is 2.
     /// </summary>
-    private static int anm(SpeedHook k)
+    private static int KindGroupRank(SpeedHook k)
     {
         if (!k.Name.StartsWith("GameplayControls"))
         {
@@ -154,7 +154,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         return 0;
     }
 
-    private static void ant(IEnumerable<int> people, IEnumerable<int> places, ref pq a)
+    private static void AddStaffPlaces(IEnumerable<int> people, IEnumerable<int> places, Dictionary<int, HashSet<int>> map)
     {
         // Places are collected once because they are walked again for every person. Negative ids
         // are dropped.
@@ -173,9 +173,9 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                 continue;
             }
 
-            if (!a.map.TryGetValue(person, out HashSet<int> value))
+            if (!map.TryGetValue(person, out HashSet<int> value))
             {
-                a.map[person] = value = new HashSet<int>();
+                map[person] = value = new HashSet<int>();
             }
 
             foreach (int item in list)
@@ -644,7 +644,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 
         public string BuyLabel;
 
-        public Func<Plugin, List<(ModItem, string, int)>> Goods;
+        public Func<Plugin, List<(ModItem item, string label, int price)>> Goods;
 
         public bool Built;
 
@@ -747,14 +747,5 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         /// a difference until a value is stored.
         /// </summary>
         public float Applied = float.NaN;
-    }
-
-    private sealed class Tip
-    {
-        public string Id;
-
-        public Func<bool> When;
-
-        public Func<string> Text;
     }
 }

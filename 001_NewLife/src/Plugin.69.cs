@@ -12,5 +12,15 @@ namespace NewLife
             Everyone,
             HostOnly,
         }
+
+        /// <summary>
+        /// OwnAgency is listed first, so each player has their own office and staff unless the host
+        /// picks SharedAgency.
+        /// </summary>
+        public enum CoopMode
+        {
+            OwnAgency,
+            SharedAgency,
+        }
     }
 }

@@ -195,7 +195,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         try
         {
             var found = Sod.Cases.Find(CaseBoardName(c));
-            if (found != null) { Sod.Cases.Pin(found, c.TargetId); AddCaseObjectives(found, c); }
+            if (found != null) { Sod.Cases.Pin(found, (CitizenRef)c.TargetId); AddCaseObjectives(found, c); }
         }
         catch { }
         Mod.Log.Info("Burglary: scene of " + c.AddressName + " seen – thief " + thief);
@@ -207,7 +207,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         if (c.Kind != "burglary" || c.TargetId < 0) return;
         // This is integer halving, so a theft of 1 returns nothing and no message is sent.
         var cut = c.Stolen / 2;
-        SolveCase(c, Lang.F($"You caught {c.TargetName}, who broke into {c.AddressName}."), $"{c.TargetName} (thief, #{c.TargetId})", false);
+        SolveCase(c, Lang.F($"You caught {c.TargetName}, who broke into {c.AddressName}."), null, false);
         // OwnerKey is empty for city break-ins and for reports made outside multiplayer, so only a
         // player's business in co-op gets money back.
         if (c.OwnerKey.Length > 0 && cut > 0)
@@ -250,7 +250,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 
     private BusinessState B => _biz.Value;
 
-    private static System.ValueTuple<string, string, int, int, int> KindOf(string id)
+    private static (string key, string label, int unitPrice, int hourOpen, int hourClose) KindOf(string id)
     {
         foreach (var k in BizKinds) if (k.Item1 == id) return k;
         // An unknown id falls back to the first kind, never null.
@@ -280,22 +280,22 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                 ctx.Say(Lang.T("Would the owner sell this place?")).Reply(OwnerOf(StaffOf(a.company.companyID)) == ctx.Citizen.Native ? Lang.T("For the right price… let's talk.") : Lang.T("Maybe – let me get the boss."))
                    .Then(() => { _reopen = () => OfferRunningBusiness(a); }).End();
             });
-        _bizBuyAction = Sod.Content.Action("biz-buy-running", Lang.TL("Buy this business")).Targets(ActionTargets.Phone | ActionTargets.Counter)
+        _bizBuyAction = Sod.Content.Action("biz-buy-running", Lang.TL("Buy this business")).Targets(ActionTargets.Furniture | ActionTargets.Other)
             .When(t => !HasBusiness && CanOwnBusiness && t.Address.IsValid && IsBuyableFirm(t.Address.Native) && MatchesWords(t.PresetName, BuyOnWords))
             .Priority(2).Long(2.0, Lang.TL("Asking for the owner")).OnCompleted(ctx => OfferRunningBusiness(ctx.Address.Native));
         // A shop counter is the cash register: "Buy this business" there, higher priority than the register itself.
-        _bizBuyTill = Sod.Content.Action("biz-buy-till", Lang.TL("Buy this business")).Targets(ActionTargets.Phone | ActionTargets.Counter).UseKey(ActionKey.Interact).Priority(1000)
+        _bizBuyTill = Sod.Content.Action("biz-buy-till", Lang.TL("Buy this business")).Targets(ActionTargets.Furniture | ActionTargets.Other).UseKey(ActionKey.Primary).Priority(1000)
             .When(t => !HasBusiness && CanOwnBusiness && t.Address.IsValid && MatchesWords(t.PresetName, TillWords) && !IsEmployerAddress(t.Address) && IsBuyableFirm(t.Address.Native))
             .Long(2.0, Lang.TL("Asking for the owner")).OnCompleted(ctx => OfferRunningBusiness(ctx.Address.Native));
-        Sod.Content.Action("biz-listings", Lang.TL("Business premises for sale")).Targets(ActionTargets.Phone | ActionTargets.Counter)
+        Sod.Content.Action("biz-listings", Lang.TL("Business premises for sale")).Targets(ActionTargets.Furniture | ActionTargets.Other)
             .When(t => !HasBusiness && CanOwnBusiness && MatchesWords(t.PresetName, SaleBoardWords)).Priority(5).Long(1.0, Lang.TL("Reading the listings")).OnCompleted(ctx => ShowBusinessListings());
-        Sod.Content.Action("biz-buy-here", Lang.TL("Open a business here")).Targets(ActionTargets.Sink).Priority(3)
+        Sod.Content.Action("biz-buy-here", Lang.TL("Open a business here")).Targets(ActionTargets.Furniture | ActionTargets.Other).Priority(3)
             .When(t => !HasBusiness && CanOwnBusiness && t.Address.IsValid && t.Address == Sod.Player.Address && IsVacantCommercial(t.Address.Native))
             .Long(1.0, Lang.TL("Looking around")).OnCompleted(ctx => OfferBusiness(Sod.Player.Address.Native));
-        Sod.Content.Action("biz-door", Lang.TL("Your business")).Targets(ActionTargets.Door).Priority(2)
+        Sod.Content.Action("biz-door", Lang.TL("Your business")).Targets(ActionTargets.Doors).Priority(2)
             .When(t => HasBusiness && DoorTouches(t.Door, B.Unit.Id)).OnCompleted(ctx => ShowBusiness());
 
-        Sod.Content.Action("job-change", Lang.TL("Look for a different job")).Targets(ActionTargets.Phone | ActionTargets.Counter)
+        Sod.Content.Action("job-change", Lang.TL("Look for a different job")).Targets(ActionTargets.Furniture | ActionTargets.Other)
             .When(t => L.IsActive && IsPaidJob(L.JobTitle) && (t.PresetName ?? "").IndexOf("Job", StringComparison.Ordinal) >= 0)
             .Priority(4).Long(2.0, Lang.TL("Reading the listings")).OnCompleted(ctx => OfferJob());
 

@@ -220,7 +220,7 @@ public sealed partial class Plugin
     }
     // ---------------------------------- help ------------------------------------
     string PerchLine() {
-        var by = _perches.GroupBy(p => p.where).Select(g => $"{g.Count()} {g.Key}");
+        var by = _perches.GroupBy(p => p.kind).Select(g => $"{g.Count()} {g.Key}");
         var perched = _actors.Count(x => x.Perched);
         return $"  up high: {_perches.Count} perches ({string.Join(", ", by)}), {perched} birds perched ({_perchedSpawned} spawned, {_perchFlights} flights), owls {_actors.Count(x => x.Role == "owl")} ({_owlsSeen} seen, {_owlCatches} catches)\n";
     }
@@ -420,7 +420,7 @@ public sealed partial class Plugin
         }
         return true;
     }
-    static bool PathClear(Vector3 a, Vector3 b, float h) {
+    static bool PathClear(Vector3 a, Vector3 b, float h = 0.3f) {
         // A failing linecast counts as clear.
         try { return !Physics.Linecast(a + Vector3.up * h, b + Vector3.up * h, -1, QueryTriggerInteraction.Ignore); }
         catch { return true; }

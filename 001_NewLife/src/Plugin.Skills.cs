@@ -334,7 +334,7 @@ public sealed partial class Plugin
     }
 
     /// <summary>Lockpick long actions: Lockpicking trains on each unlock, and may keep a used pick.</summary>
-    private static bool IsPicking(LongActionArgs e) => e != null && (e.Kind == LongActionKind.LockpickDoor || e.Kind == LongActionKind.LockpickSmartLock);
+    private static bool IsPicking(LongActionArgs e) => e != null && e.Kind == LongActionKind.Lockpick;
 
     private void LockpickStarted(LongActionArgs e)
     {

@@ -428,11 +428,11 @@ public sealed partial class Plugin
             var ps = PetById(a.PetId);
             // A trick needs the speaker within 5 m and no trick already running. Dogs do one 45%
             // of the time and cats 15%.
-            if (ps != null && d < 5f && a.TrickT <= 0f && Tricks.Any(t => KnowsTrick(ps, t.id)) && UnityEngine.Random.value < (kind2 == "dog" ? 0.45f : 0.15f))
+            if (ps != null && d < 5f && a.TrickT <= 0f && Tricks.Any(t => KnowsTrick(ps, t.Id)) && UnityEngine.Random.value < (kind2 == "dog" ? 0.45f : 0.15f))
             {
-                var ks = Tricks.Where(t => KnowsTrick(ps, t.id)).ToList();
+                var ks = Tricks.Where(t => KnowsTrick(ps, t.Id)).ToList();
                 // "sit" is preferred, otherwise the first known trick is used.
-                StartTrick(a, ks.FirstOrDefault(t => t.id == "sit").id ?? ks[0].id);
+                StartTrick(a, ks.FirstOrDefault(t => t.Id == "sit").Id ?? ks[0].Id);
                 return true;
             }
             // Called dogs always come. Other big animals come 40% of the time and otherwise look

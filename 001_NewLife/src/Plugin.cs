@@ -13,14 +13,13 @@ namespace NewLife;
 
 [BepInPlugin("com.alteno.newlife", "NewLife", "0.3.0")]
 [BepInDependency("sodapi.core", BepInDependency.DependencyFlags.HardDependency)]
-[SodMod(MinApi = "0.8", Coop = CoopPolicy.Optional)]
+[SodMod(MinApi = "0.8", Coop = CoopPolicy.Compatible)]
 public sealed partial class Plugin : SodPlugin<Plugin>
 {
     private SodApi.Setting<bool> _rivalOn;
     private SodApi.Setting<CoopSpending> _coopSpending;
     private SodApi.PopupHandle _phonePopup;
     private int _phoneTick;
-    private static readonly string[] RepNames;
     /// <summary>
     /// A whole percent: 25 percent of 400 is 100.
     /// </summary>
@@ -32,8 +31,6 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private SodApi.ModItem _requestJobNote;
     private SodApi.Setting<bool> _jobNotes;
     private bool _wasInOfficeTalk;
-    private static readonly Upgrade[] Upgrades;
-    private static readonly string[] XpNames;
     private const int CoursePrice = 500;
     private const int CourseXp = 100;
     private SodApi.OverlayCanvas _agencyWindow;
@@ -41,8 +38,6 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private SodApi.UiList _agencyList;
     private SodApi.UiLabel _agencyTitle;
     private bool _agencyWindowFailed;
-    private static readonly (string, string)[] AgencyTabs;
-    private static readonly string[] CorkboardWords;
     private const int MaxOpenCases = 3;
     private const int CaseDays = 2;
     private const int ScanEveryMinutes = 15;
@@ -50,31 +45,16 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private int _noteTick;
     private bool _notesFailed;
     private object _notePreset;
-    private static readonly string[] LostWords;
-    private static readonly string[] NotLostWords;
     private SodApi.NetMessage<BurglaryReport> _burglaryMsg;
     private SodApi.NetMessage<StolenBack> _stolenBackMsg;
-    private static readonly Regex NoBurglary;
-    /// <summary>
-    /// Static, so one value is shared by every Plugin instance, and other types in the assembly can
-    /// read and write it without an instance.
-    /// </summary>
-    internal static int OwnedBusinessId;
     private SodApi.SaveSlot<BusinessState> _biz;
     private SodApi.PopupHandle _bizPopup;
     private int _bizTick;
-    private static readonly (string, string, int, int, int)[] BizKinds;
-    internal static int OwnedBusinessCompanyId;
-    private static readonly string[] PriceNames;
     private int _awayCustomers;
     private bool _bizFastHour;
-    private static readonly (string, string, int, string)[] BizUpgrades;
     private bool _askRunIt;
     private SodApi.ModAction _bizBuyAction;
-    private static readonly string[] BuyOnWords;
-    private static readonly string[] TillWords;
     private SodApi.ModAction _bizBuyTill;
-    internal static int OwnedBranchId;
     private SodApi.SaveSlot<BranchState> _branch;
     /// <summary>
     /// A whole percent: 5 percent of 2,000 is 100.
@@ -86,24 +66,19 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private const int TillRiskLimit = 4000;
     private static int _ownSpend;
     private GameObject _crate;
-    private static readonly string[] BackRoomWords;
     private float _unpackCd;
     /// <summary>
     /// 10 percent of 2,000 is 200, twice what BranchCourierPercent gives on the same sum.
     /// </summary>
     private const int CourierFeePercent = 10;
-    private static float _medianValue;
     private static bool? _unm;
     private SodApi.OverlayCanvas _bizWindow;
     private IDisposable _bizCapture;
     private SodApi.UiScrollList _bizList;
     private SodApi.UiLabel _bizTitle;
     private bool _bizWindowFailed;
-    private static readonly (string, string)[] BizTabs;
     private const int CaptureEveryMinutes = 5;
     private bool _captureWarned;
-    private static readonly Dictionary<string, string> Ladder;
-    private static readonly string[] EntryJobs;
     private SodApi.PopupHandle _careerPopup;
     private SodApi.ObjectiveDef _objFind;
     private SodApi.ObjectiveDef _objGo;
@@ -124,14 +99,10 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private SodApi.NetMap<string, CoopPlayer> _players;
     private SodApi.NetMessage<MoneyShare> _share;
     private SodApi.NetCommand<SodApi.DoorRef> _unlockDoor;
-    internal static Func<Human, NewAddress, bool> AvatarOwns;
     private SodApi.SaveSlot<TogetherState> _together;
     private SodApi.NetMessage<TogetherMsg> _togetherMsg;
-    internal static int PartnerBizId;
-    private static readonly TogetherState NoTogether;
     private SodApi.Setting<bool> _creditPerLife;
     private SodApi.SaveSlot<LifeMemory> _memory;
-    private static readonly Dictionary<int, List<object>> LifePerks;
     private SodApi.Setting<bool> _allowMurders;
     private SodApi.Setting<bool> _allowKidnaps;
     /// <summary>
@@ -139,25 +110,8 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     /// </summary>
     private const float LongPauseHours = 8760f;
     private const float ReEnablePauseHours = 12f;
-    internal static readonly PlaceDef ShelterDef;
-    internal static readonly PlaceDef FishingDef;
-    internal static readonly PlaceDef PetShopDef;
-    internal static readonly PlaceDef VetDef;
-    internal static readonly PlaceDef GymDef;
-    internal static readonly PlaceDef MusicBarDef;
-    internal static readonly PlaceDef ChurchDef;
-    internal static readonly PlaceDef ClothingDef;
-    internal static readonly PlaceDef DetectiveOfficeDef;
-    internal static readonly PlaceDef RivalAgencyDef;
-    internal static readonly PlaceDef[] AllPlaces;
-    internal static readonly Dictionary<string, string> _baseRoomName;
-    private static readonly Dictionary<string, MenuPreset> _placeMenus;
-    internal static readonly Regex NotPlaceRoom;
     private bool _placesRegistered;
-    private static readonly Regex EateryUnit;
-    private static readonly Dictionary<string, List<FurniturePreset>> _baseFurniture;
     private static int _likeBase;
-    private static readonly HashSet<string> BoringMembers;
     private const float DesktopScale = 0.8f;
     private const int DetectiveMoney = 1000;
     private SodApi.SaveSlot<StartState> _start;
@@ -165,10 +119,6 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private SodApi.PopupHandle _welcome;
     private const int ScratchMoney = 300;
     private float _detectiveCheck;
-    private static readonly ShopLayout DetectiveLayout;
-    private static readonly ShopLayout RivalLayout;
-    private static readonly PlaceSpec RivalTitles;
-    private static readonly Regex NotOfficeRoom;
     private SodApi.Setting<bool> _fishingMinigame;
     private const float ReelHeight = 420f;
     private const float ReelWidth = 64f;
@@ -210,10 +160,6 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private SodApi.UiLabel _reelTitle;
     private SodApi.UiLabel _reelHint;
     private SodApi.UiLabel _biteLabel;
-    private static readonly HashSet<string> DartFish;
-    private static readonly HashSet<string> SinkerFish;
-    private static readonly HashSet<string> FloaterFish;
-    private static readonly HashSet<string> CalmFish;
     private const float RodLength = 1.5f;
     private const float CastDistance = 7f;
     private const int LinePoints = 14;
@@ -227,8 +173,6 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private Material _lineMat;
     private Vector3 _floatFrom;
     private Vector3 _floatTo;
-    internal static readonly Fish[] AllFish;
-    private static readonly string[] TierNames;
     private GameObject _fishHolder;
     private bool _fishLooksDone;
     private float _spareAt;
@@ -240,8 +184,6 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private SodApi.NetMessage<BangMsg> _bangMsg;
     private const int AmmoPrice = 40;
     private const int AmmoPerBox = 24;
-    private static readonly Regex GunName;
-    private static readonly Regex NotAGun;
     private GunSpec _heldSpec;
     private float _nextShot;
     private float _reloadDone;
@@ -261,7 +203,6 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private float _nerveAt;
     private InteractablePreset _actionsOn;
     private int _ddsState;
-    private static readonly string[] MovingParts;
     private SodApi.NetMessage<GymUse> _gymUseMsg;
     private int _gymSent;
     private int _gymGot;
@@ -269,12 +210,8 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private HeldRod _heldItem;
     private bool _itemWorldLooksDone;
     private GameObject _itemLookHolder;
-    private static readonly Regex DrinkWords;
-    private static readonly Regex NotADrink;
-    internal static string DrinkBaseInfo;
     private bool _drinkFixed;
     private SodApi.SaveSlot<HobbyState> _hobbies;
-    private static readonly HobbyState NoHobbies;
     private SodApi.ModItem _fishSmall;
     private SodApi.ModItem _fishMedium;
     private SodApi.ModItem _fishBig;
@@ -299,10 +236,6 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private const int EveningHour = 22;
     private const int TrustLimit = 25;
     private Material _jobNoteMaterial;
-    private static readonly List<JobDef> Jobs;
-    private static readonly Regex WordSplit;
-    private static readonly Dictionary<string, string[]> WordCache;
-    internal static bool HireRealJob;
     private bool _lateQueued;
     private static int _loginCrashes;
     private static string _loginMembers;
@@ -324,7 +257,6 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private const float PraySeconds = 8f;
     private SodApi.SaveSlot<MarriageState> _marriage;
     private SodApi.NetMessage<MarriageMsg> _marriageMsg;
-    private static readonly MarriageState NoMarriage;
     private SodApi.ModItem _ring;
     private SodApi.Setting<bool> _sharedMoney;
     private const int RingPrice = 400;
@@ -337,26 +269,17 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     /// A fraction, not a percent: 0.6 of 1,000 is 600.
     /// </summary>
     private const float OfficeSellBack = 0.6f;
-    internal static int OwnedOfficeId;
     private OfficeStore _office;
     private SodApi.SaveSlot<FirmMemory> _firms;
     private SodApi.PopupHandle _officePopup;
-    private static readonly string[] SaleBoardWords;
-    private static readonly Regex NotAUnit;
-    private static readonly Regex OfficeLike;
     private static HashSet<int> _staffed;
-    private static float _staffedAt;
     private const int OfficesVersionNow = 2;
     /// <summary>
     /// readonly only stops the field from pointing at another set. Ids can still be added and
     /// removed.
     /// </summary>
-    internal static readonly HashSet<int> FreedOfficeIds;
-    private static readonly Regex OfficeType;
-    private static readonly Regex NeverClose;
-    internal static int _officePricePercent;
+    internal static readonly HashSet<int> FreedOfficeIds = new HashSet<int>();
     private static Type[] _gameTypes;
-    private static readonly (string, string)[] CamBases;
     private const int HiddenCamPrice = 250;
     private const int MaxFeeds = 24;
     private const int LogLength = 60;
@@ -364,13 +287,11 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private SodApi.SaveSlot<CamState> _cams;
     private bool _computersDone;
     private bool _wasInOfficePc;
-    private static readonly (string, string)[] UnitKinds;
     private bool _mapButtonFailed;
     private int _mapTick;
     private List<MapShortcut> _shortcuts;
     private static Dictionary<string, Sprite> _gameSprites;
     private static Plugin _mapSelf;
-    private static int _shortcutClickFrame;
     private static bool _apartmentPatched;
     private bool _mapIconDone;
     private int _mapIconTries;
@@ -381,8 +302,6 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private object _photoPreset;
     private bool _slotFailed;
     private bool _straysChecked;
-    private static readonly string[] StaffBoardWords;
-    private static readonly string[] Roles;
     private const int StaffPerPage = 3;
     /// <summary>
     /// Read as hours, HireStart and HireEnd span 17 − 9 = 8.
@@ -391,7 +310,6 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private const int HireEnd = 17;
     private Action _reopen;
     private int _titleTick;
-    private static readonly Regex ClothesWords;
     private SodApi.SaveSlot<OutfitState> _outfits;
     private int _sightingsCleared;
     private int _wantedCleared;
@@ -402,13 +320,10 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private static System.Reflection.PropertyInfo _sightingsProp;
     private static bool _sightingsLooked;
     internal static bool BadgeOnDuty;
-    internal static readonly HashSet<int> PerkAddressIds;
-    private static readonly Dictionary<string, string> PerkKinds;
     private const int FoodPrice = 25;
     private const int FoodMeals = 14;
     private const int ShelterPrice = 60;
     private const int ShelterReward = 40;
-    private static readonly (string, string, bool, bool)[] Tricks;
     private int _petMeals;
     private int _tricksDone;
     private int _shelterAdopted;
@@ -417,9 +332,6 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private int _reactions;
     private int _walksStarted;
     private int _flocks;
-    private static readonly string[] LikesDog;
-    private static readonly string[] LikesCat;
-    private static readonly string[] ScaredOfDogs;
     private float _pigeonCheck;
     private float _funCheck;
     private float _chaseNext;
@@ -443,7 +355,6 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private SodApi.UiLabel _petPromptSay;
     private PetActor _lookedAt;
     private float _petSayUntil;
-    private static readonly string[] InteractActions;
     private bool _lookingOk;
     private bool _posterMode;
     private SodApi.ModItem _itemFood;
@@ -455,16 +366,6 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private SodApi.ModItem _itemLeash;
     private Material _leashMat;
     private const int LeashPoints = 14;
-    private static readonly string[] CatCoats;
-    private static readonly (string, float)[] DogBreeds;
-    internal static readonly (string, Color)[] CollarColours;
-    private static readonly Species Gull;
-    private static readonly Species Bat;
-    private static readonly Species Chicken;
-    private static readonly Species Roach;
-    private static readonly Species Mouse;
-    private static readonly Regex WaterWords;
-    private static readonly Regex YardWords;
     private float _moreCheck;
     private GameObject _gift;
     private int _gulls;
@@ -477,16 +378,12 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private float _snapAt;
     private int _snapsSent;
     private int _snapsGot;
-    private static readonly Species Crow;
-    private static readonly Species Rat;
-    private static readonly Species Moth;
     private float _nightCheck;
     private float _lampCheck;
     private int _crowsSpawned;
     private int _ratsSpawned;
     private int _ratsCaught;
     private int _mothsSpawned;
-    private static readonly Species Owl;
     private float _perchCheck;
     private float _owlCheck;
     private Vector3 _perchFrom;
@@ -494,18 +391,6 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private int _owlCatches;
     private int _perchedSpawned;
     private int _perchFlights;
-    private static readonly string[] PigeonPerches;
-    private static readonly string[] CrowPerches;
-    private static readonly string[] GullPerches;
-    private static readonly string[] OwlPerches;
-    private static readonly string[] CatNames;
-    private static readonly string[] DogNames;
-    private static readonly string[] SmallNames;
-    private static readonly string[] BirdNames;
-    private static readonly string[] ColdNames;
-    private static readonly Species[] AllSpecies;
-    private static readonly Species Raccoon;
-    private static readonly Species Pigeon;
     private SodApi.SaveSlot<PetState> _pet;
     private SodApi.SaveSlot<PetList> _pets;
     private SodApi.Setting<bool> _petsOn;
@@ -521,9 +406,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private int _spawned;
     private int _spawnFailed;
     private int _nextNid;
-    private static readonly Regex BinWord;
     private const int PetsPerPage = 3;
-    private static readonly Regex OutdoorKinds;
     private const int TreatsPrice = 30;
     private const int BallPrice = 15;
     private const int CollarPrice = 25;
@@ -542,8 +425,6 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private float _scentUntil;
     private float _scentGrowlAt;
     private const string StaffBoardPreset = "EmployeePhotoBoard";
-    private static readonly string[] PlaceTypeNames;
-    internal static readonly HashSet<int> PlaceAddressIds;
     private SodApi.SaveSlot<PlacesState> _placesSlot;
     private SodApi.Setting<bool> _fishingPlaceOn;
     private SodApi.Setting<bool> _morePlacesOn;
@@ -555,26 +436,14 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private const int BaitPrice = 12;
     private const int TacklePrice = 60;
     private const int VetVisitPrice = 50;
-    private static readonly Regex PlaceWaterWords;
-    private List<PlaceSpec> _placeSpecs;
-    private static readonly ShopLayout ClothingLayout;
-    private static readonly ShopLayout ChurchLayout;
     private int _glows;
     private Material _glowMat;
     private static Type _hdLightType;
     private List<Vector3> _waterSpots;
-    private static readonly Regex WaterObject;
-    private static readonly HashSet<string> _stockedPlaces;
-    /// <summary>
-    /// Shared the same way as OwnedBusinessId: static and internal.
-    /// </summary>
-    internal static int OwnHomeId;
-    internal static int OwnWorkId;
-    internal static int OwnCompanyId;
     /// <summary>
     /// As with FreedOfficeIds, the set itself is fixed but its contents can change.
     /// </summary>
-    internal static readonly HashSet<int> TrustedIds;
+    internal static readonly HashSet<int> TrustedIds = new HashSet<int>();
     private SodApi.SaveSlot<Life> _life;
     private SodApi.Setting<int> _range;
     private SodApi.Setting<int> _fallbackWage;
@@ -587,14 +456,10 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private InfoPanel _panel;
     private SodApi.PopupHandle _confirm;
     private static Plugin _instance;
-    private static readonly string[] WeekdayNames;
     private SodApi.SaveSlot<RomanceState> _romance;
     private SodApi.NetMessage<PartnerMsg> _partnerMsg;
-    private static readonly RomanceState NoRomance;
-    private static readonly string[] StashSpots;
     private SodApi.PopupHandle _secretPopup;
     private SodApi.Setting<int> _officePrice;
-    internal static int ShelterAddressId;
     private SodApi.SaveSlot<ShelterState> _shelterSlot;
     private SodApi.Setting<bool> _shelterPlaceOn;
     private bool _shelterBuilt;
@@ -603,25 +468,13 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private int _shelterPlaced;
     private int _shelterFailed;
     private const string ShelterName = "Paws & Claws Pet Shop & Shelter";
-    private static readonly string[] ShelterFloorLayout;
-    private static readonly string[] ShelterCounterItems;
-    private static readonly string[][] ShelterTableItems;
-    private static readonly string[][] ShelterShelfItems;
-    private static readonly ShopLayout ShelterLayout;
-    private static readonly Regex KeepFurniture;
     private static System.Reflection.MethodInfo _deleteFurn;
     private static object _deleteOpt;
     private int _workSpotsKept;
     private int _shopPieces;
     private int _shopOnTop;
-    private static readonly Dictionary<string, (string[], Regex, Regex)> ShopKinds;
-    private static readonly Dictionary<string, FurniturePreset> _shopPiece;
-    private static string _shopPicks;
-    private static string _counterInfo;
-    private static readonly string[] SkillIds;
     private const int SkillFadeAfterDays = 3;
     private const float GymSkillBonus = 1.5f;
-    private static readonly Dictionary<string, (string, int)[]> MachineSkills;
     private SodApi.Setting<bool> _skillsFade;
     private int _hitsBoosted;
     private int _hitsSoftened;
@@ -637,10 +490,6 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private float _energyCheckAt;
     private List<SpeedHook> _speedHooks;
     private float _speedLookAt;
-    private static readonly Regex RunSpeedName;
-    private static readonly Regex WalkSpeedName;
-    private static readonly Regex SneakSpeedName;
-    private static readonly Regex NotPlayerSpeed;
     private SodApi.Setting<bool> _staminaBarOn;
     private const float WindedRunFactor = 0.55f;
     private float _staminaRestAt;
@@ -660,8 +509,6 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private int _visits;
     private int _meetups;
     private int _socialSkipped;
-    private static readonly string[] SocialGreetings;
-    private static readonly string[] SocialMeetLines;
     private SodApi.Setting<bool> _staffAtPost;
     private const float StaffLeadHours = 0.5f;
     /// <summary>
@@ -669,9 +516,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     /// newly swapped-in map. It does not make changes inside the dictionary or its sets
     /// thread-safe.
     /// </summary>
-    private static volatile Dictionary<int, HashSet<int>> _staffPlaces;
-    private static readonly Regex TargetMember;
-    private static readonly Regex IntrudersValue;
+    private static volatile Dictionary<int, HashSet<int>> _staffPlaces = new Dictionary<int, HashSet<int>>();
     private const float StallRange = 20f;
     private SodApi.Setting<bool> _testKeysOn;
     private SodApi.SaveSlot<TutorialState> _tutorial;
@@ -679,7 +524,6 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private float _nextTipAt;
     private SodApi.PopupHandle _helpPopup;
     private List<Tip> _tips;
-    private static readonly string[] HelpTitles;
     private SodApi.Setting<bool> _voicePets;
     private bool _voiceHooked;
     private int _voicesHeard;

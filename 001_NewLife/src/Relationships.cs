@@ -1,6 +1,5 @@
 using System.Reflection;
 using SodApi;
-using SodApi.Core;
 
 namespace NewLife;
 
@@ -236,6 +235,9 @@ internal static class Relationships
         }
         return Lang.F($"{ok} of {tried} names learned") + (error != null ? " (" + error + ")" : "");
     }
+
+    /// <summary>One person as "name #id", for the staff files.</summary>
+    public static string PersonTag(Human h) => h == null ? "-" : $"{h.DisplayName()} #{h.humanID}";
 
     /// <summary>Reflection inventory of one live human: its acquaintance-named members, the evidence entry's
     /// key/merge/discover methods, and the first acquaintance's properties.</summary>

@@ -38,6 +38,62 @@ public sealed class MarriageState
 
 public sealed record MarriageMsg(string Kind, string FromName, int Amount);
 
+/// <summary>Dating and partner state kept while no life is taken over.</summary>
+public sealed class RomanceState
+{
+    /// <summary>
+    /// -1 marks "nobody", here and in DateWith; the day fields use -1 for "no day".
+    /// </summary>
+    public int      PartnerId     { get; set; } = -1;
+    public string   PartnerName   { get; set; } = "";
+    public int      PartnerMood   { get; set; } = 70;
+    public string   Birthday      { get; set; } = "";
+    public long     TimeDay       { get; set; } = -1;
+    public long     GiftDay       { get; set; } = -1;
+    public long     EveningDay    { get; set; } = -1;
+    public bool     LivesWithYou  { get; set; }
+    public Dictionary<int, int> Affection { get; set; } = new();   // citizen id -> 0..100
+    public Dictionary<int, int> Dates     { get; set; } = new();   // citizen id -> good dates
+    // ---- the next date ----
+    public int      DateWith      { get; set; } = -1;
+    public long     DateMinute    { get; set; } = -1;
+    public int      DatePlace     { get; set; } = -1;
+    public string   DatePlaceName { get; set; } = "";
+    public bool     DateOrdered   { get; set; }
+    // ---- another player as partner ----
+    public string   PlayerPartnerKey  { get; set; } = "";
+    public string   PlayerPartnerName { get; set; } = "";
+}
+
+public sealed record PartnerMsg(string Kind, string FromName);
+
+/// <summary>One thing the person you became was hiding: affair, grudge, debt or stash.</summary>
+public sealed class Secret
+{
+    public string   Kind      { get; set; } = "";
+    public int      WhoId     { get; set; } = -1;
+    public string   WhoName   { get; set; } = "";
+    public int      Amount    { get; set; }
+    public string   Item      { get; set; } = "";       // the stash's hiding spot
+    public long     DueDay    { get; set; } = -1;
+    public long     RevealAt  { get; set; }             // absolute game minute
+    public bool     Revealed  { get; set; }
+    public bool     Resolved  { get; set; }
+    public bool     Kept      { get; set; }
+    public string   Outcome   { get; set; } = "";
+}
+
+public sealed class ShelterState
+{
+    public int      AddressId     { get; set; } = -1;
+    public string   OriginalName  { get; set; } = "";
+}
+
+public sealed class TutorialState
+{
+    public List<string> Seen { get; set; } = new();     // tip ids already shown
+}
+
 /// <summary>Everything the mod keeps about the player's office/shop.</summary>
 public sealed class OfficeState
 {
@@ -365,6 +421,7 @@ public sealed class StaffMember
     public long   CourseDay   { get; set; } = -1;  // in a training course (day it finishes)
     public long   SickDay     { get; set; } = -1;  // off sick (day it ends)
     public long   RaiseAskedDay { get; set; } = -1; // day they last asked for a raise
+    public long   TardyDay    { get; set; } = -1;  // day they last came in late
     public int    FairWage    { get; set; }
     public int    Experience  { get; set; }
     public int    RaiseAsk    { get; set; }

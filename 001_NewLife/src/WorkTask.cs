@@ -21,7 +21,7 @@ internal sealed class WorkTask
     /// Flags combine, so by default a task can target both furniture and citizens; narrowing it
     /// means assigning a single flag.
     /// </summary>
-    public SodApi.ActionTargets Targets = ActionTargets.Furniture | ActionTargets.Citizen;
+    public SodApi.ActionTargets Targets = ActionTargets.Furniture | ActionTargets.Citizens;
     // Only objects carrying these words count.
     public string[] Keywords = Array.Empty<string>();
     public double Seconds = 6;
