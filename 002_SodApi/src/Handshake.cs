@@ -415,6 +415,7 @@ internal static class Handshake {
                 UsesNetwork = m.Net,
             }).ToArray();
         p.Info = info;
+        Kit.Log?.LogInfo($"[Net] {SessionState.NameOf(p.Id)} runs SOD API {info.SodApiVersion} with: {(info.Mods.Count == 0 ? "no mods" : string.Join(", ", info.Mods.Select(x => x.Id + " " + x.Version)))}.");
         // Evaluate runs before the event is raised, so handlers see the updated disable state.
         Evaluate();
         var args = new NetManifestArgs { Player = new PlayerRef(p.Id), Peer = info }
