@@ -25,7 +25,8 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         WhenDataReady("keys and home", RestoreAccess);
         Mod.Ticks.Every(20, "co-op backup", () =>
         { if (!_backupDirty && ++sinceFull >= 30) { sinceFull = 0; _backupDirty = true; } BackUpToHost(); });
-        Sod.Game.WorldReady += _ => { _backupDirty = true; _restoreChecked = false; WhenDataReady("joiner backup", RestoreFromHost); };
+        Sod.Game.WorldReady += _ => { _backupDirty = true; _restoreChecked = false; };
+        WhenDataReady("joiner backup", RestoreFromHost);
         Sod.Game.WorldUnloaded += _ => _backupDirty = false;
     }
 
@@ -50,9 +51,10 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     // the host put back; a save that is already whole is never touched.
     private void RestoreFromHost()
     {
-        if (_restoreChecked || !Sod.Session.IsClient || !Sod.Game.IsWorldReady) return;
+        if (_restoreChecked || !Sod.Game.IsWorldReady) return;
         try
         {
+            if (!Sod.Session.IsClient) return;   // nothing to restore; the check is done (finally)
             if (_start.Value.Path.Length > 0 || L.IsActive) { Mod.Log.Info("Co-op restore: your own save data is here – nothing to restore"); return; }
             if (_playerSaves == null || !_playerSaves.TryGetValue(MyKey, out var save) || save == null || ((save.Start?.Path ?? "").Length == 0 && save.Life?.IsActive != true))
             { Mod.Log.Info("Co-op restore: no copy of your data in the host's save – a new start"); return; }

@@ -174,7 +174,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         {
             // If this throws, _petSnapMsg stays null and PetNetFrame sends nothing, though the
             // tick below is still registered.
-            _petSnapMsg = Mod.Net.Message<PetSnap>("pet-snap", Senders.Host, NetDelivery.Unreliable).Handle(GotPetSnap);
+            _petSnapMsg = Mod.Net.Message<PetSnap>("pet-snap", Senders.Anyone, NetDelivery.Unreliable).Handle(GotPetSnap);
         }
         catch (Exception e) { _netInfo = "co-op message: " + e.Message; Mod.Log.Warning("Pets: co-op animals off – " + e.Message); }
         Mod.Ticks.Update("pet-net", PetNetFrame);

@@ -65,6 +65,19 @@ internal static class DialogRuntime
         EnsureTick();
     }
 
+    /// <summary>PerConversation options used in the conversation in _offerTalk, dropped with it like the offers.</summary>
+    private static readonly HashSet<(string, int)> _usedInTalk = new();
+    internal static bool UsedInTalk(string key, int citizen) => _usedInTalk.Contains((key, citizen));
+    internal static void MarkUsedInTalk(string key, int citizen)
+    {
+        InteractionController ic = InteractionController.Instance;
+        Interactable talk = ic != null ? ic.talkingTo : null;
+        if (talk == null) return;
+        NoteConversation(talk.Pointer);
+        _usedInTalk.Add((key, citizen));
+        EnsureTick();
+    }
+
     /// <summary>
     /// Moving to another conversation forgets every earlier offer.
     /// </summary>
@@ -73,6 +86,7 @@ internal static class DialogRuntime
         if (_offerTalk == talk) return;
         _offerTalk = talk;
         _offers.Clear();
+        _usedInTalk.Clear();
     }
 
     // ----- adding options to the dialog screen ------------------------------
@@ -323,7 +337,7 @@ internal static class DialogRuntime
         InteractionController ic = InteractionController.Instance;
 
         // Offers are dropped once their conversation closes or changes.
-        if (_offers.Count > 0 && !Open(ic, _offerTalk)) _offers.Clear();
+        if ((_offers.Count > 0 || _usedInTalk.Count > 0) && !Open(ic, _offerTalk)) { _offers.Clear(); _usedInTalk.Clear(); }
 
         if (_refreshPending)
         {
@@ -337,7 +351,7 @@ internal static class DialogRuntime
 
         // The tick stops once there is no script, no offer and no pending refresh. EnsureTick
         // starts it again.
-        if (_script == null && _offers.Count == 0 && !_refreshPending) StopTick();
+        if (_script == null && _offers.Count == 0 && _usedInTalk.Count == 0 && !_refreshPending) StopTick();
     }
 
     private static void Advance(Script s, InteractionController ic)
@@ -484,6 +498,7 @@ internal static class DialogRuntime
         }
         _script = null;
         _offers.Clear();
+        _usedInTalk.Clear();
         _offerTalk = System.IntPtr.Zero;
         _refreshPending = false;
         _injected.Clear();

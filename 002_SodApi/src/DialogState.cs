@@ -45,6 +45,7 @@ internal static class DialogState
     /// <param name="citizen">0 PerWorld, otherwise who.</param>
     internal static bool IsUsed(string key, int citizen, DialogOnce scope, int today)
     {
+        if (scope == DialogOnce.PerConversation) return DialogRuntime.UsedInTalk(key, citizen);
         int c = scope == DialogOnce.PerWorld ? 0 : citizen;
         lock (_lock)
         {
@@ -62,6 +63,8 @@ internal static class DialogState
 
     internal static void MarkUsed(string key, int citizen, DialogOnce scope, int today)
     {
+        // PerConversation marks stay on this machine and go with the conversation.
+        if (scope == DialogOnce.PerConversation) { DialogRuntime.MarkUsedInTalk(key, citizen); return; }
         int c = scope == DialogOnce.PerWorld ? 0 : citizen;
         var wire = new DialogWire { U = new List<DialogWireEntry> { new() { K = key, C = c, D = today } } };
         // The change is applied locally first, then sent: from the host to all clients, from a

@@ -304,6 +304,7 @@ public enum DialogOnce : byte
     PerCitizen,
     PerCitizenPerDay,
     PerWorld,
+    PerConversation,
     None = Unlimited,
     Never = Unlimited,
 }

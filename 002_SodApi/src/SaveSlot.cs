@@ -21,7 +21,7 @@ public sealed class SaveSlot<T> : ISlotParticipant, ISaveParticipant
     readonly string _hubKey;
 
     T _value;
-    bool _loaded;
+    bool _loaded, _client;
     GuardSite _siteUpdate, _siteDefault, _siteMigrate;
     /// <summary>
     /// Reference types other than string can change in place, so getting the same instance back
@@ -88,6 +88,9 @@ public sealed class SaveSlot<T> : ISlotParticipant, ISaveParticipant
     /// <summary>Back to the default value (raises Changed).</summary>
     public void Reset() => Write(MakeDefault());
 
+    /// <summary>A World slot each co-op player keeps and writes as its own copy (it acts per player).</summary>
+    public SaveSlot<T> Client() { _client = true; return this; }
+
     /// <summary>
     /// Assignments are discarded; the event instance is always the one created in the constructor.
     /// </summary>
@@ -100,10 +103,10 @@ public sealed class SaveSlot<T> : ISlotParticipant, ISaveParticipant
     bool OwnAuthority => Effective == SaveScope.PerPlayer || Sod.Session.IsAuthority;
 
     /// <summary>
-    /// The EFFECTIVE scope: a World slot of a mod that is not co-op aware acts per player;
+    /// The EFFECTIVE scope: a World slot of a mod that is not co-op aware, or marked Client, acts per player;
     /// otherwise the explicit Scope.
     /// </summary>
-    SaveScope Effective => Scope != SaveScope.World || _mod.Coop != CoopPolicy.ClientSide ? Scope
+    SaveScope Effective => Scope != SaveScope.World || (_mod.Coop != CoopPolicy.ClientSide && !_client) ? Scope
                           : SaveScope.PerPlayer;
 
     void Write(T value)

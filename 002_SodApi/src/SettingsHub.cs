@@ -150,6 +150,9 @@ namespace SodApi
                     Build(mm);
                     _built = Il2CppExtensions.IsAlive(_entry);
                 }
+                // Seen this very frame: checked again on the next one, from which it is built.
+                else if (!_built)
+                    _nextAlive = 0d;
             }
             if (now >= _nextStatus && IsAvailable)
             {

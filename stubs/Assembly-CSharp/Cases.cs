@@ -211,6 +211,9 @@ public partial class Objective : Il2CppSystem.Object
     }
     public partial class ObjectiveTrigger : Il2CppSystem.Object
     {
+        public Objective.ObjectiveTriggerType triggerType;
+        public string name;
+        public ObjectiveTrigger(Objective.ObjectiveTriggerType newType, string newName) { triggerType = newType; name = newName; }
     }
     public enum ObjectiveTriggerType { Unset }
     public enum OnCompleteAction { Destroy }

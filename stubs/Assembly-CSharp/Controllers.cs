@@ -80,7 +80,7 @@ public partial class ButtonController : UnityEngine.MonoBehaviour
     public string textReference;
     public bool useAutomaticText;
     public bool useGenericAudioSounds;
-    public void SetInteractable(bool val) { if (button != null) button.interactable = val; }
+    public void SetInteractable(bool val) { interactable = val; if (button != null) button.interactable = val; }
     [MethodImpl(MethodImplOptions.NoInlining)] public virtual void OnPointerClick(UnityEngine.EventSystems.PointerEventData eventData) { }
     public enum ButtonAudioType { BackButton, Directional, ForwardButton, TickBox }
 }
@@ -116,7 +116,7 @@ public partial class DropdownController : UnityEngine.MonoBehaviour
 {
     public TMPro.TMP_Dropdown dropdown;
     public string playerPrefsID;
-    public void SetInteractalbe(bool val) { }
+    public void SetInteractalbe(bool val) { if (dropdown != null) dropdown.interactable = val; }
     public void AddOptions(List<string> newOptions, bool useLocalization, List<string> displayOptions = null) { }
 }
 
@@ -415,7 +415,7 @@ public partial class PopupMessageController : UnityEngine.MonoBehaviour
     public TMPro.TextMeshProUGUI titleText;
     public bool tutorialActive;
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnButtonPress(int buttonVal) { active = false; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void PopupMessage(string newMsgString, bool LButton = true, bool RButton = false, string LButtonText = "Cancel", string RButtonText = "Confirm", bool anyButtonClosesMsg = true, PopupMessageController.AffectPauseState newPauseState = null, bool enableInputField = false, string inputFieldDefault = "") { active = true; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void PopupMessage(string newMsgString, bool enableLeftButton = true, bool enableRightButton = false, string LButton = "Cancel", string RButton = "Confirm", bool anyButtonClosesMsg = true, PopupMessageController.AffectPauseState newPauseState = null, bool enableInputField = false, string inputFieldDefault = "", bool enableSecondaryLeftButton = false, string LButton2 = "", bool enableSecondaryRightButton = false, string RButton2 = "", bool enableOptionButton = false, string OButton = "", string mainTextPreWrittenOverride = "", bool newAllowEmptyInputField = false) { active = true; }
     public void RemoveMessage() { active = false; }
     public partial class AffectPauseState : Il2CppSystem.Object
     {
@@ -464,7 +464,8 @@ public partial class SaveGameEntryController : UnityEngine.MonoBehaviour
 
 public partial class SaveStateController : UnityEngine.MonoBehaviour
 {
-    [MethodImpl(MethodImplOptions.NoInlining)] public Il2CppSystem.Threading.Tasks.Task CaptureSaveStateAsync(string path) => new Il2CppSystem.Threading.Tasks.Task();
+    // The game writes the save file (here the city's name and game time) and hands back the finished task.
+    [MethodImpl(MethodImplOptions.NoInlining)] public Il2CppSystem.Threading.Tasks.Task CaptureSaveStateAsync(string path) { System.IO.File.WriteAllText(path, CityData.Instance.cityName + "\n" + SessionData.Instance.gameTime); return new Il2CppSystem.Threading.Tasks.Task { IsCompleted = true }; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void LoadSaveState(StateSaveData load) { }
 }
 
@@ -577,7 +578,7 @@ public partial class SliderController : UnityEngine.MonoBehaviour
     public string playerPrefsID;
     public UnityEngine.UI.Slider slider;
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateDisplayValue() { }
-    public void SetValueWithoutNotify(int newValue) { }
+    public void SetValueWithoutNotify(int newValue) { if (slider != null) slider.value = newValue; }
 }
 
 public partial class TextToImageController : UnityEngine.MonoBehaviour

@@ -203,10 +203,10 @@ public partial class InteractionController : UnityEngine.MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void RefreshDialogOptions() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetDialog(bool val, Interactable newTalkingTo, bool newIsRemote = false, NewAIController aiRef = null, InteractionController.ConversationType convoType = InteractionController.ConversationType.Null) { dialogMode = val; talkingTo = val ? newTalkingTo : null; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetIllegalActionActive(bool val) { if (Player.Instance != null) Player.Instance.illegalActionActive = val; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void SetInteractionAction(float newThreshold, float increaseRate, float decreaseRate, string dictName, bool useDictionary = true) { interactionActionThreshold = newThreshold; interactionActionAmount = 0f; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetInteractionAction(float newThreshold, float increaseRate, float decreaseRate, string dictName, bool isIllegal = false, bool useDictionary = true, Il2CppSystem.Object passed = null, bool showBar = true) { interactionActionThreshold = newThreshold; interactionActionAmount = 0f; interactionActionName = dictName; activeInteractionAction = true; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateInteractionText() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateReadingModeText() { }
-    public void CancelInteractionAction() { interactionActionAmount = 0f; }
+    public void CancelInteractionAction() { interactionActionAmount = 0f; activeInteractionAction = false; }
     public bool GetValidPlayerActionIllegal(Interactable interactable, NewNode node, bool includeTrespassing = true, bool includeFines = true) => false;
     public void SetDialogSelection(int newSelection) { }
     public void SetLockedInInteractionMode(Interactable val, int lockType = 0, bool setHiding = false) { lockedInInteraction = val; }

@@ -305,6 +305,10 @@ public partial class SpeechController : UnityEngine.MonoBehaviour
         public bool isSilent;
         public string chapterString;
         public string entryRef;
+        public int caseID;
+        public List<Objective.ObjectiveTrigger> triggers;
+        public QueueElement(int newCaseID, string newName, List<Objective.ObjectiveTrigger> newTriggers, string newChapterString, bool newIsSilent)
+        { caseID = newCaseID; entryRef = newName; triggers = newTriggers; chapterString = newChapterString; isSilent = newIsSilent; }
     }
 }
 

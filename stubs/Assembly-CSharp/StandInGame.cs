@@ -36,8 +36,7 @@ public static class StandInGame
         SessionData.Instance.currentTimeMultiplier = 1f;
         SessionData.Instance.currentTimeSpeed = SessionData.TimeSpeed.normal;
         MainMenuController mm = MainMenuController.Instance;
-        foreach (MainMenuController.Component c in Enum.GetValues(typeof(MainMenuController.Component)))
-            mm.components.Add(new MainMenuController.MenuComponent { component = c });
+        StandInMenu.Build(mm);
         mm.mainMenuActive = true;
         mm.SetMenuComponent(MainMenuController.Component.Pages);
     }
@@ -163,7 +162,11 @@ internal static class StandInCity
         // The furniture each room type takes (shelves in shops).
         toolbox.furnitureRoomTypeRef[Preset<RoomTypePreset>("shop")] = new List<FurniturePreset>();
         toolbox.furnitureRoomTypeRef[Preset<RoomTypePreset>("shop")].Add(Presets["FurniturePreset/Shelf"] as FurniturePreset);
-        foreach (string i in new[] { "Computer", "Telephone", "Bed", "Note" }) toolbox.objectPresetDictionary[i] = Preset<InteractablePreset>(i);
+        foreach (string i in new[] { "Computer", "Telephone", "Bed", "Note", "JobNote", "Battery9V", "Tracker", "Lighter", "ChocolateBar", "StarchKola" }) toolbox.objectPresetDictionary[i] = Preset<InteractablePreset>(i);
+        // The foods carry their retail (consumable) data.
+        foreach (string f in new[] { "ChocolateBar", "StarchKola", "Note" }) Preset<InteractablePreset>(f).retailItem = Preset<RetailItemPreset>(f);
+        // The shop menus.
+        foreach (string m in new[] { "PawnShop", "WeaponsDealer", "BlackmarketTrader", "PoliceAutomat", "Supermarket", "SupermarketShelf", "Chemist", "Hardware" }) Preset<MenuPreset>(m);
         foreach (var s in ShopItems) { InteractablePreset ip = Preset<InteractablePreset>(s.Item); ip.isInventoryItem = true; ip.spawnable = true; ip.value = new Vector2(s.Price, s.Price); toolbox.objectPresetDictionary[s.Item] = ip; }
         StreetTilePreset tile = Preset<StreetTilePreset>("StreetShort"); tile.sectionType = StreetTilePreset.StreetSection.streetShort;
         GameObject road = Prefab("Road"); Material roadMat = road.GetComponent<MeshRenderer>().sharedMaterial;

@@ -13,6 +13,13 @@ namespace BepInEx.Unity.IL2CPP
 
         public static IL2CPPChainloader Instance { get; set; }
 
+        /// <summary>Preloads the game's interop assemblies (the game and those it references) before the plugins, as BepInEx does.</summary>
+        public override void Execute()
+        {
+            foreach (AssemblyName name in Assembly.Load("Assembly-CSharp").GetReferencedAssemblies()) Assembly.Load(name);
+            base.Execute();
+        }
+
         public override BasePlugin LoadPlugin(PluginInfo pluginInfo, Assembly pluginAssembly)
         {
             var type = pluginAssembly.GetType(pluginInfo.TypeName, true);

@@ -77,10 +77,21 @@ namespace UnityEngine
             copy.name = original.name + "(Clone)";
             if (copy is GameObject cg)
             {
+                // References to objects of the copied hierarchy point at their copies, as Unity's Instantiate remaps them.
+                var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
+                Pair((GameObject)original, cg, map);
+                foreach (var c in cg.GetComponentsInChildren<Component>(true).Where(c => c is not Transform)) StandIn.Remap(c, map);
                 if (parent != null) cg.transform.SetParent(parent, worldPositionStays);
                 foreach (var c in cg.GetComponentsInChildren<Component>(true).Where(c => c is not Transform)) StandIn.Added(c);
             }
             return copy;
+        }
+
+        private static void Pair(GameObject from, GameObject to, Dictionary<Object, Object> map)
+        {
+            map[from] = to;
+            for (int i = 0; i < from.components.Count; i++) map[from.components[i]] = to.components[i];
+            for (int i = 0; i < from.transform.childCount; i++) Pair(from.transform.GetChild(i).gameObject, to.transform.GetChild(i).gameObject, map);
         }
 
         public static T FindObjectOfType<T>() where T : Object => StandIn.Live<T>(false).FirstOrDefault();

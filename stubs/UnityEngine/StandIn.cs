@@ -132,6 +132,14 @@ namespace UnityEngine
             return to;
         }
 
+        // Fields holding an object of the map get its counterpart.
+        internal static void Remap(Object o, Dictionary<Object, Object> map)
+        {
+            for (var t = o.GetType(); t != typeof(Il2CppSystem.Object); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (!f.IsInitOnly && f.GetValue(o) is Object v && map.TryGetValue(v, out var to)) f.SetValue(o, to);
+        }
+
         // A component joined a GameObject: Awake and OnEnable if the object is active, Start before its first Update.
         internal static void Added(Component c)
         {
