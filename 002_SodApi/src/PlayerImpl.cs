@@ -267,7 +267,7 @@ internal static class PlayerImpl
         for (int i = 0; i < slots.Count; i++)
         {
             var slot = slots[i];
-            if (slot == null || slot.isStatic != FirstPersonItemController.InventorySlot.StaticSlot.NULL) continue;   // built-ins
+            if (slot == null || slot.isStatic != FirstPersonItemController.InventorySlot.StaticSlot.nonStatic) continue;   // built-ins
             var id = slot.interactableID;
             // An id of zero or less marks an empty slot. FreeSlots counts exactly these non-static
             // empty slots, so both methods agree on what is free.
@@ -291,7 +291,7 @@ internal static class PlayerImpl
         for (int i = 0; i < slots.Count; i++)
         {
             var s = slots[i];
-            if (s != null && s.isStatic == FirstPersonItemController.InventorySlot.StaticSlot.NULL && s.interactableID <= 0)
+            if (s != null && s.isStatic == FirstPersonItemController.InventorySlot.StaticSlot.nonStatic && s.interactableID <= 0)
                 n++;
         }
         return n;

@@ -480,6 +480,7 @@ public partial class Occupation : Il2CppSystem.Object
     public string name;
     public float paygrade;
     public OccupationPreset preset;
+    public float salary;
     public float startTimeDecimalHour;
     public List<SessionData.WeekDay> workDaysList = new();
     public bool isOwner;

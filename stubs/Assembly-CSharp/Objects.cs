@@ -19,8 +19,8 @@ public partial class ComputerController : UnityEngine.MonoBehaviour
     public Vector3 printOutStartPos;
     public float printTimer;
     public List<GameObject> spawnedContent = new();
-    [MethodImpl(MethodImplOptions.NoInlining)] public void OnAppLoaded() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void SetComputerApp(CruncherAppPreset newApp, bool playSound = true) { currentApp = newApp; OnAppLoaded(); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnAppLoaded() { appLoaded = true; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetComputerApp(CruncherAppPreset newApp, bool playSound = true) { currentApp = newApp; appLoaded = false; OnAppLoaded(); }
     public void SetLoggedIn(Human newUser) { loggedInAs = newUser; }
     public void SetTimedLoading(float loadTime, float delay) { }
 }

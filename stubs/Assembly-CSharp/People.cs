@@ -154,8 +154,9 @@ public partial class Human : Actor
     public List<StateSaveData.MessageThreadSave> messageThreadCCd = new();
     public List<StateSaveData.MessageThreadSave> messageThreadFeatures = new();
     public List<StateSaveData.MessageThreadSave> messageThreadsStarted = new();
-    public float movementRunSpeed;
-    public float movementWalkSpeed;
+    // Properties, the shape interop gives the game's fields (NewLife finds the player's speeds by reflection).
+    public float movementRunSpeed { get; set; }
+    public float movementWalkSpeed { get; set; }
     public float nourishment;
     public CitizenOutfitController outfitController;
     public GameplayController.Passcode passcode;

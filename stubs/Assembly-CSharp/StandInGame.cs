@@ -60,7 +60,8 @@ public static class StandInGame
 internal static class StandInCity
 {
     internal const string Name = "Stand-in City";
-    private const float NodeSize = 1.8f, FloorHeight = 3.6f, StartHour = 8.5f;
+    private const float NodeSize = 1.8f, FloorHeight = 3.6f, StartHour = 8.5f, WalkSpeed = 3f, RunSpeed = 5.75f;
+    private const int RoomWidth = 4, RoomDepth = 3;
 
     // Buildings: name, street, district, floors; then per floor its addresses as "name:kind" (kind = address preset).
     private static readonly string[][] Buildings =
@@ -69,12 +70,13 @@ internal static class StandInCity
         new[] { "Corner Block", "Main Street", "Old Town", "Kettle Diner:diner|Lucky Mart:shop", "Apartment 1C:apartment|Apartment 1D:apartment" },
         new[] { "Harbour Offices", "Canal Road", "Harbour", "Lobby:lobby", "Halden & Co:office" },
         new[] { "Dockside Houses", "Back Alley", "Harbour", "House 4A:apartment|House 4B:apartment" },
+        new[] { "Market Arcade", "Main Street", "Old Town", "Unit 1:vacant|Unit 2:vacant", "Unit 3:vacant|Unit 4:vacant", "Unit 5:vacant" },
     };
-    // Rooms per address kind.
+    // Rooms per address kind (a vacant unit has no firm).
     private static readonly System.Collections.Generic.Dictionary<string, string[]> Rooms = new()
     {
         ["lobby"] = new[] { "lobby" }, ["apartment"] = new[] { "living room", "bedroom", "kitchen", "bathroom" },
-        ["diner"] = new[] { "diner", "kitchen" }, ["shop"] = new[] { "shop", "storeroom" }, ["office"] = new[] { "office", "meeting room" },
+        ["diner"] = new[] { "diner", "kitchen" }, ["shop"] = new[] { "shop", "storeroom" }, ["office"] = new[] { "office", "meeting room" }, ["vacant"] = new[] { "shop", "storeroom" },
     };
     // Companies: address, company preset, shift start and end (decimal hours); jobs as "title:occupation preset".
     private static readonly (string Address, string Preset, float Start, float End, string[] Jobs)[] Companies =
@@ -163,8 +165,12 @@ internal static class StandInCity
         toolbox.furnitureRoomTypeRef[Preset<RoomTypePreset>("shop")] = new List<FurniturePreset>();
         toolbox.furnitureRoomTypeRef[Preset<RoomTypePreset>("shop")].Add(Presets["FurniturePreset/Shelf"] as FurniturePreset);
         foreach (string i in new[] { "Computer", "Telephone", "Bed", "Note", "JobNote", "Battery9V", "Tracker", "Lighter", "ChocolateBar", "StarchKola" }) toolbox.objectPresetDictionary[i] = Preset<InteractablePreset>(i);
+        // A computer's operating system: its login and desktop screens and the apps it comes with.
+        InteractablePreset pc = Preset<InteractablePreset>("Computer"); pc.logInApp = Preset<CruncherAppPreset>("Login"); pc.desktopApp = Preset<CruncherAppPreset>("Desktop"); pc.additionalApps.Add(Preset<CruncherAppPreset>("VMail"));
         // The foods carry their retail (consumable) data.
         foreach (string f in new[] { "ChocolateBar", "StarchKola", "Note" }) Preset<InteractablePreset>(f).retailItem = Preset<RetailItemPreset>(f);
+        // The drinks are held in first person as a drink.
+        foreach (string d in new[] { "StarchKola", "Soda" }) Preset<InteractablePreset>(d).fpsItem = Preset<FirstPersonItem>("Drink");
         // The shop menus.
         foreach (string m in new[] { "PawnShop", "WeaponsDealer", "BlackmarketTrader", "PoliceAutomat", "Supermarket", "SupermarketShelf", "Chemist", "Hardware" }) Preset<MenuPreset>(m);
         foreach (var s in ShopItems) { InteractablePreset ip = Preset<InteractablePreset>(s.Item); ip.isInventoryItem = true; ip.spawnable = true; ip.value = new Vector2(s.Price, s.Price); toolbox.objectPresetDictionary[s.Item] = ip; }
@@ -254,6 +260,7 @@ internal static class StandInCity
                 foreach (var p in People) Citizen(city, p);
                 Home(Player.Instance, Address(city, PlayerHome));
                 Player.Instance.firstName = "Sam"; Player.Instance.surName = "Reyes"; Player.Instance.citizenName = "Sam Reyes";
+                Player.Instance.movementWalkSpeed = WalkSpeed; Player.Instance.movementRunSpeed = RunSpeed;
                 break;
             case CityConstructor.LoadState.generateRelationships:
                 Relationships(city);
@@ -296,7 +303,7 @@ internal static class StandInCity
         StreetController st = Make<StreetController>(name);
         st.streetID = city.streetDirectory.Count; st.district = district; st.isOutside = true; st.isAlley = name.Contains("Alley");
         city.streetDirectory.Add(st);
-        NewRoom r = Room(city, st, null, null, "street", new Vector3Int(st.streetID * 10, -2, 0));
+        NewRoom r = Room(city, st, null, null, "street", new Vector3Int(st.streetID * 10, -RoomDepth - 1, 0));
         st.nodes.Add(r.GetNodes()[0]);
         return st;
     }
@@ -332,7 +339,7 @@ internal static class StandInCity
                 string[] a = addresses[i].Split(':');
                 NewAddress ad = AddAddress(city, b, floor, a[0], a[1]);
                 string[] rooms = Rooms[a[1]];
-                for (int r = 0; r < rooms.Length; r++) Room(city, ad, b, floor, rooms[r], new Vector3Int(b.buildingID * 10 + i * 5 + r, 0, floor.floor));
+                for (int r = 0; r < rooms.Length; r++) Room(city, ad, b, floor, rooms[r], new Vector3Int(b.buildingID * 10 + i * 5, r * RoomDepth, floor.floor));
             }
         }
     }
@@ -386,7 +393,7 @@ internal static class StandInCity
         b.SetupModel();
     }
 
-    // A room of the location; on the plan's cells when given, else on two nodes from coord.
+    // A room of the location; on the plan's cells when given, else on a block of RoomWidth by RoomDepth nodes from coord.
     private static NewRoom Room(CityData city, NewGameLocation location, NewBuilding b, NewFloor floor, string preset, Vector3Int coord, System.Collections.Generic.List<Vector2Int> cells = null)
     {
         NewRoom room = Make<NewRoom>(preset, location.transform);
@@ -394,9 +401,9 @@ internal static class StandInCity
         room.preset = Preset<RoomConfiguration>(preset);
         room.mainLightStatus = room.preset.lightsOnAtStart;
         location.rooms.Add(room); city.roomDirectory.Add(room); city.roomDictionary[room.roomID] = room;
-        for (int n = 0; n < (cells?.Count ?? 2); n++)
+        for (int n = 0; n < (cells?.Count ?? RoomWidth * RoomDepth); n++)
         {
-            Vector3Int c = cells != null ? new Vector3Int(coord.x + cells[n].x, cells[n].y, coord.z) : new Vector3Int(coord.x, coord.y * 2 + n, coord.z);
+            Vector3Int c = cells != null ? new Vector3Int(coord.x + cells[n].x, cells[n].y, coord.z) : new Vector3Int(coord.x + n % RoomWidth, coord.y + n / RoomWidth, coord.z);
             NewNode node = new NewNode { room = room, gameLocation = location, building = b, floor = floor, nodeCoord = c, isOutside = location.isOutside, floorCoord = cells?[n] ?? new Vector2Int(c.x, c.y) };
             node.position = new Vector3(c.x * NodeSize, c.z * FloorHeight, c.y * NodeSize);
             room.nodes.Add(node);
@@ -436,7 +443,7 @@ internal static class StandInCity
         door.name = ad.name + " door"; door.wall = wall; wall.door = door; door.isClosed = true;
         door.isLocked = ad.residence != null;
         door.lockInteractableFront = Interactable(city, Preset<InteractablePreset>("Door lock"), null, node);
-        door.lockInteractableFront.locked = door.isLocked;
+        door.lockInteractableFront.locked = door.isLocked; door.lockInteractableFront.objectRef = door;
         ad.doors.Add(door); city.doorDictionary[wall.id] = door;
         NewNode outside = ((StreetController)ad.building.street).nodes[0];
         NewNode.NodeAccess entrance = new NewNode.NodeAccess { fromNode = outside, toNode = node, door = door, accessType = NewNode.NodeAccess.AccessType.door, position = node.position, worldAccessPoint = node.position };
@@ -446,9 +453,9 @@ internal static class StandInCity
     private static void Citizen(CityData city, (string First, string Sur, Human.Gender Gender, string Home, int Job) p)
     {
         Citizen c = Make<Citizen>(p.First + " " + p.Sur);
-        c.humanID = city.citizenDirectory.Count + 1; c.firstName = p.First; c.surName = p.Sur; c.citizenName = c.name; c.casualName = p.First; c.gender = p.Gender;
+        c.humanID = city.citizenDirectory.Count + 2; c.firstName = p.First; c.surName = p.Sur; c.citizenName = c.name; c.casualName = p.First; c.gender = p.Gender;
         c.descriptors = new Descriptors { heightCM = 170 };
-        c.maximumHealth = c.currentHealth = 1f; c.maxNerve = c.currentNerve = 1f;
+        c.maximumHealth = c.currentHealth = 1f; c.maxNerve = c.currentNerve = 1f; c.movementWalkSpeed = WalkSpeed; c.movementRunSpeed = RunSpeed;
         c.birthday = (1 + c.humanID * 2) + "/" + (1 + c.humanID % 12); c.attractedTo.Add(p.Gender == Human.Gender.male ? Human.Gender.female : Human.Gender.male);
         c.ai = c.gameObject.AddComponent<NewAIController>(); c.ai.human = c;
         c.speechController = c.gameObject.AddComponent<SpeechController>();

@@ -1,0 +1,37 @@
+using SodApi;
+
+namespace SodApi.Tests;
+
+/// <summary>Save slots through a game save and a load of that save (loads the city again, so it runs last).</summary>
+[Collection("Reload")]
+public class SaveTests
+{
+    private static ModContext Mod => TestMod.Instance.Mod;
+
+    [Fact]
+    public void WorldSlotsRoundTripThroughASave()
+    {
+        var slot = Mod.Save.Slot("counter", 0);
+        Assert.Throws<InvalidOperationException>(() => Mod.Save.Slot("counter", "text"));
+        slot.Value = 7;
+        string saved = null;
+        using var after = Sod.Save.AfterSave.Subscribe(e => saved = e.Path);
+        Directory.CreateDirectory(Sod.Save.Directory);
+        var path = Path.Combine(Sod.Save.Directory, "Test.sod");
+        new UnityEngine.GameObject("Saver").AddComponent<SaveStateController>().CaptureSaveStateAsync(path);   // as the game's save menu does
+        Game.Frames(5);
+        Assert.Equal(Path.GetFullPath(path), saved);
+        slot.Value = 99;
+
+        bool loaded = false;
+        using var load = Sod.Save.AfterLoad.Subscribe(_ => loaded = true);
+        RestartSafeController.Instance.saveStateFileInfo = new FileInfo(path);
+        CityConstructor.Instance.saveState = new StateSaveData();
+        CityConstructor.Instance.StartLoading();
+        Game.Frames(2);
+        for (int i = 0; i < 600 && !Sod.Game.IsWorldReady; i++) Game.Frames(1);
+        Assert.True(loaded);
+        Assert.Equal(7, slot.Value);
+        Assert.Equal(Path.GetFullPath(path), Sod.Save.CurrentPath);
+    }
+}
