@@ -95,8 +95,9 @@ public partial class CityData : UnityEngine.MonoBehaviour
     // The floor plans (AssetLoader.allFloorData) by name, for the buildings' floors.
     [MethodImpl(MethodImplOptions.NoInlining)] public void ParseFloorData() { foreach (TextAsset t in AssetLoader.Instance.allFloorData) StandInCity.FloorData[t.name] = t.text; }
     public bool GetHuman(int id, out Human output, bool includePlayer = true) { output = null; foreach (Citizen c in citizenDirectory) if (c.humanID == id) output = c; if (output == null && includePlayer && Player.Instance != null && Player.Instance.humanID == id) output = Player.Instance; return output != null; }
-    public Vector3 RealPosToNode(Vector3 realPos) => new Vector3(Mathf.Round(realPos.x / 1.8f), Mathf.Round(realPos.y / 1.8f), Mathf.Round(realPos.z / 1.8f));
-    public Vector3Int RealPosToNodeInt(Vector3 realPos) => new Vector3Int(Mathf.RoundToInt(realPos.x / 1.8f), Mathf.RoundToInt(realPos.y / 1.8f), Mathf.RoundToInt(realPos.z / 1.8f));
+    // A node's coordinate: x and y across the ground in 1.8 m cells, z the floor of 3.6 m (PathFinder.nodeSize).
+    public Vector3 RealPosToNode(Vector3 realPos) => new Vector3(Mathf.Round(realPos.x / 1.8f), Mathf.Round(realPos.z / 1.8f), Mathf.Round(realPos.y / 3.6f));
+    public Vector3Int RealPosToNodeInt(Vector3 realPos) => new Vector3Int(Mathf.RoundToInt(realPos.x / 1.8f), Mathf.RoundToInt(realPos.z / 1.8f), Mathf.RoundToInt(realPos.y / 3.6f));
     public partial class CaseTray : Il2CppSystem.Object
     {
         public int id;
@@ -198,9 +199,17 @@ public partial class NewAIController : UnityEngine.MonoBehaviour
     public Actor persuitTarget;
     public NewAIController.ReactionState reactionState;
     public bool restrained;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void AITick(bool forceUpdatePriorities = false, bool ignoreRepeatDelays = false) { foreach (NewAIGoal g in goals) g.AITick(); }
+    // The goal of the highest base priority is the current one (its first action the current action), and it is ticked.
+    [MethodImpl(MethodImplOptions.NoInlining)] public void AITick(bool forceUpdatePriorities = false, bool ignoreRepeatDelays = false)
+    {
+        currentGoal = null;
+        foreach (NewAIGoal g in goals) if (currentGoal == null || g.preset.basePriority > currentGoal.preset.basePriority) currentGoal = g;
+        foreach (NewAIGoal g in goals) g.isActive = g == currentGoal;
+        currentAction = currentGoal != null && currentGoal.actions.Count > 0 ? currentGoal.actions[0] : null;
+        if (currentGoal != null) currentGoal.AITick();
+    }
     private void Update() { if (human != null && !human.isDead && !ko && SessionData.Instance != null && SessionData.Instance.play) AITick(); }
-    [MethodImpl(MethodImplOptions.NoInlining)] public NewAIGoal CreateNewGoal(AIGoalPreset newPreset, float newTrigerTime, float newDuration, NewNode newPassedNode = null, Interactable newPassedInteractable = null, NewGameLocation newPassedGameLocation = null, GroupsController.SocialGroup newPassedGroup = null, MurderController.Murder newMurderRef = null, int newPassedVar = -2) { NewAIGoal g = new NewAIGoal { preset = newPreset, aiController = this }; goals.Add(g); return g; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public NewAIGoal CreateNewGoal(AIGoalPreset newPreset, float newTrigerTime, float newDuration, NewNode newPassedNode = null, Interactable newPassedInteractable = null, NewGameLocation newPassedGameLocation = null, GroupsController.SocialGroup newPassedGroup = null, MurderController.Murder newMurderRef = null, int newPassedVar = -2) { NewAIGoal g = new NewAIGoal { preset = newPreset, aiController = this, passedNode = newPassedNode, passedGameLocation = newPassedGameLocation, gameLocation = newPassedGameLocation }; if (newPreset.actionsSetup.Count > 0) foreach (AIActionPreset a in newPreset.actionsSetup[0].actions) g.actions.Add(new NewAIAction { forceRun = a.forceRun }); goals.Add(g); return g; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void HearIllegal(Actor target, NewNode location, Vector3 position, bool isScream = false) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Investigate(NewNode newInvestigateNode, Vector3 newInvestigatePosition, Actor newTarget, NewAIController.ReactionState newReactionState, float newSightingMinInvestigationTime, int escalation, bool setHighUrgency = false, float newFocusTime = 1f, Interactable tamperedObject = null) { investigateLocation = newInvestigateNode; reactionState = newReactionState; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetKO(bool val, Vector3 hitPosition = default, Vector3 hitDirection = default, bool forced = false, float forcedDuration = 0f, bool dropItems = true, float forceMultiplier = 1f) { ko = val; }
@@ -230,7 +239,15 @@ public partial class NewAIGoal : Il2CppSystem.Object
     public NewNode passedNode;
     public AIGoalPreset preset;
     public NewAIController aiController;
-    public void AITick() { }
+    // The citizen goes straight toward the goal's node at its walking speed (running when the current action runs), and on reaching it stands on it.
+    public void AITick()
+    {
+        Human h = aiController != null ? aiController.human : null;
+        if (h == null || passedNode == null || h.currentNode == passedNode) return;
+        float step = (aiController.currentAction != null && aiController.currentAction.forceRun ? h.movementRunSpeed : h.movementWalkSpeed) * Time.deltaTime;
+        if (Vector3.Distance(h.transform.position, passedNode.position) <= step) h.Teleport(passedNode);
+        else h.transform.position = Vector3.MoveTowards(h.transform.position, passedNode.position, step);
+    }
     public void RefreshActions(bool forceUpdate = false) { }
     public void Remove() { if (aiController != null) aiController.goals.Remove(this); }
 }
@@ -259,7 +276,7 @@ public partial class NewAddress : NewGameLocation
     public List<Telephone> telephones = new();
     // The address's purpose: the highest scoring address preset whose compatible layouts include this address's layout.
     [MethodImpl(MethodImplOptions.NoInlining)] public void AssignPurpose() { AddressPreset best = null; foreach (AddressPreset p in Toolbox.Instance.allAddressPresets) if (p.compatible.Contains(preset) && (best == null || p.baseScore > best.baseScore)) best = p; if (best != null) addressPreset = best; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void SetAlarm(bool newVal, Human target) { alarmActive = newVal; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetAlarm(bool newVal, Human target) { alarmActive = newVal; List<NewAddress> on = GameplayController.Instance.activeAlarmsLocations; on.Remove(this); if (newVal) on.Add(this); }
     public void CloseBusiness() { if (company != null) company.SetOpen(false); }
     public Interactable GetBreakerDoors() => null;
     public Interactable GetBreakerLights() => null;
@@ -297,7 +314,7 @@ public partial class NewBuilding : UnityEngine.MonoBehaviour
     public float wantedInBuilding;
     public Vector3 worldPosition;
     [MethodImpl(MethodImplOptions.NoInlining)] public void SelectivelyHideModels(bool hide) { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void SetAlarm(bool newVal, Human target, NewFloor forFloor = null) { alarmActive = newVal; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetAlarm(bool newVal, Human target, NewFloor forFloor = null) { alarmActive = newVal; List<NewBuilding> on = GameplayController.Instance.activeAlarmsBuildings; on.Remove(this); if (newVal) on.Add(this); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetDisplayBuildingModel(bool val, bool lights, Il2CppSystem.Object ignore = null) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Setup(CityTile newGroundmap, BuildingPreset newpreset, bool setupExistingBuilding = false) { cityTile = newGroundmap; preset = newpreset; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetupEmissionTexture() { }

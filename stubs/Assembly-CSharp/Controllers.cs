@@ -93,11 +93,21 @@ public partial class BuyInterfaceController : UnityEngine.MonoBehaviour
 public partial class Game : UnityEngine.MonoBehaviour
 {
     public static Game Instance { get; set; }
-    public string buildID = "0.0.0", buildDescription = "stand-in", language = "English";
-    public float fov = 70f, housePriceMultiplier = 1f;
-    public int debugPrintLevel;
-    public bool printDebug, alwaysPrintErrors, devMode, enableCityEditor, useSaveGameCompression, everywhereIllegal,
-        boostMinimumFontSize, enableNewRealtimeTimeCullingSystem = true, generateCullingInGame;
+    public string buildID { get => Get(() => "0.0.0"); set => Set(value); }
+    public string buildDescription { get => Get(() => "stand-in"); set => Set(value); }
+    public string language { get => Get(() => "English"); set => Set(value); }
+    public float fov { get => Get(() => 70f); set => Set(value); }
+    public float housePriceMultiplier { get => Get(() => 1f); set => Set(value); }
+    public int debugPrintLevel { get => Get<int>(); set => Set(value); }
+    public bool printDebug { get => Get<bool>(); set => Set(value); }
+    public bool alwaysPrintErrors { get => Get<bool>(); set => Set(value); }
+    public bool devMode { get => Get<bool>(); set => Set(value); }
+    public bool enableCityEditor { get => Get<bool>(); set => Set(value); }
+    public bool useSaveGameCompression { get => Get<bool>(); set => Set(value); }
+    public bool everywhereIllegal { get => Get<bool>(); set => Set(value); }
+    public bool boostMinimumFontSize { get => Get<bool>(); set => Set(value); }
+    public bool enableNewRealtimeTimeCullingSystem { get => Get(() => true); set => Set(value); }
+    public bool generateCullingInGame { get => Get<bool>(); set => Set(value); }
 }
 
 public partial class CameraController : UnityEngine.MonoBehaviour
@@ -198,17 +208,17 @@ public partial class GameplayController : UnityEngine.MonoBehaviour
 
 public partial class GameplayControls : UnityEngine.MonoBehaviour
 {
-    public SpatterPatternPreset bleedingSpatter;
-    public float citizenFOV;
-    public float citizenSightRange;
-    public int dayZero;
-    public float illegalActionMinimumTime;
+    public SpatterPatternPreset bleedingSpatter { get => Get<SpatterPatternPreset>(); set => Set(value); }
+    public float citizenFOV { get => Get<float>(); set => Set(value); }
+    public float citizenSightRange { get => Get<float>(); set => Set(value); }
+    public int dayZero { get => Get<int>(); set => Set(value); }
+    public float illegalActionMinimumTime { get => Get<float>(); set => Set(value); }
     public static GameplayControls Instance { get; set; }
-    public float minimumStealthDetectionRange;
-    public int publicYearZero;
-    public int startingYear;
-    public List<float> timeMultipliers = new();
-    public int yearZeroLeapYearCycle;
+    public float minimumStealthDetectionRange { get => Get<float>(); set => Set(value); }
+    public int publicYearZero { get => Get<int>(); set => Set(value); }
+    public int startingYear { get => Get<int>(); set => Set(value); }
+    public List<float> timeMultipliers { get => Get<List<float>>(() => new()); set => Set(value); }
+    public int yearZeroLeapYearCycle { get => Get<int>(); set => Set(value); }
 }
 
 public partial class GenerationController : UnityEngine.MonoBehaviour
@@ -349,9 +359,9 @@ public partial class MapController : UnityEngine.MonoBehaviour
     public void CentreOnNodeCoordinate(Vector3 nodeCoord, bool instant = false, bool showPointer = false) { }
     public void CentreOnObject(RectTransform obj, bool instant = false, bool showPointer = false) { }
     public void LocateEvidenceOnMap(Evidence evidence) { }
-    public void PlotPlayerRoute(NewGameLocation location, bool updateExisting = true, Il2CppSystem.Object evidence = null) { }
+    public void PlotPlayerRoute(NewGameLocation location, bool updateExisting = true, Il2CppSystem.Object evidence = null) { playerRoute = new MapController.MapRoute { destination = location }; }
     public void PlotPlayerRoute(NewNode node, bool updateExisting = true, Il2CppSystem.Object evidence = null) { }
-    public void RemovePlayerRoute() { }
+    public void RemovePlayerRoute() { playerRoute = null; }
     public void SetFloorLayer(int newFloor, bool forceUpdate = false) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void PressTracked(ButtonController pressedButton) { }
     public partial class MapRoute : Il2CppSystem.Object

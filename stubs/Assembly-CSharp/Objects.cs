@@ -118,7 +118,8 @@ public partial class Interactable : Il2CppSystem.Object
     public Vector3 wPos;
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnInteraction(InteractablePreset.InteractionAction action, Actor who, bool allowDelays = true, float additionalDelay = 0f) { if (action != null && action.specialCase == InteractablePreset.InteractionAction.SpecialCase.None && action.effectSwitchStates != null) foreach (InteractablePreset.SwitchState s in action.effectSwitchStates) SetSwitchState(s.state, who as Human); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateCurrentActions() { }
-    public void AddNewDynamicFingerprint(Human from, Interactable.PrintLife life) { df.Add(new Interactable.DynamicFingerprint { id = from != null ? from.humanID : -1, life = life }); }
+    public void AddNewDynamicFingerprint(Human from, Interactable.PrintLife life) { df.Add(new Interactable.DynamicFingerprint { id = from != null ? from.humanID : -1, life = life, seed = (++_printSeeds).ToString() }); }
+    private static int _printSeeds;
     public void RemoveDynamicPrint(Interactable.DynamicFingerprint print) { df.Remove(print); }
     public void ForcePhysicsActive(bool forceTransformUpdate = false, bool wake = true, Vector3 force = default, ForceMode forceMode = ForceMode.VelocityChange, bool setThrown = false) { }
     public float GetExtraStateValue() => val;
@@ -175,7 +176,8 @@ public partial class InteractableController : UnityEngine.MonoBehaviour
 public partial class InteractableCreator : UnityEngine.MonoBehaviour
 {
     public static InteractableCreator Instance { get; set; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public Interactable CreateWorldInteractable(InteractablePreset preset, Human owner, Human writer, Human receiver, Vector3 worldPos, Vector3 worldEuler, List<Interactable.Passed> passedVars, Il2CppSystem.Object passedObject, string loadGUID = "") { Interactable i = new Interactable { preset = preset, belongsTo = owner, wPos = worldPos, wEuler = worldEuler, name = preset != null ? preset.name : "", pv = passedVars ?? new List<Interactable.Passed>() }; if (CityData.Instance != null) { i.id = CityData.Instance.savableInteractableDictionary.Count + 1; CityData.Instance.savableInteractableDictionary[i.id] = i; } return i; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public Interactable CreateWorldInteractable(InteractablePreset preset, Human owner, Human writer, Human receiver, Vector3 worldPos, Vector3 worldEuler, List<Interactable.Passed> passedVars, Il2CppSystem.Object passedObject, string loadGUID = "") { Interactable i = new Interactable { preset = preset, belongsTo = owner, wPos = worldPos, wEuler = worldEuler, name = preset != null ? preset.name : "", pv = passedVars ?? new List<Interactable.Passed>() }; if (CityData.Instance != null) { i.id = _lastId = Math.Max(_lastId, CityData.Instance.savableInteractableDictionary.Count) + 1; CityData.Instance.savableInteractableDictionary[i.id] = i; } return i; }
+    private static int _lastId;   // ids are never given twice, also after a delete
     [MethodImpl(MethodImplOptions.NoInlining)] public Interactable CreateFingerprintInteractable(Human belongsTo, Vector3 worldPos, Vector3 worldEuler, FingerprintScannerController.Print print) => null;
     [MethodImpl(MethodImplOptions.NoInlining)] public Interactable CreateFootprintInteractable(Human belongsTo, Vector3 worldPos, Vector3 worldEuler) => null;
 }

@@ -33,7 +33,7 @@ public partial class Citizen : Human
 public partial class CitizenControls : UnityEngine.MonoBehaviour
 {
     public static CitizenControls Instance { get; set; }
-    public DialogPreset telephoneGreeting;
+    public DialogPreset telephoneGreeting { get => Get<DialogPreset>(); set => Set(value); }
 }
 
 public partial class CitizenCreator : UnityEngine.MonoBehaviour

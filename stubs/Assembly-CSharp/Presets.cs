@@ -6,54 +6,56 @@ using UnityEngine;
 
 public partial class AIActionPreset : SoCustomComparison
 {
-    public AIActionPreset.ActionLocation actionLocation;
-    public bool allowInteractionAtRecognitionRange;
-    public List<FirstPersonItem> availableWhenItemsSelected = new();
-    public float chanceOfOnArrival;
-    public float chanceOfOnComplete;
-    public float chanceOfOnTrigger;
-    public float chanceOfWhileArrived;
-    public float chanceOfWhileJourney;
-    public List<AIActionPreset.CheckActionAgainstState> checkActionAgainstState = new();
-    public bool completableAction;
-    public bool confirmActionLocation;
-    public bool deactivateAllowed;
-    public bool debug;
-    public InteractablePreset.InteractionKey defaultKey;
-    public bool disableUIDisplay;
-    public bool doorsAllowed;
-    public bool enableImmediateCompletionWhenFarAway;
-    public bool executeThisOnComplete;
-    public AIActionPreset.ActionFacingDirection facing;
-    public bool findOverrideWithHome;
-    public List<AIActionPreset.AutomaticAction> forcedActionsOnArrival = new();
-    public List<AIActionPreset.AutomaticAction> forcedActionsOnComplete = new();
-    public List<InteractablePreset> forcedActive = new();
-    public bool forceRun;
-    public bool holsterCurrentItemOnAction;
-    public bool ignoreLockedDoors;
-    public int inputPriority;
-    public List<RoomConfiguration.AILightingBehaviour> lightingBehaviour = new();
-    public bool lookAround;
-    public Vector2 minutesTakenRange;
-    public List<SpeechController.Bark> onArrivalBark = new();
-    public List<SpeechController.Bark> onCompleteBark = new();
-    public bool onlyAvailableWhenItemSelected;
-    public List<SpeechController.Bark> onTriggerBark = new();
-    public AIActionPreset.ActionFinding onUnableToFindLocation;
-    public AIActionPreset.ActionBusy onUsePointBusy;
-    public float repeatDelayOnActionFail;
-    public float repeatDelayOnActionSuccess;
-    public bool repeatOnComplete;
-    public List<RoomTypePreset> searchRoomType = new();
-    public AIActionPreset.FindSetting searchSetting;
-    public List<InteractablePreset.SwitchState> switchStatesOnEnd = new();
-    public bool throwObjectsAtTarget;
-    public bool unavailableWhenItemSelected;
-    public List<FirstPersonItem> unavailableWhenItemsSelected = new();
-    public AIActionPreset.CombatPose useCombatPose;
-    public List<SpeechController.Bark> whileArrivedBark = new();
-    public List<SpeechController.Bark> whileJourneyBark = new();
+    public AIActionPreset() { }
+    public AIActionPreset(IntPtr pointer) : base(pointer) { }
+    public AIActionPreset.ActionLocation actionLocation { get => Get<AIActionPreset.ActionLocation>(); set => Set(value); }
+    public bool allowInteractionAtRecognitionRange { get => Get<bool>(); set => Set(value); }
+    public List<FirstPersonItem> availableWhenItemsSelected { get => Get<List<FirstPersonItem>>(() => new()); set => Set(value); }
+    public float chanceOfOnArrival { get => Get<float>(); set => Set(value); }
+    public float chanceOfOnComplete { get => Get<float>(); set => Set(value); }
+    public float chanceOfOnTrigger { get => Get<float>(); set => Set(value); }
+    public float chanceOfWhileArrived { get => Get<float>(); set => Set(value); }
+    public float chanceOfWhileJourney { get => Get<float>(); set => Set(value); }
+    public List<AIActionPreset.CheckActionAgainstState> checkActionAgainstState { get => Get<List<AIActionPreset.CheckActionAgainstState>>(() => new()); set => Set(value); }
+    public bool completableAction { get => Get<bool>(); set => Set(value); }
+    public bool confirmActionLocation { get => Get<bool>(); set => Set(value); }
+    public bool deactivateAllowed { get => Get<bool>(); set => Set(value); }
+    public bool debug { get => Get<bool>(); set => Set(value); }
+    public InteractablePreset.InteractionKey defaultKey { get => Get<InteractablePreset.InteractionKey>(); set => Set(value); }
+    public bool disableUIDisplay { get => Get<bool>(); set => Set(value); }
+    public bool doorsAllowed { get => Get<bool>(); set => Set(value); }
+    public bool enableImmediateCompletionWhenFarAway { get => Get<bool>(); set => Set(value); }
+    public bool executeThisOnComplete { get => Get<bool>(); set => Set(value); }
+    public AIActionPreset.ActionFacingDirection facing { get => Get<AIActionPreset.ActionFacingDirection>(); set => Set(value); }
+    public bool findOverrideWithHome { get => Get<bool>(); set => Set(value); }
+    public List<AIActionPreset.AutomaticAction> forcedActionsOnArrival { get => Get<List<AIActionPreset.AutomaticAction>>(() => new()); set => Set(value); }
+    public List<AIActionPreset.AutomaticAction> forcedActionsOnComplete { get => Get<List<AIActionPreset.AutomaticAction>>(() => new()); set => Set(value); }
+    public List<InteractablePreset> forcedActive { get => Get<List<InteractablePreset>>(() => new()); set => Set(value); }
+    public bool forceRun { get => Get<bool>(); set => Set(value); }
+    public bool holsterCurrentItemOnAction { get => Get<bool>(); set => Set(value); }
+    public bool ignoreLockedDoors { get => Get<bool>(); set => Set(value); }
+    public int inputPriority { get => Get<int>(); set => Set(value); }
+    public List<RoomConfiguration.AILightingBehaviour> lightingBehaviour { get => Get<List<RoomConfiguration.AILightingBehaviour>>(() => new()); set => Set(value); }
+    public bool lookAround { get => Get<bool>(); set => Set(value); }
+    public Vector2 minutesTakenRange { get => Get<Vector2>(); set => Set(value); }
+    public List<SpeechController.Bark> onArrivalBark { get => Get<List<SpeechController.Bark>>(() => new()); set => Set(value); }
+    public List<SpeechController.Bark> onCompleteBark { get => Get<List<SpeechController.Bark>>(() => new()); set => Set(value); }
+    public bool onlyAvailableWhenItemSelected { get => Get<bool>(); set => Set(value); }
+    public List<SpeechController.Bark> onTriggerBark { get => Get<List<SpeechController.Bark>>(() => new()); set => Set(value); }
+    public AIActionPreset.ActionFinding onUnableToFindLocation { get => Get<AIActionPreset.ActionFinding>(); set => Set(value); }
+    public AIActionPreset.ActionBusy onUsePointBusy { get => Get<AIActionPreset.ActionBusy>(); set => Set(value); }
+    public float repeatDelayOnActionFail { get => Get<float>(); set => Set(value); }
+    public float repeatDelayOnActionSuccess { get => Get<float>(); set => Set(value); }
+    public bool repeatOnComplete { get => Get<bool>(); set => Set(value); }
+    public List<RoomTypePreset> searchRoomType { get => Get<List<RoomTypePreset>>(() => new()); set => Set(value); }
+    public AIActionPreset.FindSetting searchSetting { get => Get<AIActionPreset.FindSetting>(); set => Set(value); }
+    public List<InteractablePreset.SwitchState> switchStatesOnEnd { get => Get<List<InteractablePreset.SwitchState>>(() => new()); set => Set(value); }
+    public bool throwObjectsAtTarget { get => Get<bool>(); set => Set(value); }
+    public bool unavailableWhenItemSelected { get => Get<bool>(); set => Set(value); }
+    public List<FirstPersonItem> unavailableWhenItemsSelected { get => Get<List<FirstPersonItem>>(() => new()); set => Set(value); }
+    public AIActionPreset.CombatPose useCombatPose { get => Get<AIActionPreset.CombatPose>(); set => Set(value); }
+    public List<SpeechController.Bark> whileArrivedBark { get => Get<List<SpeechController.Bark>>(() => new()); set => Set(value); }
+    public List<SpeechController.Bark> whileJourneyBark { get => Get<List<SpeechController.Bark>>(() => new()); set => Set(value); }
     public enum AISpeechPreset {  }
     public enum ActionBusy { Wait }
     public enum ActionFacingDirection { NoChange }
@@ -72,52 +74,54 @@ public partial class AIActionPreset : SoCustomComparison
 
 public partial class AIGoalPreset : SoCustomComparison
 {
-    public bool actionFoundRoomBecomesPassedRoom;
-    public AIGoalPreset.GoalActionSource actionSource;
-    public List<AIGoalPreset.GoalActionSetup> actionsSetup = new();
-    public bool allowEnforcersEverywhere;
-    public bool allowPottering;
-    public bool allowTrespass;
-    public List<OccupationPreset> appliedToTheseJobs = new();
-    public int basePriority;
-    public bool cancelAfterTime;
-    public bool cancelIfLate;
-    public AIGoalPreset.GoalCategory category;
-    public float chanceOfOnTrigger;
-    public bool completable;
-    public bool diabledMugging;
-    public bool disableActionInsertions;
-    public bool disableSave;
-    public bool disableThrowing;
-    public bool dontUpdateGoalPriorityWhileActive;
-    public AIActionPreset.DoorRule doorRule;
-    public bool forcePriorityUpdateOnCreation;
-    public AIGoalPreset.FurnitureOption furnitureOption;
-    public List<AIGoalPreset.GoalModifierRule> goalModifiers = new();
-    public List<AIGoalPreset> ifGoalsPresent = new();
-    public bool interuptable;
-    public List<RoomConfiguration.AILightingBehaviour> lightingBehaviour = new();
-    public AIGoalPreset.LocationOption locationOption;
-    public bool loopingActions;
-    public Vector2 minMaxPriority;
-    public List<InteractablePreset> onlyIfFeaturesItemsAtHome = new();
-    public List<SpeechController.Bark> onTriggerBark = new();
-    public bool overrideLightingBehaviour;
-    public bool passedGamelocationIsImportant;
-    public List<AIActionPreset> potterActions = new();
-    public AIGoalPreset.RainFactor rainFactor;
-    public bool raiseAlarm;
-    public int randomVariance;
-    public float repeatDelayOnBusy;
-    public float repeatDelayOnFinishActions;
-    public float repeatDelayOnInterupt;
-    public AIGoalPreset.RoomOption roomOption;
-    public bool startingGoal;
-    public bool trashConsumablesOnActivate;
-    public List<AIGoalPreset.GoalCategory> uninteruptableByCategories = new();
-    public bool unteruptableByFollowingCategories;
-    public bool useInteruptionThreshold;
-    public bool useTiming;
+    public AIGoalPreset() { }
+    public AIGoalPreset(IntPtr pointer) : base(pointer) { }
+    public bool actionFoundRoomBecomesPassedRoom { get => Get<bool>(); set => Set(value); }
+    public AIGoalPreset.GoalActionSource actionSource { get => Get<AIGoalPreset.GoalActionSource>(); set => Set(value); }
+    public List<AIGoalPreset.GoalActionSetup> actionsSetup { get => Get<List<AIGoalPreset.GoalActionSetup>>(() => new()); set => Set(value); }
+    public bool allowEnforcersEverywhere { get => Get<bool>(); set => Set(value); }
+    public bool allowPottering { get => Get<bool>(); set => Set(value); }
+    public bool allowTrespass { get => Get<bool>(); set => Set(value); }
+    public List<OccupationPreset> appliedToTheseJobs { get => Get<List<OccupationPreset>>(() => new()); set => Set(value); }
+    public int basePriority { get => Get<int>(); set => Set(value); }
+    public bool cancelAfterTime { get => Get<bool>(); set => Set(value); }
+    public bool cancelIfLate { get => Get<bool>(); set => Set(value); }
+    public AIGoalPreset.GoalCategory category { get => Get<AIGoalPreset.GoalCategory>(); set => Set(value); }
+    public float chanceOfOnTrigger { get => Get<float>(); set => Set(value); }
+    public bool completable { get => Get<bool>(); set => Set(value); }
+    public bool diabledMugging { get => Get<bool>(); set => Set(value); }
+    public bool disableActionInsertions { get => Get<bool>(); set => Set(value); }
+    public bool disableSave { get => Get<bool>(); set => Set(value); }
+    public bool disableThrowing { get => Get<bool>(); set => Set(value); }
+    public bool dontUpdateGoalPriorityWhileActive { get => Get<bool>(); set => Set(value); }
+    public AIActionPreset.DoorRule doorRule { get => Get<AIActionPreset.DoorRule>(); set => Set(value); }
+    public bool forcePriorityUpdateOnCreation { get => Get<bool>(); set => Set(value); }
+    public AIGoalPreset.FurnitureOption furnitureOption { get => Get<AIGoalPreset.FurnitureOption>(); set => Set(value); }
+    public List<AIGoalPreset.GoalModifierRule> goalModifiers { get => Get<List<AIGoalPreset.GoalModifierRule>>(() => new()); set => Set(value); }
+    public List<AIGoalPreset> ifGoalsPresent { get => Get<List<AIGoalPreset>>(() => new()); set => Set(value); }
+    public bool interuptable { get => Get<bool>(); set => Set(value); }
+    public List<RoomConfiguration.AILightingBehaviour> lightingBehaviour { get => Get<List<RoomConfiguration.AILightingBehaviour>>(() => new()); set => Set(value); }
+    public AIGoalPreset.LocationOption locationOption { get => Get<AIGoalPreset.LocationOption>(); set => Set(value); }
+    public bool loopingActions { get => Get<bool>(); set => Set(value); }
+    public Vector2 minMaxPriority { get => Get<Vector2>(); set => Set(value); }
+    public List<InteractablePreset> onlyIfFeaturesItemsAtHome { get => Get<List<InteractablePreset>>(() => new()); set => Set(value); }
+    public List<SpeechController.Bark> onTriggerBark { get => Get<List<SpeechController.Bark>>(() => new()); set => Set(value); }
+    public bool overrideLightingBehaviour { get => Get<bool>(); set => Set(value); }
+    public bool passedGamelocationIsImportant { get => Get<bool>(); set => Set(value); }
+    public List<AIActionPreset> potterActions { get => Get<List<AIActionPreset>>(() => new()); set => Set(value); }
+    public AIGoalPreset.RainFactor rainFactor { get => Get<AIGoalPreset.RainFactor>(); set => Set(value); }
+    public bool raiseAlarm { get => Get<bool>(); set => Set(value); }
+    public int randomVariance { get => Get<int>(); set => Set(value); }
+    public float repeatDelayOnBusy { get => Get<float>(); set => Set(value); }
+    public float repeatDelayOnFinishActions { get => Get<float>(); set => Set(value); }
+    public float repeatDelayOnInterupt { get => Get<float>(); set => Set(value); }
+    public AIGoalPreset.RoomOption roomOption { get => Get<AIGoalPreset.RoomOption>(); set => Set(value); }
+    public bool startingGoal { get => Get<bool>(); set => Set(value); }
+    public bool trashConsumablesOnActivate { get => Get<bool>(); set => Set(value); }
+    public List<AIGoalPreset.GoalCategory> uninteruptableByCategories { get => Get<List<AIGoalPreset.GoalCategory>>(() => new()); set => Set(value); }
+    public bool unteruptableByFollowingCategories { get => Get<bool>(); set => Set(value); }
+    public bool useInteruptionThreshold { get => Get<bool>(); set => Set(value); }
+    public bool useTiming { get => Get<bool>(); set => Set(value); }
     public enum ActionCondition { Always }
     public enum FurnitureOption { Any }
     public partial class GoalActionSetup : Il2CppSystem.Object
@@ -143,39 +147,43 @@ public partial class AIGoalPreset : SoCustomComparison
 
 public partial class AddressPreset : SoCustomComparison
 {
-    public int baseScore;
-    public int baseScoreFrequencyPenalty;
-    public CompanyPreset company;
-    public List<LayoutConfiguration> compatible = new();
-    public List<BuildingPreset> limitToBuildings = new();
-    public int maxInstances;
-    public Vector2 minMaxFloors;
-    public List<RoomConfiguration> roomConfig = new();
-    public bool useOwnSecuritySystem;
-    public bool forcePick;
+    public AddressPreset() { }
+    public AddressPreset(IntPtr pointer) : base(pointer) { }
+    public int baseScore { get => Get<int>(); set => Set(value); }
+    public int baseScoreFrequencyPenalty { get => Get<int>(); set => Set(value); }
+    public CompanyPreset company { get => Get<CompanyPreset>(); set => Set(value); }
+    public List<LayoutConfiguration> compatible { get => Get<List<LayoutConfiguration>>(() => new()); set => Set(value); }
+    public List<BuildingPreset> limitToBuildings { get => Get<List<BuildingPreset>>(() => new()); set => Set(value); }
+    public int maxInstances { get => Get<int>(); set => Set(value); }
+    public Vector2 minMaxFloors { get => Get<Vector2>(); set => Set(value); }
+    public List<RoomConfiguration> roomConfig { get => Get<List<RoomConfiguration>>(() => new()); set => Set(value); }
+    public bool useOwnSecuritySystem { get => Get<bool>(); set => Set(value); }
+    public bool forcePick { get => Get<bool>(); set => Set(value); }
 }
 
 public partial class ArtPreset : SoCustomComparison
 {
-    public bool allowInCommerical;
-    public bool allowInLobby;
-    public bool allowInResidential;
-    public bool allowOnStreet;
-    public int basePriority;
-    public int cleanness;
-    public bool disable;
-    public int emotive;
-    public int loudness;
-    public Material material;
-    public float maximumWealth;
-    public float minimumWealth;
-    public int modernity;
-    public bool mustRequireTraitFromBelow;
-    public List<ArtPreset.ArtOrientation> orientationCompatibility = new();
-    public float pixelScaleMultiplier;
-    public Texture2D texturePreview;
-    public List<ArtPreset.ArtPreference> traitModifiers = new();
-    public bool useDynamicText;
+    public ArtPreset() { }
+    public ArtPreset(IntPtr pointer) : base(pointer) { }
+    public bool allowInCommerical { get => Get<bool>(); set => Set(value); }
+    public bool allowInLobby { get => Get<bool>(); set => Set(value); }
+    public bool allowInResidential { get => Get<bool>(); set => Set(value); }
+    public bool allowOnStreet { get => Get<bool>(); set => Set(value); }
+    public int basePriority { get => Get<int>(); set => Set(value); }
+    public int cleanness { get => Get<int>(); set => Set(value); }
+    public bool disable { get => Get<bool>(); set => Set(value); }
+    public int emotive { get => Get<int>(); set => Set(value); }
+    public int loudness { get => Get<int>(); set => Set(value); }
+    public Material material { get => Get<Material>(); set => Set(value); }
+    public float maximumWealth { get => Get<float>(); set => Set(value); }
+    public float minimumWealth { get => Get<float>(); set => Set(value); }
+    public int modernity { get => Get<int>(); set => Set(value); }
+    public bool mustRequireTraitFromBelow { get => Get<bool>(); set => Set(value); }
+    public List<ArtPreset.ArtOrientation> orientationCompatibility { get => Get<List<ArtPreset.ArtOrientation>>(() => new()); set => Set(value); }
+    public float pixelScaleMultiplier { get => Get<float>(); set => Set(value); }
+    public Texture2D texturePreview { get => Get<Texture2D>(); set => Set(value); }
+    public List<ArtPreset.ArtPreference> traitModifiers { get => Get<List<ArtPreset.ArtPreference>>(() => new()); set => Set(value); }
+    public bool useDynamicText { get => Get<bool>(); set => Set(value); }
     public enum ArtOrientation { graffiti, landscape, picture, portrait }
     public partial class ArtPreference : Il2CppSystem.Object
     {
@@ -184,29 +192,33 @@ public partial class ArtPreset : SoCustomComparison
 
 public partial class AudioEvent : SoCustomComparison
 {
-    public float audioFocus;
-    public string guid;
-    public float hearingRange;
-    public bool isDummyEvent;
-    public float masterVolumeScale;
-    public bool urgentResponse;
+    public AudioEvent() { }
+    public AudioEvent(IntPtr pointer) : base(pointer) { }
+    public float audioFocus { get => Get<float>(); set => Set(value); }
+    public string guid { get => Get<string>(); set => Set(value); }
+    public float hearingRange { get => Get<float>(); set => Set(value); }
+    public bool isDummyEvent { get => Get<bool>(); set => Set(value); }
+    public float masterVolumeScale { get => Get<float>(); set => Set(value); }
+    public bool urgentResponse { get => Get<bool>(); set => Set(value); }
 }
 
 public partial class BookPreset : SoCustomComparison
 {
-    public string author;
-    public float baseChance;
-    public Material bookMaterial;
-    public Mesh bookMesh;
-    public string bookName;
-    public float common;
-    public string ddsMessage;
-    public List<BookPreset.BookGenre> genre = new();
-    public bool isSeries;
-    public List<CharacterTrait.TraitPickRule> pickRules = new();
-    public int seriesNumber;
-    public BookPreset.BookSeries seriesTag;
-    public BookPreset.SpawnRules spawnRule;
+    public BookPreset() { }
+    public BookPreset(IntPtr pointer) : base(pointer) { }
+    public string author { get => Get<string>(); set => Set(value); }
+    public float baseChance { get => Get<float>(); set => Set(value); }
+    public Material bookMaterial { get => Get<Material>(); set => Set(value); }
+    public Mesh bookMesh { get => Get<Mesh>(); set => Set(value); }
+    public string bookName { get => Get<string>(); set => Set(value); }
+    public float common { get => Get<float>(); set => Set(value); }
+    public string ddsMessage { get => Get<string>(); set => Set(value); }
+    public List<BookPreset.BookGenre> genre { get => Get<List<BookPreset.BookGenre>>(() => new()); set => Set(value); }
+    public bool isSeries { get => Get<bool>(); set => Set(value); }
+    public List<CharacterTrait.TraitPickRule> pickRules { get => Get<List<CharacterTrait.TraitPickRule>>(() => new()); set => Set(value); }
+    public int seriesNumber { get => Get<int>(); set => Set(value); }
+    public BookPreset.BookSeries seriesTag { get => Get<BookPreset.BookSeries>(); set => Set(value); }
+    public BookPreset.SpawnRules spawnRule { get => Get<BookPreset.SpawnRules>(); set => Set(value); }
     public partial class BookGenre : Il2CppSystem.Object
     {
     }
@@ -216,16 +228,18 @@ public partial class BookPreset : SoCustomComparison
 
 public partial class BuildingPreset : SoCustomComparison
 {
-    public bool boundary;
-    public bool boundaryCorner;
-    public int floorCount;
-    public bool nonEnterable;
-    public GameObject prefab;
-    public List<BuildingPreset.InteriorFloorSetting> floorLayouts = new();
-    public BuildingPreset.ZoneType displayedZone;
-    public StairwellPreset stairwellRegular;
-    public StairwellPreset stairwellLarge;
-    public List<BuildingPreset.InteriorFloorSetting> basementLayouts = new();
+    public BuildingPreset() { }
+    public BuildingPreset(IntPtr pointer) : base(pointer) { }
+    public bool boundary { get => Get<bool>(); set => Set(value); }
+    public bool boundaryCorner { get => Get<bool>(); set => Set(value); }
+    public int floorCount { get => Get<int>(); set => Set(value); }
+    public bool nonEnterable { get => Get<bool>(); set => Set(value); }
+    public GameObject prefab { get => Get<GameObject>(); set => Set(value); }
+    public List<BuildingPreset.InteriorFloorSetting> floorLayouts { get => Get<List<BuildingPreset.InteriorFloorSetting>>(() => new()); set => Set(value); }
+    public BuildingPreset.ZoneType displayedZone { get => Get<BuildingPreset.ZoneType>(); set => Set(value); }
+    public StairwellPreset stairwellRegular { get => Get<StairwellPreset>(); set => Set(value); }
+    public StairwellPreset stairwellLarge { get => Get<StairwellPreset>(); set => Set(value); }
+    public List<BuildingPreset.InteriorFloorSetting> basementLayouts { get => Get<List<BuildingPreset.InteriorFloorSetting>>(() => new()); set => Set(value); }
     public partial class InteriorFloorSetting : Il2CppSystem.Object
     {
         public List<TextAsset> blueprints = new();
@@ -237,6 +251,8 @@ public partial class BuildingPreset : SoCustomComparison
 
 public partial class CharacterTrait : SoCustomComparison
 {
+    public CharacterTrait() { }
+    public CharacterTrait(IntPtr pointer) : base(pointer) { }
     public enum RuleType { ifAnyOfThese, ifNoneOfThese }
     public partial class TraitPickRule : Il2CppSystem.Object
     {
@@ -245,21 +261,23 @@ public partial class CharacterTrait : SoCustomComparison
 
 public partial class ClothesPreset : SoCustomComparison
 {
-    public ClothesPreset.ClothingColourSource baseColourSource;
-    public List<ColourPalettePreset> colour1 = new();
-    public ClothesPreset.ClothingColourSource colour1Source;
-    public List<ColourPalettePreset> colour2 = new();
-    public ClothesPreset.ClothingColourSource colour2Source;
-    public List<ColourPalettePreset> colour3 = new();
-    public ClothesPreset.ClothingColourSource colour3Source;
-    public List<ColourPalettePreset> colourBase = new();
-    public List<CitizenOutfitController.CharacterAnchor> covers = new();
-    public bool isHead;
-    public List<ClothesPreset.OutfitCategory> outfitCategories = new();
-    public int priority;
-    public List<Descriptors.BuildType> suitableForBuilds = new();
-    public List<Human.Gender> suitableForGenders = new();
-    public List<ClothesPreset.ClothingTags> tags = new();
+    public ClothesPreset() { }
+    public ClothesPreset(IntPtr pointer) : base(pointer) { }
+    public ClothesPreset.ClothingColourSource baseColourSource { get => Get<ClothesPreset.ClothingColourSource>(); set => Set(value); }
+    public List<ColourPalettePreset> colour1 { get => Get<List<ColourPalettePreset>>(() => new()); set => Set(value); }
+    public ClothesPreset.ClothingColourSource colour1Source { get => Get<ClothesPreset.ClothingColourSource>(); set => Set(value); }
+    public List<ColourPalettePreset> colour2 { get => Get<List<ColourPalettePreset>>(() => new()); set => Set(value); }
+    public ClothesPreset.ClothingColourSource colour2Source { get => Get<ClothesPreset.ClothingColourSource>(); set => Set(value); }
+    public List<ColourPalettePreset> colour3 { get => Get<List<ColourPalettePreset>>(() => new()); set => Set(value); }
+    public ClothesPreset.ClothingColourSource colour3Source { get => Get<ClothesPreset.ClothingColourSource>(); set => Set(value); }
+    public List<ColourPalettePreset> colourBase { get => Get<List<ColourPalettePreset>>(() => new()); set => Set(value); }
+    public List<CitizenOutfitController.CharacterAnchor> covers { get => Get<List<CitizenOutfitController.CharacterAnchor>>(() => new()); set => Set(value); }
+    public bool isHead { get => Get<bool>(); set => Set(value); }
+    public List<ClothesPreset.OutfitCategory> outfitCategories { get => Get<List<ClothesPreset.OutfitCategory>>(() => new()); set => Set(value); }
+    public int priority { get => Get<int>(); set => Set(value); }
+    public List<Descriptors.BuildType> suitableForBuilds { get => Get<List<Descriptors.BuildType>>(() => new()); set => Set(value); }
+    public List<Human.Gender> suitableForGenders { get => Get<List<Human.Gender>>(() => new()); set => Set(value); }
+    public List<ClothesPreset.ClothingTags> tags { get => Get<List<ClothesPreset.ClothingTags>>(() => new()); set => Set(value); }
     public enum ClothingColourSource { EmployerColour, HairColour, NoColourChange, NoneSelected, SkinColour }
     public enum ClothingTags { none }
     public enum OutfitCategory { bed, casual, Casual, outdoorsCasual, outdoorsSmart, outdoorsWork, smart, undressed, work }
@@ -267,67 +285,79 @@ public partial class ClothesPreset : SoCustomComparison
 
 public partial class ColourPalettePreset : SoCustomComparison
 {
-    public List<PaletteColour> colours = new();
+    public ColourPalettePreset() { }
+    public ColourPalettePreset(IntPtr pointer) : base(pointer) { }
+    public List<PaletteColour> colours { get => Get<List<PaletteColour>>(() => new()); set => Set(value); }
     public partial class PaletteColour : Il2CppSystem.Object { public Color colour; }
 }
 
 public partial class ColourSchemePreset : SoCustomComparison
 {
+    public ColourSchemePreset() { }
+    public ColourSchemePreset(IntPtr pointer) : base(pointer) { }
 }
 
 public partial class CompanyPreset : SoCustomComparison
 {
-    public bool enableSelling;
-    public List<MenuPreset> menus = new();
-    public int previousFakeSalesRecords;
-    public bool recordSalesData;
+    public CompanyPreset() { }
+    public CompanyPreset(IntPtr pointer) : base(pointer) { }
+    public bool enableSelling { get => Get<bool>(); set => Set(value); }
+    public List<MenuPreset> menus { get => Get<List<MenuPreset>>(() => new()); set => Set(value); }
+    public int previousFakeSalesRecords { get => Get<int>(); set => Set(value); }
+    public bool recordSalesData { get => Get<bool>(); set => Set(value); }
     public string GetIDName() => name;
 }
 
 public partial class CruncherAppPreset : SoCustomComparison
 {
-    public bool alwaysInstalled;
-    public bool alwaysLoad;
-    public List<GameObject> appContent = new();
-    public Sprite cursorSprite;
-    public Sprite desktopIcon;
-    public bool loadBackground;
-    public float loadDemand;
-    public Sprite loadedBackground;
-    public float loadTime;
-    public AudioEvent onExitSound;
-    public AudioEvent onFinishedLoadingSound;
-    public AudioEvent onStartSound;
-    public Color screenLightColourOnFinishLoad;
-    public Color screenLightColourOnLoad;
-    public bool useCursor;
-    public bool useTimer;
+    public CruncherAppPreset() { }
+    public CruncherAppPreset(IntPtr pointer) : base(pointer) { }
+    public bool alwaysInstalled { get => Get<bool>(); set => Set(value); }
+    public bool alwaysLoad { get => Get<bool>(); set => Set(value); }
+    public List<GameObject> appContent { get => Get<List<GameObject>>(() => new()); set => Set(value); }
+    public Sprite cursorSprite { get => Get<Sprite>(); set => Set(value); }
+    public Sprite desktopIcon { get => Get<Sprite>(); set => Set(value); }
+    public bool loadBackground { get => Get<bool>(); set => Set(value); }
+    public float loadDemand { get => Get<float>(); set => Set(value); }
+    public Sprite loadedBackground { get => Get<Sprite>(); set => Set(value); }
+    public float loadTime { get => Get<float>(); set => Set(value); }
+    public AudioEvent onExitSound { get => Get<AudioEvent>(); set => Set(value); }
+    public AudioEvent onFinishedLoadingSound { get => Get<AudioEvent>(); set => Set(value); }
+    public AudioEvent onStartSound { get => Get<AudioEvent>(); set => Set(value); }
+    public Color screenLightColourOnFinishLoad { get => Get<Color>(); set => Set(value); }
+    public Color screenLightColourOnLoad { get => Get<Color>(); set => Set(value); }
+    public bool useCursor { get => Get<bool>(); set => Set(value); }
+    public bool useTimer { get => Get<bool>(); set => Set(value); }
 }
 
 public partial class DesignStylePreset : SoCustomComparison
 {
+    public DesignStylePreset() { }
+    public DesignStylePreset(IntPtr pointer) : base(pointer) { }
 }
 
 public partial class DialogPreset : SoCustomComparison
 {
-    public int cost;
-    public bool defaultOption;
-    public bool displayAsIllegal;
-    public List<DialogPreset> followUpDialogFail = new();
-    public List<DialogPreset> followUpDialogSuccess = new();
-    public bool ignoreActiveJobRequirement;
-    public DialogPreset.InputSetting inputBox;
-    public List<CharacterTrait.TraitPickRule> modifySuccessChanceTraits = new();
-    public string msgID;
-    public int ranking;
-    public bool removeAfterSaying;
-    public List<DialogPreset> removeDialog = new();
-    public List<DialogPreset> removeDialogOnFail = new();
-    public List<DialogPreset> removeDialogOnSuccess = new();
-    public List<AIActionPreset.AISpeechPreset> responses = new();
-    public DialogPreset.SpecialCase specialCase;
-    public Evidence.DataKey tiedToKey;
-    public bool useSuccessTest;
+    public DialogPreset() { }
+    public DialogPreset(IntPtr pointer) : base(pointer) { }
+    public int cost { get => Get<int>(); set => Set(value); }
+    public bool defaultOption { get => Get<bool>(); set => Set(value); }
+    public bool displayAsIllegal { get => Get<bool>(); set => Set(value); }
+    public List<DialogPreset> followUpDialogFail { get => Get<List<DialogPreset>>(() => new()); set => Set(value); }
+    public List<DialogPreset> followUpDialogSuccess { get => Get<List<DialogPreset>>(() => new()); set => Set(value); }
+    public bool ignoreActiveJobRequirement { get => Get<bool>(); set => Set(value); }
+    public DialogPreset.InputSetting inputBox { get => Get<DialogPreset.InputSetting>(); set => Set(value); }
+    public List<CharacterTrait.TraitPickRule> modifySuccessChanceTraits { get => Get<List<CharacterTrait.TraitPickRule>>(() => new()); set => Set(value); }
+    public string msgID { get => Get<string>(); set => Set(value); }
+    public int ranking { get => Get<int>(); set => Set(value); }
+    public bool removeAfterSaying { get => Get<bool>(); set => Set(value); }
+    public List<DialogPreset> removeDialog { get => Get<List<DialogPreset>>(() => new()); set => Set(value); }
+    public List<DialogPreset> removeDialogOnFail { get => Get<List<DialogPreset>>(() => new()); set => Set(value); }
+    public List<DialogPreset> removeDialogOnSuccess { get => Get<List<DialogPreset>>(() => new()); set => Set(value); }
+    public List<AIActionPreset.AISpeechPreset> responses { get => Get<List<AIActionPreset.AISpeechPreset>>(() => new()); set => Set(value); }
+    public DialogPreset.SpecialCase specialCase { get => Get<DialogPreset.SpecialCase>(); set => Set(value); }
+    public Evidence.DataKey tiedToKey { get => Get<Evidence.DataKey>(); set => Set(value); }
+    public bool useSuccessTest { get => Get<bool>(); set => Set(value); }
     public int GetCost(Actor saysTo, Actor saidBy) => cost;
     public enum InputSetting { none }
     public enum SpecialCase { none }
@@ -335,34 +365,44 @@ public partial class DialogPreset : SoCustomComparison
 
 public partial class DistrictPreset : SoCustomComparison
 {
+    public DistrictPreset() { }
+    public DistrictPreset(IntPtr pointer) : base(pointer) { }
 }
 
 public partial class DoorPairPreset : SoCustomComparison
 {
-    public bool canFeatureDoor;
-    public bool divider;
-    public string id;
-    public bool isFence;
-    public DoorPairPreset.WallSectionClass sectionClass;
+    public DoorPairPreset() { }
+    public DoorPairPreset(IntPtr pointer) : base(pointer) { }
+    public bool canFeatureDoor { get => Get<bool>(); set => Set(value); }
+    public bool divider { get => Get<bool>(); set => Set(value); }
+    public string id { get => Get<string>(); set => Set(value); }
+    public bool isFence { get => Get<bool>(); set => Set(value); }
+    public DoorPairPreset.WallSectionClass sectionClass { get => Get<DoorPairPreset.WallSectionClass>(); set => Set(value); }
     public enum WallSectionClass { cutaway, Door, door, EntranceSingle, hole, PairedDoor, Solid, solidWall, Window, window, windowLarge, WindowSill }
 }
 
 public partial class DoorPreset : SoCustomComparison
 {
-    public DoorPreset.LockType lockType;
+    public DoorPreset() { }
+    public DoorPreset(IntPtr pointer) : base(pointer) { }
+    public DoorPreset.LockType lockType { get => Get<DoorPreset.LockType>(); set => Set(value); }
     public enum LockType {  }
 }
 
 public partial class FactPreset : SoCustomComparison
 {
+    public FactPreset() { }
+    public FactPreset(IntPtr pointer) : base(pointer) { }
 }
 
 public partial class FirstPersonItem : SoCustomComparison
 {
-    public List<FirstPersonItem.FPSInteractionAction> actions = new();
-    public SpeechController.Bark bark;
-    public float barkTriggerChance;
-    public string triggerTutorial;
+    public FirstPersonItem() { }
+    public FirstPersonItem(IntPtr pointer) : base(pointer) { }
+    public List<FirstPersonItem.FPSInteractionAction> actions { get => Get<List<FirstPersonItem.FPSInteractionAction>>(() => new()); set => Set(value); }
+    public SpeechController.Bark bark { get => Get<SpeechController.Bark>(); set => Set(value); }
+    public float barkTriggerChance { get => Get<float>(); set => Set(value); }
+    public string triggerTutorial { get => Get<string>(); set => Set(value); }
     public partial class FPSInteractionAction : Il2CppSystem.Object
     {
         public AIActionPreset action;
@@ -375,18 +415,20 @@ public partial class FirstPersonItem : SoCustomComparison
 
 public partial class FurnitureClass : SoCustomComparison
 {
-    public bool allowIfNoFloor;
-    public bool ceilingPiece;
-    public bool limitPerAddress;
-    public bool limitPerRoom;
-    public List<FurnitureClass.FurnitureNodeRule> nodeRules = new();
-    public Vector2 objectSize;
-    public bool onlyOnStairwell;
-    public bool requiresCeiling;
-    public bool tall;
-    public bool wallPiece;
-    public List<FurnitureClass.FurnitureWallRule> wallRules = new();
-    public bool windowPiece;
+    public FurnitureClass() { }
+    public FurnitureClass(IntPtr pointer) : base(pointer) { }
+    public bool allowIfNoFloor { get => Get<bool>(); set => Set(value); }
+    public bool ceilingPiece { get => Get<bool>(); set => Set(value); }
+    public bool limitPerAddress { get => Get<bool>(); set => Set(value); }
+    public bool limitPerRoom { get => Get<bool>(); set => Set(value); }
+    public List<FurnitureClass.FurnitureNodeRule> nodeRules { get => Get<List<FurnitureClass.FurnitureNodeRule>>(() => new()); set => Set(value); }
+    public Vector2 objectSize { get => Get<Vector2>(); set => Set(value); }
+    public bool onlyOnStairwell { get => Get<bool>(); set => Set(value); }
+    public bool requiresCeiling { get => Get<bool>(); set => Set(value); }
+    public bool tall { get => Get<bool>(); set => Set(value); }
+    public bool wallPiece { get => Get<bool>(); set => Set(value); }
+    public List<FurnitureClass.FurnitureWallRule> wallRules { get => Get<List<FurnitureClass.FurnitureWallRule>>(() => new()); set => Set(value); }
+    public bool windowPiece { get => Get<bool>(); set => Set(value); }
     public partial class FurnitureNodeRule : Il2CppSystem.Object
     {
     }
@@ -397,36 +439,38 @@ public partial class FurnitureClass : SoCustomComparison
 
 public partial class FurnitureCluster : SoCustomComparison
 {
-    public List<DistrictPreset> allowedInDistricts = new();
-    public List<RoomTypeFilter> allowedRoomFilters = new();
-    public bool allowInCompanies;
-    public bool allowInResidential;
-    public bool allowOnStreets;
-    public bool banFromDistricts;
-    public List<FurnitureCluster.FurnitureClusterRule> clusterElements = new();
-    public bool coastalOnly;
-    public bool disable;
-    public bool essentialFurniture;
-    public bool limitPerAddress;
-    public bool limitPerRoom;
-    public bool limitToDistricts;
-    public int maximumGrub;
-    public int maximumPerAddress;
-    public int maximumPerRoom;
-    public int maximumWealth;
-    public int maximumZeroNodeWallCount;
-    public int minimumGrub;
-    public int minimumRoomSize;
-    public int minimumWealth;
-    public int minimumZeroNodeWallCount;
-    public List<DistrictPreset> notAllowedInDistricts = new();
-    public float placementChance;
-    public float roomPriority;
-    public bool skipIfNoAddressInhabitants;
-    public bool updatePreCalculated;
-    public bool useRoomGrub;
-    public bool wealthLimit;
-    public List<FurnitureClass> zeroNodeClasses = new();
+    public FurnitureCluster() { }
+    public FurnitureCluster(IntPtr pointer) : base(pointer) { }
+    public List<DistrictPreset> allowedInDistricts { get => Get<List<DistrictPreset>>(() => new()); set => Set(value); }
+    public List<RoomTypeFilter> allowedRoomFilters { get => Get<List<RoomTypeFilter>>(() => new()); set => Set(value); }
+    public bool allowInCompanies { get => Get<bool>(); set => Set(value); }
+    public bool allowInResidential { get => Get<bool>(); set => Set(value); }
+    public bool allowOnStreets { get => Get<bool>(); set => Set(value); }
+    public bool banFromDistricts { get => Get<bool>(); set => Set(value); }
+    public List<FurnitureCluster.FurnitureClusterRule> clusterElements { get => Get<List<FurnitureCluster.FurnitureClusterRule>>(() => new()); set => Set(value); }
+    public bool coastalOnly { get => Get<bool>(); set => Set(value); }
+    public bool disable { get => Get<bool>(); set => Set(value); }
+    public bool essentialFurniture { get => Get<bool>(); set => Set(value); }
+    public bool limitPerAddress { get => Get<bool>(); set => Set(value); }
+    public bool limitPerRoom { get => Get<bool>(); set => Set(value); }
+    public bool limitToDistricts { get => Get<bool>(); set => Set(value); }
+    public int maximumGrub { get => Get<int>(); set => Set(value); }
+    public int maximumPerAddress { get => Get<int>(); set => Set(value); }
+    public int maximumPerRoom { get => Get<int>(); set => Set(value); }
+    public int maximumWealth { get => Get<int>(); set => Set(value); }
+    public int maximumZeroNodeWallCount { get => Get<int>(); set => Set(value); }
+    public int minimumGrub { get => Get<int>(); set => Set(value); }
+    public int minimumRoomSize { get => Get<int>(); set => Set(value); }
+    public int minimumWealth { get => Get<int>(); set => Set(value); }
+    public int minimumZeroNodeWallCount { get => Get<int>(); set => Set(value); }
+    public List<DistrictPreset> notAllowedInDistricts { get => Get<List<DistrictPreset>>(() => new()); set => Set(value); }
+    public float placementChance { get => Get<float>(); set => Set(value); }
+    public float roomPriority { get => Get<float>(); set => Set(value); }
+    public bool skipIfNoAddressInhabitants { get => Get<bool>(); set => Set(value); }
+    public bool updatePreCalculated { get => Get<bool>(); set => Set(value); }
+    public bool useRoomGrub { get => Get<bool>(); set => Set(value); }
+    public bool wealthLimit { get => Get<bool>(); set => Set(value); }
+    public List<FurnitureClass> zeroNodeClasses { get => Get<List<FurnitureClass>>(() => new()); set => Set(value); }
     public void UpdatePreCalculatedLimits() { }
     public partial class FurnitureClusterRule : Il2CppSystem.Object
     {
@@ -445,35 +489,37 @@ public partial class FurnitureCluster : SoCustomComparison
 
 public partial class FurniturePreset : SoCustomComparison
 {
-    public List<RoomTypeFilter> allowedRoomFilters = new();
-    public ArtPreset.ArtOrientation artOrientation;
-    public List<FurnitureClass> classes = new();
-    public int cost;
-    public OccupationPreset createSelfEmployed;
-    public FurniturePreset.DecorClass decorClass;
-    public List<DesignStylePreset> designStyles = new();
-    public bool disableFromDecorMenu;
-    public FurniturePreset.FurnitureGroup furnitureGroup;
-    public GameObject imagePrefabOverride;
-    public bool inheritColouringFromDecor;
-    public bool inheritGrubFromDecor;
-    public List<FurniturePreset.IntegrateableInteractable> integratedInteractables = new();
-    public bool isArt;
-    public bool isJobBoard;
-    public bool isPlant;
-    public bool isSecurityCamera;
-    public bool isWorkPosition;
-    public Texture map;
-    public int minimumRoomSize;
-    public int minimumWealth;
-    public List<ColourPalettePreset> possibleColours = new();
-    public GameObject prefab;
-    public bool purchasable;
-    public List<InteractablePreset> spawnObjectsOnPlacement = new();
-    public Sprite staticImage;
-    public List<FurniturePreset.SubObject> subObjects = new();
-    public bool universalDesignStyle;
-    public List<MaterialGroupPreset.MaterialVariation> variations = new();
+    public FurniturePreset() { }
+    public FurniturePreset(IntPtr pointer) : base(pointer) { }
+    public List<RoomTypeFilter> allowedRoomFilters { get => Get<List<RoomTypeFilter>>(() => new()); set => Set(value); }
+    public ArtPreset.ArtOrientation artOrientation { get => Get<ArtPreset.ArtOrientation>(); set => Set(value); }
+    public List<FurnitureClass> classes { get => Get<List<FurnitureClass>>(() => new()); set => Set(value); }
+    public int cost { get => Get<int>(); set => Set(value); }
+    public OccupationPreset createSelfEmployed { get => Get<OccupationPreset>(); set => Set(value); }
+    public FurniturePreset.DecorClass decorClass { get => Get<FurniturePreset.DecorClass>(); set => Set(value); }
+    public List<DesignStylePreset> designStyles { get => Get<List<DesignStylePreset>>(() => new()); set => Set(value); }
+    public bool disableFromDecorMenu { get => Get<bool>(); set => Set(value); }
+    public FurniturePreset.FurnitureGroup furnitureGroup { get => Get<FurniturePreset.FurnitureGroup>(); set => Set(value); }
+    public GameObject imagePrefabOverride { get => Get<GameObject>(); set => Set(value); }
+    public bool inheritColouringFromDecor { get => Get<bool>(); set => Set(value); }
+    public bool inheritGrubFromDecor { get => Get<bool>(); set => Set(value); }
+    public List<FurniturePreset.IntegrateableInteractable> integratedInteractables { get => Get<List<FurniturePreset.IntegrateableInteractable>>(() => new()); set => Set(value); }
+    public bool isArt { get => Get<bool>(); set => Set(value); }
+    public bool isJobBoard { get => Get<bool>(); set => Set(value); }
+    public bool isPlant { get => Get<bool>(); set => Set(value); }
+    public bool isSecurityCamera { get => Get<bool>(); set => Set(value); }
+    public bool isWorkPosition { get => Get<bool>(); set => Set(value); }
+    public Texture map { get => Get<Texture>(); set => Set(value); }
+    public int minimumRoomSize { get => Get<int>(); set => Set(value); }
+    public int minimumWealth { get => Get<int>(); set => Set(value); }
+    public List<ColourPalettePreset> possibleColours { get => Get<List<ColourPalettePreset>>(() => new()); set => Set(value); }
+    public GameObject prefab { get => Get<GameObject>(); set => Set(value); }
+    public bool purchasable { get => Get<bool>(); set => Set(value); }
+    public List<InteractablePreset> spawnObjectsOnPlacement { get => Get<List<InteractablePreset>>(() => new()); set => Set(value); }
+    public Sprite staticImage { get => Get<Sprite>(); set => Set(value); }
+    public List<FurniturePreset.SubObject> subObjects { get => Get<List<FurniturePreset.SubObject>>(() => new()); set => Set(value); }
+    public bool universalDesignStyle { get => Get<bool>(); set => Set(value); }
+    public List<MaterialGroupPreset.MaterialVariation> variations { get => Get<List<MaterialGroupPreset.MaterialVariation>>(() => new()); set => Set(value); }
     public enum DecorClass { ai, Artworks, crucial, Plants, surface }
     public enum FurnitureGroup {  }
     public partial class IntegrateableInteractable : Il2CppSystem.Object
@@ -486,39 +532,41 @@ public partial class FurniturePreset : SoCustomComparison
 
 public partial class HandwritingPreset : SoCustomComparison
 {
-    public TMPro.TMP_FontAsset fontAsset;
+    public HandwritingPreset() { }
+    public HandwritingPreset(IntPtr pointer) : base(pointer) { }
+    public TMPro.TMP_FontAsset fontAsset { get => Get<TMPro.TMP_FontAsset>(); set => Set(value); }
 }
 
 public partial class InteractablePreset : SoCustomComparison
 {
-    public List<CruncherAppPreset> additionalApps = new();
-    public CruncherAppPreset bootApp;
-    public float consumableAmount;
-    public CruncherAppPreset desktopApp;
-    public bool enableDynamicFingerprints;
-    public bool fingerprintsEnabled;
-    public FirstPersonItem fpsItem;
-    public Vector3 fpsItemOffset;
-    public Vector3 fpsItemRotation;
-    public bool isInventoryItem;
-    public bool isMoney;
-    public CruncherAppPreset logInApp;
-    public GameObject prefab;
-    public InteractablePreset.PrintsSource printsSource;
-    public RetailItemPreset retailItem;
-    public bool spawnable;
-    public InteractablePreset.SpecialCase specialCaseFlag;
-    public bool useEvidence;
-    public Vector2 value;
-    public MurderWeaponPreset weapon;
+    public List<CruncherAppPreset> additionalApps { get => Get<List<CruncherAppPreset>>(() => new()); set => Set(value); }
+    public CruncherAppPreset bootApp { get => Get<CruncherAppPreset>(); set => Set(value); }
+    public float consumableAmount { get => Get<float>(); set => Set(value); }
+    public CruncherAppPreset desktopApp { get => Get<CruncherAppPreset>(); set => Set(value); }
+    public bool enableDynamicFingerprints { get => Get<bool>(); set => Set(value); }
+    public bool fingerprintsEnabled { get => Get<bool>(); set => Set(value); }
+    public FirstPersonItem fpsItem { get => Get<FirstPersonItem>(); set => Set(value); }
+    public Vector3 fpsItemOffset { get => Get<Vector3>(); set => Set(value); }
+    public Vector3 fpsItemRotation { get => Get<Vector3>(); set => Set(value); }
+    public bool isInventoryItem { get => Get<bool>(); set => Set(value); }
+    public bool isMoney { get => Get<bool>(); set => Set(value); }
+    public CruncherAppPreset logInApp { get => Get<CruncherAppPreset>(); set => Set(value); }
+    public GameObject prefab { get => Get<GameObject>(); set => Set(value); }
+    public InteractablePreset.PrintsSource printsSource { get => Get<InteractablePreset.PrintsSource>(); set => Set(value); }
+    public RetailItemPreset retailItem { get => Get<RetailItemPreset>(); set => Set(value); }
+    public bool spawnable { get => Get<bool>(); set => Set(value); }
+    public InteractablePreset.SpecialCase specialCaseFlag { get => Get<InteractablePreset.SpecialCase>(); set => Set(value); }
+    public bool useEvidence { get => Get<bool>(); set => Set(value); }
+    public Vector2 value { get => Get<Vector2>(); set => Set(value); }
+    public MurderWeaponPreset weapon { get => Get<MurderWeaponPreset>(); set => Set(value); }
     public InteractablePreset() { }
     public InteractablePreset(IntPtr pointer) : base(pointer) { }
     public List<InteractablePreset.InteractionAction> GetActions(int lockedIn = 0) => actions;
-    public List<InteractablePreset.InteractionAction> actions = new();
-    public Sprite iconOverride;
-    public PhysicsProfile physicsProfile;
-    public Sprite staticImage;
-    public string summaryMessageSource;
+    public List<InteractablePreset.InteractionAction> actions { get => Get<List<InteractablePreset.InteractionAction>>(() => new()); set => Set(value); }
+    public Sprite iconOverride { get => Get<Sprite>(); set => Set(value); }
+    public PhysicsProfile physicsProfile { get => Get<PhysicsProfile>(); set => Set(value); }
+    public Sprite staticImage { get => Get<Sprite>(); set => Set(value); }
+    public string summaryMessageSource { get => Get<string>(); set => Set(value); }
     public enum IfSwitchState {  }
     public partial class InteractionAction : Il2CppSystem.Object
     {
@@ -555,66 +603,76 @@ public partial class InteractablePreset : SoCustomComparison
 
 public partial class JobPreset : SoCustomComparison
 {
-    public bool disabled;
+    public JobPreset() { }
+    public JobPreset(IntPtr pointer) : base(pointer) { }
+    public bool disabled { get => Get<bool>(); set => Set(value); }
     [MethodImpl(MethodImplOptions.NoInlining)] public int GetFrequencyForSocialCreditLevel() => frequency;
-    public int frequency;
+    public int frequency { get => Get<int>(); set => Set(value); }
     public enum JobTag {  }
 }
 
 public partial class LayoutConfiguration : SoCustomComparison
 {
-    public List<RoomTypePreset> roomLayout = new();
+    public LayoutConfiguration() { }
+    public LayoutConfiguration(IntPtr pointer) : base(pointer) { }
+    public List<RoomTypePreset> roomLayout { get => Get<List<RoomTypePreset>>(() => new()); set => Set(value); }
 }
 
 public partial class MaterialGroupPreset : SoCustomComparison
 {
+    public MaterialGroupPreset() { }
+    public MaterialGroupPreset(IntPtr pointer) : base(pointer) { }
     public enum MaterialVariation {  }
 }
 
 public partial class MenuPreset : SoCustomComparison
 {
-    public List<InteractablePreset> itemsSold = new();
-    public List<SyncDiskPreset> syncDisks = new();
-    public int syncDiskSlots;
+    public MenuPreset() { }
+    public MenuPreset(IntPtr pointer) : base(pointer) { }
+    public List<InteractablePreset> itemsSold { get => Get<List<InteractablePreset>>(() => new()); set => Set(value); }
+    public List<SyncDiskPreset> syncDisks { get => Get<List<SyncDiskPreset>>(() => new()); set => Set(value); }
+    public int syncDiskSlots { get => Get<int>(); set => Set(value); }
 }
 
 public partial class MurderMO : SoCustomComparison
 {
-    public float acquaintedSuitabilityBoost;
-    public bool allowAnywhere;
-    public bool allowDen;
-    public bool allowHome;
-    public bool allowPublic;
-    public bool allowStreets;
-    public bool allowWork;
-    public float attractedToSuitabilityBoost;
-    public int baseDifficulty;
-    public bool blockDroppingWeapons;
-    public List<MurderMO.CallingCardPick> callingCardPool = new();
-    public List<MurderPreset> compatibleWith = new();
-    public bool disabled;
-    public List<MurderMO.Graffiti> graffiti = new();
-    public float likeSuitabilityBoost;
-    public List<MurderPreset.MurderLeadItem> MOleads = new();
-    public string monkierDDSMessageList;
-    public Vector2 murdererClassRange;
-    public int murdererClassRangeBoost;
-    public List<MurderMO.CompanyModifier> murdererCompanyModifiers = new();
-    public float murdererIsTenantBoost;
-    public List<MurderMO.JobModifier> murdererJobModifiers = new();
-    public List<MurderPreset.MurdererModifierRule> murdererTraitModifiers = new();
-    public string notes;
-    public List<InteractablePreset> playerTaunts = new();
-    public float sameWorkplaceBoost;
-    public bool useHexaco;
-    public bool useMurdererSocialClassRange;
-    public bool useVictimSocialClassRange;
-    public Vector2 victimClassRange;
-    public int victimClassRangeBoost;
-    public List<MurderMO.CompanyModifier> victimCompanyModifiers = new();
-    public List<MurderMO.JobModifier> victimJobModifiers = new();
-    public List<MurderPreset.MurdererModifierRule> victimTraitModifiers = new();
-    public List<MurderWeaponsPool> weaponsPool = new();
+    public MurderMO() { }
+    public MurderMO(IntPtr pointer) : base(pointer) { }
+    public float acquaintedSuitabilityBoost { get => Get<float>(); set => Set(value); }
+    public bool allowAnywhere { get => Get<bool>(); set => Set(value); }
+    public bool allowDen { get => Get<bool>(); set => Set(value); }
+    public bool allowHome { get => Get<bool>(); set => Set(value); }
+    public bool allowPublic { get => Get<bool>(); set => Set(value); }
+    public bool allowStreets { get => Get<bool>(); set => Set(value); }
+    public bool allowWork { get => Get<bool>(); set => Set(value); }
+    public float attractedToSuitabilityBoost { get => Get<float>(); set => Set(value); }
+    public int baseDifficulty { get => Get<int>(); set => Set(value); }
+    public bool blockDroppingWeapons { get => Get<bool>(); set => Set(value); }
+    public List<MurderMO.CallingCardPick> callingCardPool { get => Get<List<MurderMO.CallingCardPick>>(() => new()); set => Set(value); }
+    public List<MurderPreset> compatibleWith { get => Get<List<MurderPreset>>(() => new()); set => Set(value); }
+    public bool disabled { get => Get<bool>(); set => Set(value); }
+    public List<MurderMO.Graffiti> graffiti { get => Get<List<MurderMO.Graffiti>>(() => new()); set => Set(value); }
+    public float likeSuitabilityBoost { get => Get<float>(); set => Set(value); }
+    public List<MurderPreset.MurderLeadItem> MOleads { get => Get<List<MurderPreset.MurderLeadItem>>(() => new()); set => Set(value); }
+    public string monkierDDSMessageList { get => Get<string>(); set => Set(value); }
+    public Vector2 murdererClassRange { get => Get<Vector2>(); set => Set(value); }
+    public int murdererClassRangeBoost { get => Get<int>(); set => Set(value); }
+    public List<MurderMO.CompanyModifier> murdererCompanyModifiers { get => Get<List<MurderMO.CompanyModifier>>(() => new()); set => Set(value); }
+    public float murdererIsTenantBoost { get => Get<float>(); set => Set(value); }
+    public List<MurderMO.JobModifier> murdererJobModifiers { get => Get<List<MurderMO.JobModifier>>(() => new()); set => Set(value); }
+    public List<MurderPreset.MurdererModifierRule> murdererTraitModifiers { get => Get<List<MurderPreset.MurdererModifierRule>>(() => new()); set => Set(value); }
+    public string notes { get => Get<string>(); set => Set(value); }
+    public List<InteractablePreset> playerTaunts { get => Get<List<InteractablePreset>>(() => new()); set => Set(value); }
+    public float sameWorkplaceBoost { get => Get<float>(); set => Set(value); }
+    public bool useHexaco { get => Get<bool>(); set => Set(value); }
+    public bool useMurdererSocialClassRange { get => Get<bool>(); set => Set(value); }
+    public bool useVictimSocialClassRange { get => Get<bool>(); set => Set(value); }
+    public Vector2 victimClassRange { get => Get<Vector2>(); set => Set(value); }
+    public int victimClassRangeBoost { get => Get<int>(); set => Set(value); }
+    public List<MurderMO.CompanyModifier> victimCompanyModifiers { get => Get<List<MurderMO.CompanyModifier>>(() => new()); set => Set(value); }
+    public List<MurderMO.JobModifier> victimJobModifiers { get => Get<List<MurderMO.JobModifier>>(() => new()); set => Set(value); }
+    public List<MurderPreset.MurdererModifierRule> victimTraitModifiers { get => Get<List<MurderPreset.MurdererModifierRule>>(() => new()); set => Set(value); }
+    public List<MurderWeaponsPool> weaponsPool { get => Get<List<MurderWeaponsPool>>(() => new()); set => Set(value); }
     public enum CallingCardOrigin { CarriedByKiller, FromContent }
     public partial class CallingCardPick : Il2CppSystem.Object
     {
@@ -643,10 +701,12 @@ public partial class MurderMO : SoCustomComparison
 
 public partial class MurderPreset : SoCustomComparison
 {
-    public MurderPreset.CaseType caseType;
-    public bool disabled;
-    public int frequency;
-    public List<MurderPreset.MurderLeadItem> leads = new();
+    public MurderPreset() { }
+    public MurderPreset(IntPtr pointer) : base(pointer) { }
+    public MurderPreset.CaseType caseType { get => Get<MurderPreset.CaseType>(); set => Set(value); }
+    public bool disabled { get => Get<bool>(); set => Set(value); }
+    public int frequency { get => Get<int>(); set => Set(value); }
+    public List<MurderPreset.MurderLeadItem> leads { get => Get<List<MurderPreset.MurderLeadItem>>(() => new()); set => Set(value); }
     public enum CaseType {  }
     public enum LeadCitizen {  }
     public enum LeadSpawnWhere {  }
@@ -682,19 +742,23 @@ public partial class MurderPreset : SoCustomComparison
 
 public partial class MurderWeaponPreset : SoCustomComparison
 {
-    public List<InteractablePreset> ammunition = new();
-    public AudioEvent fireEvent;
-    public AudioEvent impactEvent;
-    public AudioEvent impactEventPlayer;
-    public Vector3 itemRightLocalPos;
-    public GameObject muzzleFlash;
+    public MurderWeaponPreset() { }
+    public MurderWeaponPreset(IntPtr pointer) : base(pointer) { }
+    public List<InteractablePreset> ammunition { get => Get<List<InteractablePreset>>(() => new()); set => Set(value); }
+    public AudioEvent fireEvent { get => Get<AudioEvent>(); set => Set(value); }
+    public AudioEvent impactEvent { get => Get<AudioEvent>(); set => Set(value); }
+    public AudioEvent impactEventPlayer { get => Get<AudioEvent>(); set => Set(value); }
+    public Vector3 itemRightLocalPos { get => Get<Vector3>(); set => Set(value); }
+    public GameObject muzzleFlash { get => Get<GameObject>(); set => Set(value); }
     public float GetAttackValue(MurderWeaponPreset.AttackValue value, Human attacker) => 1f;
     public enum AttackValue { Accuracy, AttackDelay, Damage, Range }
 }
 
 public partial class MurderWeaponsPool : SoCustomComparison
 {
-    public List<MurderWeaponsPool.MurderWeaponPick> murderWeaponPool = new();
+    public MurderWeaponsPool() { }
+    public MurderWeaponsPool(IntPtr pointer) : base(pointer) { }
+    public List<MurderWeaponsPool.MurderWeaponPick> murderWeaponPool { get => Get<List<MurderWeaponsPool.MurderWeaponPick>>(() => new()); set => Set(value); }
     public partial class MurderWeaponPick : Il2CppSystem.Object
     {
         public float chanceOfDroppingAtScene;
@@ -706,28 +770,36 @@ public partial class MurderWeaponsPool : SoCustomComparison
 
 public partial class OccupationPreset : SoCustomComparison
 {
-    public List<ClothesPreset> workOutfit = new();
+    public OccupationPreset() { }
+    public OccupationPreset(IntPtr pointer) : base(pointer) { }
+    public List<ClothesPreset> workOutfit { get => Get<List<ClothesPreset>>(() => new()); set => Set(value); }
 }
 
 public partial class RetailItemPreset : SoCustomComparison
 {
-    public string brandName;
+    public RetailItemPreset() { }
+    public RetailItemPreset(IntPtr pointer) : base(pointer) { }
+    public string brandName { get => Get<string>(); set => Set(value); }
 }
 
 public partial class RoomClassPreset : SoCustomComparison
 {
+    public RoomClassPreset() { }
+    public RoomClassPreset(IntPtr pointer) : base(pointer) { }
 }
 
 public partial class RoomConfiguration : SoCustomComparison
 {
-    public int cleanness;
-    public RoomConfiguration.Forbidden forbidden;
-    public bool lightsOnAtStart;
-    public RoomClassPreset roomClass;
-    public RoomTypePreset roomType;
-    public List<RoomConfiguration.WallFrontage> wallFrontage = new();
-    public bool wellLit;
-    public bool forceOutside;
+    public RoomConfiguration() { }
+    public RoomConfiguration(IntPtr pointer) : base(pointer) { }
+    public int cleanness { get => Get<int>(); set => Set(value); }
+    public RoomConfiguration.Forbidden forbidden { get => Get<RoomConfiguration.Forbidden>(); set => Set(value); }
+    public bool lightsOnAtStart { get => Get<bool>(); set => Set(value); }
+    public RoomClassPreset roomClass { get => Get<RoomClassPreset>(); set => Set(value); }
+    public RoomTypePreset roomType { get => Get<RoomTypePreset>(); set => Set(value); }
+    public List<RoomConfiguration.WallFrontage> wallFrontage { get => Get<List<RoomConfiguration.WallFrontage>>(() => new()); set => Set(value); }
+    public bool wellLit { get => Get<bool>(); set => Set(value); }
+    public bool forceOutside { get => Get<bool>(); set => Set(value); }
     public partial class AILightingBehaviour : Il2CppSystem.Object
     {
     }
@@ -743,37 +815,49 @@ public partial class RoomConfiguration : SoCustomComparison
 
 public partial class RoomTypeFilter : SoCustomComparison
 {
-    public List<RoomClassPreset> roomClasses = new();
+    public RoomTypeFilter() { }
+    public RoomTypeFilter(IntPtr pointer) : base(pointer) { }
+    public List<RoomClassPreset> roomClasses { get => Get<List<RoomClassPreset>>(() => new()); set => Set(value); }
 }
 
 public partial class RoomTypePreset : SoCustomComparison
 {
+    public RoomTypePreset() { }
+    public RoomTypePreset(IntPtr pointer) : base(pointer) { }
 }
 
 public partial class SoCustomComparison : UnityEngine.ScriptableObject
 {
-    public string presetName;
+    public string presetName { get => Get<string>(); set => Set(value); }
     public SoCustomComparison() { }
     public SoCustomComparison(IntPtr pointer) : base(pointer) { }
 }
 
 public partial class SpatterPatternPreset : SoCustomComparison
 {
+    public SpatterPatternPreset() { }
+    public SpatterPatternPreset(IntPtr pointer) : base(pointer) { }
 }
 
 public partial class StairwellPreset : SoCustomComparison
 {
-    public bool featuresElevator;
+    public StairwellPreset() { }
+    public StairwellPreset(IntPtr pointer) : base(pointer) { }
+    public bool featuresElevator { get => Get<bool>(); set => Set(value); }
 }
 
 public partial class StatusPreset : SoCustomComparison
 {
+    public StatusPreset() { }
+    public StatusPreset(IntPtr pointer) : base(pointer) { }
 }
 
 public partial class StreetTilePreset : SoCustomComparison
 {
-    public List<StreetTilePreset.StreetSectionModel> prefabList = new();
-    public StreetTilePreset.StreetSection sectionType;
+    public StreetTilePreset() { }
+    public StreetTilePreset(IntPtr pointer) : base(pointer) { }
+    public List<StreetTilePreset.StreetSectionModel> prefabList { get => Get<List<StreetTilePreset.StreetSectionModel>>(() => new()); set => Set(value); }
+    public StreetTilePreset.StreetSection sectionType { get => Get<StreetTilePreset.StreetSection>(); set => Set(value); }
     public enum StreetSection { streetShort }
     public partial class StreetSectionModel : Il2CppSystem.Object
     {
@@ -785,44 +869,46 @@ public partial class StreetTilePreset : SoCustomComparison
 
 public partial class SyncDiskPreset : SoCustomComparison
 {
-    public bool canBeSideJobReward;
-    public bool disabled;
-    public InteractablePreset interactable;
-    public SyncDiskPreset.Effect mainEffect1;
-    public string mainEffect1Description;
-    public Sprite mainEffect1Icon;
-    public string mainEffect1Name;
-    public float mainEffect1Value;
-    public SyncDiskPreset.Effect mainEffect2;
-    public string mainEffect2Description;
-    public Sprite mainEffect2Icon;
-    public string mainEffect2Name;
-    public float mainEffect2Value;
-    public SyncDiskPreset.Effect mainEffect3;
-    public string mainEffect3Description;
-    public Sprite mainEffect3Icon;
-    public string mainEffect3Name;
-    public float mainEffect3Value;
-    public SyncDiskPreset.Manufacturer manufacturer;
-    public float minimumWealthLevel;
-    public List<OccupationPreset> occupation = new();
-    public List<SyncDiskPreset.UpgradeEffect> option1UpgradeEffects = new();
-    public List<string> option1UpgradeNameReferences = new();
-    public List<float> option1UpgradeValues = new();
-    public List<SyncDiskPreset.UpgradeEffect> option2UpgradeEffects = new();
-    public List<string> option2UpgradeNameReferences = new();
-    public List<float> option2UpgradeValues = new();
-    public List<SyncDiskPreset.UpgradeEffect> option3UpgradeEffects = new();
-    public List<string> option3UpgradeNameReferences = new();
-    public List<float> option3UpgradeValues = new();
-    public int price;
-    public SyncDiskPreset.Rarity rarity;
-    public SyncDiskPreset.Effect sideEffect;
-    public string sideEffectDescription;
-    public float sideEffectValue;
-    public int syncDiskNumber;
-    public List<SyncDiskPreset.TraitPick> traits = new();
-    public int uninstallCost;
+    public SyncDiskPreset() { }
+    public SyncDiskPreset(IntPtr pointer) : base(pointer) { }
+    public bool canBeSideJobReward { get => Get<bool>(); set => Set(value); }
+    public bool disabled { get => Get<bool>(); set => Set(value); }
+    public InteractablePreset interactable { get => Get<InteractablePreset>(); set => Set(value); }
+    public SyncDiskPreset.Effect mainEffect1 { get => Get<SyncDiskPreset.Effect>(); set => Set(value); }
+    public string mainEffect1Description { get => Get<string>(); set => Set(value); }
+    public Sprite mainEffect1Icon { get => Get<Sprite>(); set => Set(value); }
+    public string mainEffect1Name { get => Get<string>(); set => Set(value); }
+    public float mainEffect1Value { get => Get<float>(); set => Set(value); }
+    public SyncDiskPreset.Effect mainEffect2 { get => Get<SyncDiskPreset.Effect>(); set => Set(value); }
+    public string mainEffect2Description { get => Get<string>(); set => Set(value); }
+    public Sprite mainEffect2Icon { get => Get<Sprite>(); set => Set(value); }
+    public string mainEffect2Name { get => Get<string>(); set => Set(value); }
+    public float mainEffect2Value { get => Get<float>(); set => Set(value); }
+    public SyncDiskPreset.Effect mainEffect3 { get => Get<SyncDiskPreset.Effect>(); set => Set(value); }
+    public string mainEffect3Description { get => Get<string>(); set => Set(value); }
+    public Sprite mainEffect3Icon { get => Get<Sprite>(); set => Set(value); }
+    public string mainEffect3Name { get => Get<string>(); set => Set(value); }
+    public float mainEffect3Value { get => Get<float>(); set => Set(value); }
+    public SyncDiskPreset.Manufacturer manufacturer { get => Get<SyncDiskPreset.Manufacturer>(); set => Set(value); }
+    public float minimumWealthLevel { get => Get<float>(); set => Set(value); }
+    public List<OccupationPreset> occupation { get => Get<List<OccupationPreset>>(() => new()); set => Set(value); }
+    public List<SyncDiskPreset.UpgradeEffect> option1UpgradeEffects { get => Get<List<SyncDiskPreset.UpgradeEffect>>(() => new()); set => Set(value); }
+    public List<string> option1UpgradeNameReferences { get => Get<List<string>>(() => new()); set => Set(value); }
+    public List<float> option1UpgradeValues { get => Get<List<float>>(() => new()); set => Set(value); }
+    public List<SyncDiskPreset.UpgradeEffect> option2UpgradeEffects { get => Get<List<SyncDiskPreset.UpgradeEffect>>(() => new()); set => Set(value); }
+    public List<string> option2UpgradeNameReferences { get => Get<List<string>>(() => new()); set => Set(value); }
+    public List<float> option2UpgradeValues { get => Get<List<float>>(() => new()); set => Set(value); }
+    public List<SyncDiskPreset.UpgradeEffect> option3UpgradeEffects { get => Get<List<SyncDiskPreset.UpgradeEffect>>(() => new()); set => Set(value); }
+    public List<string> option3UpgradeNameReferences { get => Get<List<string>>(() => new()); set => Set(value); }
+    public List<float> option3UpgradeValues { get => Get<List<float>>(() => new()); set => Set(value); }
+    public int price { get => Get<int>(); set => Set(value); }
+    public SyncDiskPreset.Rarity rarity { get => Get<SyncDiskPreset.Rarity>(); set => Set(value); }
+    public SyncDiskPreset.Effect sideEffect { get => Get<SyncDiskPreset.Effect>(); set => Set(value); }
+    public string sideEffectDescription { get => Get<string>(); set => Set(value); }
+    public float sideEffectValue { get => Get<float>(); set => Set(value); }
+    public int syncDiskNumber { get => Get<int>(); set => Set(value); }
+    public List<SyncDiskPreset.TraitPick> traits { get => Get<List<SyncDiskPreset.TraitPick>>(() => new()); set => Set(value); }
+    public int uninstallCost { get => Get<int>(); set => Set(value); }
     public enum Effect { NoLoitering, none }
     public enum Manufacturer {  }
     public enum Rarity {  }

@@ -231,6 +231,7 @@ internal static class StandInCity
                 Jobs.Clear(); _nextId = 0;
                 city.cityName = Name; city.seed = Name; city.citySize = new Vector2(4, 2);
                 city.ParseFloorData();
+                PathFinder.Instance.nodeMap.Clear(); PathFinder.Instance.nodeSize = new Vector3(NodeSize, NodeSize, FloorHeight);
                 break;
             case CityConstructor.LoadState.setupCityBoundary:
                 city.boundaryLeft = 0; city.boundaryDown = 0; city.boundaryRight = 4; city.boundaryUp = 2;
@@ -393,7 +394,7 @@ internal static class StandInCity
         b.SetupModel();
     }
 
-    // A room of the location; on the plan's cells when given, else on a block of RoomWidth by RoomDepth nodes from coord.
+    // A room of the location; on the plan's cells when given, else on a block of RoomWidth by RoomDepth nodes from coord; each node in the node map by its coordinate.
     private static NewRoom Room(CityData city, NewGameLocation location, NewBuilding b, NewFloor floor, string preset, Vector3Int coord, System.Collections.Generic.List<Vector2Int> cells = null)
     {
         NewRoom room = Make<NewRoom>(preset, location.transform);
@@ -406,7 +407,8 @@ internal static class StandInCity
             Vector3Int c = cells != null ? new Vector3Int(coord.x + cells[n].x, cells[n].y, coord.z) : new Vector3Int(coord.x + n % RoomWidth, coord.y + n / RoomWidth, coord.z);
             NewNode node = new NewNode { room = room, gameLocation = location, building = b, floor = floor, nodeCoord = c, isOutside = location.isOutside, floorCoord = cells?[n] ?? new Vector2Int(c.x, c.y) };
             node.position = new Vector3(c.x * NodeSize, c.z * FloorHeight, c.y * NodeSize);
-            room.nodes.Add(node);
+            node.defaultSpace = new Il2CppSystem.Object();   // the node's free space: one stands on it
+            room.nodes.Add(node); PathFinder.Instance.nodeMap[new Vector3(c.x, c.y, c.z)] = node;
             if (location is NewAddress ad) ad.nodes.Add(node);
         }
         room.middleRoomPosition = room.GetNodes()[0].position;

@@ -50,8 +50,8 @@ namespace UnityEngine
         // Ends this object; GameObject and Component widen it to their hierarchy.
         internal virtual void End() => StandIn.Kill(this);
 
-        // Copy used by Instantiate; GameObject copies its hierarchy, others copy their fields.
-        internal virtual Object Copy() => StandIn.CopyFields(this, StandIn.Construct(GetType()));
+        // Copy used by Instantiate; GameObject copies its hierarchy, others copy their fields and stored values.
+        internal virtual Object Copy() { var copy = StandIn.CopyFields(this, StandIn.Construct(GetType())); CopyNative(this, copy); return copy; }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, true);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false);
