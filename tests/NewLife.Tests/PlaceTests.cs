@@ -1,0 +1,48 @@
+using SodApi;
+
+namespace NewLife.Tests;
+
+/// <summary>Jobs 28-30: NewLife's own places, what they sell, the gym.</summary>
+[Collection("Game")]
+public class PlaceTests
+{
+    [Fact]
+    public void TheFishingShopSellsGearForItsPrice()
+    {
+        Play.CloseAll();
+        Play.GoTo("Hook & Line Fishing");
+        Sod.Player.SetMoney(500);
+        // What the "Buy fishing gear" action at the counter opens (the stand-in's placed counters are not interactable).
+        Play.Call("ShowPlaceGoods", "NewLifeFishingShop");
+        Game.Frames(3);
+        Assert.Equal("Hook & Line Fishing", Play.PopupTitle);
+        Assert.Equal("Help yourself – leave the money by the till.", Play.PopupText);
+        int mark = Play.Mark();
+        Play.Answer(1);
+        var bought = System.Text.RegularExpressions.Regex.Match(Play.Since(mark), @"You bought: (.+) \(−(\d+) Crows\)");
+        Assert.True(bought.Success, Play.Since(mark));
+        Assert.Equal(500 - int.Parse(bought.Groups[2].Value), Sod.Player.Money);
+    }
+
+    [Fact]
+    public void TheGymTrainsOnlyWithADayPass_ThenAtOneAndAHalfTimes()
+    {
+        Play.CloseAll();
+        var gym = (AddressRef)Sod.World.FindAddress("Iron Works Gym");
+        var before = Play.Get<HobbyState>("Hb");
+        int fitness = before.Fitness, stamina = before.Stamina, mark = Play.Mark();
+        // What a finished "Work out" on one of the gym's machines does.
+        Play.Call("Workout", gym, "Treadmill");
+        Assert.Contains("You need a gym day pass", Play.Since(mark));
+        Assert.Equal(fitness, Play.Get<HobbyState>("Hb").Fitness);
+
+        // A pass in the pockets is used up and marks today.
+        Play.Get<ModItem>("_gymPass").Give();
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (Play.Get<HobbyState>("Hb").PassDay != Sod.Time.Now.DayIndex && clock.Elapsed.TotalSeconds < 5) { Game.Frames(1); Thread.Sleep(10); }
+        Play.Call("Workout", gym, "Treadmill");
+        // A treadmill trains stamina 2 and fitness 1; the gym gives 1.5 times, rounded up.
+        Assert.Equal((stamina + 3, fitness + 2), (Play.Get<HobbyState>("Hb").Stamina, Play.Get<HobbyState>("Hb").Fitness));
+        Assert.Contains("A good workout", Play.Since(mark));
+    }
+}

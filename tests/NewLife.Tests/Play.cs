@@ -1,0 +1,105 @@
+using System.Reflection;
+using SodApi;
+using UnityEngine;
+
+namespace NewLife.Tests;
+
+/// <summary>What a player does to NewLife: keys, popup buttons, world actions; and what NewLife keeps.</summary>
+internal static class Play
+{
+    /// <summary>Presses a hotkey like "Ctrl+Alt+T" for one frame, then lets go.</summary>
+    internal static void Keys(string spec)
+    {
+        var keys = spec.Split('+').Select(k => k switch { "Ctrl" => KeyCode.LeftControl, "Alt" => KeyCode.LeftAlt, _ => Enum.Parse<KeyCode>(k) }).ToArray();
+        foreach (var k in keys) StandIn.Press(k);
+        Game.Frames(1);
+        foreach (var k in keys) StandIn.Release(k);
+        Game.Frames(2);
+    }
+
+    /// <summary>Presses a button (0 = first) on the game popup that is open.</summary>
+    internal static void Answer(int button)
+    {
+        Assert.True(PopupMessageController.Instance.active, "no popup is open");
+        PopupMessageController.Instance.OnButtonPress(button);
+        Game.Frames(3);
+    }
+
+    /// <summary>The title and text of the game popup SOD API showed last.</summary>
+    internal static string PopupTitle => PopupMessageController.Instance.titleText.text;
+    internal static string PopupText => Game.PopupText;
+
+    /// <summary>Runs NewLife's world action on a target as the action menu does; a long one to the end of its bar.</summary>
+    internal static bool Do(string id, Interactable target)
+    {
+        var a = Sod.Content.Actions.First(a => a.Id == id && a.Mod == Plugin.Instance.Mod);
+        if (!a.Perform(target)) return false;
+        for (int i = 0; i < 600 && a.IsRunning; i++) Game.Frames(1);
+        Game.Frames(2);
+        return true;
+    }
+
+    /// <summary>Something to act on at an address (a door lock, a computer, ...), spawned as the game spawns what is
+    /// around the player.</summary>
+    internal static Interactable ThingAt(string address) => ThingsAt(address).First();
+    internal static IEnumerable<Interactable> ThingsAt(string address)
+    {
+        var all = CityData.Instance.interactableDirectory;
+        foreach (var i in Enumerable.Range(0, all.Count).Select(n => all[n]).Where(i => i.node?.gameLocation?.name == address).ToList())
+        {
+            if (i.controller == null) { i.controller = new GameObject(i.name).AddComponent<InteractableController>(); i.controller.interactable = i; }
+            yield return i;
+        }
+    }
+
+    /// <summary>Stands in the address.</summary>
+    internal static void GoTo(string address)
+    {
+        Sod.Player.Teleport((AddressRef)Sod.World.FindAddress(address));
+        Game.Frames(2);
+    }
+
+    /// <summary>Walks up to a citizen who stands alone, presses Ctrl+Alt+T and answers "Take over".</summary>
+    internal static Human TakeOver(string name)
+    {
+        CloseAll();
+        Human h = Sod.World.FindCitizen(name);
+        Sod.Player.Teleport(h.transform.position);
+        Assert.Same(h, Sod.World.NearestCitizen(Sod.Player.Position, 3f));
+        Keys("Ctrl+Alt+T");
+        Answer(1);
+        Assert.Equal(name, Life.Name);
+        return h;
+    }
+
+    /// <summary>Closes the popups that are open or waiting (first button).</summary>
+    internal static void CloseAll()
+    {
+        for (int i = 0; i < 10 && PopupMessageController.Instance.active; i++) Answer(0);
+    }
+
+    /// <summary>Closes what popup is open, then Ctrl+Alt+R: walks away from the life.</summary>
+    internal static void Release()
+    {
+        CloseAll();
+        Keys("Ctrl+Alt+R");
+    }
+
+    /// <summary>A member of the plugin (its state, or a method the UI calls).</summary>
+    internal static T Get<T>(string name) => (T)Member(name);
+    internal static T Call<T>(string name, params object[] args) => (T)Call(name, args);
+    internal static object Call(string name, params object[] args) =>
+        typeof(Plugin).GetMethod(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(Plugin.Instance, args);
+    private static object Member(string name)
+    {
+        const BindingFlags all = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+        var t = typeof(Plugin);
+        return t.GetProperty(name, all)?.GetValue(Plugin.Instance) ?? t.GetField(name, all)!.GetValue(Plugin.Instance);
+    }
+
+    internal static Life Life => Get<Life>("L");
+
+    /// <summary>Log lines and notifications since the mark.</summary>
+    internal static int Mark() { lock (Game.Log) return Game.Log.Count; }
+    internal static string Since(int mark) { lock (Game.Log) return string.Join("\n", Game.Log.Skip(mark)); }
+}

@@ -1,0 +1,58 @@
+using SodApi;
+
+namespace NewLife.Tests;
+
+/// <summary>Job 10: agency staff, hired from the applicants and paid at midnight.</summary>
+[Collection("Game")]
+public class StaffTests
+{
+    [Fact]
+    public void AHiredApplicantIsPaidAtMidnight_ThreeUnpaidDaysAndTheyQuit()
+    {
+        Play.CloseAll();
+        Sod.Player.SetMoney(10000);
+        Play.Call("BuyOffice", Sod.World.FindAddress("Halden & Co"));
+        Assert.True(Play.Get<bool>("HasOffice"));
+        try
+        {
+            Game.Frames(3);
+            Play.CloseAll();   // "Name your office": kept as it is
+            // The agency's "Hire new staff": the applicants, then one of them, then Hire.
+            Play.Call("ShowApplicants");
+            Game.Frames(3);
+            Assert.Equal("Hire new staff", Play.PopupTitle);
+            Play.Answer(1);
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!PopupMessageController.Instance.active && clock.Elapsed.TotalSeconds < 5) { Game.Frames(1); Thread.Sleep(10); }
+            int mark = Play.Mark();
+            Play.Answer(1);
+            var hired = System.Text.RegularExpressions.Regex.Match(Play.Since(mark), @"Hiring: hired (.+) \((\d+)/day\)");
+            Assert.True(hired.Success, Play.Since(mark));
+            int wage = int.Parse(hired.Groups[2].Value);
+            Play.CloseAll();
+
+            Sod.Player.SetMoney(1000);
+            NextMidnight();
+            Assert.Equal(1000 - wage, Sod.Player.Money);
+            Assert.Contains($"Wages paid: {wage} Crows for 1 staff.", Play.Since(mark));
+
+            Sod.Player.SetMoney(0);
+            NextMidnight();
+            NextMidnight();
+            Assert.Contains(" Your staff are unhappy.", Play.Since(mark));
+            mark = Play.Mark();
+            NextMidnight();
+            Assert.Contains($"You couldn't pay the wages ({wage} Crows). {hired.Groups[1].Value} quit.", Play.Since(mark));
+            Assert.DoesNotContain(Play.Get<OfficeStore>("_office").Value.Staff, s => s.Status == "staff");
+        }
+        finally { Play.CloseAll(); Play.Call("SellOffice"); Game.Frames(3); Play.Answer(1); }
+    }
+
+    private static void NextMidnight()
+    {
+        var sd = SessionData.Instance;
+        sd.SetGameTime((float)Math.Floor(sd.gameTime / 24f + 1) * 24f + 0.1f);
+        Game.Frames(10);   // SOD API hands a jump on a few hours a frame
+        Play.CloseAll();
+    }
+}
