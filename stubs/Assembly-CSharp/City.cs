@@ -276,7 +276,7 @@ public partial class NewAddress : NewGameLocation
     public List<Telephone> telephones = new();
     // The address's purpose: the highest scoring address preset whose compatible layouts include this address's layout.
     [MethodImpl(MethodImplOptions.NoInlining)] public void AssignPurpose() { AddressPreset best = null; foreach (AddressPreset p in Toolbox.Instance.allAddressPresets) if (p.compatible.Contains(preset) && (best == null || p.baseScore > best.baseScore)) best = p; if (best != null) addressPreset = best; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void SetAlarm(bool newVal, Human target) { alarmActive = newVal; List<NewAddress> on = GameplayController.Instance.activeAlarmsLocations; on.Remove(this); if (newVal) on.Add(this); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetAlarm(bool newVal, Human target) { if (addressPreset != null && !addressPreset.useOwnSecuritySystem && building != null) { building.SetAlarm(newVal, target); return; } alarmActive = newVal; List<NewAddress> on = GameplayController.Instance.activeAlarmsLocations; on.Remove(this); if (newVal) on.Add(this); }
     public void CloseBusiness() { if (company != null) company.SetOpen(false); }
     public Interactable GetBreakerDoors() => null;
     public Interactable GetBreakerLights() => null;

@@ -355,7 +355,15 @@ public partial class MapController : UnityEngine.MonoBehaviour
     public MapController.MapRoute playerRoute;
     public Dictionary<Transform, List<RectTransform>> staticTrackedObjects = new();
     public RectTransform tooltipOverride;
-    public void AddNewTrackedObject(Transform trackThis, Sprite icon, Vector2 size, Color colour, bool rotate = false, Il2CppSystem.Object evidence = null) { }
+    public void AddNewTrackedObject(Transform trackThis, Sprite icon, Vector2 size, Color colour, bool rotate = false, Il2CppSystem.Object evidence = null)
+    {
+        RectTransform rt = new GameObject("Tracked").AddComponent<RectTransform>();
+        if (overlayAll != null) rt.SetParent(overlayAll, false);
+        rt.sizeDelta = size;
+        UnityEngine.UI.Image img = rt.gameObject.AddComponent<UnityEngine.UI.Image>(); img.sprite = icon; img.color = colour;
+        if (!staticTrackedObjects.TryGetValue(trackThis, out List<RectTransform> list)) staticTrackedObjects[trackThis] = list = new List<RectTransform>();
+        list.Add(rt);
+    }
     public void CentreOnNodeCoordinate(Vector3 nodeCoord, bool instant = false, bool showPointer = false) { }
     public void CentreOnObject(RectTransform obj, bool instant = false, bool showPointer = false) { }
     public void LocateEvidenceOnMap(Evidence evidence) { }
