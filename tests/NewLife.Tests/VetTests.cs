@@ -1,0 +1,38 @@
+using SodApi;
+
+namespace NewLife.Tests;
+
+/// <summary>Job 33: the vet at NewLife's clinic.</summary>
+[Collection("Game")]
+public class VetTests
+{
+    [Theory]
+    [InlineData(true, true, 50)]     // a limping pet that follows you: seen to for 50 Crows
+    [InlineData(false, true, 0)]     // a pet left at home is seen only with you at home
+    [InlineData(true, false, 0)]     // a healthy pet: nobody to see, nothing charged
+    public void TheClinicVetTreatsAFollowingLimpingPetFor50(bool follows, bool hurt, int paid)
+    {
+        var pets = Play.Get<SaveSlot<PetList>>("_pets");
+        var dog = new PetState { Id = "test-dog", Kind = "dog", Name = "Rex", Follows = follows, Hurt = hurt };
+        try
+        {
+            pets.Update(x => { x.Pets.Add(dog); return x; });
+            Play.CloseAll();
+            Play.GoTo(Play.Call<NewAddress>("PlaceUnit", "NewLifeVetClinic").name);
+            var sd = SessionData.Instance;
+            sd.SetGameTime((float)Math.Floor(sd.gameTime / 24f + 1) * 24f + 12f);
+            Game.Frames(10);
+            Play.CloseAll();
+            Sod.Player.SetMoney(500);
+            Play.Call("VetVisit");
+            Game.Frames(3);
+            Assert.Equal("The vet", Play.PopupTitle);
+            int mark = Play.Mark();
+            Play.Answer(paid > 0 ? 1 : 0);
+            Assert.Equal(500 - paid, Sod.Player.Money);
+            Assert.Equal(hurt && paid == 0, Play.Get<List<PetState>>("MyPets").Single(p => p.Id == dog.Id).Hurt);
+            if (paid > 0) Assert.Contains("The vet sees to Rex: a sprained paw, bandaged.", Play.Since(mark));
+        }
+        finally { Play.CloseAll(); pets.Update(x => { x.Pets.RemoveAll(p => p.Id == dog.Id); return x; }); }
+    }
+}
