@@ -211,9 +211,22 @@ namespace SodApi
                 return method.Invoke(instance, args);
             }
 
-            /// Invokes with positional arguments, which must fit the method's order and count.
-            public static object Invoke(object instance, System.Reflection.MethodInfo method, object arg, params object[] more) =>
-                method.Invoke(instance, new[] { arg }.Concat(more).ToArray());
+            /// Invokes with positional arguments in the method's order. When there are fewer than
+            /// parameters, a parameter the next argument does not fit takes its default.
+            public static object Invoke(object instance, System.Reflection.MethodInfo method, object arg, params object[] more)
+            {
+                var given = new[] { arg }.Concat(more).ToArray();
+                var ps = ParamsOf(method);
+                if (given.Length >= ps.Length) return method.Invoke(instance, given);
+                var args = new object[ps.Length];
+                for (int i = 0, k = 0; i < ps.Length; i++)
+                {
+                    var t = ps[i].ParameterType;
+                    if (k < given.Length && (given[k] == null ? !t.IsValueType : t.IsInstanceOfType(given[k]))) args[i] = given[k++];
+                    else args[i] = ps[i].HasDefaultValue ? ps[i].DefaultValue : t.IsValueType ? System.Activator.CreateInstance(t) : null;
+                }
+                return method.Invoke(instance, args);
+            }
 
             /// Invokes the first overload whose parameters include these names.
             public static object Invoke(object instance, string name, object named = null)

@@ -48,7 +48,7 @@ public partial class CitizenOutfitController : UnityEngine.MonoBehaviour
     public ClothesPreset.OutfitCategory loadedOutfit;
     public List<CitizenOutfitController.Outfit> outfits = new();
     public void LoadCurrentOutfit(bool forceRefresh = false, bool forceUpdateAllowed = false) { }
-    public enum CharacterAnchor {  }
+    public enum CharacterAnchor { upperTorso, lowerTorso, feet }
     public partial class Outfit : Il2CppSystem.Object
     {
         public List<CitizenOutfitController.OutfitClothes> clothes = new();

@@ -95,6 +95,16 @@ internal static class StandInCity
         ("Iris", "Santos", Human.Gender.female, "House 4A", -1), ("Jonas", "Ferrer", Human.Gender.male, "House 4B", 8),
         ("Kira", "Ferrer", Human.Gender.nonBinary, "House 4B", -1), ("Leon", "Hale", Human.Gender.male, "Apartment 1B", -1),
     };
+    // The clothes: name, the anchors it covers, the outfit category it is worn in (every citizen wears them so).
+    private static readonly (string Name, CitizenOutfitController.CharacterAnchor[] Covers, ClothesPreset.OutfitCategory Category)[] Clothes =
+    {
+        ("Overalls", new[] { CitizenOutfitController.CharacterAnchor.upperTorso, CitizenOutfitController.CharacterAnchor.lowerTorso }, ClothesPreset.OutfitCategory.casual),
+        ("Boots", new[] { CitizenOutfitController.CharacterAnchor.feet }, ClothesPreset.OutfitCategory.casual),
+        ("Vest", new[] { CitizenOutfitController.CharacterAnchor.upperTorso }, ClothesPreset.OutfitCategory.bed),
+        ("Shorts", new[] { CitizenOutfitController.CharacterAnchor.lowerTorso }, ClothesPreset.OutfitCategory.bed),
+        ("Shirt", new[] { CitizenOutfitController.CharacterAnchor.upperTorso }, ClothesPreset.OutfitCategory.smart),
+        ("Trousers", new[] { CitizenOutfitController.CharacterAnchor.lowerTorso }, ClothesPreset.OutfitCategory.smart),
+    };
     private const string PlayerHome = "Apartment 2B";
     // The coastal boundary piece along the city's bottom edge; the plot (street, district) for a building of a preset the
     // city data lists beside the city's own (e.g. one a mod adds).
@@ -182,6 +192,27 @@ internal static class StandInCity
         FurnitureCluster bins = Preset<FurnitureCluster>("StreetBins"); bins.allowOnStreets = true;
         bins.clusterElements.Add(new FurnitureCluster.FurnitureClusterRule { furnitureClass = Preset<FurnitureClass>("Bin") });
         toolbox.allFurnitureClusters.Add(bins);
+        // A game sync disk with its disk item.
+        SyncDiskPreset disk = Preset<SyncDiskPreset>("Eyes"); disk.interactable = Preset<InteractablePreset>("SyncDisk"); disk.mainEffect1 = SyncDiskPreset.Effect.NoLoitering; toolbox.allSyncDisks.Add(disk);
+        // Two game books, each with its own cover.
+        foreach (string b in new[] { "HarbourTales", "TheLongNight" }) { BookPreset book = Preset<BookPreset>(b); book.bookName = b; book.bookMaterial = new Material(Shader.Find("HDRP/Lit")) { name = b }; toolbox.allBooks.Add(book); }
+        // The game's pictures, one per orientation, each a 512 px texture on its material at 2 mm a pixel.
+        foreach (ArtPreset.ArtOrientation o in new[] { ArtPreset.ArtOrientation.landscape, ArtPreset.ArtOrientation.picture, ArtPreset.ArtOrientation.portrait })
+        {
+            ArtPreset art = Preset<ArtPreset>("Art" + o); art.material = new Material(Shader.Find("HDRP/Lit")) { name = "Art" + o };
+            art.material.SetTexture("_BaseColorMap", new Texture2D(512, 512) { name = "Art" + o }); art.pixelScaleMultiplier = 0.002f;
+            art.orientationCompatibility.Add(o); toolbox.allArt.Add(art);
+        }
+        // A killer style that paints text on walls.
+        Preset<MurderMO>("Painter").graffiti.Add(new MurderMO.Graffiti { preset = Preset<InteractablePreset>("Graffiti"), color = Color.red, size = 2f });
+        // The wardrobe: each piece with the body parts it covers and the outfits it goes in.
+        foreach (var (name, covers, category) in Clothes)
+        {
+            ClothesPreset cp = Preset<ClothesPreset>(name); cp.outfitCategories.Add(category);
+            foreach (CitizenOutfitController.CharacterAnchor a in covers) cp.covers.Add(a);
+            cp.baseColourSource = cp.colour1Source = cp.colour2Source = cp.colour3Source = ClothesPreset.ClothingColourSource.NoColourChange;
+            toolbox.allClothes.Add(cp); toolbox.clothesDictionary[name] = cp;
+        }
         GameplayControls gc = GameplayControls.Instance;
         gc.publicYearZero = 1979; gc.startingYear = 0; gc.dayZero = 6; gc.yearZeroLeapYearCycle = 1;
     }
@@ -441,6 +472,9 @@ internal static class StandInCity
         NewNode node = ad.GetDestinationNode();
         NewWall wall = Make<NewWall>(ad.name + " wall", ad.transform);
         wall.id = city.doorDictionary.Count + 1; wall.node = node; node.walls.Add(wall);
+        // A plain wall beside the door, half a cell over.
+        NewWall side = Make<NewWall>(ad.name + " side wall", ad.transform); side.node = node; side.wallOffset = new Vector2(0.5f, 0f);
+        side.preset = Preset<DoorPairPreset>("Wall"); side.preset.sectionClass = DoorPairPreset.WallSectionClass.solidWall; node.walls.Add(side);
         NewDoor door = Make<NewDoor>(ad.name + " door", wall.transform);
         door.name = ad.name + " door"; door.wall = wall; wall.door = door; door.isClosed = true;
         door.isLocked = ad.residence != null;
@@ -461,6 +495,13 @@ internal static class StandInCity
         c.birthday = (1 + c.humanID * 2) + "/" + (1 + c.humanID % 12); c.attractedTo.Add(p.Gender == Human.Gender.male ? Human.Gender.female : Human.Gender.male);
         c.ai = c.gameObject.AddComponent<NewAIController>(); c.ai.human = c;
         c.speechController = c.gameObject.AddComponent<SpeechController>();
+        c.outfitController = c.gameObject.AddComponent<CitizenOutfitController>(); c.outfitController.currentOutfit = ClothesPreset.OutfitCategory.casual;
+        foreach (ClothesPreset.OutfitCategory cat in new[] { ClothesPreset.OutfitCategory.casual, ClothesPreset.OutfitCategory.bed, ClothesPreset.OutfitCategory.smart })
+        {
+            CitizenOutfitController.Outfit outfit = new CitizenOutfitController.Outfit { category = cat };
+            foreach (var cl in Clothes) if (cl.Category == cat) outfit.clothes.Add(new CitizenOutfitController.OutfitClothes { clothes = cl.Name, baseColor = Color.white });
+            c.outfitController.outfits.Add(outfit);
+        }
         Home(c, Address(city, p.Home));
         if (p.Job >= 0) c.SetJob(Jobs[p.Job]);
         if (c.job != null && c.job.isOwner) c.job.employer.director = c;
