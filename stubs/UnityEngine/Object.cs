@@ -384,6 +384,17 @@ namespace UnityEngine
         private Matrix4x4 Local => Matrix4x4.TRS(localPosition, localRotation, localScale);
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
+
+        /// <summary>The world-axis box around a local box's eight corners (what Unity's bounds report).</summary>
+        internal Bounds WorldBounds(Bounds local)
+        {
+            var m = localToWorldMatrix;
+            Vector3 lo = local.min, hi = local.max;
+            var b = new Bounds(m.MultiplyPoint3x4(lo), Vector3.zero);
+            for (int i = 1; i < 8; i++)
+                b.Encapsulate(m.MultiplyPoint3x4(new Vector3((i & 1) != 0 ? hi.x : lo.x, (i & 2) != 0 ? hi.y : lo.y, (i & 4) != 0 ? hi.z : lo.z)));
+            return b;
+        }
         public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));

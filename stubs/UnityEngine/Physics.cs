@@ -17,18 +17,8 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
-        public Bounds bounds => World(LocalBounds);
+        public Bounds bounds => transform.WorldBounds(LocalBounds);
         internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
-
-        private Bounds World(Bounds lb)
-        {
-            var m = transform.localToWorldMatrix;
-            Vector3 lo = lb.min, hi = lb.max;
-            var b = new Bounds(m.MultiplyPoint3x4(lo), Vector3.zero);
-            for (int i = 1; i < 8; i++)
-                b.Encapsulate(m.MultiplyPoint3x4(new Vector3((i & 1) != 0 ? hi.x : lo.x, (i & 2) != 0 ? hi.y : lo.y, (i & 4) != 0 ? hi.z : lo.z)));
-            return b;
-        }
     }
 
     public class BoxCollider : Collider

@@ -411,13 +411,7 @@ namespace UnityEngine
             {
                 var mesh = GetComponent<MeshFilter>()?.sharedMesh;
                 if (mesh == null) return new Bounds(transform.position, Vector3.zero);
-                Bounds lb = mesh.bounds;
-                var m = transform.localToWorldMatrix;
-                Vector3 lo = lb.min, hi = lb.max;
-                var b = new Bounds(m.MultiplyPoint3x4(lo), Vector3.zero);
-                for (int i = 1; i < 8; i++)
-                    b.Encapsulate(m.MultiplyPoint3x4(new Vector3((i & 1) != 0 ? hi.x : lo.x, (i & 2) != 0 ? hi.y : lo.y, (i & 4) != 0 ? hi.z : lo.z)));
-                return b;
+                return transform.WorldBounds(mesh.bounds);
             }
         }
     }
