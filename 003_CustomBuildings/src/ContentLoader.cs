@@ -200,51 +200,44 @@ internal static class ContentLoader
             }
             mine.floorLayouts = layouts;
         }
-        if (def.Edge?.Model != null && EdgePrefab(def, basis) is { } prefab) mine.prefab = prefab;
+        if ((def.Edge?.Model != null || def.Edge?.Pier != null) && EdgePrefab(def, basis) is { } prefab) mine.prefab = prefab;
         return mine;
     }
 
     /// <summary>
-    /// A copy of the base piece's prefab with the piece's model (Edge/&lt;Id&gt;/model) in it; the
-    /// game's wall is switched off unless KeepGameWall. Null (the game's prefab stays) without a model.
+    /// A copy of the base piece's prefab with the piece's model (Edge/&lt;Id&gt;/model) and its pier in
+    /// it; the game's wall is switched off unless KeepGameWall. Null (the game's prefab stays) without
+    /// a model or a pier.
     /// </summary>
     private static GameObject? EdgePrefab(BuildingDef def, BuildingPreset basis)
     {
-        var m = def.Edge!.Model!;
+        var m = def.Edge!.Model;
+        var pier = def.Edge.Pier;
         var dir = Path.Combine(Dirs[def.Id], EdgeModelInfo.Folder);
-        var obj = Path.Combine(dir, m.Obj ?? "model.obj");
-        if (!File.Exists(obj) || basis.prefab == null) return null;
-        var parts = EdgeModel.ReadObj(obj, m);
-        if (parts.Count == 0) { Plugin.L.LogWarning($"[edge] {def.Id}: its model has no faces"); return null; }
-        var materials = EdgeModel.ReadMtl(Path.Combine(dir, m.Mtl ?? "model.mtl"));
+        var obj = Path.Combine(dir, m?.Obj ?? "model.obj");
+        if (basis.prefab == null) return null;
+        var parts = m != null && File.Exists(obj) ? EdgeModel.ReadObj(obj, m) : new List<EdgeModel.Part>();
+        if (parts.Count == 0 && m != null && File.Exists(obj)) Plugin.L.LogWarning($"[edge] {def.Id}: its model has no faces");
+        if (parts.Count == 0 && pier == null) return null;
         if (_holder == null) { _holder = new GameObject("CustomBuildings_Edge"); _holder.SetActive(false); Object.DontDestroyOnLoad(_holder); _holder.hideFlags = HideFlags.HideAndDontSave; }
         var prefab = Object.Instantiate(basis.prefab, _holder.transform, false);
         prefab.name = "CB_" + def.Id;
         var src = prefab.GetComponentsInChildren<MeshRenderer>(true).FirstOrDefault(r => r != null && r.sharedMaterial != null);
-        if (!m.KeepGameWall)
+        if (parts.Count > 0 && !m!.KeepGameWall)
         {
             foreach (var r in prefab.GetComponentsInChildren<Renderer>(true)) r.enabled = false;
             foreach (var c in prefab.GetComponentsInChildren<Collider>(true)) if (!c.isTrigger) c.enabled = false;
         }
+        if (pier != null) PierBuilder.Build(def.Id, pier, prefab, src);
+        if (parts.Count == 0) return prefab;
+        var materials = EdgeModel.ReadMtl(Path.Combine(dir, m!.Mtl ?? "model.mtl"));
         var model = new GameObject("CB_Model");
         model.transform.SetParent(prefab.transform, false);
         var anySolid = parts.Any(p => p.CollisionOnly);
         foreach (var part in parts)
-        {
-            var go = new GameObject(part.CollisionOnly ? "Collision" : part.Material);
-            go.transform.SetParent(model.transform, false);
-            go.layer = src != null ? src.gameObject.layer : prefab.layer;
-            var mesh = EdgeModel.BuildMesh(part, $"CB_{def.Id}_{part.Material}");
-            if (!part.CollisionOnly)
-            {
-                go.AddComponent<MeshFilter>().sharedMesh = mesh;
-                var r = go.AddComponent<MeshRenderer>();
-                var mat = EdgeModel.MakeMaterial(src?.sharedMaterial, materials, part.Material, dir, def.Id);
-                if (mat != null) r.sharedMaterial = mat;
-                if (src != null) ExteriorLoader.CopyRendererSettings(src, r);
-            }
-            if (part.CollisionOnly || !anySolid) go.AddComponent<MeshCollider>().sharedMesh = mesh;
-        }
+            EdgeModel.AddPart(model.transform, part.CollisionOnly ? "Collision" : part.Material, EdgeModel.BuildMesh(part, $"CB_{def.Id}_{part.Material}"),
+                !part.CollisionOnly, part.CollisionOnly || !anySolid, src,
+                part.CollisionOnly ? null : EdgeModel.MakeMaterial(src?.sharedMaterial, materials, part.Material, dir, def.Id), prefab.layer);
         Plugin.L.LogInfo($"[edge] {def.Id}: model built ({parts.Count} part(s), {parts.Sum(p => p.Tris.Count) / 3} triangles) on a copy of {basis.prefab.name}{(m.KeepGameWall ? ", with the game's wall" : "")}.");
         return prefab;
     }

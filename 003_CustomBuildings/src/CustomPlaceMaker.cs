@@ -13,7 +13,7 @@ static class CustomPlaceMaker
     static readonly List<PlaceDef> PlaceDefs = new();
     static readonly Dictionary<string, RoomConfiguration> Rooms = new(StringComparer.Ordinal);
     static readonly Dictionary<string, AddressPreset> Places = new(StringComparer.Ordinal);
-    static bool _reported;
+    static readonly HashSet<string> Reported = new(StringComparer.Ordinal);
 
     internal static void ReadFiles()
     {
@@ -138,15 +138,15 @@ static class CustomPlaceMaker
                 // Repeated calls must not add the same place to the list again.
                 if (!tb!.allAddressPresets.Contains(c)) tb.allAddressPresets.Add(c);
             }
-            // Report whenever something new was made, but messages alone only the first time, so
+            // Report whenever something new was made, and each message the first time it comes, so
             // repeated calls stay quiet.
-            if (made + copies > 0 || !_reported && msgs.Count > 0)
+            var fresh = msgs.Where(Reported.Add).ToList();
+            if (made + copies > 0 || fresh.Count > 0)
             {
-                _reported = true;
                 foreach (var p in Places.Values.Where(a => a != null && !a.WasCollected))
                     Plugin.L.LogInfo($"[places] your place {p.name}: rooms {string.Join(", ", p.roomConfig.ToArray().Where(r => r != null).Select(r => r.roomType?.name + " → " + r.name))}; fits {string.Join(", ", p.compatible?.ToArray().Where(l => l != null).Select(l => l.name) ?? Array.Empty<string>())}");
                 Plugin.L.LogInfo($"[places] ({from}) made {made} room type(s) and {copies} place(s) of your own.");
-                foreach (var msg in msgs) Plugin.L.LogWarning($"[places] {msg}");
+                foreach (var msg in fresh) Plugin.L.LogWarning($"[places] {msg}");
             }
         }
         catch (Exception e) { Plugin.L.LogError($"[places] making your places and room types ({from}) failed: {e}"); }

@@ -143,6 +143,27 @@ internal static class EdgeModel
     }
 
     /// <summary>
+    /// A child of <paramref name="parent"/> on the layer of the game's renderer <paramref name="src"/>
+    /// (else <paramref name="layer"/>) with the mesh: drawn with <paramref name="mat"/> and the game's
+    /// renderer settings when visible, colliding when solid.
+    /// </summary>
+    internal static GameObject AddPart(Transform parent, string name, Mesh mesh, bool visible, bool solid, Renderer? src, Material? mat, int layer)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent, false);
+        go.layer = src != null ? src.gameObject.layer : layer;
+        if (visible)
+        {
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            var r = go.AddComponent<MeshRenderer>();
+            if (mat != null) r.sharedMaterial = mat;
+            if (src != null) ExteriorLoader.CopyRendererSettings(src, r);
+        }
+        if (solid) go.AddComponent<MeshCollider>().sharedMesh = mesh;
+        return go;
+    }
+
+    /// <summary>
     /// A copy of the game's material <paramref name="src"/> (its shader and settings) with the colour
     /// and texture of the .mtl material <paramref name="name"/>; null without a game material.
     /// </summary>
