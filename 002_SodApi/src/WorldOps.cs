@@ -134,7 +134,7 @@ internal static class WorldOps
         MethodInfo? method = SetMainLightsMethod;
         // False when the room id is unknown or the native setter could not be resolved.
         if (room == null || method == null) return false;
-        Sod.Reflect.Invoke(room, method, new { on, source = "SodApi", instant, force = true });
+        Sod.Reflect.Invoke(room, method, new { newVal = on, debug = "SodApi", forceInstant = instant, forceUpdate = true });
         return true;
     }
 
@@ -186,7 +186,7 @@ internal static class WorldOps
         SessionData? session = SessionData.Instance;
         MethodInfo? method = SetWeatherMethod;
         if (session == null || method == null) return false;
-        Sod.Reflect.Invoke(session, method, new { w.Rain, w.Wind, w.Snow, w.Lightning, w.Fog, speed, instant });
+        Sod.Reflect.Invoke(session, method, new { newRain = w.Rain, newWind = w.Wind, newSnow = w.Snow, newLightning = w.Lightning, newFog = w.Fog, transitionSpeed = speed, instant });
         return true;
     }
 
@@ -247,7 +247,7 @@ internal static class WorldOps
         InteractableCreator? creator = InteractableCreator.Instance;
         MethodInfo? method = CreateWorldMethod;
         if (creator == null || method == null || preset is null) return null;
-        object? il = Sod.Reflect.Invoke(creator, method, new { preset, owner, position, euler, tag = "" });
+        object? il = Sod.Reflect.Invoke(creator, method, new { preset, owner, worldPos = position, worldEuler = euler, loadGUID = "" });
         // The reflected call may return a managed Interactable or a raw Il2Cpp object. The raw
         // object is cast, and anything else yields null.
         return il is Interactable direct

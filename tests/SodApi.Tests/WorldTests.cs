@@ -64,4 +64,18 @@ public class WorldTests
         Assert.Equal(expected, string.Join(" ", seen));
         door.SetOpen(0f, null);
     }
+
+    [Fact]
+    public void RoomLightsWeatherAndSpawnsTakeTheValuesGiven()
+    {
+        var room = RoomRef.From(Sod.World.FindAddress("Apartment 1C").rooms[0]);
+        Assert.True(Sod.World.SetRoomLights(room, true));
+        Assert.True(Sod.World.AreLightsOn(room));
+        Assert.True(Sod.World.SetWeather(0.7f, 0.3f));
+        Assert.Equal(new WeatherState(0.7f, 0.3f, 0f, 0f, 0f), Sod.World.TargetWeather);
+        var soda = Sod.World.Spawn("Soda", new UnityEngine.Vector3(3, 0, 4));
+        Assert.Equal(new UnityEngine.Vector3(3, 0, 4), soda.Position);
+        Sod.World.Despawn(soda);
+        Sod.World.SetRoomLights(room, false);
+    }
 }
