@@ -11,8 +11,8 @@ using Il2CppInterop.Runtime.Attributes;
 namespace SodApi;
 
 /// <summary>
-/// The state is cast from the stored D.S, and IsEnded treats every value from Completed on as
-/// ended, so order matters.
+/// The state is cast from the stored D.S, and IsEnded treats every value from Completed on,
+/// Offered aside, as ended, so order matters.
 /// </summary>
 public enum QuestState { Available, Active, Completed, Failed, Suspended, Abandoned, Offered, Declined }
 
@@ -82,7 +82,7 @@ public sealed class QuestRun
 
     public QuestState State => (QuestState)D.S;
     public bool IsActive => State == QuestState.Active;
-    public bool IsEnded => State >= QuestState.Completed;
+    public bool IsEnded => State >= QuestState.Completed && State != QuestState.Offered;
     /// <summary>True for a saved quest whose mod isn't installed.</summary>
     public bool IsDormant => Def == null;
 

@@ -30,6 +30,23 @@ public class StoryTests
     }
 
     [Fact]
+    public void OfferedQuestsAreOpenAndStartWhenTheBriefingIsAccepted()
+    {
+        var quest = Sod.Content.Quest("favour", "A favour", q => q
+            .Stage("only", s => s.Text("Do it").Goal(QuestGoal.Manual("done")).Finish()));
+        Assert.True(quest.Offer());
+        Game.Frames(20);                                     // quests are looked at every 15 frames
+        var run = Assert.Single(quest.Runs);
+        Assert.Equal(QuestState.Offered, run.State);
+        Assert.Contains(run, Sod.Content.Quests.Active);
+        PopupMessageController.Instance.OnButtonPress(1);   // the player presses Accept
+        Game.Frames(3);
+        Assert.True(run.IsActive);
+        Assert.Equal("only", run.Stage);
+        run.Abandon();
+    }
+
+    [Fact]
     public void CaseObjectivesCompleteWhenThePlayerReachesTheGoal()
     {
         var @case = Sod.Cases.Create("Lost keys");
