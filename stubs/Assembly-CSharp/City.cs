@@ -483,6 +483,16 @@ public partial class NewspaperController : UnityEngine.MonoBehaviour
     public TMPro.TextMeshProUGUI mainArticleColumn3;
     public TMPro.TextMeshProUGUI mainArticleHeadline;
     public void UpdateText(bool forceUpdate = false) { }
+    // The paper's page: a text for each headline, column and the ad; shown, it writes the day's paper.
+    public void Awake()
+    {
+        TMPro.TextMeshProUGUI Text(string name) { GameObject go = new GameObject(name); go.transform.SetParent(transform, false); return go.AddComponent<TMPro.TextMeshProUGUI>(); }
+        mainArticleHeadline = Text("Main headline"); mainArticleColumn1 = Text("Main column 1"); mainArticleColumn2 = Text("Main column 2"); mainArticleColumn3 = Text("Main column 3");
+        article2Headline = Text("Article 2 headline"); article2Column1 = Text("Article 2 column 1"); article2Column2 = Text("Article 2 column 2"); article2Column3 = Text("Article 2 column 3");
+        article3Headline = Text("Article 3 headline"); article3Column1 = Text("Article 3 column 1"); article3Column2 = Text("Article 3 column 2");
+        ad1Text = Text("Ad 1");
+    }
+    public void OnEnable() { UpdateText(true); }
     public partial class NewspaperState : Il2CppSystem.Object
     {
         public int murderID;

@@ -29,9 +29,11 @@ public partial class AudioController : UnityEngine.MonoBehaviour
     public float GetOcculusion(NewNode listenerNode, NewNode soundNode, AudioEvent eventPreset, float volume, Actor who, Il2CppSystem.Object extra, out int occluded, out List<AudioController.ActiveListener> listeners, out bool outside, out List<NewRoom> rooms, out float distance, Il2CppSystem.Object debug = null, bool ignoreWalls = false) { occluded = 0; listeners = new List<AudioController.ActiveListener>(); outside = false; rooms = new List<NewRoom>(); distance = 0f; return 0f; }
     public bool IsSoundPlaying(AudioController.LoopingSoundInfo info) => info != null && info.isActive;
     public AudioController.LoopingSoundInfo Play2DLooping(AudioEvent eventPreset, Il2CppSystem.Object parameters = null, float volumeOverride = 1f) => new AudioController.LoopingSoundInfo { eventPreset = eventPreset, isActive = true };
-    [MethodImpl(MethodImplOptions.NoInlining)] public FMOD.Studio.EventInstance Play2DSound(AudioEvent eventPreset, Il2CppSystem.Object parameters = null, float volumeOverride = 1f) => default;
+    [MethodImpl(MethodImplOptions.NoInlining)] public FMOD.Studio.EventInstance Play2DSound(AudioEvent eventPreset, Il2CppSystem.Object parameters = null, float volumeOverride = 1f) => Start(eventPreset, volumeOverride);
     public AudioController.LoopingSoundInfo PlayWorldLoopingStatic(AudioEvent eventPreset, Actor who, NewNode location, Vector3 worldPosition, Il2CppSystem.Object parameters = null, float volumeOverride = 1f, bool forceIgnoreOcclusion = false, Il2CppSystem.Object interactable = null, Il2CppSystem.Object room = null) => new AudioController.LoopingSoundInfo { eventPreset = eventPreset, isActive = true };
-    [MethodImpl(MethodImplOptions.NoInlining)] public FMOD.Studio.EventInstance PlayWorldOneShot(AudioEvent eventPreset, Actor who, NewNode location, Vector3 worldPosition, Il2CppSystem.Object interactable = null, Il2CppSystem.Object parameters = null, float volumeOverride = 1f, Il2CppSystem.Object additionalSources = null, bool forceIgnoreOcclusion = false, Il2CppSystem.Object soundMaterialOverride = null, bool isSuspicious = false) => default;
+    [MethodImpl(MethodImplOptions.NoInlining)] public FMOD.Studio.EventInstance PlayWorldOneShot(AudioEvent eventPreset, Actor who, NewNode location, Vector3 worldPosition, Il2CppSystem.Object interactable = null, Il2CppSystem.Object parameters = null, float volumeOverride = 1f, Il2CppSystem.Object additionalSources = null, bool forceIgnoreOcclusion = false, Il2CppSystem.Object soundMaterialOverride = null, bool isSuspicious = false) => Start(eventPreset, volumeOverride);
+    // The event's instance, playing at the volume.
+    private static FMOD.Studio.EventInstance Start(AudioEvent eventPreset, float volume) { FMOD.Studio.EventInstance i = FMODUnity.RuntimeManager.CreateInstance(eventPreset.guid); i.setVolume(volume); i.start(); return i; }
     public void StopSound(AudioController.LoopingSoundInfo info) { if (info != null) info.isActive = false; }
     public partial class ActiveListener : Il2CppSystem.Object
     {
@@ -49,15 +51,15 @@ public partial class AudioController : UnityEngine.MonoBehaviour
 
 public partial class AudioControls : UnityEngine.MonoBehaviour
 {
-    public AudioEvent computerCursorClick;
-    public AudioEvent computerInvalidPasscode;
-    public AudioEvent computerPrint;
-    public AudioEvent computerValidPasscode;
+    public AudioEvent computerCursorClick { get => Get<AudioEvent>(); set => Set(value); }
+    public AudioEvent computerInvalidPasscode { get => Get<AudioEvent>(); set => Set(value); }
+    public AudioEvent computerPrint { get => Get<AudioEvent>(); set => Set(value); }
+    public AudioEvent computerValidPasscode { get => Get<AudioEvent>(); set => Set(value); }
     public static AudioControls Instance { get; set; }
-    public AudioEvent mainButton;
-    public AudioEvent mainButtonBack;
-    public AudioEvent mainButtonForward;
-    public AudioEvent tickbox;
+    public AudioEvent mainButton { get => Get<AudioEvent>(); set => Set(value); }
+    public AudioEvent mainButtonBack { get => Get<AudioEvent>(); set => Set(value); }
+    public AudioEvent mainButtonForward { get => Get<AudioEvent>(); set => Set(value); }
+    public AudioEvent tickbox { get => Get<AudioEvent>(); set => Set(value); }
 }
 
 public partial class BioScreenController : UnityEngine.MonoBehaviour
@@ -114,6 +116,9 @@ public partial class CameraController : UnityEngine.MonoBehaviour
 {
     public Camera cam;
     public static CameraController Instance { get; set; }
+    // The player's camera, at the game's view angle.
+    public void Awake() { cam = gameObject.AddComponent<Camera>(); }
+    public void Start() { cam.fieldOfView = Game.Instance.fov; }
 }
 
 public partial class CutSceneController : UnityEngine.MonoBehaviour

@@ -114,6 +114,8 @@ internal static class StandInCity
     internal static readonly System.Collections.Generic.Dictionary<string, string> FloorData = new();
     private static GameObject _prefabs;
     // Items the shop sells, with prices.
+    // The city's television channels (schedule) and the show each has on.
+    private static readonly (string Channel, string Show)[] TvChannels = { ("City TV", "Quiz"), ("Harbour News", "Weather") };
     private static readonly (string Item, int Price)[] ShopItems = { ("Soda", 3), ("Sandwich", 6), ("Newspaper", 2), ("Lockpick", 15) };
 
     private static readonly System.Collections.Generic.Dictionary<string, ScriptableObject> Presets = new();
@@ -203,6 +205,9 @@ internal static class StandInCity
             art.material.SetTexture("_BaseColorMap", new Texture2D(512, 512) { name = "Art" + o }); art.pixelScaleMultiplier = 0.002f;
             art.orientationCompatibility.Add(o); toolbox.allArt.Add(art);
         }
+        // The game's sound events, each held by the audio controls under its name.
+        foreach (PropertyInfo p in typeof(AudioControls).GetProperties())
+            if (p.PropertyType == typeof(AudioEvent)) { AudioEvent e = Preset<AudioEvent>(p.Name); e.guid = "event:/UI/" + p.Name; p.SetValue(AudioControls.Instance, e); }
         // A killer style that paints text on walls.
         Preset<MurderMO>("Painter").graffiti.Add(new MurderMO.Graffiti { preset = Preset<InteractablePreset>("Graffiti"), color = Color.red, size = 2f });
         // The wardrobe: each piece with the body parts it covers and the outfits it goes in.
@@ -315,9 +320,19 @@ internal static class StandInCity
                 break;
             case CityConstructor.LoadState.finalizing:
                 SessionData.Instance.SetGameTime(StartHour);
+                Television(SessionData.Instance);
                 foreach (Company c in city.companyDirectory) c.openForBusinessActual = IsShiftTime(c, StartHour);
                 break;
         }
+    }
+
+    // The city's channels, each on air with its schedule's show: a picture sheet shown a cell at a time on every television.
+    private static void Television(SessionData session)
+    {
+        session.televisionChannels.Clear();
+        foreach (var (channel, show) in TvChannels)
+            session.televisionChannels.Add(new SessionData.TelevisionChannel { broadcastMaterialInstanced = new Material(Shader.Find("HDRP/Lit")) { name = channel },
+                currentBroadcastSchedule = new SessionData.TelevisionPreset { name = channel }, currentShow = new SessionData.TelevisionPreset { name = show, spriteSheet = new Texture2D(8, 8) { name = show } } });
     }
 
     private static DistrictController District(string name)

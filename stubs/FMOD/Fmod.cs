@@ -182,6 +182,7 @@ namespace FMOD.Studio
         public RESULT setVolume(float volume) => With(e => e.Volume = volume);
         public RESULT set3DAttributes(ATTRIBUTES_3D attributes) => With(e => e.Attributes = attributes);
         public RESULT stop(STOP_MODE mode) => With(e => e.State = PLAYBACK_STATE.STOPPED);
+        public RESULT start() => With(e => e.State = PLAYBACK_STATE.PLAYING);
     }
 
     public struct VCA
@@ -209,6 +210,10 @@ namespace FMODUnity
 
         public static bool IsInitialized => true;
         public static FMOD.System CoreSystem { get; } = new FMOD.System { handle = FMOD.Handles.Add(new object()) };
+
+        // An instance of the event at the path, stopped until it is started.
+        public static FMOD.Studio.EventInstance CreateInstance(string path)
+            => new FMOD.Studio.EventInstance { handle = FMOD.Handles.Add(new FMOD.Studio.EventData { State = FMOD.Studio.PLAYBACK_STATE.STOPPED }) };
 
         // One VCA per path, as a loaded bank has them.
         public static FMOD.Studio.VCA GetVCA(string path)

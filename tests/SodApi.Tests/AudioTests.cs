@@ -35,6 +35,18 @@ public class AudioTests
         Assert.False(sound.IsPlaying);
     }
 
+    [Fact]
+    public void GameSoundsPlayByName()
+    {
+        Assert.True(Sod.Audio.Exists("mainButton"));
+        var sound = Mod.Audio.Play("mainButton", 0.5f);
+        Game.Frames(2);
+        Assert.True(sound.IsPlaying);
+        sound.Stop();
+        Game.Frames(2);
+        Assert.False(sound.IsPlaying);
+    }
+
     [Theory]
     [InlineData(0.25f, 0.25f)]
     [InlineData(3f, 1f)]            // volumes stay between silence and full

@@ -8,16 +8,8 @@ public class MediaTests
 {
     private static ModContext Mod => TestMod.Instance.Mod;
 
-    private static TMPro.TextMeshProUGUI Text() => new UnityEngine.GameObject("Text").AddComponent<TMPro.TextMeshProUGUI>();
-
-    /// <summary>The paper the game shows: its headline and column texts.</summary>
-    private static NewspaperController Paper()
-    {
-        var nc = NewspaperController.Instance;
-        nc.mainArticleHeadline ??= Text(); nc.mainArticleColumn1 ??= Text(); nc.mainArticleColumn2 ??= Text(); nc.mainArticleColumn3 ??= Text();
-        nc.article2Headline ??= Text(); nc.article2Column1 ??= Text(); nc.article2Column2 ??= Text(); nc.article2Column3 ??= Text();
-        return nc;
-    }
+    /// <summary>The paper the game shows: its headline, column and ad texts.</summary>
+    private static NewspaperController Paper() => NewspaperController.Instance;
 
     [Fact]
     public void NewsStoriesArePrintedInThePaper()
@@ -34,6 +26,15 @@ public class MediaTests
         Assert.Equal(new[] { "Workers walk", "out at", "dawn" }, new[] { nc.mainArticleColumn1.text, nc.mainArticleColumn2.text, nc.mainArticleColumn3.text });
         Assert.True(story.Remove());
         Assert.DoesNotContain(Mod.News.Stories, s => s.Id == story.Id);
+    }
+
+    [Fact]
+    public void AdsArePrintedInTheAdSlot()
+    {
+        var ad = Mod.News.Publish("Fresh fish", "Pier 3, daily", (NewsSlot)3);
+        Game.Frames(2);
+        Assert.Equal("Fresh fish\nPier 3, daily", Paper().ad1Text.text);
+        ad.Remove();
     }
 
     [Theory]
@@ -55,7 +56,6 @@ public class MediaTests
     [Fact]
     public void ScreenEffectsChangeTheViewAndEndAfterTheirTime()
     {
-        CameraController.Instance.cam ??= new UnityEngine.GameObject("Camera").AddComponent<UnityEngine.Camera>();
         var cam = CameraController.Instance.cam;
         var fov = Sod.Screen.Fov(100f, 0.3f, 0f);
         Game.Frames(2);

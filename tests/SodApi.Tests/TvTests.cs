@@ -9,14 +9,8 @@ public class TvTests
     private static ModContext Mod => TestMod.Instance.Mod;
     private const string Screen = "_EmissiveColorMap";
 
-    /// <summary>The city's channel, showing a cell of its show's picture sheet on every television.</summary>
-    private static SessionData.TelevisionChannel Channel()
-    {
-        var all = SessionData.Instance.televisionChannels;
-        if (all.Count == 0) all.Add(new SessionData.TelevisionChannel { broadcastMaterialInstanced = new UnityEngine.Material((UnityEngine.Shader)null),
-            currentShow = new SessionData.TelevisionPreset { name = "Quiz", spriteSheet = new UnityEngine.Texture2D(8, 8) } });
-        return all[0];
-    }
+    /// <summary>The city's first channel, showing a cell of its show's picture sheet on every television.</summary>
+    private static SessionData.TelevisionChannel Channel() => SessionData.Instance.televisionChannels[0];
 
     /// <summary>A programme with a one-pixel picture from the mod's folder (text cards need the system's font renderer).</summary>
     private static TvProgramme Show(string id)
