@@ -429,7 +429,9 @@ public partial class NewRoom : UnityEngine.MonoBehaviour
     public HashSet<Interactable> worldObjects = new();
     [MethodImpl(MethodImplOptions.NoInlining)] public void Load(CitySaveData.RoomCitySave data, NewGameLocation newGameLocation) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetMainLights(bool newVal, string debug, Actor actor = null, bool forceInstant = false, bool forceUpdate = false) { mainLightStatus = newVal; }
-    public FurnitureLocation AddFurnitureCustom(FurnitureLocation furniture) { individualFurniture.Add(furniture); return furniture; }
+    // The new piece takes the room's next furniture id (the room's id times 10000 plus its count).
+    public FurnitureLocation AddFurnitureCustom(FurnitureLocation furniture) { furniture.id = roomID * 10000 + ++_furnitureIds; individualFurniture.Add(furniture); return furniture; }
+    private int _furnitureIds;
     public FurnitureLocation AddFurnitureCustom(PlayerApartmentController.FurniturePlacement placement)
     {
         FurnitureLocation fl = new FurnitureLocation(placement.preset.classes, placement.angle, placement.anchorNode, placement.coversNodes, false, Vector2.zero, 0, Vector3.one, true, placement.offset) { furniture = placement.preset };

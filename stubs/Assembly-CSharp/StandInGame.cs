@@ -120,7 +120,6 @@ internal static class StandInCity
 
     private static readonly System.Collections.Generic.Dictionary<string, ScriptableObject> Presets = new();
     private static readonly System.Collections.Generic.List<Occupation> Jobs = new();
-    private static int _nextId;
 
     private static T Preset<T>(string name) where T : SoCustomComparison
     {
@@ -264,7 +263,7 @@ internal static class StandInCity
         switch (state)
         {
             case CityConstructor.LoadState.parsingFile:
-                Jobs.Clear(); _nextId = 0;
+                Jobs.Clear();
                 city.cityName = Name; city.seed = Name; city.citySize = new Vector2(4, 2);
                 city.ParseFloorData();
                 PathFinder.Instance.nodeMap.Clear(); PathFinder.Instance.nodeSize = new Vector3(NodeSize, NodeSize, FloorHeight);
@@ -457,7 +456,7 @@ internal static class StandInCity
             room.nodes.Add(node); PathFinder.Instance.nodeMap[new Vector3(c.x, c.y, c.z)] = node;
             if (location is NewAddress ad) ad.nodes.Add(node);
         }
-        room.middleRoomPosition = room.GetNodes()[0].position;
+        room.middleRoomPosition = room.GetNodes()[room.nodes.Count / 2].position;
         return room;
     }
 
@@ -561,7 +560,7 @@ internal static class StandInCity
     {
         NewNode node = ad.GetDestinationNode();
         FurnitureLocation fl = new FurnitureLocation(new List<FurnitureClass>(), 0, node, new List<NewNode>(), false, Vector2.zero, 0, Vector3.one, false, Vector3.zero);
-        Toolbox.Instance.LoadDataFromResources(furniture, out fl.furniture); fl.id = ++_nextId;
+        Toolbox.Instance.LoadDataFromResources(furniture, out fl.furniture);
         fl.coversNodes.Add(node); node.individualFurniture.Add(fl);
         node.room.AddFurnitureCustom(fl);
         if (item == null) return null;

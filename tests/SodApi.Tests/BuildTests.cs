@@ -26,6 +26,21 @@ public class BuildTests
     }
 
     [Fact]
+    public void FurnitureIsPlacedInARoomOnce()
+    {
+        var room = Room("House 4A");
+        int before = Sod.Build.FurnitureIn(room).Count;
+        var desk = Sod.Build.Furniture("Desk").At(room).Place();
+        Game.Frames(5);
+        Assert.True(desk.Exists);
+        Assert.Equal(room.Id, desk.Furniture.id / 10000);   // the room gave the piece its id
+        Assert.Equal(before + 1, Sod.Build.FurnitureIn(room).Count);
+        Assert.True(desk.Remove());
+        Game.Frames(3);
+        Assert.Equal(before, Sod.Build.FurnitureIn(room).Count);
+    }
+
+    [Fact]
     public void TheCityIsExportedForTheBuilder()
     {
         var dir = Sod.Build.ExportForBuilder();
