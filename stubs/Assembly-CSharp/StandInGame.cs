@@ -197,13 +197,16 @@ internal static class StandInCity
         SyncDiskPreset disk = Preset<SyncDiskPreset>("Eyes"); disk.interactable = Preset<InteractablePreset>("SyncDisk"); disk.mainEffect1 = SyncDiskPreset.Effect.NoLoitering; toolbox.allSyncDisks.Add(disk);
         // Two game books, each with its own cover.
         foreach (string b in new[] { "HarbourTales", "TheLongNight" }) { BookPreset book = Preset<BookPreset>(b); book.bookName = b; book.bookMaterial = new Material(Shader.Find("HDRP/Lit")) { name = b }; toolbox.allBooks.Add(book); }
-        // The game's pictures, one per orientation, each a 512 px texture on its material at 2 mm a pixel.
-        foreach (ArtPreset.ArtOrientation o in new[] { ArtPreset.ArtOrientation.landscape, ArtPreset.ArtOrientation.picture, ArtPreset.ArtOrientation.portrait })
+        // The game's pictures, one per orientation (graffiti: a poster on a wall), each a 512 px texture on its material at 2 mm a pixel.
+        foreach (ArtPreset.ArtOrientation o in new[] { ArtPreset.ArtOrientation.landscape, ArtPreset.ArtOrientation.picture, ArtPreset.ArtOrientation.portrait, ArtPreset.ArtOrientation.graffiti })
         {
             ArtPreset art = Preset<ArtPreset>("Art" + o); art.material = new Material(Shader.Find("HDRP/Lit")) { name = "Art" + o };
             art.material.SetTexture("_BaseColorMap", new Texture2D(512, 512) { name = "Art" + o }); art.pixelScaleMultiplier = 0.002f;
             art.orientationCompatibility.Add(o); toolbox.allArt.Add(art);
         }
+        // A picture frame: furniture that hangs the game's art of its orientation.
+        FurniturePreset frame = Preset<FurniturePreset>("Picture frame"); frame.isArt = true; frame.artOrientation = ArtPreset.ArtOrientation.landscape;
+        frame.classes.Add(Preset<FurnitureClass>("Picture frame")); toolbox.allFurniture.Add(frame);
         // The game's sound events, each held by the audio controls under its name.
         foreach (PropertyInfo p in typeof(AudioControls).GetProperties())
             if (p.PropertyType == typeof(AudioEvent)) { AudioEvent e = Preset<AudioEvent>(p.Name); e.guid = "event:/UI/" + p.Name; p.SetValue(AudioControls.Instance, e); }
@@ -554,6 +557,7 @@ internal static class StandInCity
         if (kind == "office" || kind == "diner") Phone(city, ad, null);
         if (kind == "shop") { List<FurniturePreset> shelves = Toolbox.Instance.furnitureRoomTypeRef[ad.rooms[0].preset.roomType]; for (int i = 0; i < ShopItems.Length; i++) Furnish(city, ad, shelves[i % shelves.Count].name, ShopItems[i].Item, null); }
         if (kind == "diner") Furnish(city, ad, "Counter", null, null);
+        if (kind == "apartment" || kind == "diner") Furnish(city, ad, "Picture frame", null, null);
     }
 
     private static Interactable Furnish(CityData city, NewAddress ad, string furniture, string item, Human owner)
@@ -561,6 +565,8 @@ internal static class StandInCity
         NewNode node = ad.GetDestinationNode();
         FurnitureLocation fl = new FurnitureLocation(new List<FurnitureClass>(), 0, node, new List<NewNode>(), false, Vector2.zero, 0, Vector3.one, false, Vector3.zero);
         Toolbox.Instance.LoadDataFromResources(furniture, out fl.furniture);
+        // Art furniture takes the game's first picture of its orientation.
+        if (fl.furniture.isArt) foreach (ArtPreset art in Toolbox.Instance.allArt) if (!fl.pickedArt && art.orientationCompatibility.Contains(fl.furniture.artOrientation)) { fl.art = art; fl.pickedArt = true; }
         fl.coversNodes.Add(node); node.individualFurniture.Add(fl);
         node.room.AddFurnitureCustom(fl);
         if (item == null) return null;

@@ -9,12 +9,12 @@ public class ArtTests
 {
     private static ModContext Mod => TestMod.Instance.Mod;
 
-    private static ArtPiece Declare(string id, int w, int h, float size = 0f)
+    private static ArtPiece Declare(string id, int w, int h, float size = 0f, Action<ArtBuilder> configure = null)
     {
         string png = "art/" + id + ".png";   // beside the mod, as a mod ships it
         Directory.CreateDirectory(Path.Combine(Mod.PluginDir, "art"));
         File.WriteAllBytes(Path.Combine(Mod.PluginDir, png), ImageConversion.EncodeToPNG(new Texture2D(w, h)));
-        var piece = Mod.Art.Piece(id, png, size > 0 ? a => a.Size(size) : null);
+        var piece = Mod.Art.Piece(id, png, configure ?? (size > 0 ? a => a.Size(size) : null));
         Assert.True(Game.FramesUntil(() => piece.IsRegistered), "the picture did not join the game");
         return piece;
     }
@@ -48,6 +48,31 @@ public class ArtTests
     {
         Assert.Equal(expected, Declare($"scale-{w}", w, 100, size).Preset.pixelScaleMultiplier, 5);
     }
+    [Fact]
+    public void PicturesHangInTheArtSpotsOfAnAddressAndComeDown()
+    {
+        var piece = Declare("dockside", 64, 32);
+        var diner = new AddressRef(Sod.World.FindAddress("Kettle Diner").id);
+        Assert.Equal("Artlandscape", Assert.Single(Sod.Art.Spots(diner)).Art);   // the game's own picture
+        Assert.Equal(1, piece.HangIn(diner));
+        Game.Frames(2);
+        var spot = Sod.Art.Spots(diner)[0];
+        Assert.Same(piece, spot.Piece);
+        Assert.Equal(piece.PresetName, spot.Art);
+        Assert.True(spot.Reset());
+        Game.Frames(2);
+        Assert.Equal("Artlandscape", Sod.Art.Spots(diner)[0].Art);
+    }
+
+    [Fact]
+    public void PostersArePaintedOnAWallOfTheAddress()
+    {
+        var poster = Declare("wanted", 32, 48, configure: a => a.Orientation(ArtPreset.ArtOrientation.graffiti));
+        var painted = poster.Paint(new AddressRef(Sod.World.FindAddress("Lucky Mart").id));
+        Assert.True(painted.IsValid);
+        Assert.Equal(poster.PresetName, painted.Native.pv[0].str);
+    }
+
     [Fact]
     public void GraffitiIsPaintedOnAWallOfTheAddressWithTheGamesPaint()
     {
