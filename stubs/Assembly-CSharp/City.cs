@@ -429,7 +429,9 @@ public partial class NewRoom : UnityEngine.MonoBehaviour
     public HashSet<Interactable> worldObjects = new();
     [MethodImpl(MethodImplOptions.NoInlining)] public void Load(CitySaveData.RoomCitySave data, NewGameLocation newGameLocation) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetMainLights(bool newVal, string debug, Actor actor = null, bool forceInstant = false, bool forceUpdate = false) { mainLightStatus = newVal; }
-    public FurnitureLocation AddFurnitureCustom(FurnitureLocation furniture) { individualFurniture.Add(furniture); return furniture; }
+    // The new piece takes the room's next furniture id (the room's id times 10000 plus its count).
+    public FurnitureLocation AddFurnitureCustom(FurnitureLocation furniture) { furniture.id = roomID * 10000 + ++_furnitureIds; individualFurniture.Add(furniture); return furniture; }
+    private int _furnitureIds;
     public FurnitureLocation AddFurnitureCustom(PlayerApartmentController.FurniturePlacement placement)
     {
         FurnitureLocation fl = new FurnitureLocation(placement.preset.classes, placement.angle, placement.anchorNode, placement.coversNodes, false, Vector2.zero, 0, Vector3.one, true, placement.offset) { furniture = placement.preset };
@@ -483,6 +485,16 @@ public partial class NewspaperController : UnityEngine.MonoBehaviour
     public TMPro.TextMeshProUGUI mainArticleColumn3;
     public TMPro.TextMeshProUGUI mainArticleHeadline;
     public void UpdateText(bool forceUpdate = false) { }
+    // The paper's page: a text for each headline, column and the ad; shown, it writes the day's paper.
+    public void Awake()
+    {
+        TMPro.TextMeshProUGUI Text(string name) { GameObject go = new GameObject(name); go.transform.SetParent(transform, false); return go.AddComponent<TMPro.TextMeshProUGUI>(); }
+        mainArticleHeadline = Text("Main headline"); mainArticleColumn1 = Text("Main column 1"); mainArticleColumn2 = Text("Main column 2"); mainArticleColumn3 = Text("Main column 3");
+        article2Headline = Text("Article 2 headline"); article2Column1 = Text("Article 2 column 1"); article2Column2 = Text("Article 2 column 2"); article2Column3 = Text("Article 2 column 3");
+        article3Headline = Text("Article 3 headline"); article3Column1 = Text("Article 3 column 1"); article3Column2 = Text("Article 3 column 2");
+        ad1Text = Text("Ad 1");
+    }
+    public void OnEnable() { UpdateText(true); }
     public partial class NewspaperState : Il2CppSystem.Object
     {
         public int murderID;

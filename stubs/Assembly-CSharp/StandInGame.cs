@@ -114,11 +114,12 @@ internal static class StandInCity
     internal static readonly System.Collections.Generic.Dictionary<string, string> FloorData = new();
     private static GameObject _prefabs;
     // Items the shop sells, with prices.
+    // The city's television channels (schedule) and the show each has on.
+    private static readonly (string Channel, string Show)[] TvChannels = { ("City TV", "Quiz"), ("Harbour News", "Weather") };
     private static readonly (string Item, int Price)[] ShopItems = { ("Soda", 3), ("Sandwich", 6), ("Newspaper", 2), ("Lockpick", 15) };
 
     private static readonly System.Collections.Generic.Dictionary<string, ScriptableObject> Presets = new();
     private static readonly System.Collections.Generic.List<Occupation> Jobs = new();
-    private static int _nextId;
 
     private static T Preset<T>(string name) where T : SoCustomComparison
     {
@@ -196,13 +197,19 @@ internal static class StandInCity
         SyncDiskPreset disk = Preset<SyncDiskPreset>("Eyes"); disk.interactable = Preset<InteractablePreset>("SyncDisk"); disk.mainEffect1 = SyncDiskPreset.Effect.NoLoitering; toolbox.allSyncDisks.Add(disk);
         // Two game books, each with its own cover.
         foreach (string b in new[] { "HarbourTales", "TheLongNight" }) { BookPreset book = Preset<BookPreset>(b); book.bookName = b; book.bookMaterial = new Material(Shader.Find("HDRP/Lit")) { name = b }; toolbox.allBooks.Add(book); }
-        // The game's pictures, one per orientation, each a 512 px texture on its material at 2 mm a pixel.
-        foreach (ArtPreset.ArtOrientation o in new[] { ArtPreset.ArtOrientation.landscape, ArtPreset.ArtOrientation.picture, ArtPreset.ArtOrientation.portrait })
+        // The game's pictures, one per orientation (graffiti: a poster on a wall), each a 512 px texture on its material at 2 mm a pixel.
+        foreach (ArtPreset.ArtOrientation o in new[] { ArtPreset.ArtOrientation.landscape, ArtPreset.ArtOrientation.picture, ArtPreset.ArtOrientation.portrait, ArtPreset.ArtOrientation.graffiti })
         {
             ArtPreset art = Preset<ArtPreset>("Art" + o); art.material = new Material(Shader.Find("HDRP/Lit")) { name = "Art" + o };
             art.material.SetTexture("_BaseColorMap", new Texture2D(512, 512) { name = "Art" + o }); art.pixelScaleMultiplier = 0.002f;
             art.orientationCompatibility.Add(o); toolbox.allArt.Add(art);
         }
+        // A picture frame: furniture that hangs the game's art of its orientation.
+        FurniturePreset frame = Preset<FurniturePreset>("Picture frame"); frame.isArt = true; frame.artOrientation = ArtPreset.ArtOrientation.landscape;
+        frame.classes.Add(Preset<FurnitureClass>("Picture frame")); toolbox.allFurniture.Add(frame);
+        // The game's sound events, each held by the audio controls under its name.
+        foreach (PropertyInfo p in typeof(AudioControls).GetProperties())
+            if (p.PropertyType == typeof(AudioEvent)) { AudioEvent e = Preset<AudioEvent>(p.Name); e.guid = "event:/UI/" + p.Name; p.SetValue(AudioControls.Instance, e); }
         // A killer style that paints text on walls.
         Preset<MurderMO>("Painter").graffiti.Add(new MurderMO.Graffiti { preset = Preset<InteractablePreset>("Graffiti"), color = Color.red, size = 2f });
         // The wardrobe: each piece with the body parts it covers and the outfits it goes in.
@@ -259,7 +266,7 @@ internal static class StandInCity
         switch (state)
         {
             case CityConstructor.LoadState.parsingFile:
-                Jobs.Clear(); _nextId = 0;
+                Jobs.Clear();
                 city.cityName = Name; city.seed = Name; city.citySize = new Vector2(4, 2);
                 city.ParseFloorData();
                 PathFinder.Instance.nodeMap.Clear(); PathFinder.Instance.nodeSize = new Vector3(NodeSize, NodeSize, FloorHeight);
@@ -315,9 +322,19 @@ internal static class StandInCity
                 break;
             case CityConstructor.LoadState.finalizing:
                 SessionData.Instance.SetGameTime(StartHour);
+                Television(SessionData.Instance);
                 foreach (Company c in city.companyDirectory) c.openForBusinessActual = IsShiftTime(c, StartHour);
                 break;
         }
+    }
+
+    // The city's channels, each on air with its schedule's show: a picture sheet shown a cell at a time on every television.
+    private static void Television(SessionData session)
+    {
+        session.televisionChannels.Clear();
+        foreach (var (channel, show) in TvChannels)
+            session.televisionChannels.Add(new SessionData.TelevisionChannel { broadcastMaterialInstanced = new Material(Shader.Find("HDRP/Lit")) { name = channel },
+                currentBroadcastSchedule = new SessionData.TelevisionPreset { name = channel }, currentShow = new SessionData.TelevisionPreset { name = show, spriteSheet = new Texture2D(8, 8) { name = show } } });
     }
 
     private static DistrictController District(string name)
@@ -442,7 +459,7 @@ internal static class StandInCity
             room.nodes.Add(node); PathFinder.Instance.nodeMap[new Vector3(c.x, c.y, c.z)] = node;
             if (location is NewAddress ad) ad.nodes.Add(node);
         }
-        room.middleRoomPosition = room.GetNodes()[0].position;
+        room.middleRoomPosition = room.GetNodes()[room.nodes.Count / 2].position;
         return room;
     }
 
@@ -540,13 +557,16 @@ internal static class StandInCity
         if (kind == "office" || kind == "diner") Phone(city, ad, null);
         if (kind == "shop") { List<FurniturePreset> shelves = Toolbox.Instance.furnitureRoomTypeRef[ad.rooms[0].preset.roomType]; for (int i = 0; i < ShopItems.Length; i++) Furnish(city, ad, shelves[i % shelves.Count].name, ShopItems[i].Item, null); }
         if (kind == "diner") Furnish(city, ad, "Counter", null, null);
+        if (kind == "apartment" || kind == "diner") Furnish(city, ad, "Picture frame", null, null);
     }
 
     private static Interactable Furnish(CityData city, NewAddress ad, string furniture, string item, Human owner)
     {
         NewNode node = ad.GetDestinationNode();
         FurnitureLocation fl = new FurnitureLocation(new List<FurnitureClass>(), 0, node, new List<NewNode>(), false, Vector2.zero, 0, Vector3.one, false, Vector3.zero);
-        Toolbox.Instance.LoadDataFromResources(furniture, out fl.furniture); fl.id = ++_nextId;
+        Toolbox.Instance.LoadDataFromResources(furniture, out fl.furniture);
+        // Art furniture takes the game's first picture of its orientation.
+        if (fl.furniture.isArt) foreach (ArtPreset art in Toolbox.Instance.allArt) if (!fl.pickedArt && art.orientationCompatibility.Contains(fl.furniture.artOrientation)) { fl.art = art; fl.pickedArt = true; }
         fl.coversNodes.Add(node); node.individualFurniture.Add(fl);
         node.room.AddFurnitureCustom(fl);
         if (item == null) return null;
