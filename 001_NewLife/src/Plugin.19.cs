@@ -18,6 +18,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         if (_romance != null) _romance.Client();
         if (_memory != null) _memory.Client(); if (_cams != null) _cams.Client();
         if (_pet != null) _pet.Client(); if (_pets != null) _pets.Client(); if (_petFurn != null) _petFurn.Client();
+        if (_together != null) _together.Client(); if (_marriage != null) _marriage.Client();
         WatchLateLoad(_life); WatchLateLoad(_start); WatchLateLoad(_officeSlot); WatchLateLoad(_biz);
         WatchLateLoad(_romance); WatchLateLoad(_memory); WatchLateLoad(_cams);
         WatchLateLoad(_pet); WatchLateLoad(_pets); WatchLateLoad(_petFurn);

@@ -337,8 +337,8 @@ internal static class ActionGame
     }
 
     /// <summary>
-    /// Whether the human behind an interactable is the player's own body: the player, a human id from 200000 up,
-    /// or one the session counts as the player. On failure the answer is yes.
+    /// Whether the human behind an interactable is the player's own body. Other co-op players' bodies are not:
+    /// a mod's action whose condition asks for another player reaches them. On failure the answer is yes.
     /// </summary>
     internal static bool IsPlayerBody(Interactable i)
     {
@@ -350,7 +350,7 @@ internal static class ActionGame
 
         try
         {
-            return h.isPlayer || h.humanID >= 200000 || Session.IsPlayer(h);
+            return h.isPlayer;
         }
         catch
         {

@@ -658,7 +658,7 @@ public enum Sync : byte
 {
     Host,
     Local,
-    Shared,
+    Shared = Host,
 }
 
 public enum TuningScope : byte

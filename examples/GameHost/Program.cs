@@ -1,7 +1,13 @@
 // The start: does BepInEx's part for the plugins in the stand-in game. The game, BepInEx and Unity are stand-ins
 // (stubs/): this host points BepInEx's paths at a folder of its own, loads the plugins as BepInEx's IL2CPP
 // chainloader does, shows the BepInEx log on the console, lets the game stand-in load its small city, runs frames and
-// unloads the plugins.
+// unloads the plugins. Without --frames it runs in real time until "quit" (or Ctrl+C), and takes the player's input
+// from standard input, one command a line, done at the next frame:
+//   look NAME   aim at the thing called NAME (the nearest); "look" alone looks away
+//   press KEYS  hold keys for one frame: Mouse0 (Primary interaction), Mouse1, Mouse2, Ctrl+Alt+T, ...
+//   answer N    press button N (0 = first) of the popup that is open
+//   quit
+// The screen shows on the console too: popups as "[Popup] text", notifications as "[Note] text".
 //   dotnet run --project examples/GameHost -- --frames 600 [--host PORT | --join PORT]
 using System.Reflection;
 using BepInEx;
@@ -29,6 +35,10 @@ AppDomain.CurrentDomain.AssemblyResolve += (_, e) =>
     return found == null ? null : Assembly.LoadFrom(found);
 };
 
+var screen = new HarmonyLib.Harmony("gamehost.screen");
+screen.Patch(typeof(PopupMessageController).GetMethod(nameof(PopupMessageController.PopupMessage)), prefix: new HarmonyLib.HarmonyMethod(typeof(Screen).GetMethod(nameof(Screen.Popup))));
+screen.Patch(typeof(InterfaceController).GetMethod(nameof(InterfaceController.NewGameMessage)), prefix: new HarmonyLib.HarmonyMethod(typeof(Screen).GetMethod(nameof(Screen.Note))));
+
 var chainloader = new IL2CPPChainloader();
 IL2CPPChainloader.Instance = chainloader;
 foreach (var dll in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories))
@@ -46,6 +56,10 @@ Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop = true; };
 var worldReady = chainloader.Plugins.TryGetValue("sodapi.core", out var sodApi) && sodApi.Instance != null
     ? sodApi.Instance.GetType().Assembly.GetType("SodApi.Sod+Game")?.GetProperty("IsWorldReady") : null;
 bool ready = false;
+var input = new System.Collections.Concurrent.ConcurrentQueue<string>();
+if (frames < 0) new Thread(() => { for (string? line; (line = Console.In.ReadLine()) != null;) input.Enqueue(line); }) { IsBackground = true }.Start();
+var held = new List<UnityEngine.KeyCode>();
+var clock = System.Diagnostics.Stopwatch.StartNew();
 
 // The main menu settles for a few frames, then a new game loads the city, one load state per frame.
 const int MenuFrames = 10;
@@ -53,9 +67,13 @@ StandInGame.Boot();
 for (int frame = 0; !stop && (frames < 0 || frame < frames); frame++)
 {
     if (frame == MenuFrames) { StandInGame.LoadCity(); coop?.SetWorldLive(true); }
+    foreach (var k in held) UnityEngine.StandIn.Release(k);
+    held.Clear();
+    while (input.TryDequeue(out var line)) Command(line.Trim());
     StandInGame.Frame(1f / 60f);
     if (!ready && worldReady?.GetValue(null) is true) { ready = true; log.LogInfo($"World ready at frame {frame}: {CityData.Instance.cityName}"); }
     coop?.Poll();
+    if (frames < 0 && (frame + 1) * 1000L / 60 - clock.ElapsedMilliseconds is var wait && wait > 0) Thread.Sleep((int)wait);
 }
 log.LogInfo($"Stopped after {UnityEngine.Time.frameCount} frames at game time {SessionData.Instance.gameTime:0.00} h");
 
@@ -66,6 +84,25 @@ foreach (var info in chainloader.Plugins.Values)
 log.LogInfo("Plugins unloaded");
 return 0;
 
+void Command(string line)
+{
+    var (verb, arg) = line.IndexOf(' ') is var at && at > 0 ? (line[..at], line[(at + 1)..]) : (line, "");
+    if (verb == "quit") stop = true;
+    else if (verb == "answer" && PopupMessageController.Instance.active) PopupMessageController.Instance.OnButtonPress(int.Parse(arg));
+    else if (verb == "press")
+        foreach (var k in arg.Split('+'))
+        {
+            var key = k switch { "Ctrl" => UnityEngine.KeyCode.LeftControl, "Alt" => UnityEngine.KeyCode.LeftAlt, "Shift" => UnityEngine.KeyCode.LeftShift, _ => Enum.Parse<UnityEngine.KeyCode>(k) };
+            UnityEngine.StandIn.Press(key);
+            held.Add(key);
+        }
+    else if (verb == "look")
+        InteractionController.Instance.currentLookingAtInteractable = UnityEngine.Object.FindObjectsOfType<InteractableController>()
+            .Where(c => arg.Length > 0 && c.interactable != null && c.interactable.GetName() == arg)
+            .OrderBy(c => UnityEngine.Vector3.Distance(c.transform.position, Player.Instance.transform.position)).FirstOrDefault();
+    else log.LogWarning("Unknown command: " + line);
+}
+
 static void CopyTree(string from, string to)
 {
     if (!Directory.Exists(from)) return;
@@ -75,6 +112,12 @@ static void CopyTree(string from, string to)
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
         File.Copy(file, target, true);
     }
+}
+
+static class Screen
+{
+    public static void Popup(string mainTextPreWrittenOverride) => Console.WriteLine("[Popup] " + mainTextPreWrittenOverride);
+    public static void Note(string newMessage) => Console.WriteLine("[Note] " + newMessage);
 }
 
 sealed class ConsoleListener : ILogListener

@@ -33,7 +33,7 @@ namespace Coop
     }
 
     /// <summary>Wire ops: every frame is a 4-byte little-endian length, then a body whose first byte is the op.</summary>
-    internal enum Op : byte { Data, Welcome, Joined, Left, WorldReady, Rule, Group, Chat, Kick, Ping, Pong, World }
+    internal enum Op : byte { Data, Welcome, Joined, Left, WorldReady, Rule, Group, Chat, Kick, Ping, Pong, World, Pose }
 
     /// <summary>One TCP link to a peer. Writes come from the game's thread; reads run on a thread of their own.</summary>
     internal sealed class Link

@@ -32,6 +32,10 @@ namespace Coop
         private readonly Dictionary<string, string> _rules = new Dictionary<string, string>();
         private readonly Dictionary<ushort, int> _groups = new Dictionary<ushort, int>();
         private readonly Dictionary<ushort, Look> _looks = new Dictionary<ushort, Look>();
+        // The other players' bodies in this world, by player id.
+        private readonly Dictionary<ushort, Human> _avatars = new Dictionary<ushort, Human>();
+        private UnityEngine.Vector3 _lastPose;
+        private long _nextPose, _fullPose;
         private readonly Stopwatch _clock = Stopwatch.StartNew();
         private TcpListener _listener;
         private string[] _hostMods;
@@ -122,6 +126,7 @@ namespace Coop
                 try { a(); }
                 catch (Exception e) { Log.LogError(e); }
             }
+            if (IsConnected) SendPose();
             if (!IsConnected || _clock.ElapsedMilliseconds < _nextPing) return;
             _nextPing = _clock.ElapsedMilliseconds + 1000;
             var ping = Frame(Op.Ping, w => w.Write(_clock.ElapsedMilliseconds));
@@ -155,6 +160,8 @@ namespace Coop
             LocalPlayerId = 0;
             IsConnected = false;
             _players.Clear(); _ready.Clear(); _rules.Clear(); _groups.Clear(); _looks.Clear();
+            foreach (var body in _avatars.Values) if (body != null) UnityEngine.Object.Destroy(body.gameObject);
+            _avatars.Clear();
             _hostMods = null;
             if (was) SessionEnded?.Invoke();
         }
@@ -206,6 +213,8 @@ namespace Coop
         private void Gone(ushort id)
         {
             _players.Remove(id); _ready.Remove(id); _groups.Remove(id); _looks.Remove(id);
+            if (_avatars.TryGetValue(id, out var body) && body != null) UnityEngine.Object.Destroy(body.gameObject);
+            _avatars.Remove(id);
             Log.LogInfo($"Player {id} left the co-op session.");
             PlayerLeft?.Invoke(id);
         }
@@ -302,6 +311,13 @@ namespace Coop
                     }
                     else Log.LogInfo($"The host {(op == SpawnOp ? "spawned interactable" : op == DestroyOp ? "removed interactable" : "resynced side job")} {id}.");
                     break;
+                case Op.Pose:
+                    // Pose: op, player (u16), position. The host stamps the sender and passes it on.
+                    if (host) { BinaryPrimitives.WriteUInt16LittleEndian(b.AsSpan(1), from.Id); Broadcast(b, from.Id); }
+                    ushort mover = r.ReadUInt16();
+                    if (host) mover = from.Id;
+                    Move(mover, new UnityEngine.Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()));
+                    break;
             }
         }
 
@@ -328,8 +344,8 @@ namespace Coop
 
         public string GetPlayerName(ushort player) => _players.Contains(player) ? "Player " + player : null;
 
-        // The stand-in has no platform avatars.
-        public object GetPlayerAvatar(ushort player) => null;
+        // The body this side gave the player (Move); the local player's is the game's own.
+        public object GetPlayerAvatar(ushort player) => _avatars.TryGetValue(player, out var body) && body != null ? body : null;
 
         public bool Send(ReadOnlySpan<byte> payload, Target to, ushort player, Delivery delivery, FrameFlags flags)
         {
@@ -472,5 +488,41 @@ namespace Coop
         }
 
         public int GetBoardGroup(ushort player) => _groups.TryGetValue(player, out var g) ? g : 0;
+
+        // ---- avatars: each player has a body in the others' worlds, a human with id 200000 + the player's number ----
+
+        /// <summary>Tells the others where the local player is: at most ten times a second while moving, else once a second.</summary>
+        private void SendPose()
+        {
+            long now = _clock.ElapsedMilliseconds;
+            var p = Player.Instance;
+            if (!IsWorldLive || p == null || now < _nextPose) return;
+            var at = p.transform.position;
+            if (at == _lastPose && now < _fullPose) return;
+            _nextPose = now + 100;
+            _fullPose = now + 1000;
+            _lastPose = at;
+            var f = Frame(Op.Pose, w => { w.Write(LocalPlayerId); w.Write(at.x); w.Write(at.y); w.Write(at.z); });
+            foreach (var l in _links.Values) l.Write(f);
+        }
+
+        /// <summary>Puts the player's body where they are, making it the first time.</summary>
+        private void Move(ushort player, UnityEngine.Vector3 at)
+        {
+            if (player == LocalPlayerId || !_players.Contains(player) || CityData.Instance == null) return;
+            if (!_avatars.TryGetValue(player, out var body) || body == null)
+            {
+                body = new UnityEngine.GameObject("Player " + player).AddComponent<Human>();
+                body.humanID = 200000 + player;
+                body.firstName = "Player"; body.surName = player.ToString(); body.citizenName = "Player " + player;
+                var handle = body.gameObject.AddComponent<InteractableController>();
+                handle.interactable = new Interactable { name = body.citizenName, isActor = body, controller = handle };
+                _avatars[player] = body;
+                Log.LogInfo($"Player {player} has a body in this world.");
+            }
+            if (PathFinder.Instance != null && PathFinder.Instance.nodeMap.TryGetValue(CityData.Instance.RealPosToNode(at), out var node)) body.Teleport(node);
+            body.transform.position = at;
+            body.gameObject.GetComponent<InteractableController>().interactable.wPos = at;
+        }
     }
 }

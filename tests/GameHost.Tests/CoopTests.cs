@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-
 namespace GameHost.Tests;
 
 public class CoopTests
@@ -8,11 +5,7 @@ public class CoopTests
     [Fact]
     public void Two_hosts_complete_the_handshake_and_pass_a_message()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port.ToString();
-        probe.Stop();
-
+        var port = Host.FreePort();
         using var host = Host.Start(Host.NewDir(), "--frames", "3000", "--host", port);
         var hostLog = host.StandardOutput.ReadToEndAsync();
         var (code, clientLog) = Host.Run(Host.NewDir(), "--frames", "900", "--join", port);
@@ -25,6 +18,27 @@ public class CoopTests
         Assert.Contains("[Net] Co-op session started: client #2", clientLog);
         Assert.Contains("[Net] Player 1 runs SOD API", clientLog);
         // The host's settings reach the client as a SOD API net message.
-        Assert.Contains("Host settings received", clientLog);
+        Assert.Matches(@"Host settings received: [1-9]\d* applied", clientLog);
+    }
+
+    [Fact]
+    public void A_player_asks_the_other_to_be_partners_and_is_answered_no_then_yes()
+    {
+        var port = Host.FreePort();
+        using var host = new Played("--host", port);
+        using var client = new Played("--join", port);
+        foreach (var p in new[] { host, client }) { p.WaitFor("[Popup] Shadows of Doubt as a life sim"); p.Do("answer 0"); }
+        // The host's player looks at player 2's body and presses the action "Ask to be partners" (Primary).
+        host.WaitFor("Player 2 has a body in this world.");
+        host.Do("look Player 2");
+        host.Do("press Mouse0");
+        client.WaitFor("[Popup] Partners get keys");
+        client.Do("answer 0");
+        host.WaitFor("[Note] Player 2 said no.");
+        host.Do("press Mouse0");
+        client.WaitFor("[Popup] Partners get keys", 2);
+        client.Do("answer 1");
+        host.WaitFor("Dating: partners with player Player 2");
+        client.WaitFor("Dating: partners with player Player 1");
     }
 }

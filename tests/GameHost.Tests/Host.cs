@@ -9,7 +9,7 @@ internal static class Host
     {
         var dll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "GameHost.Tests"), Path.Combine("examples", "GameHost")), "GameHost.dll");
         Directory.CreateDirectory(workDir);
-        var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = workDir, RedirectStandardOutput = true, RedirectStandardError = true };
+        var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = workDir, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
         psi.ArgumentList.Add(dll);
         foreach (var a in args) psi.ArgumentList.Add(a);
         return Process.Start(psi)!;
@@ -25,4 +25,54 @@ internal static class Host
     }
 
     internal static string NewDir() => Path.Combine(Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N"));
+
+    internal static string FreePort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port.ToString();
+        probe.Stop();
+        return port;
+    }
+}
+
+/// <summary>A GameHost played as a player plays it: without --frames it runs in real time and takes commands (look,
+/// press, answer, quit) on its standard input; its console lines are gathered.</summary>
+internal sealed class Played : IDisposable
+{
+    private readonly Process _p;
+    private readonly List<string> _lines = new();
+
+    internal Played(params string[] args)
+    {
+        _p = Host.Start(Host.NewDir(), args);
+        _p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
+        _p.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
+        _p.BeginOutputReadLine();
+        _p.BeginErrorReadLine();
+    }
+
+    internal void Do(string command) => _p.StandardInput.WriteLine(command);
+
+    /// <summary>Waits for the count-th console line that holds the text.</summary>
+    internal void WaitFor(string text, int count = 1)
+    {
+        var clock = Stopwatch.StartNew();
+        while (Count(text) < count)
+        {
+            Assert.True(clock.Elapsed.TotalSeconds < 60 && !_p.HasExited, $"no \"{text}\" in:\n{Log}");
+            Thread.Sleep(100);
+        }
+    }
+
+    private int Count(string text) { lock (_lines) return _lines.Count(l => l.Contains(text)); }
+
+    internal string Log { get { lock (_lines) return string.Join("\n", _lines); } }
+
+    public void Dispose()
+    {
+        try { Do("quit"); } catch (IOException) { }
+        if (!_p.WaitForExit(30_000)) _p.Kill(true);
+        _p.Dispose();
+    }
 }
