@@ -184,6 +184,23 @@ public partial class GameplayController : UnityEngine.MonoBehaviour
     public int GetSocialCreditThresholdForLevel(int level) => (level - 1) * (level - 1) * 100;
     public int GetNextSocialCreditLevelThreshold() => GetSocialCreditThresholdForLevel(GetCurrentSocialCreditLevel() + 1);
     public Dictionary<string, Evidence> evidenceDictionary = new();
+    // A handed-in case is processed for a while (game hours), then judged: each question's answer against its right
+    // ones, a right one paying its reward; the case is solved when every question that is not optional is right, and closed.
+    private const float CaseProcessingHours = 0.05f;
+    private void Update()
+    {
+        if (SessionData.Instance == null || caseProcessing.Count == 0) return;
+        System.Collections.Generic.List<Case> due = new();
+        foreach (var kv in caseProcessing) if (SessionData.Instance.gameTime - kv.Value >= CaseProcessingHours) due.Add(kv.Key);
+        foreach (Case c in due)
+        {
+            caseProcessing.Remove(c);
+            bool solved = true;
+            foreach (Case.ResolveQuestion q in c.resolveQuestions) { if (q.correctAnswers.Contains(q.input)) AddMoney(q.reward, true, c.name); else if (!q.isOptional) solved = false; }
+            c.isSolved = solved;
+            c.SetStatus(Case.CaseStatus.closed, true);
+        }
+    }
     public partial class Footprint : Il2CppSystem.Object
     {
         public float bl;

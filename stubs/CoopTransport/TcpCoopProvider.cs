@@ -64,7 +64,6 @@ namespace Coop
         public event Action<ushort> PlayerLeft;
         public event Action<string> RuleChanged;
         public event Action EnabledModsChanged;
-        // The stand-in game judges no cases, so this is never raised.
         public event Action<ushort, string, bool, int> CaseJudged;
         public event Action BoardGroupsChanged;
 
@@ -117,6 +116,7 @@ namespace Coop
         /// <summary>Once per frame on the game's thread: raises what arrived, and pings the linked peers each second.</summary>
         public void Poll()
         {
+            WatchCases();
             while (_inbox.TryDequeue(out var a))
             {
                 try { a(); }
@@ -126,6 +126,26 @@ namespace Coop
             _nextPing = _clock.ElapsedMilliseconds + 1000;
             var ping = Frame(Op.Ping, w => w.Write(_clock.ElapsedMilliseconds));
             foreach (var l in _links.Values) l.Write(ping);
+        }
+
+        private readonly HashSet<Case> _processing = new HashSet<Case>();
+
+        /// <summary>On the host: a case the game was processing that it has closed is judged, right when solved, with the
+        /// rewards of its questions.</summary>
+        private void WatchCases()
+        {
+            var gp = GameplayController.Instance;
+            if (Role != NetRole.Host || gp == null) return;
+            foreach (var kv in gp.caseProcessing) _processing.Add(kv.Key);
+            foreach (var c in new List<Case>(_processing))
+            {
+                if (gp.caseProcessing.ContainsKey(c)) continue;
+                _processing.Remove(c);
+                if (c.caseStatus != Case.CaseStatus.closed) continue;
+                int reward = 0;
+                if (c.isSolved) foreach (var q in c.resolveQuestions) reward += q.reward;
+                CaseJudged?.Invoke(LocalPlayerId, c.caseType.ToString().ToLowerInvariant() + ":" + c.id, c.isSolved, reward);
+            }
         }
 
         /// <summary>The game's world was loaded (true) or unloaded; the peers hear of a loaded world.</summary>

@@ -38,6 +38,23 @@ public class CrimeTests
     }
 
     [Theory]
+    [InlineData("Felix Brandt", CrimeState.Solved, 50, 0)]
+    [InlineData("Hugo Santos", CrimeState.Discovered, 0, 1)]   // a wrong answer: the crime stays open, one try counted
+    public void ThePlayersAnswerHandedInIsJudgedByTheGame(string culprit, CrimeState state, int paid, int wrong)
+    {
+        var run = StageAtGreta(Burglary("handin" + culprit[0], CrimeDiscovery.Immediately));
+        Game.Frames(40);
+        var c = run.Case;
+        c.resolveQuestions[0].input = Citizen(culprit).Id.ToString();   // the player names the culprit
+        Sod.Player.SetMoney(0);
+        CasePanelController.Instance.SetActiveCase(c);
+        ActionController.Instance.HandInCase(c);
+        Game.Frames(260);
+        Assert.Equal((state, paid, wrong, Case.CaseStatus.closed), (run.State, Sod.Player.Money, run.WrongAnswers, c.caseStatus));
+        run.Cancel();
+    }
+
+    [Theory]
     [InlineData(CrimeDiscovery.Immediately, false, CrimeState.Discovered)]
     [InlineData(CrimeDiscovery.PlayerEntersScene, true, CrimeState.Discovered)]
     [InlineData(CrimeDiscovery.PlayerEntersScene, false, CrimeState.Staged)]
