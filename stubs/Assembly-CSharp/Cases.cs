@@ -245,7 +245,28 @@ public partial class SideJobController : UnityEngine.MonoBehaviour
     public bool enableJobs;
     public static SideJobController Instance { get; set; }
     public List<SideJobController.JobTracking> jobTracking = new();
-    public void JobCreationCheck() { }
+    // Each kind of job that is on gets new jobs, posted by the city's citizens in turn, until as many are out as its
+    // frequency at the player's social credit level; the game checks once a game hour.
+    [MethodImpl(MethodImplOptions.NoInlining)] public void JobCreationCheck()
+    {
+        List<Citizen> citizens = CityData.Instance != null ? CityData.Instance.citizenDirectory : null;
+        if (!enableJobs || citizens == null || citizens.Count == 0) return;
+        foreach (SideJobController.JobTracking t in jobTracking)
+            while (t.preset != null && !t.preset.disabled && t.activeJobs.Count < t.preset.GetFrequencyForSocialCreditLevel())
+            {
+                SideJob j = new SideJob { jobID = ++_lastJobId, preset = t.preset, presetStr = t.preset.name, poster = citizens[_lastJobId % citizens.Count] };
+                t.activeJobs.Add(j); allJobsDictionary[j.jobID] = j;
+                j.PostJob();
+            }
+    }
+    private int _lastJobId;
+    private float _nextCheck;
+    private void Update()
+    {
+        if (SessionData.Instance == null || !SessionData.Instance.play || SessionData.Instance.gameTime < _nextCheck) return;
+        _nextCheck = SessionData.Instance.gameTime + 1f;
+        JobCreationCheck();
+    }
     public partial class JobTracking : Il2CppSystem.Object
     {
         public List<SideJob> activeJobs = new();

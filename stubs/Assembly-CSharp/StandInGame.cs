@@ -104,7 +104,13 @@ internal static class StandInCity
         ("Shorts", new[] { CitizenOutfitController.CharacterAnchor.lowerTorso }, ClothesPreset.OutfitCategory.bed),
         ("Shirt", new[] { CitizenOutfitController.CharacterAnchor.upperTorso }, ClothesPreset.OutfitCategory.smart),
         ("Trousers", new[] { CitizenOutfitController.CharacterAnchor.lowerTorso }, ClothesPreset.OutfitCategory.smart),
+        ("Apron", new[] { CitizenOutfitController.CharacterAnchor.upperTorso }, ClothesPreset.OutfitCategory.work),
+        ("Clogs", new[] { CitizenOutfitController.CharacterAnchor.feet }, ClothesPreset.OutfitCategory.work),
     };
+    // The uniforms: occupation, the work pieces it is worn in.
+    private static readonly (string Occupation, string[] Clothes)[] Uniforms = { ("cook", new[] { "Apron", "Clogs" }), ("waiter", new[] { "Apron" }) };
+    // The kinds of side job the city posts, one of each out at a time.
+    private static readonly string[] SideJobs = { "Courier", "Surveillance" };
     private const string PlayerHome = "Apartment 2B";
     // The coastal boundary piece along the city's bottom edge; the plot (street, district) for a building of a preset the
     // city data lists beside the city's own (e.g. one a mod adds).
@@ -211,8 +217,11 @@ internal static class StandInCity
             ClothesPreset cp = Preset<ClothesPreset>(name); cp.outfitCategories.Add(category);
             foreach (CitizenOutfitController.CharacterAnchor a in covers) cp.covers.Add(a);
             cp.baseColourSource = cp.colour1Source = cp.colour2Source = cp.colour3Source = ClothesPreset.ClothingColourSource.NoColourChange;
+            cp.suitableForGenders.Add(Human.Gender.female); cp.suitableForGenders.Add(Human.Gender.male); cp.suitableForBuilds.Add(Descriptors.BuildType.average);
             toolbox.allClothes.Add(cp); toolbox.clothesDictionary[name] = cp;
         }
+        foreach (string j in SideJobs) Preset<JobPreset>(j).frequency = 1;
+        foreach (var (occupation, clothes) in Uniforms) foreach (string c in clothes) Preset<OccupationPreset>(occupation).workOutfit.Add(Preset<ClothesPreset>(c));
         GameplayControls gc = GameplayControls.Instance;
         gc.publicYearZero = 1979; gc.startingYear = 0; gc.dayZero = 6; gc.yearZeroLeapYearCycle = 1;
     }
@@ -287,6 +296,7 @@ internal static class StandInCity
                 break;
             case CityConstructor.LoadState.connectRooms:
                 foreach (NewAddress a in city.addressDirectory) Door(city, a);
+                foreach (NewAddress a in city.addressDirectory) Passcode(a);
                 break;
             case CityConstructor.LoadState.generateCitizens:
                 foreach (var p in People) Citizen(city, p);
@@ -316,6 +326,10 @@ internal static class StandInCity
             case CityConstructor.LoadState.finalizing:
                 SessionData.Instance.SetGameTime(StartHour);
                 foreach (Company c in city.companyDirectory) c.openForBusinessActual = IsShiftTime(c, StartHour);
+                SideJobController jobs = SideJobController.Instance;
+                jobs.jobTracking.Clear(); jobs.allJobsDictionary.Clear(); jobs.enableJobs = true;
+                foreach (string j in SideJobs) jobs.jobTracking.Add(new SideJobController.JobTracking { preset = Presets["JobPreset/" + j] as JobPreset });
+                jobs.JobCreationCheck();
                 break;
         }
     }
@@ -484,6 +498,18 @@ internal static class StandInCity
         NewNode outside = ((StreetController)ad.building.street).nodes[0];
         NewNode.NodeAccess entrance = new NewNode.NodeAccess { fromNode = outside, toNode = node, door = door, accessType = NewNode.NodeAccess.AccessType.door, position = node.position, worldAccessPoint = node.position };
         ad.entrances.Add(entrance); node.room.entrances.Add(entrance);
+    }
+
+    // The address's passcode, four digits drawn for it; an office's door has a keypad lock that takes it.
+    private static void Passcode(NewAddress ad)
+    {
+        System.Random digits = new System.Random(ad.id);
+        ad.passcode = new GameplayController.Passcode { type = (GameplayController.PasscodeType)2, id = ad.id };
+        for (int i = 0; i < 4; i++) ad.passcode.digits.Add(digits.Next(10));
+        if (ad.preset.name != "office") return;
+        NewDoor door = ad.doors[0];
+        door.preset = Preset<DoorPreset>("Keypad"); door.preset.lockType = (DoorPreset.LockType)2;
+        door.lockInteractableFront.passcode = ad.passcode; door.lockInteractableFront.passwordSource = ad;
     }
 
     private static void Citizen(CityData city, (string First, string Sur, Human.Gender Gender, string Home, int Job) p)

@@ -22,6 +22,18 @@ public class OutfitTests
         Assert.False(hugo.Wear("NoSuchCoat"));
     }
 
+    [Fact]
+    public void TheGamesUniformsAreWorn()
+    {
+        Assert.Equal(new[] { "cook", "waiter" }, Sod.Outfits.Uniforms);
+        var ada = Citizen("Ada Moreau");
+        Assert.True(ada.WearUniform("cook"));
+        Assert.True(Game.FramesUntil(() => Worn(ada) == "Apron,Clogs,Shorts"), Worn(ada));
+        Assert.True(ada.RestoreOutfit());
+        Assert.True(Game.FramesUntil(() => Worn(ada) == "Overalls,Boots"), Worn(ada));
+        Assert.False(ada.WearUniform("clerk"));   // an occupation without a uniform
+    }
+
     [Theory]
     [InlineData("Shirt", "Shirt,Boots,Shorts")]        // the overalls go; the legs they left bare get the bed layer's shorts
     [InlineData("Trousers", "Trousers,Boots,Vest")]

@@ -28,4 +28,20 @@ public class SecurityTests
         Assert.True(door.Unlock());
         Assert.False(mart.doors[0].isLocked);
     }
+
+    [Fact]
+    public void AddressCodesAreChangedAndLearned()
+    {
+        var office = Sod.World.FindAddress("Halden & Co");
+        var zone = Sod.Security.Of(new AddressRef(office.id));
+        Assert.Matches("^[0-9]{4}$", zone.Code);
+        Assert.False(zone.SetCode("42"));   // a code is four digits
+        Assert.True(zone.SetCode("0420"));
+        Assert.Equal("0420", zone.Code);
+        Assert.Equal("0420", Sod.Security.LockOf(DoorRef.From(office.doors[0])).Code);   // its keypad door takes it
+        Assert.False(zone.CodeKnown);
+        Assert.True(zone.LearnCode());
+        Game.Frames(2);
+        Assert.True(zone.CodeKnown);
+    }
 }

@@ -10,21 +10,18 @@ public class UnderworldTests
 
     private static CitizenRef Citizen(string name) => CitizenRef.From(Sod.World.FindCitizen(name));
 
-    /// <summary>A kind of side job the game tracks, as it has one per job preset.</summary>
-    private static JobPreset JobKind(string name, int frequency)
+    /// <summary>One of the kinds of side job the game tracks.</summary>
+    private static JobPreset JobKind(string name)
     {
-        var preset = UnityEngine.ScriptableObject.CreateInstance<JobPreset>();
-        preset.name = name;
-        preset.frequency = frequency;
-        SideJobController.Instance.jobTracking.Add(new SideJobController.JobTracking { preset = preset });
-        return preset;
+        foreach (var t in SideJobController.Instance.jobTracking) if (t.preset.name == name) return t.preset;
+        return null;
     }
 
     [Fact]
     public void SideJobKindsAreSwitchedOffAndOnAgain()
     {
-        var courier = JobKind("Courier", 2);
-        Assert.Contains("Courier", Sod.Jobs.Types);
+        var courier = JobKind("Courier");
+        Assert.Equal(new[] { "Courier", "Surveillance" }, Sod.Jobs.Types);
         Sod.Jobs.Disable("Courier");
         Game.Frames(2);
         Assert.True(courier.disabled);
@@ -36,14 +33,30 @@ public class UnderworldTests
     [Theory]
     [InlineData(3, 3)]
     [InlineData(80, 50)]   // at most fifty of a kind
-    [InlineData(-1, 2)]    // a negative count gives the game's own back
+    [InlineData(-1, 1)]    // a negative count gives the game's own back
     public void SideJobCountsReplaceTheGamesFrequency(int count, int frequency)
     {
-        var kind = JobKind("Count" + count, 2);
+        var kind = JobKind("Surveillance");
         Sod.Jobs.SetCount(kind.name, 7);
         Sod.Jobs.SetCount(kind.name, count);
         Game.Frames(2);
         Assert.Equal(frequency, kind.GetFrequencyForSocialCreditLevel());
+        Sod.Jobs.SetCount(kind.name, -1);
+        Game.Frames(2);
+    }
+
+    [Fact]
+    public void SideJobsArePostedByTheGameAndCreatedOnRequest()
+    {
+        Assert.Single(Sod.Jobs.Active, j => j.Type == "Courier");   // the city posted its one
+        SideJobArgs posted = null;
+        using var sub = Sod.Jobs.Posted.Subscribe(e => posted = e);
+        var job = Sod.Jobs.Create("Courier");
+        Assert.NotNull(job);
+        Assert.Equal(("Courier", job.Id), (posted?.Preset, posted?.JobId));
+        Assert.True(job.Poster.IsValid);
+        Assert.Equal(2, Sod.Jobs.Active.Count(j => j.Type == "Courier"));
+        Assert.Null(Sod.Jobs.Create("NoSuchJob"));
     }
 
     /// <summary>Who the test networks take (kept to a few, so the others' talks stay as they were).</summary>
