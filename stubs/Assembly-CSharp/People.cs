@@ -180,7 +180,18 @@ public partial class Human : Actor
     public string GetCitizenName() => firstName + " " + surName;
     public string GetFirstName() => firstName;
     public string GetSurName() => surName;
-    public virtual void Teleport(NewNode teleportLocation, Interactable.UsagePoint usagePoint = null, bool cancelInteraction = true, bool stopAI = false, bool dialogueRelocation = false) { if (teleportLocation == null) return; transform.position = teleportLocation.position; currentNode = teleportLocation; currentRoom = teleportLocation.room; currentGameLocation = teleportLocation.gameLocation; }
+    // The actor stands on the node: its room's and location's occupants follow, and a citizen at its workplace is at work.
+    public virtual void Teleport(NewNode teleportLocation, Interactable.UsagePoint usagePoint = null, bool cancelInteraction = true, bool stopAI = false, bool dialogueRelocation = false)
+    {
+        if (teleportLocation == null) return;
+        transform.position = teleportLocation.position;
+        if (currentRoom != null) currentRoom.currentOccupants.Remove(this);
+        if (currentGameLocation != null) currentGameLocation.currentOccupants.Remove(this);
+        currentNode = teleportLocation; currentRoom = teleportLocation.room; currentGameLocation = teleportLocation.gameLocation; currentBuilding = teleportLocation.building;
+        if (currentRoom != null) currentRoom.currentOccupants.Add(this);
+        if (currentGameLocation != null) currentGameLocation.currentOccupants.Add(this);
+        if (this is Citizen c) c.isAtWork = job != null && job.employer != null && currentGameLocation != null && currentGameLocation == job.employer.placeOfBusiness;
+    }
     public void UpdateMeshList() { }
     public void UpdateOverallVisibility() { }
     public void AddCharacterTrait(CharacterTrait newTrait) { characterTraits.Add(new Human.Trait { trait = newTrait }); }

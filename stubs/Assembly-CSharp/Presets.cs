@@ -306,6 +306,10 @@ public partial class CompanyPreset : SoCustomComparison
     public int previousFakeSalesRecords { get => Get<int>(); set => Set(value); }
     public bool recordSalesData { get => Get<bool>(); set => Set(value); }
     public string GetIDName() => name;
+    // Not game members: the jobs a company of this preset is set up with ("title:occupation preset") and its shift
+    // (start, end in decimal hours), which the city reads when it sets up a company (a copy of the preset keeps them).
+    internal string[] jobs;
+    internal Vector2 hours;
 }
 
 public partial class CruncherAppPreset : SoCustomComparison

@@ -105,6 +105,22 @@ internal static class StandInCity
         ("Shirt", new[] { CitizenOutfitController.CharacterAnchor.upperTorso }, ClothesPreset.OutfitCategory.smart),
         ("Trousers", new[] { CitizenOutfitController.CharacterAnchor.lowerTorso }, ClothesPreset.OutfitCategory.smart),
     };
+    // The game's other places (no layout of the city takes them; a mod copies them or reserves a unit for them): address
+    // preset, its rooms as "configuration:room type" (the first its main floor), its company's shift and jobs.
+    private static readonly (string Address, string[] Rooms, float Start, float End, string[] Jobs)[] GamePlaces =
+    {
+        ("PawnShop", new[] { "PawnShop:shop", "storeroom:storeroom" }, 9f, 18f, new[] { "Pawnbroker:owner", "Cashier:cashier" }),
+        ("Supermarket", new[] { "Supermarket:shop", "storeroom:storeroom" }, 7f, 22f, new[] { "Manager:manager", "Cashier:cashier" }),
+        ("HardwareStore", new[] { "HardwareStore:shop", "storeroom:storeroom" }, 9f, 18f, new[] { "Owner:owner", "Cashier:cashier" }),
+        ("SyncClinic", new[] { "SyncClinic:shop", "storeroom:storeroom" }, 9f, 18f, new[] { "Doctor:doctor", "Nurse:nurse" }),
+        ("RooftopBar", new[] { "RooftopBar:diner", "kitchen:kitchen" }, 16f, 24f, new[] { "Bar Manager:manager", "Bartender:waiter" }),
+        ("Ballroom", new[] { "Ballroom:shop", "storeroom:storeroom" }, 8f, 20f, new[] { "Host:manager", "Attendant:waiter" }),
+        ("MediumOffice", new[] { "MediumOffice:office", "meeting room:meeting room" }, 9f, 17f, new[] { "Manager:manager", "Clerk:clerk" }),
+    };
+    // The game's furniture cluster templates (a coat stand by the door).
+    private static readonly string[] ClusterTemplates = { "CoatStand" };
+    // Names for the citizens the city makes to staff the jobs nobody of People holds.
+    private static readonly string[] StaffNames = { "Mara Quinn", "Otto Vance", "Nina Cole", "Pavel Ruiz", "Rosa Hart", "Sven Dahl", "Tara Finch", "Umar Reid" };
     private const string PlayerHome = "Apartment 2B";
     // The coastal boundary piece along the city's bottom edge; the plot (street, district) for a building of a preset the
     // city data lists beside the city's own (e.g. one a mod adds).
@@ -157,12 +173,31 @@ internal static class StandInCity
             foreach (string r in Rooms[kind]) ap.roomConfig.Add(Preset<RoomConfiguration>(r));
             toolbox.allAddressPresets.Add(ap);
         }
-        foreach (var c in Companies) Preset<AddressPreset>(Kind(c.Address)).company = Preset<CompanyPreset>(c.Preset);
+        foreach (var c in Companies) { CompanyPreset cp = Preset<CompanyPreset>(c.Preset); Preset<AddressPreset>(Kind(c.Address)).company = cp; cp.jobs = c.Jobs; cp.hours = new Vector2(c.Start, c.End); }
+        foreach (string c in ClusterTemplates)
+        {
+            FurnitureCluster fc = Preset<FurnitureCluster>(c); fc.allowInCompanies = true;
+            fc.clusterElements.Add(new FurnitureCluster.FurnitureClusterRule { furnitureClass = Preset<FurnitureClass>(c) });
+            toolbox.allFurnitureClusters.Add(fc);
+        }
         Preset<CompanyPreset>("Shop").enableSelling = true;
         foreach (string[] b in Buildings) { BuildingPreset bp = Preset<BuildingPreset>(b[0]); bp.floorCount = b.Length - 3; AssetLoader.Instance.allBuildingData.Add(bp); }
         BuildingPreset edge = Preset<BuildingPreset>(EdgePreset); edge.boundary = true; edge.nonEnterable = true; edge.prefab = Prefab("Sea wall");
         AssetLoader.Instance.allBuildingData.Add(edge);
         foreach (string[] rooms in Rooms.Values) foreach (string r in rooms) { RoomConfiguration rc = Preset<RoomConfiguration>(r); rc.lightsOnAtStart = true; rc.roomType = Preset<RoomTypePreset>(r); AssetLoader.Instance.allRoomConfigurations.Add(rc); }
+        foreach (var g in GamePlaces)
+        {
+            AddressPreset ap = Preset<AddressPreset>(g.Address);
+            foreach (string r in g.Rooms)
+            {
+                string[] t = r.Split(':');
+                RoomConfiguration rc = Preset<RoomConfiguration>(t[0]);
+                if (rc.roomType == null) { rc.lightsOnAtStart = true; rc.roomType = Preset<RoomTypePreset>(t[1]); rc.roomClass = Preset<RoomClassPreset>(t[0]); AssetLoader.Instance.allRoomConfigurations.Add(rc); Preset<RoomTypeFilter>(t[0]).roomClasses.Add(rc.roomClass); }
+                ap.roomConfig.Add(rc);
+            }
+            ap.company = Preset<CompanyPreset>(g.Address); ap.company.jobs = g.Jobs; ap.company.hours = new Vector2(g.Start, g.End);
+            toolbox.allAddressPresets.Add(ap);
+        }
         foreach (string f in new[] { "Bed", "Desk", "Shelf", "Counter" })
         {
             FurniturePreset fp = Preset<FurniturePreset>(f);
@@ -274,7 +309,7 @@ internal static class StandInCity
             case CityConstructor.LoadState.generateBuildings:
                 for (int i = 0; i < Buildings.Length; i++) Building(city, i, Presets["BuildingPreset/" + Buildings[i][0]] as BuildingPreset, Buildings[i][1], Buildings[i][2]);
                 foreach (BuildingPreset bp in AssetLoader.Instance.allBuildingData)
-                    if (!Presets.ContainsValue(bp) && !bp.boundary && !bp.boundaryCorner) { Building(city, Buildings.Length, bp, ExtraPlot[0], ExtraPlot[1]); break; }
+                    if (!Presets.ContainsValue(bp) && !bp.boundary && !bp.boundaryCorner) Building(city, CityBuildings.Instance.buildingDirectory.Count, bp, ExtraPlot[0], ExtraPlot[1]);
                 break;
             case CityConstructor.LoadState.generateBlueprints:
                 cc.GetComponent<RoomsLoader>().StartLoading();
@@ -290,6 +325,8 @@ internal static class StandInCity
                 break;
             case CityConstructor.LoadState.generateCitizens:
                 foreach (var p in People) Citizen(city, p);
+                // The jobs nobody holds are staffed by citizens the city makes for them (they have no home).
+                foreach (Occupation o in Jobs.ToArray()) if (o.employee == null) { string[] n = StaffNames[Jobs.IndexOf(o) % StaffNames.Length].Split(' '); Citizen(city, (n[0], n[1], (Human.Gender)(Jobs.IndexOf(o) % 2), null, Jobs.IndexOf(o))); }
                 Home(Player.Instance, Address(city, PlayerHome));
                 Player.Instance.firstName = "Sam"; Player.Instance.surName = "Reyes"; Player.Instance.citizenName = "Sam Reyes";
                 Player.Instance.movementWalkSpeed = WalkSpeed; Player.Instance.movementRunSpeed = RunSpeed;
@@ -306,7 +343,7 @@ internal static class StandInCity
                 foreach (NewAddress a in city.addressDirectory) GenerationController.Instance.GenerateAddressDecor(a);
                 break;
             case CityConstructor.LoadState.prepareCitizens:
-                foreach (Citizen c in city.citizenDirectory) c.Teleport(c.home.GetDestinationNode());
+                foreach (Citizen c in city.citizenDirectory) c.Teleport((c.home ?? c.job.employer.address).GetDestinationNode());
                 Player.Instance.Teleport(Player.Instance.home.GetDestinationNode());
                 Player.Instance.AddToKeyring(Player.Instance.home, false);
                 break;
@@ -448,13 +485,13 @@ internal static class StandInCity
 
     private static void Company(CityData city, NewAddress ad)
     {
-        var spec = Array.Find(Companies, x => x.Address == ad.name);
         Company c = new Company { companyID = city.companyDirectory.Count + 1, name = ad.name, shortName = ad.name.Split(' ')[0], address = ad, placeOfBusiness = ad, preset = ad.addressPreset.company };
         ad.company = c;
-        foreach (string j in spec.Jobs ?? Array.Empty<string>())
+        // The jobs of the company's preset.
+        foreach (string j in c.preset.jobs ?? Array.Empty<string>())
         {
             string[] t = j.Split(':');
-            Occupation o = new Occupation { id = Jobs.Count + 1, name = t[0], employer = c, preset = Preset<OccupationPreset>(t[1]), startTimeDecimalHour = spec.Start, endTimeDecialHour = spec.End, paygrade = 1f, isOwner = t[1] == "owner" };
+            Occupation o = new Occupation { id = Jobs.Count + 1, name = t[0], employer = c, preset = Preset<OccupationPreset>(t[1]), startTimeDecimalHour = c.preset.hours.x, endTimeDecialHour = c.preset.hours.y, paygrade = 1f, isOwner = t[1] == "owner" };
             c.companyRoster.Add(o); Jobs.Add(o);
         }
         if (c.preset.enableSelling) foreach (var s in ShopItems) c.prices[Presets["InteractablePreset/" + s.Item] as InteractablePreset] = s.Price;
@@ -502,7 +539,7 @@ internal static class StandInCity
             foreach (var cl in Clothes) if (cl.Category == cat) outfit.clothes.Add(new CitizenOutfitController.OutfitClothes { clothes = cl.Name, baseColor = Color.white });
             c.outfitController.outfits.Add(outfit);
         }
-        Home(c, Address(city, p.Home));
+        if (p.Home != null) Home(c, Address(city, p.Home)); else c.isHomeless = true;
         if (p.Job >= 0) c.SetJob(Jobs[p.Job]);
         if (c.job != null && c.job.isOwner) c.job.employer.director = c;
         city.citizenDirectory.Add(c);
@@ -520,9 +557,9 @@ internal static class StandInCity
             foreach (Citizen b in city.citizenDirectory)
             {
                 if (a.humanID >= b.humanID) continue;
-                if (a.home == b.home && a.surName == b.surName) { a.AddAcquaintance(b, 1f, Acquaintance.ConnectionType.lover); a.partner = b; b.partner = a; }
-                else if (a.home == b.home) a.AddAcquaintance(b, 1f, Acquaintance.ConnectionType.friend);
-                else if (a.home.building == b.home.building) a.AddAcquaintance(b, 0.5f, Acquaintance.ConnectionType.neighbor);
+                if (a.home != null && a.home == b.home && a.surName == b.surName) { a.AddAcquaintance(b, 1f, Acquaintance.ConnectionType.lover); a.partner = b; b.partner = a; }
+                else if (a.home != null && a.home == b.home) a.AddAcquaintance(b, 1f, Acquaintance.ConnectionType.friend);
+                else if (a.home != null && b.home != null && a.home.building == b.home.building) a.AddAcquaintance(b, 0.5f, Acquaintance.ConnectionType.neighbor);
                 else if (a.job != null && b.job != null && a.job.employer == b.job.employer) a.AddAcquaintance(b, 0.7f, Acquaintance.ConnectionType.workTeam);
             }
         foreach (Company c in city.companyDirectory)
