@@ -22,7 +22,7 @@ internal static class PierBuilder
         catch { return false; }
     }
 
-    /// <summary>The corners of a box as EdgeModel's parts take them: bit 0 the side, bit 1 the top, bit 2 the far end.</summary>
+    /// <summary>The triangles of a box of eight corners (a corner's index: bit 0 the far side, bit 1 the top, bit 2 the far end), clockwise seen from outside.</summary>
     private static readonly int[] BoxTris = new[] { 0, 2, 3, 1, 4, 5, 7, 6, 0, 1, 5, 4, 2, 6, 7, 3, 0, 4, 6, 2, 1, 3, 7, 5 }
         .Chunk(4).SelectMany(q => new[] { q[0], q[1], q[2], q[0], q[2], q[3] }).ToArray();
 

@@ -161,6 +161,8 @@ internal static class StandInCity
         Preset<CompanyPreset>("Shop").enableSelling = true;
         foreach (string[] b in Buildings) { BuildingPreset bp = Preset<BuildingPreset>(b[0]); bp.floorCount = b.Length - 3; AssetLoader.Instance.allBuildingData.Add(bp); }
         BuildingPreset edge = Preset<BuildingPreset>(EdgePreset); edge.boundary = true; edge.nonEnterable = true; edge.prefab = Prefab("Sea wall");
+        // The sea wall's railing along its top.
+        GameObject railing = Prefab("Railing"); railing.transform.SetParent(edge.prefab.transform, false); railing.transform.localPosition = Vector3.up; railing.transform.localScale = new Vector3(1f, 0.1f, 0.1f);
         AssetLoader.Instance.allBuildingData.Add(edge);
         foreach (string[] rooms in Rooms.Values) foreach (string r in rooms) { RoomConfiguration rc = Preset<RoomConfiguration>(r); rc.lightsOnAtStart = true; rc.roomType = Preset<RoomTypePreset>(r); AssetLoader.Instance.allRoomConfigurations.Add(rc); }
         foreach (string f in new[] { "Bed", "Desk", "Shelf", "Counter" })

@@ -10,7 +10,7 @@ public class CityTests
         piece.buildingModelBase.GetComponentsInChildren<Transform>(true).Single(t => t.name == name && t.parent.name == "CB_Pier");
 
     [Fact]
-    public void AnEdgePieceWithAPierStandsInTheCityWithItsBoxAndRamp()
+    public void AnEdgePieceWithAPierStandsInTheCityWithItsBoxAndRampAndTheRailingCut()
     {
         var piece = EdgeLog.EdgePieces().Single(b => b.preset.presetName == "TestPier");
         Transform deck = Part(piece, "Deck"), stairs = Part(piece, "Stairs");
@@ -20,6 +20,7 @@ public class CityTests
         Assert.NotNull(deck.GetComponent<MeshCollider>());
         Assert.True(stairs.GetComponent<MeshRenderer>().bounds.min.z < bounds.min.z);
         Assert.Null(stairs.GetComponent<Collider>());
+        Assert.False(piece.buildingModelBase.GetComponentsInChildren<MeshRenderer>(true).Single(r => r.name == "Railing").enabled);
     }
 
     [Fact]

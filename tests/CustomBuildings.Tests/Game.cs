@@ -24,7 +24,7 @@ public sealed class Game
     {
         ["Edge/TestPier/piece.json"] = """
             { "Id": "TestPier", "Role": "Straight", "Minimum": 1, "HardLimit": 1,
-              "Pier": { "Attach": "Wall", "RailingGap": "StepsOver",
+              "Pier": { "Attach": "Wall", "RailingGap": "Cut",
                 "Boxes": [ { "Part": "Deck", "A0": -2, "A1": 2, "U0": 0, "U1": 8, "Y0": -0.5, "Y1": 0, "Solid": true, "Visible": true } ],
                 "Ramps": [ { "Part": "Stairs", "A0": 0, "U0": 8, "Y0": 0, "A1": 0, "U1": 12, "Y1": -3, "Width": 2, "Thick": 0.25, "Visible": true } ] } }
             """,
