@@ -275,7 +275,13 @@ public partial class InterfaceController : UnityEngine.MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetDesktopMode(bool val, bool showPanels) { desktopMode = val; }
     public void DisplayLocationText(float forTime, bool onlyIfChanged) { }
     public void SetPlayerTextInput(bool val) { }
-    public void SetShowDesktopMap(bool val, bool showPanels) { }
+    // The map panel of desktop mode; closing it leaves desktop mode and the game plays on.
+    public void SetShowDesktopMap(bool val, bool showPanels)
+    {
+        showDesktopMap = val;
+        MapController.Instance.enabled = val;
+        if (!val && desktopMode) { SetDesktopMode(false, showPanels); SessionData.Instance.ResumeGame(); }
+    }
     public enum GameMessageType { header, notification }
 }
 
@@ -360,12 +366,18 @@ public partial class MapController : UnityEngine.MonoBehaviour
     public MapController.MapRoute playerRoute;
     public Dictionary<Transform, List<RectTransform>> staticTrackedObjects = new();
     public RectTransform tooltipOverride;
+    // The map screen: its overlay of pins; the map is enabled while it is shown.
+    public void Awake() { overlayAll = new GameObject("Overlay all").AddComponent<RectTransform>(); overlayAll.SetParent(transform, false); enabled = false; }
     public void AddNewTrackedObject(Transform trackThis, Sprite icon, Vector2 size, Color colour, bool rotate = false, Il2CppSystem.Object evidence = null)
     {
         RectTransform rt = new GameObject("Tracked").AddComponent<RectTransform>();
         if (overlayAll != null) rt.SetParent(overlayAll, false);
         rt.sizeDelta = size;
         UnityEngine.UI.Image img = rt.gameObject.AddComponent<UnityEngine.UI.Image>(); img.sprite = icon; img.color = colour;
+        // The pin is a button: a click on it is pressed on the map; hovering shows its tooltip.
+        ButtonController bc = rt.gameObject.AddComponent<ButtonController>(); bc.button = rt.gameObject.AddComponent<UnityEngine.UI.Button>();
+        bc.button.onClick.AddListener((Action)(() => PressTracked(bc)));
+        rt.gameObject.AddComponent<TooltipController>();
         if (!staticTrackedObjects.TryGetValue(trackThis, out List<RectTransform> list)) staticTrackedObjects[trackThis] = list = new List<RectTransform>();
         list.Add(rt);
     }
@@ -534,6 +546,7 @@ public partial class SessionData : UnityEngine.MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetGameTime(float newGameTime, bool updateTime = true) { gameTime = newGameTime; gameTimeDouble = newGameTime; if (updateTime) UpdateCalendar(); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetWeather(float newRain, float newWind, float newSnow, float newLightning, float newFog, float transitionSpeed = 1f, bool instant = false) { desiredRain = newRain; desiredWind = newWind; desiredSnow = newSnow; desiredLightning = newLightning; desiredFog = newFog; }
     public void PauseGame(bool showPauseText, bool delayOverride = false, bool openDesktopMode = false) { play = false; }
+    public void ResumeGame() { play = true; }
     public void SetTimeSpeed(SessionData.TimeSpeed newSpeed) { currentTimeSpeed = newSpeed; }
     // Game time: one real second is currentTimeMultiplier game minutes while the game plays; the calendar follows, and companies open and close by their shifts.
     [MethodImpl(MethodImplOptions.NoInlining)] public void Update()

@@ -83,7 +83,6 @@ public class MediaTests
     public void MarkersArePinnedOnTheMapAndTakenOff()
     {
         var mc = MapController.Instance;
-        mc.overlayAll ??= new UnityEngine.GameObject("Map").AddComponent<UnityEngine.RectTransform>();   // the map screen the game builds
         var before = mc.staticTrackedObjects.Count;
         var diner = new AddressRef(Sod.World.FindAddress("Kettle Diner").id);
         var pin = Mod.Map.Mark("meet", diner, "Meeting point", b => b.Color(UnityEngine.Color.red).LabelOnHover());
@@ -95,10 +94,28 @@ public class MediaTests
         UnityEngine.UI.Image icon = null;
         foreach (var kv in mc.staticTrackedObjects) icon = kv.Value[0].GetComponent<UnityEngine.UI.Image>();
         Assert.Equal(UnityEngine.Color.red, icon.color);
+        MapMarker clicked = null;
+        using (Mod.Map.Clicked.Subscribe(e => clicked = e.Marker))
+            icon.GetComponent<ButtonController>().button.onClick.Invoke();   // the player clicks the pin
+        Assert.Same(pin, clicked);
         Assert.True(pin.Remove());
         Game.Frames(2);
         Assert.Equal(before, mc.staticTrackedObjects.Count);
         Assert.DoesNotContain(pin, Mod.Map.Markers);
+    }
+
+    [Fact]
+    public void TheMapOpensWithTheGamePausedAndClosesWithTimeGoingOn()
+    {
+        Assert.True(Sod.Map.Open());
+        Assert.True(Sod.Map.IsOpen);
+        double paused = SessionData.Instance.gameTimeDouble;
+        Game.Frames(3);
+        Assert.Equal(paused, SessionData.Instance.gameTimeDouble);
+        Assert.True(Sod.Map.Close());
+        Assert.False(Sod.Map.IsOpen);
+        Game.Frames(3);
+        Assert.True(SessionData.Instance.gameTimeDouble > paused);
     }
 
     [Fact]
