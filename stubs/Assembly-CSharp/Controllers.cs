@@ -294,6 +294,8 @@ public partial class InterfaceControls : UnityEngine.MonoBehaviour
     public Color messageRed;
     public Color messageYellow;
     public TMPro.TextMeshProUGUI readingText;
+    // The reading mode's text on screen.
+    public void Awake() { GameObject go = new GameObject("Reading text"); go.transform.SetParent(transform, false); readingText = go.AddComponent<TMPro.TextMeshProUGUI>(); }
     public enum Icon { businessCard, home, image, tickBox, Unset }
     public partial class IconConfig : Il2CppSystem.Object
     {

@@ -214,6 +214,14 @@ public partial class InteractionController : UnityEngine.MonoBehaviour
     public void SetLockedInInteractionMode(Interactable val, int lockType = 0, bool setHiding = false) { lockedInInteraction = val; }
     public void StartDecorEdit() { }
     public enum ConversationType { Null, passive }
+    // Reading mode: when the player looks at an open book (switched on by its Read action), its text is written.
+    public void Update()
+    {
+        Interactable looking = currentLookingAtInteractable != null ? currentLookingAtInteractable.interactable : null;
+        if (looking != null && looking.book != null && looking.sw0) { if (looking != _reading) UpdateReadingModeText(); _reading = looking; }
+        else _reading = null;
+    }
+    private Interactable _reading;
 }
 
 public partial class Telephone : UnityEngine.MonoBehaviour

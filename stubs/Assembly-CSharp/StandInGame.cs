@@ -197,6 +197,14 @@ internal static class StandInCity
         SyncDiskPreset disk = Preset<SyncDiskPreset>("Eyes"); disk.interactable = Preset<InteractablePreset>("SyncDisk"); disk.mainEffect1 = SyncDiskPreset.Effect.NoLoitering; toolbox.allSyncDisks.Add(disk);
         // Two game books, each with its own cover.
         foreach (string b in new[] { "HarbourTales", "TheLongNight" }) { BookPreset book = Preset<BookPreset>(b); book.bookName = b; book.bookMaterial = new Material(Shader.Find("HDRP/Lit")) { name = b }; toolbox.allBooks.Add(book); }
+        // A book on a shelf and one lying about, each read by opening it.
+        foreach (string b in new[] { "Book", "BookNonShelf" })
+        {
+            InteractablePreset.InteractionAction read = new InteractablePreset.InteractionAction { interactionName = "Read" };
+            read.effectSwitchStates.Add(new InteractablePreset.SwitchState { state = true });
+            Preset<InteractablePreset>(b).actions.Add(read); toolbox.objectPresetDictionary[b] = Preset<InteractablePreset>(b);
+        }
+        InteriorControls.Instance.bookNonShelf = Preset<InteractablePreset>("BookNonShelf");
         // The game's pictures, one per orientation (graffiti: a poster on a wall), each a 512 px texture on its material at 2 mm a pixel.
         foreach (ArtPreset.ArtOrientation o in new[] { ArtPreset.ArtOrientation.landscape, ArtPreset.ArtOrientation.picture, ArtPreset.ArtOrientation.portrait, ArtPreset.ArtOrientation.graffiti })
         {
@@ -552,7 +560,7 @@ internal static class StandInCity
     {
         string kind = ad.preset.name;
         Human owner = ad.inhabitants.Count > 0 ? ad.inhabitants[0] : null;
-        if (kind == "apartment") { Furnish(city, ad, "Bed", "Bed", owner); Phone(city, ad, owner); }
+        if (kind == "apartment") { Furnish(city, ad, "Bed", "Bed", owner); Phone(city, ad, owner); Bookshelf(city, ad, owner); }
         if (ad == Player.Instance.home || kind == "office") Furnish(city, ad, "Desk", "Computer", ad == Player.Instance.home ? Player.Instance : null);
         if (kind == "office" || kind == "diner") Phone(city, ad, null);
         if (kind == "shop") { List<FurniturePreset> shelves = Toolbox.Instance.furnitureRoomTypeRef[ad.rooms[0].preset.roomType]; for (int i = 0; i < ShopItems.Length; i++) Furnish(city, ad, shelves[i % shelves.Count].name, ShopItems[i].Item, null); }
@@ -581,6 +589,13 @@ internal static class StandInCity
         i.node = node; i.worldObjectRoomParent = node.room;
         node.interactables.Add(i); node.room.worldObjects.Add(i); city.interactableDirectory.Add(i);
         return i;
+    }
+
+    // A shelf holding one of the game's books.
+    private static void Bookshelf(CityData city, NewAddress ad, Human owner)
+    {
+        Interactable i = Furnish(city, ad, "Shelf", "Book", owner);
+        i.book = Toolbox.Instance.allBooks[ad.id % Toolbox.Instance.allBooks.Count]; i.bo = i.book.name;
     }
 
     private static void Phone(CityData city, NewAddress ad, Human owner)

@@ -11,6 +11,38 @@ public class BooksTests
     private static RoomRef Room(string address) => RoomRef.From(Sod.World.FindAddress(address).rooms[0]);
 
     [Fact]
+    public void BooksAreSpawnedAndReadPageByPage()
+    {
+        var diary = Mod.Books.Book("diary", "A Diary", b => b.Page("Dear diary").Page("Day two"));
+        Assert.True(Game.FramesUntil(() => diary.IsRegistered));
+        var copy = diary.Spawn(Room("Apartment 2B"));
+        Game.Frames(2);
+        Assert.True(diary.Is(copy));
+        var book = copy.Native;
+        // The player looks at the book (the stand-in game has no aim of its own) and reads it.
+        var look = new UnityEngine.GameObject("Book").AddComponent<InteractableController>();
+        look.interactable = book;
+        InteractionController.Instance.currentLookingAtInteractable = look;
+        book.OnInteraction(book.preset.actions[0], Player.Instance);
+        Game.Frames(2);
+        Assert.Contains("Dear diary", InterfaceControls.Instance.readingText.text);
+        InteractionController.Instance.currentLookingAtInteractable = null;
+    }
+
+    [Fact]
+    public void GameBooksOnTheShelvesOfAnAddressBecomeTheModsBook()
+    {
+        var home = new AddressRef(Sod.World.FindAddress("Apartment 1B").id);
+        var tales = Mod.Books.Book("tales", "Dock Tales");
+        Assert.True(Game.FramesUntil(() => tales.IsRegistered));
+        Assert.Equal(1, tales.Shelve(home, 5));   // the one game book there
+        Game.Frames(2);
+        var shelved = Sod.World.FindInteractables("Book").Single(i => tales.Is(InteractableRef.From(i)));
+        Assert.Equal(1, tales.Unshelve());
+        Assert.False(tales.Is(InteractableRef.From(shelved)));   // the game's book again
+    }
+
+    [Fact]
     public void NotesArePlacedAndEachCopyKeepsItsOwnText()
     {
         var letter = Mod.Books.Note("letter", "A letter", "Meet me at noon");
