@@ -35,11 +35,13 @@ public class AudioTests
         Assert.False(sound.IsPlaying);
     }
 
-    [Fact]
-    public void GameSoundsPlayByName()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]   // in the world: a one-shot where it is made
+    public void GameSoundsPlayByName(bool inTheWorld)
     {
         Assert.True(Sod.Audio.Exists("mainButton"));
-        var sound = Mod.Audio.Play("mainButton", 0.5f);
+        var sound = inTheWorld ? Mod.Audio.PlayAt("mainButton", Sod.Player.Position, 0.5f) : Mod.Audio.Play("mainButton", 0.5f);
         Game.Frames(2);
         Assert.True(sound.IsPlaying);
         sound.Stop();

@@ -66,6 +66,19 @@ public class MediaTests
     }
 
     [Fact]
+    public void AShakeMovesTheCameraAndPutsItBack()
+    {
+        var view = CameraController.Instance.cam.transform;
+        var rest = view.localPosition;
+        var shake = Sod.Screen.Shake(2f, 0.3f);
+        Game.Frames(3);
+        Assert.NotEqual(rest, view.localPosition);
+        Assert.True(Game.FramesUntil(() => !shake.IsActive));
+        Game.Frames(2);
+        Assert.Equal(rest, view.localPosition);
+    }
+
+    [Fact]
     public void AFadeHoldsTheScreenDarkUntilItIsStopped()
     {
         var ic = InterfaceController.Instance;
