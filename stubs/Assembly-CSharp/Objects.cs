@@ -227,6 +227,14 @@ public partial class InteractionController : UnityEngine.MonoBehaviour
                 on.OnInteraction(slot.currentAction, Player.Instance);
     }
     public enum ConversationType { Null, passive }
+    // Reading mode: when the player looks at an open book (switched on by its Read action), its text is written.
+    public void Update()
+    {
+        Interactable looking = currentLookingAtInteractable != null ? currentLookingAtInteractable.interactable : null;
+        if (looking != null && looking.book != null && looking.sw0) { if (looking != _reading) UpdateReadingModeText(); _reading = looking; }
+        else _reading = null;
+    }
+    private Interactable _reading;
 }
 
 public partial class Telephone : UnityEngine.MonoBehaviour
