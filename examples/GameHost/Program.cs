@@ -88,7 +88,7 @@ void Command(string line)
 {
     var (verb, arg) = line.IndexOf(' ') is var at && at > 0 ? (line[..at], line[(at + 1)..]) : (line, "");
     if (verb == "quit") stop = true;
-    else if (verb == "answer" && PopupMessageController.Instance.active) PopupMessageController.Instance.OnButtonPress(int.Parse(arg));
+    else if (verb == "answer") { if (PopupMessageController.Instance.active) PopupMessageController.Instance.OnButtonPress(int.Parse(arg)); }
     else if (verb == "press")
         foreach (var k in arg.Split('+'))
         {

@@ -443,6 +443,11 @@ internal static class StandInCity
             if (location is NewAddress ad) ad.nodes.Add(node);
         }
         room.middleRoomPosition = room.GetNodes()[0].position;
+        // The room's floor under its cells, as the game's floor pieces are (what stands or is put in the room finds it by a ray).
+        Bounds under = new Bounds(room.middleRoomPosition, Vector3.zero);
+        foreach (NewNode n in room.GetNodes()) under.Encapsulate(n.position);
+        BoxCollider floorBox = Make<BoxCollider>(preset + " floor", room.transform);
+        floorBox.transform.position = under.center + Vector3.down * 0.05f; floorBox.size = new Vector3(under.size.x + NodeSize, 0.1f, under.size.z + NodeSize);
         return room;
     }
 
