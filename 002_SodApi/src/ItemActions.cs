@@ -148,6 +148,32 @@ internal static class ItemActions
             null, default);
     }
 
+    // The copies WorldSpawn declares, placed by the host when a new city is ready: min..max copies
+    // in the kind of place, each in a random room of a random place; PerResident places min..max
+    // in every resident's home.
+    internal static void PlaceInNewCity(IReadOnlyList<ModItem> items)
+    {
+        if (!Sod.Game.IsNewGame || !Sod.Session.IsAuthority) return;
+        var rng = new System.Random();
+        foreach (ModItem i in items)
+        {
+            if (i.Disposed || i.SpawnWhere is not ItemPlacement where) continue;
+            bool perResident = where == ItemPlacement.PerResident;
+            var places = new List<NewGameLocation>();
+            if (where is ItemPlacement.Streets or ItemPlacement.Anywhere) foreach (StreetController s in WorldCache.Streets) places.Add(s);
+            foreach (NewAddress a in WorldCache.Addresses)
+                if (where == ItemPlacement.Anywhere || where == ItemPlacement.Homes && a.residence != null
+                    || where == ItemPlacement.Workplaces && a.company != null) places.Add(a);
+            if (perResident) foreach (Citizen c in WorldCache.Citizens) if (c.home != null) places.Add(c.home);
+            for (int round = 0; round < (perResident ? places.Count : 1); round++)
+                for (int n = rng.Next(i.SpawnMin, i.SpawnMax + 1); n > 0 && places.Count > 0; n--)
+                {
+                    NewGameLocation at = perResident ? places[round] : places[rng.Next(places.Count)];
+                    if (at.rooms.Count > 0) Spawn(i, RoomRef.From(at.rooms[rng.Next(at.rooms.Count)]));
+                }
+        }
+    }
+
     internal static bool Is(ModItem i, Interactable item)
     {
         // Copies are matched by the preset's native pointer, not its name. Off the main thread the

@@ -251,7 +251,7 @@ internal sealed class ItemsKitModule : IKitModule
         Sod.Game.MainMenuReadyEvent.Subscribe(Kit.Self,
             (GameEventArgs _) => ItemGuard.EnsureHooks(), Run.OnceGame);
         Sod.Game.WorldReadyEvent.Subscribe(Kit.Self,
-            (GameEventArgs _) => ItemShopStock.OnWorldReady(), Run.OnceGame);
+            (GameEventArgs _) => { ItemShopStock.OnWorldReady(); ItemActions.PlaceInNewCity(ItemRegistry.All); }, Run.OnceGame);
         Sod.Game.WorldUnloadedEvent.Subscribe(Kit.Self,
             (GameEventArgs _) => { ItemShopStock.OnWorldGone(); ItemGuard.OnWorldGone(); }, Run.OnceGame);
     }

@@ -128,7 +128,7 @@ public partial class Interactable : Il2CppSystem.Object
     public GameplayController.Passcode GetPasswordSource() => passcode;
     public float GetSecurityStrength() => val;
     public Vector3 GetWorldPosition(bool useSpawned = true) => wPos;
-    public void SafeDelete(bool removeFromSaveData = false) { removedFromWorld = true; if (CityData.Instance != null) CityData.Instance.savableInteractableDictionary.Remove(id); OnRemovedFromWorld?.Invoke(); }
+    public void SafeDelete(bool removeFromSaveData = false) { removedFromWorld = true; if (CityData.Instance != null) { CityData.Instance.savableInteractableDictionary.Remove(id); CityData.Instance.interactableDirectory.Remove(this); } node?.interactables.Remove(this); worldObjectRoomParent?.worldObjects.Remove(this); OnRemovedFromWorld?.Invoke(); }
     public void SetLockedState(bool val, Actor actor, bool playSound = true, bool forceUpdate = false) { locked = val; }
     public void SetSwitchState(bool val, Human interactor, bool playSound = true, bool forceUpdate = false, bool executeEffects = false) { sw0 = val; }
     public void UpdateName(bool updateEvidence = false, Il2CppSystem.Object key = null) { }
@@ -176,7 +176,7 @@ public partial class InteractableController : UnityEngine.MonoBehaviour
 public partial class InteractableCreator : UnityEngine.MonoBehaviour
 {
     public static InteractableCreator Instance { get; set; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public Interactable CreateWorldInteractable(InteractablePreset preset, Human owner, Human writer, Human receiver, Vector3 worldPos, Vector3 worldEuler, List<Interactable.Passed> passedVars, Il2CppSystem.Object passedObject, string loadGUID = "") { Interactable i = new Interactable { preset = preset, belongsTo = owner, wPos = worldPos, wEuler = worldEuler, name = preset != null ? preset.name : "", pv = passedVars ?? new List<Interactable.Passed>() }; if (CityData.Instance != null) { i.id = _lastId = Math.Max(_lastId, CityData.Instance.savableInteractableDictionary.Count) + 1; CityData.Instance.savableInteractableDictionary[i.id] = i; } return i; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public Interactable CreateWorldInteractable(InteractablePreset preset, Human owner, Human writer, Human receiver, Vector3 worldPos, Vector3 worldEuler, List<Interactable.Passed> passedVars, Il2CppSystem.Object passedObject, string loadGUID = "") { Interactable i = new Interactable { preset = preset, belongsTo = owner, wPos = worldPos, wEuler = worldEuler, name = preset != null ? preset.name : "", pv = passedVars ?? new List<Interactable.Passed>() }; if (CityData.Instance != null) { i.id = _lastId = Math.Max(_lastId, CityData.Instance.savableInteractableDictionary.Count) + 1; CityData.Instance.savableInteractableDictionary[i.id] = i; CityData.Instance.interactableDirectory.Add(i); if (PathFinder.Instance != null && PathFinder.Instance.nodeMap.TryGetValue(CityData.Instance.RealPosToNode(worldPos), out NewNode node)) { i.node = node; i.worldObjectRoomParent = node.room; node.interactables.Add(i); node.room?.worldObjects.Add(i); } } return i; }
     private static int _lastId;   // ids are never given twice, also after a delete
     [MethodImpl(MethodImplOptions.NoInlining)] public Interactable CreateFingerprintInteractable(Human belongsTo, Vector3 worldPos, Vector3 worldEuler, FingerprintScannerController.Print print) => null;
     [MethodImpl(MethodImplOptions.NoInlining)] public Interactable CreateFootprintInteractable(Human belongsTo, Vector3 worldPos, Vector3 worldEuler) => null;

@@ -557,10 +557,7 @@ internal static class StandInCity
 
     private static Interactable Interactable(CityData city, InteractablePreset preset, Human owner, NewNode node)
     {
-        Interactable i = InteractableCreator.Instance.CreateWorldInteractable(preset, owner, owner, null, node.position, Vector3.zero, null, null, "");
-        i.node = node; i.worldObjectRoomParent = node.room;
-        node.interactables.Add(i); node.room.worldObjects.Add(i); city.interactableDirectory.Add(i);
-        return i;
+        return InteractableCreator.Instance.CreateWorldInteractable(preset, owner, owner, null, node.position, Vector3.zero, null, null, "");
     }
 
     private static void Phone(CityData city, NewAddress ad, Human owner)

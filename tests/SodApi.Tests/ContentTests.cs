@@ -22,6 +22,14 @@ public class ContentTests
         Assert.Equal(0, coin.CountInInventory);
     }
 
+    [Fact]
+    public void ItemsDeclaredToSpawnLieInTheNewCitysHomes()
+    {
+        var copies = Sod.World.FindInteractables(Sod.Content.Items.Find("stash-coin").PresetName);
+        Assert.InRange(copies.Count, 2, 3);   // declared in the test mod's OnLoad
+        Assert.All(copies, c => Assert.NotNull(c.Room().Address.Native.residence));
+    }
+
     [Theory]
     [InlineData("two words")]
     [InlineData("a/b")]

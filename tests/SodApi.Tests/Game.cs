@@ -79,5 +79,6 @@ public sealed class TestMod : SodPlugin<TestMod>
     protected override void OnLoad()
     {
         Sod.Game.WorldReady.Subscribe(_ => WorldReadyCount++);
+        Sod.Content.Item("stash-coin", "Stash coin", b => b.Like("Soda").WorldSpawn(ItemPlacement.Homes, 2, 3));
     }
 }
