@@ -55,12 +55,12 @@ internal static class CraftEngine
 
     private static bool Live(ModRecipe r) => !r.Mod.IsDisabled && !r.Mod.IsSessionOff;
 
-    /// <summary>Live recipes available at this fixed-table kind.</summary>
+    /// <summary>Live recipes available at this fixed-table kind; those made Anywhere at any.</summary>
     internal static List<ModRecipe> AtStation(string preset, bool furniture = true)
     {
         var list = new List<ModRecipe>();
         foreach (var r in All())
-            if (Live(r) && (r.Stations.Count == 0 ? furniture : r.Stations.Contains(preset ?? "")))
+            if (Live(r) && (r.Anywhere || (r.Stations.Count == 0 ? furniture : r.Stations.Contains(preset ?? ""))))
                 list.Add(r);
         return list;
     }

@@ -144,4 +144,18 @@ public class ContentTests
         Assert.Equal(left, Sod.Player.Money);
         call.Remove();
     }
+
+    [Fact]
+    public void RecipesMadeAnywhereAreCraftedAwayFromAStation()
+    {
+        int made = 0;
+        Mod.Crafting.Recipe("fizz", "Fizz", r => r.Makes("Soda").Anywhere().Time(0).OnCrafted(_ => made++));
+        var note = Sod.World.Spawn("Note", Sod.Player.Position);   // a loose thing, no table
+        Assert.True(Sod.Content.Actions.First(a => a.Id == "craft").Perform(note.Native));
+        Game.Frames(2);
+        PopupMessageController.Instance.OnButtonPress(0);          // the player picks Fizz
+        Game.Frames(3);
+        Assert.Equal(1, made);
+        Sod.World.Despawn(note);
+    }
 }
