@@ -22,6 +22,14 @@ public class ContentTests
         Assert.Equal(0, coin.CountInInventory);
     }
 
+    [Fact]
+    public void ItemsDeclaredToSpawnLieInTheNewCitysHomes()
+    {
+        var copies = Sod.World.FindInteractables(Sod.Content.Items.Find("stash-coin").PresetName);
+        Assert.InRange(copies.Count, 2, 3);   // declared in the test mod's OnLoad
+        Assert.All(copies, c => Assert.NotNull(c.Room().Address.Native.residence));
+    }
+
     [Theory]
     [InlineData("two words")]
     [InlineData("a/b")]
@@ -135,5 +143,19 @@ public class ContentTests
         Assert.Equal(runs ? 1 : 0, ran);
         Assert.Equal(left, Sod.Player.Money);
         call.Remove();
+    }
+
+    [Fact]
+    public void RecipesMadeAnywhereAreCraftedAwayFromAStation()
+    {
+        int made = 0;
+        Mod.Crafting.Recipe("fizz", "Fizz", r => r.Makes("Soda").Anywhere().Time(0).OnCrafted(_ => made++));
+        var note = Sod.World.Spawn("Note", Sod.Player.Position);   // a loose thing, no table
+        Assert.True(Sod.Content.Actions.First(a => a.Id == "craft").Perform(note.Native));
+        Game.Frames(2);
+        PopupMessageController.Instance.OnButtonPress(0);          // the player picks Fizz
+        Game.Frames(3);
+        Assert.Equal(1, made);
+        Sod.World.Despawn(note);
     }
 }
