@@ -20,7 +20,22 @@ public partial class ComputerController : UnityEngine.MonoBehaviour
     public float printTimer;
     public List<GameObject> spawnedContent = new();
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnAppLoaded() { appLoaded = true; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void SetComputerApp(CruncherAppPreset newApp, bool playSound = true) { currentApp = newApp; appLoaded = false; OnAppLoaded(); }
+    // The app's screen: the last app's content goes, the new app's content is made on the OS canvas, its apps on this computer.
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetComputerApp(CruncherAppPreset newApp, bool playSound = true)
+    {
+        foreach (GameObject go in spawnedContent) if (go != null) UnityEngine.Object.Destroy(go);
+        spawnedContent.Clear();
+        currentApp = newApp; appLoaded = false;
+        if (newApp != null && osCanvas != null)
+            foreach (GameObject content in newApp.appContent)
+            {
+                GameObject go = UnityEngine.Object.Instantiate(content, osCanvas.transform, false);
+                foreach (VMailApp a in go.GetComponentsInChildren<VMailApp>(true)) a.controller = this;
+                foreach (DesktopApp a in go.GetComponentsInChildren<DesktopApp>(true)) a.controller = this;
+                spawnedContent.Add(go);
+            }
+        OnAppLoaded();
+    }
     public void SetLoggedIn(Human newUser) { loggedInAs = newUser; }
     public void SetTimedLoading(float loadTime, float delay) { }
 }
@@ -75,7 +90,21 @@ public partial class FurnitureLocation : Il2CppSystem.Object
     public FurnitureLocation(List<FurnitureClass> newFurnitureClasses, int newAngle, NewNode newAnchorNode, List<NewNode> newCoversNodes, bool newUseFOVBlock, Vector2 newFovDirection, int newFovMaxDistance, Vector3 newScale, bool newUserPlaced, Vector3 newOffset) { furnitureClasses = newFurnitureClasses; angle = newAngle; anchorNode = newAnchorNode; coversNodes = newCoversNodes; userPlaced = newUserPlaced; offset = newOffset; }
     public FurnitureLocation() { }
     public void Delete(bool removeFromRoom, FurnitureClusterLocation.RemoveInteractablesOption option) { if (removeFromRoom && anchorNode != null && anchorNode.room != null) anchorNode.room.individualFurniture.Remove(this); }
-    public void SpawnObject(bool forceSpawnImmediate) { }
+    // The piece's model at its place (its prefab, else an empty object), and its integrated interactables, made once, on it.
+    public void SpawnObject(bool forceSpawnImmediate)
+    {
+        if (spawnedObject != null || furniture == null || anchorNode == null) return;
+        Vector3 at = anchorNode.position + offset;
+        spawnedObject = furniture.prefab != null ? UnityEngine.Object.Instantiate(furniture.prefab) : new GameObject(furniture.name);
+        spawnedObject.transform.position = at; spawnedObject.transform.eulerAngles = new Vector3(0f, angle, 0f);
+        if (integratedInteractables.Count > 0) return;
+        foreach (FurniturePreset.IntegrateableInteractable ii in furniture.integratedInteractables)
+        {
+            Interactable i = InteractableCreator.Instance.CreateWorldInteractable(ii.preset, null, null, null, at, spawnedObject.transform.eulerAngles, null, null, "");
+            i.furnitureParent = this; integratedInteractables.Add(i);
+        }
+    }
+    public List<Interactable> integratedInteractables = new();
     public Dictionary<FurnitureLocation.OwnerKey, int> ownerMap = new();
     public partial class OwnerKey : Il2CppSystem.Object
     {
@@ -116,8 +145,26 @@ public partial class Interactable : Il2CppSystem.Object
     public Vector3 wEuler;
     public NewRoom worldObjectRoomParent;
     public Vector3 wPos;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void OnInteraction(InteractablePreset.InteractionAction action, Actor who, bool allowDelays = true, float additionalDelay = 0f) { if (action != null && action.specialCase == InteractablePreset.InteractionAction.SpecialCase.None && action.effectSwitchStates != null) foreach (InteractablePreset.SwitchState s in action.effectSwitchStates) SetSwitchState(s.state, who as Human); }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateCurrentActions() { }
+    // The action's switch states; the player's talk and computer use by the action's AI preset (ActionController's part).
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnInteraction(InteractablePreset.InteractionAction action, Actor who, bool allowDelays = true, float additionalDelay = 0f)
+    {
+        if (action != null && action.specialCase == InteractablePreset.InteractionAction.SpecialCase.None && action.effectSwitchStates != null) foreach (InteractablePreset.SwitchState s in action.effectSwitchStates) SetSwitchState(s.state, who as Human);
+        if (action == null || action.action == null || who == null || !who.isPlayer) return;
+        if (action.action.name == "TalkTo") InteractionController.Instance.SetDialog(true, this);
+        if (action.action.name == "UseComputer" && controller != null && controller.computer != null)
+        {
+            ComputerController pc = controller.computer;
+            Player.Instance.computerInteractable = this; pc.playerControlled = true;
+            pc.SetComputerApp(pc.loggedInAs != null || preset.logInApp == null ? preset.desktopApp : preset.logInApp);
+        }
+    }
+    // The slots the game shows: each preset action on its key.
+    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateCurrentActions()
+    {
+        currentActions.Clear();
+        if (preset == null) return;
+        foreach (InteractablePreset.InteractionAction a in preset.GetActions()) currentActions[a.keyOverride] = new Interactable.InteractableCurrentAction { currentAction = a, enabled = true, display = true };
+    }
     public void AddNewDynamicFingerprint(Human from, Interactable.PrintLife life) { df.Add(new Interactable.DynamicFingerprint { id = from != null ? from.humanID : -1, life = life, seed = (++_printSeeds).ToString() }); }
     private static int _printSeeds;
     public void RemoveDynamicPrint(Interactable.DynamicFingerprint print) { df.Remove(print); }
@@ -128,7 +175,29 @@ public partial class Interactable : Il2CppSystem.Object
     public GameplayController.Passcode GetPasswordSource() => passcode;
     public float GetSecurityStrength() => val;
     public Vector3 GetWorldPosition(bool useSpawned = true) => wPos;
-    public void SafeDelete(bool removeFromSaveData = false) { removedFromWorld = true; if (CityData.Instance != null) CityData.Instance.savableInteractableDictionary.Remove(id); OnRemovedFromWorld?.Invoke(); }
+    public void SafeDelete(bool removeFromSaveData = false)
+    {
+        removedFromWorld = true;
+        if (CityData.Instance != null) { CityData.Instance.savableInteractableDictionary.Remove(id); CityData.Instance.interactableDirectory.Remove(this); }
+        if (node != null) node.interactables.Remove(this);
+        if (worldObjectRoomParent != null) worldObjectRoomParent.worldObjects.Remove(this);
+        if (FirstPersonItemController.Instance != null) foreach (FirstPersonItemController.InventorySlot s in FirstPersonItemController.Instance.slots) if (s.interactableID == id) s.interactableID = 0;
+        if (spawnedObject != null) UnityEngine.Object.Destroy(spawnedObject);
+        OnRemovedFromWorld?.Invoke();
+    }
+    // The game spawns a thing near the player: its model (the preset's prefab, else an empty object) at its place with its
+    // controller; a computer's with its screen (the OS canvas).
+    public void LoadInteractableToWorld(bool forceSpawnImmediate = false, bool forceSpawnParentOnly = false)
+    {
+        if (controller != null || removedFromWorld) return;
+        spawnedObject = preset != null && preset.prefab != null ? UnityEngine.Object.Instantiate(preset.prefab) : new GameObject(GetName());
+        spawnedObject.transform.position = wPos; spawnedObject.transform.eulerAngles = wEuler;
+        controller = spawnedObject.AddComponent<InteractableController>(); controller.interactable = this;
+        if (preset == null || preset.desktopApp == null) return;
+        ComputerController pc = controller.computer = spawnedObject.AddComponent<ComputerController>();
+        pc.ic = controller;
+        pc.osCanvas = new GameObject("OS").AddComponent<Canvas>(); pc.osCanvas.transform.SetParent(spawnedObject.transform, false);
+    }
     public void SetLockedState(bool val, Actor actor, bool playSound = true, bool forceUpdate = false) { locked = val; }
     public void SetSwitchState(bool val, Human interactor, bool playSound = true, bool forceUpdate = false, bool executeEffects = false) { sw0 = val; }
     public void UpdateName(bool updateEvidence = false, Il2CppSystem.Object key = null) { }
@@ -176,7 +245,7 @@ public partial class InteractableController : UnityEngine.MonoBehaviour
 public partial class InteractableCreator : UnityEngine.MonoBehaviour
 {
     public static InteractableCreator Instance { get; set; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public Interactable CreateWorldInteractable(InteractablePreset preset, Human owner, Human writer, Human receiver, Vector3 worldPos, Vector3 worldEuler, List<Interactable.Passed> passedVars, Il2CppSystem.Object passedObject, string loadGUID = "") { Interactable i = new Interactable { preset = preset, belongsTo = owner, wPos = worldPos, wEuler = worldEuler, name = preset != null ? preset.name : "", pv = passedVars ?? new List<Interactable.Passed>() }; if (CityData.Instance != null) { i.id = _lastId = Math.Max(_lastId, CityData.Instance.savableInteractableDictionary.Count) + 1; CityData.Instance.savableInteractableDictionary[i.id] = i; } return i; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public Interactable CreateWorldInteractable(InteractablePreset preset, Human owner, Human writer, Human receiver, Vector3 worldPos, Vector3 worldEuler, List<Interactable.Passed> passedVars, Il2CppSystem.Object passedObject, string loadGUID = "") { Interactable i = new Interactable { preset = preset, belongsTo = owner, wPos = worldPos, wEuler = worldEuler, name = preset != null ? preset.name : "", pv = passedVars ?? new List<Interactable.Passed>() }; if (CityData.Instance != null) { i.id = _lastId = Math.Max(_lastId, CityData.Instance.savableInteractableDictionary.Count) + 1; CityData.Instance.savableInteractableDictionary[i.id] = i; CityData.Instance.interactableDirectory.Add(i); } if (PathFinder.Instance != null && CityData.Instance != null && PathFinder.Instance.nodeMap.TryGetValue(CityData.Instance.RealPosToNode(worldPos), out NewNode n)) { i.node = n; i.worldObjectRoomParent = n.room; n.interactables.Add(i); if (n.room != null) n.room.worldObjects.Add(i); } return i; }
     private static int _lastId;   // ids are never given twice, also after a delete
     [MethodImpl(MethodImplOptions.NoInlining)] public Interactable CreateFingerprintInteractable(Human belongsTo, Vector3 worldPos, Vector3 worldEuler, FingerprintScannerController.Print print) => null;
     [MethodImpl(MethodImplOptions.NoInlining)] public Interactable CreateFootprintInteractable(Human belongsTo, Vector3 worldPos, Vector3 worldEuler) => null;
@@ -202,8 +271,60 @@ public partial class InteractionController : UnityEngine.MonoBehaviour
     public Interactable lockedInInteraction;
     public Interactable remoteOverride;
     public Interactable talkingTo;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void RefreshDialogOptions() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void SetDialog(bool val, Interactable newTalkingTo, bool newIsRemote = false, NewAIController aiRef = null, InteractionController.ConversationType convoType = InteractionController.ConversationType.Null) { dialogMode = val; talkingTo = val ? newTalkingTo : null; }
+    // The conversation's buttons: one per option the one talked to offers (its evidence's dialog options).
+    [MethodImpl(MethodImplOptions.NoInlining)] public void RefreshDialogOptions()
+    {
+        foreach (DialogButtonController b in dialogOptions) if (b != null) UnityEngine.Object.Destroy(b.gameObject);
+        dialogOptions.Clear();
+        EvidenceWitness w = dialogMode && talkingTo != null ? talkingTo.evidence as EvidenceWitness : null;
+        if (w == null) return;
+        foreach (var byKey in w.dialogOptions)
+            foreach (EvidenceWitness.DialogOption o in byKey.Value)
+            {
+                DialogButtonController b = new GameObject("Dialog option").AddComponent<DialogButtonController>();
+                b.option = o; dialogOptions.Add(b);
+            }
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetDialog(bool val, Interactable newTalkingTo, bool newIsRemote = false, NewAIController aiRef = null, InteractionController.ConversationType convoType = InteractionController.ConversationType.Null) { dialogMode = val; talkingTo = val ? newTalkingTo : null; isRemote = val && newIsRemote; RefreshDialogOptions(); }
+    private static readonly (string Button, InteractablePreset.InteractionKey Key)[] Keys = { ("Primary", InteractablePreset.InteractionKey.Primary), ("Secondary", InteractablePreset.InteractionKey.Secondary), ("Alternative", InteractablePreset.InteractionKey.Alternative) };
+    // The player's view each frame: what is around them spawned (the rooms of the place they stand in), the nearest spawned
+    // thing they face within reach looked at and its actions shown, a pressed action key acting on it.
+    private void Update()
+    {
+        Player p = Player.Instance;
+        if (p == null || SessionData.Instance == null || !SessionData.Instance.startedGame || CityData.Instance == null) return;
+        if (PathFinder.Instance.nodeMap.TryGetValue(CityData.Instance.RealPosToNode(p.transform.position), out NewNode at) && at.gameLocation != null)
+            foreach (NewRoom r in at.gameLocation.rooms)
+            {
+                System.Collections.Generic.List<FurnitureLocation> pieces = new();
+                foreach (FurnitureLocation f in r.individualFurniture) pieces.Add(f);
+                foreach (FurnitureLocation f in pieces) f.SpawnObject(false);
+                System.Collections.Generic.List<Interactable> things = new();
+                foreach (Interactable i in r.worldObjects) things.Add(i);
+                foreach (Interactable i in things) i.LoadInteractableToWorld();
+            }
+        // Walking away from the computer in use leaves it.
+        Interactable pcUsed = p.computerInteractable;
+        if (pcUsed != null && Vector3.Distance(pcUsed.wPos, p.transform.position) > Reach)
+        { if (pcUsed.controller != null && pcUsed.controller.computer != null) pcUsed.controller.computer.playerControlled = false; p.computerInteractable = null; }
+        InteractableController seen = null;
+        float best = Reach;
+        Vector3 forward = p.transform.forward; forward.y = 0f;
+        foreach (InteractableController c in UnityEngine.Object.FindObjectsOfType<InteractableController>())
+        {
+            Vector3 d = c.transform.position - p.transform.position; d.y = 0f;
+            if (c.interactable == null || c.interactable.isActor == p || d.magnitude >= best || d.magnitude < 0.1f || Vector3.Dot(forward.normalized, d.normalized) < 0.8f) continue;
+            seen = c; best = d.magnitude;
+        }
+        if (seen != currentLookingAtInteractable) { currentLookingAtInteractable = seen; if (seen != null) seen.interactable.UpdateCurrentActions(); }
+        displayingInteraction = seen != null && !dialogMode;
+        UpdateInteractionText();
+        if (!displayingInteraction || InputController.Instance == null || InputController.Instance.player == null) return;
+        foreach (var (button, key) in Keys)
+            if (InputController.Instance.player.GetButtonDown(button) && seen.interactable.currentActions.TryGetValue(key, out Interactable.InteractableCurrentAction slot) && slot != null && slot.enabled && slot.currentAction != null)
+            { seen.interactable.OnInteraction(slot.currentAction, p); break; }
+    }
+    private const float Reach = 2.2f;
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetIllegalActionActive(bool val) { if (Player.Instance != null) Player.Instance.illegalActionActive = val; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetInteractionAction(float newThreshold, float increaseRate, float decreaseRate, string dictName, bool isIllegal = false, bool useDictionary = true, Il2CppSystem.Object passed = null, bool showBar = true) { interactionActionThreshold = newThreshold; interactionActionAmount = 0f; interactionActionName = dictName; activeInteractionAction = true; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateInteractionText() { }

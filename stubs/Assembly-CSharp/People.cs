@@ -18,6 +18,7 @@ public partial class Actor : UnityEngine.MonoBehaviour
 {
     public NewAIController ai;
     public NewRoom currentRoom;
+    public Interactable interactable;
     public bool isDead;
     public bool isPlayer;
     public bool visible;
@@ -69,10 +70,14 @@ public partial class CitizenOutfitController : UnityEngine.MonoBehaviour
 
 public partial class DialogButtonController : ButtonController
 {
+    public EvidenceWitness.DialogOption option;
+    // Picking the option: the one talked to hears it.
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void OnPointerClick(UnityEngine.EventSystems.PointerEventData eventData) { InteractionController ic = InteractionController.Instance; DialogController.Instance.ExecuteDialog(option, ic.talkingTo, ic.talkingTo != null ? ic.talkingTo.node : null, Player.Instance); }
 }
 
 public partial class DialogController : UnityEngine.MonoBehaviour
 {
+    public static DialogController Instance { get; set; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void ExecuteDialog(EvidenceWitness.DialogOption dialog, Interactable saysTo, NewNode where = null, Actor saidBy = null) { }
 }
 

@@ -524,6 +524,7 @@ public partial class FurniturePreset : SoCustomComparison
     public enum FurnitureGroup {  }
     public partial class IntegrateableInteractable : Il2CppSystem.Object
     {
+        public InteractablePreset preset;
     }
     public partial class SubObject : Il2CppSystem.Object
     {

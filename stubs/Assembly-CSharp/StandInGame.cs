@@ -34,6 +34,10 @@ public static class StandInGame
         Player.Instance.isPlayer = true;
         for (int i = 0; i < 4; i++) FirstPersonItemController.Instance.slots.Add(new FirstPersonItemController.InventorySlot { index = i, hotkey = (i + 1).ToString() });
         SessionData.Instance.currentTimeMultiplier = 1f;
+        // The player's keys: the interaction keys.
+        Rewired.ControllerMap keys = new Rewired.ControllerMap();
+        foreach (var (action, key) in new[] { ("Primary", KeyCode.E), ("Secondary", KeyCode.F), ("Alternative", KeyCode.Q) }) keys.AllMaps.Add(new Rewired.ActionElementMap { actionDescriptiveName = action, keyCode = key });
+        InputController.Instance.player = new Rewired.Player(); InputController.Instance.player.controllers.maps.AddMap(keys);
         SessionData.Instance.currentTimeSpeed = SessionData.TimeSpeed.normal;
         MainMenuController mm = MainMenuController.Instance;
         StandInMenu.Build(mm);
@@ -175,8 +179,21 @@ internal static class StandInCity
         toolbox.furnitureRoomTypeRef[Preset<RoomTypePreset>("shop")] = new List<FurniturePreset>();
         toolbox.furnitureRoomTypeRef[Preset<RoomTypePreset>("shop")].Add(Presets["FurniturePreset/Shelf"] as FurniturePreset);
         foreach (string i in new[] { "Computer", "Telephone", "Bed", "Note", "JobNote", "Battery9V", "Tracker", "Lighter", "ChocolateBar", "StarchKola" }) toolbox.objectPresetDictionary[i] = Preset<InteractablePreset>(i);
+        // Pieces with interactables built in: a home's wardrobe, a counter's till, an office's corkboard.
+        foreach (var (f, thing) in new[] { ("Wardrobe", "Wardrobe"), ("Counter", "CashRegister"), ("Corkboard", "Corkboard") })
+        {
+            FurniturePreset fp = Preset<FurniturePreset>(f);
+            if (!toolbox.allFurniture.Contains(fp)) { fp.classes.Add(Preset<FurnitureClass>(f)); toolbox.allFurniture.Add(fp); }
+            fp.integratedInteractables.Add(new FurniturePreset.IntegrateableInteractable { preset = Preset<InteractablePreset>(thing) });
+        }
+        // What the player does with a computer and a citizen, on the primary key.
+        Preset<InteractablePreset>("Computer").actions.Add(new InteractablePreset.InteractionAction { interactionName = "Use", action = Preset<AIActionPreset>("UseComputer"), keyOverride = InteractablePreset.InteractionKey.Primary });
+        Preset<InteractablePreset>("Citizen").actions.Add(new InteractablePreset.InteractionAction { interactionName = "Talk", action = Preset<AIActionPreset>("TalkTo"), keyOverride = InteractablePreset.InteractionKey.Primary });
         // A computer's operating system: its login and desktop screens and the apps it comes with.
         InteractablePreset pc = Preset<InteractablePreset>("Computer"); pc.logInApp = Preset<CruncherAppPreset>("Login"); pc.desktopApp = Preset<CruncherAppPreset>("Desktop"); pc.additionalApps.Add(Preset<CruncherAppPreset>("VMail"));
+        // The VMail app's screen content.
+        GameObject vmail = new GameObject("VMail"); vmail.transform.SetParent(Prefab("VMail").transform.parent, false); vmail.AddComponent<VMailApp>();
+        Preset<CruncherAppPreset>("VMail").appContent.Add(vmail);
         // The foods carry their retail (consumable) data.
         foreach (string f in new[] { "ChocolateBar", "StarchKola", "Note" }) Preset<InteractablePreset>(f).retailItem = Preset<RetailItemPreset>(f);
         // The drinks are held in first person as a drink.
@@ -298,7 +315,7 @@ internal static class StandInCity
                 Relationships(city);
                 break;
             case CityConstructor.LoadState.generateEvidence:
-                foreach (Citizen c in city.citizenDirectory) c.evidenceEntry = new Evidence { evID = "citizen" + c.humanID, name = c.GetCitizenName() };
+                foreach (Citizen c in city.citizenDirectory) c.interactable.evidence = c.evidenceEntry = new EvidenceWitness { evID = "citizen" + c.humanID, name = c.GetCitizenName(), interactable = c.interactable };
                 foreach (NewAddress a in city.addressDirectory) a.evidenceEntry = new Evidence { evID = "address" + a.id, name = a.name };
                 break;
             case CityConstructor.LoadState.generateInteriors:
@@ -495,6 +512,9 @@ internal static class StandInCity
         c.birthday = (1 + c.humanID * 2) + "/" + (1 + c.humanID % 12); c.attractedTo.Add(p.Gender == Human.Gender.male ? Human.Gender.female : Human.Gender.male);
         c.ai = c.gameObject.AddComponent<NewAIController>(); c.ai.human = c;
         c.speechController = c.gameObject.AddComponent<SpeechController>();
+        // The citizen's talk interactable, with its controller on the citizen.
+        c.interactable = new Interactable { preset = Preset<InteractablePreset>("Citizen"), isActor = c, belongsTo = c, name = c.name };
+        c.interactable.controller = c.gameObject.AddComponent<InteractableController>(); c.interactable.controller.interactable = c.interactable;
         c.outfitController = c.gameObject.AddComponent<CitizenOutfitController>(); c.outfitController.currentOutfit = ClothesPreset.OutfitCategory.casual;
         foreach (ClothesPreset.OutfitCategory cat in new[] { ClothesPreset.OutfitCategory.casual, ClothesPreset.OutfitCategory.bed, ClothesPreset.OutfitCategory.smart })
         {
@@ -540,11 +560,15 @@ internal static class StandInCity
         if (kind == "office" || kind == "diner") Phone(city, ad, null);
         if (kind == "shop") { List<FurniturePreset> shelves = Toolbox.Instance.furnitureRoomTypeRef[ad.rooms[0].preset.roomType]; for (int i = 0; i < ShopItems.Length; i++) Furnish(city, ad, shelves[i % shelves.Count].name, ShopItems[i].Item, null); }
         if (kind == "diner") Furnish(city, ad, "Counter", null, null);
+        if (kind == "apartment") Furnish(city, ad, "Wardrobe", null, owner);
+        if (kind == "office") Furnish(city, ad, "Corkboard", null, null);
     }
 
     private static Interactable Furnish(CityData city, NewAddress ad, string furniture, string item, Human owner)
     {
+        // The first node of the address with no furniture yet, so each piece stands apart.
         NewNode node = ad.GetDestinationNode();
+        foreach (NewNode n in ad.nodes) if (n.individualFurniture.Count == 0 && n.interactables.Count == 0) { node = n; break; }
         FurnitureLocation fl = new FurnitureLocation(new List<FurnitureClass>(), 0, node, new List<NewNode>(), false, Vector2.zero, 0, Vector3.one, false, Vector3.zero);
         Toolbox.Instance.LoadDataFromResources(furniture, out fl.furniture); fl.id = ++_nextId;
         fl.coversNodes.Add(node); node.individualFurniture.Add(fl);
@@ -557,10 +581,7 @@ internal static class StandInCity
 
     private static Interactable Interactable(CityData city, InteractablePreset preset, Human owner, NewNode node)
     {
-        Interactable i = InteractableCreator.Instance.CreateWorldInteractable(preset, owner, owner, null, node.position, Vector3.zero, null, null, "");
-        i.node = node; i.worldObjectRoomParent = node.room;
-        node.interactables.Add(i); node.room.worldObjects.Add(i); city.interactableDirectory.Add(i);
-        return i;
+        return InteractableCreator.Instance.CreateWorldInteractable(preset, owner, owner, null, node.position, Vector3.zero, null, null, "");
     }
 
     private static void Phone(CityData city, NewAddress ad, Human owner)

@@ -37,7 +37,7 @@ public class BusinessTests
     {
         FromScratch(() =>
         {
-            var pc = OfficeTests.SpawnComputer("Halden & Co");
+            var pc = OfficeTests.UseComputer("Halden & Co");
             Sod.Player.SetMoney(10000);
             Play.Call("BuyBusiness", Sod.World.FindAddress("Halden & Co"), "shop");
             try
@@ -54,7 +54,6 @@ public class BusinessTests
             }
             finally
             {
-                UnityEngine.Object.Destroy(pc.osCanvas.gameObject); UnityEngine.Object.Destroy(pc.gameObject);
                 Play.CloseAll(); Play.Call("SellBusiness"); Game.Frames(3); Play.Answer(1);
             }
         });

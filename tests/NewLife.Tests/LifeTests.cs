@@ -146,8 +146,6 @@ public class LifeTests
         Play.Answer(1);
         Human partner = Play.Life.Partner.Native;
         Assert.NotNull(partner);
-        var them = new Interactable { isActor = partner, node = partner.currentNode, name = partner.GetCitizenName() };
-        them.controller = new UnityEngine.GameObject(them.name).AddComponent<InteractableController>();
-        return them;
+        return partner.interactable;
     }
 }

@@ -10,7 +10,7 @@ public class OfficeTests
     public void TheOfficeComputerRunsTheAgencyAppWithTheOfficesNameAndCases()
     {
         Play.CloseAll();
-        var pc = SpawnComputer("Halden & Co");
+        var pc = UseComputer("Halden & Co");
         Sod.Player.SetMoney(10000);
         Play.Call("BuyOffice", Sod.World.FindAddress("Halden & Co"));
         try
@@ -25,7 +25,7 @@ public class OfficeTests
             Assert.Contains(Play.Get<OfficeStore>("_office").Value.Name, texts);
             Assert.Contains(texts, t => t.Contains($"0/{Play.Get<int>("MaxOpen")} cases open · solved 0"));
         }
-        finally { UnityEngine.Object.Destroy(pc.osCanvas.gameObject); UnityEngine.Object.Destroy(pc.gameObject); Play.CloseAll(); Play.Call("SellOffice"); Game.Frames(3); Play.Answer(1); }
+        finally { Play.CloseAll(); Play.Call("SellOffice"); Game.Frames(3); Play.Answer(1); }
     }
 
     [Theory]
@@ -80,15 +80,11 @@ public class OfficeTests
         finally { Play.CloseAll(); Play.Call("SellOffice"); Game.Frames(3); Play.Answer(1); }
     }
 
-    /// <summary>The game spawns a computer's screen when the player comes close: controller, OS canvas, interactable.</summary>
-    internal static ComputerController SpawnComputer(string address)
+    /// <summary>The player walks up to the address's computer and uses it: the game spawns it with its screen.</summary>
+    internal static ComputerController UseComputer(string address)
     {
         var desk = Play.ThingsAt(address).First(i => i.preset?.name == "Computer");
-        var go = new UnityEngine.GameObject("Computer");
-        var ic = go.AddComponent<InteractableController>();
-        var pc = go.AddComponent<ComputerController>();
-        ic.interactable = desk; ic.computer = pc; desk.controller = ic; pc.ic = ic;
-        pc.osCanvas = new UnityEngine.GameObject("OS").AddComponent<UnityEngine.Canvas>();
-        return pc;
+        SharedTests.Hands.Use(desk, "Use");
+        return desk.controller.computer;
     }
 }

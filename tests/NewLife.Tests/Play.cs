@@ -29,27 +29,17 @@ internal static class Play
     internal static string PopupTitle => PopupMessageController.Instance.titleText.text;
     internal static string PopupText => Game.PopupText;
 
-    /// <summary>Runs NewLife's world action on a target as the action menu does; a long one to the end of its bar.</summary>
-    internal static bool Do(string id, Interactable target)
-    {
-        var a = Sod.Content.Actions.First(a => a.Id == id && a.Mod == Plugin.Instance.Mod);
-        if (!a.Perform(target)) return false;
-        for (int i = 0; i < 600 && a.IsRunning; i++) Game.Frames(1);
-        Game.Frames(2);
-        return true;
-    }
+    /// <summary>Runs NewLife's world action on a target as the player does: walks up to it, faces it and presses the key
+    /// the action is shown on; a long one to the end of its bar. False when it is not offered or blocked.</summary>
+    internal static bool Do(string id, Interactable target) =>
+        SharedTests.Hands.Do(Sod.Content.Actions.First(a => a.Id == id && a.Mod == Plugin.Instance.Mod), target);
 
-    /// <summary>Something to act on at an address (a door lock, a computer, ...), spawned as the game spawns what is
-    /// around the player.</summary>
+    /// <summary>Something to act on at an address (a door lock, a computer, ...).</summary>
     internal static Interactable ThingAt(string address) => ThingsAt(address).First();
     internal static IEnumerable<Interactable> ThingsAt(string address)
     {
         var all = CityData.Instance.interactableDirectory;
-        foreach (var i in Enumerable.Range(0, all.Count).Select(n => all[n]).Where(i => i.node?.gameLocation?.name == address).ToList())
-        {
-            if (i.controller == null) { i.controller = new GameObject(i.name).AddComponent<InteractableController>(); i.controller.interactable = i; }
-            yield return i;
-        }
+        return Enumerable.Range(0, all.Count).Select(n => all[n]).Where(i => i.node?.gameLocation?.name == address).ToList();
     }
 
     /// <summary>Stands in the address.</summary>

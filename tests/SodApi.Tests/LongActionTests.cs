@@ -6,20 +6,8 @@ namespace SodApi.Tests;
 [Collection("Game")]
 public class LongActionTests
 {
-    /// <summary>The telephone, spawned as the game spawns objects near the player (the player stands next to it).</summary>
-    private static Interactable Phone
-    {
-        get
-        {
-            var phone = Sod.World.FindInteractables("Telephone")[0];
-            if (phone.controller == null)
-            {
-                phone.controller = new UnityEngine.GameObject("Telephone").AddComponent<InteractableController>();
-                phone.controller.interactable = phone;
-            }
-            return phone;
-        }
-    }
+    /// <summary>The telephone at the player's home; the player walks up to it, so the game spawns it.</summary>
+    private static Interactable Phone => Sod.World.FindInteractables("Telephone").First(t => t.node.gameLocation == Player.Instance.home);
 
     [Fact]
     public void LongActionsHoldThePlayerUntilDone()
@@ -28,13 +16,11 @@ public class LongActionTests
         var tap = Sod.Content.Action("tap-line", "Tap the line").On("Telephone").Long(0.3).OnCompleted(c => log.Add("done"));
         using var a = Sod.Players.LongActionStarted.Subscribe(e => log.Add("started " + e.IsCustom));
         using var b = Sod.Players.LongActionCompleted.Subscribe(e => log.Add("completed " + e.Action.Id));
-        Assert.True(tap.Perform(Phone));
-        Game.Frames(2);
-        Assert.True(Sod.Player.IsInLongAction);
-        Assert.True(tap.IsRunning);
-        Assert.True(Game.FramesUntil(() => !tap.IsRunning));
+        using var c = Sod.Players.LongActionStarted.Subscribe(_ => log.Add("in action " + Sod.Player.IsInLongAction));
+        // The player walks up to the phone, faces it and presses the key the action is shown on.
+        Assert.True(SharedTests.Hands.Do(tap, Phone));
         Assert.False(Sod.Player.IsInLongAction);
-        Assert.Equal(new[] { "started True", "done", "completed tap-line" }, log);
+        Assert.Equal(new[] { "started True", "in action True", "done", "completed tap-line" }, log);
         tap.Remove();
     }
 
@@ -48,6 +34,7 @@ public class LongActionTests
         var act = Sod.Content.Action("bug-" + end, "Bug the phone").On("Telephone").Cost(5).Long(0.2)
             .OnCompleted(c => { if (end == "fail") c.Fail(); }).OnCancelled(_ => said = "cancelled");
         Sod.Player.SetMoney(10);
+        SharedTests.Hands.Face(Phone);
         Assert.True(act.Perform(Phone));
         Game.Frames(2);
         if (end == "cancel") Assert.True(Sod.Player.CancelLongAction());

@@ -50,19 +50,12 @@ public class StoryTests
         Assert.False(o.Complete());   // an ended objective does not end again
     }
 
-    /// <summary>
-    /// The game opens a conversation with a citizen and refreshes its options, as talking to them does; the options are
-    /// read while the game builds its buttons (SOD API takes its own back out afterwards).
-    /// </summary>
-    private static List<EvidenceWitness.DialogOption> Talk(Interactable talk)
+    /// <summary>The player walks up to a citizen and talks to them: the options the conversation shows, by their presets.</summary>
+    private static List<DialogPreset> Talk(Citizen who)
     {
-        var shown = new List<EvidenceWitness.DialogOption>();
-        using var hook = TestMod.Instance.Mod.Patch.Before(typeof(InteractionController), "RefreshDialogOptions", _ =>
-        {
-            foreach (var o in ((EvidenceWitness)talk.evidence).dialogOptions[Evidence.DataKey.dialogOption]) shown.Add(o);
-        });
-        InteractionController.Instance.SetDialog(true, talk);
-        InteractionController.Instance.RefreshDialogOptions();
+        SharedTests.Hands.Use(who.interactable, "Talk");
+        var shown = new List<DialogPreset>();
+        foreach (var b in InteractionController.Instance.dialogOptions) shown.Add(b.option.preset);
         return shown;
     }
 
@@ -71,16 +64,21 @@ public class StoryTests
     {
         string heard = null;
         var ask = Sod.Content.Dialog("ask-time", "What time is it?").Once().OnChosen(c => heard = c.Citizen.Native.firstName);
-        Sod.Content.Dialog("ask-never", "Never shown").When(_ => false);
-        var talk = new Interactable { isActor = Sod.World.FindCitizen("Clara Voss"), evidence = new EvidenceWitness() };
-        var options = Talk(talk);
-        var offered = Assert.Single(options);
-        Assert.Equal(ask.Preset.Pointer, offered.preset.Pointer);
-        new UnityEngine.GameObject("Dialog").AddComponent<DialogController>().ExecuteDialog(offered, talk);
-        Game.Frames(2);
-        Assert.Equal("Clara", heard);
-        Assert.Empty(Talk(talk));   // asked once, not offered again
-        InteractionController.Instance.SetDialog(false, null);
+        var never = Sod.Content.Dialog("ask-never", "Never shown").When(_ => false);
+        var clara = Sod.World.FindCitizen("Clara Voss");
+        try
+        {
+            var shown = Talk(clara);
+            Assert.Contains(ask.Preset, shown);
+            Assert.DoesNotContain(never.Preset, shown);
+            // The player picks the option's button.
+            foreach (var b in InteractionController.Instance.dialogOptions) if (b.option.preset == ask.Preset) b.OnPointerClick(null);
+            Game.Frames(2);
+            Assert.Equal("Clara", heard);
+            InteractionController.Instance.SetDialog(false, null);   // the player says goodbye
+            Assert.DoesNotContain(ask.Preset, Talk(clara));   // asked once, not offered again
+        }
+        finally { InteractionController.Instance.SetDialog(false, null); }
     }
 
     [Fact]
