@@ -1,7 +1,7 @@
 // The start: does BepInEx's part for the plugins in the stand-in game. The game, BepInEx and Unity are stand-ins
 // (stubs/): this host points BepInEx's paths at a folder of its own, loads the plugins as BepInEx's IL2CPP
-// chainloader does, shows the BepInEx log on the console, lets the game stand-in load its small city, runs frames and
-// unloads the plugins.
+// chainloader does, shows the BepInEx log on the console, lets the game stand-in load its small city, runs frames, quits
+// the game and unloads the plugins.
 //   dotnet run --project examples/GameHost -- --frames 600 [--host PORT | --join PORT]
 using System.Reflection;
 using BepInEx;
@@ -17,6 +17,7 @@ for (int i = 0; i < args.Length - 1; i++)
 var root = Path.Combine(Directory.GetCurrentDirectory(), "run");
 Paths.SetExecutablePath(Path.Combine(root, "SOD.exe"), Path.Combine(root, "BepInEx"));
 Directory.CreateDirectory(Paths.ConfigPath);
+UnityEngine.Application.persistentDataPath = Path.Combine(root, "data");   // the game's saves stay with the run
 Logger.Listeners.Add(new ConsoleListener());
 var log = Logger.CreateLogSource("GameHost");
 
@@ -60,6 +61,7 @@ for (int frame = 0; !stop && (frames < 0 || frame < frames); frame++)
 log.LogInfo($"Stopped after {UnityEngine.Time.frameCount} frames at game time {SessionData.Instance.gameTime:0.00} h");
 
 coop?.Close();
+UnityEngine.StandIn.Quit();
 foreach (var info in chainloader.Plugins.Values)
     if (info.Instance is BasePlugin plugin)
         plugin.Unload();

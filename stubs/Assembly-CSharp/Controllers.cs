@@ -67,6 +67,9 @@ public partial class BioScreenController : UnityEngine.MonoBehaviour
     public FirstPersonItemController.InventorySlot selectedSlot;
     [MethodImpl(MethodImplOptions.NoInlining)] public void DecorEditButton() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateDecorEditButton() { }
+    public void SelectSlot(FirstPersonItemController.InventorySlot newSlot, bool forceUpdate = false, bool instant = false) { selectedSlot = newSlot; }
+    // A slot's hotkey (1-4) takes that slot in hand.
+    private void Update() { if (FirstPersonItemController.Instance != null) foreach (FirstPersonItemController.InventorySlot s in FirstPersonItemController.Instance.slots) if (int.TryParse(s.hotkey, out int k) && Input.GetKeyDown(KeyCode.Alpha0 + k)) SelectSlot(s); }
 }
 
 public partial class ButtonController : UnityEngine.MonoBehaviour
@@ -88,6 +91,22 @@ public partial class ButtonController : UnityEngine.MonoBehaviour
 public partial class BuyInterfaceController : UnityEngine.MonoBehaviour
 {
     public Company company;
+    // The shop's list: a button per item the company sells, at its price.
+    public List<ShopSelectButtonController> spawnedButtons = new();
+    public void Setup(Company newCompany)
+    {
+        company = newCompany;
+        foreach (ShopSelectButtonController b in spawnedButtons) Destroy(b.gameObject);
+        spawnedButtons.Clear();
+        if (company == null) return;
+        foreach (var kv in company.prices)
+        {
+            ShopSelectButtonController b = new GameObject(kv.Key.name).AddComponent<ShopSelectButtonController>();
+            b.transform.SetParent(transform, false);
+            b.Setup(kv.Key, kv.Value, this);
+            spawnedButtons.Add(b);
+        }
+    }
 }
 
 public partial class Game : UnityEngine.MonoBehaviour
@@ -329,7 +348,10 @@ public partial class MainMenuController : UnityEngine.MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void DeleteCurrentSaveGame() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void DeleteSave() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnNewMouseOver(ButtonController newButton) { }
-    public void SetMenuComponent(MainMenuController.Component newComponent) { foreach (MainMenuController.MenuComponent c in components) if (c.component == newComponent) { if (currentComponent != null) previousComponent = currentComponent.component; currentComponent = c; } }
+    // The chosen panel comes on screen and the one it replaces goes off.
+    public void SetMenuComponent(MainMenuController.Component newComponent) { foreach (MainMenuController.MenuComponent c in components) if (c.component == newComponent) { if (currentComponent != null) { previousComponent = currentComponent.component; if (currentComponent.rect != null && currentComponent != c) currentComponent.rect.gameObject.SetActive(false); } currentComponent = c; if (c.rect != null) c.rect.gameObject.SetActive(true); } }
+    // In a started game Escape opens the menu on its main page (the mouse is free in it) and closes it again.
+    private void Update() { if (SessionData.Instance == null || !SessionData.Instance.startedGame || !Input.GetKeyDown(KeyCode.Escape)) return; mainMenuActive = !mainMenuActive; InputController.Instance.SetCursorLock(!mainMenuActive); if (mainMenuActive) SetMenuComponent(MainMenuController.Component.Pages); }
     public enum Component { City, DisplayContent, GameMenu, Pages, Settings }
     public partial class MenuComponent : Il2CppSystem.Object
     {
@@ -433,7 +455,9 @@ public partial class PopupMessageController : UnityEngine.MonoBehaviour
     public TMPro.TextMeshProUGUI titleText;
     public bool tutorialActive;
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnButtonPress(int buttonVal) { active = false; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void PopupMessage(string newMsgString, bool enableLeftButton = true, bool enableRightButton = false, string LButton = "Cancel", string RButton = "Confirm", bool anyButtonClosesMsg = true, PopupMessageController.AffectPauseState newPauseState = null, bool enableInputField = false, string inputFieldDefault = "", bool enableSecondaryLeftButton = false, string LButton2 = "", bool enableSecondaryRightButton = false, string RButton2 = "", bool enableOptionButton = false, string OButton = "", string mainTextPreWrittenOverride = "", bool newAllowEmptyInputField = false) { active = true; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void PopupMessage(string newMsgString, bool enableLeftButton = true, bool enableRightButton = false, string LButton = "Cancel", string RButton = "Confirm", bool anyButtonClosesMsg = true, PopupMessageController.AffectPauseState newPauseState = null, bool enableInputField = false, string inputFieldDefault = "", bool enableSecondaryLeftButton = false, string LButton2 = "", bool enableSecondaryRightButton = false, string RButton2 = "", bool enableOptionButton = false, string OButton = "", string mainTextPreWrittenOverride = "", bool newAllowEmptyInputField = false) { active = true; inputField.gameObject.SetActive(enableInputField); inputField.text = inputFieldDefault ?? ""; }
+    // The popup's line entry, shown only when a popup asks for it.
+    private void Awake() { inputField = new GameObject("InputField").AddComponent<TMPro.TMP_InputField>(); inputField.transform.SetParent(transform, false); inputField.gameObject.SetActive(false); }
     public void RemoveMessage() { active = false; }
     public partial class AffectPauseState : Il2CppSystem.Object
     {
@@ -582,7 +606,7 @@ public partial class ShopSelectButtonController : UnityEngine.MonoBehaviour
     public int price;
     public Interactable sellInteractable;
     [MethodImpl(MethodImplOptions.NoInlining)] public void Setup(InteractablePreset newPreset, int newPrice, BuyInterfaceController newBuyController, bool newSellMode = false, Interactable newSellInteractable = null) { preset = newPreset; price = newPrice; buyController = newBuyController; sellInteractable = newSellInteractable; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void PurchaseExecute() { if (GameplayController.Instance != null) GameplayController.Instance.AddMoney(-price, true, "purchase"); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void PurchaseExecute() { if (GameplayController.Instance != null) GameplayController.Instance.AddMoney(-price, true, "purchase"); if (preset != null && Player.Instance != null) FirstPersonItemController.Instance.PickUpItem(InteractableCreator.Instance.CreateWorldInteractable(preset, Player.Instance, null, null, Player.Instance.transform.position, Vector3.zero, null, null)); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SellExecute() { if (GameplayController.Instance != null) GameplayController.Instance.AddMoney(price, true, "sell"); }
 }
 

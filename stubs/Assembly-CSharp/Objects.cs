@@ -116,7 +116,9 @@ public partial class Interactable : Il2CppSystem.Object
     public Vector3 wEuler;
     public NewRoom worldObjectRoomParent;
     public Vector3 wPos;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void OnInteraction(InteractablePreset.InteractionAction action, Actor who, bool allowDelays = true, float additionalDelay = 0f) { if (action != null && action.specialCase == InteractablePreset.InteractionAction.SpecialCase.None && action.effectSwitchStates != null) foreach (InteractablePreset.SwitchState s in action.effectSwitchStates) SetSwitchState(s.state, who as Human); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnInteraction(InteractablePreset.InteractionAction action, Actor who, bool allowDelays = true, float additionalDelay = 0f) { if (action != null && action.specialCase == InteractablePreset.InteractionAction.SpecialCase.None && action.effectSwitchStates != null) foreach (InteractablePreset.SwitchState s in action.effectSwitchStates) SetSwitchState(s.state, who as Human); if (action != null && action.specialCase == InteractablePreset.InteractionAction.SpecialCase.openBuyInterface) OpenBuyInterface(); }
+    // The shop's buy window, one at a time, listing what the company at this place sells.
+    private void OpenBuyInterface() { BuyInterfaceController w = UnityEngine.Object.FindObjectOfType<BuyInterfaceController>(); if (w == null) w = new GameObject("BuyInterface").AddComponent<BuyInterfaceController>(); w.Setup(node != null && node.gameLocation != null && node.gameLocation.thisAsAddress != null ? node.gameLocation.thisAsAddress.company : null); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateCurrentActions() { }
     public void AddNewDynamicFingerprint(Human from, Interactable.PrintLife life) { df.Add(new Interactable.DynamicFingerprint { id = from != null ? from.humanID : -1, life = life, seed = (++_printSeeds).ToString() }); }
     private static int _printSeeds;

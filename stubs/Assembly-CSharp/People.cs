@@ -240,8 +240,9 @@ public partial class Player : Human
     [MethodImpl(MethodImplOptions.NoInlining)] public override void RecieveDamage(float amount, Actor fromWho) { currentHealth = Mathf.Max(0f, currentHealth - amount); }
     [MethodImpl(MethodImplOptions.NoInlining)] public override bool IsTrespassing(NewRoom room, out int trespassEscalation) => base.IsTrespassing(room, out trespassEscalation);
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetPosition(Vector3 newWorldPos, Quaternion newRotation) { transform.position = newWorldPos; transform.rotation = newRotation; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public override void Teleport(NewNode teleportLocation, Interactable.UsagePoint usagePoint = null, bool cancelInteraction = true, bool stopAI = false, bool dialogueRelocation = false) => base.Teleport(teleportLocation, usagePoint, cancelInteraction, stopAI, dialogueRelocation);
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void Teleport(NewNode teleportLocation, Interactable.UsagePoint usagePoint = null, bool cancelInteraction = true, bool stopAI = false, bool dialogueRelocation = false) { base.Teleport(teleportLocation, usagePoint, cancelInteraction, stopAI, dialogueRelocation); isOnStreet = currentGameLocation != null && currentGameLocation.thisAsStreet != null; }
+    // Where the player stands: the node under them, its room and place, and whether that is a street.
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { if (PathFinder.Instance != null && CityData.Instance != null && PathFinder.Instance.nodeMap.TryGetValue(CityData.Instance.RealPosToNode(transform.position), out NewNode n) && n != currentNode) { currentNode = n; currentRoom = n.room; currentGameLocation = n.gameLocation; isOnStreet = n.gameLocation != null && n.gameLocation.thisAsStreet != null; } }
     public void AddHealth(float amount, bool affectedByDifficulty = true, bool displayDamageIndicator = false) { currentHealth = Mathf.Min(GetCurrentMaxHealth(), currentHealth + amount); }
     public void AddToKeyring(NewAddress ad, bool displayMessage = true) { foreach (NewDoor d in ad.doors) AddToKeyring(d, false); }
     public void AddToKeyring(NewDoor door, bool displayMessage = true) { if (!keyring.Contains(door)) keyring.Add(door); }

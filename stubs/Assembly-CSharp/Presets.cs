@@ -589,7 +589,7 @@ public partial class InteractablePreset : SoCustomComparison
         public bool usableByAI;
         public bool useDefaultKeySetting;
         public bool useStrikethrough;
-        public enum SpecialCase { None }
+        public enum SpecialCase { None, openBuyInterface }
     }
     public enum InteractionKey { Alternative, NA, Primary, Secondary }
     public enum OwnedPlacementRule { FromContent }

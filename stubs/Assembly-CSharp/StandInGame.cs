@@ -184,6 +184,11 @@ internal static class StandInCity
         // The shop menus.
         foreach (string m in new[] { "PawnShop", "WeaponsDealer", "BlackmarketTrader", "PoliceAutomat", "Supermarket", "SupermarketShelf", "Chemist", "Hardware" }) Preset<MenuPreset>(m);
         foreach (var s in ShopItems) { InteractablePreset ip = Preset<InteractablePreset>(s.Item); ip.isInventoryItem = true; ip.spawnable = true; ip.value = new Vector2(s.Price, s.Price); toolbox.objectPresetDictionary[s.Item] = ip; }
+        // The shop sells from its menu, and its cash register's "Buy" opens the buy window.
+        foreach (var s in ShopItems) Preset<MenuPreset>("Supermarket").itemsSold.Add(Preset<InteractablePreset>(s.Item));
+        Preset<CompanyPreset>("Shop").menus.Add(Preset<MenuPreset>("Supermarket"));
+        toolbox.objectPresetDictionary["CashRegister"] = Preset<InteractablePreset>("CashRegister");
+        Preset<InteractablePreset>("CashRegister").actions.Add(new InteractablePreset.InteractionAction { interactionName = "Buy", specialCase = InteractablePreset.InteractionAction.SpecialCase.openBuyInterface });
         StreetTilePreset tile = Preset<StreetTilePreset>("StreetShort"); tile.sectionType = StreetTilePreset.StreetSection.streetShort;
         GameObject road = Prefab("Road"); Material roadMat = road.GetComponent<MeshRenderer>().sharedMaterial;
         tile.prefabList.Add(new StreetTilePreset.StreetSectionModel { prefab = road, normalMaterial = roadMat, rainMaterial = roadMat });
@@ -293,6 +298,7 @@ internal static class StandInCity
                 Home(Player.Instance, Address(city, PlayerHome));
                 Player.Instance.firstName = "Sam"; Player.Instance.surName = "Reyes"; Player.Instance.citizenName = "Sam Reyes";
                 Player.Instance.movementWalkSpeed = WalkSpeed; Player.Instance.movementRunSpeed = RunSpeed;
+                Player.Instance.maximumHealth = Player.Instance.currentHealth = 1f;
                 break;
             case CityConstructor.LoadState.generateRelationships:
                 Relationships(city);
@@ -333,7 +339,7 @@ internal static class StandInCity
     {
         foreach (StreetController s in city.streetDirectory) if (s.name == name) return s;
         StreetController st = Make<StreetController>(name);
-        st.streetID = city.streetDirectory.Count; st.district = district; st.isOutside = true; st.isAlley = name.Contains("Alley");
+        st.streetID = city.streetDirectory.Count; st.district = district; st.isOutside = true; st.isAlley = name.Contains("Alley"); st.thisAsStreet = st;
         city.streetDirectory.Add(st);
         NewRoom r = Room(city, st, null, null, "street", new Vector3Int(st.streetID * 10, -RoomDepth - 1, 0));
         st.nodes.Add(r.GetNodes()[0]);
@@ -457,7 +463,7 @@ internal static class StandInCity
             Occupation o = new Occupation { id = Jobs.Count + 1, name = t[0], employer = c, preset = Preset<OccupationPreset>(t[1]), startTimeDecimalHour = spec.Start, endTimeDecialHour = spec.End, paygrade = 1f, isOwner = t[1] == "owner" };
             c.companyRoster.Add(o); Jobs.Add(o);
         }
-        if (c.preset.enableSelling) foreach (var s in ShopItems) c.prices[Presets["InteractablePreset/" + s.Item] as InteractablePreset] = s.Price;
+        if (c.preset.enableSelling) foreach (MenuPreset m in c.preset.menus) foreach (InteractablePreset i in m.itemsSold) c.prices[i] = Mathf.RoundToInt(i.value.x);
         city.companyDirectory.Add(c);
     }
 
@@ -538,7 +544,7 @@ internal static class StandInCity
         if (kind == "apartment") { Furnish(city, ad, "Bed", "Bed", owner); Phone(city, ad, owner); }
         if (ad == Player.Instance.home || kind == "office") Furnish(city, ad, "Desk", "Computer", ad == Player.Instance.home ? Player.Instance : null);
         if (kind == "office" || kind == "diner") Phone(city, ad, null);
-        if (kind == "shop") { List<FurniturePreset> shelves = Toolbox.Instance.furnitureRoomTypeRef[ad.rooms[0].preset.roomType]; for (int i = 0; i < ShopItems.Length; i++) Furnish(city, ad, shelves[i % shelves.Count].name, ShopItems[i].Item, null); }
+        if (kind == "shop") { List<FurniturePreset> shelves = Toolbox.Instance.furnitureRoomTypeRef[ad.rooms[0].preset.roomType]; for (int i = 0; i < ShopItems.Length; i++) Furnish(city, ad, shelves[i % shelves.Count].name, ShopItems[i].Item, null); Furnish(city, ad, "Counter", "CashRegister", null); }
         if (kind == "diner") Furnish(city, ad, "Counter", null, null);
     }
 

@@ -53,6 +53,13 @@ namespace UnityEngine
         /// <summary>Holds a key (or mouse button as KeyCode.Mouse0..) down: GetKey is true until Release, GetKeyDown for the next frame.</summary>
         public static void Press(KeyCode key) { if (Held.Add(key)) { Down.Add(key); } }
 
+        /// <summary>The application quits: live behaviours get OnApplicationQuit, then Application.quitting is raised.</summary>
+        public static void Quit()
+        {
+            foreach (var b in Running()) RunHook(b, "OnApplicationQuit");
+            Application.quitting?.Invoke();
+        }
+
         /// <summary>Lets a held key go: GetKeyUp is true for the next frame.</summary>
         public static void Release(KeyCode key) { if (Held.Remove(key)) { Up.Add(key); } }
 

@@ -47,6 +47,56 @@ public class ContentTests
         Assert.Equal(6, Sod.Economy.PriceAt(shop, "Sandwich"));
     }
 
+    /// <summary>The player at the shop's till: "Buy" opens its buy window, which lists what the shop sells.</summary>
+    private static BuyInterfaceController OpenShop(string shop)
+    {
+        var address = (AddressRef)Sod.World.FindAddress(shop);
+        Sod.Player.Teleport(address);
+        Game.Frames(2);
+        var till = Sod.World.FindInteractables("CashRegister", address)[0];
+        till.OnInteraction(till.preset.actions[0], Player.Instance);
+        Game.Frames(2);
+        return UnityEngine.Object.FindObjectOfType<BuyInterfaceController>();
+    }
+
+    private static Dictionary<string, int> Listed(BuyInterfaceController shop) =>
+        Enumerable.Range(0, shop.spawnedButtons.Count).Select(i => shop.spawnedButtons[i]).ToDictionary(b => b.preset.name ?? "", b => b.price);
+
+    [Fact]
+    public void AModsItemOnAShopsMenuIsSoldThereAndBought()
+    {
+        var candle = Sod.Content.Item("shop-candle", "Candle", b => b.Like("Soda").Value(4).SoldAt("Supermarket"));
+        ShopTradeArgs bought = null;
+        using var sub = Sod.Economy.Purchased.Subscribe(e => bought = e);
+        Game.Frames(2);
+        var shop = OpenShop("Lucky Mart");
+        var button = Enumerable.Range(0, shop.spawnedButtons.Count).Select(i => shop.spawnedButtons[i]).Single(b => b.preset.name == candle.PresetName);
+        Assert.Equal(4, button.price);
+        Sod.Player.SetMoney(10);
+        button.PurchaseExecute();
+        Game.Frames(2);
+        Assert.Equal(6, Sod.Player.Money);
+        Assert.Equal(1, candle.CountInInventory);
+        Assert.Equal((candle.PresetName, 4), (bought.Item, bought.Price));
+        candle.TakeFromInventory();
+    }
+
+    [Fact]
+    public void AShopResetToItsOwnPricesListsThemAgain()
+    {
+        var shop = new CompanyRef(Sod.World.FindCompany("Lucky Mart").companyID);
+        Assert.True(Sod.Economy.StopSelling(shop, "Newspaper"));
+        Assert.True(Sod.Economy.SetPrice(shop, "Soda", 9));
+        Game.Frames(2);
+        var listed = Listed(OpenShop("Lucky Mart"));
+        Assert.False(listed.ContainsKey("Newspaper"));
+        Assert.Equal(9, listed["Soda"]);
+        Assert.True(Sod.Economy.ResetShop(shop));
+        Game.Frames(2);
+        listed = Listed(OpenShop("Lucky Mart"));
+        Assert.Equal((2, 3), (listed["Newspaper"], listed["Soda"]));
+    }
+
     [Theory]
     [InlineData("Soda", -1, true)]
     [InlineData("NoSuchItem", 4, true)]
