@@ -456,8 +456,8 @@ public partial class PopupMessageController : UnityEngine.MonoBehaviour
     public bool tutorialActive;
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnButtonPress(int buttonVal) { active = false; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void PopupMessage(string newMsgString, bool enableLeftButton = true, bool enableRightButton = false, string LButton = "Cancel", string RButton = "Confirm", bool anyButtonClosesMsg = true, PopupMessageController.AffectPauseState newPauseState = null, bool enableInputField = false, string inputFieldDefault = "", bool enableSecondaryLeftButton = false, string LButton2 = "", bool enableSecondaryRightButton = false, string RButton2 = "", bool enableOptionButton = false, string OButton = "", string mainTextPreWrittenOverride = "", bool newAllowEmptyInputField = false) { active = true; inputField.gameObject.SetActive(enableInputField); inputField.text = inputFieldDefault ?? ""; }
-    // The popup's line entry, shown only when a popup asks for it.
-    private void Awake() { inputField = new GameObject("InputField").AddComponent<TMPro.TMP_InputField>(); inputField.transform.SetParent(transform, false); inputField.gameObject.SetActive(false); }
+    // The popup's title line, and its line entry, shown only when a popup asks for it.
+    private void Awake() { titleText = new GameObject("Title").AddComponent<TMPro.TextMeshProUGUI>(); titleText.transform.SetParent(transform, false); inputField = new GameObject("InputField").AddComponent<TMPro.TMP_InputField>(); inputField.transform.SetParent(transform, false); inputField.gameObject.SetActive(false); }
     public void RemoveMessage() { active = false; }
     public partial class AffectPauseState : Il2CppSystem.Object
     {

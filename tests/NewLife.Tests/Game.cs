@@ -37,8 +37,7 @@ public sealed class Game
         }
         loader.Execute();
         StandInGame.Boot();
-        // The popup's title line, as the game's popup prefab has it; its text is kept by the prefix below.
-        PopupMessageController.Instance.titleText = new UnityEngine.GameObject("Title").AddComponent<TMPro.TextMeshProUGUI>();
+        // The popup's text is kept by the prefix below.
         harmony.Patch(typeof(PopupMessageController).GetMethod(nameof(PopupMessageController.PopupMessage)),
             prefix: new HarmonyLib.HarmonyMethod(typeof(Game).GetMethod(nameof(Popup), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)));
         Frames(10);

@@ -25,6 +25,34 @@ public class PlaceTests
     }
 
     [Fact]
+    public void ARodInHandCastsOnTheStreetByTheWater_WalkingAwayReelsIn()
+    {
+        Play.CloseAll();
+        var rod = Play.Get<ModItem>("_itemRod");
+        Assert.True(rod.Give().IsValid);
+        Play.Get<SaveSlot<HobbyState>>("_hobbies").Update(h => { h.BaitCasts = 10; return h; });   // a tin of worms opened
+        var slots = FirstPersonItemController.Instance.slots;
+        var slot = Enumerable.Range(0, slots.Count).Select(i => slots[i]).First(s => s.GetInteractable()?.preset?.name == rod.PresetName);
+        try
+        {
+            // Down to the street by the sea wall, the rod's slot in hand.
+            Sod.Player.Teleport(CityData.Instance.streetDirectory[0].nodes[0].position);
+            Game.Frames(2);
+            Assert.True(Sod.Player.IsOnStreet);
+            Play.Keys("Alpha" + slot.hotkey);
+            int mark = Play.Mark();
+            Play.Keys("Mouse0");
+            Assert.Contains("You cast your line", Play.Since(mark));
+            Play.GoTo("Apartment 2B");
+            Assert.False(Sod.Player.IsOnStreet);
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!Play.Since(mark).Contains("the line comes in") && clock.Elapsed.TotalSeconds < 5) { Game.Frames(1); Thread.Sleep(10); }
+            Assert.Contains("the line comes in", Play.Since(mark));
+        }
+        finally { FirstPersonItemController.Instance.EmptySlot(slot, throwItem: true); }   // the rod is put down
+    }
+
+    [Fact]
     public void TheGymTrainsOnlyWithADayPass_ThenAtOneAndAHalfTimes()
     {
         Play.CloseAll();

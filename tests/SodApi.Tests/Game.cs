@@ -62,10 +62,14 @@ public sealed class GameCollection : ICollectionFixture<Game> { }
 [CollectionDefinition("Reload")]
 public sealed class ReloadCollection : ICollectionFixture<Game> { }
 
+/// <summary>Quitting the game, as GameHost does at the end, comes after those.</summary>
+[CollectionDefinition("Quit")]
+public sealed class QuitCollection : ICollectionFixture<Game> { }
+
 public sealed class ReloadLast : ITestCollectionOrderer
 {
     public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) =>
-        collections.OrderBy(c => c.DisplayName == "Reload");
+        collections.OrderBy(c => c.DisplayName == "Quit").ThenBy(c => c.DisplayName == "Reload");
 }
 
 /// <summary>The test mod: registers through SodPlugin's Load and declares what the tests use in OnLoad.</summary>
