@@ -149,6 +149,7 @@ public partial class Interactable : Il2CppSystem.Object
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnInteraction(InteractablePreset.InteractionAction action, Actor who, bool allowDelays = true, float additionalDelay = 0f)
     {
         if (action != null && action.specialCase == InteractablePreset.InteractionAction.SpecialCase.None && action.effectSwitchStates != null) foreach (InteractablePreset.SwitchState s in action.effectSwitchStates) SetSwitchState(s.state, who as Human);
+        if (action != null && action.specialCase == InteractablePreset.InteractionAction.SpecialCase.openBuyInterface) OpenBuyInterface();
         if (action == null || action.action == null || who == null || !who.isPlayer) return;
         if (action.action.name == "TalkTo") InteractionController.Instance.SetDialog(true, this);
         if (action.action.name == "UseComputer" && controller != null && controller.computer != null)
@@ -158,6 +159,8 @@ public partial class Interactable : Il2CppSystem.Object
             pc.SetComputerApp(pc.loggedInAs != null || preset.logInApp == null ? preset.desktopApp : preset.logInApp);
         }
     }
+    // The shop's buy window, one at a time, listing what the company at this place sells.
+    private void OpenBuyInterface() { BuyInterfaceController w = UnityEngine.Object.FindObjectOfType<BuyInterfaceController>(); if (w == null) w = new GameObject("BuyInterface").AddComponent<BuyInterfaceController>(); w.Setup(node != null && node.gameLocation != null && node.gameLocation.thisAsAddress != null ? node.gameLocation.thisAsAddress.company : null); }
     // The slots the game shows: each preset action on its key.
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateCurrentActions()
     {
