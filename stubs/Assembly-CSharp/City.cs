@@ -208,7 +208,25 @@ public partial class NewAIController : UnityEngine.MonoBehaviour
         currentAction = currentGoal != null && currentGoal.actions.Count > 0 ? currentGoal.actions[0] : null;
         if (currentGoal != null) currentGoal.AITick();
     }
-    private void Update() { if (human != null && !human.isDead && !ko && SessionData.Instance != null && SessionData.Instance.play) AITick(); }
+    private void Update() { if (human != null && !human.isDead && !ko && SessionData.Instance != null && SessionData.Instance.play) { AITick(); Sight(); } }
+    // A citizen who sees the player trespassing gives chase (sight: within the sight range, inside the field of view
+    // unless closer than the minimum detection range, in the same place, walls being the places' bounds); the chase ends
+    // once the player no longer trespasses.
+    private void Sight()
+    {
+        Player p = Player.Instance;
+        GameplayControls gc = GameplayControls.Instance;
+        if (p == null || gc == null || human.isAsleep || !human.seesOthers) return;
+        if (!p.isTrespassing) { if (persuitTarget == p) { persuit = false; SetPersueTarget(null); } return; }
+        Transform eye = human.lookAtThisTransform;
+        if (persuitTarget == p || !p.isSeenByOthers || eye == null || p.currentGameLocation != human.currentGameLocation) return;
+        float dist = Vector3.Distance(human.transform.position, p.transform.position);
+        RaycastHit hit = default;
+        if (dist > gc.citizenSightRange || !human.ActorRaycastCheck(p, dist + 3f, ref hit)) return;
+        if (dist >= gc.minimumStealthDetectionRange && Vector3.Dot(eye.forward, (p.transform.position - eye.position).normalized) < Mathf.Cos(gc.citizenFOV * 0.5f * Mathf.PI / 180f)) return;
+        persuit = true;
+        SetPersueTarget(p);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)] public NewAIGoal CreateNewGoal(AIGoalPreset newPreset, float newTrigerTime, float newDuration, NewNode newPassedNode = null, Interactable newPassedInteractable = null, NewGameLocation newPassedGameLocation = null, GroupsController.SocialGroup newPassedGroup = null, MurderController.Murder newMurderRef = null, int newPassedVar = -2) { NewAIGoal g = new NewAIGoal { preset = newPreset, aiController = this, passedNode = newPassedNode, passedGameLocation = newPassedGameLocation, gameLocation = newPassedGameLocation }; if (newPreset.actionsSetup.Count > 0) foreach (AIActionPreset a in newPreset.actionsSetup[0].actions) g.actions.Add(new NewAIAction { forceRun = a.forceRun }); goals.Add(g); return g; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void HearIllegal(Actor target, NewNode location, Vector3 position, bool isScream = false) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Investigate(NewNode newInvestigateNode, Vector3 newInvestigatePosition, Actor newTarget, NewAIController.ReactionState newReactionState, float newSightingMinInvestigationTime, int escalation, bool setHighUrgency = false, float newFocusTime = 1f, Interactable tamperedObject = null) { investigateLocation = newInvestigateNode; reactionState = newReactionState; }

@@ -182,7 +182,8 @@ public partial class Human : Actor
     public string GetSurName() => surName;
     public virtual void Teleport(NewNode teleportLocation, Interactable.UsagePoint usagePoint = null, bool cancelInteraction = true, bool stopAI = false, bool dialogueRelocation = false) { if (teleportLocation == null) return; transform.position = teleportLocation.position; currentNode = teleportLocation; currentRoom = teleportLocation.room; currentGameLocation = teleportLocation.gameLocation; }
     public void UpdateMeshList() { }
-    public void UpdateOverallVisibility() { }
+    // How far the human can be seen: the citizens' whole sight range.
+    public void UpdateOverallVisibility() { if (GameplayControls.Instance != null) stealthDistance = (byte)GameplayControls.Instance.citizenSightRange; }
     public void AddCharacterTrait(CharacterTrait newTrait) { characterTraits.Add(new Human.Trait { trait = newTrait }); }
     public void RemoveCharacterTrait(CharacterTrait removeTrait) { Human.Trait found = null; foreach (Human.Trait t in characterTraits) if (t.trait == removeTrait) found = t; if (found != null) characterTraits.Remove(found); }
     public void SetJob(Occupation newJob) { if (job != null && job.employee == this) job.employee = null; job = newJob; if (newJob != null) newJob.employee = this; }
@@ -241,7 +242,8 @@ public partial class Player : Human
     [MethodImpl(MethodImplOptions.NoInlining)] public override bool IsTrespassing(NewRoom room, out int trespassEscalation) => base.IsTrespassing(room, out trespassEscalation);
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetPosition(Vector3 newWorldPos, Quaternion newRotation) { transform.position = newWorldPos; transform.rotation = newRotation; }
     [MethodImpl(MethodImplOptions.NoInlining)] public override void Teleport(NewNode teleportLocation, Interactable.UsagePoint usagePoint = null, bool cancelInteraction = true, bool stopAI = false, bool dialogueRelocation = false) => base.Teleport(teleportLocation, usagePoint, cancelInteraction, stopAI, dialogueRelocation);
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
+    // Whether the player trespasses where they stand.
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { isTrespassing = IsTrespassing(currentRoom, out trespassingEscalation); }
     public void AddHealth(float amount, bool affectedByDifficulty = true, bool displayDamageIndicator = false) { currentHealth = Mathf.Min(GetCurrentMaxHealth(), currentHealth + amount); }
     public void AddToKeyring(NewAddress ad, bool displayMessage = true) { foreach (NewDoor d in ad.doors) AddToKeyring(d, false); }
     public void AddToKeyring(NewDoor door, bool displayMessage = true) { if (!keyring.Contains(door)) keyring.Add(door); }

@@ -224,6 +224,7 @@ internal static class StandInCity
         foreach (var (occupation, clothes) in Uniforms) foreach (string c in clothes) Preset<OccupationPreset>(occupation).workOutfit.Add(Preset<ClothesPreset>(c));
         GameplayControls gc = GameplayControls.Instance;
         gc.publicYearZero = 1979; gc.startingYear = 0; gc.dayZero = 6; gc.yearZeroLeapYearCycle = 1;
+        gc.citizenSightRange = 20f; gc.citizenFOV = 120f; gc.minimumStealthDetectionRange = 1.5f;
     }
 
     /// <summary>Strings.LoadTextFiles: the game's text files, here the names of the city's places.</summary>
@@ -302,7 +303,7 @@ internal static class StandInCity
                 foreach (var p in People) Citizen(city, p);
                 Home(Player.Instance, Address(city, PlayerHome));
                 Player.Instance.firstName = "Sam"; Player.Instance.surName = "Reyes"; Player.Instance.citizenName = "Sam Reyes";
-                Player.Instance.movementWalkSpeed = WalkSpeed; Player.Instance.movementRunSpeed = RunSpeed;
+                Player.Instance.movementWalkSpeed = WalkSpeed; Player.Instance.movementRunSpeed = RunSpeed; Player.Instance.isSeenByOthers = true;
                 break;
             case CityConstructor.LoadState.generateRelationships:
                 Relationships(city);
@@ -520,6 +521,8 @@ internal static class StandInCity
         c.maximumHealth = c.currentHealth = 1f; c.maxNerve = c.currentNerve = 1f; c.movementWalkSpeed = WalkSpeed; c.movementRunSpeed = RunSpeed;
         c.birthday = (1 + c.humanID * 2) + "/" + (1 + c.humanID % 12); c.attractedTo.Add(p.Gender == Human.Gender.male ? Human.Gender.female : Human.Gender.male);
         c.ai = c.gameObject.AddComponent<NewAIController>(); c.ai.human = c;
+        c.seesOthers = c.isSeenByOthers = true;
+        c.lookAtThisTransform = new GameObject("Eyes").transform; c.lookAtThisTransform.SetParent(c.transform, false); c.lookAtThisTransform.localPosition = new Vector3(0f, 1.6f, 0f);
         c.speechController = c.gameObject.AddComponent<SpeechController>();
         c.outfitController = c.gameObject.AddComponent<CitizenOutfitController>(); c.outfitController.currentOutfit = ClothesPreset.OutfitCategory.casual;
         foreach (ClothesPreset.OutfitCategory cat in new[] { ClothesPreset.OutfitCategory.casual, ClothesPreset.OutfitCategory.bed, ClothesPreset.OutfitCategory.smart })

@@ -113,3 +113,27 @@ public class OrderTests
         Assert.Equal(free, Sod.Player.FreeSlots);
     }
 }
+
+/// <summary>Citizens' eyes: who sees whom, and the player spotted where they should not be.</summary>
+[Collection("Game")]
+public class SensesTests
+{
+    [Fact]
+    public void CitizensSeeThePlayerTrespassingAndSpotThem()
+    {
+        var iris = CitizenRef.From(Sod.World.FindCitizen("Iris Santos"));
+        var player = Sod.Player.Citizen;
+        PlayerSpottedArgs spotted = null;
+        using var sub = Sod.Players.Spotted.Subscribe(e => spotted = e);
+        Assert.False(Sod.Citizens.CanSee(iris, player));   // the player is elsewhere
+        var here = iris.Native.currentNode.nodeCoord;
+        Assert.True(Sod.Player.Teleport(PathFinder.Instance.nodeMap[new Vector3(here.x, here.y + 1, here.z)]));   // in her home, a step in front of her
+        Game.Frames(5);
+        Assert.True(Sod.Citizens.CanSee(iris, player));
+        Assert.Contains(iris, Sod.Citizens.WhoCanSee(player));
+        Assert.True(spotted is { IsTrespassing: true });
+        Assert.Contains(spotted.Spotter.Native.firstName, new[] { "Iris", "Hugo" });
+        Sod.Player.Teleport(Sod.Player.Home);
+        Game.Frames(3);
+    }
+}
