@@ -277,7 +277,14 @@ public partial class SideJobController : UnityEngine.MonoBehaviour
 public partial class SpatterSimulation : Il2CppSystem.Object
 {
     public NewRoom room;
-    public SpatterSimulation(Vector3 newWorldPos, Vector3 newDirection, SpatterPatternPreset newPreset, SpatterSimulation.EraseMode newEraseMode, float newAmount, bool newStickToActors) { }
+    // A splash in its pattern from its origin to the point it is aimed at; it joins the room it lands in.
+    public SpatterSimulation(Vector3 newWorldPos, Vector3 newDirection, SpatterPatternPreset newPreset, SpatterSimulation.EraseMode newEraseMode, float newAmount, bool newStickToActors)
+    {
+        worldOrigin = newWorldPos; worldTarget = newDirection; presetStr = newPreset != null ? newPreset.name : null;
+        createdAt = SessionData.Instance != null ? SessionData.Instance.gameTime : 0f;
+        Vector3Int c = CityData.Instance.RealPosToNodeInt(worldTarget);
+        if (PathFinder.Instance.nodeMap.TryGetValue(new Vector3(c.x, c.y, c.z), out NewNode landed)) { room = landed.room; room.spatter.Add(this); }
+    }
     public SpatterSimulation() { }
     public void Remove() { if (room != null) room.spatter.Remove(this); }
     public float createdAt;

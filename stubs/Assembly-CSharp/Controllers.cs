@@ -132,6 +132,24 @@ public partial class DropdownController : UnityEngine.MonoBehaviour
 
 public partial class FingerprintScannerController : UnityEngine.MonoBehaviour
 {
+    public static FingerprintScannerController Instance { get; set; }
+    private const float ScanReach = 1.5f;
+    // The player's print scanner, used with the primary button: each print on the items within reach in the player's room,
+    // and each footprint there within reach of their feet, is scanned into a print item.
+    private void Update()
+    {
+        Player p = Player.Instance;
+        if (!Input.GetMouseButtonDown(0) || p == null || p.currentRoom == null || CityData.Instance == null) return;
+        Vector3 at = p.transform.position;
+        System.Collections.Generic.List<Interactable> near = new();
+        foreach (Interactable i in p.currentRoom.worldObjects) if (Vector3.Distance(i.wPos, at) <= ScanReach) near.Add(i);
+        foreach (Interactable i in near)
+            foreach (Interactable.DynamicFingerprint df in i.df)
+                if (CityData.Instance.GetHuman(df.id, out Human h)) InteractableCreator.Instance.CreateFingerprintInteractable(h, i.wPos, i.wEuler, new FingerprintScannerController.Print { interactable = i });
+        if (!GameplayController.Instance.activeFootprints.TryGetValue(p.currentRoom, out List<GameplayController.Footprint> prints)) return;
+        foreach (GameplayController.Footprint f in prints)
+            if (Vector3.Distance(f.wP, at) <= ScanReach && CityData.Instance.GetHuman(f.hID, out Human h)) InteractableCreator.Instance.CreateFootprintInteractable(h, f.wP, f.eU);
+    }
     public partial class Print : Il2CppSystem.Object
     {
         public Interactable interactable;
@@ -209,7 +227,16 @@ public partial class GameplayController : UnityEngine.MonoBehaviour
         public float str;
         public float t;
         public Vector3 wP;
-        public Footprint(Human newHuman, Vector3 newWorldPos, Vector3 newEuler, float newStrength, float newBlood, NewRoom newRoom) { hID = newHuman != null ? newHuman.humanID : -1; wP = newWorldPos; eU = newEuler; str = newStrength; bl = newBlood; }
+        // Made, a footprint is filed with its room's and with all of them.
+        public Footprint(Human newHuman, Vector3 newWorldPos, Vector3 newEuler, float newStrength, float newBlood, NewRoom newRoom)
+        {
+            hID = newHuman != null ? newHuman.humanID : -1; wP = newWorldPos; eU = newEuler; str = newStrength; bl = newBlood;
+            t = SessionData.Instance != null ? SessionData.Instance.gameTime : 0f;
+            GameplayController gc = GameplayController.Instance;
+            if (gc == null || newRoom == null) return;
+            if (!gc.activeFootprints.TryGetValue(newRoom, out List<GameplayController.Footprint> inRoom)) gc.activeFootprints[newRoom] = inRoom = new List<GameplayController.Footprint>();
+            inRoom.Add(this); gc.footprintsList.Add(this);
+        }
         public Footprint() { }
     }
     public partial class Passcode : Il2CppSystem.Object

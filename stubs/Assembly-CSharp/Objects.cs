@@ -178,8 +178,9 @@ public partial class InteractableCreator : UnityEngine.MonoBehaviour
     public static InteractableCreator Instance { get; set; }
     [MethodImpl(MethodImplOptions.NoInlining)] public Interactable CreateWorldInteractable(InteractablePreset preset, Human owner, Human writer, Human receiver, Vector3 worldPos, Vector3 worldEuler, List<Interactable.Passed> passedVars, Il2CppSystem.Object passedObject, string loadGUID = "") { Interactable i = new Interactable { preset = preset, belongsTo = owner, wPos = worldPos, wEuler = worldEuler, name = preset != null ? preset.name : "", pv = passedVars ?? new List<Interactable.Passed>() }; if (CityData.Instance != null) { i.id = _lastId = Math.Max(_lastId, CityData.Instance.savableInteractableDictionary.Count) + 1; CityData.Instance.savableInteractableDictionary[i.id] = i; } return i; }
     private static int _lastId;   // ids are never given twice, also after a delete
-    [MethodImpl(MethodImplOptions.NoInlining)] public Interactable CreateFingerprintInteractable(Human belongsTo, Vector3 worldPos, Vector3 worldEuler, FingerprintScannerController.Print print) => null;
-    [MethodImpl(MethodImplOptions.NoInlining)] public Interactable CreateFootprintInteractable(Human belongsTo, Vector3 worldPos, Vector3 worldEuler) => null;
+    // A scanned print: an item of its owner where it was found, filed with the prints the player's scans confirmed.
+    [MethodImpl(MethodImplOptions.NoInlining)] public Interactable CreateFingerprintInteractable(Human belongsTo, Vector3 worldPos, Vector3 worldEuler, FingerprintScannerController.Print print) => GameplayController.Instance.confirmedPrints[worldPos] = CreateWorldInteractable(Toolbox.Instance.objectPresetDictionary["Fingerprint"], belongsTo, belongsTo, null, worldPos, worldEuler, null, null);
+    [MethodImpl(MethodImplOptions.NoInlining)] public Interactable CreateFootprintInteractable(Human belongsTo, Vector3 worldPos, Vector3 worldEuler) => GameplayController.Instance.confirmedFootprints[worldPos] = CreateWorldInteractable(Toolbox.Instance.objectPresetDictionary["Footprint"], belongsTo, belongsTo, null, worldPos, worldEuler, null, null);
 }
 
 public partial class InteractionController : UnityEngine.MonoBehaviour

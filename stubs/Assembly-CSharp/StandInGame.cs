@@ -221,10 +221,12 @@ internal static class StandInCity
             toolbox.allClothes.Add(cp); toolbox.clothesDictionary[name] = cp;
         }
         foreach (string j in SideJobs) Preset<JobPreset>(j).frequency = 1;
+        foreach (string i in new[] { "Fingerprint", "Footprint" }) toolbox.objectPresetDictionary[i] = Preset<InteractablePreset>(i);
         foreach (var (occupation, clothes) in Uniforms) foreach (string c in clothes) Preset<OccupationPreset>(occupation).workOutfit.Add(Preset<ClothesPreset>(c));
         GameplayControls gc = GameplayControls.Instance;
         gc.publicYearZero = 1979; gc.startingYear = 0; gc.dayZero = 6; gc.yearZeroLeapYearCycle = 1;
         gc.citizenSightRange = 20f; gc.citizenFOV = 120f; gc.minimumStealthDetectionRange = 1.5f;
+        gc.bleedingSpatter = Preset<SpatterPatternPreset>("Bleeding");
     }
 
     /// <summary>Strings.LoadTextFiles: the game's text files, here the names of the city's places.</summary>

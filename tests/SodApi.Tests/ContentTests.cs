@@ -64,6 +64,7 @@ public class ContentTests
     {
         int n = 0;
         string key = "every" + again;
+        while (SessionData.Instance.gameTime * 60f % 1f > 0.05f) Game.Frames(1);   // from the start of a game minute: timers keep whole minutes
         Mod.Timers.Every(key, GameSpan.FromMinutes(2), _ => n++);
         Game.Frames(90);                       // a game minute and a half
         Mod.Timers.Every(key, GameSpan.FromMinutes(again), _ => n++);

@@ -32,6 +32,53 @@ public class EvidenceTests
         Assert.DoesNotContain(Mod.Forensics.Traces, t => t.Id == print.Id);
     }
 
+    /// <summary>The player scans with the print scanner (its primary button) where they stand.</summary>
+    private static List<PrintScannedArgs> Scan(NewNode at)
+    {
+        var scans = new List<PrintScannedArgs>();
+        using var sub = Sod.Forensics.PrintScanned.Subscribe(scans.Add);
+        Assert.True(Sod.Player.Teleport(at));
+        Game.Frames(2);
+        UnityEngine.StandIn.Press(UnityEngine.KeyCode.Mouse0);
+        Game.Frames(1);
+        UnityEngine.StandIn.Release(UnityEngine.KeyCode.Mouse0);
+        Game.Frames(1);
+        return scans;
+    }
+
+    [Fact]
+    public void AScanFindsAPlantedPrint()
+    {
+        var soda = Sod.World.FindInteractables("Soda")[0];
+        var hugo = Citizen("Hugo Santos");
+        var print = Mod.Forensics.Print(InteractableRef.From(soda), hugo, "lifted");
+        TraceFoundArgs found = null;
+        using var sub = Mod.Forensics.Found.Subscribe(e => found = e);
+        var scan = Assert.Single(Scan(soda.node), e => e.Trace?.Id == print.Id);
+        Assert.Equal((TraceKind.Fingerprint, hugo.Id, soda.id, "Fingerprint"), (scan.Kind, scan.Owner.Id, scan.Surface.Id, scan.Item.Native.preset.name));
+        Assert.Equal(print.Id, found?.Trace.Id);
+        print.Remove();
+        Sod.Player.Teleport(Sod.Player.Home);
+    }
+
+    [Fact]
+    public void PlantedFootprintsAndBloodAreReadBackAndScanned()
+    {
+        var node = Sod.Player.Home.Native.GetDestinationNode();
+        var room = RoomRef.From(node.room);
+        var hugo = Citizen("Hugo Santos");
+        var step = Mod.Forensics.Footprint(node.position, hugo, yaw: 90f, dirt: 0.5f);
+        Assert.NotNull(Mod.Forensics.Blood(node.position + new UnityEngine.Vector3(1f, 0f, 0f), hugo));
+        Game.Frames(2);
+        var f = Assert.Single(Sod.Forensics.Footprints(room));
+        Assert.Equal((hugo.Id, 90f, 0.5f), (f.Owner.Id, f.Yaw, f.Dirt));
+        Assert.Equal("Bleeding", Assert.Single(Sod.Forensics.Blood(room)).Pattern);   // the game's bleeding drops
+        var scan = Assert.Single(Scan(node), e => e.Kind == TraceKind.Footprint);
+        Assert.Equal((hugo.Id, step.Id), (scan.Owner.Id, scan.Trace?.Id));
+        Assert.Equal(2, Sod.Forensics.CleanRoom(room));
+        Assert.Empty(Sod.Forensics.Footprints(room));
+    }
+
     [Theory]
     [InlineData("player")]
     [InlineData("nobody")]
