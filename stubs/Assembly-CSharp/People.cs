@@ -198,7 +198,8 @@ public partial class Human : Actor
         if (this is Citizen c) c.isAtWork = job != null && job.employer != null && currentGameLocation != null && currentGameLocation == job.employer.placeOfBusiness;
     }
     public void UpdateMeshList() { }
-    public void UpdateOverallVisibility() { }
+    // How far the human can be seen: the citizens' whole sight range.
+    public void UpdateOverallVisibility() { if (GameplayControls.Instance != null) stealthDistance = (byte)GameplayControls.Instance.citizenSightRange; }
     public void AddCharacterTrait(CharacterTrait newTrait) { characterTraits.Add(new Human.Trait { trait = newTrait }); }
     public void RemoveCharacterTrait(CharacterTrait removeTrait) { Human.Trait found = null; foreach (Human.Trait t in characterTraits) if (t.trait == removeTrait) found = t; if (found != null) characterTraits.Remove(found); }
     public void SetJob(Occupation newJob) { if (job != null && job.employee == this) job.employee = null; job = newJob; if (newJob != null) newJob.employee = this; }
@@ -257,8 +258,8 @@ public partial class Player : Human
     [MethodImpl(MethodImplOptions.NoInlining)] public override bool IsTrespassing(NewRoom room, out int trespassEscalation) => base.IsTrespassing(room, out trespassEscalation);
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetPosition(Vector3 newWorldPos, Quaternion newRotation) { transform.position = newWorldPos; transform.rotation = newRotation; }
     [MethodImpl(MethodImplOptions.NoInlining)] public override void Teleport(NewNode teleportLocation, Interactable.UsagePoint usagePoint = null, bool cancelInteraction = true, bool stopAI = false, bool dialogueRelocation = false) { base.Teleport(teleportLocation, usagePoint, cancelInteraction, stopAI, dialogueRelocation); isOnStreet = currentGameLocation != null && currentGameLocation.thisAsStreet != null; }
-    // Where the player stands: the node under them, its room and place, and whether that is a street.
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { if (PathFinder.Instance != null && CityData.Instance != null && PathFinder.Instance.nodeMap.TryGetValue(CityData.Instance.RealPosToNode(transform.position), out NewNode n) && n != currentNode) { currentNode = n; currentRoom = n.room; currentGameLocation = n.gameLocation; isOnStreet = n.gameLocation != null && n.gameLocation.thisAsStreet != null; } }
+    // Where the player stands: the node under them, its room and place, whether that is a street, and whether they trespass there.
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { if (PathFinder.Instance != null && CityData.Instance != null && PathFinder.Instance.nodeMap.TryGetValue(CityData.Instance.RealPosToNode(transform.position), out NewNode n) && n != currentNode) { currentNode = n; currentRoom = n.room; currentGameLocation = n.gameLocation; isOnStreet = n.gameLocation != null && n.gameLocation.thisAsStreet != null; } isTrespassing = IsTrespassing(currentRoom, out trespassingEscalation); }
     public void AddHealth(float amount, bool affectedByDifficulty = true, bool displayDamageIndicator = false) { currentHealth = Mathf.Min(GetCurrentMaxHealth(), currentHealth + amount); }
     public void AddToKeyring(NewAddress ad, bool displayMessage = true) { foreach (NewDoor d in ad.doors) AddToKeyring(d, false); }
     public void AddToKeyring(NewDoor door, bool displayMessage = true) { if (!keyring.Contains(door)) keyring.Add(door); }

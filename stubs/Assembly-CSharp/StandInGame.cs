@@ -295,9 +295,12 @@ internal static class StandInCity
             toolbox.allClothes.Add(cp); toolbox.clothesDictionary[name] = cp;
         }
         foreach (string j in SideJobs) Preset<JobPreset>(j).frequency = 1;
+        foreach (string i in new[] { "Fingerprint", "Footprint" }) toolbox.objectPresetDictionary[i] = Preset<InteractablePreset>(i);
         foreach (var (occupation, clothes) in Uniforms) foreach (string c in clothes) Preset<OccupationPreset>(occupation).workOutfit.Add(Preset<ClothesPreset>(c));
         GameplayControls gc = GameplayControls.Instance;
         gc.publicYearZero = 1979; gc.startingYear = 0; gc.dayZero = 6; gc.yearZeroLeapYearCycle = 1;
+        gc.citizenSightRange = 20f; gc.citizenFOV = 120f; gc.minimumStealthDetectionRange = 1.5f;
+        gc.bleedingSpatter = Preset<SpatterPatternPreset>("Bleeding");
     }
 
     /// <summary>Strings.LoadTextFiles: the game's text files, here the names of the city's places.</summary>
@@ -378,7 +381,7 @@ internal static class StandInCity
                 foreach (Occupation o in Jobs.ToArray()) if (o.employee == null) { string[] n = StaffNames[Jobs.IndexOf(o) % StaffNames.Length].Split(' '); Citizen(city, (n[0], n[1], (Human.Gender)(Jobs.IndexOf(o) % 2), null, Jobs.IndexOf(o))); }
                 Home(Player.Instance, Address(city, PlayerHome));
                 Player.Instance.firstName = "Sam"; Player.Instance.surName = "Reyes"; Player.Instance.citizenName = "Sam Reyes";
-                Player.Instance.movementWalkSpeed = WalkSpeed; Player.Instance.movementRunSpeed = RunSpeed;
+                Player.Instance.movementWalkSpeed = WalkSpeed; Player.Instance.movementRunSpeed = RunSpeed; Player.Instance.isSeenByOthers = true;
                 Player.Instance.maximumHealth = Player.Instance.currentHealth = 1f;
                 break;
             case CityConstructor.LoadState.generateRelationships:
@@ -612,6 +615,8 @@ internal static class StandInCity
         c.maximumHealth = c.currentHealth = 1f; c.maxNerve = c.currentNerve = 1f; c.movementWalkSpeed = WalkSpeed; c.movementRunSpeed = RunSpeed;
         c.birthday = (1 + c.humanID * 2) + "/" + (1 + c.humanID % 12); c.attractedTo.Add(p.Gender == Human.Gender.male ? Human.Gender.female : Human.Gender.male);
         c.ai = c.gameObject.AddComponent<NewAIController>(); c.ai.human = c;
+        c.seesOthers = c.isSeenByOthers = true;
+        c.lookAtThisTransform = new GameObject("Eyes").transform; c.lookAtThisTransform.SetParent(c.transform, false); c.lookAtThisTransform.localPosition = new Vector3(0f, 1.6f, 0f);
         c.speechController = c.gameObject.AddComponent<SpeechController>();
         // The citizen's talk interactable, with its controller on the citizen.
         c.interactable = new Interactable { preset = Preset<InteractablePreset>("Citizen"), isActor = c, belongsTo = c, name = c.name };
