@@ -180,11 +180,15 @@ public partial class Human : Actor
     public string GetCitizenName() => firstName + " " + surName;
     public string GetFirstName() => firstName;
     public string GetSurName() => surName;
-    // The actor stands on the node: its room's and location's occupants follow, and a citizen at its workplace is at work.
     public virtual void Teleport(NewNode teleportLocation, Interactable.UsagePoint usagePoint = null, bool cancelInteraction = true, bool stopAI = false, bool dialogueRelocation = false)
     {
         if (teleportLocation == null) return;
         transform.position = teleportLocation.position;
+        StandOn(teleportLocation);
+    }
+    // Not a game member: the actor is on the node; its room's and location's occupants follow, and a citizen at its workplace is at work.
+    internal void StandOn(NewNode teleportLocation)
+    {
         if (currentRoom != null) currentRoom.currentOccupants.Remove(this);
         if (currentGameLocation != null) currentGameLocation.currentOccupants.Remove(this);
         currentNode = teleportLocation; currentRoom = teleportLocation.room; currentGameLocation = teleportLocation.gameLocation; currentBuilding = teleportLocation.building;
