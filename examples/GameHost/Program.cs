@@ -3,8 +3,8 @@
 // chainloader does, shows the BepInEx log on the console, lets the game stand-in load its small city, runs frames, quits
 // the game and unloads the plugins. Without --frames it runs in real time until "quit" (or Ctrl+C), and takes the player's input
 // from standard input, one command a line, done at the next frame:
-//   look NAME   aim at the thing called NAME (the nearest); "look" alone looks away
-//   press KEYS  hold keys for one frame: Mouse0 (Primary interaction), Mouse1, Mouse2, Ctrl+Alt+T, ...
+//   look NAME   turn to the thing called NAME (the nearest); "look" alone turns about
+//   press KEYS  hold keys for one frame: E, F, Q (the Primary, Secondary, Alternative interactions), Ctrl+Alt+T, ...
 //   answer N    press button N (0 = first) of the popup that is open
 //   quit
 // The screen shows on the console too: popups as "[Popup] text", notifications as "[Note] text".
@@ -99,9 +99,14 @@ void Command(string line)
             held.Add(key);
         }
     else if (verb == "look")
-        InteractionController.Instance.currentLookingAtInteractable = UnityEngine.Object.FindObjectsOfType<InteractableController>()
+    {
+        var aim = UnityEngine.Object.FindObjectsOfType<InteractableController>()
             .Where(c => arg.Length > 0 && c.interactable != null && c.interactable.GetName() == arg)
             .OrderBy(c => UnityEngine.Vector3.Distance(c.transform.position, Player.Instance.transform.position)).FirstOrDefault();
+        var to = aim != null ? aim.transform.position - Player.Instance.transform.position : -Player.Instance.transform.forward;
+        to.y = 0f;
+        if (to.magnitude > 0f) Player.Instance.transform.rotation = UnityEngine.Quaternion.LookRotation(to);
+    }
     else log.LogWarning("Unknown command: " + line);
 }
 

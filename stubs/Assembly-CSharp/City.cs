@@ -263,7 +263,7 @@ public partial class NewAIGoal : Il2CppSystem.Object
     public void AITick()
     {
         Human h = aiController != null ? aiController.human : null;
-        if (h == null || passedNode == null || h.currentNode == passedNode) return;
+        if (h == null || passedNode == null || h.transform.position == passedNode.position) return;
         float step = (aiController.currentAction != null && aiController.currentAction.forceRun ? h.movementRunSpeed : h.movementWalkSpeed) * Time.deltaTime;
         if (Vector3.Distance(h.transform.position, passedNode.position) <= step) { h.Teleport(passedNode); return; }
         h.transform.position = Vector3.MoveTowards(h.transform.position, passedNode.position, step);

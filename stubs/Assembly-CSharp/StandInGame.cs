@@ -673,9 +673,9 @@ internal static class StandInCity
 
     private static Interactable Furnish(CityData city, NewAddress ad, string furniture, string item, Human owner)
     {
-        // The first node of the address with no furniture yet, so each piece stands apart.
+        // The first node of the address with no furniture yet, so each piece stands apart (a room's middle stays free).
         NewNode node = ad.GetDestinationNode();
-        foreach (NewNode n in ad.nodes) if (n.individualFurniture.Count == 0 && n.interactables.Count == 0) { node = n; break; }
+        foreach (NewNode n in ad.nodes) if (n.individualFurniture.Count == 0 && n.interactables.Count == 0 && n.position != n.room.middleRoomPosition) { node = n; break; }
         FurnitureLocation fl = new FurnitureLocation(new List<FurnitureClass>(), 0, node, new List<NewNode>(), false, Vector2.zero, 0, Vector3.one, false, Vector3.zero);
         Toolbox.Instance.LoadDataFromResources(furniture, out fl.furniture);
         // Art furniture takes the game's first picture of its orientation.

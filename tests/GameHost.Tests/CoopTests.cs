@@ -31,11 +31,11 @@ public class CoopTests
         // The host's player looks at player 2's body and presses the action "Ask to be partners" (Primary).
         host.WaitFor("Player 2 has a body in this world.");
         host.Do("look Player 2");
-        host.Do("press Mouse0");
+        host.Do("press E");
         client.WaitFor("[Popup] Partners get keys");
         client.Do("answer 0");
         host.WaitFor("[Note] Player 2 said no.");
-        host.Do("press Mouse0");
+        host.Do("press E");
         client.WaitFor("[Popup] Partners get keys", 2);
         client.Do("answer 1");
         host.WaitFor("Dating: partners with player Player 2");
