@@ -3,7 +3,7 @@
 // chainloader does, shows the BepInEx log on the console, lets the game stand-in load its small city, runs frames, quits
 // the game and unloads the plugins. Without --frames it runs in real time until "quit" (or Ctrl+C), and takes the player's input
 // from standard input, one command a line, done at the next frame:
-//   look NAME   turn to the thing called NAME (the nearest); "look" alone turns about
+//   look NAME   go up to the thing called NAME (the nearest) and face it; "look" alone turns about
 //   press KEYS  hold keys for one frame: E, F, Q (the Primary, Secondary, Alternative interactions), Ctrl+Alt+T, ...
 //   answer N    press button N (0 = first) of the popup that is open
 //   quit
@@ -103,9 +103,13 @@ void Command(string line)
         var aim = UnityEngine.Object.FindObjectsOfType<InteractableController>()
             .Where(c => arg.Length > 0 && c.interactable != null && c.interactable.GetName() == arg)
             .OrderBy(c => UnityEngine.Vector3.Distance(c.transform.position, Player.Instance.transform.position)).FirstOrDefault();
-        var to = aim != null ? aim.transform.position - Player.Instance.transform.position : -Player.Instance.transform.forward;
+        var me = Player.Instance.transform;
+        var to = aim != null ? aim.transform.position - me.position : -me.forward;
         to.y = 0f;
-        if (to.magnitude > 0f) Player.Instance.transform.rotation = UnityEngine.Quaternion.LookRotation(to);
+        if (to.magnitude < 0.5f) to = me.forward;
+        // Within arm's reach of it, facing it.
+        if (aim != null && (to.magnitude > 1.5f || to == me.forward)) { var spot = aim.transform.position - to.normalized * 1.5f; spot.y = me.position.y; me.position = spot; }
+        me.rotation = UnityEngine.Quaternion.LookRotation(to);
     }
     else log.LogWarning("Unknown command: " + line);
 }

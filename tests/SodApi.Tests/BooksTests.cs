@@ -19,14 +19,9 @@ public class BooksTests
         Game.Frames(2);
         Assert.True(diary.Is(copy));
         var book = copy.Native;
-        // The player looks at the book (the stand-in game has no aim of its own) and reads it.
-        var look = new UnityEngine.GameObject("Book").AddComponent<InteractableController>();
-        look.interactable = book;
-        InteractionController.Instance.currentLookingAtInteractable = look;
-        book.OnInteraction(book.preset.actions[0], Player.Instance);
-        Game.Frames(2);
+        // The player faces the book and reads it.
+        SharedTests.Hands.Use(book, book.preset.actions[0].interactionName);
         Assert.Contains("Dear diary", InterfaceControls.Instance.readingText.text);
-        InteractionController.Instance.currentLookingAtInteractable = null;
     }
 
     [Fact]
