@@ -429,7 +429,7 @@ public partial class NewRoom : UnityEngine.MonoBehaviour
     public HashSet<Interactable> worldObjects = new();
     [MethodImpl(MethodImplOptions.NoInlining)] public void Load(CitySaveData.RoomCitySave data, NewGameLocation newGameLocation) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetMainLights(bool newVal, string debug, Actor actor = null, bool forceInstant = false, bool forceUpdate = false) { mainLightStatus = newVal; }
-    // The new piece takes the room's next furniture id (the room's id times 10000 plus its count).
+    // The new piece takes the room's next furniture id: the room's id times 10000 plus its number in the room.
     public FurnitureLocation AddFurnitureCustom(FurnitureLocation furniture) { furniture.id = roomID * 10000 + ++_furnitureIds; individualFurniture.Add(furniture); return furniture; }
     private int _furnitureIds;
     public FurnitureLocation AddFurnitureCustom(PlayerApartmentController.FurniturePlacement placement)

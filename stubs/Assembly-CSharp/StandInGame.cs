@@ -113,9 +113,9 @@ internal static class StandInCity
     /// <summary>The floor plans by name, as CityData.ParseFloorData reads them.</summary>
     internal static readonly System.Collections.Generic.Dictionary<string, string> FloorData = new();
     private static GameObject _prefabs;
-    // Items the shop sells, with prices.
     // The city's television channels (schedule) and the show each has on.
     private static readonly (string Channel, string Show)[] TvChannels = { ("City TV", "Quiz"), ("Harbour News", "Weather") };
+    // Items the shop sells, with prices.
     private static readonly (string Item, int Price)[] ShopItems = { ("Soda", 3), ("Sandwich", 6), ("Newspaper", 2), ("Lockpick", 15) };
 
     private static readonly System.Collections.Generic.Dictionary<string, ScriptableObject> Presets = new();
