@@ -57,7 +57,7 @@ internal static class EconomyEngine
         {
             Il2CppSystem.Collections.Generic.Dictionary<string, InteractablePreset>? d = Toolbox.Instance.objectPresetDictionary;
             InteractablePreset? p;
-            return d != null && d.TryGetValue(name, out p) ? p : null;
+            return d != null && d.TryGetValue(name, out p) ? p : PresetIndex.Interactable(name);
         }
         catch { return null; }
     }

@@ -12,12 +12,11 @@ namespace UnityEngine
         // A fresh object (no pointer given) joins the live objects; a wrapper of an existing pointer does not.
         public Object() { StandIn.Register(this); }
         public Object(IntPtr pointer) : base(pointer) { if (pointer == IntPtr.Zero) StandIn.Register(this); }
-        private string _name;
-        // A component's name is its GameObject's, as in Unity.
+        // A component's name is its GameObject's, as in Unity; any other's is kept per pointer, like a game field.
         public string name
         {
-            get => this is Component c && c.go != null ? c.go.name : _name;
-            set { if (this is Component c && c.go != null) c.go.name = value; else _name = value; }
+            get => this is Component c && c.go != null ? c.go.name : Get<string>();
+            set { if (this is Component c && c.go != null) c.go.name = value; else Set(value); }
         }
         public HideFlags hideFlags { get; set; }
 

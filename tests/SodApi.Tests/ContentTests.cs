@@ -43,16 +43,19 @@ public class ContentTests
     public void ShopPricesFollowOverridesAndMultipliers()
     {
         var shop = new CompanyRef(Sod.World.FindCompany("Lucky Mart").companyID);
-        Assert.True(Sod.Economy.SetPrice(shop, "Soda", 9));
+        Assert.True(Sod.Economy.SetPrice(shop, "soda", 9));   // item names match whatever their case
+        Assert.True(Sod.Economy.StopSelling(shop, "newspaper"));
         Sod.Economy.PriceMultiplier = 2f;
         Game.Frames(2);
         Assert.Equal(9, Sod.Economy.PriceAt(shop, "soda"));
         Assert.Equal(12, Sod.Economy.PriceAt(shop, "Sandwich"));
+        Assert.Equal(-1, Sod.Economy.PriceAt(shop, "Newspaper"));
         Sod.Economy.PriceMultiplier = 1f;
         Assert.True(Sod.Economy.ResetShop(shop));
         Game.Frames(2);
         Assert.Equal(3, Sod.Economy.PriceAt(shop, "Soda"));
         Assert.Equal(6, Sod.Economy.PriceAt(shop, "Sandwich"));
+        Assert.Equal(2, Sod.Economy.PriceAt(shop, "Newspaper"));
     }
 
     [Theory]
