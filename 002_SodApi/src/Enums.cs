@@ -1077,12 +1077,13 @@ public enum SoundBus : byte
     Music,
 }
 
-/// <summary>See News: 0 main headline, 1 second article, 2 small story.</summary>
+/// <summary>See News: 0 main headline, 1 second article, 2 small story, 3 the ad.</summary>
 public enum NewsSlot : byte
 {
     MainHeadline,
     Headline,
     Second,
+    Ad,
 }
 
 /// <summary>None is 0, the state with no mode running.</summary>

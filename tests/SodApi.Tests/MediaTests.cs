@@ -53,6 +53,17 @@ public class MediaTests
     }
 
     [Fact]
+    public void AdsArePrintedInTheAdSlot()
+    {
+        var nc = Paper();
+        nc.ad1Text ??= Text();
+        var ad = Mod.News.Publish("Lost cat", "Call 555-0101", NewsSlot.Ad);
+        Game.Frames(2);
+        Assert.Equal("Lost cat\nCall 555-0101", nc.ad1Text.text);
+        ad.Remove();
+    }
+
+    [Fact]
     public void ScreenEffectsChangeTheViewAndEndAfterTheirTime()
     {
         CameraController.Instance.cam ??= new UnityEngine.GameObject("Camera").AddComponent<UnityEngine.Camera>();
