@@ -50,6 +50,10 @@ internal sealed class PlayerValues
     /// for the next write.</summary>
     internal Action? Updated;
 
+    /// <summary>Runs on the host before a change lands, so what time already owes the old value is
+    /// credited first (the stats' drift).</summary>
+    internal Action? Before;
+
     internal PlayerValues(string name, string channel)
     {
         _name = name;
@@ -115,6 +119,7 @@ internal sealed class PlayerValues
 
     private void Apply(PlayerRef p, string key, float value, bool add, float fallback)
     {
+        Before?.Invoke();
         // fallback is what an unset value reads as, so the first Add starts from the start value.
         float cur = Get(p, key, fallback);
         float next = add ? cur + value : value;

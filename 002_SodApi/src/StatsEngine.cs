@@ -20,7 +20,10 @@ internal static class StatsEngine
         Values.Range = key => Find(key) is { } s ? (s.MinValue, s.MaxValue) : null;
         Values.Default = key => Find(key)?.StartValue ?? 0f;
         Values.Changed = OnChanged;
-        // Must stay after the three assignments because Init reads them.
+        // A Set or Add drifts first, so skipped hours land on the old value. Drift's own changes
+        // come back here with its anchor already moved, and find nothing owed.
+        Values.Before = Drift;
+        // Must stay after the four assignments because Init reads them.
         Values.Init();                                                                 // last: reads every source above
         Kit.Self.Ticks.Every(2.0, "Stats drift", Drift);
         // Re-anchor the drift clock once the world goes away.

@@ -197,6 +197,10 @@ public class ModJobsTests
         Assert.True(Sod.Time.Skip(GameSpan.FromHours(2)));
         Assert.True(Game.FramesUntil(() => hunger.Get() < before - 10f, 6));
         Assert.Equal(before - 20f, hunger.Get(), 1f);
+        Assert.True(Sod.Time.Skip(GameSpan.FromHours(2)));
+        Assert.True(hunger.Set(80f));                        // the skipped hours land before it, not on it
+        Game.FramesUntil(() => false, 2.5);                   // past the next drift
+        Assert.Equal(80f, hunger.Get(), 1f);
     }
 
     [Theory]
