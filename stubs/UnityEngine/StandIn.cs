@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's own player loop and object store. Not a Unity API: a host (GameHost, tests) calls
-// StandIn.Frame(deltaTime) for each frame and StandIn.Press/Release to set keys; the rest is used by the stand-in itself.
+// StandIn.Frame(deltaTime) for each frame, StandIn.Press/Release to set keys and StandIn.Quit at the end; the rest is used by the stand-in itself.
 using System;
 using System.Collections.Generic;
 using System.Linq;
