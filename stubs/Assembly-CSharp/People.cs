@@ -243,7 +243,7 @@ public partial class Player : Human
     [MethodImpl(MethodImplOptions.NoInlining)] public override void Teleport(NewNode teleportLocation, Interactable.UsagePoint usagePoint = null, bool cancelInteraction = true, bool stopAI = false, bool dialogueRelocation = false) { base.Teleport(teleportLocation, usagePoint, cancelInteraction, stopAI, dialogueRelocation); isOnStreet = currentGameLocation != null && currentGameLocation.thisAsStreet != null; }
     // Where the player stands: the node under them, its room and place, and whether that is a street.
     [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { if (PathFinder.Instance != null && CityData.Instance != null && PathFinder.Instance.nodeMap.TryGetValue(CityData.Instance.RealPosToNode(transform.position), out NewNode n) && n != currentNode) { currentNode = n; currentRoom = n.room; currentGameLocation = n.gameLocation; isOnStreet = n.gameLocation != null && n.gameLocation.thisAsStreet != null; } }
-    public void AddHealth(float amount, bool affectedByDifficulty = true, bool displayDamageIndicator = false) { currentHealth = Mathf.Min(GetCurrentMaxHealth(), currentHealth + amount); }
+    public void AddHealth(float amount, bool affectedByDifficulty = true, bool displayDamageIndicator = false) { currentHealth = Mathf.Clamp(currentHealth + amount, 0f, GetCurrentMaxHealth()); }
     public void AddToKeyring(NewAddress ad, bool displayMessage = true) { foreach (NewDoor d in ad.doors) AddToKeyring(d, false); }
     public void AddToKeyring(NewDoor door, bool displayMessage = true) { if (!keyring.Contains(door)) keyring.Add(door); }
     public void RemoveFromKeyring(NewAddress ad) { foreach (NewDoor d in ad.doors) keyring.Remove(d); }
