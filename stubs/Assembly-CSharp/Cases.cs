@@ -167,8 +167,70 @@ public partial class MurderController : UnityEngine.MonoBehaviour
     public float pauseBetweenMurders;
     public List<Human> previousMurderers = new();
     public bool procGenLoopActive;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void PickNewMurderer() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void PickNewVictim() { }
+    // The killer: a style that is on, with a case of it that is on (its first), then a citizen to kill.
+    [MethodImpl(MethodImplOptions.NoInlining)] public void PickNewMurderer()
+    {
+        System.Collections.Generic.List<MurderMO> styles = new();
+        foreach (MurderMO mo in Presets<MurderMO>()) if (!mo.disabled && CaseOf(mo) != null) styles.Add(mo);
+        chosenMO = styles.Count > 0 ? styles[UnityEngine.Random.Range(0, styles.Count)] : null;
+        murderPreset = chosenMO != null ? CaseOf(chosenMO) : null;
+        currentMurderer = chosenMO != null ? PickCitizen(currentVictim) : null;
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void PickNewVictim() { currentVictim = PickCitizen(currentMurderer); currentVictimSite = currentVictim != null ? currentVictim.home : null; }
+    // A citizen who lives somewhere, alive, not the other one of the pair and not among those the game passes over.
+    private Human PickCitizen(Human other)
+    {
+        System.Collections.Generic.List<Human> fit = new();
+        foreach (Citizen c in CityData.Instance.citizenDirectory) if (!c.isDead && !c.isPlayer && !c.isHomeless && c.home != null && c != other && !previousMurderers.Contains(c)) fit.Add(c);
+        return fit.Count > 0 ? fit[UnityEngine.Random.Range(0, fit.Count)] : null;
+    }
+    private static MurderPreset CaseOf(MurderMO mo) { foreach (MurderPreset p in mo.compatibleWith) if (p != null && !p.disabled && p.frequency > 0) return p; return null; }
+    private static System.Collections.Generic.List<T> Presets<T>() where T : ScriptableObject
+    {
+        System.Collections.Generic.List<T> all = new();
+        if (Toolbox.Instance.resourcesCache.TryGetValue(Il2CppInterop.Runtime.Il2CppType.Of<T>(), out Dictionary<string, ScriptableObject> byName)) foreach (var kv in byName) if (kv.Value is T t) all.Add(t);
+        return all;
+    }
+    // The game's murders: while its loop is on and none runs, once the pause since the last one has passed, a killer and a
+    // victim are picked where there are none, and a murder starts; it goes on a phase each game minute (the killer travels
+    // to the victim, kills them, goes home, the murder stays unsolved), and a body lies until someone in its room finds it.
+    private const float PhaseHours = 1f / 60f;
+    private float _nextPhase, _lastMurderEnd;
+    private void Update()
+    {
+        SessionData sd = SessionData.Instance;
+        if (sd == null || !sd.play || CityData.Instance == null) return;
+        for (int i = 0; i < activeMurders.Count; i++) FindBody(activeMurders[i].victim, activeMurders[i].murderer);
+        if (sd.gameTime < _nextPhase) return;
+        _nextPhase = sd.gameTime + PhaseHours;
+        if (murderRoutineActive) { if (GetCurrentMurder() != null) NextPhase(GetCurrentMurder(), sd.gameTime); return; }
+        if (!procGenLoopActive || sd.gameTime - _lastMurderEnd < pauseBetweenMurders) return;
+        if (currentMurderer == null) PickNewMurderer();
+        if (currentVictim == null) PickNewVictim();
+        if (currentMurderer == null || currentVictim == null || chosenMO == null) return;
+        MurderController.Murder murder = new MurderController.Murder { murderID = activeMurders.Count + inactiveMurders.Count + 1, murderer = currentMurderer, murdererID = currentMurderer.humanID, victim = currentVictim, mo = chosenMO, moStr = chosenMO.name };
+        activeMurders.Add(murder);
+        murderRoutineActive = true;
+        murder.SetMurderState(MurderController.MurderState.travellingTo);
+    }
+    private void NextPhase(MurderController.Murder m, float now)
+    {
+        switch (m.state)
+        {
+            case MurderController.MurderState.travellingTo: m.murderer.Teleport(m.victim.currentNode); m.SetMurderState(MurderController.MurderState.executing); break;
+            case MurderController.MurderState.executing: m.victim.Murder(m.murderer, true, m, null); m.SetMurderState(MurderController.MurderState.post); break;
+            case MurderController.MurderState.post: m.murderer.Teleport(m.murderer.home.GetDestinationNode()); m.SetMurderState(MurderController.MurderState.escaping); break;
+            default: m.SetMurderState(MurderController.MurderState.unsolved); murderRoutineActive = false; _lastMurderEnd = now; currentVictim = null; currentVictimSite = null; break;
+        }
+    }
+    // The player, or a citizen other than the killer, in the room of a body nobody has reported reports it.
+    private static void FindBody(Human victim, Human killer)
+    {
+        if (victim == null || !victim.isDead || victim.death == null || victim.death.reported || victim.currentRoom == null) return;
+        Human finder = Player.Instance != null && Player.Instance.currentRoom == victim.currentRoom ? Player.Instance : null;
+        foreach (Citizen c in CityData.Instance.citizenDirectory) if (finder == null && !c.isDead && c != killer && c.currentRoom == victim.currentRoom) finder = c;
+        if (finder != null) victim.death.SetReported(finder, default);
+    }
     public MurderController.Murder GetCurrentMurder() => activeMurders.Count > 0 ? activeMurders[activeMurders.Count - 1] : null;
     public partial class Murder : Il2CppSystem.Object
     {
@@ -183,7 +245,8 @@ public partial class MurderController : UnityEngine.MonoBehaviour
         public Human victim;
         public string weaponStr;
         [MethodImpl(MethodImplOptions.NoInlining)] public void SetMurderState(MurderController.MurderState newState, bool forceUpdate = false) { state = newState; }
-        public void CancelCurrentMurder() { }
+        // The murder is called off: no longer the one that runs.
+        public void CancelCurrentMurder() { MurderController mc = MurderController.Instance; if (mc == null || !mc.activeMurders.Remove(this)) return; mc.inactiveMurders.Add(this); mc.murderRoutineActive = false; }
     }
     public enum MurderState { none, acquireEuipment, research, travellingTo, executing, post, escaping, unsolved, solved }
 }

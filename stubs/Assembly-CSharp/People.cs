@@ -169,7 +169,7 @@ public partial class Human : Actor
     public string surName;
     [MethodImpl(MethodImplOptions.NoInlining)] public virtual void RecieveDamage(float amount, Actor fromWho) { SetHealth(currentHealth - amount); }
     [MethodImpl(MethodImplOptions.NoInlining)] public virtual bool IsTrespassing(NewRoom room, out int trespassEscalation) { trespassEscalation = 0; return room != null && room.gameLocation != null && room.gameLocation.thisAsAddress != null && room.gameLocation.thisAsAddress != home && !room.gameLocation.thisAsAddress.isLobby && (room.gameLocation.thisAsAddress.company == null || !room.gameLocation.thisAsAddress.company.openForBusinessActual); }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Murder(Human killer, bool setTimeOfDeath, Il2CppSystem.Object murder = null, Interactable weapon = null) { isDead = true; death = new Human.Death { victim = this, killer = killer }; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Murder(Human killer, bool setTimeOfDeath, Il2CppSystem.Object murder = null, Interactable weapon = null) { isDead = true; MurderController.Murder m = murder?.TryCast<MurderController.Murder>(); death = new Human.Death { victim = this, killer = killer, murder = m != null ? m.murderID : -1 }; }
     public bool ActorRaycastCheck(Human target, float maxRange, ref RaycastHit hit, bool debug = false) => target != null && Vector3.Distance(transform.position, target.transform.position) <= maxRange;
     public void AddAcquaintance(Human with, float known, Acquaintance.ConnectionType connection, bool addToOther = true, bool isSecret = false, int partnerIndex = -1, Il2CppSystem.Object group = null) { if (with == null || FindAcquaintanceExists(with, out _)) return; Acquaintance a = new Acquaintance { from = this, with = with, known = known }; a.connections.Add(connection); acquaintances.Add(a); if (addToOther) with.AddAcquaintance(this, known, connection, false, isSecret, partnerIndex, group); }
     public void AddNerve(float amount, Human fromWho = null) => SetNerve(currentNerve + amount);
@@ -198,7 +198,7 @@ public partial class Human : Actor
     {
         public int murder;
         public bool reported;
-        [MethodImpl(MethodImplOptions.NoInlining)] public void SetReported(Human newFoundBy, Il2CppSystem.Object reportedBy = null) { reported = true; foundBy = newFoundBy; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void SetReported(Human newFoundBy, Human.Death.ReportType newReportType, Il2CppSystem.Object reportedBy = null) { reported = true; foundBy = newFoundBy; }
         public Human victim;
         public Human killer;
         public Human foundBy;

@@ -211,6 +211,8 @@ internal static class StandInCity
         }
         // A killer style that paints text on walls.
         Preset<MurderMO>("Painter").graffiti.Add(new MurderMO.Graffiti { preset = Preset<InteractablePreset>("Graffiti"), color = Color.red, size = 2f });
+        // The case a murder makes (of the first case type), which the killer style is for.
+        Preset<MurderPreset>("Murder").frequency = 1; Preset<MurderMO>("Painter").compatibleWith.Add(Preset<MurderPreset>("Murder"));
         // The wardrobe: each piece with the body parts it covers and the outfits it goes in.
         foreach (var (name, covers, category) in Clothes)
         {

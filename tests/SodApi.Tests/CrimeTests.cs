@@ -100,6 +100,29 @@ public class MurderTests
         (mc.procGenLoopActive, mc.currentMurderer) = (false, null);
     }
 
+    [Fact]
+    public void AMurderHappensUnderAModsKillerStyleAndItsBodyIsFound()
+    {
+        var log = new List<string>();
+        var style = Sod.Content.MurderMO("quiet", m => m.Killer(c => c.Native.firstName == "Felix")
+            .OnKill(e => log.Add("killed " + e.Victim.Native.firstName)).OnBodyFound(e => log.Add("found by " + e.DiscoveredBy.Native.firstName)));
+        Assert.True(Game.FramesUntil(() => style.IsRegistered));
+        Assert.Equal("Painter", style.BasePreset.name);   // a copy of the game's own style
+        var mc = MurderController.Instance;
+        mc.procGenLoopActive = true;   // the game's murders are on
+        var dmitri = Citizen("Dmitri Okafor");
+        Assert.Equal(MurderPlanResult.Planned, Sod.Murders.Plan(p => p.Style(style).Victim(dmitri).After(GameSpan.FromHours(0))));
+        Game.Frames(300);
+        var murder = mc.GetCurrentMurder();
+        Assert.Equal((style.PresetName, "Felix", MurderController.MurderState.unsolved), (murder.mo.name, murder.murderer.firstName, murder.state));
+        Assert.Equal(new[] { "killed Dmitri" }, log);
+        Assert.True(Sod.Player.Teleport(dmitri.Native.currentNode));   // the player walks in on the body
+        Game.Frames(2);
+        Assert.Equal(new[] { "killed Dmitri", "found by Sam" }, log);
+        mc.procGenLoopActive = false;
+        Sod.Player.Teleport(Sod.Player.Home);
+    }
+
     [Theory]
     [InlineData(false, false, "Felix Brandt", "Greta Lind", null, MurderPlanResult.LoopOff)]
     [InlineData(true, true, "Felix Brandt", "Greta Lind", null, MurderPlanResult.Busy)]        // the game's own murder runs
