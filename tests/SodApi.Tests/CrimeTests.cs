@@ -44,14 +44,44 @@ public class CrimeTests
     {
         var run = StageAtGreta(Burglary("handin" + culprit[0], CrimeDiscovery.Immediately));
         Game.Frames(40);
-        var c = run.Case;
-        c.resolveQuestions[0].input = Citizen(culprit).Id.ToString();   // the player names the culprit
         Sod.Player.SetMoney(0);
+        HandIn(run.Case, culprit);
+        Game.Frames(260);
+        Assert.Equal((state, paid, wrong, Case.CaseStatus.closed), (run.State, Sod.Player.Money, run.WrongAnswers, run.Case.caseStatus));
+        run.Cancel();
+    }
+
+    /// <summary>The player names the culprit on the case and hands it in.</summary>
+    private static void HandIn(Case c, string culprit)
+    {
+        c.resolveQuestions[0].input = Citizen(culprit).Id.ToString();
         CasePanelController.Instance.SetActiveCase(c);
         ActionController.Instance.HandInCase(c);
-        Game.Frames(260);
-        Assert.Equal((state, paid, wrong, Case.CaseStatus.closed), (run.State, Sod.Player.Money, run.WrongAnswers, c.caseStatus));
-        run.Cancel();
+    }
+
+    [Fact]
+    public void ACaseTheHostsGameJudgesIsReportedByTheCoopTransport()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var coop = Coop.CoopTransport.Host(port);
+        void Frames(int n) { for (int i = 0; i < n; i++) { Game.Frames(1); coop.Poll(); } }   // as GameHost runs the transport
+        try
+        {
+            coop.SetWorldLive(true);
+            Frames(5);
+            Assert.True(Sod.Session.IsHost);
+            CaseJudgedArgs judged = null;
+            using var sub = Sod.Cases.Judged.Subscribe(e => judged = e);
+            var run = StageAtGreta(Burglary("judged", CrimeDiscovery.Immediately));
+            Frames(40);
+            HandIn(run.Case, "Felix Brandt");
+            Frames(260);
+            Assert.Equal((true, 50, "custom", (ushort)1), (judged?.Correct, judged?.Reward, judged?.CaseType, judged?.Player.Id));
+        }
+        finally { coop.Close(); SodApi.Net.Abstractions.NetProviders.Unregister(coop); Game.Frames(3); }
     }
 
     [Theory]
