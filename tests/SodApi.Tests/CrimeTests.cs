@@ -45,9 +45,12 @@ public class CrimeTests
         var run = StageAtGreta(Burglary("handin" + culprit[0], CrimeDiscovery.Immediately));
         Game.Frames(40);
         Sod.Player.SetMoney(0);
+        var log = new List<Case.CaseStatus>();
+        using var sub = Sod.Cases.CaseStatusChanged.Subscribe(e => { if (e.Native == run.Case) log.Add(e.Status); });
         HandIn(run.Case, culprit);
         Game.Frames(260);
-        Assert.Equal((state, paid, wrong, Case.CaseStatus.closed), (run.State, Sod.Player.Money, run.WrongAnswers, run.Case.caseStatus));
+        Assert.Equal((state, paid, wrong), (run.State, Sod.Player.Money, run.WrongAnswers));
+        Assert.Equal(new[] { Case.CaseStatus.submitted, Case.CaseStatus.closed }, log);   // handed in, then judged
         run.Cancel();
     }
 
