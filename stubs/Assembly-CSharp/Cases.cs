@@ -191,36 +191,39 @@ public partial class MurderController : UnityEngine.MonoBehaviour
         if (Toolbox.Instance.resourcesCache.TryGetValue(Il2CppInterop.Runtime.Il2CppType.Of<T>(), out Dictionary<string, ScriptableObject> byName)) foreach (var kv in byName) if (kv.Value is T t) all.Add(t);
         return all;
     }
-    // The game's murders: while its loop is on and none runs, once the pause since the last one has passed, a killer and a
-    // victim are picked where there are none, and a murder starts; it goes on a phase each game minute (the killer travels
-    // to the victim, kills them, goes home, the murder stays unsolved), and a body lies until someone in its room finds it.
-    private const float PhaseHours = 1f / 60f;
-    private float _nextPhase, _lastMurderEnd;
+    // The game's murders: while its loop is on and none runs, a killer is picked where there is none and the pause (game
+    // hours) runs down; at its end a victim is picked where there is none and a murder starts. It goes on a phase each game
+    // minute (the killer travels to the victim, kills them, goes home, the murder stays unsolved; the pause begins again),
+    // and a body lies until someone in its room finds it.
+    private const float PhaseHours = 1f / 60f, PauseHours = 24f;
+    private float _nextPhase;
     private void Update()
     {
         SessionData sd = SessionData.Instance;
         if (sd == null || !sd.play || CityData.Instance == null) return;
         for (int i = 0; i < activeMurders.Count; i++) FindBody(activeMurders[i].victim, activeMurders[i].murderer);
+        if (procGenLoopActive && !murderRoutineActive) pauseBetweenMurders = Mathf.Max(0f, pauseBetweenMurders - (float)sd.gameTimePassedThisFrame);
         if (sd.gameTime < _nextPhase) return;
         _nextPhase = sd.gameTime + PhaseHours;
-        if (murderRoutineActive) { if (GetCurrentMurder() != null) NextPhase(GetCurrentMurder(), sd.gameTime); return; }
-        if (!procGenLoopActive || sd.gameTime - _lastMurderEnd < pauseBetweenMurders) return;
+        if (murderRoutineActive) { if (GetCurrentMurder() != null) NextPhase(GetCurrentMurder()); return; }
+        if (!procGenLoopActive) return;
         if (currentMurderer == null) PickNewMurderer();
+        if (currentMurderer == null || chosenMO == null || pauseBetweenMurders > 0f) return;
         if (currentVictim == null) PickNewVictim();
-        if (currentMurderer == null || currentVictim == null || chosenMO == null) return;
+        if (currentVictim == null) return;
         MurderController.Murder murder = new MurderController.Murder { murderID = activeMurders.Count + inactiveMurders.Count + 1, murderer = currentMurderer, murdererID = currentMurderer.humanID, victim = currentVictim, mo = chosenMO, moStr = chosenMO.name };
         activeMurders.Add(murder);
         murderRoutineActive = true;
         murder.SetMurderState(MurderController.MurderState.travellingTo);
     }
-    private void NextPhase(MurderController.Murder m, float now)
+    private void NextPhase(MurderController.Murder m)
     {
         switch (m.state)
         {
             case MurderController.MurderState.travellingTo: m.murderer.Teleport(m.victim.currentNode); m.SetMurderState(MurderController.MurderState.executing); break;
             case MurderController.MurderState.executing: m.victim.Murder(m.murderer, true, m, null); m.SetMurderState(MurderController.MurderState.post); break;
             case MurderController.MurderState.post: m.murderer.Teleport(m.murderer.home.GetDestinationNode()); m.SetMurderState(MurderController.MurderState.escaping); break;
-            default: m.SetMurderState(MurderController.MurderState.unsolved); murderRoutineActive = false; _lastMurderEnd = now; currentVictim = null; currentVictimSite = null; break;
+            default: m.SetMurderState(MurderController.MurderState.unsolved); murderRoutineActive = false; pauseBetweenMurders = PauseHours; currentVictim = null; currentVictimSite = null; break;
         }
     }
     // The player, or a citizen other than the killer, in the room of a body nobody has reported reports it.

@@ -116,8 +116,10 @@ public class MurderTests
     {
         var mc = MurderController.Instance;
         mc.procGenLoopActive = true;   // the game's murders are on
-        mc.pauseBetweenMurders = 2f;
-        mc.currentMurderer = Sod.World.FindCitizen("Felix Brandt");
+        Assert.True(Sod.Murders.Delay(GameSpan.FromHours(2)));
+        for (int i = 0; i < 120 && mc.currentMurderer == null; i++) Game.Frames(1);
+        var (killer, pause) = (mc.currentMurderer, mc.pauseBetweenMurders);   // the game's killer, waiting out its pause
+        Assert.NotNull(killer);
         var result = Sod.Murders.Plan(p => p.Victim(Citizen("Greta Lind")).After(GameSpan.FromHours(5)));
         Assert.Equal(MurderPlanResult.Planned, result);
         Assert.Null(mc.currentMurderer);   // the game picks the killer anew
@@ -128,7 +130,7 @@ public class MurderTests
         Assert.True(Sod.Murders.Delay(GameSpan.FromHours(-8)));
         Assert.Equal(0f, mc.pauseBetweenMurders);   // a pause shortened past nothing is none
         Assert.True(Sod.Murders.CancelPlan());
-        Assert.Equal(("Felix", null, 2f), (mc.currentMurderer.firstName, mc.currentVictim, mc.pauseBetweenMurders));
+        Assert.Equal((killer, null, pause), (mc.currentMurderer, mc.currentVictim, mc.pauseBetweenMurders));
         Assert.False(Sod.Murders.Current.IsPlanned);
         (mc.procGenLoopActive, mc.currentMurderer) = (false, null);
     }
