@@ -208,7 +208,8 @@ public partial class NewAIController : UnityEngine.MonoBehaviour
         currentAction = currentGoal != null && currentGoal.actions.Count > 0 ? currentGoal.actions[0] : null;
         if (currentGoal != null) currentGoal.AITick();
     }
-    private void Update() { if (human != null && !human.isDead && !ko && SessionData.Instance != null && SessionData.Instance.play) { AITick(); Sight(); } }
+    private void Update() { if (human != null && !human.isDead && !ko && SessionData.Instance != null && SessionData.Instance.play) AITick(); }
+    private void LateUpdate() { if (human != null && !human.isDead && !ko && SessionData.Instance != null && SessionData.Instance.play) Sight(); }
     // A citizen who sees the player trespassing gives chase (sight: within the sight range, inside the field of view
     // unless closer than the minimum detection range, in the same place, walls being the places' bounds); the chase ends
     // once the player no longer trespasses.

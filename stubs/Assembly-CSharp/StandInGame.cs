@@ -307,7 +307,8 @@ internal static class StandInCity
                 foreach (var p in People) Citizen(city, p);
                 Home(Player.Instance, Address(city, PlayerHome));
                 Player.Instance.firstName = "Sam"; Player.Instance.surName = "Reyes"; Player.Instance.citizenName = "Sam Reyes";
-                Player.Instance.movementWalkSpeed = WalkSpeed; Player.Instance.movementRunSpeed = RunSpeed; Player.Instance.isSeenByOthers = true;
+                Player.Instance.movementWalkSpeed = WalkSpeed; Player.Instance.movementRunSpeed = RunSpeed;
+                Player.Instance.isSeenByOthers = true;
                 break;
             case CityConstructor.LoadState.generateRelationships:
                 Relationships(city);
