@@ -44,14 +44,47 @@ public class CrimeTests
     {
         var run = StageAtGreta(Burglary("handin" + culprit[0], CrimeDiscovery.Immediately));
         Game.Frames(40);
-        var c = run.Case;
-        c.resolveQuestions[0].input = Citizen(culprit).Id.ToString();   // the player names the culprit
         Sod.Player.SetMoney(0);
+        var log = new List<Case.CaseStatus>();
+        using var sub = Sod.Cases.CaseStatusChanged.Subscribe(e => { if (e.Native == run.Case) log.Add(e.Status); });
+        HandIn(run.Case, culprit);
+        Game.Frames(260);
+        Assert.Equal((state, paid, wrong), (run.State, Sod.Player.Money, run.WrongAnswers));
+        Assert.Equal(new[] { Case.CaseStatus.submitted, Case.CaseStatus.closed }, log);   // handed in, then judged
+        run.Cancel();
+    }
+
+    /// <summary>The player names the culprit on the case and hands it in.</summary>
+    private static void HandIn(Case c, string culprit)
+    {
+        c.resolveQuestions[0].input = Citizen(culprit).Id.ToString();
         CasePanelController.Instance.SetActiveCase(c);
         ActionController.Instance.HandInCase(c);
-        Game.Frames(260);
-        Assert.Equal((state, paid, wrong, Case.CaseStatus.closed), (run.State, Sod.Player.Money, run.WrongAnswers, c.caseStatus));
-        run.Cancel();
+    }
+
+    [Fact]
+    public void ACaseTheHostsGameJudgesIsReportedByTheCoopTransport()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var coop = Coop.CoopTransport.Host(port);
+        void Frames(int n) { for (int i = 0; i < n; i++) { Game.Frames(1); coop.Poll(); } }   // as GameHost runs the transport
+        try
+        {
+            coop.SetWorldLive(true);
+            Frames(5);
+            Assert.True(Sod.Session.IsHost);
+            CaseJudgedArgs judged = null;
+            using var sub = Sod.Cases.Judged.Subscribe(e => judged = e);
+            var run = StageAtGreta(Burglary("judged", CrimeDiscovery.Immediately));
+            Frames(40);
+            HandIn(run.Case, "Felix Brandt");
+            Frames(260);
+            Assert.Equal((true, 50, "custom", (ushort)1), (judged?.Correct, judged?.Reward, judged?.CaseType, judged?.Player.Id));
+        }
+        finally { coop.Close(); SodApi.Net.Abstractions.NetProviders.Unregister(coop); Game.Frames(3); }
     }
 
     [Theory]
@@ -83,8 +116,10 @@ public class MurderTests
     {
         var mc = MurderController.Instance;
         mc.procGenLoopActive = true;   // the game's murders are on
-        mc.pauseBetweenMurders = 2f;
-        mc.currentMurderer = Sod.World.FindCitizen("Felix Brandt");
+        Assert.True(Sod.Murders.Delay(GameSpan.FromHours(2)));
+        for (int i = 0; i < 120 && mc.currentMurderer == null; i++) Game.Frames(1);
+        var (killer, pause) = (mc.currentMurderer, mc.pauseBetweenMurders);   // the game's killer, waiting out its pause
+        Assert.NotNull(killer);
         var result = Sod.Murders.Plan(p => p.Victim(Citizen("Greta Lind")).After(GameSpan.FromHours(5)));
         Assert.Equal(MurderPlanResult.Planned, result);
         Assert.Null(mc.currentMurderer);   // the game picks the killer anew
@@ -95,9 +130,32 @@ public class MurderTests
         Assert.True(Sod.Murders.Delay(GameSpan.FromHours(-8)));
         Assert.Equal(0f, mc.pauseBetweenMurders);   // a pause shortened past nothing is none
         Assert.True(Sod.Murders.CancelPlan());
-        Assert.Equal(("Felix", null, 2f), (mc.currentMurderer.firstName, mc.currentVictim, mc.pauseBetweenMurders));
+        Assert.Equal((killer, null, pause), (mc.currentMurderer, mc.currentVictim, mc.pauseBetweenMurders));
         Assert.False(Sod.Murders.Current.IsPlanned);
         (mc.procGenLoopActive, mc.currentMurderer) = (false, null);
+    }
+
+    [Fact]
+    public void AMurderHappensUnderAModsKillerStyleAndItsBodyIsFound()
+    {
+        var log = new List<string>();
+        var style = Sod.Content.MurderMO("quiet", m => m.Killer(c => c.Native.firstName == "Felix")
+            .OnKill(e => log.Add("killed " + e.Victim.Native.firstName)).OnBodyFound(e => log.Add("found by " + e.DiscoveredBy.Native.firstName)));
+        Assert.True(Game.FramesUntil(() => style.IsRegistered));
+        Assert.Equal("Painter", style.BasePreset.name);   // a copy of the game's own style
+        var mc = MurderController.Instance;
+        mc.procGenLoopActive = true;   // the game's murders are on
+        var dmitri = Citizen("Dmitri Okafor");
+        Assert.Equal(MurderPlanResult.Planned, Sod.Murders.Plan(p => p.Style(style).Victim(dmitri).After(GameSpan.FromHours(0))));
+        Game.Frames(300);
+        var murder = mc.GetCurrentMurder();
+        Assert.Equal((style.PresetName, "Felix", MurderController.MurderState.unsolved), (murder.mo.name, murder.murderer.firstName, murder.state));
+        Assert.Equal(new[] { "killed Dmitri" }, log);
+        Assert.True(Sod.Player.Teleport(dmitri.Native.currentNode));   // the player walks in on the body
+        Game.Frames(2);
+        Assert.Equal(new[] { "killed Dmitri", "found by Sam" }, log);
+        mc.procGenLoopActive = false;
+        Sod.Player.Teleport(Sod.Player.Home);
     }
 
     [Theory]
