@@ -31,7 +31,7 @@ public class MediaTests
     [Fact]
     public void AdsArePrintedInTheAdSlot()
     {
-        var ad = Mod.News.Publish("Fresh fish", "Pier 3, daily", (NewsSlot)3);
+        var ad = Mod.News.Publish("Fresh fish", "Pier 3, daily", NewsSlot.Ad);
         Game.Frames(2);
         Assert.Equal("Fresh fish\nPier 3, daily", Paper().ad1Text.text);
         ad.Remove();
@@ -51,17 +51,6 @@ public class MediaTests
         Assert.Equal(headline, where == "main" ? nc.mainArticleHeadline.text : nc.article2Headline.text);
         story.Remove();
         nc.currentState = null;
-    }
-
-    [Fact]
-    public void AdsArePrintedInTheAdSlot()
-    {
-        var nc = Paper();
-        nc.ad1Text ??= Text();
-        var ad = Mod.News.Publish("Lost cat", "Call 555-0101", NewsSlot.Ad);
-        Game.Frames(2);
-        Assert.Equal("Lost cat\nCall 555-0101", nc.ad1Text.text);
-        ad.Remove();
     }
 
     [Fact]
