@@ -515,14 +515,15 @@ namespace Coop
                 body = new UnityEngine.GameObject("Player " + player).AddComponent<Human>();
                 body.humanID = 200000 + player;
                 body.firstName = "Player"; body.surName = player.ToString(); body.citizenName = "Player " + player;
-                var handle = body.gameObject.AddComponent<InteractableController>();
-                handle.interactable = new Interactable { name = body.citizenName, isActor = body, controller = handle };
+                var made = body.gameObject.AddComponent<InteractableController>();
+                made.interactable = new Interactable { name = body.citizenName, isActor = body, controller = made };
                 _avatars[player] = body;
                 Log.LogInfo($"Player {player} has a body in this world.");
             }
-            if (PathFinder.Instance != null && PathFinder.Instance.nodeMap.TryGetValue(CityData.Instance.RealPosToNode(at), out var node)) body.Teleport(node);
+            var handle = body.gameObject.GetComponent<InteractableController>().interactable;
+            if (PathFinder.Instance != null && PathFinder.Instance.nodeMap.TryGetValue(CityData.Instance.RealPosToNode(at), out var node)) { body.Teleport(node); handle.node = node; }
             body.transform.position = at;
-            body.gameObject.GetComponent<InteractableController>().interactable.wPos = at;
+            handle.wPos = at;
         }
     }
 }

@@ -22,7 +22,7 @@ public class CoopTests
     }
 
     [Fact]
-    public void A_player_asks_the_other_to_be_partners_and_is_answered_no_then_yes()
+    public void A_player_asks_the_other_to_be_partners_answered_no_then_yes_and_to_move_in()
     {
         var port = Host.FreePort();
         using var host = new Played("--host", port);
@@ -40,5 +40,11 @@ public class CoopTests
         client.Do("answer 1");
         host.WaitFor("Dating: partners with player Player 2");
         client.WaitFor("Dating: partners with player Player 1");
+        // Then to move in: the client keeps its new home in its own save.
+        host.Do("press Mouse0");
+        client.WaitFor("[Popup] You get the keys");
+        client.Do("answer 1");
+        client.WaitFor("Together: moved in with Player 1");
+        Assert.DoesNotContain("Save slot 'together'", client.Log);
     }
 }
