@@ -245,7 +245,28 @@ public partial class SideJobController : UnityEngine.MonoBehaviour
     public bool enableJobs;
     public static SideJobController Instance { get; set; }
     public List<SideJobController.JobTracking> jobTracking = new();
-    public void JobCreationCheck() { }
+    // Each kind of job that is on gets new jobs, posted by the city's citizens in turn, until as many are out as its
+    // frequency at the player's social credit level; the game checks once a game hour.
+    [MethodImpl(MethodImplOptions.NoInlining)] public void JobCreationCheck()
+    {
+        List<Citizen> citizens = CityData.Instance != null ? CityData.Instance.citizenDirectory : null;
+        if (!enableJobs || citizens == null || citizens.Count == 0) return;
+        foreach (SideJobController.JobTracking t in jobTracking)
+            while (t.preset != null && !t.preset.disabled && t.activeJobs.Count < t.preset.GetFrequencyForSocialCreditLevel())
+            {
+                SideJob j = new SideJob { jobID = ++_lastJobId, preset = t.preset, presetStr = t.preset.name, poster = citizens[_lastJobId % citizens.Count] };
+                t.activeJobs.Add(j); allJobsDictionary[j.jobID] = j;
+                j.PostJob();
+            }
+    }
+    private int _lastJobId;
+    private float _nextCheck;
+    private void Update()
+    {
+        if (SessionData.Instance == null || !SessionData.Instance.play || SessionData.Instance.gameTime < _nextCheck) return;
+        _nextCheck = SessionData.Instance.gameTime + 1f;
+        JobCreationCheck();
+    }
     public partial class JobTracking : Il2CppSystem.Object
     {
         public List<SideJob> activeJobs = new();
@@ -256,7 +277,14 @@ public partial class SideJobController : UnityEngine.MonoBehaviour
 public partial class SpatterSimulation : Il2CppSystem.Object
 {
     public NewRoom room;
-    public SpatterSimulation(Vector3 newWorldPos, Vector3 newDirection, SpatterPatternPreset newPreset, SpatterSimulation.EraseMode newEraseMode, float newAmount, bool newStickToActors) { }
+    // A splash in its pattern from its origin to the point it is aimed at; it joins the room it lands in.
+    public SpatterSimulation(Vector3 newWorldPos, Vector3 newDirection, SpatterPatternPreset newPreset, SpatterSimulation.EraseMode newEraseMode, float newAmount, bool newStickToActors)
+    {
+        worldOrigin = newWorldPos; worldTarget = newDirection; presetStr = newPreset != null ? newPreset.name : null;
+        createdAt = SessionData.Instance != null ? SessionData.Instance.gameTime : 0f;
+        Vector3Int c = CityData.Instance.RealPosToNodeInt(worldTarget);
+        if (PathFinder.Instance.nodeMap.TryGetValue(new Vector3(c.x, c.y, c.z), out NewNode landed)) { room = landed.room; room.spatter.Add(this); }
+    }
     public SpatterSimulation() { }
     public void Remove() { if (room != null) room.spatter.Remove(this); }
     public float createdAt;

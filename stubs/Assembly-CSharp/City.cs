@@ -47,6 +47,7 @@ public partial class CityConstructor : UnityEngine.MonoBehaviour
         isLoaded = true; loadingProgress = 1f; preSimActive = false; loadingOperationActive = false; enabled = false;
         SessionData.Instance.startedGame = true; SessionData.Instance.play = true;
         MainMenuController.Instance.mainMenuActive = false;
+        InputController.Instance.SetCursorLock(true);   // first person: the mouse looks around
         TriggerStartEvent();
     }
     [MethodImpl(MethodImplOptions.NoInlining)] public void TriggerStartEvent() { }
@@ -208,7 +209,25 @@ public partial class NewAIController : UnityEngine.MonoBehaviour
         currentAction = currentGoal != null && currentGoal.actions.Count > 0 ? currentGoal.actions[0] : null;
         if (currentGoal != null) currentGoal.AITick();
     }
-    private void Update() { if (human != null && !human.isDead && !ko && SessionData.Instance != null && SessionData.Instance.play) AITick(); }
+    private void Update() { if (human != null && !human.isDead && !ko && SessionData.Instance != null && SessionData.Instance.play) { AITick(); Sight(); } }
+    // A citizen who sees the player trespassing gives chase (sight: within the sight range, inside the field of view
+    // unless closer than the minimum detection range, in the same place, walls being the places' bounds); the chase ends
+    // once the player no longer trespasses.
+    private void Sight()
+    {
+        Player p = Player.Instance;
+        GameplayControls gc = GameplayControls.Instance;
+        if (p == null || gc == null || human.isAsleep || !human.seesOthers) return;
+        if (!p.isTrespassing) { if (persuitTarget == p) { persuit = false; SetPersueTarget(null); } return; }
+        Transform eye = human.lookAtThisTransform;
+        if (persuitTarget == p || !p.isSeenByOthers || eye == null || p.currentGameLocation != human.currentGameLocation) return;
+        float dist = Vector3.Distance(human.transform.position, p.transform.position);
+        RaycastHit hit = default;
+        if (dist > gc.citizenSightRange || !human.ActorRaycastCheck(p, dist + 3f, ref hit)) return;
+        if (dist >= gc.minimumStealthDetectionRange && Vector3.Dot(eye.forward, (p.transform.position - eye.position).normalized) < Mathf.Cos(gc.citizenFOV * 0.5f * Mathf.PI / 180f)) return;
+        persuit = true;
+        SetPersueTarget(p);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)] public NewAIGoal CreateNewGoal(AIGoalPreset newPreset, float newTrigerTime, float newDuration, NewNode newPassedNode = null, Interactable newPassedInteractable = null, NewGameLocation newPassedGameLocation = null, GroupsController.SocialGroup newPassedGroup = null, MurderController.Murder newMurderRef = null, int newPassedVar = -2) { NewAIGoal g = new NewAIGoal { preset = newPreset, aiController = this, passedNode = newPassedNode, passedGameLocation = newPassedGameLocation, gameLocation = newPassedGameLocation }; if (newPreset.actionsSetup.Count > 0) foreach (AIActionPreset a in newPreset.actionsSetup[0].actions) g.actions.Add(new NewAIAction { forceRun = a.forceRun }); goals.Add(g); return g; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void HearIllegal(Actor target, NewNode location, Vector3 position, bool isScream = false) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Investigate(NewNode newInvestigateNode, Vector3 newInvestigatePosition, Actor newTarget, NewAIController.ReactionState newReactionState, float newSightingMinInvestigationTime, int escalation, bool setHighUrgency = false, float newFocusTime = 1f, Interactable tamperedObject = null) { investigateLocation = newInvestigateNode; reactionState = newReactionState; }
@@ -239,14 +258,18 @@ public partial class NewAIGoal : Il2CppSystem.Object
     public NewNode passedNode;
     public AIGoalPreset preset;
     public NewAIController aiController;
-    // The citizen goes straight toward the goal's node at its walking speed (running when the current action runs), and on reaching it stands on it.
+    // The citizen goes straight toward the goal's node at its walking speed (running when the current action runs), on the
+    // way standing on the node nearest to it, and on reaching the goal's node stands on it.
     public void AITick()
     {
         Human h = aiController != null ? aiController.human : null;
         if (h == null || passedNode == null || h.currentNode == passedNode) return;
         float step = (aiController.currentAction != null && aiController.currentAction.forceRun ? h.movementRunSpeed : h.movementWalkSpeed) * Time.deltaTime;
-        if (Vector3.Distance(h.transform.position, passedNode.position) <= step) h.Teleport(passedNode);
-        else h.transform.position = Vector3.MoveTowards(h.transform.position, passedNode.position, step);
+        if (Vector3.Distance(h.transform.position, passedNode.position) <= step) { h.Teleport(passedNode); return; }
+        h.transform.position = Vector3.MoveTowards(h.transform.position, passedNode.position, step);
+        NewNode near = h.currentNode;
+        foreach (var n in PathFinder.Instance.nodeMap) if (near == null || Vector3.Distance(n.Value.position, h.transform.position) < Vector3.Distance(near.position, h.transform.position)) near = n.Value;
+        if (near != h.currentNode) h.StandOn(near);
     }
     public void RefreshActions(bool forceUpdate = false) { }
     public void Remove() { if (aiController != null) aiController.goals.Remove(this); }
@@ -429,7 +452,9 @@ public partial class NewRoom : UnityEngine.MonoBehaviour
     public HashSet<Interactable> worldObjects = new();
     [MethodImpl(MethodImplOptions.NoInlining)] public void Load(CitySaveData.RoomCitySave data, NewGameLocation newGameLocation) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetMainLights(bool newVal, string debug, Actor actor = null, bool forceInstant = false, bool forceUpdate = false) { mainLightStatus = newVal; }
-    public FurnitureLocation AddFurnitureCustom(FurnitureLocation furniture) { individualFurniture.Add(furniture); return furniture; }
+    // The new piece takes the room's next furniture id (the room's id times 10000 plus its count).
+    public FurnitureLocation AddFurnitureCustom(FurnitureLocation furniture) { furniture.id = roomID * 10000 + ++_furnitureIds; individualFurniture.Add(furniture); return furniture; }
+    private int _furnitureIds;
     public FurnitureLocation AddFurnitureCustom(PlayerApartmentController.FurniturePlacement placement)
     {
         FurnitureLocation fl = new FurnitureLocation(placement.preset.classes, placement.angle, placement.anchorNode, placement.coversNodes, false, Vector2.zero, 0, Vector3.one, true, placement.offset) { furniture = placement.preset };
@@ -483,6 +508,16 @@ public partial class NewspaperController : UnityEngine.MonoBehaviour
     public TMPro.TextMeshProUGUI mainArticleColumn3;
     public TMPro.TextMeshProUGUI mainArticleHeadline;
     public void UpdateText(bool forceUpdate = false) { }
+    // The paper's page: a text for each headline, column and the ad; shown, it writes the day's paper.
+    public void Awake()
+    {
+        TMPro.TextMeshProUGUI Text(string name) { GameObject go = new GameObject(name); go.transform.SetParent(transform, false); return go.AddComponent<TMPro.TextMeshProUGUI>(); }
+        mainArticleHeadline = Text("Main headline"); mainArticleColumn1 = Text("Main column 1"); mainArticleColumn2 = Text("Main column 2"); mainArticleColumn3 = Text("Main column 3");
+        article2Headline = Text("Article 2 headline"); article2Column1 = Text("Article 2 column 1"); article2Column2 = Text("Article 2 column 2"); article2Column3 = Text("Article 2 column 3");
+        article3Headline = Text("Article 3 headline"); article3Column1 = Text("Article 3 column 1"); article3Column2 = Text("Article 3 column 2");
+        ad1Text = Text("Ad 1");
+    }
+    public void OnEnable() { UpdateText(true); }
     public partial class NewspaperState : Il2CppSystem.Object
     {
         public int murderID;

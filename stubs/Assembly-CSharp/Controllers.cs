@@ -29,9 +29,11 @@ public partial class AudioController : UnityEngine.MonoBehaviour
     public float GetOcculusion(NewNode listenerNode, NewNode soundNode, AudioEvent eventPreset, float volume, Actor who, Il2CppSystem.Object extra, out int occluded, out List<AudioController.ActiveListener> listeners, out bool outside, out List<NewRoom> rooms, out float distance, Il2CppSystem.Object debug = null, bool ignoreWalls = false) { occluded = 0; listeners = new List<AudioController.ActiveListener>(); outside = false; rooms = new List<NewRoom>(); distance = 0f; return 0f; }
     public bool IsSoundPlaying(AudioController.LoopingSoundInfo info) => info != null && info.isActive;
     public AudioController.LoopingSoundInfo Play2DLooping(AudioEvent eventPreset, Il2CppSystem.Object parameters = null, float volumeOverride = 1f) => new AudioController.LoopingSoundInfo { eventPreset = eventPreset, isActive = true };
-    [MethodImpl(MethodImplOptions.NoInlining)] public FMOD.Studio.EventInstance Play2DSound(AudioEvent eventPreset, Il2CppSystem.Object parameters = null, float volumeOverride = 1f) => default;
+    [MethodImpl(MethodImplOptions.NoInlining)] public FMOD.Studio.EventInstance Play2DSound(AudioEvent eventPreset, Il2CppSystem.Object parameters = null, float volumeOverride = 1f) => Start(eventPreset, volumeOverride);
     public AudioController.LoopingSoundInfo PlayWorldLoopingStatic(AudioEvent eventPreset, Actor who, NewNode location, Vector3 worldPosition, Il2CppSystem.Object parameters = null, float volumeOverride = 1f, bool forceIgnoreOcclusion = false, Il2CppSystem.Object interactable = null, Il2CppSystem.Object room = null) => new AudioController.LoopingSoundInfo { eventPreset = eventPreset, isActive = true };
-    [MethodImpl(MethodImplOptions.NoInlining)] public FMOD.Studio.EventInstance PlayWorldOneShot(AudioEvent eventPreset, Actor who, NewNode location, Vector3 worldPosition, Il2CppSystem.Object interactable = null, Il2CppSystem.Object parameters = null, float volumeOverride = 1f, Il2CppSystem.Object additionalSources = null, bool forceIgnoreOcclusion = false, Il2CppSystem.Object soundMaterialOverride = null, bool isSuspicious = false) => default;
+    [MethodImpl(MethodImplOptions.NoInlining)] public FMOD.Studio.EventInstance PlayWorldOneShot(AudioEvent eventPreset, Actor who, NewNode location, Vector3 worldPosition, Il2CppSystem.Object interactable = null, Il2CppSystem.Object parameters = null, float volumeOverride = 1f, Il2CppSystem.Object additionalSources = null, bool forceIgnoreOcclusion = false, Il2CppSystem.Object soundMaterialOverride = null, bool isSuspicious = false) => Start(eventPreset, volumeOverride);
+    // The event's instance, playing at the volume.
+    private static FMOD.Studio.EventInstance Start(AudioEvent eventPreset, float volume) { FMOD.Studio.EventInstance i = FMODUnity.RuntimeManager.CreateInstance(eventPreset.guid); i.setVolume(volume); i.start(); return i; }
     public void StopSound(AudioController.LoopingSoundInfo info) { if (info != null) info.isActive = false; }
     public partial class ActiveListener : Il2CppSystem.Object
     {
@@ -49,15 +51,15 @@ public partial class AudioController : UnityEngine.MonoBehaviour
 
 public partial class AudioControls : UnityEngine.MonoBehaviour
 {
-    public AudioEvent computerCursorClick;
-    public AudioEvent computerInvalidPasscode;
-    public AudioEvent computerPrint;
-    public AudioEvent computerValidPasscode;
+    public AudioEvent computerCursorClick { get => Get<AudioEvent>(); set => Set(value); }
+    public AudioEvent computerInvalidPasscode { get => Get<AudioEvent>(); set => Set(value); }
+    public AudioEvent computerPrint { get => Get<AudioEvent>(); set => Set(value); }
+    public AudioEvent computerValidPasscode { get => Get<AudioEvent>(); set => Set(value); }
     public static AudioControls Instance { get; set; }
-    public AudioEvent mainButton;
-    public AudioEvent mainButtonBack;
-    public AudioEvent mainButtonForward;
-    public AudioEvent tickbox;
+    public AudioEvent mainButton { get => Get<AudioEvent>(); set => Set(value); }
+    public AudioEvent mainButtonBack { get => Get<AudioEvent>(); set => Set(value); }
+    public AudioEvent mainButtonForward { get => Get<AudioEvent>(); set => Set(value); }
+    public AudioEvent tickbox { get => Get<AudioEvent>(); set => Set(value); }
 }
 
 public partial class BioScreenController : UnityEngine.MonoBehaviour
@@ -67,6 +69,9 @@ public partial class BioScreenController : UnityEngine.MonoBehaviour
     public FirstPersonItemController.InventorySlot selectedSlot;
     [MethodImpl(MethodImplOptions.NoInlining)] public void DecorEditButton() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateDecorEditButton() { }
+    public void SelectSlot(FirstPersonItemController.InventorySlot newSlot, bool forceUpdate = false, bool instant = false) { selectedSlot = newSlot; }
+    // A slot's hotkey (1-4) takes that slot in hand.
+    private void Update() { if (FirstPersonItemController.Instance != null) foreach (FirstPersonItemController.InventorySlot s in FirstPersonItemController.Instance.slots) if (int.TryParse(s.hotkey, out int k) && Input.GetKeyDown(KeyCode.Alpha0 + k)) SelectSlot(s); }
 }
 
 public partial class ButtonController : UnityEngine.MonoBehaviour
@@ -88,6 +93,22 @@ public partial class ButtonController : UnityEngine.MonoBehaviour
 public partial class BuyInterfaceController : UnityEngine.MonoBehaviour
 {
     public Company company;
+    // The shop's list: a button per item the company sells, at its price.
+    public List<ShopSelectButtonController> spawnedButtons = new();
+    public void Setup(Company newCompany)
+    {
+        company = newCompany;
+        foreach (ShopSelectButtonController b in spawnedButtons) Destroy(b.gameObject);
+        spawnedButtons.Clear();
+        if (company == null) return;
+        foreach (var kv in company.prices)
+        {
+            ShopSelectButtonController b = new GameObject(kv.Key.name).AddComponent<ShopSelectButtonController>();
+            b.transform.SetParent(transform, false);
+            b.Setup(kv.Key, kv.Value, this);
+            spawnedButtons.Add(b);
+        }
+    }
 }
 
 public partial class Game : UnityEngine.MonoBehaviour
@@ -114,6 +135,9 @@ public partial class CameraController : UnityEngine.MonoBehaviour
 {
     public Camera cam;
     public static CameraController Instance { get; set; }
+    // The player's camera, at the game's view angle.
+    public void Awake() { cam = gameObject.AddComponent<Camera>(); }
+    public void Start() { cam.fieldOfView = Game.Instance.fov; }
 }
 
 public partial class CutSceneController : UnityEngine.MonoBehaviour
@@ -132,6 +156,24 @@ public partial class DropdownController : UnityEngine.MonoBehaviour
 
 public partial class FingerprintScannerController : UnityEngine.MonoBehaviour
 {
+    public static FingerprintScannerController Instance { get; set; }
+    private const float ScanReach = 1.5f;
+    // The player's print scanner, used with the primary button: each print on the items within reach in the player's room,
+    // and each footprint there within reach of their feet, is scanned into a print item.
+    private void Update()
+    {
+        Player p = Player.Instance;
+        if (!Input.GetMouseButtonDown(0) || p == null || p.currentRoom == null || CityData.Instance == null) return;
+        Vector3 at = p.transform.position;
+        System.Collections.Generic.List<Interactable> near = new();
+        foreach (Interactable i in p.currentRoom.worldObjects) if (Vector3.Distance(i.wPos, at) <= ScanReach) near.Add(i);
+        foreach (Interactable i in near)
+            foreach (Interactable.DynamicFingerprint df in i.df)
+                if (CityData.Instance.GetHuman(df.id, out Human h)) InteractableCreator.Instance.CreateFingerprintInteractable(h, i.wPos, i.wEuler, new FingerprintScannerController.Print { interactable = i });
+        if (!GameplayController.Instance.activeFootprints.TryGetValue(p.currentRoom, out List<GameplayController.Footprint> prints)) return;
+        foreach (GameplayController.Footprint f in prints)
+            if (Vector3.Distance(f.wP, at) <= ScanReach && CityData.Instance.GetHuman(f.hID, out Human h)) InteractableCreator.Instance.CreateFootprintInteractable(h, f.wP, f.eU);
+    }
     public partial class Print : Il2CppSystem.Object
     {
         public Interactable interactable;
@@ -184,6 +226,23 @@ public partial class GameplayController : UnityEngine.MonoBehaviour
     public int GetSocialCreditThresholdForLevel(int level) => (level - 1) * (level - 1) * 100;
     public int GetNextSocialCreditLevelThreshold() => GetSocialCreditThresholdForLevel(GetCurrentSocialCreditLevel() + 1);
     public Dictionary<string, Evidence> evidenceDictionary = new();
+    // A handed-in case is processed for a while (game hours), then judged: each question's answer against its right
+    // ones, a right one paying its reward; the case is solved when every question that is not optional is right, and closed.
+    private const float CaseProcessingHours = 0.05f;
+    private void Update()
+    {
+        if (SessionData.Instance == null || caseProcessing.Count == 0) return;
+        System.Collections.Generic.List<Case> due = new();
+        foreach (var kv in caseProcessing) if (SessionData.Instance.gameTime - kv.Value >= CaseProcessingHours) due.Add(kv.Key);
+        foreach (Case c in due)
+        {
+            caseProcessing.Remove(c);
+            bool solved = true;
+            foreach (Case.ResolveQuestion q in c.resolveQuestions) { if (q.correctAnswers.Contains(q.input)) AddMoney(q.reward, true, c.name); else if (!q.isOptional) solved = false; }
+            c.isSolved = solved;
+            c.SetStatus(Case.CaseStatus.closed, true);
+        }
+    }
     public partial class Footprint : Il2CppSystem.Object
     {
         public float bl;
@@ -192,7 +251,16 @@ public partial class GameplayController : UnityEngine.MonoBehaviour
         public float str;
         public float t;
         public Vector3 wP;
-        public Footprint(Human newHuman, Vector3 newWorldPos, Vector3 newEuler, float newStrength, float newBlood, NewRoom newRoom) { hID = newHuman != null ? newHuman.humanID : -1; wP = newWorldPos; eU = newEuler; str = newStrength; bl = newBlood; }
+        // Made, a footprint is filed with its room's and with all of them.
+        public Footprint(Human newHuman, Vector3 newWorldPos, Vector3 newEuler, float newStrength, float newBlood, NewRoom newRoom)
+        {
+            hID = newHuman != null ? newHuman.humanID : -1; wP = newWorldPos; eU = newEuler; str = newStrength; bl = newBlood;
+            t = SessionData.Instance != null ? SessionData.Instance.gameTime : 0f;
+            GameplayController gc = GameplayController.Instance;
+            if (gc == null || newRoom == null) return;
+            if (!gc.activeFootprints.TryGetValue(newRoom, out List<GameplayController.Footprint> inRoom)) gc.activeFootprints[newRoom] = inRoom = new List<GameplayController.Footprint>();
+            inRoom.Add(this); gc.footprintsList.Add(this);
+        }
         public Footprint() { }
     }
     public partial class Passcode : Il2CppSystem.Object
@@ -270,7 +338,13 @@ public partial class InterfaceController : UnityEngine.MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetDesktopMode(bool val, bool showPanels) { desktopMode = val; }
     public void DisplayLocationText(float forTime, bool onlyIfChanged) { }
     public void SetPlayerTextInput(bool val) { }
-    public void SetShowDesktopMap(bool val, bool showPanels) { }
+    // The map panel of desktop mode; closing it leaves desktop mode and the game plays on.
+    public void SetShowDesktopMap(bool val, bool showPanels)
+    {
+        showDesktopMap = val;
+        MapController.Instance.enabled = val;
+        if (!val && desktopMode) { SetDesktopMode(false, showPanels); SessionData.Instance.ResumeGame(); }
+    }
     public enum GameMessageType { header, notification }
 }
 
@@ -283,6 +357,8 @@ public partial class InterfaceControls : UnityEngine.MonoBehaviour
     public Color messageRed;
     public Color messageYellow;
     public TMPro.TextMeshProUGUI readingText;
+    // The reading mode's text on screen.
+    public void Awake() { GameObject go = new GameObject("Reading text"); go.transform.SetParent(transform, false); readingText = go.AddComponent<TMPro.TextMeshProUGUI>(); }
     public enum Icon { businessCard, home, image, tickBox, Unset }
     public partial class IconConfig : Il2CppSystem.Object
     {
@@ -329,7 +405,10 @@ public partial class MainMenuController : UnityEngine.MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void DeleteCurrentSaveGame() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void DeleteSave() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnNewMouseOver(ButtonController newButton) { }
-    public void SetMenuComponent(MainMenuController.Component newComponent) { foreach (MainMenuController.MenuComponent c in components) if (c.component == newComponent) { if (currentComponent != null) previousComponent = currentComponent.component; currentComponent = c; } }
+    // The chosen panel comes on screen and the one it replaces goes off.
+    public void SetMenuComponent(MainMenuController.Component newComponent) { foreach (MainMenuController.MenuComponent c in components) if (c.component == newComponent) { if (currentComponent != null) { previousComponent = currentComponent.component; if (currentComponent.rect != null && currentComponent != c) currentComponent.rect.gameObject.SetActive(false); } currentComponent = c; if (c.rect != null) c.rect.gameObject.SetActive(true); } }
+    // In a started game Escape opens the menu on its main page (the mouse is free in it) and closes it again.
+    private void Update() { if (SessionData.Instance == null || !SessionData.Instance.startedGame || !Input.GetKeyDown(KeyCode.Escape)) return; mainMenuActive = !mainMenuActive; InputController.Instance.SetCursorLock(!mainMenuActive); if (mainMenuActive) SetMenuComponent(MainMenuController.Component.Pages); }
     public enum Component { City, DisplayContent, GameMenu, Pages, Settings }
     public partial class MenuComponent : Il2CppSystem.Object
     {
@@ -355,12 +434,18 @@ public partial class MapController : UnityEngine.MonoBehaviour
     public MapController.MapRoute playerRoute;
     public Dictionary<Transform, List<RectTransform>> staticTrackedObjects = new();
     public RectTransform tooltipOverride;
+    // The map screen: its overlay of pins; the map is enabled while it is shown.
+    public void Awake() { overlayAll = new GameObject("Overlay all").AddComponent<RectTransform>(); overlayAll.SetParent(transform, false); enabled = false; }
     public void AddNewTrackedObject(Transform trackThis, Sprite icon, Vector2 size, Color colour, bool rotate = false, Il2CppSystem.Object evidence = null)
     {
         RectTransform rt = new GameObject("Tracked").AddComponent<RectTransform>();
         if (overlayAll != null) rt.SetParent(overlayAll, false);
         rt.sizeDelta = size;
         UnityEngine.UI.Image img = rt.gameObject.AddComponent<UnityEngine.UI.Image>(); img.sprite = icon; img.color = colour;
+        // The pin is a button: a click on it is pressed on the map; hovering shows its tooltip.
+        ButtonController bc = rt.gameObject.AddComponent<ButtonController>(); bc.button = rt.gameObject.AddComponent<UnityEngine.UI.Button>();
+        bc.button.onClick.AddListener((Action)(() => PressTracked(bc)));
+        rt.gameObject.AddComponent<TooltipController>();
         if (!staticTrackedObjects.TryGetValue(trackThis, out List<RectTransform> list)) staticTrackedObjects[trackThis] = list = new List<RectTransform>();
         list.Add(rt);
     }
@@ -433,7 +518,9 @@ public partial class PopupMessageController : UnityEngine.MonoBehaviour
     public TMPro.TextMeshProUGUI titleText;
     public bool tutorialActive;
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnButtonPress(int buttonVal) { active = false; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void PopupMessage(string newMsgString, bool enableLeftButton = true, bool enableRightButton = false, string LButton = "Cancel", string RButton = "Confirm", bool anyButtonClosesMsg = true, PopupMessageController.AffectPauseState newPauseState = null, bool enableInputField = false, string inputFieldDefault = "", bool enableSecondaryLeftButton = false, string LButton2 = "", bool enableSecondaryRightButton = false, string RButton2 = "", bool enableOptionButton = false, string OButton = "", string mainTextPreWrittenOverride = "", bool newAllowEmptyInputField = false) { active = true; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void PopupMessage(string newMsgString, bool enableLeftButton = true, bool enableRightButton = false, string LButton = "Cancel", string RButton = "Confirm", bool anyButtonClosesMsg = true, PopupMessageController.AffectPauseState newPauseState = null, bool enableInputField = false, string inputFieldDefault = "", bool enableSecondaryLeftButton = false, string LButton2 = "", bool enableSecondaryRightButton = false, string RButton2 = "", bool enableOptionButton = false, string OButton = "", string mainTextPreWrittenOverride = "", bool newAllowEmptyInputField = false) { active = true; inputField.gameObject.SetActive(enableInputField); inputField.text = inputFieldDefault ?? ""; }
+    // The popup's title line, and its line entry, shown only when a popup asks for it.
+    private void Awake() { titleText = new GameObject("Title").AddComponent<TMPro.TextMeshProUGUI>(); titleText.transform.SetParent(transform, false); inputField = new GameObject("InputField").AddComponent<TMPro.TMP_InputField>(); inputField.transform.SetParent(transform, false); inputField.gameObject.SetActive(false); }
     public void RemoveMessage() { active = false; }
     public partial class AffectPauseState : Il2CppSystem.Object
     {
@@ -529,6 +616,7 @@ public partial class SessionData : UnityEngine.MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetGameTime(float newGameTime, bool updateTime = true) { gameTime = newGameTime; gameTimeDouble = newGameTime; if (updateTime) UpdateCalendar(); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetWeather(float newRain, float newWind, float newSnow, float newLightning, float newFog, float transitionSpeed = 1f, bool instant = false) { desiredRain = newRain; desiredWind = newWind; desiredSnow = newSnow; desiredLightning = newLightning; desiredFog = newFog; }
     public void PauseGame(bool showPauseText, bool delayOverride = false, bool openDesktopMode = false) { play = false; }
+    public void ResumeGame() { play = true; }
     public void SetTimeSpeed(SessionData.TimeSpeed newSpeed) { currentTimeSpeed = newSpeed; }
     // Game time: one real second is currentTimeMultiplier game minutes while the game plays; the calendar follows, and companies open and close by their shifts.
     [MethodImpl(MethodImplOptions.NoInlining)] public void Update()
@@ -582,7 +670,7 @@ public partial class ShopSelectButtonController : UnityEngine.MonoBehaviour
     public int price;
     public Interactable sellInteractable;
     [MethodImpl(MethodImplOptions.NoInlining)] public void Setup(InteractablePreset newPreset, int newPrice, BuyInterfaceController newBuyController, bool newSellMode = false, Interactable newSellInteractable = null) { preset = newPreset; price = newPrice; buyController = newBuyController; sellInteractable = newSellInteractable; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void PurchaseExecute() { if (GameplayController.Instance != null) GameplayController.Instance.AddMoney(-price, true, "purchase"); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void PurchaseExecute() { if (GameplayController.Instance != null) GameplayController.Instance.AddMoney(-price, true, "purchase"); if (preset != null && Player.Instance != null) FirstPersonItemController.Instance.PickUpItem(InteractableCreator.Instance.CreateWorldInteractable(preset, Player.Instance, null, null, Player.Instance.transform.position, Vector3.zero, null, null)); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SellExecute() { if (GameplayController.Instance != null) GameplayController.Instance.AddMoney(price, true, "sell"); }
 }
 

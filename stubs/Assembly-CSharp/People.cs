@@ -18,6 +18,7 @@ public partial class Actor : UnityEngine.MonoBehaviour
 {
     public NewAIController ai;
     public NewRoom currentRoom;
+    public Interactable interactable;
     public bool isDead;
     public bool isPlayer;
     public bool visible;
@@ -69,10 +70,14 @@ public partial class CitizenOutfitController : UnityEngine.MonoBehaviour
 
 public partial class DialogButtonController : ButtonController
 {
+    public EvidenceWitness.DialogOption option;
+    // Picking the option: the one talked to hears it.
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void OnPointerClick(UnityEngine.EventSystems.PointerEventData eventData) { InteractionController ic = InteractionController.Instance; DialogController.Instance.ExecuteDialog(option, ic.talkingTo, ic.talkingTo != null ? ic.talkingTo.node : null, Player.Instance); }
 }
 
 public partial class DialogController : UnityEngine.MonoBehaviour
 {
+    public static DialogController Instance { get; set; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void ExecuteDialog(EvidenceWitness.DialogOption dialog, Interactable saysTo, NewNode where = null, Actor saidBy = null) { }
 }
 
@@ -180,9 +185,25 @@ public partial class Human : Actor
     public string GetCitizenName() => firstName + " " + surName;
     public string GetFirstName() => firstName;
     public string GetSurName() => surName;
-    public virtual void Teleport(NewNode teleportLocation, Interactable.UsagePoint usagePoint = null, bool cancelInteraction = true, bool stopAI = false, bool dialogueRelocation = false) { if (teleportLocation == null) return; transform.position = teleportLocation.position; currentNode = teleportLocation; currentRoom = teleportLocation.room; currentGameLocation = teleportLocation.gameLocation; }
+    public virtual void Teleport(NewNode teleportLocation, Interactable.UsagePoint usagePoint = null, bool cancelInteraction = true, bool stopAI = false, bool dialogueRelocation = false)
+    {
+        if (teleportLocation == null) return;
+        transform.position = teleportLocation.position;
+        StandOn(teleportLocation);
+    }
+    // Not a game member: the actor is on the node; its room's and location's occupants follow, and a citizen at its workplace is at work.
+    internal void StandOn(NewNode teleportLocation)
+    {
+        if (currentRoom != null) currentRoom.currentOccupants.Remove(this);
+        if (currentGameLocation != null) currentGameLocation.currentOccupants.Remove(this);
+        currentNode = teleportLocation; currentRoom = teleportLocation.room; currentGameLocation = teleportLocation.gameLocation; currentBuilding = teleportLocation.building;
+        if (currentRoom != null) currentRoom.currentOccupants.Add(this);
+        if (currentGameLocation != null) currentGameLocation.currentOccupants.Add(this);
+        if (this is Citizen c) c.isAtWork = job != null && job.employer != null && currentGameLocation != null && currentGameLocation == job.employer.placeOfBusiness;
+    }
     public void UpdateMeshList() { }
-    public void UpdateOverallVisibility() { }
+    // How far the human can be seen: the citizens' whole sight range.
+    public void UpdateOverallVisibility() { if (GameplayControls.Instance != null) stealthDistance = (byte)GameplayControls.Instance.citizenSightRange; }
     public void AddCharacterTrait(CharacterTrait newTrait) { characterTraits.Add(new Human.Trait { trait = newTrait }); }
     public void RemoveCharacterTrait(CharacterTrait removeTrait) { Human.Trait found = null; foreach (Human.Trait t in characterTraits) if (t.trait == removeTrait) found = t; if (found != null) characterTraits.Remove(found); }
     public void SetJob(Occupation newJob) { if (job != null && job.employee == this) job.employee = null; job = newJob; if (newJob != null) newJob.employee = this; }
@@ -240,8 +261,9 @@ public partial class Player : Human
     [MethodImpl(MethodImplOptions.NoInlining)] public override void RecieveDamage(float amount, Actor fromWho) { currentHealth = Mathf.Max(0f, currentHealth - amount); }
     [MethodImpl(MethodImplOptions.NoInlining)] public override bool IsTrespassing(NewRoom room, out int trespassEscalation) => base.IsTrespassing(room, out trespassEscalation);
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetPosition(Vector3 newWorldPos, Quaternion newRotation) { transform.position = newWorldPos; transform.rotation = newRotation; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public override void Teleport(NewNode teleportLocation, Interactable.UsagePoint usagePoint = null, bool cancelInteraction = true, bool stopAI = false, bool dialogueRelocation = false) => base.Teleport(teleportLocation, usagePoint, cancelInteraction, stopAI, dialogueRelocation);
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public override void Teleport(NewNode teleportLocation, Interactable.UsagePoint usagePoint = null, bool cancelInteraction = true, bool stopAI = false, bool dialogueRelocation = false) { base.Teleport(teleportLocation, usagePoint, cancelInteraction, stopAI, dialogueRelocation); isOnStreet = currentGameLocation != null && currentGameLocation.thisAsStreet != null; }
+    // Where the player stands: the node under them, its room and place, whether that is a street, and whether they trespass there.
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { if (PathFinder.Instance != null && CityData.Instance != null && PathFinder.Instance.nodeMap.TryGetValue(CityData.Instance.RealPosToNode(transform.position), out NewNode n) && n != currentNode) { currentNode = n; currentRoom = n.room; currentGameLocation = n.gameLocation; isOnStreet = n.gameLocation != null && n.gameLocation.thisAsStreet != null; } isTrespassing = IsTrespassing(currentRoom, out trespassingEscalation); }
     public void AddHealth(float amount, bool affectedByDifficulty = true, bool displayDamageIndicator = false) { currentHealth = Mathf.Min(GetCurrentMaxHealth(), currentHealth + amount); }
     public void AddToKeyring(NewAddress ad, bool displayMessage = true) { foreach (NewDoor d in ad.doors) AddToKeyring(d, false); }
     public void AddToKeyring(NewDoor door, bool displayMessage = true) { if (!keyring.Contains(door)) keyring.Add(door); }

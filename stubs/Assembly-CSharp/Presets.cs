@@ -306,6 +306,10 @@ public partial class CompanyPreset : SoCustomComparison
     public int previousFakeSalesRecords { get => Get<int>(); set => Set(value); }
     public bool recordSalesData { get => Get<bool>(); set => Set(value); }
     public string GetIDName() => name;
+    // Not game members: the jobs a company of this preset is set up with ("title:occupation preset") and its shift
+    // (start, end in decimal hours), which the city reads when it sets up a company (a copy of the preset keeps them).
+    internal string[] jobs;
+    internal Vector2 hours;
 }
 
 public partial class CruncherAppPreset : SoCustomComparison
@@ -524,6 +528,7 @@ public partial class FurniturePreset : SoCustomComparison
     public enum FurnitureGroup {  }
     public partial class IntegrateableInteractable : Il2CppSystem.Object
     {
+        public InteractablePreset preset;
     }
     public partial class SubObject : Il2CppSystem.Object
     {
@@ -589,7 +594,7 @@ public partial class InteractablePreset : SoCustomComparison
         public bool usableByAI;
         public bool useDefaultKeySetting;
         public bool useStrikethrough;
-        public enum SpecialCase { None }
+        public enum SpecialCase { None, openBuyInterface }
     }
     public enum InteractionKey { Alternative, NA, Primary, Secondary }
     public enum OwnedPlacementRule { FromContent }

@@ -34,6 +34,10 @@ public static class StandInGame
         Player.Instance.isPlayer = true;
         for (int i = 0; i < 4; i++) FirstPersonItemController.Instance.slots.Add(new FirstPersonItemController.InventorySlot { index = i, hotkey = (i + 1).ToString() });
         SessionData.Instance.currentTimeMultiplier = 1f;
+        // The player's keys: the interaction keys.
+        Rewired.ControllerMap keys = new Rewired.ControllerMap();
+        foreach (var (action, key) in new[] { ("Primary", KeyCode.E), ("Secondary", KeyCode.F), ("Alternative", KeyCode.Q) }) keys.AllMaps.Add(new Rewired.ActionElementMap { actionDescriptiveName = action, keyCode = key });
+        InputController.Instance.player = new Rewired.Player(); InputController.Instance.player.controllers.maps.AddMap(keys);
         SessionData.Instance.currentTimeSpeed = SessionData.TimeSpeed.normal;
         MainMenuController mm = MainMenuController.Instance;
         StandInMenu.Build(mm);
@@ -104,7 +108,29 @@ internal static class StandInCity
         ("Shorts", new[] { CitizenOutfitController.CharacterAnchor.lowerTorso }, ClothesPreset.OutfitCategory.bed),
         ("Shirt", new[] { CitizenOutfitController.CharacterAnchor.upperTorso }, ClothesPreset.OutfitCategory.smart),
         ("Trousers", new[] { CitizenOutfitController.CharacterAnchor.lowerTorso }, ClothesPreset.OutfitCategory.smart),
+        ("Apron", new[] { CitizenOutfitController.CharacterAnchor.upperTorso }, ClothesPreset.OutfitCategory.work),
+        ("Clogs", new[] { CitizenOutfitController.CharacterAnchor.feet }, ClothesPreset.OutfitCategory.work),
     };
+    // The uniforms: occupation, the work pieces it is worn in.
+    private static readonly (string Occupation, string[] Clothes)[] Uniforms = { ("cook", new[] { "Apron", "Clogs" }), ("waiter", new[] { "Apron" }) };
+    // The kinds of side job the city posts, one of each out at a time.
+    private static readonly string[] SideJobs = { "Courier", "Surveillance" };
+    // The game's other places (no layout of the city takes them; a mod copies them or reserves a unit for them): address
+    // preset, its rooms as "configuration:room type" (the first its main floor), its company's shift and jobs.
+    private static readonly (string Address, string[] Rooms, float Start, float End, string[] Jobs)[] GamePlaces =
+    {
+        ("PawnShop", new[] { "PawnShop:shop", "storeroom:storeroom" }, 9f, 18f, new[] { "Pawnbroker:owner", "Cashier:cashier" }),
+        ("Supermarket", new[] { "Supermarket:shop", "storeroom:storeroom" }, 7f, 22f, new[] { "Manager:manager", "Cashier:cashier" }),
+        ("HardwareStore", new[] { "HardwareStore:shop", "storeroom:storeroom" }, 9f, 18f, new[] { "Owner:owner", "Cashier:cashier" }),
+        ("SyncClinic", new[] { "SyncClinic:shop", "storeroom:storeroom" }, 9f, 18f, new[] { "Doctor:doctor", "Nurse:nurse" }),
+        ("RooftopBar", new[] { "RooftopBar:diner", "kitchen:kitchen" }, 16f, 24f, new[] { "Bar Manager:manager", "Bartender:waiter" }),
+        ("Ballroom", new[] { "Ballroom:shop", "storeroom:storeroom" }, 8f, 20f, new[] { "Host:manager", "Attendant:waiter" }),
+        ("MediumOffice", new[] { "MediumOffice:office", "meeting room:meeting room" }, 9f, 17f, new[] { "Manager:manager", "Clerk:clerk" }),
+    };
+    // The game's furniture cluster templates (a coat stand by the door).
+    private static readonly string[] ClusterTemplates = { "CoatStand" };
+    // Names for the citizens the city makes to staff the jobs nobody of People holds.
+    private static readonly string[] StaffNames = { "Mara Quinn", "Otto Vance", "Nina Cole", "Pavel Ruiz", "Rosa Hart", "Sven Dahl", "Tara Finch", "Umar Reid" };
     private const string PlayerHome = "Apartment 2B";
     // The coastal boundary piece along the city's bottom edge; the plot (street, district) for a building of a preset the
     // city data lists beside the city's own (e.g. one a mod adds).
@@ -114,11 +140,12 @@ internal static class StandInCity
     internal static readonly System.Collections.Generic.Dictionary<string, string> FloorData = new();
     private static GameObject _prefabs;
     // Items the shop sells, with prices.
+    // The city's television channels (schedule) and the show each has on.
+    private static readonly (string Channel, string Show)[] TvChannels = { ("City TV", "Quiz"), ("Harbour News", "Weather") };
     private static readonly (string Item, int Price)[] ShopItems = { ("Soda", 3), ("Sandwich", 6), ("Newspaper", 2), ("Lockpick", 15) };
 
     private static readonly System.Collections.Generic.Dictionary<string, ScriptableObject> Presets = new();
     private static readonly System.Collections.Generic.List<Occupation> Jobs = new();
-    private static int _nextId;
 
     private static T Preset<T>(string name) where T : SoCustomComparison
     {
@@ -157,12 +184,33 @@ internal static class StandInCity
             foreach (string r in Rooms[kind]) ap.roomConfig.Add(Preset<RoomConfiguration>(r));
             toolbox.allAddressPresets.Add(ap);
         }
-        foreach (var c in Companies) Preset<AddressPreset>(Kind(c.Address)).company = Preset<CompanyPreset>(c.Preset);
+        foreach (var c in Companies) { CompanyPreset cp = Preset<CompanyPreset>(c.Preset); Preset<AddressPreset>(Kind(c.Address)).company = cp; cp.jobs = c.Jobs; cp.hours = new Vector2(c.Start, c.End); }
+        foreach (string c in ClusterTemplates)
+        {
+            FurnitureCluster fc = Preset<FurnitureCluster>(c); fc.allowInCompanies = true;
+            fc.clusterElements.Add(new FurnitureCluster.FurnitureClusterRule { furnitureClass = Preset<FurnitureClass>(c) });
+            toolbox.allFurnitureClusters.Add(fc);
+        }
         Preset<CompanyPreset>("Shop").enableSelling = true;
         foreach (string[] b in Buildings) { BuildingPreset bp = Preset<BuildingPreset>(b[0]); bp.floorCount = b.Length - 3; AssetLoader.Instance.allBuildingData.Add(bp); }
         BuildingPreset edge = Preset<BuildingPreset>(EdgePreset); edge.boundary = true; edge.nonEnterable = true; edge.prefab = Prefab("Sea wall");
+        // The sea wall's railing along its top.
+        GameObject railing = Prefab("Railing"); railing.transform.SetParent(edge.prefab.transform, false); railing.transform.localPosition = Vector3.up; railing.transform.localScale = new Vector3(1f, 0.1f, 0.1f);
         AssetLoader.Instance.allBuildingData.Add(edge);
         foreach (string[] rooms in Rooms.Values) foreach (string r in rooms) { RoomConfiguration rc = Preset<RoomConfiguration>(r); rc.lightsOnAtStart = true; rc.roomType = Preset<RoomTypePreset>(r); AssetLoader.Instance.allRoomConfigurations.Add(rc); }
+        foreach (var g in GamePlaces)
+        {
+            AddressPreset ap = Preset<AddressPreset>(g.Address);
+            foreach (string r in g.Rooms)
+            {
+                string[] t = r.Split(':');
+                RoomConfiguration rc = Preset<RoomConfiguration>(t[0]);
+                if (rc.roomType == null) { rc.lightsOnAtStart = true; rc.roomType = Preset<RoomTypePreset>(t[1]); rc.roomClass = Preset<RoomClassPreset>(t[0]); AssetLoader.Instance.allRoomConfigurations.Add(rc); Preset<RoomTypeFilter>(t[0]).roomClasses.Add(rc.roomClass); }
+                ap.roomConfig.Add(rc);
+            }
+            ap.company = Preset<CompanyPreset>(g.Address); ap.company.jobs = g.Jobs; ap.company.hours = new Vector2(g.Start, g.End);
+            toolbox.allAddressPresets.Add(ap);
+        }
         foreach (string f in new[] { "Bed", "Desk", "Shelf", "Counter" })
         {
             FurniturePreset fp = Preset<FurniturePreset>(f);
@@ -175,8 +223,21 @@ internal static class StandInCity
         toolbox.furnitureRoomTypeRef[Preset<RoomTypePreset>("shop")] = new List<FurniturePreset>();
         toolbox.furnitureRoomTypeRef[Preset<RoomTypePreset>("shop")].Add(Presets["FurniturePreset/Shelf"] as FurniturePreset);
         foreach (string i in new[] { "Computer", "Telephone", "Bed", "Note", "JobNote", "Battery9V", "Tracker", "Lighter", "ChocolateBar", "StarchKola" }) toolbox.objectPresetDictionary[i] = Preset<InteractablePreset>(i);
+        // Pieces with interactables built in: a home's wardrobe, a counter's till, an office's corkboard.
+        foreach (var (f, thing) in new[] { ("Wardrobe", "Wardrobe"), ("Counter", "CashRegister"), ("Corkboard", "Corkboard") })
+        {
+            FurniturePreset fp = Preset<FurniturePreset>(f);
+            if (!toolbox.allFurniture.Contains(fp)) { fp.classes.Add(Preset<FurnitureClass>(f)); toolbox.allFurniture.Add(fp); }
+            fp.integratedInteractables.Add(new FurniturePreset.IntegrateableInteractable { preset = Preset<InteractablePreset>(thing) });
+        }
+        // What the player does with a computer and a citizen, on the primary key.
+        Preset<InteractablePreset>("Computer").actions.Add(new InteractablePreset.InteractionAction { interactionName = "Use", action = Preset<AIActionPreset>("UseComputer"), keyOverride = InteractablePreset.InteractionKey.Primary });
+        Preset<InteractablePreset>("Citizen").actions.Add(new InteractablePreset.InteractionAction { interactionName = "Talk", action = Preset<AIActionPreset>("TalkTo"), keyOverride = InteractablePreset.InteractionKey.Primary });
         // A computer's operating system: its login and desktop screens and the apps it comes with.
         InteractablePreset pc = Preset<InteractablePreset>("Computer"); pc.logInApp = Preset<CruncherAppPreset>("Login"); pc.desktopApp = Preset<CruncherAppPreset>("Desktop"); pc.additionalApps.Add(Preset<CruncherAppPreset>("VMail"));
+        // The VMail app's screen content.
+        GameObject vmail = new GameObject("VMail"); vmail.transform.SetParent(Prefab("VMail").transform.parent, false); vmail.AddComponent<VMailApp>();
+        Preset<CruncherAppPreset>("VMail").appContent.Add(vmail);
         // The foods carry their retail (consumable) data.
         foreach (string f in new[] { "ChocolateBar", "StarchKola", "Note" }) Preset<InteractablePreset>(f).retailItem = Preset<RetailItemPreset>(f);
         // The drinks are held in first person as a drink.
@@ -184,6 +245,11 @@ internal static class StandInCity
         // The shop menus.
         foreach (string m in new[] { "PawnShop", "WeaponsDealer", "BlackmarketTrader", "PoliceAutomat", "Supermarket", "SupermarketShelf", "Chemist", "Hardware" }) Preset<MenuPreset>(m);
         foreach (var s in ShopItems) { InteractablePreset ip = Preset<InteractablePreset>(s.Item); ip.isInventoryItem = true; ip.spawnable = true; ip.value = new Vector2(s.Price, s.Price); toolbox.objectPresetDictionary[s.Item] = ip; }
+        // The shop sells from its menu, and its cash register's "Buy" opens the buy window.
+        foreach (var s in ShopItems) Preset<MenuPreset>("Supermarket").itemsSold.Add(Preset<InteractablePreset>(s.Item));
+        Preset<CompanyPreset>("Shop").menus.Add(Preset<MenuPreset>("Supermarket"));
+        toolbox.objectPresetDictionary["CashRegister"] = Preset<InteractablePreset>("CashRegister");
+        Preset<InteractablePreset>("CashRegister").actions.Add(new InteractablePreset.InteractionAction { interactionName = "Buy", specialCase = InteractablePreset.InteractionAction.SpecialCase.openBuyInterface });
         StreetTilePreset tile = Preset<StreetTilePreset>("StreetShort"); tile.sectionType = StreetTilePreset.StreetSection.streetShort;
         GameObject road = Prefab("Road"); Material roadMat = road.GetComponent<MeshRenderer>().sharedMaterial;
         tile.prefabList.Add(new StreetTilePreset.StreetSectionModel { prefab = road, normalMaterial = roadMat, rainMaterial = roadMat });
@@ -196,13 +262,27 @@ internal static class StandInCity
         SyncDiskPreset disk = Preset<SyncDiskPreset>("Eyes"); disk.interactable = Preset<InteractablePreset>("SyncDisk"); disk.mainEffect1 = SyncDiskPreset.Effect.NoLoitering; toolbox.allSyncDisks.Add(disk);
         // Two game books, each with its own cover.
         foreach (string b in new[] { "HarbourTales", "TheLongNight" }) { BookPreset book = Preset<BookPreset>(b); book.bookName = b; book.bookMaterial = new Material(Shader.Find("HDRP/Lit")) { name = b }; toolbox.allBooks.Add(book); }
-        // The game's pictures, one per orientation, each a 512 px texture on its material at 2 mm a pixel.
-        foreach (ArtPreset.ArtOrientation o in new[] { ArtPreset.ArtOrientation.landscape, ArtPreset.ArtOrientation.picture, ArtPreset.ArtOrientation.portrait })
+        // A book on a shelf and one lying about, each read by opening it.
+        foreach (string b in new[] { "Book", "BookNonShelf" })
+        {
+            InteractablePreset.InteractionAction read = new InteractablePreset.InteractionAction { interactionName = "Read" };
+            read.effectSwitchStates.Add(new InteractablePreset.SwitchState { state = true });
+            Preset<InteractablePreset>(b).actions.Add(read); toolbox.objectPresetDictionary[b] = Preset<InteractablePreset>(b);
+        }
+        InteriorControls.Instance.bookNonShelf = Preset<InteractablePreset>("BookNonShelf");
+        // The game's pictures, one per orientation (graffiti: a poster on a wall), each a 512 px texture on its material at 2 mm a pixel.
+        foreach (ArtPreset.ArtOrientation o in new[] { ArtPreset.ArtOrientation.landscape, ArtPreset.ArtOrientation.picture, ArtPreset.ArtOrientation.portrait, ArtPreset.ArtOrientation.graffiti })
         {
             ArtPreset art = Preset<ArtPreset>("Art" + o); art.material = new Material(Shader.Find("HDRP/Lit")) { name = "Art" + o };
             art.material.SetTexture("_BaseColorMap", new Texture2D(512, 512) { name = "Art" + o }); art.pixelScaleMultiplier = 0.002f;
             art.orientationCompatibility.Add(o); toolbox.allArt.Add(art);
         }
+        // A picture frame: furniture that hangs the game's art of its orientation.
+        FurniturePreset frame = Preset<FurniturePreset>("Picture frame"); frame.isArt = true; frame.artOrientation = ArtPreset.ArtOrientation.landscape;
+        frame.classes.Add(Preset<FurnitureClass>("Picture frame")); toolbox.allFurniture.Add(frame);
+        // The game's sound events, each held by the audio controls under its name.
+        foreach (PropertyInfo p in typeof(AudioControls).GetProperties())
+            if (p.PropertyType == typeof(AudioEvent)) { AudioEvent e = Preset<AudioEvent>(p.Name); e.guid = "event:/UI/" + p.Name; p.SetValue(AudioControls.Instance, e); }
         // A killer style that paints text on walls.
         Preset<MurderMO>("Painter").graffiti.Add(new MurderMO.Graffiti { preset = Preset<InteractablePreset>("Graffiti"), color = Color.red, size = 2f });
         // The wardrobe: each piece with the body parts it covers and the outfits it goes in.
@@ -211,10 +291,16 @@ internal static class StandInCity
             ClothesPreset cp = Preset<ClothesPreset>(name); cp.outfitCategories.Add(category);
             foreach (CitizenOutfitController.CharacterAnchor a in covers) cp.covers.Add(a);
             cp.baseColourSource = cp.colour1Source = cp.colour2Source = cp.colour3Source = ClothesPreset.ClothingColourSource.NoColourChange;
+            cp.suitableForGenders.Add(Human.Gender.female); cp.suitableForGenders.Add(Human.Gender.male); cp.suitableForBuilds.Add(Descriptors.BuildType.average);
             toolbox.allClothes.Add(cp); toolbox.clothesDictionary[name] = cp;
         }
+        foreach (string j in SideJobs) Preset<JobPreset>(j).frequency = 1;
+        foreach (string i in new[] { "Fingerprint", "Footprint" }) toolbox.objectPresetDictionary[i] = Preset<InteractablePreset>(i);
+        foreach (var (occupation, clothes) in Uniforms) foreach (string c in clothes) Preset<OccupationPreset>(occupation).workOutfit.Add(Preset<ClothesPreset>(c));
         GameplayControls gc = GameplayControls.Instance;
         gc.publicYearZero = 1979; gc.startingYear = 0; gc.dayZero = 6; gc.yearZeroLeapYearCycle = 1;
+        gc.citizenSightRange = 20f; gc.citizenFOV = 120f; gc.minimumStealthDetectionRange = 1.5f;
+        gc.bleedingSpatter = Preset<SpatterPatternPreset>("Bleeding");
     }
 
     /// <summary>Strings.LoadTextFiles: the game's text files, here the names of the city's places.</summary>
@@ -259,7 +345,7 @@ internal static class StandInCity
         switch (state)
         {
             case CityConstructor.LoadState.parsingFile:
-                Jobs.Clear(); _nextId = 0;
+                Jobs.Clear();
                 city.cityName = Name; city.seed = Name; city.citySize = new Vector2(4, 2);
                 city.ParseFloorData();
                 PathFinder.Instance.nodeMap.Clear(); PathFinder.Instance.nodeSize = new Vector3(NodeSize, NodeSize, FloorHeight);
@@ -274,7 +360,7 @@ internal static class StandInCity
             case CityConstructor.LoadState.generateBuildings:
                 for (int i = 0; i < Buildings.Length; i++) Building(city, i, Presets["BuildingPreset/" + Buildings[i][0]] as BuildingPreset, Buildings[i][1], Buildings[i][2]);
                 foreach (BuildingPreset bp in AssetLoader.Instance.allBuildingData)
-                    if (!Presets.ContainsValue(bp) && !bp.boundary && !bp.boundaryCorner) { Building(city, Buildings.Length, bp, ExtraPlot[0], ExtraPlot[1]); break; }
+                    if (!Presets.ContainsValue(bp) && !bp.boundary && !bp.boundaryCorner) Building(city, CityBuildings.Instance.buildingDirectory.Count, bp, ExtraPlot[0], ExtraPlot[1]);
                 break;
             case CityConstructor.LoadState.generateBlueprints:
                 cc.GetComponent<RoomsLoader>().StartLoading();
@@ -287,18 +373,22 @@ internal static class StandInCity
                 break;
             case CityConstructor.LoadState.connectRooms:
                 foreach (NewAddress a in city.addressDirectory) Door(city, a);
+                foreach (NewAddress a in city.addressDirectory) Passcode(a);
                 break;
             case CityConstructor.LoadState.generateCitizens:
                 foreach (var p in People) Citizen(city, p);
+                // The jobs nobody holds are staffed by citizens the city makes for them (they have no home).
+                foreach (Occupation o in Jobs.ToArray()) if (o.employee == null) { string[] n = StaffNames[Jobs.IndexOf(o) % StaffNames.Length].Split(' '); Citizen(city, (n[0], n[1], (Human.Gender)(Jobs.IndexOf(o) % 2), null, Jobs.IndexOf(o))); }
                 Home(Player.Instance, Address(city, PlayerHome));
                 Player.Instance.firstName = "Sam"; Player.Instance.surName = "Reyes"; Player.Instance.citizenName = "Sam Reyes";
-                Player.Instance.movementWalkSpeed = WalkSpeed; Player.Instance.movementRunSpeed = RunSpeed;
+                Player.Instance.movementWalkSpeed = WalkSpeed; Player.Instance.movementRunSpeed = RunSpeed; Player.Instance.isSeenByOthers = true;
+                Player.Instance.maximumHealth = Player.Instance.currentHealth = 1f;
                 break;
             case CityConstructor.LoadState.generateRelationships:
                 Relationships(city);
                 break;
             case CityConstructor.LoadState.generateEvidence:
-                foreach (Citizen c in city.citizenDirectory) c.evidenceEntry = new Evidence { evID = "citizen" + c.humanID, name = c.GetCitizenName() };
+                foreach (Citizen c in city.citizenDirectory) c.interactable.evidence = c.evidenceEntry = new EvidenceWitness { evID = "citizen" + c.humanID, name = c.GetCitizenName(), interactable = c.interactable };
                 foreach (NewAddress a in city.addressDirectory) a.evidenceEntry = new Evidence { evID = "address" + a.id, name = a.name };
                 break;
             case CityConstructor.LoadState.generateInteriors:
@@ -306,7 +396,7 @@ internal static class StandInCity
                 foreach (NewAddress a in city.addressDirectory) GenerationController.Instance.GenerateAddressDecor(a);
                 break;
             case CityConstructor.LoadState.prepareCitizens:
-                foreach (Citizen c in city.citizenDirectory) c.Teleport(c.home.GetDestinationNode());
+                foreach (Citizen c in city.citizenDirectory) c.Teleport((c.home ?? c.job.employer.address).GetDestinationNode());
                 Player.Instance.Teleport(Player.Instance.home.GetDestinationNode());
                 Player.Instance.AddToKeyring(Player.Instance.home, false);
                 break;
@@ -315,9 +405,23 @@ internal static class StandInCity
                 break;
             case CityConstructor.LoadState.finalizing:
                 SessionData.Instance.SetGameTime(StartHour);
+                Television(SessionData.Instance);
                 foreach (Company c in city.companyDirectory) c.openForBusinessActual = IsShiftTime(c, StartHour);
+                SideJobController jobs = SideJobController.Instance;
+                jobs.jobTracking.Clear(); jobs.allJobsDictionary.Clear(); jobs.enableJobs = true;
+                foreach (string j in SideJobs) jobs.jobTracking.Add(new SideJobController.JobTracking { preset = Presets["JobPreset/" + j] as JobPreset });
+                jobs.JobCreationCheck();
                 break;
         }
+    }
+
+    // The city's channels, each on air with its schedule's show: a picture sheet shown a cell at a time on every television.
+    private static void Television(SessionData session)
+    {
+        session.televisionChannels.Clear();
+        foreach (var (channel, show) in TvChannels)
+            session.televisionChannels.Add(new SessionData.TelevisionChannel { broadcastMaterialInstanced = new Material(Shader.Find("HDRP/Lit")) { name = channel },
+                currentBroadcastSchedule = new SessionData.TelevisionPreset { name = channel }, currentShow = new SessionData.TelevisionPreset { name = show, spriteSheet = new Texture2D(8, 8) { name = show } } });
     }
 
     private static DistrictController District(string name)
@@ -333,7 +437,7 @@ internal static class StandInCity
     {
         foreach (StreetController s in city.streetDirectory) if (s.name == name) return s;
         StreetController st = Make<StreetController>(name);
-        st.streetID = city.streetDirectory.Count; st.district = district; st.isOutside = true; st.isAlley = name.Contains("Alley");
+        st.streetID = city.streetDirectory.Count; st.district = district; st.isOutside = true; st.isAlley = name.Contains("Alley"); st.thisAsStreet = st;
         city.streetDirectory.Add(st);
         NewRoom r = Room(city, st, null, null, "street", new Vector3Int(st.streetID * 10, -RoomDepth - 1, 0));
         st.nodes.Add(r.GetNodes()[0]);
@@ -442,7 +546,7 @@ internal static class StandInCity
             room.nodes.Add(node); PathFinder.Instance.nodeMap[new Vector3(c.x, c.y, c.z)] = node;
             if (location is NewAddress ad) ad.nodes.Add(node);
         }
-        room.middleRoomPosition = room.GetNodes()[0].position;
+        room.middleRoomPosition = room.GetNodes()[room.nodes.Count / 2].position;
         // The room's floor under its cells, as the game's floor pieces are (what stands or is put in the room finds it by a ray).
         Bounds under = new Bounds(room.middleRoomPosition, Vector3.zero);
         foreach (NewNode n in room.GetNodes()) under.Encapsulate(n.position);
@@ -453,16 +557,16 @@ internal static class StandInCity
 
     private static void Company(CityData city, NewAddress ad)
     {
-        var spec = Array.Find(Companies, x => x.Address == ad.name);
         Company c = new Company { companyID = city.companyDirectory.Count + 1, name = ad.name, shortName = ad.name.Split(' ')[0], address = ad, placeOfBusiness = ad, preset = ad.addressPreset.company };
         ad.company = c;
-        foreach (string j in spec.Jobs ?? Array.Empty<string>())
+        // The jobs of the company's preset.
+        foreach (string j in c.preset.jobs ?? Array.Empty<string>())
         {
             string[] t = j.Split(':');
-            Occupation o = new Occupation { id = Jobs.Count + 1, name = t[0], employer = c, preset = Preset<OccupationPreset>(t[1]), startTimeDecimalHour = spec.Start, endTimeDecialHour = spec.End, paygrade = 1f, isOwner = t[1] == "owner" };
+            Occupation o = new Occupation { id = Jobs.Count + 1, name = t[0], employer = c, preset = Preset<OccupationPreset>(t[1]), startTimeDecimalHour = c.preset.hours.x, endTimeDecialHour = c.preset.hours.y, paygrade = 1f, isOwner = t[1] == "owner" };
             c.companyRoster.Add(o); Jobs.Add(o);
         }
-        if (c.preset.enableSelling) foreach (var s in ShopItems) c.prices[Presets["InteractablePreset/" + s.Item] as InteractablePreset] = s.Price;
+        if (c.preset.enableSelling) foreach (MenuPreset m in c.preset.menus) foreach (InteractablePreset i in m.itemsSold) c.prices[i] = Mathf.RoundToInt(i.value.x);
         city.companyDirectory.Add(c);
     }
 
@@ -491,6 +595,18 @@ internal static class StandInCity
         ad.entrances.Add(entrance); node.room.entrances.Add(entrance);
     }
 
+    // The address's passcode, four digits drawn for it; an office's door has a keypad lock that takes it.
+    private static void Passcode(NewAddress ad)
+    {
+        System.Random digits = new System.Random(ad.id);
+        ad.passcode = new GameplayController.Passcode { type = (GameplayController.PasscodeType)2, id = ad.id };
+        for (int i = 0; i < 4; i++) ad.passcode.digits.Add(digits.Next(10));
+        if (ad.preset.name != "office") return;
+        NewDoor door = ad.doors[0];
+        door.preset = Preset<DoorPreset>("Keypad"); door.preset.lockType = (DoorPreset.LockType)2;
+        door.lockInteractableFront.passcode = ad.passcode; door.lockInteractableFront.passwordSource = ad;
+    }
+
     private static void Citizen(CityData city, (string First, string Sur, Human.Gender Gender, string Home, int Job) p)
     {
         Citizen c = Make<Citizen>(p.First + " " + p.Sur);
@@ -499,7 +615,12 @@ internal static class StandInCity
         c.maximumHealth = c.currentHealth = 1f; c.maxNerve = c.currentNerve = 1f; c.movementWalkSpeed = WalkSpeed; c.movementRunSpeed = RunSpeed;
         c.birthday = (1 + c.humanID * 2) + "/" + (1 + c.humanID % 12); c.attractedTo.Add(p.Gender == Human.Gender.male ? Human.Gender.female : Human.Gender.male);
         c.ai = c.gameObject.AddComponent<NewAIController>(); c.ai.human = c;
+        c.seesOthers = c.isSeenByOthers = true;
+        c.lookAtThisTransform = new GameObject("Eyes").transform; c.lookAtThisTransform.SetParent(c.transform, false); c.lookAtThisTransform.localPosition = new Vector3(0f, 1.6f, 0f);
         c.speechController = c.gameObject.AddComponent<SpeechController>();
+        // The citizen's talk interactable, with its controller on the citizen.
+        c.interactable = new Interactable { preset = Preset<InteractablePreset>("Citizen"), isActor = c, belongsTo = c, name = c.name };
+        c.interactable.controller = c.gameObject.AddComponent<InteractableController>(); c.interactable.controller.interactable = c.interactable;
         c.outfitController = c.gameObject.AddComponent<CitizenOutfitController>(); c.outfitController.currentOutfit = ClothesPreset.OutfitCategory.casual;
         foreach (ClothesPreset.OutfitCategory cat in new[] { ClothesPreset.OutfitCategory.casual, ClothesPreset.OutfitCategory.bed, ClothesPreset.OutfitCategory.smart })
         {
@@ -507,7 +628,7 @@ internal static class StandInCity
             foreach (var cl in Clothes) if (cl.Category == cat) outfit.clothes.Add(new CitizenOutfitController.OutfitClothes { clothes = cl.Name, baseColor = Color.white });
             c.outfitController.outfits.Add(outfit);
         }
-        Home(c, Address(city, p.Home));
+        if (p.Home != null) Home(c, Address(city, p.Home)); else c.isHomeless = true;
         if (p.Job >= 0) c.SetJob(Jobs[p.Job]);
         if (c.job != null && c.job.isOwner) c.job.employer.director = c;
         city.citizenDirectory.Add(c);
@@ -525,9 +646,9 @@ internal static class StandInCity
             foreach (Citizen b in city.citizenDirectory)
             {
                 if (a.humanID >= b.humanID) continue;
-                if (a.home == b.home && a.surName == b.surName) { a.AddAcquaintance(b, 1f, Acquaintance.ConnectionType.lover); a.partner = b; b.partner = a; }
-                else if (a.home == b.home) a.AddAcquaintance(b, 1f, Acquaintance.ConnectionType.friend);
-                else if (a.home.building == b.home.building) a.AddAcquaintance(b, 0.5f, Acquaintance.ConnectionType.neighbor);
+                if (a.home != null && a.home == b.home && a.surName == b.surName) { a.AddAcquaintance(b, 1f, Acquaintance.ConnectionType.lover); a.partner = b; b.partner = a; }
+                else if (a.home != null && a.home == b.home) a.AddAcquaintance(b, 1f, Acquaintance.ConnectionType.friend);
+                else if (a.home != null && b.home != null && a.home.building == b.home.building) a.AddAcquaintance(b, 0.5f, Acquaintance.ConnectionType.neighbor);
                 else if (a.job != null && b.job != null && a.job.employer == b.job.employer) a.AddAcquaintance(b, 0.7f, Acquaintance.ConnectionType.workTeam);
             }
         foreach (Company c in city.companyDirectory)
@@ -540,18 +661,25 @@ internal static class StandInCity
     {
         string kind = ad.preset.name;
         Human owner = ad.inhabitants.Count > 0 ? ad.inhabitants[0] : null;
-        if (kind == "apartment") { Furnish(city, ad, "Bed", "Bed", owner); Phone(city, ad, owner); }
+        if (kind == "apartment") { Furnish(city, ad, "Bed", "Bed", owner); Phone(city, ad, owner); Bookshelf(city, ad, owner); }
         if (ad == Player.Instance.home || kind == "office") Furnish(city, ad, "Desk", "Computer", ad == Player.Instance.home ? Player.Instance : null);
         if (kind == "office" || kind == "diner") Phone(city, ad, null);
-        if (kind == "shop") { List<FurniturePreset> shelves = Toolbox.Instance.furnitureRoomTypeRef[ad.rooms[0].preset.roomType]; for (int i = 0; i < ShopItems.Length; i++) Furnish(city, ad, shelves[i % shelves.Count].name, ShopItems[i].Item, null); }
+        if (kind == "shop") { List<FurniturePreset> shelves = Toolbox.Instance.furnitureRoomTypeRef[ad.rooms[0].preset.roomType]; for (int i = 0; i < ShopItems.Length; i++) Furnish(city, ad, shelves[i % shelves.Count].name, ShopItems[i].Item, null); Furnish(city, ad, "Counter", "CashRegister", null); }
         if (kind == "diner") Furnish(city, ad, "Counter", null, null);
+        if (kind == "apartment" || kind == "diner") Furnish(city, ad, "Picture frame", null, null);
+        if (kind == "apartment") Furnish(city, ad, "Wardrobe", null, owner);
+        if (kind == "office") Furnish(city, ad, "Corkboard", null, null);
     }
 
     private static Interactable Furnish(CityData city, NewAddress ad, string furniture, string item, Human owner)
     {
+        // The first node of the address with no furniture yet, so each piece stands apart.
         NewNode node = ad.GetDestinationNode();
+        foreach (NewNode n in ad.nodes) if (n.individualFurniture.Count == 0 && n.interactables.Count == 0) { node = n; break; }
         FurnitureLocation fl = new FurnitureLocation(new List<FurnitureClass>(), 0, node, new List<NewNode>(), false, Vector2.zero, 0, Vector3.one, false, Vector3.zero);
-        Toolbox.Instance.LoadDataFromResources(furniture, out fl.furniture); fl.id = ++_nextId;
+        Toolbox.Instance.LoadDataFromResources(furniture, out fl.furniture);
+        // Art furniture takes the game's first picture of its orientation.
+        if (fl.furniture.isArt) foreach (ArtPreset art in Toolbox.Instance.allArt) if (!fl.pickedArt && art.orientationCompatibility.Contains(fl.furniture.artOrientation)) { fl.art = art; fl.pickedArt = true; }
         fl.coversNodes.Add(node); node.individualFurniture.Add(fl);
         node.room.AddFurnitureCustom(fl);
         if (item == null) return null;
@@ -562,10 +690,14 @@ internal static class StandInCity
 
     private static Interactable Interactable(CityData city, InteractablePreset preset, Human owner, NewNode node)
     {
-        Interactable i = InteractableCreator.Instance.CreateWorldInteractable(preset, owner, owner, null, node.position, Vector3.zero, null, null, "");
-        i.node = node; i.worldObjectRoomParent = node.room;
-        node.interactables.Add(i); node.room.worldObjects.Add(i); city.interactableDirectory.Add(i);
-        return i;
+        return InteractableCreator.Instance.CreateWorldInteractable(preset, owner, owner, null, node.position, Vector3.zero, null, null, "");
+    }
+
+    // A shelf holding one of the game's books.
+    private static void Bookshelf(CityData city, NewAddress ad, Human owner)
+    {
+        Interactable i = Furnish(city, ad, "Shelf", "Book", owner);
+        i.book = Toolbox.Instance.allBooks[ad.id % Toolbox.Instance.allBooks.Count]; i.bo = i.book.name;
     }
 
     private static void Phone(CityData city, NewAddress ad, Human owner)

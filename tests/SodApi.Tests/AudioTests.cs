@@ -36,6 +36,20 @@ public class AudioTests
     }
 
     [Theory]
+    [InlineData(false)]
+    [InlineData(true)]   // in the world: a one-shot where it is made
+    public void GameSoundsPlayByName(bool inTheWorld)
+    {
+        Assert.True(Sod.Audio.Exists("mainButton"));
+        var sound = inTheWorld ? Mod.Audio.PlayAt("mainButton", Sod.Player.Position, 0.5f) : Mod.Audio.Play("mainButton", 0.5f);
+        Game.Frames(2);
+        Assert.True(sound.IsPlaying);
+        sound.Stop();
+        Game.Frames(2);
+        Assert.False(sound.IsPlaying);
+    }
+
+    [Theory]
     [InlineData(0.25f, 0.25f)]
     [InlineData(3f, 1f)]            // volumes stay between silence and full
     [InlineData(-1f, 0f)]

@@ -8,16 +8,8 @@ public class MediaTests
 {
     private static ModContext Mod => TestMod.Instance.Mod;
 
-    private static TMPro.TextMeshProUGUI Text() => new UnityEngine.GameObject("Text").AddComponent<TMPro.TextMeshProUGUI>();
-
-    /// <summary>The paper the game shows: its headline and column texts.</summary>
-    private static NewspaperController Paper()
-    {
-        var nc = NewspaperController.Instance;
-        nc.mainArticleHeadline ??= Text(); nc.mainArticleColumn1 ??= Text(); nc.mainArticleColumn2 ??= Text(); nc.mainArticleColumn3 ??= Text();
-        nc.article2Headline ??= Text(); nc.article2Column1 ??= Text(); nc.article2Column2 ??= Text(); nc.article2Column3 ??= Text();
-        return nc;
-    }
+    /// <summary>The paper the game shows: its headline, column and ad texts.</summary>
+    private static NewspaperController Paper() => NewspaperController.Instance;
 
     [Fact]
     public void NewsStoriesArePrintedInThePaper()
@@ -34,6 +26,15 @@ public class MediaTests
         Assert.Equal(new[] { "Workers walk", "out at", "dawn" }, new[] { nc.mainArticleColumn1.text, nc.mainArticleColumn2.text, nc.mainArticleColumn3.text });
         Assert.True(story.Remove());
         Assert.DoesNotContain(Mod.News.Stories, s => s.Id == story.Id);
+    }
+
+    [Fact]
+    public void AdsArePrintedInTheAdSlot()
+    {
+        var ad = Mod.News.Publish("Fresh fish", "Pier 3, daily", (NewsSlot)3);
+        Game.Frames(2);
+        Assert.Equal("Fresh fish\nPier 3, daily", Paper().ad1Text.text);
+        ad.Remove();
     }
 
     [Theory]
@@ -55,7 +56,6 @@ public class MediaTests
     [Fact]
     public void ScreenEffectsChangeTheViewAndEndAfterTheirTime()
     {
-        CameraController.Instance.cam ??= new UnityEngine.GameObject("Camera").AddComponent<UnityEngine.Camera>();
         var cam = CameraController.Instance.cam;
         var fov = Sod.Screen.Fov(100f, 0.3f, 0f);
         Game.Frames(2);
@@ -63,6 +63,19 @@ public class MediaTests
         Assert.True(Game.FramesUntil(() => !fov.IsActive));
         Game.Frames(2);
         Assert.Equal(70f, cam.fieldOfView, 1f);   // the game's own view comes back
+    }
+
+    [Fact]
+    public void AShakeMovesTheCameraAndPutsItBack()
+    {
+        var view = CameraController.Instance.cam.transform;
+        var rest = view.localPosition;
+        var shake = Sod.Screen.Shake(2f, 0.3f);
+        Game.Frames(3);
+        Assert.NotEqual(rest, view.localPosition);
+        Assert.True(Game.FramesUntil(() => !shake.IsActive));
+        Game.Frames(2);
+        Assert.Equal(rest, view.localPosition);
     }
 
     [Fact]
@@ -83,7 +96,6 @@ public class MediaTests
     public void MarkersArePinnedOnTheMapAndTakenOff()
     {
         var mc = MapController.Instance;
-        mc.overlayAll ??= new UnityEngine.GameObject("Map").AddComponent<UnityEngine.RectTransform>();   // the map screen the game builds
         var before = mc.staticTrackedObjects.Count;
         var diner = new AddressRef(Sod.World.FindAddress("Kettle Diner").id);
         var pin = Mod.Map.Mark("meet", diner, "Meeting point", b => b.Color(UnityEngine.Color.red).LabelOnHover());
@@ -95,10 +107,28 @@ public class MediaTests
         UnityEngine.UI.Image icon = null;
         foreach (var kv in mc.staticTrackedObjects) icon = kv.Value[0].GetComponent<UnityEngine.UI.Image>();
         Assert.Equal(UnityEngine.Color.red, icon.color);
+        MapMarker clicked = null;
+        using (Mod.Map.Clicked.Subscribe(e => clicked = e.Marker))
+            icon.GetComponent<ButtonController>().button.onClick.Invoke();   // the player clicks the pin
+        Assert.Same(pin, clicked);
         Assert.True(pin.Remove());
         Game.Frames(2);
         Assert.Equal(before, mc.staticTrackedObjects.Count);
         Assert.DoesNotContain(pin, Mod.Map.Markers);
+    }
+
+    [Fact]
+    public void TheMapOpensWithTheGamePausedAndClosesWithTimeGoingOn()
+    {
+        Assert.True(Sod.Map.Open());
+        Assert.True(Sod.Map.IsOpen);
+        double paused = SessionData.Instance.gameTimeDouble;
+        Game.Frames(3);
+        Assert.Equal(paused, SessionData.Instance.gameTimeDouble);
+        Assert.True(Sod.Map.Close());
+        Assert.False(Sod.Map.IsOpen);
+        Game.Frames(3);
+        Assert.True(SessionData.Instance.gameTimeDouble > paused);
     }
 
     [Fact]

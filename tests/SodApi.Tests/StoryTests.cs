@@ -30,6 +30,23 @@ public class StoryTests
     }
 
     [Fact]
+    public void OfferedQuestsAreOpenAndStartWhenTheBriefingIsAccepted()
+    {
+        var quest = Sod.Content.Quest("favour", "A favour", q => q
+            .Stage("only", s => s.Text("Do it").Goal(QuestGoal.Manual("done")).Finish()));
+        Assert.True(quest.Offer());
+        Game.Frames(20);                                     // quests are looked at every 15 frames
+        var run = Assert.Single(quest.Runs);
+        Assert.Equal(QuestState.Offered, run.State);
+        Assert.Contains(run, Sod.Content.Quests.Active);
+        PopupMessageController.Instance.OnButtonPress(1);   // the player presses Accept
+        Game.Frames(3);
+        Assert.True(run.IsActive);
+        Assert.Equal("only", run.Stage);
+        run.Abandon();
+    }
+
+    [Fact]
     public void CaseObjectivesCompleteWhenThePlayerReachesTheGoal()
     {
         var @case = Sod.Cases.Create("Lost keys");
@@ -50,19 +67,12 @@ public class StoryTests
         Assert.False(o.Complete());   // an ended objective does not end again
     }
 
-    /// <summary>
-    /// The game opens a conversation with a citizen and refreshes its options, as talking to them does; the options are
-    /// read while the game builds its buttons (SOD API takes its own back out afterwards).
-    /// </summary>
-    private static List<EvidenceWitness.DialogOption> Talk(Interactable talk)
+    /// <summary>The player walks up to a citizen and talks to them: the options the conversation shows, by their presets.</summary>
+    private static List<DialogPreset> Talk(Citizen who)
     {
-        var shown = new List<EvidenceWitness.DialogOption>();
-        using var hook = TestMod.Instance.Mod.Patch.Before(typeof(InteractionController), "RefreshDialogOptions", _ =>
-        {
-            foreach (var o in ((EvidenceWitness)talk.evidence).dialogOptions[Evidence.DataKey.dialogOption]) shown.Add(o);
-        });
-        InteractionController.Instance.SetDialog(true, talk);
-        InteractionController.Instance.RefreshDialogOptions();
+        SharedTests.Hands.Use(who.interactable, "Talk");
+        var shown = new List<DialogPreset>();
+        foreach (var b in InteractionController.Instance.dialogOptions) shown.Add(b.option.preset);
         return shown;
     }
 
@@ -71,16 +81,21 @@ public class StoryTests
     {
         string heard = null;
         var ask = Sod.Content.Dialog("ask-time", "What time is it?").Once().OnChosen(c => heard = c.Citizen.Native.firstName);
-        Sod.Content.Dialog("ask-never", "Never shown").When(_ => false);
-        var talk = new Interactable { isActor = Sod.World.FindCitizen("Clara Voss"), evidence = new EvidenceWitness() };
-        var options = Talk(talk);
-        var offered = Assert.Single(options);
-        Assert.Equal(ask.Preset.Pointer, offered.preset.Pointer);
-        new UnityEngine.GameObject("Dialog").AddComponent<DialogController>().ExecuteDialog(offered, talk);
-        Game.Frames(2);
-        Assert.Equal("Clara", heard);
-        Assert.Empty(Talk(talk));   // asked once, not offered again
-        InteractionController.Instance.SetDialog(false, null);
+        var never = Sod.Content.Dialog("ask-never", "Never shown").When(_ => false);
+        var clara = Sod.World.FindCitizen("Clara Voss");
+        try
+        {
+            var shown = Talk(clara);
+            Assert.Contains(ask.Preset, shown);
+            Assert.DoesNotContain(never.Preset, shown);
+            // The player picks the option's button.
+            foreach (var b in InteractionController.Instance.dialogOptions) if (b.option.preset == ask.Preset) b.OnPointerClick(null);
+            Game.Frames(2);
+            Assert.Equal("Clara", heard);
+            InteractionController.Instance.SetDialog(false, null);   // the player says goodbye
+            Assert.DoesNotContain(ask.Preset, Talk(clara));   // asked once, not offered again
+        }
+        finally { InteractionController.Instance.SetDialog(false, null); }
     }
 
     [Fact]
@@ -117,31 +132,27 @@ public class StoryTests
         Assert.Equal(thread.Id, arrived.Thread.Id);
     }
 
-    /// <summary>The game spawns a computer's screen when the player comes close: controller, OS canvas, interactable.</summary>
-    private static ComputerController SpawnComputer()
-    {
-        var desk = Sod.World.FindInteractables("Computer")[0];
-        var go = new UnityEngine.GameObject("Computer");
-        var ic = go.AddComponent<InteractableController>();
-        var pc = go.AddComponent<ComputerController>();
-        ic.interactable = desk; ic.computer = pc; desk.controller = ic; pc.ic = ic;
-        pc.osCanvas = new UnityEngine.GameObject("OS").AddComponent<UnityEngine.Canvas>();
-        return pc;
-    }
-
     [Fact]
-    public void ComputerAppsOpenOnLoadedComputers()
+    public void ThePlayerUsesAComputerAndItsApps()
     {
         ComputerScreen opened = null;
         var app = Sod.Content.ComputerApp("notes", "Notes", b => b.OnOpen(s => opened = s));
-        var pc = SpawnComputer();
-        Game.Frames(2);
-        var info = Assert.Single(Sod.Computers.Loaded, c => c.Native == pc);
+        // The player walks up to the computer at home and uses it.
+        var desk = Sod.World.FindInteractables("Computer").First(c => c.node.gameLocation == Player.Instance.home);
+        SharedTests.Hands.Use(desk, "Use");
+        Assert.True(Game.FramesUntil(() => Sod.Computers.IsUsing));
+        var pc = desk.controller.computer;
+        var info = Sod.Computers.Current;
+        Assert.Same(pc, info.Native);
         Assert.True(Sod.Computers.Open(info, "notes"));
         Game.Frames(2);
         Assert.NotNull(opened);
         Assert.Same(app.GamePreset, pc.currentApp);
         Assert.Contains(opened, app.OpenScreens);
         Assert.False(Sod.Computers.Open(info, "no-such-app"));
+        // The game's own VMail app shows on the computer's screen.
+        Assert.True(Sod.Computers.Open(info, "VMail"));
+        Game.Frames(2);
+        Assert.Same(pc, pc.osCanvas.GetComponentInChildren<VMailApp>(true).controller);
     }
 }
