@@ -3,8 +3,8 @@
 // chainloader does, shows the BepInEx log on the console, lets the game stand-in load its small city, runs frames, quits
 // the game and unloads the plugins. Without --frames it runs in real time until "quit" (or Ctrl+C), and takes the player's input
 // from standard input, one command a line, done at the next frame:
-//   look NAME   aim at the thing called NAME (the nearest); "look" alone looks away
-//   press KEYS  hold keys for one frame: Mouse0 (Primary interaction), Mouse1, Mouse2, Ctrl+Alt+T, ...
+//   look NAME   walk up to the thing called NAME (the nearest) and face it; "[Look] NAME" once the game shows it looked at
+//   press KEYS  hold keys for one frame: E, F, Q (the Primary, Secondary, Alternative interaction), Ctrl+Alt+T, ...
 //   answer N    press button N (0 = first) of the popup that is open
 //   quit
 // The screen shows on the console too: popups as "[Popup] text", notifications as "[Note] text".
@@ -60,6 +60,8 @@ bool ready = false;
 var input = new System.Collections.Concurrent.ConcurrentQueue<string>();
 if (frames < 0) new Thread(() => { for (string? line; (line = Console.In.ReadLine()) != null;) input.Enqueue(line); }) { IsBackground = true }.Start();
 var held = new List<UnityEngine.KeyCode>();
+Interactable? aim = null;
+int steps = 0;
 var clock = System.Diagnostics.Stopwatch.StartNew();
 
 // The main menu settles for a few frames, then a new game loads the city, one load state per frame.
@@ -71,6 +73,17 @@ for (int frame = 0; !stop && (frames < 0 || frame < frames); frame++)
     foreach (var k in held) UnityEngine.StandIn.Release(k);
     held.Clear();
     while (input.TryDequeue(out var line)) Command(line.Trim());
+    // Walking up to what "look" names: a step away from it on one side after another, a frame each, facing it, until the
+    // game shows it as looked at.
+    if (aim != null && InteractionController.Instance.currentLookingAtInteractable?.interactable == aim) { Console.WriteLine("[Look] " + aim.GetName()); aim = null; }
+    else if (aim != null && steps++ < 24)
+    {
+        var side = UnityEngine.Quaternion.Euler(0f, steps * 45f, 0f) * UnityEngine.Vector3.forward;
+        if (aim.node != null) Player.Instance.Teleport(aim.node);
+        Player.Instance.transform.position = aim.controller.transform.position + side * 1.2f;
+        Player.Instance.transform.rotation = UnityEngine.Quaternion.LookRotation(-side);
+    }
+    else if (aim != null) { log.LogWarning("No way to look at " + aim.GetName()); aim = null; }
     StandInGame.Frame(1f / 60f);
     if (!ready && worldReady?.GetValue(null) is true) { ready = true; log.LogInfo($"World ready at frame {frame}: {CityData.Instance.cityName}"); }
     coop?.Poll();
@@ -99,9 +112,11 @@ void Command(string line)
             held.Add(key);
         }
     else if (verb == "look")
-        InteractionController.Instance.currentLookingAtInteractable = UnityEngine.Object.FindObjectsOfType<InteractableController>()
-            .Where(c => arg.Length > 0 && c.interactable != null && c.interactable.GetName() == arg)
-            .OrderBy(c => UnityEngine.Vector3.Distance(c.transform.position, Player.Instance.transform.position)).FirstOrDefault();
+    {
+        aim = UnityEngine.Object.FindObjectsOfType<InteractableController>().Where(c => c.interactable != null && c.interactable.GetName() == arg)
+            .OrderBy(c => UnityEngine.Vector3.Distance(c.transform.position, Player.Instance.transform.position)).FirstOrDefault()?.interactable;
+        steps = 0;
+    }
     else log.LogWarning("Unknown command: " + line);
 }
 

@@ -295,6 +295,7 @@ public partial class InteractionController : UnityEngine.MonoBehaviour
     // thing they face within reach looked at and its actions shown, a pressed action key acting on it.
     private void Update()
     {
+        ReadingMode();
         Player p = Player.Instance;
         if (p == null || SessionData.Instance == null || !SessionData.Instance.startedGame || CityData.Instance == null) return;
         if (PathFinder.Instance.nodeMap.TryGetValue(CityData.Instance.RealPosToNode(p.transform.position), out NewNode at) && at.gameLocation != null)
@@ -338,22 +339,9 @@ public partial class InteractionController : UnityEngine.MonoBehaviour
     public void SetDialogSelection(int newSelection) { }
     public void SetLockedInInteractionMode(Interactable val, int lockType = 0, bool setHiding = false) { lockedInInteraction = val; }
     public void StartDecorEdit() { }
-    // The game's frame: the prompt of what the player looks at (currentLookingAtInteractable, the aim) is drawn, and a press
-    // of an interaction key (Primary the left mouse button, Secondary the right, Alternative the middle) runs the action in
-    // that slot on it, or on what the player is locked in with.
-    public void Update()
-    {
-        displayingInteraction = currentLookingAtInteractable != null && currentLookingAtInteractable.interactable != null;
-        Interactable on = lockedInInteraction ?? (displayingInteraction ? currentLookingAtInteractable.interactable : null);
-        if (on == null) return;
-        UpdateInteractionText();
-        foreach (var (key, button) in new[] { (InteractablePreset.InteractionKey.Primary, 0), (InteractablePreset.InteractionKey.Secondary, 1), (InteractablePreset.InteractionKey.Alternative, 2) })
-            if (Input.GetMouseButtonDown(button) && on.currentActions.TryGetValue(key, out Interactable.InteractableCurrentAction slot) && slot != null && slot.enabled && slot.currentAction != null)
-                on.OnInteraction(slot.currentAction, Player.Instance);
-    }
     public enum ConversationType { Null, passive }
     // Reading mode: when the player looks at an open book (switched on by its Read action), its text is written.
-    public void Update()
+    private void ReadingMode()
     {
         Interactable looking = currentLookingAtInteractable != null ? currentLookingAtInteractable.interactable : null;
         if (looking != null && looking.book != null && looking.sw0) { if (looking != _reading) UpdateReadingModeText(); _reading = looking; }

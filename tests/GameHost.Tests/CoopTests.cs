@@ -28,20 +28,21 @@ public class CoopTests
         using var host = new Played("--host", port);
         using var client = new Played("--join", port);
         foreach (var p in new[] { host, client }) { p.WaitFor("[Popup] Shadows of Doubt as a life sim"); p.Do("answer 0"); }
-        // The host's player looks at player 2's body and presses the action "Ask to be partners" (Primary).
+        // The host's player looks at player 2's body and presses the action "Ask to be partners" (Primary, E).
         host.WaitFor("Player 2 has a body in this world.");
         host.Do("look Player 2");
-        host.Do("press Mouse0");
+        host.WaitFor("[Look] Player 2");
+        host.Do("press E");
         client.WaitFor("[Popup] Partners get keys");
         client.Do("answer 0");
         host.WaitFor("[Note] Player 2 said no.");
-        host.Do("press Mouse0");
+        host.Do("press E");
         client.WaitFor("[Popup] Partners get keys", 2);
         client.Do("answer 1");
         host.WaitFor("Dating: partners with player Player 2");
         client.WaitFor("Dating: partners with player Player 1");
         // Then to move in: the client keeps its new home in its own save.
-        host.Do("press Mouse0");
+        host.Do("press E");
         client.WaitFor("[Popup] You get the keys");
         client.Do("answer 1");
         client.WaitFor("Together: moved in with Player 1");
