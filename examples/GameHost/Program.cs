@@ -3,8 +3,9 @@
 // chainloader does, shows the BepInEx log on the console, lets the game stand-in load its small city, runs frames, quits
 // the game and unloads the plugins. Without --frames it runs in real time until "quit" (or Ctrl+C), and takes the player's input
 // from standard input, one command a line, done at the next frame:
-//   look NAME   walk up to the thing called NAME (the nearest) and face it; "[Look] NAME" once the game shows it looked at
-//   press KEYS  hold keys for one frame: E, F, Q (the Primary, Secondary, Alternative interaction), Ctrl+Alt+T, ...
+//   look NAME   go up to the thing called NAME (the nearest) and face it, "[Look] NAME" once the game shows it looked at;
+//               "look" alone turns about
+//   press KEYS  hold keys for one frame: E, F, Q (the Primary, Secondary, Alternative interactions), Ctrl+Alt+T, ...
 //   answer N    press button N (0 = first) of the popup that is open
 //   quit
 // The screen shows on the console too: popups as "[Popup] text", notifications as "[Note] text".
@@ -116,6 +117,7 @@ void Command(string line)
         aim = UnityEngine.Object.FindObjectsOfType<InteractableController>().Where(c => c.interactable != null && c.interactable.GetName() == arg)
             .OrderBy(c => UnityEngine.Vector3.Distance(c.transform.position, Player.Instance.transform.position)).FirstOrDefault()?.interactable;
         steps = 0;
+        if (arg.Length == 0) Player.Instance.transform.rotation = UnityEngine.Quaternion.LookRotation(-Player.Instance.transform.forward);
     }
     else log.LogWarning("Unknown command: " + line);
 }

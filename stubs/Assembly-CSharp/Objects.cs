@@ -295,7 +295,6 @@ public partial class InteractionController : UnityEngine.MonoBehaviour
     // thing they face within reach looked at and its actions shown, a pressed action key acting on it.
     private void Update()
     {
-        ReadingMode();
         Player p = Player.Instance;
         if (p == null || SessionData.Instance == null || !SessionData.Instance.startedGame || CityData.Instance == null) return;
         if (PathFinder.Instance.nodeMap.TryGetValue(CityData.Instance.RealPosToNode(p.transform.position), out NewNode at) && at.gameLocation != null)
@@ -322,6 +321,7 @@ public partial class InteractionController : UnityEngine.MonoBehaviour
             seen = c; best = d.magnitude;
         }
         if (seen != currentLookingAtInteractable) { currentLookingAtInteractable = seen; if (seen != null) seen.interactable.UpdateCurrentActions(); }
+        ReadingMode();
         displayingInteraction = seen != null && !dialogMode;
         UpdateInteractionText();
         if (!displayingInteraction || InputController.Instance == null || InputController.Instance.player == null) return;
