@@ -3,7 +3,8 @@
 // chainloader does, shows the BepInEx log on the console, lets the game stand-in load its small city, runs frames, quits
 // the game and unloads the plugins. Without --frames it runs in real time until "quit" (or Ctrl+C), and takes the player's input
 // from standard input, one command a line, done at the next frame:
-//   look NAME   go up to the thing called NAME (the nearest) and face it; "look" alone turns about
+//   look NAME   go up to the thing called NAME (the nearest) and face it, "[Look] NAME" once the game shows it looked at;
+//               "look" alone turns about
 //   press KEYS  hold keys for one frame: E, F, Q (the Primary, Secondary, Alternative interactions), Ctrl+Alt+T, ...
 //   answer N    press button N (0 = first) of the popup that is open
 //   quit
@@ -60,6 +61,8 @@ bool ready = false;
 var input = new System.Collections.Concurrent.ConcurrentQueue<string>();
 if (frames < 0) new Thread(() => { for (string? line; (line = Console.In.ReadLine()) != null;) input.Enqueue(line); }) { IsBackground = true }.Start();
 var held = new List<UnityEngine.KeyCode>();
+Interactable? aim = null;
+int steps = 0;
 var clock = System.Diagnostics.Stopwatch.StartNew();
 
 // The main menu settles for a few frames, then a new game loads the city, one load state per frame.
@@ -71,6 +74,17 @@ for (int frame = 0; !stop && (frames < 0 || frame < frames); frame++)
     foreach (var k in held) UnityEngine.StandIn.Release(k);
     held.Clear();
     while (input.TryDequeue(out var line)) Command(line.Trim());
+    // Walking up to what "look" names: a step away from it on one side after another, a frame each, facing it, until the
+    // game shows it as looked at.
+    if (aim != null && InteractionController.Instance.currentLookingAtInteractable?.interactable == aim) { Console.WriteLine("[Look] " + aim.GetName()); aim = null; }
+    else if (aim != null && steps++ < 24)
+    {
+        var side = UnityEngine.Quaternion.Euler(0f, steps * 45f, 0f) * UnityEngine.Vector3.forward;
+        if (aim.node != null) Player.Instance.Teleport(aim.node);
+        Player.Instance.transform.position = aim.controller.transform.position + side * 1.2f;
+        Player.Instance.transform.rotation = UnityEngine.Quaternion.LookRotation(-side);
+    }
+    else if (aim != null) { log.LogWarning("No way to look at " + aim.GetName()); aim = null; }
     StandInGame.Frame(1f / 60f);
     if (!ready && worldReady?.GetValue(null) is true) { ready = true; log.LogInfo($"World ready at frame {frame}: {CityData.Instance.cityName}"); }
     coop?.Poll();
@@ -100,16 +114,10 @@ void Command(string line)
         }
     else if (verb == "look")
     {
-        var aim = UnityEngine.Object.FindObjectsOfType<InteractableController>()
-            .Where(c => arg.Length > 0 && c.interactable != null && c.interactable.GetName() == arg)
-            .OrderBy(c => UnityEngine.Vector3.Distance(c.transform.position, Player.Instance.transform.position)).FirstOrDefault();
-        var me = Player.Instance.transform;
-        var to = aim != null ? aim.transform.position - me.position : -me.forward;
-        to.y = 0f;
-        if (to.magnitude < 0.5f) to = me.forward;
-        // Within arm's reach of it, facing it.
-        if (aim != null && (to.magnitude > 1.5f || to == me.forward)) { var spot = aim.transform.position - to.normalized * 1.5f; spot.y = me.position.y; me.position = spot; }
-        me.rotation = UnityEngine.Quaternion.LookRotation(to);
+        aim = UnityEngine.Object.FindObjectsOfType<InteractableController>().Where(c => c.interactable != null && c.interactable.GetName() == arg)
+            .OrderBy(c => UnityEngine.Vector3.Distance(c.transform.position, Player.Instance.transform.position)).FirstOrDefault()?.interactable;
+        steps = 0;
+        if (arg.Length == 0) Player.Instance.transform.rotation = UnityEngine.Quaternion.LookRotation(-Player.Instance.transform.forward);
     }
     else log.LogWarning("Unknown command: " + line);
 }
