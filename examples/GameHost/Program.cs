@@ -47,13 +47,15 @@ var worldReady = chainloader.Plugins.TryGetValue("sodapi.core", out var sodApi) 
     ? sodApi.Instance.GetType().Assembly.GetType("SodApi.Sod+Game")?.GetProperty("IsWorldReady") : null;
 bool ready = false;
 
-// The main menu settles for a few frames, then a new game loads the city, one load state per frame.
+// The main menu is up for ten frames over three seconds, as a player reads it (the plugins' start-up work paced by the real
+// clock, e.g. NewLife's places, happens there), then a new game loads the city, one load state per frame.
 const int MenuFrames = 10;
 StandInGame.Boot();
 for (int frame = 0; !stop && (frames < 0 || frame < frames); frame++)
 {
     if (frame == MenuFrames) { StandInGame.LoadCity(); coop?.SetWorldLive(true); }
     StandInGame.Frame(1f / 60f);
+    if (frame < MenuFrames) Thread.Sleep(300);
     if (!ready && worldReady?.GetValue(null) is true) { ready = true; log.LogInfo($"World ready at frame {frame}: {CityData.Instance.cityName}"); }
     coop?.Poll();
 }

@@ -240,7 +240,8 @@ public partial class NewAIGoal : Il2CppSystem.Object
     public AIGoalPreset preset;
     public NewAIController aiController;
     // The citizen goes straight toward the goal's node at its walking speed (running when the current action runs), on the
-    // way standing on the node nearest to it, and on reaching the goal's node stands on it.
+    // way standing on the node whose cell it is in (between the city's nodes, on the last one), and on reaching the goal's
+    // node stands on it.
     public void AITick()
     {
         Human h = aiController != null ? aiController.human : null;
@@ -248,9 +249,7 @@ public partial class NewAIGoal : Il2CppSystem.Object
         float step = (aiController.currentAction != null && aiController.currentAction.forceRun ? h.movementRunSpeed : h.movementWalkSpeed) * Time.deltaTime;
         if (Vector3.Distance(h.transform.position, passedNode.position) <= step) { h.Teleport(passedNode); return; }
         h.transform.position = Vector3.MoveTowards(h.transform.position, passedNode.position, step);
-        NewNode near = h.currentNode;
-        foreach (var n in PathFinder.Instance.nodeMap) if (near == null || Vector3.Distance(n.Value.position, h.transform.position) < Vector3.Distance(near.position, h.transform.position)) near = n.Value;
-        if (near != h.currentNode) h.StandOn(near);
+        if (PathFinder.Instance.nodeMap.TryGetValue(CityData.Instance.RealPosToNode(h.transform.position), out NewNode under) && under != h.currentNode) h.StandOn(under);
     }
     public void RefreshActions(bool forceUpdate = false) { }
     public void Remove() { if (aiController != null) aiController.goals.Remove(this); }

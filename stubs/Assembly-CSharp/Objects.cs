@@ -128,7 +128,8 @@ public partial class Interactable : Il2CppSystem.Object
     public GameplayController.Passcode GetPasswordSource() => passcode;
     public float GetSecurityStrength() => val;
     public Vector3 GetWorldPosition(bool useSpawned = true) => wPos;
-    public void SafeDelete(bool removeFromSaveData = false) { removedFromWorld = true; if (CityData.Instance != null) CityData.Instance.savableInteractableDictionary.Remove(id); OnRemovedFromWorld?.Invoke(); }
+    // Gone from the world, and from the player's pockets when it was in them.
+    public void SafeDelete(bool removeFromSaveData = false) { removedFromWorld = true; if (CityData.Instance != null) CityData.Instance.savableInteractableDictionary.Remove(id); if (inInventory == Player.Instance && FirstPersonItemController.Instance != null) foreach (FirstPersonItemController.InventorySlot s in FirstPersonItemController.Instance.slots) if (s.interactableID == id) s.interactableID = 0; OnRemovedFromWorld?.Invoke(); }
     public void SetLockedState(bool val, Actor actor, bool playSound = true, bool forceUpdate = false) { locked = val; }
     public void SetSwitchState(bool val, Human interactor, bool playSound = true, bool forceUpdate = false, bool executeEffects = false) { sw0 = val; }
     public void UpdateName(bool updateEvidence = false, Il2CppSystem.Object key = null) { }

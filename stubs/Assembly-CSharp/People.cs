@@ -176,7 +176,19 @@ public partial class Human : Actor
     public void SetNerve(float newVal) { currentNerve = Mathf.Clamp(newVal, 0f, maxNerve); }
     public void SetHealth(float newVal) { currentHealth = Mathf.Clamp(newVal, 0f, maximumHealth); }
     public bool FindAcquaintanceExists(Human other, out Acquaintance acquaintance) { acquaintance = null; foreach (Acquaintance a in acquaintances) if (a.with == other) acquaintance = a; return acquaintance != null; }
-    public NewNode FindSafeTeleport(NewAddress address, bool allowPublic = false, bool allowPrivate = true) { foreach (NewRoom r in address.rooms) foreach (NewNode n in r.nodes) return n; return null; }
+    // The node in the middle of the address's first room.
+    public NewNode FindSafeTeleport(NewAddress address, bool allowPublic = false, bool allowPrivate = true)
+    {
+        foreach (NewRoom r in address.rooms)
+        {
+            Vector3 middle = Vector3.zero; int count = 0;
+            foreach (NewNode n in r.nodes) { middle += n.position; count++; }
+            NewNode best = null;
+            foreach (NewNode n in r.nodes) if (best == null || Vector3.Distance(n.position, middle / count) < Vector3.Distance(best.position, middle / count)) best = n;
+            if (best != null) return best;
+        }
+        return null;
+    }
     public string GetCitizenName() => firstName + " " + surName;
     public string GetFirstName() => firstName;
     public string GetSurName() => surName;

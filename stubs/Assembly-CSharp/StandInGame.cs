@@ -181,7 +181,7 @@ internal static class StandInCity
             toolbox.allFurnitureClusters.Add(fc);
         }
         Preset<CompanyPreset>("Shop").enableSelling = true;
-        foreach (string[] b in Buildings) { BuildingPreset bp = Preset<BuildingPreset>(b[0]); bp.floorCount = b.Length - 3; AssetLoader.Instance.allBuildingData.Add(bp); }
+        foreach (string[] b in Buildings) { BuildingPreset bp = Preset<BuildingPreset>(b[0]); bp.floorCount = b.Length - 3; AssetLoader.Instance.allBuildingData.Add(bp); FloorPlans(b, bp); }
         BuildingPreset edge = Preset<BuildingPreset>(EdgePreset); edge.boundary = true; edge.nonEnterable = true; edge.prefab = Prefab("Sea wall");
         AssetLoader.Instance.allBuildingData.Add(edge);
         foreach (string[] rooms in Rooms.Values) foreach (string r in rooms) { RoomConfiguration rc = Preset<RoomConfiguration>(r); rc.lightsOnAtStart = true; rc.roomType = Preset<RoomTypePreset>(r); AssetLoader.Instance.allRoomConfigurations.Add(rc); }
@@ -250,6 +250,33 @@ internal static class StandInCity
         }
         GameplayControls gc = GameplayControls.Instance;
         gc.publicYearZero = 1979; gc.startingYear = 0; gc.dayZero = 6; gc.yearZeroLeapYearCycle = 1;
+    }
+
+    // The building's floor plans, as the game ships them (AssetLoader.allFloorData, the preset's floor layouts): per floor each
+    // unit ("a_d") of its address kind ("p_n"), each room ("r_d") on the cells ("n_d") Floors lays it on.
+    private static void FloorPlans(string[] b, BuildingPreset bp)
+    {
+        for (int f = 3; f < b.Length; f++)
+        {
+            JsonArray units = new();
+            string[] addresses = b[f].Split('|');
+            for (int i = 0; i < addresses.Length; i++)
+            {
+                string[] rooms = Rooms[addresses[i].Split(':')[1]];
+                JsonArray plan = new();
+                for (int r = 0; r < rooms.Length; r++)
+                {
+                    JsonArray cells = new();
+                    for (int n = 0; n < RoomWidth * RoomDepth; n++) cells.Add(new JsonObject { ["f_c"] = new JsonObject { ["x"] = i * 5 + n % RoomWidth, ["y"] = r * RoomDepth + n / RoomWidth } });
+                    plan.Add(new JsonObject { ["l"] = rooms[r], ["n_d"] = cells });
+                }
+                units.Add(new JsonObject { ["p_n"] = addresses[i].Split(':')[1], ["vs"] = new JsonArray(new JsonObject { ["r_d"] = plan }) });
+            }
+            TextAsset asset = new TextAsset(new JsonObject { ["a_d"] = units }.ToJsonString()) { name = b[0] + " floor " + (f - 3) };
+            AssetLoader.Instance.allFloorData.Add(asset);
+            BuildingPreset.InteriorFloorSetting setting = new BuildingPreset.InteriorFloorSetting { floorsWithThisSetting = 1 };
+            setting.blueprints.Add(asset); bp.floorLayouts.Add(setting);
+        }
     }
 
     /// <summary>Strings.LoadTextFiles: the game's text files, here the names of the city's places.</summary>

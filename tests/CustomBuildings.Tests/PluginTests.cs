@@ -67,7 +67,7 @@ public class PluginTests
         using var t = new Temp();
         ReadSamples(t);
 
-        Assert.Equal(new[] { "SampleTower", "SamplePier" }, ContentLoader.Definitions.Select(d => d.Id));
+        Assert.Equal(new[] { "SampleChapel", "SampleTower", "SamplePier" }, ContentLoader.Definitions.Select(d => d.Id));
         Assert.True(ContentLoader.IsOurBuilding("SamplePier"));
         Assert.True(ContentLoader.IsOurFloor("SampleTower_Ground"));
         Assert.Equal(Path.Combine(t.Dir, "Edge", "SamplePier"), ContentLoader.DirOf("SamplePier"));
@@ -96,7 +96,7 @@ public class PluginTests
         Assert.Same(apartment, ContentLoader.BaseOf["SampleTower"]);
         Assert.Equal("SampleTower_Ground", tower.floorLayouts[0].blueprints[0].name);
         Assert.Single(AssetLoader.Instance.allFloorData.ToArray(), a => a.name == "SampleTower_Ground");
-        Assert.Equal(4, AssetLoader.Instance.allBuildingData.Count);
+        Assert.Equal(5, AssetLoader.Instance.allBuildingData.Count);
         var pier = ContentLoader.Buildings["SamplePier"];
         Assert.Equal("CB_SamplePier", pier.prefab.name);
 

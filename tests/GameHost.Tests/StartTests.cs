@@ -19,4 +19,18 @@ public class StartTests
         Assert.Matches(@"World ready at frame \d+: Stand-in City", log);
         Assert.Contains("Plugins unloaded", log);
     }
+
+    [Fact]
+    public void Every_building_of_CustomBuildings_stands_in_the_city_NewLifes_places_are_made_and_the_games_floors_exported()
+    {
+        var dir = Host.NewDir();
+        var (code, log) = Host.Run(dir, "--frames", "120");
+
+        Assert.Equal(0, code);
+        Assert.Contains("SampleChapel_Ground address 1 is now NewLifeChurch.", log);
+        Assert.Contains("SampleTower_Ground address 1 is now SampleShop.", log);
+        Assert.Matches(@"Places: NewLifeAnimalShelter, .*NewLifeChurch, .*NewLifeRivalAgency registered", log);
+        Assert.Matches(@"Exported [1-9]\d* vanilla floor\(s\)", log);
+        Assert.True(File.Exists(Path.Combine(dir, "run", "BepInEx", "plugins", "CustomBuildings", "Export", "floors", "Corner Block floor 0.json")));
+    }
 }

@@ -8,9 +8,9 @@ using SodApi;
 namespace NewLife.Tests;
 
 /// <summary>
-/// Starts SOD API and NewLife as examples/GameHost does: BepInEx's paths in a temp folder, the IL2CPP chainloader with
-/// both plugins, the stand-in game booted, the city loaded, frames run until the world is ready. The game is
-/// process-global, so every test shares it (one collection).
+/// Starts SOD API, NewLife and CustomBuildings as examples/GameHost does: BepInEx's paths in a temp folder, the IL2CPP
+/// chainloader with the plugins, the stand-in game booted, its menu up for a few seconds, the city loaded, frames run
+/// until the world is ready. The game is process-global, so every test shares it (one collection).
 /// </summary>
 public sealed class Game
 {
@@ -30,7 +30,7 @@ public sealed class Game
             prefix: new HarmonyLib.HarmonyMethod(typeof(Game).GetMethod(nameof(Note), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)));
         var loader = new IL2CPPChainloader();
         IL2CPPChainloader.Instance = loader;
-        foreach (var type in new[] { typeof(SodApiPlugin), typeof(Plugin) })
+        foreach (var type in new[] { typeof(SodApiPlugin), typeof(Plugin), typeof(CustomBuildings.Plugin) })
         {
             var meta = MetadataHelper.GetMetadata(type);
             loader.Plugins[meta.GUID] = new PluginInfo { Metadata = meta, TypeName = type.FullName, Location = type.Assembly.Location };
@@ -41,7 +41,7 @@ public sealed class Game
         PopupMessageController.Instance.titleText = new UnityEngine.GameObject("Title").AddComponent<TMPro.TextMeshProUGUI>();
         harmony.Patch(typeof(PopupMessageController).GetMethod(nameof(PopupMessageController.PopupMessage)),
             prefix: new HarmonyLib.HarmonyMethod(typeof(Game).GetMethod(nameof(Popup), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)));
-        Frames(10);
+        for (int i = 0; i < 10; i++) { Frames(1); Thread.Sleep(300); }
         StandInGame.LoadCity();
         for (int i = 0; i < 600 && !Sod.Game.IsWorldReady; i++) Frames(1);
         Assert.True(Sod.Game.IsWorldReady, "the world did not get ready");

@@ -137,6 +137,41 @@ public class LifeTests
         }
     }
 
+    [Fact]
+    public void TheEngagedPartnerMeetsThePlayerAtNewLifesChurchAndThePriestMarriesThem()
+    {
+        Play.CloseAll();
+        Human leon = Sod.World.FindCitizen("Leon Hale");
+        var romance = Play.Get<SaveSlot<RomanceState>>("_romance");
+        var marriage = Play.Get<SaveSlot<MarriageState>>("_marriage");
+        var ring = Sod.Content.Items.Find("engagement-ring");
+        romance.Update(r => { r.PartnerId = leon.humanID; r.PartnerName = leon.GetCitizenName(); r.PartnerMood = 80; return r; });
+        try
+        {
+            ring.Give();
+            Assert.True(Play.Do("partner-propose", Face(leon)));
+            // The city's church, in CustomBuildings' sample chapel: "Meet me at the church" sends the partner there.
+            NewAddress church = Sod.World.FindAddress("St. Cecilia's Church");
+            Assert.Equal("NewLifeChurch", church.addressPreset.name);
+            Assert.True(Play.Do("partner-church", Face(leon)));
+            for (int i = 0; i < 6000 && leon.currentGameLocation != church; i++) Game.Frames(1);
+            Assert.Same(church, leon.currentGameLocation);
+            Play.GoTo("St. Cecilia's Church");
+            // The church's staff are at work there; its priest holds the wedding.
+            Assert.True(Play.Talk(church.company.companyRoster[0].employee, "marry-wedding"));
+            Assert.True(Play.Until(() => marriage.Value.MarriedTo == leon.humanID), Play.PopupText);
+            Assert.Equal("St. Cecilia's Church", marriage.Value.WeddingPlace);
+        }
+        finally
+        {
+            ring.TakeFromInventory(ring.CountInInventory);
+            marriage.Update(m => { m.EngagedTo = -1; m.MarriedTo = -1; m.MarriedName = ""; m.WeddingPlace = ""; return m; });
+            romance.Update(r => { r.PartnerId = -1; r.PartnerName = ""; r.LivesWithYou = false; return r; });
+            leon.Teleport(leon.home.GetDestinationNode());
+            Play.CloseAll();
+        }
+    }
+
     /// <summary>Takes over Bruno Moreau; his partner as the game offers them to interact with.</summary>
     private static Interactable TakeOverBrunoAndFaceThePartner()
     {
@@ -146,7 +181,13 @@ public class LifeTests
         Play.Answer(1);
         Human partner = Play.Life.Partner.Native;
         Assert.NotNull(partner);
-        var them = new Interactable { isActor = partner, node = partner.currentNode, name = partner.GetCitizenName() };
+        return Face(partner);
+    }
+
+    /// <summary>A citizen as the game offers them to interact with.</summary>
+    private static Interactable Face(Human who)
+    {
+        var them = new Interactable { isActor = who, node = who.currentNode, name = who.GetCitizenName() };
         them.controller = new UnityEngine.GameObject(them.name).AddComponent<InteractableController>();
         return them;
     }
