@@ -71,12 +71,14 @@ internal static class StandInCity
         new[] { "Harbour Offices", "Canal Road", "Harbour", "Lobby:lobby", "Halden & Co:office" },
         new[] { "Dockside Houses", "Back Alley", "Harbour", "House 4A:apartment|House 4B:apartment" },
         new[] { "Market Arcade", "Main Street", "Old Town", "Unit 1:vacant|Unit 2:vacant", "Unit 3:vacant|Unit 4:vacant", "Unit 5:vacant" },
+        new[] { "Canal Park", "Canal Road", "Harbour", "Canal Park:park" },
     };
-    // Rooms per address kind (a vacant unit has no firm).
+    // Rooms per address kind (a vacant unit has no firm; a park is outside).
     private static readonly System.Collections.Generic.Dictionary<string, string[]> Rooms = new()
     {
         ["lobby"] = new[] { "lobby" }, ["apartment"] = new[] { "living room", "bedroom", "kitchen", "bathroom" },
         ["diner"] = new[] { "diner", "kitchen" }, ["shop"] = new[] { "shop", "storeroom" }, ["office"] = new[] { "office", "meeting room" }, ["vacant"] = new[] { "shop", "storeroom" },
+        ["park"] = new[] { "park" },
     };
     // Companies: address, company preset, shift start and end (decimal hours); jobs as "title:occupation preset".
     private static readonly (string Address, string Preset, float Start, float End, string[] Jobs)[] Companies =
@@ -122,8 +124,8 @@ internal static class StandInCity
     // Names for the citizens the city makes to staff the jobs nobody of People holds.
     private static readonly string[] StaffNames = { "Mara Quinn", "Otto Vance", "Nina Cole", "Pavel Ruiz", "Rosa Hart", "Sven Dahl", "Tara Finch", "Umar Reid" };
     private const string PlayerHome = "Apartment 2B";
-    // The coastal boundary piece along the city's bottom edge; the plot (street, district) for a building of a preset the
-    // city data lists beside the city's own (e.g. one a mod adds).
+    // The coastal boundary piece along the city's bottom edge; the plot (street, district) for each building of a preset the
+    // city data lists beside the city's own (e.g. those a mod adds).
     private const string EdgePreset = "BoundaryCoastal01";
     private static readonly string[] ExtraPlot = { "Canal Road", "Harbour" };
     /// <summary>The floor plans by name, as CityData.ParseFloorData reads them.</summary>
@@ -446,6 +448,7 @@ internal static class StandInCity
         ad.id = city.addressDirectory.Count + 1; ad.building = b; ad.floor = floor; ad.district = b.street.district; ad.thisAsAddress = ad;
         ad.preset = Preset<LayoutConfiguration>(layout);
         ad.isLobby = layout == "lobby";
+        ad.isOutside = ad.isOutsideAddress = layout == "park";
         if (layout == "apartment") ad.residence = new ResidenceController { address = ad };
         city.addressDirectory.Add(ad); city.addressDictionary[ad.id] = ad; floor.addresses.Add(ad);
         return ad;
