@@ -146,8 +146,11 @@ public partial class CitySaveData : Il2CppSystem.Object
     public partial class CullTreeSave : Il2CppSystem.Object
     {
     }
+    // A room as the save has it: its id and the name of its configuration.
     public partial class RoomCitySave : Il2CppSystem.Object
     {
+        public int id { get; set; }
+        public string preset { get; set; }
     }
 }
 
@@ -430,7 +433,8 @@ public partial class NewRoom : UnityEngine.MonoBehaviour
     public int roomID;
     public List<SpatterSimulation> spatter = new();
     public HashSet<Interactable> worldObjects = new();
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Load(CitySaveData.RoomCitySave data, NewGameLocation newGameLocation) { }
+    // The room takes the configuration the save names, from the game's preset cache (none when the cache lacks it).
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Load(CitySaveData.RoomCitySave data, NewGameLocation newGameLocation) { Toolbox.Instance.LoadDataFromResources(data.preset, out RoomConfiguration p); preset = p; gameLocation = newGameLocation; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetMainLights(bool newVal, string debug, Actor actor = null, bool forceInstant = false, bool forceUpdate = false) { mainLightStatus = newVal; }
     public FurnitureLocation AddFurnitureCustom(FurnitureLocation furniture) { individualFurniture.Add(furniture); return furniture; }
     public FurnitureLocation AddFurnitureCustom(PlayerApartmentController.FurniturePlacement placement)

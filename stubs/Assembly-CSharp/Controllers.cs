@@ -482,8 +482,14 @@ public partial class SaveGameEntryController : UnityEngine.MonoBehaviour
 
 public partial class SaveStateController : UnityEngine.MonoBehaviour
 {
-    // The game writes the save file (here the city's name and game time) and hands back the finished task.
-    [MethodImpl(MethodImplOptions.NoInlining)] public Il2CppSystem.Threading.Tasks.Task CaptureSaveStateAsync(string path) { System.IO.File.WriteAllText(path, CityData.Instance.cityName + "\n" + SessionData.Instance.gameTime); return new Il2CppSystem.Threading.Tasks.Task { IsCompleted = true }; }
+    // The game writes the save file (here the city's name, game time and each room's configuration) and hands back the finished task.
+    [MethodImpl(MethodImplOptions.NoInlining)] public Il2CppSystem.Threading.Tasks.Task CaptureSaveStateAsync(string path)
+    {
+        System.Text.StringBuilder text = new System.Text.StringBuilder(CityData.Instance.cityName + "\n" + SessionData.Instance.gameTime);
+        foreach (NewRoom r in CityData.Instance.roomDirectory) text.Append("\nroom " + r.roomID + " " + (r.preset != null ? r.preset.name : ""));
+        System.IO.File.WriteAllText(path, text.ToString());
+        return new Il2CppSystem.Threading.Tasks.Task { IsCompleted = true };
+    }
     [MethodImpl(MethodImplOptions.NoInlining)] public void LoadSaveState(StateSaveData load) { }
 }
 

@@ -323,7 +323,7 @@ internal static class StandInCity
         switch (state)
         {
             case CityConstructor.LoadState.parsingFile:
-                Jobs.Clear(); _nextId = 0;
+                Jobs.Clear(); _nextId = 0; city.roomDirectory.Clear(); city.roomDictionary.Clear();
                 city.cityName = Name; city.seed = Name; city.citySize = new Vector2(4, 2);
                 city.ParseFloorData();
                 PathFinder.Instance.nodeMap.Clear(); PathFinder.Instance.nodeSize = new Vector3(NodeSize, NodeSize, FloorHeight);
@@ -378,6 +378,14 @@ internal static class StandInCity
                 break;
             case CityConstructor.LoadState.loadObjects:
                 cc.GetComponent<ObjectsCreator>().StartLoading();
+                break;
+            case CityConstructor.LoadState.loadState:
+                // The rooms as the save has them ("room <id> <configuration>").
+                foreach (string line in System.IO.File.ReadAllLines(RestartSafeController.Instance.saveStateFileInfo.FullName))
+                {
+                    string[] r = line.Split(' ', 3);
+                    if (r.Length == 3 && r[0] == "room" && city.roomDictionary.TryGetValue(int.Parse(r[1]), out NewRoom room)) room.Load(new CitySaveData.RoomCitySave { id = int.Parse(r[1]), preset = r[2] }, room.gameLocation);
+                }
                 break;
             case CityConstructor.LoadState.finalizing:
                 SessionData.Instance.SetGameTime(StartHour);

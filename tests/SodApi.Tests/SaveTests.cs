@@ -2,18 +2,24 @@ using SodApi;
 
 namespace SodApi.Tests;
 
-/// <summary>Save slots through a game save and a load of that save (loads the city again, so it runs last).</summary>
+/// <summary>Save slots and rooms through a game save and a load of that save (loads the city again, so it runs last).</summary>
 [Collection("Reload")]
 public class SaveTests
 {
     private static ModContext Mod => TestMod.Instance.Mod;
 
     [Fact]
-    public void WorldSlotsRoundTripThroughASave()
+    public void WorldSlotsAndARoomsConfigurationRoundTripThroughASave()
     {
         var slot = Mod.Save.Slot("counter", 0);
         Assert.Throws<InvalidOperationException>(() => Mod.Save.Slot("counter", "text"));
         slot.Value = 7;
+        // A room configuration a mod made and registered with the game, set on the diner's kitchen.
+        var mine = UnityEngine.ScriptableObject.CreateInstance<RoomConfiguration>();
+        mine.name = mine.presetName = "TestModKitchen";
+        Toolbox.Instance.ProcessLoadedScriptableObject(mine);
+        NewRoom kitchen = Sod.World.FindAddress("Kettle Diner").rooms[1];
+        kitchen.SetConfiguration(mine);
         string saved = null;
         using var after = Sod.Save.AfterSave.Subscribe(e => saved = e.Path);
         Directory.CreateDirectory(Sod.Save.Directory);
@@ -33,5 +39,8 @@ public class SaveTests
         Assert.True(loaded);
         Assert.Equal(7, slot.Value);
         Assert.Equal(Path.GetFullPath(path), Sod.Save.CurrentPath);
+        var loadedKitchen = CityData.Instance.roomDictionary[kitchen.roomID];
+        Assert.NotSame(kitchen, loadedKitchen);
+        Assert.Same(mine, loadedKitchen.preset);
     }
 }
