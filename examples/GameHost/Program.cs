@@ -65,7 +65,8 @@ Interactable? aim = null;
 int steps = 0;
 var clock = System.Diagnostics.Stopwatch.StartNew();
 
-// The main menu settles for a few frames, then a new game loads the city, one load state per frame.
+// The main menu is up for ten frames over three seconds, as a player reads it (the plugins' start-up work paced by the real
+// clock, e.g. NewLife's places, happens there), then a new game loads the city, one load state per frame.
 const int MenuFrames = 10;
 StandInGame.Boot();
 for (int frame = 0; !stop && (frames < 0 || frame < frames); frame++)
@@ -86,6 +87,7 @@ for (int frame = 0; !stop && (frames < 0 || frame < frames); frame++)
     }
     else if (aim != null) { log.LogWarning("No way to look at " + aim.GetName()); aim = null; }
     StandInGame.Frame(1f / 60f);
+    if (frame < MenuFrames) Thread.Sleep(300);
     if (!ready && worldReady?.GetValue(null) is true) { ready = true; log.LogInfo($"World ready at frame {frame}: {CityData.Instance.cityName}"); }
     coop?.Poll();
     if (frames < 0 && (frame + 1) * 1000L / 60 - clock.ElapsedMilliseconds is var wait && wait > 0) Thread.Sleep((int)wait);

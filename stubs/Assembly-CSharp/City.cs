@@ -147,8 +147,11 @@ public partial class CitySaveData : Il2CppSystem.Object
     public partial class CullTreeSave : Il2CppSystem.Object
     {
     }
+    // A room as the save has it: its id and the name of its configuration.
     public partial class RoomCitySave : Il2CppSystem.Object
     {
+        public int id { get; set; }
+        public string preset { get; set; }
     }
 }
 
@@ -260,7 +263,8 @@ public partial class NewAIGoal : Il2CppSystem.Object
     public AIGoalPreset preset;
     public NewAIController aiController;
     // The citizen goes straight toward the goal's node at its walking speed (running when the current action runs), on the
-    // way standing on the node nearest to it, and on reaching the goal's node stands on it.
+    // way standing on the node whose cell it is in (between the city's nodes, on the last one), and on reaching the goal's
+    // node stands on it.
     public void AITick()
     {
         Human h = aiController != null ? aiController.human : null;
@@ -268,9 +272,7 @@ public partial class NewAIGoal : Il2CppSystem.Object
         float step = (aiController.currentAction != null && aiController.currentAction.forceRun ? h.movementRunSpeed : h.movementWalkSpeed) * Time.deltaTime;
         if (Vector3.Distance(h.transform.position, passedNode.position) <= step) { h.Teleport(passedNode); return; }
         h.transform.position = Vector3.MoveTowards(h.transform.position, passedNode.position, step);
-        NewNode near = h.currentNode;
-        foreach (var n in PathFinder.Instance.nodeMap) if (near == null || Vector3.Distance(n.Value.position, h.transform.position) < Vector3.Distance(near.position, h.transform.position)) near = n.Value;
-        if (near != h.currentNode) h.StandOn(near);
+        if (PathFinder.Instance.nodeMap.TryGetValue(CityData.Instance.RealPosToNode(h.transform.position), out NewNode under) && under != h.currentNode) h.StandOn(under);
     }
     public void RefreshActions(bool forceUpdate = false) { }
     public void Remove() { if (aiController != null) aiController.goals.Remove(this); }
@@ -451,7 +453,8 @@ public partial class NewRoom : UnityEngine.MonoBehaviour
     public int roomID;
     public List<SpatterSimulation> spatter = new();
     public HashSet<Interactable> worldObjects = new();
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Load(CitySaveData.RoomCitySave data, NewGameLocation newGameLocation) { }
+    // The room takes the configuration the save names, from the game's preset cache (none when the cache lacks it).
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Load(CitySaveData.RoomCitySave data, NewGameLocation newGameLocation) { Toolbox.Instance.LoadDataFromResources(data.preset, out RoomConfiguration p); preset = p; gameLocation = newGameLocation; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetMainLights(bool newVal, string debug, Actor actor = null, bool forceInstant = false, bool forceUpdate = false) { mainLightStatus = newVal; }
     // The new piece takes the room's next furniture id: the room's id times 10000 plus its number in the room.
     public FurnitureLocation AddFurnitureCustom(FurnitureLocation furniture) { furniture.id = roomID * 10000 + ++_furnitureIds; individualFurniture.Add(furniture); return furniture; }

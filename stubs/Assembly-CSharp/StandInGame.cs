@@ -75,12 +75,14 @@ internal static class StandInCity
         new[] { "Harbour Offices", "Canal Road", "Harbour", "Lobby:lobby", "Halden & Co:office" },
         new[] { "Dockside Houses", "Back Alley", "Harbour", "House 4A:apartment|House 4B:apartment" },
         new[] { "Market Arcade", "Main Street", "Old Town", "Unit 1:vacant|Unit 2:vacant", "Unit 3:vacant|Unit 4:vacant", "Unit 5:vacant" },
+        new[] { "Canal Park", "Canal Road", "Harbour", "Canal Park:park" },
     };
-    // Rooms per address kind (a vacant unit has no firm).
+    // Rooms per address kind (a vacant unit has no firm; a park is outside).
     private static readonly System.Collections.Generic.Dictionary<string, string[]> Rooms = new()
     {
         ["lobby"] = new[] { "lobby" }, ["apartment"] = new[] { "living room", "bedroom", "kitchen", "bathroom" },
         ["diner"] = new[] { "diner", "kitchen" }, ["shop"] = new[] { "shop", "storeroom" }, ["office"] = new[] { "office", "meeting room" }, ["vacant"] = new[] { "shop", "storeroom" },
+        ["park"] = new[] { "park" },
     };
     // Companies: address, company preset, shift start and end (decimal hours); jobs as "title:occupation preset".
     private static readonly (string Address, string Preset, float Start, float End, string[] Jobs)[] Companies =
@@ -132,8 +134,8 @@ internal static class StandInCity
     // Names for the citizens the city makes to staff the jobs nobody of People holds.
     private static readonly string[] StaffNames = { "Mara Quinn", "Otto Vance", "Nina Cole", "Pavel Ruiz", "Rosa Hart", "Sven Dahl", "Tara Finch", "Umar Reid" };
     private const string PlayerHome = "Apartment 2B";
-    // The coastal boundary piece along the city's bottom edge; the plot (street, district) for a building of a preset the
-    // city data lists beside the city's own (e.g. one a mod adds).
+    // The coastal boundary piece along the city's bottom edge; the plot (street, district) for each building of a preset the
+    // city data lists beside the city's own (e.g. those a mod adds).
     private const string EdgePreset = "BoundaryCoastal01";
     private static readonly string[] ExtraPlot = { "Canal Road", "Harbour" };
     /// <summary>The floor plans by name, as CityData.ParseFloorData reads them.</summary>
@@ -192,7 +194,7 @@ internal static class StandInCity
             toolbox.allFurnitureClusters.Add(fc);
         }
         Preset<CompanyPreset>("Shop").enableSelling = true;
-        foreach (string[] b in Buildings) { BuildingPreset bp = Preset<BuildingPreset>(b[0]); bp.floorCount = b.Length - 3; AssetLoader.Instance.allBuildingData.Add(bp); }
+        foreach (string[] b in Buildings) { BuildingPreset bp = Preset<BuildingPreset>(b[0]); bp.floorCount = b.Length - 3; AssetLoader.Instance.allBuildingData.Add(bp); FloorPlans(b, bp); }
         BuildingPreset edge = Preset<BuildingPreset>(EdgePreset); edge.boundary = true; edge.nonEnterable = true; edge.prefab = Prefab("Sea wall");
         // The sea wall's railing along its top.
         GameObject railing = Prefab("Railing"); railing.transform.SetParent(edge.prefab.transform, false); railing.transform.localPosition = Vector3.up; railing.transform.localScale = new Vector3(1f, 0.1f, 0.1f);
@@ -305,6 +307,33 @@ internal static class StandInCity
         gc.bleedingSpatter = Preset<SpatterPatternPreset>("Bleeding");
     }
 
+    // The building's floor plans, as the game ships them (AssetLoader.allFloorData, the preset's floor layouts): per floor each
+    // unit ("a_d") of its address kind ("p_n"), each room ("r_d") on the cells ("n_d") Floors lays it on.
+    private static void FloorPlans(string[] b, BuildingPreset bp)
+    {
+        for (int f = 3; f < b.Length; f++)
+        {
+            JsonArray units = new();
+            string[] addresses = b[f].Split('|');
+            for (int i = 0; i < addresses.Length; i++)
+            {
+                string[] rooms = Rooms[addresses[i].Split(':')[1]];
+                JsonArray plan = new();
+                for (int r = 0; r < rooms.Length; r++)
+                {
+                    JsonArray cells = new();
+                    for (int n = 0; n < RoomWidth * RoomDepth; n++) cells.Add(new JsonObject { ["f_c"] = new JsonObject { ["x"] = i * 5 + n % RoomWidth, ["y"] = r * RoomDepth + n / RoomWidth } });
+                    plan.Add(new JsonObject { ["l"] = rooms[r], ["n_d"] = cells });
+                }
+                units.Add(new JsonObject { ["p_n"] = addresses[i].Split(':')[1], ["vs"] = new JsonArray(new JsonObject { ["r_d"] = plan }) });
+            }
+            TextAsset asset = new TextAsset(new JsonObject { ["a_d"] = units }.ToJsonString()) { name = b[0] + " floor " + (f - 3) };
+            AssetLoader.Instance.allFloorData.Add(asset);
+            BuildingPreset.InteriorFloorSetting setting = new BuildingPreset.InteriorFloorSetting { floorsWithThisSetting = 1 };
+            setting.blueprints.Add(asset); bp.floorLayouts.Add(setting);
+        }
+    }
+
     /// <summary>Strings.LoadTextFiles: the game's text files, here the names of the city's places.</summary>
     internal static Dictionary<string, Dictionary<string, Strings.DisplayString>> TextFiles()
     {
@@ -347,7 +376,7 @@ internal static class StandInCity
         switch (state)
         {
             case CityConstructor.LoadState.parsingFile:
-                Jobs.Clear();
+                Jobs.Clear(); _nextId = 0; city.roomDirectory.Clear(); city.roomDictionary.Clear();
                 city.cityName = Name; city.seed = Name; city.citySize = new Vector2(4, 2);
                 city.ParseFloorData();
                 PathFinder.Instance.nodeMap.Clear(); PathFinder.Instance.nodeSize = new Vector3(NodeSize, NodeSize, FloorHeight);
@@ -404,6 +433,14 @@ internal static class StandInCity
                 break;
             case CityConstructor.LoadState.loadObjects:
                 cc.GetComponent<ObjectsCreator>().StartLoading();
+                break;
+            case CityConstructor.LoadState.loadState:
+                // The rooms as the save has them ("room <id> <configuration>").
+                foreach (string line in System.IO.File.ReadAllLines(RestartSafeController.Instance.saveStateFileInfo.FullName))
+                {
+                    string[] r = line.Split(' ', 3);
+                    if (r.Length == 3 && r[0] == "room" && city.roomDictionary.TryGetValue(int.Parse(r[1]), out NewRoom room)) room.Load(new CitySaveData.RoomCitySave { id = int.Parse(r[1]), preset = r[2] }, room.gameLocation);
+                }
                 break;
             case CityConstructor.LoadState.finalizing:
                 SessionData.Instance.SetGameTime(StartHour);
@@ -488,6 +525,7 @@ internal static class StandInCity
         ad.id = city.addressDirectory.Count + 1; ad.building = b; ad.floor = floor; ad.district = b.street.district; ad.thisAsAddress = ad;
         ad.preset = Preset<LayoutConfiguration>(layout);
         ad.isLobby = layout == "lobby";
+        ad.isOutside = ad.isOutsideAddress = layout == "park";
         if (layout == "apartment") ad.residence = new ResidenceController { address = ad };
         city.addressDirectory.Add(ad); city.addressDictionary[ad.id] = ad; floor.addresses.Add(ad);
         return ad;
