@@ -376,7 +376,7 @@ internal static class StandInCity
         switch (state)
         {
             case CityConstructor.LoadState.parsingFile:
-                Jobs.Clear(); _nextId = 0; city.roomDirectory.Clear(); city.roomDictionary.Clear();
+                Jobs.Clear(); city.roomDirectory.Clear(); city.roomDictionary.Clear();
                 city.cityName = Name; city.seed = Name; city.citySize = new Vector2(4, 2);
                 city.ParseFloorData();
                 PathFinder.Instance.nodeMap.Clear(); PathFinder.Instance.nodeSize = new Vector3(NodeSize, NodeSize, FloorHeight);
