@@ -89,7 +89,14 @@ public partial class FurnitureLocation : Il2CppSystem.Object
     public bool userPlaced;
     public FurnitureLocation(List<FurnitureClass> newFurnitureClasses, int newAngle, NewNode newAnchorNode, List<NewNode> newCoversNodes, bool newUseFOVBlock, Vector2 newFovDirection, int newFovMaxDistance, Vector3 newScale, bool newUserPlaced, Vector3 newOffset) { furnitureClasses = newFurnitureClasses; angle = newAngle; anchorNode = newAnchorNode; coversNodes = newCoversNodes; userPlaced = newUserPlaced; offset = newOffset; }
     public FurnitureLocation() { }
-    public void Delete(bool removeFromRoom, FurnitureClusterLocation.RemoveInteractablesOption option) { if (removeFromRoom && anchorNode != null && anchorNode.room != null) anchorNode.room.individualFurniture.Remove(this); }
+    public void Delete(bool removeFromRoom, FurnitureClusterLocation.RemoveInteractablesOption option)
+    {
+        if (removeFromRoom && anchorNode != null && anchorNode.room != null) anchorNode.room.individualFurniture.Remove(this);
+        foreach (NewNode n in coversNodes) n.individualFurniture.Remove(this);
+        foreach (Interactable i in integratedInteractables) i.SafeDelete(true);
+        integratedInteractables.Clear();
+        if (spawnedObject != null) UnityEngine.Object.Destroy(spawnedObject);
+    }
     // The piece's model at its place (its prefab, else an empty object), and its integrated interactables, made once, on it.
     public void SpawnObject(bool forceSpawnImmediate)
     {

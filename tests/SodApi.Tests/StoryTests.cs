@@ -115,31 +115,27 @@ public class StoryTests
         Assert.Equal(thread.Id, arrived.Thread.Id);
     }
 
-    /// <summary>The game spawns a computer's screen when the player comes close: controller, OS canvas, interactable.</summary>
-    private static ComputerController SpawnComputer()
-    {
-        var desk = Sod.World.FindInteractables("Computer")[0];
-        var go = new UnityEngine.GameObject("Computer");
-        var ic = go.AddComponent<InteractableController>();
-        var pc = go.AddComponent<ComputerController>();
-        ic.interactable = desk; ic.computer = pc; desk.controller = ic; pc.ic = ic;
-        pc.osCanvas = new UnityEngine.GameObject("OS").AddComponent<UnityEngine.Canvas>();
-        return pc;
-    }
-
     [Fact]
-    public void ComputerAppsOpenOnLoadedComputers()
+    public void ThePlayerUsesAComputerAndItsApps()
     {
         ComputerScreen opened = null;
         var app = Sod.Content.ComputerApp("notes", "Notes", b => b.OnOpen(s => opened = s));
-        var pc = SpawnComputer();
-        Game.Frames(2);
-        var info = Assert.Single(Sod.Computers.Loaded, c => c.Native == pc);
+        // The player walks up to the computer at home and uses it.
+        var desk = Sod.World.FindInteractables("Computer").First(c => c.node.gameLocation == Player.Instance.home);
+        SharedTests.Hands.Use(desk, "Use");
+        Assert.True(Game.FramesUntil(() => Sod.Computers.IsUsing));
+        var pc = desk.controller.computer;
+        var info = Sod.Computers.Current;
+        Assert.Same(pc, info.Native);
         Assert.True(Sod.Computers.Open(info, "notes"));
         Game.Frames(2);
         Assert.NotNull(opened);
         Assert.Same(app.GamePreset, pc.currentApp);
         Assert.Contains(opened, app.OpenScreens);
         Assert.False(Sod.Computers.Open(info, "no-such-app"));
+        // The game's own VMail app shows on the computer's screen.
+        Assert.True(Sod.Computers.Open(info, "VMail"));
+        Game.Frames(2);
+        Assert.Same(pc, pc.osCanvas.GetComponentInChildren<VMailApp>(true).controller);
     }
 }
