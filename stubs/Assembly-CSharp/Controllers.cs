@@ -65,7 +65,13 @@ public partial class BioScreenController : UnityEngine.MonoBehaviour
     public ButtonController editDecorButton;
     public static BioScreenController Instance { get; set; }
     public FirstPersonItemController.InventorySlot selectedSlot;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void DecorEditButton() { }
+    // The decor button: in a home of the player's, the decor editor opens.
+    [MethodImpl(MethodImplOptions.NoInlining)] public void DecorEditButton()
+    {
+        Player p = Player.Instance;
+        NewAddress at = p.currentGameLocation != null ? p.currentGameLocation.thisAsAddress : null;
+        if (at != null && (at == p.home || p.apartmentsOwned.Contains(at))) InteractionController.Instance.StartDecorEdit();
+    }
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateDecorEditButton() { }
 }
 
@@ -141,8 +147,38 @@ public partial class FingerprintScannerController : UnityEngine.MonoBehaviour
 public partial class FurnishingsController : UnityEngine.MonoBehaviour
 {
     public NewRoom room;
-    public int tabState;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateListDisplay() { }
+    public FurnishingsController.TabState tabState;
+    public List<FurniturePreset.DecorClass> displayClasses = new();
+    public TMPro.TMP_InputField searchInputField;
+    public List<FurniturePreset> allRequired = new();
+    public List<DecorElementController> spawnedEntries = new();
+    // The list: in the shop the purchasable furniture of the ticked classes whose name has the search text, in storage the stored pieces.
+    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateListDisplay()
+    {
+        allRequired.Clear();
+        string search = searchInputField != null ? searchInputField.text ?? "" : "";
+        if (tabState == FurnishingsController.TabState.inShop)
+            foreach (FurniturePreset f in Toolbox.Instance.allFurniture)
+                if (f.purchasable && !f.disableFromDecorMenu && displayClasses.Contains(f.decorClass) && f.name.IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0) allRequired.Add(f);
+        if (tabState == FurnishingsController.TabState.inStorage)
+            foreach (FurnitureLocation f in PlayerApartmentController.Instance.furnitureStorage) allRequired.Add(f.furniture);
+    }
+    // The page shows an entry for each piece of its list.
+    private void Update()
+    {
+        bool same = spawnedEntries.Count == allRequired.Count;
+        for (int i = 0; same && i < allRequired.Count; i++) same = spawnedEntries[i].furniture == allRequired[i];
+        if (same) return;
+        foreach (DecorElementController e in spawnedEntries) if (e != null) UnityEngine.Object.Destroy(e.gameObject);
+        spawnedEntries.Clear();
+        foreach (FurniturePreset f in allRequired)
+        {
+            DecorElementController e = new GameObject("Entry").AddComponent<DecorElementController>();
+            e.transform.SetParent(transform, false);
+            e.SetupFurniture(f); spawnedEntries.Add(e);
+        }
+    }
+    public enum TabState { inRoom, inShop, inStorage }
 }
 
 public partial class GameController : UnityEngine.MonoBehaviour
@@ -238,6 +274,13 @@ public partial class HighlanderSingleton<T> : UnityEngine.MonoBehaviour where T 
 public partial class InfoWindow : UnityEngine.MonoBehaviour
 {
     public InteractablePreset preset;
+    // Closing the window; the decor editor's ends the edit.
+    public void CloseWindow(bool playSound = true)
+    {
+        InterfaceController.Instance.activeWindows.Remove(this);
+        if (preset != null && preset.name == "ApartmentDecor") { SessionData.Instance.isDecorEdit = false; PlayerApartmentController.Instance.decoratingMode = false; PlayerApartmentController.Instance.SetFurniturePlacementMode(false, null); }
+        UnityEngine.Object.Destroy(gameObject);
+    }
 }
 
 public partial class InputController : UnityEngine.MonoBehaviour

@@ -49,6 +49,8 @@ public partial class DecorElementController : UnityEngine.MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetupFurniture(FurniturePreset newFurniture) { furniture = newFurniture; }
     public FurniturePreset furniture;
+    // Picking the entry: the piece is the one to place.
+    public void OnLeftClick() { PlayerApartmentController.Instance.SetFurniturePlacementMode(true, furniture); }
 }
 
 public partial class ComputerIcon : UnityEngine.MonoBehaviour
@@ -340,7 +342,21 @@ public partial class InteractionController : UnityEngine.MonoBehaviour
     public bool GetValidPlayerActionIllegal(Interactable interactable, NewNode node, bool includeTrespassing = true, bool includeFines = true) => false;
     public void SetDialogSelection(int newSelection) { }
     public void SetLockedInInteractionMode(Interactable val, int lockType = 0, bool setHiding = false) { lockedInInteraction = val; }
-    public void StartDecorEdit() { }
+    // The decor editor: its window with the furnishings page on the shop tab, every class ticked, for the room the player is in.
+    public void StartDecorEdit()
+    {
+        SessionData.Instance.isDecorEdit = true;
+        PlayerApartmentController.Instance.decoratingMode = true;
+        InfoWindow w = new GameObject("ApartmentDecor").AddComponent<InfoWindow>();
+        Toolbox.Instance.LoadDataFromResources("ApartmentDecor", out w.preset);
+        FurnishingsController page = w.gameObject.AddComponent<FurnishingsController>();
+        page.searchInputField = new GameObject("Search").AddComponent<TMPro.TMP_InputField>(); page.searchInputField.transform.SetParent(w.transform, false);
+        page.tabState = FurnishingsController.TabState.inShop;
+        page.room = Player.Instance.currentRoom;
+        foreach (FurniturePreset.DecorClass c in Enum.GetValues(typeof(FurniturePreset.DecorClass))) page.displayClasses.Add(c);
+        InterfaceController.Instance.activeWindows.Add(w);
+        page.UpdateListDisplay();
+    }
     public enum ConversationType { Null, passive }
 }
 

@@ -268,7 +268,27 @@ public partial class PlayerApartmentController : UnityEngine.MonoBehaviour
     public bool decoratingMode;
     public bool furniturePlacementMode;
     public static PlayerApartmentController Instance { get; set; }
-    public void MoveFurnitureToStorage(FurnitureLocation furniture) { }
+    // The piece leaves its room for the apartment's storage.
+    public void MoveFurnitureToStorage(FurnitureLocation furniture)
+    {
+        if (furniture.anchorNode != null && furniture.anchorNode.room != null) furniture.anchorNode.room.individualFurniture.Remove(furniture);
+        foreach (NewNode n in furniture.coversNodes) n.individualFurniture.Remove(furniture);
+        if (furniture.spawnedObject != null) { UnityEngine.Object.Destroy(furniture.spawnedObject); furniture.spawnedObject = null; }
+        furnitureStorage.Add(furniture);
+    }
+    public PlayerApartmentController.FurniturePlacement furnPlacement;
+    public void SetFurniturePlacementMode(bool val, FurniturePreset newPreset) { furniturePlacementMode = val; furnPlacement = val ? new PlayerApartmentController.FurniturePlacement { preset = newPreset } : null; }
+    // Placing: a click puts the piece on the free node the player faces, for its cost.
+    private void Update()
+    {
+        if (!furniturePlacementMode || furnPlacement == null || !Input.GetKeyDown(KeyCode.Mouse0) || CityData.Instance == null) return;
+        Player p = Player.Instance;
+        if (!PathFinder.Instance.nodeMap.TryGetValue(CityData.Instance.RealPosToNode(p.transform.position + p.transform.forward * 1.8f), out NewNode node) || node.room == null || node.individualFurniture.Count > 0) return;
+        furnPlacement.anchorNode = node; furnPlacement.coversNodes.Add(node);
+        node.room.AddFurnitureCustom(furnPlacement).SpawnObject(true);
+        GameplayController.Instance.AddMoney(-furnPlacement.preset.cost, true, "furniture");
+        SetFurniturePlacementMode(false, null);
+    }
     public List<FurnitureLocation> furnitureStorage = new();
     public partial class FurniturePlacement : Il2CppSystem.Object
     {

@@ -520,7 +520,7 @@ public partial class FurniturePreset : SoCustomComparison
     public List<FurniturePreset.SubObject> subObjects { get => Get<List<FurniturePreset.SubObject>>(() => new()); set => Set(value); }
     public bool universalDesignStyle { get => Get<bool>(); set => Set(value); }
     public List<MaterialGroupPreset.MaterialVariation> variations { get => Get<List<MaterialGroupPreset.MaterialVariation>>(() => new()); set => Set(value); }
-    public enum DecorClass { ai, Artworks, crucial, Plants, surface }
+    public enum DecorClass { ai, Artworks, crucial, Plants, surface, decoration }
     public enum FurnitureGroup {  }
     public partial class IntegrateableInteractable : Il2CppSystem.Object
     {

@@ -186,6 +186,8 @@ internal static class StandInCity
             if (!toolbox.allFurniture.Contains(fp)) { fp.classes.Add(Preset<FurnitureClass>(f)); toolbox.allFurniture.Add(fp); }
             fp.integratedInteractables.Add(new FurniturePreset.IntegrateableInteractable { preset = Preset<InteractablePreset>(thing) });
         }
+        // The decor editor's window.
+        Preset<InteractablePreset>("ApartmentDecor");
         // What the player does with a computer and a citizen, on the primary key.
         Preset<InteractablePreset>("Computer").actions.Add(new InteractablePreset.InteractionAction { interactionName = "Use", action = Preset<AIActionPreset>("UseComputer"), keyOverride = InteractablePreset.InteractionKey.Primary });
         Preset<InteractablePreset>("Citizen").actions.Add(new InteractablePreset.InteractionAction { interactionName = "Talk", action = Preset<AIActionPreset>("TalkTo"), keyOverride = InteractablePreset.InteractionKey.Primary });

@@ -1,4 +1,5 @@
 using SodApi;
+using UnityEngine;
 
 namespace NewLife.Tests;
 
@@ -27,5 +28,44 @@ public class HomeTests
             Assert.Equal("suit", outfits.Value.Worn);
         }
         finally { Play.Release(); }
+    }
+
+    [Fact]
+    public void APetBedFromTheDecorShopIsPlacedAtHomeAndStored()
+    {
+        Play.CloseAll();
+        Sod.Player.Teleport(Sod.Player.Home);
+        Game.Frames(2);
+        Sod.Player.SetMoney(1000);
+        // The player presses the decor button: the editor opens on its shop tab, NewLife's pet furniture listed.
+        BioScreenController.Instance.DecorEditButton();
+        Game.Frames(2);
+        var window = InterfaceController.Instance.activeWindows[InterfaceController.Instance.activeWindows.Count - 1];
+        var page = window.GetComponent<FurnishingsController>();
+        try
+        {
+            DecorElementController entry = null;
+            foreach (var e in page.spawnedEntries) if (e.furniture.name == "Pet Bed") entry = e;
+            Assert.NotNull(entry);
+            // Picks it, turns to a free spot next to them and clicks.
+            entry.OnLeftClick();
+            var nodes = Sod.Player.Home.Native.nodes.ToArray();
+            var spot = nodes.Last(n => n.individualFurniture.Count == 0 && n.interactables.Count == 0);
+            var stand = nodes.First(n => Math.Abs(Vector3.Distance(n.position, spot.position) - 1.8f) < 0.1f);
+            Sod.Player.Teleport(stand.position, Quaternion.LookRotation(spot.position - stand.position));
+            Play.Keys("Mouse0");
+            var bed = spot.individualFurniture.ToArray().Single();
+            Assert.Equal("Pet Bed", bed.furniture.name);
+            Assert.NotNull(bed.spawnedObject);
+            Assert.Equal(1000 - bed.furniture.cost, Sod.Player.Money);
+
+            // Stored, it leaves the room for the storage tab.
+            PlayerApartmentController.Instance.MoveFurnitureToStorage(bed);
+            Assert.Empty(spot.individualFurniture.ToArray());
+            page.tabState = FurnishingsController.TabState.inStorage;
+            page.UpdateListDisplay();
+            Assert.Contains(bed.furniture, page.allRequired.ToArray());
+        }
+        finally { window.CloseWindow(); }
     }
 }
