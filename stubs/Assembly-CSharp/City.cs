@@ -47,6 +47,7 @@ public partial class CityConstructor : UnityEngine.MonoBehaviour
         isLoaded = true; loadingProgress = 1f; preSimActive = false; loadingOperationActive = false; enabled = false;
         SessionData.Instance.startedGame = true; SessionData.Instance.play = true;
         MainMenuController.Instance.mainMenuActive = false;
+        InputController.Instance.SetCursorLock(true);
         TriggerStartEvent();
     }
     [MethodImpl(MethodImplOptions.NoInlining)] public void TriggerStartEvent() { }

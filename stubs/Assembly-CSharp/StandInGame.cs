@@ -32,6 +32,10 @@ public static class StandInGame
         CityConstructor.Instance.enabled = false;
         CityEditorController.Instance.gameObject.SetActive(false);
         Player.Instance.isPlayer = true;
+        // The player's eyes: the main camera, at eye height on the player.
+        Camera eyes = new GameObject("Player camera").AddComponent<Camera>();
+        eyes.tag = "MainCamera"; eyes.transform.SetParent(Player.Instance.transform, false); eyes.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+        CameraController.Instance.cam = eyes;
         for (int i = 0; i < 4; i++) FirstPersonItemController.Instance.slots.Add(new FirstPersonItemController.InventorySlot { index = i, hotkey = (i + 1).ToString() });
         SessionData.Instance.currentTimeMultiplier = 1f;
         // The player's keys: the interaction keys.

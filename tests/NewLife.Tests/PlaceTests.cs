@@ -1,4 +1,5 @@
 using SodApi;
+using UnityEngine;
 
 namespace NewLife.Tests;
 
@@ -28,11 +29,13 @@ public class PlaceTests
     public void TheGymTrainsOnlyWithADayPass_ThenAtOneAndAHalfTimes()
     {
         Play.CloseAll();
-        var gym = (AddressRef)Sod.World.FindAddress("Iron Works Gym");
+        Play.GoTo("Iron Works Gym");
         var before = Play.Get<HobbyState>("Hb");
         int fitness = before.Fitness, stamina = before.Stamina, mark = Play.Mark();
-        // What a finished "Work out" on one of the gym's machines does.
-        Play.Call("Workout", gym, "Treadmill");
+        // The player walks up to a treadmill and clicks it.
+        var treadmill = Sod.World.FindAddress("Iron Works Gym").rooms.ToArray().SelectMany(r => r.individualFurniture.ToArray()).First(f => f.furniture.name == "Treadmill");
+        Play.LookAt(treadmill);
+        Play.Keys("Mouse0");
         Assert.Contains("You need a gym day pass", Play.Since(mark));
         Assert.Equal(fitness, Play.Get<HobbyState>("Hb").Fitness);
 
@@ -40,7 +43,9 @@ public class PlaceTests
         Play.Get<ModItem>("_gymPass").Give();
         var clock = System.Diagnostics.Stopwatch.StartNew();
         while (Play.Get<HobbyState>("Hb").PassDay != Sod.Time.Now.DayIndex && clock.Elapsed.TotalSeconds < 5) { Game.Frames(1); Thread.Sleep(10); }
-        Play.Call("Workout", gym, "Treadmill");
+        Play.LookAt(treadmill);
+        Play.Keys("Mouse0");
+        Game.Frames(60 * 12);   // the workout's ten seconds
         // A treadmill trains stamina 2 and fitness 1; the gym gives 1.5 times, rounded up.
         Assert.Equal((stamina + 3, fitness + 2), (Play.Get<HobbyState>("Hb").Stamina, Play.Get<HobbyState>("Hb").Fitness));
         Assert.Contains("A good workout", Play.Since(mark));

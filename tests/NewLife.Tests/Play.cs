@@ -42,6 +42,24 @@ internal static class Play
         return Enumerable.Range(0, all.Count).Select(n => all[n]).Where(i => i.node?.gameLocation?.name == address).ToList();
     }
 
+    /// <summary>Stands on a free node next to a spawned furniture piece, in its room, turned to it and looking down at it
+    /// (from where nothing else is in the way).</summary>
+    internal static void LookAt(FurnitureLocation piece)
+    {
+        Vector3 at = piece.spawnedObject.transform.position;
+        foreach (var n in piece.anchorNode.room.nodes)
+        {
+            Vector3 flat = at - n.position; flat.y = 0f;
+            if (n.individualFurniture.Count > 0 || Math.Abs(flat.magnitude - 1.8f) > 0.1f) continue;
+            Sod.Player.Teleport(n.position, Quaternion.LookRotation(flat));
+            var eye = Camera.main.transform;
+            eye.localRotation = Quaternion.Euler(Mathf.Atan2(eye.position.y - at.y - 0.4f, flat.magnitude) * Mathf.Rad2Deg, 0f, 0f);
+            Game.Frames(2);
+            if (Physics.Raycast(eye.position, eye.forward, out RaycastHit hit, 3f, ~0) && hit.collider.transform.IsChildOf(piece.spawnedObject.transform)) return;
+        }
+        Assert.Fail("no free spot to look at " + piece.furniture.name + " from");
+    }
+
     /// <summary>Stands in the address.</summary>
     internal static void GoTo(string address)
     {
