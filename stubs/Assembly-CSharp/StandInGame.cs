@@ -329,7 +329,13 @@ internal static class StandInCity
                 foreach (NewAddress a in city.addressDirectory) GenerationController.Instance.GenerateAddressDecor(a);
                 break;
             case CityConstructor.LoadState.prepareCitizens:
-                foreach (Citizen c in city.citizenDirectory) c.Teleport(c.home.GetDestinationNode());
+                // Each at home, the people of one home on nodes of their own.
+                foreach (Citizen c in city.citizenDirectory)
+                {
+                    int i = 0;
+                    while (i < c.home.inhabitants.Count - 1 && c.home.inhabitants[i] != c) i++;
+                    c.Teleport(c.home.nodes[Math.Min(i, c.home.nodes.Count - 1)]);
+                }
                 Player.Instance.Teleport(Player.Instance.home.GetDestinationNode());
                 Player.Instance.AddToKeyring(Player.Instance.home, false);
                 break;

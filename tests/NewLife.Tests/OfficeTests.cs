@@ -42,9 +42,11 @@ public class OfficeTests
             Play.CloseAll();
             int cases = Play.Get<int>("MaxOpen");
             Sod.Player.SetMoney(money);
-            // What "Office upgrades" at the office's corkboard opens (the popup, not the Office app's page).
-            typeof(Plugin).GetMethod("ShowUpgrades", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, Type.EmptyTypes)!.Invoke(Plugin.Instance, null);
-            Game.Frames(3);
+            // The player walks up to the office's corkboard and picks "Office upgrades".
+            var unit = Play.Get<OfficeStore>("_office").Value.Unit;
+            Sod.Player.Teleport(unit);
+            Game.Frames(2);
+            Assert.True(Play.Do("office-upgrades", Play.ThingsAt(unit.Name).First(i => i.preset.name == "Corkboard")));
             Assert.Equal("Office upgrades", Play.PopupTitle);
             int mark = Play.Mark();
             Play.Answer(1);

@@ -60,6 +60,21 @@ internal static class Play
         Assert.Fail("no free spot to look at " + piece.furniture.name + " from");
     }
 
+    /// <summary>Runs the body with an office bought at Halden & Co (its name kept), sold again after.</summary>
+    internal static void WithOffice(Action body)
+    {
+        CloseAll();
+        Sod.Player.SetMoney(10000);
+        Call("BuyOffice", Sod.World.FindAddress("Halden & Co"));
+        try
+        {
+            Game.Frames(3);
+            CloseAll();
+            body();
+        }
+        finally { InteractionController.Instance.SetDialog(false, null); CloseAll(); Call("SellOffice"); Game.Frames(3); Answer(1); }
+    }
+
     /// <summary>Stands in the address.</summary>
     internal static void GoTo(string address)
     {

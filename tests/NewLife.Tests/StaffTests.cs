@@ -55,4 +55,19 @@ public class StaffTests
         Game.Frames(10);   // SOD API hands a jump on a few hours a frame
         Play.CloseAll();
     }
+
+    [Fact]
+    public void AJoblessCitizenTalkedToIsAskedAboutWork_AndShownAsAnApplicant() => Play.WithOffice(() =>
+    {
+        // The player walks up to Leon, who has no job, talks to him and picks NewLife's hiring option.
+        SharedTests.Hands.Use(Sod.World.FindCitizen("Leon Hale").interactable, "Talk");
+        var hire = Sod.Content.Dialogs.Single(d => d.Id == "hire-talk" && d.Mod == Plugin.Instance.Mod);
+        DialogButtonController option = null;
+        foreach (var b in InteractionController.Instance.dialogOptions) if (b.option.preset == hire.Preset) option = b;
+        Assert.NotNull(option);
+        option.OnPointerClick(null);
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!PopupMessageController.Instance.active && clock.Elapsed.TotalSeconds < 10) { Game.Frames(1); Thread.Sleep(10); }
+        Assert.Equal("Leon Hale", Play.PopupTitle);
+    });
 }
