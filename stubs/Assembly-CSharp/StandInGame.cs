@@ -32,6 +32,10 @@ public static class StandInGame
         CityConstructor.Instance.enabled = false;
         CityEditorController.Instance.gameObject.SetActive(false);
         Player.Instance.isPlayer = true;
+        // The player's eyes: the main camera, at eye height on the player.
+        Camera eyes = new GameObject("Player camera").AddComponent<Camera>();
+        eyes.tag = "MainCamera"; eyes.transform.SetParent(Player.Instance.transform, false); eyes.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+        CameraController.Instance.cam = eyes;
         for (int i = 0; i < 4; i++) FirstPersonItemController.Instance.slots.Add(new FirstPersonItemController.InventorySlot { index = i, hotkey = (i + 1).ToString() });
         SessionData.Instance.currentTimeMultiplier = 1f;
         // The player's keys: the interaction keys.
@@ -232,6 +236,8 @@ internal static class StandInCity
             if (!toolbox.allFurniture.Contains(fp)) { fp.classes.Add(Preset<FurnitureClass>(f)); toolbox.allFurniture.Add(fp); }
             fp.integratedInteractables.Add(new FurniturePreset.IntegrateableInteractable { preset = Preset<InteractablePreset>(thing) });
         }
+        // The decor editor's window.
+        Preset<InteractablePreset>("ApartmentDecor");
         // What the player does with a computer and a citizen, on the primary key.
         Preset<InteractablePreset>("Computer").actions.Add(new InteractablePreset.InteractionAction { interactionName = "Use", action = Preset<AIActionPreset>("UseComputer"), keyOverride = InteractablePreset.InteractionKey.Primary });
         Preset<InteractablePreset>("Citizen").actions.Add(new InteractablePreset.InteractionAction { interactionName = "Talk", action = Preset<AIActionPreset>("TalkTo"), keyOverride = InteractablePreset.InteractionKey.Primary });
@@ -427,7 +433,14 @@ internal static class StandInCity
                 foreach (NewAddress a in city.addressDirectory) GenerationController.Instance.GenerateAddressDecor(a);
                 break;
             case CityConstructor.LoadState.prepareCitizens:
-                foreach (Citizen c in city.citizenDirectory) c.Teleport((c.home ?? c.job.employer.address).GetDestinationNode());
+                // Each at home, the people of one home on nodes of their own; the staff with no home at work.
+                foreach (Citizen c in city.citizenDirectory)
+                {
+                    if (c.home == null) { c.Teleport(c.job.employer.address.GetDestinationNode()); continue; }
+                    int i = 0;
+                    while (i < c.home.inhabitants.Count - 1 && c.home.inhabitants[i] != c) i++;
+                    c.Teleport(c.home.nodes[Math.Min(i, c.home.nodes.Count - 1)]);
+                }
                 Player.Instance.Teleport(Player.Instance.home.GetDestinationNode());
                 Player.Instance.AddToKeyring(Player.Instance.home, false);
                 break;
