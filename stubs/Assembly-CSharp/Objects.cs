@@ -325,8 +325,10 @@ public partial class InteractionController : UnityEngine.MonoBehaviour
         Vector3 forward = p.transform.forward; forward.y = 0f;
         foreach (InteractableController c in UnityEngine.Object.FindObjectsOfType<InteractableController>())
         {
-            Vector3 d = c.transform.position - p.transform.position; d.y = 0f;
-            if (c.interactable == null || c.interactable.isActor == p || d.magnitude >= best || d.magnitude < 0.1f || Vector3.Dot(forward.normalized, d.normalized) < 0.8f) continue;
+            Vector3 d = c.transform.position - p.transform.position;
+            if (Mathf.Abs(d.y) > 2f) continue;   // another floor
+            d.y = 0f;
+            if (c.interactable == null || c.interactable.isActor == p || c.interactable.inInventory != null || d.magnitude >= best || d.magnitude < 0.1f || Vector3.Dot(forward.normalized, d.normalized) < 0.8f) continue;
             seen = c; best = d.magnitude;
         }
         if (seen != currentLookingAtInteractable) { currentLookingAtInteractable = seen; if (seen != null) seen.interactable.UpdateCurrentActions(); }

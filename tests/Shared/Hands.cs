@@ -31,7 +31,7 @@ internal static class Hands
                 Frames(2);
                 if (InteractionController.Instance.currentLookingAtInteractable?.interactable == target) return;
             }
-        Assert.Fail($"the player does not get to look at {target.GetName()} (looks at {InteractionController.Instance.currentLookingAtInteractable?.interactable?.GetName()})");
+        Assert.Fail($"the player does not get to look at {target.GetName()} (looks at {InteractionController.Instance.currentLookingAtInteractable?.interactable?.GetName()} at {InteractionController.Instance.currentLookingAtInteractable?.transform.position}, target at {(who != null ? who.transform.position : target.wPos)})");
     }
 
     /// <summary>Faces the thing and presses the key the action is shown on; a long one runs to the end of its bar. False
