@@ -5,6 +5,7 @@
 // from standard input, one command a line, done at the next frame:
 //   look NAME   go up to the thing called NAME (the nearest) and face it, "[Look] NAME" once the game shows it looked at;
 //               "look" alone turns about
+//   go PLACE    walk to the address called PLACE (its door, inside); the next commands wait till it is in view
 //   press KEYS  hold keys for one frame: E, F, Q (the Primary, Secondary, Alternative interactions), Ctrl+Alt+T, ...
 //   answer N    press button N (0 = first) of the popup that is open
 //   quit
@@ -62,7 +63,7 @@ var input = new System.Collections.Concurrent.ConcurrentQueue<string>();
 if (frames < 0) new Thread(() => { for (string? line; (line = Console.In.ReadLine()) != null;) input.Enqueue(line); }) { IsBackground = true }.Start();
 var held = new List<UnityEngine.KeyCode>();
 Interactable? aim = null;
-int steps = 0;
+int steps = 0, walking = 0;
 var clock = System.Diagnostics.Stopwatch.StartNew();
 
 // The main menu is up for ten frames over three seconds, as a player reads it (the plugins' start-up work paced by the real
@@ -74,7 +75,9 @@ for (int frame = 0; !stop && (frames < 0 || frame < frames); frame++)
     if (frame == MenuFrames) { StandInGame.LoadCity(); coop?.SetWorldLive(true); }
     foreach (var k in held) UnityEngine.StandIn.Release(k);
     held.Clear();
-    while (input.TryDequeue(out var line)) Command(line.Trim());
+    // After "go" the next commands wait half a second, while the place comes into view.
+    if (walking > 0) walking--;
+    while (walking == 0 && input.TryDequeue(out var line)) Command(line.Trim());
     // Walking up to what "look" names: a step away from it on one side after another, a frame each, facing it, until the
     // game shows it as looked at.
     if (aim != null && InteractionController.Instance.currentLookingAtInteractable?.interactable == aim) { Console.WriteLine("[Look] " + aim.GetName()); aim = null; }
@@ -114,6 +117,12 @@ void Command(string line)
             UnityEngine.StandIn.Press(key);
             held.Add(key);
         }
+    else if (verb == "go")
+    {
+        NewAddress? place = null;
+        foreach (NewAddress a in CityData.Instance.addressDirectory) if (a.name == arg) place = a;
+        if (place != null) { Player.Instance.Teleport(place.GetDestinationNode()); walking = 30; } else log.LogWarning("No place called " + arg);
+    }
     else if (verb == "look")
     {
         aim = UnityEngine.Object.FindObjectsOfType<InteractableController>().Where(c => c.interactable != null && c.interactable.GetName() == arg)

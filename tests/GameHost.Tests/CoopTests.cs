@@ -22,11 +22,12 @@ public class CoopTests
     }
 
     [Fact]
-    public void A_player_asks_the_other_to_be_partners_answered_no_then_yes_and_to_move_in()
+    public void A_player_asks_the_other_to_be_partners_answered_no_then_yes_and_to_move_in_and_they_share_an_agency()
     {
         var port = Host.FreePort();
-        using var host = new Played("--host", port);
-        using var client = new Played("--join", port);
+        // NewLife's own test keys (Ctrl+Alt+Shift+6: a test kit with 1,000 Crows) pay for the office and its upgrade.
+        using var host = new Played("CoopMode = SharedAgency\nTestKeys = true", new[] { "--host", port });
+        using var client = new Played("TestKeys = true", new[] { "--join", port });
         foreach (var p in new[] { host, client }) { p.WaitFor("[Popup] Shadows of Doubt as a life sim"); p.Do("answer 0"); }
         // The host's player looks at player 2's body and presses the action "Ask to be partners" (Primary, E).
         host.WaitFor("Player 2 has a body in this world.");
@@ -47,5 +48,23 @@ public class CoopTests
         client.Do("answer 1");
         client.WaitFor("Together: moved in with Player 1");
         Assert.DoesNotContain("Save slot 'together'", client.Log);
+        // A shared agency: the host buys the empty office at its corkboard ("Buy this unit"), the client buys an upgrade there
+        // ("Office upgrades", F) and the host's office has it.
+        host.Do("press Ctrl+Alt+Shift+Alpha6");
+        host.WaitFor("[Note] Test kit");
+        foreach (var p in new[] { host, client }) { p.Do("go Halden & Co"); p.Do("look Corkboard"); p.WaitFor("[Look] Corkboard"); }
+        host.Do("press E");
+        host.WaitFor("[Popup] Halden & Co in Harbour Offices is empty and for sale");
+        host.Do("answer 1");
+        host.WaitFor("Office bought: Detective Agency");
+        client.Do("press Ctrl+Alt+Shift+Alpha6");
+        client.WaitFor("[Note] Test kit");
+        client.Do("press F");
+        client.WaitFor("[Popup] • Filing system: one more open case");
+        client.Do("answer 1");
+        client.WaitFor("Filing system done");
+        host.Do("answer 0");
+        host.Do("press F");
+        host.WaitFor("• Filing system: one more open case – done");
     }
 }

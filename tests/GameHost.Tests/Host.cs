@@ -43,9 +43,18 @@ internal sealed class Played : IDisposable
     private readonly Process _p;
     private readonly List<string> _lines = new();
 
-    internal Played(params string[] args)
+    internal Played(params string[] args) : this(null, args) { }
+
+    /// <summary>With NewLife's config file written first (lines of its [General] section, e.g. "CoopMode = SharedAgency").</summary>
+    internal Played(string? newLife, string[] args)
     {
-        _p = Host.Start(Host.NewDir(), args);
+        var dir = Host.NewDir();
+        if (newLife != null)
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "run", "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(dir, "run", "BepInEx", "config", "com.alteno.newlife.cfg"), "[General]\n" + newLife + "\n");
+        }
+        _p = Host.Start(dir, args);
         _p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
         _p.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
         _p.BeginOutputReadLine();
