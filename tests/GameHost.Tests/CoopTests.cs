@@ -22,7 +22,7 @@ public class CoopTests
     }
 
     [Fact]
-    public void A_player_asks_the_other_to_be_partners_answered_no_then_yes_and_to_move_in_and_they_share_an_agency()
+    public void A_player_asks_the_other_to_be_partners_answered_no_then_yes_and_to_move_in_and_they_share_an_agency_and_get_engaged()
     {
         var port = Host.FreePort();
         // NewLife's own test keys (Ctrl+Alt+Shift+6: a test kit with 1,000 Crows) pay for the office and its upgrade.
@@ -63,8 +63,20 @@ public class CoopTests
         client.WaitFor("[Popup] • Filing system: one more open case");
         client.Do("answer 1");
         client.WaitFor("Filing system done");
+        client.WaitFor("[Popup] • Filing system: one more open case – done");
+        client.Do("answer 0");
         host.Do("answer 0");
         host.Do("press F");
         host.WaitFor("• Filing system: one more open case – done");
+        // The test kit held an engagement ring: the host proposes to player 2 (Propose, E), who says yes.
+        host.Do("answer 0");
+        host.Do("look Player 2");
+        host.WaitFor("[Look] Player 2", 2);
+        host.Do("press E");
+        client.WaitFor("[Popup] Engaged, you marry at a church");
+        client.Do("answer 1");
+        host.WaitFor("Marriage: engaged to player Player 2");
+        client.WaitFor("Marriage: engaged to player Player 1");
+        Assert.DoesNotContain("Save slot 'marriage'", client.Log);
     }
 }
