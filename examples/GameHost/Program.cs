@@ -4,7 +4,7 @@
 // the game and unloads the plugins. Without --frames it runs in real time until "quit" (or Ctrl+C), and takes the player's input
 // from standard input, one command a line, done at the next frame:
 //   look NAME   go up to the thing called NAME (the nearest) and face it, "[Look] NAME" once the game shows it looked at;
-//               "look" alone turns about
+//               no interactable of that name: a thing of it (e.g. a mod's animal), eyes following it; "look" alone turns about
 //   go PLACE    walk to the address called PLACE (its door, inside); the next commands wait till it is in view
 //   press KEYS  hold keys for one frame: E, F, Q (the Primary, Secondary, Alternative interactions), Ctrl+Alt+T, ...
 //   answer N    press button N (0 = first) of the popup that is open
@@ -64,6 +64,8 @@ if (frames < 0) new Thread(() => { for (string? line; (line = Console.In.ReadLin
 var held = new List<UnityEngine.KeyCode>();
 Interactable? aim = null;
 int steps = 0, walking = 0;
+UnityEngine.Transform? watch = null;
+string? seek = null;
 var clock = System.Diagnostics.Stopwatch.StartNew();
 
 // The main menu is up for ten frames over three seconds, as a player reads it (the plugins' start-up work paced by the real
@@ -89,6 +91,17 @@ for (int frame = 0; !stop && (frames < 0 || frame < frames); frame++)
         Player.Instance.transform.rotation = UnityEngine.Quaternion.LookRotation(-side);
     }
     else if (aim != null) { log.LogWarning("No way to look at " + aim.GetName()); aim = null; }
+    if (seek != null && UnityEngine.Object.FindObjectsOfType<UnityEngine.Transform>().Where(t => t.gameObject.name == seek && t.gameObject.activeInHierarchy)
+        .OrderBy(t => UnityEngine.Vector3.Distance(t.position, Player.Instance.transform.position)).FirstOrDefault() is { } thing)
+    { watch = thing; Console.WriteLine("[Look] " + seek); seek = null; }
+    else if (seek != null && steps++ > 120) { log.LogWarning("No way to look at " + seek); seek = null; }
+    if (watch != null)
+    {
+        Player.Instance.transform.position = watch.position - UnityEngine.Vector3.forward * 1.2f;
+        Player.Instance.transform.rotation = UnityEngine.Quaternion.LookRotation(UnityEngine.Vector3.forward);
+        var eye = UnityEngine.Camera.main.transform;
+        eye.localRotation = UnityEngine.Quaternion.Euler(UnityEngine.Mathf.Atan2(eye.position.y - watch.position.y - 0.1f, 1.2f) * UnityEngine.Mathf.Rad2Deg, 0f, 0f);
+    }
     StandInGame.Frame(1f / 60f);
     if (frame < MenuFrames) Thread.Sleep(300);
     if (!ready && worldReady?.GetValue(null) is true) { ready = true; log.LogInfo($"World ready at frame {frame}: {CityData.Instance.cityName}"); }
@@ -121,13 +134,17 @@ void Command(string line)
     {
         NewAddress? place = null;
         foreach (NewAddress a in CityData.Instance.addressDirectory) if (a.name == arg) place = a;
-        if (place != null) { Player.Instance.Teleport(place.GetDestinationNode()); walking = 30; } else log.LogWarning("No place called " + arg);
+        if (place != null) { Player.Instance.Teleport(place.GetDestinationNode()); walking = 30; watch = null; } else log.LogWarning("No place called " + arg);
     }
     else if (verb == "look")
     {
         aim = UnityEngine.Object.FindObjectsOfType<InteractableController>().Where(c => c.interactable != null && c.interactable.GetName() == arg)
             .OrderBy(c => UnityEngine.Vector3.Distance(c.transform.position, Player.Instance.transform.position)).FirstOrDefault()?.interactable;
         steps = 0;
+        // A thing that is no interactable (e.g. a mod's animal), looked for over two seconds: the player steps up to it
+        // and faces it; as it may walk about, the eyes follow it each frame till the next look.
+        seek = aim != null || arg.Length == 0 ? null : arg;
+        watch = null;
         if (arg.Length == 0) Player.Instance.transform.rotation = UnityEngine.Quaternion.LookRotation(-Player.Instance.transform.forward);
     }
     else log.LogWarning("Unknown command: " + line);

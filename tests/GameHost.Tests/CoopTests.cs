@@ -22,7 +22,7 @@ public class CoopTests
     }
 
     [Fact]
-    public void A_player_asks_the_other_to_be_partners_answered_no_then_yes_and_to_move_in_and_they_share_an_agency_and_get_engaged()
+    public void A_player_asks_the_other_to_be_partners_answered_no_then_yes_and_to_move_in_and_they_share_an_agency_and_get_engaged_and_see_each_others_pets()
     {
         var port = Host.FreePort();
         // NewLife's own test keys (Ctrl+Alt+Shift+6: a test kit with 1,000 Crows) pay for the office and its upgrade.
@@ -78,5 +78,18 @@ public class CoopTests
         host.WaitFor("Marriage: engaged to player Player 2");
         client.WaitFor("Marriage: engaged to player Player 1");
         Assert.DoesNotContain("Save slot 'marriage'", client.Log);
+        // Pets: each adopts a cat at the shelter (F on it, 60 Crows), goes home, and sees the other player's cat there.
+        client.Do("press Ctrl+Alt+Shift+Alpha6");
+        client.WaitFor("[Note] Test kit", 2);
+        foreach (var p in new[] { host, client })
+        {
+            p.Do("go Paws & Claws Pet Shop & Shelter");
+            p.Do("look NewLife pet cat");
+            p.WaitFor("[Look] NewLife pet cat");
+            p.Do("press F");
+            p.WaitFor("is yours – and comes home with you.");
+            p.Do("go Apartment 2B");
+        }
+        foreach (var p in new[] { host, client }) { p.Do("look NewLife teammate's cat"); p.WaitFor("[Look] NewLife teammate's cat"); }
     }
 }
