@@ -258,13 +258,13 @@ namespace NewLife
                 .Targets(ActionTargets.Furniture | ActionTargets.Items | ActionTargets.Other)
                 .Priority(6)
                 .When(t => IsShopSpot(t, "NewLifeFishingShop") && SelfService("NewLifeFishingShop"))
-                .OnCompleted(ctx => ShowPlaceGoods("NewLifeFishingShop"));
+                .OnExecute(ctx => ShowPlaceGoods("NewLifeFishingShop"));
 
             Sod.Content.Action("petshop-buy", Lang.TL("Buy pet supplies"))
                 .Targets(ActionTargets.Furniture | ActionTargets.Items | ActionTargets.Other)
                 .Priority(6)
                 .When(t => IsShopSpot(t, "NewLifePetShop") && SelfService("NewLifePetShop"))
-                .OnCompleted(ctx => ShowPlaceGoods("NewLifePetShop"));
+                .OnExecute(ctx => ShowPlaceGoods("NewLifePetShop"));
 
             // Only offered while the player is inside the clinic's own unit. The -2 fallback for a
             // missing spec makes the comparison fail. A citizen target must work at the clinic;
@@ -275,7 +275,7 @@ namespace NewLife
                 .When(t => Sod.Player.Address.IsValid
                            && Sod.Player.Address.Id == (SpecOf("NewLifeVetClinic")?.AddressId ?? -2)
                            && (t.Citizen.IsValid ? WorksAt(t.Citizen.Native, "NewLifeVetClinic") : IsShopSpot(t, "NewLifeVetClinic")))
-                .OnCompleted(ctx => VetVisit());
+                .OnExecute(ctx => VetVisit());
         }
 
         /// <summary>
