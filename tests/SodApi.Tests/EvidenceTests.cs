@@ -39,10 +39,7 @@ public class EvidenceTests
         using var sub = Sod.Forensics.PrintScanned.Subscribe(scans.Add);
         Assert.True(Sod.Player.Teleport(at));
         Game.Frames(2);
-        UnityEngine.StandIn.Press(UnityEngine.KeyCode.Mouse0);
-        Game.Frames(1);
-        UnityEngine.StandIn.Release(UnityEngine.KeyCode.Mouse0);
-        Game.Frames(1);
+        SharedTests.Hands.Press(UnityEngine.KeyCode.Mouse0);
         return scans;
     }
 

@@ -24,14 +24,6 @@ public class MenuTests
         Assert.Equal("Bella", typed);
     }
 
-    private static void Press(KeyCode key)
-    {
-        StandIn.Press(key);
-        Game.Frames(1);
-        StandIn.Release(key);
-        Game.Frames(1);
-    }
-
     private static Transform Content(MainMenuController mm) => mm.currentComponent.rect.transform.Find("Components/Scroll View/Viewport/Content");
 
     private static IEnumerable<Transform> Rows(Transform content) => Enumerable.Range(0, content.childCount).Select(content.GetChild);
@@ -41,7 +33,7 @@ public class MenuTests
     {
         Mod.Settings.Toggle("Shown", false, "Shown on the page");
         var mm = MainMenuController.Instance;
-        Press(KeyCode.Escape);
+        SharedTests.Hands.Press(KeyCode.Escape);
         try
         {
             Assert.True(mm.mainMenuActive);
@@ -62,7 +54,7 @@ public class MenuTests
             Assert.All(rows, r => Assert.True(r.gameObject.activeInHierarchy, r.name));
             Assert.Contains(rows, r => r.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Any(t => t.text == "Shown on the page"));
         }
-        finally { Press(KeyCode.Escape); }
+        finally { SharedTests.Hands.Press(KeyCode.Escape); }
         Assert.False(mm.mainMenuActive);
     }
 }
