@@ -113,7 +113,7 @@ namespace NewLife
          Sod.Content.Action("biz-branch-door", Lang.TL("Your second business")).Targets(ActionTargets.Furniture | ActionTargets.Doors | ActionTargets.Other)
            .Priority(2)
            .When(t => HasBranch && HasBusiness && DoorTouches(t.Door, Br.Unit.Id))
-           .OnCompleted(_ => { _bizTab = "branch"; ShowBusiness(); });
+           .OnExecute(_ => { _bizTab = "branch"; ShowBusiness(); });
          Sod.Time.HourChanged += t => { if (HasBranch) BranchHour(t.Current.Hour); };
          Sod.Time.DayChanged += _ => { if (HasBranch) BranchDay(); };
       }

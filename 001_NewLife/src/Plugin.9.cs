@@ -293,7 +293,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             .When(t => !HasBusiness && CanOwnBusiness && t.Address.IsValid && t.Address == Sod.Player.Address && IsVacantCommercial(t.Address.Native))
             .Long(1.0, Lang.TL("Looking around")).OnCompleted(ctx => OfferBusiness(Sod.Player.Address.Native));
         Sod.Content.Action("biz-door", Lang.TL("Your business")).Targets(ActionTargets.Doors).Priority(2)
-            .When(t => HasBusiness && DoorTouches(t.Door, B.Unit.Id)).OnCompleted(ctx => ShowBusiness());
+            .When(t => HasBusiness && DoorTouches(t.Door, B.Unit.Id)).OnExecute(ctx => ShowBusiness());
 
         Sod.Content.Action("job-change", Lang.TL("Look for a different job")).Targets(ActionTargets.Furniture | ActionTargets.Other)
             .When(t => L.IsActive && IsPaidJob(L.JobTitle) && (t.PresetName ?? "").IndexOf("Job", StringComparison.Ordinal) >= 0)

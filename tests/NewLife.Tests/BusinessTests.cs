@@ -11,21 +11,14 @@ public class BusinessTests
     {
         FromScratch(() =>
         {
-            Play.GoTo("Halden & Co");
             var unit = (AddressRef)Sod.World.FindAddress("Halden & Co");
             int price = Play.Call<int>("UnitPrice", unit.Native);
             Sod.Player.SetMoney(10000);
-            // Something in the unit that is not its door.
-            Assert.True(Play.Do("biz-buy-here", Play.ThingsAt("Halden & Co").First(i => i.objectRef?.TryCast<NewDoor>() == null)));
-            Assert.Equal("Halden & Co", Play.PopupTitle);
-            Play.Answer(1);   // "Open a shop"
+            OpenAShop();
             Assert.True(Play.Get<bool>("HasBusiness"));
             Assert.Equal(10000 - price, Sod.Player.Money);
-            Play.CloseAll();  // "Name your business": kept as it is
 
-            Play.Call("SellBusiness");
-            Game.Frames(3);
-            Play.Answer(1);
+            Sell();
             Assert.False(Play.Get<bool>("HasBusiness"));
             Assert.Equal(10000 - price + (int)Math.Round(price * 0.6), Sod.Player.Money);
             Assert.Equal("Halden & Co", unit.Native.name);
@@ -39,10 +32,9 @@ public class BusinessTests
         {
             var pc = OfficeTests.UseComputer("Halden & Co");
             Sod.Player.SetMoney(10000);
-            Play.Call("BuyBusiness", Sod.World.FindAddress("Halden & Co"), "shop");
+            OpenAShop();
             try
             {
-                Play.CloseAll();
                 Game.Frames(2);
                 var info = Assert.Single(Sod.Computers.Loaded, c => c.Native == pc);
                 Assert.True(Sod.Computers.Open(info, "business"));
@@ -54,15 +46,14 @@ public class BusinessTests
             }
             finally
             {
-                Play.CloseAll(); Play.Call("SellBusiness"); Game.Frames(3); Play.Answer(1);
+                Sell();
             }
         });
     }
 
     [Theory]
     [InlineData("detective", false)]   // the detective runs an agency, not a shop
-    [InlineData("own", true)]          // "Start from scratch" may
-    [InlineData("life", true)]         // so may a life taken over first
+    [InlineData("life", true)]         // a life taken over may, as "Start from scratch" does
     public void OnlyLivesOffTheDetectivePathAreOfferedPremises(string path, bool offered)
     {
         var start = Play.Get<SaveSlot<StartState>>("_start");
@@ -71,13 +62,46 @@ public class BusinessTests
         {
             start.Update(s => { s.Path = path; return s; });
             Play.CloseAll();
-            int mark = Play.Mark();
-            Play.Call("OfferBusiness", Sod.World.FindAddress("Halden & Co"));
-            Game.Frames(3);
+            Assert.Equal(offered, Play.Do("biz-buy-here", Premises()));
             Assert.Equal(offered, PopupMessageController.Instance.active);
-            Assert.Equal(!offered, Play.Since(mark).Contains("A detective runs an agency, not a shop"));
         }
         finally { Play.CloseAll(); start.Update(s => { s.Path = kept; return s; }); }
+    }
+
+    /// <summary>Something in the empty unit Halden & Co that is not its door.</summary>
+    private static Interactable Premises() => Play.ThingsAt("Halden & Co").First(i => i.objectRef?.TryCast<NewDoor>() == null);
+
+    /// <summary>Looks around the empty unit ("Open a business here") and opens a shop there; its name is kept.</summary>
+    private static void OpenAShop()
+    {
+        Assert.True(Play.Do("biz-buy-here", Premises()));
+        Assert.Equal("Halden & Co", Play.PopupTitle);
+        Play.Answer(1);   // "Open a shop"
+        Play.CloseAll();  // "Name your business": kept as it is
+    }
+
+    /// <summary>At the business's door ("Your business"): the Manage tab, "Sell the business", then "Sell".</summary>
+    private static void Sell()
+    {
+        Play.CloseAll();
+        var unit = Play.Get<SaveSlot<BusinessState>>("_biz").Value.Unit;
+        Assert.True(Play.Do("biz-door", Play.ThingsAt(unit.Name).First(i => i.objectRef?.TryCast<NewDoor>() != null)));
+        var window = Play.Get<OverlayCanvas>("_bizWindow");
+        Click(window, "Manage");
+        Click(window, "Sell the business");
+        Assert.False(window.Visible);
+        Assert.True(Play.Until(() => PopupMessageController.Instance.active), "the sale is not asked");   // the window's choice opens on NewLife's next tick
+        Play.Answer(1);
+    }
+
+    /// <summary>Points the mouse at the window's button that starts with the label and clicks it.</summary>
+    private static void Click(OverlayCanvas window, string label)
+    {
+        var text = window.GameObject!.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).First(t => t.text.StartsWith(label));
+        var corners = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<UnityEngine.Vector3>(4);
+        text.transform.parent.GetComponent<UnityEngine.RectTransform>().GetWorldCorners(corners);
+        UnityEngine.Input.mousePosition = (corners[0] + corners[2]) / 2f;
+        SharedTests.Hands.Press(UnityEngine.KeyCode.Mouse0);
     }
 
     /// <summary>Runs the body after "Start from scratch", then puts the detective start back.</summary>
