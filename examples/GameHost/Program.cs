@@ -9,7 +9,8 @@
 //   press KEYS  hold keys for one frame: E, F, Q (the Primary, Secondary, Alternative interactions), Ctrl+Alt+T, ...
 //   answer N    press button N (0 = first) of the popup that is open
 //   quit
-// The screen shows on the console too: popups as "[Popup] text", notifications as "[Note] text".
+// The screen shows on the console too: popups as "[Popup] text", notifications as "[Note] text", a mod's window as it opens
+// as "[Window] its texts".
 //   dotnet run --project examples/GameHost -- --frames 600 [--host PORT | --join PORT]
 using System.Reflection;
 using BepInEx;
@@ -66,6 +67,7 @@ Interactable? aim = null;
 int steps = 0, walking = 0;
 UnityEngine.Transform? watch = null;
 string? seek = null;
+var windows = new HashSet<UnityEngine.Canvas>();
 var clock = System.Diagnostics.Stopwatch.StartNew();
 
 // The main menu is up for ten frames over three seconds, as a player reads it (the plugins' start-up work paced by the real
@@ -103,6 +105,12 @@ for (int frame = 0; !stop && (frames < 0 || frame < frames); frame++)
         eye.localRotation = UnityEngine.Quaternion.Euler(UnityEngine.Mathf.Atan2(eye.position.y - watch.position.y - 0.1f, 1.2f) * UnityEngine.Mathf.Rad2Deg, 0f, 0f);
     }
     StandInGame.Frame(1f / 60f);
+    // A mod's window (a canvas of its own over the screen) shows once as it opens, with its texts.
+    var open = UnityEngine.Object.FindObjectsOfType<UnityEngine.Canvas>().Where(c => c.transform.parent == null && c.renderMode == UnityEngine.RenderMode.ScreenSpaceOverlay).ToList();
+    foreach (var c in open)
+        if (c.GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text).Where(t => t.Length > 0).ToList() is { Count: > 0 } texts && windows.Add(c))
+            Console.WriteLine("[Window] " + string.Join(" | ", texts));
+    windows.IntersectWith(open);
     if (frame < MenuFrames) Thread.Sleep(300);
     if (!ready && worldReady?.GetValue(null) is true) { ready = true; log.LogInfo($"World ready at frame {frame}: {CityData.Instance.cityName}"); }
     coop?.Poll();

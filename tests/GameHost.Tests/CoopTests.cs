@@ -68,8 +68,16 @@ public class CoopTests
         host.Do("answer 0");
         host.Do("press F");
         host.WaitFor("• Filing system: one more open case – done");
-        // The test kit held an engagement ring: the host proposes to player 2 (Propose, E), who says yes.
+        // The agency window (E at the corkboard, closed with Ctrl+Alt+C): the host's shows the clients' new requests, and
+        // player 2's shows the same.
         host.Do("answer 0");
+        host.Do("press E");
+        host.WaitFor("[Window] Detective Agency – Requests");
+        client.Do("press E");
+        client.WaitFor("[Window] Detective Agency – Requests");
+        Assert.Equal(host.Log.Split('\n').Last(l => l.StartsWith("[Window] Detective Agency")), client.Log.Split('\n').Last(l => l.StartsWith("[Window] Detective Agency")));
+        foreach (var p in new[] { host, client }) p.Do("press Ctrl+Alt+C");
+        // The test kit held an engagement ring: the host proposes to player 2 (Propose, E), who says yes.
         host.Do("look Player 2");
         host.WaitFor("[Look] Player 2", 2);
         host.Do("press E");
