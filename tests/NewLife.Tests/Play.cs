@@ -60,20 +60,42 @@ internal static class Play
         Assert.Fail("no free spot to look at " + piece.furniture.name + " from");
     }
 
-    /// <summary>Runs the body with an office bought at Halden & Co (its name kept), sold again after.</summary>
+    /// <summary>Runs the body with an office the player bought at Halden & Co's corkboard ("Buy this unit", the name
+    /// kept as it is), sold again after at its door ("Sell your office").</summary>
     internal static void WithOffice(Action body)
     {
         CloseAll();
         Sod.Player.SetMoney(10000);
-        Call("BuyOffice", Sod.World.FindAddress("Halden & Co"));
+        GoTo("Halden & Co");   // its corkboard comes into view
+        Assert.True(Do("office-buy-here", ThingsAt("Halden & Co").First(i => i.preset.name == "Corkboard")));
+        Answer(1);   // "Buy it"
         try
         {
-            Game.Frames(3);
-            CloseAll();
+            CloseAll();   // "Name your office": kept as it is
             body();
         }
-        finally { InteractionController.Instance.SetDialog(false, null); CloseAll(); Call("SellOffice"); Game.Frames(3); Answer(1); }
+        finally
+        {
+            InteractionController.Instance.SetDialog(false, null);
+            // What NewLife opens again on its next tick (a list its Back or Hire leads to) is closed too.
+            do CloseAll(); while (Until(() => PopupMessageController.Instance.active, 1.5));
+            Assert.True(Do("office-sell", ThingAt(Office.Unit.Name)));
+            Assert.StartsWith("Sell ", PopupTitle);
+            Answer(1);
+        }
     }
+
+    /// <summary>Clicks the button of a mod's window that shows the label: the mouse on it, the left button pressed and let go.</summary>
+    internal static void Click(string label)
+    {
+        var button = (RectTransform)UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshProUGUI>().First(t => t.text == label && t.gameObject.activeInHierarchy).transform.parent;
+        Rect r = button.rect;
+        Input.mousePosition = button.TransformPoint(new Vector3(r.x + r.width / 2f, r.y + r.height / 2f, 0f));
+        Keys("Mouse0");
+    }
+
+    /// <summary>The office the player has.</summary>
+    internal static OfficeState Office => Get<OfficeStore>("_office").Value;
 
     /// <summary>Stands in the address.</summary>
     internal static void GoTo(string address)

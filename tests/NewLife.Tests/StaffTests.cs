@@ -7,46 +7,37 @@ namespace NewLife.Tests;
 public class StaffTests
 {
     [Fact]
-    public void AHiredApplicantIsPaidAtMidnight_ThreeUnpaidDaysAndTheyQuit()
+    public void AHiredApplicantIsPaidAtMidnight_ThreeUnpaidDaysAndTheyQuit() => Play.WithOffice(() =>
     {
+        // The agency window's Staff tab, "Hire new staff…": the applicants, then one of them, then Hire.
+        Play.Keys("Ctrl+Alt+C");
+        Play.Click("Staff");
+        Play.Click("Hire new staff…");
+        Assert.True(Play.Until(() => PopupMessageController.Instance.active));
+        Assert.Equal("Hire new staff", Play.PopupTitle);
+        Play.Answer(1);
+        Assert.True(Play.Until(() => PopupMessageController.Instance.active, 5));
+        int mark = Play.Mark();
+        Play.Answer(1);
+        var hired = System.Text.RegularExpressions.Regex.Match(Play.Since(mark), @"Hiring: hired (.+) \((\d+)/day\)");
+        Assert.True(hired.Success, Play.Since(mark));
+        int wage = int.Parse(hired.Groups[2].Value);
         Play.CloseAll();
-        Sod.Player.SetMoney(10000);
-        Play.Call("BuyOffice", Sod.World.FindAddress("Halden & Co"));
-        Assert.True(Play.Get<bool>("HasOffice"));
-        try
-        {
-            Game.Frames(3);
-            Play.CloseAll();   // "Name your office": kept as it is
-            // The agency's "Hire new staff": the applicants, then one of them, then Hire.
-            Play.Call("ShowApplicants");
-            Game.Frames(3);
-            Assert.Equal("Hire new staff", Play.PopupTitle);
-            Play.Answer(1);
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (!PopupMessageController.Instance.active && clock.Elapsed.TotalSeconds < 5) { Game.Frames(1); Thread.Sleep(10); }
-            int mark = Play.Mark();
-            Play.Answer(1);
-            var hired = System.Text.RegularExpressions.Regex.Match(Play.Since(mark), @"Hiring: hired (.+) \((\d+)/day\)");
-            Assert.True(hired.Success, Play.Since(mark));
-            int wage = int.Parse(hired.Groups[2].Value);
-            Play.CloseAll();
 
-            Sod.Player.SetMoney(1000);
-            NextMidnight();
-            Assert.Equal(1000 - wage, Sod.Player.Money);
-            Assert.Contains($"Wages paid: {wage} Crows for 1 staff.", Play.Since(mark));
+        Sod.Player.SetMoney(1000);
+        NextMidnight();
+        Assert.Equal(1000 - wage, Sod.Player.Money);
+        Assert.Contains($"Wages paid: {wage} Crows for 1 staff.", Play.Since(mark));
 
-            Sod.Player.SetMoney(0);
-            NextMidnight();
-            NextMidnight();
-            Assert.Contains(" Your staff are unhappy.", Play.Since(mark));
-            mark = Play.Mark();
-            NextMidnight();
-            Assert.Contains($"You couldn't pay the wages ({wage} Crows). {hired.Groups[1].Value} quit.", Play.Since(mark));
-            Assert.DoesNotContain(Play.Get<OfficeStore>("_office").Value.Staff, s => s.Status == "staff");
-        }
-        finally { Play.CloseAll(); Play.Call("SellOffice"); Game.Frames(3); Play.Answer(1); }
-    }
+        Sod.Player.SetMoney(0);
+        NextMidnight();
+        NextMidnight();
+        Assert.Contains(" Your staff are unhappy.", Play.Since(mark));
+        mark = Play.Mark();
+        NextMidnight();
+        Assert.Contains($"You couldn't pay the wages ({wage} Crows). {hired.Groups[1].Value} quit.", Play.Since(mark));
+        Assert.DoesNotContain(Play.Office.Staff, s => s.Status == "staff");
+    });
 
     private static void NextMidnight()
     {
@@ -66,8 +57,7 @@ public class StaffTests
         foreach (var b in InteractionController.Instance.dialogOptions) if (b.option.preset == hire.Preset) option = b;
         Assert.NotNull(option);
         option.OnPointerClick(null);
-        var clock = System.Diagnostics.Stopwatch.StartNew();
-        while (!PopupMessageController.Instance.active && clock.Elapsed.TotalSeconds < 10) { Game.Frames(1); Thread.Sleep(10); }
+        Assert.True(Play.Until(() => PopupMessageController.Instance.active, 10));
         Assert.Equal("Leon Hale", Play.PopupTitle);
     });
 }
