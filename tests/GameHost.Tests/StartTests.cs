@@ -33,4 +33,14 @@ public class StartTests
         Assert.Matches(@"Exported [1-9]\d* vanilla floor\(s\)", log);
         Assert.True(File.Exists(Path.Combine(dir, "run", "BepInEx", "plugins", "CustomBuildings", "Export", "floors", "Corner Block floor 0.json")));
     }
+
+    [Fact]
+    public void NewLifes_welcome_starts_from_scratch_on_its_third_button_with_a_flat_of_its_own()
+    {
+        using var game = new Played();
+        game.WaitFor("[Popup] Shadows of Doubt as a life sim");
+        game.Do("answer 2");
+        game.WaitFor("Start: from scratch, home ");
+        game.WaitFor("[Note] A fresh start. Your flat: ");
+    }
 }
