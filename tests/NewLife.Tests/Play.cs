@@ -85,10 +85,11 @@ internal static class Play
         }
     }
 
-    /// <summary>Clicks the button of a mod's window that shows the label: the mouse on it, the left button pressed and let go.</summary>
+    /// <summary>Clicks the button of a mod's window whose label starts with the text: the mouse on it, the left button
+    /// pressed and let go.</summary>
     internal static void Click(string label)
     {
-        var button = (RectTransform)UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshProUGUI>().First(t => t.text == label && t.gameObject.activeInHierarchy).transform.parent;
+        var button = (RectTransform)UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshProUGUI>().First(t => t.text.StartsWith(label) && t.gameObject.activeInHierarchy).transform.parent;
         Rect r = button.rect;
         Input.mousePosition = button.TransformPoint(new Vector3(r.x + r.width / 2f, r.y + r.height / 2f, 0f));
         Keys("Mouse0");
