@@ -1,4 +1,5 @@
 using SodApi;
+using UnityEngine;
 
 namespace NewLife.Tests;
 
@@ -16,15 +17,16 @@ public class PetTests
         Play.Answer(0);
 
         Sod.Player.SetMoney(500);
-        // The shelter, as the pet shop's "Animal shelter" choice opens it.
-        Play.Call("ShowShelter");
-        Game.Frames(3);
-        Assert.StartsWith("Animal shelter", Play.PopupTitle);
         int mark = Play.Mark();
-        Play.Answer(1);
-        Assert.Equal(440, Sod.Player.Money);
-        Assert.Contains("Pets: adopted ", Play.Since(mark));
+        // At the shelter the player looks at a cat waiting for a home and presses F.
+        Play.PressAt(Play.ShelterCat(), KeyCode.F);
         var pet = Assert.Single(Play.Get<List<PetState>>("MyPets"));
-        Assert.Contains($"Welcome home, {pet.Name}!", Play.Since(mark));
+        try
+        {
+            Assert.Equal(440, Sod.Player.Money);
+            Assert.Equal("cat", pet.Kind);
+            Assert.Contains($"{pet.Name} the cat is yours", Play.Since(mark));
+        }
+        finally { Play.Get<SaveSlot<PetList>>("_pets").Update(x => { x.Pets.Remove(pet); return x; }); }
     }
 }

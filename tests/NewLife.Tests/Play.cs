@@ -60,6 +60,32 @@ internal static class Play
         Assert.Fail("no free spot to look at " + piece.furniture.name + " from");
     }
 
+    /// <summary>Goes to NewLife's shelter and finds a cat there waiting for a home (a mod's animal, no interactable).</summary>
+    internal static Transform ShelterCat()
+    {
+        GoTo("Paws & Claws Pet Shop & Shelter");
+        Transform cat = null;
+        Until(() => (cat = UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.gameObject.name == "NewLife pet cat" && t.parent?.gameObject.name == "NewLife shelter cat" && t.gameObject.activeInHierarchy)) != null, 10);
+        Assert.NotNull(cat);
+        return cat;
+    }
+
+    /// <summary>Stands a step from a thing that is no interactable (a mod's animal), looking at it in every frame as it may
+    /// walk about (as GameHost's look does), and presses a key for one frame.</summary>
+    internal static void PressAt(Transform thing, KeyCode key)
+    {
+        void Eyes()
+        {
+            Player.Instance.transform.position = thing.position - Vector3.forward * 1.2f;
+            Player.Instance.transform.rotation = Quaternion.LookRotation(Vector3.forward);
+            var eye = Camera.main.transform;
+            eye.localRotation = Quaternion.Euler(Mathf.Atan2(eye.position.y - thing.position.y - 0.1f, 1.2f) * Mathf.Rad2Deg, 0f, 0f);
+        }
+        for (int i = 0; i < 3; i++) { Eyes(); Game.Frames(1); }
+        StandIn.Press(key); Eyes(); Game.Frames(1);
+        StandIn.Release(key); Eyes(); Game.Frames(2);
+    }
+
     /// <summary>Runs the body with an office bought at Halden & Co (its name kept), sold again after.</summary>
     internal static void WithOffice(Action body)
     {

@@ -88,11 +88,9 @@ public class RuleTests
             setting.Value = max < 0 ? Play.Get<int>("OwnedCount") : max;
             Play.CloseAll();
             Sod.Player.SetMoney(500);
-            Play.Call("ShowShelter");
-            Game.Frames(3);
-            int mark = Play.Mark();
-            Play.Answer(1);
-            Assert.Contains(refusal, Play.Since(mark));
+            // F on a cat at the shelter: the refusal shows on the animal's prompt.
+            Play.PressAt(Play.ShelterCat(), UnityEngine.KeyCode.F);
+            Assert.Contains(UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshProUGUI>(), t => t.text.Contains(refusal));
             Assert.Equal(500, Sod.Player.Money);
         }
         finally { setting.Value = kept; pets.Update(x => { x.Pets.Remove(cat); return x; }); }

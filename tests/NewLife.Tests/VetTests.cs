@@ -18,14 +18,15 @@ public class VetTests
         {
             pets.Update(x => { x.Pets.Add(dog); return x; });
             Play.CloseAll();
-            Play.GoTo(Play.Call<NewAddress>("PlaceUnit", "NewLifeVetClinic").name);
+            // Noon the next day: the clinic is open.
             var sd = SessionData.Instance;
             sd.SetGameTime((float)Math.Floor(sd.gameTime / 24f + 1) * 24f + 12f);
             Game.Frames(10);
             Play.CloseAll();
             Sod.Player.SetMoney(500);
-            Play.Call("VetVisit");
-            Game.Frames(3);
+            // The player walks up to the vet at the clinic and presses "See the vet".
+            Human vet = Play.Call<NewAddress>("PlaceUnit", "NewLifeVetClinic").company.companyRoster[0].employee;
+            Assert.True(Play.Do("vet-visit", vet.interactable));
             Assert.Equal("The vet", Play.PopupTitle);
             int mark = Play.Mark();
             Play.Answer(paid > 0 ? 1 : 0);
