@@ -222,7 +222,7 @@ internal static class StandInCity
             FurniturePreset fp = Preset<FurniturePreset>(f);
             fp.purchasable = true;
             FurnitureClass fc = Preset<FurnitureClass>(f); fc.objectSize = f == "Desk" ? new Vector2(2, 1) : Vector2.one; fp.classes.Add(fc);
-            if (f == "Shelf") fp.prefab = Prefab(f);
+            if (f == "Shelf" || f == "Counter") fp.prefab = Prefab(f);
             toolbox.allFurniture.Add(fp);
         }
         // The furniture each room type takes (shelves in shops).
