@@ -13,9 +13,8 @@ public class PlaceTests
         Play.CloseAll();
         Play.GoTo("Hook & Line Fishing");
         Sod.Player.SetMoney(500);
-        // What the "Buy fishing gear" action at the counter opens (the stand-in's placed counters are not interactable).
-        Play.Call("ShowPlaceGoods", "NewLifeFishingShop");
-        Game.Frames(3);
+        // "Buy fishing gear" at the counter's till.
+        Assert.True(Play.Do("fishing-buy", Play.ThingsAt("Hook & Line Fishing").First(i => i.preset?.name == "CashRegister")));
         Assert.Equal("Hook & Line Fishing", Play.PopupTitle);
         Assert.Equal("Help yourself – leave the money by the till.", Play.PopupText);
         int mark = Play.Mark();

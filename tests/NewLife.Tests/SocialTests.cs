@@ -28,6 +28,8 @@ public class SocialTests
             // SOD API hands a jump on a few hours a frame.
             for (int i = 0; i < 600 && (Sod.Time.Now.Hour != hour - 1 || Sod.Time.Now.DayIndex != (long)(sd.gameTime / 24f)); i++) Game.Frames(1);
             Game.Frames(3);
+            // The days jumped over had their own outings; whoever is still out from them is called back.
+            Free();
             int went = Play.Get<int>("_visits") + Play.Get<int>("_meetups");
             sd.SetGameTime(sd.gameTime + 1f);
             Game.Frames(5);
@@ -36,8 +38,11 @@ public class SocialTests
         }
         finally
         {
-            foreach (var h in new[] { leon, iris }) { h.FindAcquaintanceExists(h == leon ? iris : leon, out var a); h.acquaintances.Remove(a); Sod.Citizens.OrderOf((CitizenRef)h.humanID)?.Cancel(); }
+            foreach (var h in new[] { leon, iris }) { h.FindAcquaintanceExists(h == leon ? iris : leon, out var a); h.acquaintances.Remove(a); }
+            Free();
             Play.CloseAll();
         }
+
+        void Free() { foreach (var h in new[] { leon, iris }) Sod.Citizens.OrderOf((CitizenRef)h.humanID)?.Cancel(); }
     }
 }
