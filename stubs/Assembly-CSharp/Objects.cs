@@ -31,10 +31,24 @@ public partial class ComputerController : UnityEngine.MonoBehaviour
             {
                 GameObject go = UnityEngine.Object.Instantiate(content, osCanvas.transform, false);
                 foreach (VMailApp a in go.GetComponentsInChildren<VMailApp>(true)) a.controller = this;
-                foreach (DesktopApp a in go.GetComponentsInChildren<DesktopApp>(true)) a.controller = this;
+                foreach (DesktopApp a in go.GetComponentsInChildren<DesktopApp>(true)) { a.controller = this; a.UpdateIcons(); }
                 spawnedContent.Add(go);
             }
         OnAppLoaded();
+    }
+    // The player's mouse on the computer in use, whose screen fills the view: the cursor goes where the mouse is on it, and a
+    // click on one of the desktop's icons opens that icon's app.
+    private void Update()
+    {
+        if (!playerControlled || cursorRect == null) return;
+        Rect screen = osCanvas.GetComponent<RectTransform>().rect;
+        cursorRect.localPosition = new Vector3(screen.xMin + screen.width * Input.mousePosition.x / Screen.width, screen.yMin + screen.height * Input.mousePosition.y / Screen.height, 0f);
+        if (!Input.GetMouseButtonDown(0)) return;
+        foreach (ComputerIcon icon in osCanvas.GetComponentsInChildren<ComputerIcon>())
+        {
+            Vector3 at = icon.rect.InverseTransformPoint(cursorRect.position);
+            if (icon.rect.rect.Contains(new Vector2(at.x, at.y))) { SetComputerApp(icon.preset); return; }
+        }
     }
     public void SetLoggedIn(Human newUser) { loggedInAs = newUser; }
     public void SetTimedLoading(float loadTime, float delay) { }
@@ -64,7 +78,23 @@ public partial class DesktopApp : UnityEngine.MonoBehaviour
 {
     public ComputerController controller;
     public List<ComputerIcon> spawnedIcons = new();
-    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateIcons() { }
+    // An icon for each app the computer comes with, labelled with the app's name, six a row from the top left.
+    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateIcons()
+    {
+        foreach (ComputerIcon old in spawnedIcons) if (old != null) UnityEngine.Object.Destroy(old.gameObject);
+        spawnedIcons.Clear();
+        foreach (CruncherAppPreset app in controller.ic.interactable.preset.additionalApps)
+        {
+            ComputerIcon icon = new GameObject(app.name).AddComponent<ComputerIcon>();
+            icon.preset = app;
+            icon.rect = icon.gameObject.AddComponent<RectTransform>(); icon.rect.SetParent(transform, false);
+            icon.rect.anchorMin = icon.rect.anchorMax = icon.rect.pivot = new Vector2(0f, 1f); icon.rect.sizeDelta = new Vector2(0.12f, 0.12f);
+            icon.rect.anchoredPosition = new Vector2(0.034f + spawnedIcons.Count % 6 * 0.154f, -0.034f - spawnedIcons.Count / 6 * 0.154f);
+            icon.iconText = new GameObject("Label").AddComponent<TMPro.TextMeshProUGUI>(); icon.iconText.transform.SetParent(icon.rect, false);
+            icon.iconText.text = Strings.Get("computer", app.name);
+            spawnedIcons.Add(icon);
+        }
+    }
 }
 
 public partial class FurnitureClusterLocation : Il2CppSystem.Object
@@ -198,7 +228,7 @@ public partial class Interactable : Il2CppSystem.Object
         OnRemovedFromWorld?.Invoke();
     }
     // The game spawns a thing near the player: its model (the preset's prefab, else an empty object) at its place with its
-    // controller; a computer's with its screen (the OS canvas).
+    // controller; a computer's with its screen (the OS canvas, a unit across in the world) and the cursor on it.
     public void LoadInteractableToWorld(bool forceSpawnImmediate = false, bool forceSpawnParentOnly = false)
     {
         if (controller != null || removedFromWorld) return;
@@ -209,6 +239,9 @@ public partial class Interactable : Il2CppSystem.Object
         ComputerController pc = controller.computer = spawnedObject.AddComponent<ComputerController>();
         pc.ic = controller;
         pc.osCanvas = new GameObject("OS").AddComponent<Canvas>(); pc.osCanvas.transform.SetParent(spawnedObject.transform, false);
+        pc.osCanvas.GetComponent<RectTransform>().sizeDelta = Vector2.one;
+        pc.cursorImage = new GameObject("Cursor").AddComponent<UnityEngine.UI.Image>(); pc.cursorRect = pc.cursorImage.GetComponent<RectTransform>();
+        pc.cursorRect.SetParent(pc.osCanvas.transform, false);
     }
     public void SetLockedState(bool val, Actor actor, bool playSound = true, bool forceUpdate = false) { locked = val; }
     public void SetSwitchState(bool val, Human interactor, bool playSound = true, bool forceUpdate = false, bool executeEffects = false) { sw0 = val; }

@@ -238,14 +238,19 @@ internal static class StandInCity
         }
         // The decor editor's window.
         Preset<InteractablePreset>("ApartmentDecor");
-        // What the player does with a computer and a citizen, on the primary key.
-        Preset<InteractablePreset>("Computer").actions.Add(new InteractablePreset.InteractionAction { interactionName = "Use", action = Preset<AIActionPreset>("UseComputer"), keyOverride = InteractablePreset.InteractionKey.Primary });
+        // What the player does with a computer (using it switches it on) and a citizen, on the primary key.
+        Preset<InteractablePreset>("Computer").actions.Add(new InteractablePreset.InteractionAction { interactionName = "Use", action = Preset<AIActionPreset>("UseComputer"), keyOverride = InteractablePreset.InteractionKey.Primary, effectSwitchStates = { new InteractablePreset.SwitchState { state = true } } });
         Preset<InteractablePreset>("Citizen").actions.Add(new InteractablePreset.InteractionAction { interactionName = "Talk", action = Preset<AIActionPreset>("TalkTo"), keyOverride = InteractablePreset.InteractionKey.Primary });
         // A computer's operating system: its login and desktop screens and the apps it comes with.
         InteractablePreset pc = Preset<InteractablePreset>("Computer"); pc.logInApp = Preset<CruncherAppPreset>("Login"); pc.desktopApp = Preset<CruncherAppPreset>("Desktop"); pc.additionalApps.Add(Preset<CruncherAppPreset>("VMail"));
         // The VMail app's screen content.
         GameObject vmail = new GameObject("VMail"); vmail.transform.SetParent(Prefab("VMail").transform.parent, false); vmail.AddComponent<VMailApp>();
         Preset<CruncherAppPreset>("VMail").appContent.Add(vmail);
+        // The desktop's screen content: the whole screen, with its icons.
+        GameObject desktop = new GameObject("Desktop"); desktop.transform.SetParent(vmail.transform.parent, false);
+        RectTransform whole = desktop.AddComponent<RectTransform>(); whole.anchorMin = Vector2.zero; whole.anchorMax = Vector2.one; whole.sizeDelta = Vector2.zero;
+        desktop.AddComponent<DesktopApp>();
+        pc.desktopApp.appContent.Add(desktop);
         // The foods carry their retail (consumable) data.
         foreach (string f in new[] { "ChocolateBar", "StarchKola", "Note" }) Preset<InteractablePreset>(f).retailItem = Preset<RetailItemPreset>(f);
         // The drinks are held in first person as a drink.

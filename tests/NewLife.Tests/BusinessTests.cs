@@ -36,8 +36,8 @@ public class BusinessTests
             try
             {
                 Game.Frames(2);
-                var info = Assert.Single(Sod.Computers.Loaded, c => c.Native == pc);
-                Assert.True(Sod.Computers.Open(info, "business"));
+                Play.UseAgain(pc);   // logged in on sitting down, at the desktop
+                Play.Click(pc.osCanvas.gameObject, "Business");
                 Game.Frames(2);
                 var texts = pc.osCanvas.gameObject.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Select(t => t.text).ToList();
                 var b = Play.Get<SaveSlot<BusinessState>>("_biz").Value;
@@ -87,21 +87,11 @@ public class BusinessTests
         var unit = Play.Get<SaveSlot<BusinessState>>("_biz").Value.Unit;
         Assert.True(Play.Do("biz-door", Play.ThingsAt(unit.Name).First(i => i.objectRef?.TryCast<NewDoor>() != null)));
         var window = Play.Get<OverlayCanvas>("_bizWindow");
-        Click(window, "Manage");
-        Click(window, "Sell the business");
+        Play.Click(window.GameObject!, "Manage");
+        Play.Click(window.GameObject!, "Sell the business");
         Assert.False(window.Visible);
         Assert.True(Play.Until(() => PopupMessageController.Instance.active), "the sale is not asked");   // the window's choice opens on NewLife's next tick
         Play.Answer(1);
-    }
-
-    /// <summary>Points the mouse at the window's button that starts with the label and clicks it.</summary>
-    private static void Click(OverlayCanvas window, string label)
-    {
-        var text = window.GameObject!.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).First(t => t.text.StartsWith(label));
-        var corners = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<UnityEngine.Vector3>(4);
-        text.transform.parent.GetComponent<UnityEngine.RectTransform>().GetWorldCorners(corners);
-        UnityEngine.Input.mousePosition = (corners[0] + corners[2]) / 2f;
-        SharedTests.Hands.Press(UnityEngine.KeyCode.Mouse0);
     }
 
     /// <summary>Runs the body after "Start from scratch", then puts the detective start back.</summary>

@@ -18,8 +18,8 @@ public class OfficeTests
             Game.Frames(3);
             Play.CloseAll();   // "Name your office": kept as it is
             Game.Frames(2);
-            var info = Assert.Single(Sod.Computers.Loaded, c => c.Native == pc);
-            Assert.True(Sod.Computers.Open(info, "agency"));
+            Play.UseAgain(pc);   // logged in on sitting down, at the desktop
+            Play.Click(pc.osCanvas.gameObject, "Agency");
             Game.Frames(2);
             var texts = pc.osCanvas.gameObject.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Select(t => t.text).ToList();
             Assert.Contains(Play.Get<OfficeStore>("_office").Value.Name, texts);
