@@ -9,9 +9,8 @@ public class OfficeTests
     [Fact]
     public void TheOfficeComputerRunsTheAgencyAppWithTheOfficesNameAndCases() => Play.WithOffice(() =>
     {
-        var pc = UseComputer(Play.Office.Unit.Name);
-        var info = Assert.Single(Sod.Computers.Loaded, c => c.Native == pc);
-        Assert.True(Sod.Computers.Open(info, "agency"));
+        var pc = UseComputer(Play.Office.Unit.Name);   // logged in on sitting down, at the desktop
+        Play.Click(pc.osCanvas.gameObject, "Agency");
         Game.Frames(2);
         var texts = pc.osCanvas.gameObject.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Select(t => t.text).ToList();
         Assert.Contains(Play.Office.Name, texts);
