@@ -189,25 +189,16 @@ internal static class Play
 
     internal static Life Life => Get<Life>("L");
 
-    /// <summary>Talks to a citizen as the game opens a conversation and picks NewLife's dialog option of that id, if it is offered.</summary>
+    /// <summary>Walks up to a citizen, talks to them ("Talk") and clicks NewLife's dialog option of that id, if it is offered.</summary>
     internal static bool Talk(Human who, string dialog)
     {
         var want = Sod.Content.Dialogs.First(d => d.Id == dialog && d.Mod == Plugin.Instance.Mod);
-        var talk = new Interactable { isActor = who, evidence = new EvidenceWitness() };
-        var shown = new List<EvidenceWitness.DialogOption>();
-        using (Plugin.Instance.Mod.Patch.Before(typeof(InteractionController), "RefreshDialogOptions", _ =>
-        {
-            foreach (var o in ((EvidenceWitness)talk.evidence).dialogOptions[Evidence.DataKey.dialogOption]) shown.Add(o);
-        }))
-        {
-            InteractionController.Instance.SetDialog(true, talk);
-            InteractionController.Instance.RefreshDialogOptions();
-        }
-        var option = shown.FirstOrDefault(o => o.preset.Pointer == want.Preset.Pointer);
-        if (option != null) new GameObject("Dialog").AddComponent<DialogController>().ExecuteDialog(option, talk);
-        Game.Frames(2);
-        InteractionController.Instance.SetDialog(false, null);
-        return option != null;
+        SharedTests.Hands.Use(who.interactable, "Talk");
+        DialogButtonController option = null;
+        foreach (var b in InteractionController.Instance.dialogOptions) if (b.option.preset == want.Preset) option = b;
+        if (option == null) return false;
+        option.OnPointerClick(null);
+        return true;
     }
 
     /// <summary>Runs frames at about real speed until done holds (for what NewLife paces by the real clock).</summary>

@@ -52,12 +52,7 @@ public class StaffTests
     public void AJoblessCitizenTalkedToIsAskedAboutWork_AndShownAsAnApplicant() => Play.WithOffice(() =>
     {
         // The player walks up to Leon, who has no job, talks to him and picks NewLife's hiring option.
-        SharedTests.Hands.Use(Sod.World.FindCitizen("Leon Hale").interactable, "Talk");
-        var hire = Sod.Content.Dialogs.Single(d => d.Id == "hire-talk" && d.Mod == Plugin.Instance.Mod);
-        DialogButtonController option = null;
-        foreach (var b in InteractionController.Instance.dialogOptions) if (b.option.preset == hire.Preset) option = b;
-        Assert.NotNull(option);
-        option.OnPointerClick(null);
+        Assert.True(Play.Talk(Sod.World.FindCitizen("Leon Hale"), "hire-talk"));
         Assert.True(Play.Until(() => PopupMessageController.Instance.active, 10));
         Assert.Equal("Leon Hale", Play.PopupTitle);
     });
