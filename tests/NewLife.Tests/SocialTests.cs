@@ -33,7 +33,7 @@ public class SocialTests
             int went = Play.Get<int>("_visits") + Play.Get<int>("_meetups");
             sd.SetGameTime(sd.gameTime + 1f);
             Game.Frames(5);
-            Assert.Equal(goOut, Play.Get<int>("_visits") + Play.Get<int>("_meetups") > went);
+            Assert.True(goOut == Play.Get<int>("_visits") + Play.Get<int>("_meetups") > went, Play.Get<string>("_socialInfo"));
             Assert.Equal(!goOut, Play.Get<string>("_socialInfo").Contains("people go out from"));
         }
         finally
