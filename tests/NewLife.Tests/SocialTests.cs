@@ -19,6 +19,8 @@ public class SocialTests
         Human leon = Sod.World.FindCitizen("Leon Hale"), iris = Sod.World.FindCitizen("Iris Santos");
         leon.AddAcquaintance(iris, 1f, Acquaintance.ConnectionType.friend);
         foreach (var h in new[] { leon, iris }) { h.FindAcquaintanceExists(h == leon ? iris : leon, out var a); a.like = 0.8f; }
+        var rng = typeof(Plugin).GetField("_rng", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+        var chance = rng.GetValue(Plugin.Instance);
         try
         {
             var sd = SessionData.Instance;
@@ -28,8 +30,10 @@ public class SocialTests
             // SOD API hands a jump on a few hours a frame.
             for (int i = 0; i < 600 && (Sod.Time.Now.Hour != hour - 1 || Sod.Time.Now.DayIndex != (long)(sd.gameTime / 24f)); i++) Game.Frames(1);
             Game.Frames(3);
-            // The days jumped over had their own outings; whoever is still out from them is called back.
+            // The days jumped over had their own outings; whoever is still out from them is called back. The hour asks the
+            // city's free citizens in turn, not at random, so the two friends are asked.
             Free();
+            rng.SetValue(Plugin.Instance, new InTurn());
             int went = Play.Get<int>("_visits") + Play.Get<int>("_meetups");
             sd.SetGameTime(sd.gameTime + 1f);
             Game.Frames(5);
@@ -38,11 +42,19 @@ public class SocialTests
         }
         finally
         {
+            rng.SetValue(Plugin.Instance, chance);
             foreach (var h in new[] { leon, iris }) { h.FindAcquaintanceExists(h == leon ? iris : leon, out var a); h.acquaintances.Remove(a); }
             Free();
             Play.CloseAll();
         }
 
         void Free() { foreach (var h in new[] { leon, iris }) Sod.Citizens.OrderOf((CitizenRef)h.humanID)?.Cancel(); }
+    }
+
+    /// <summary>Chance that gives 0, 1, 2, ... in turn.</summary>
+    private sealed class InTurn : Random
+    {
+        private int _next;
+        public override int Next(int maxValue) => _next++ % maxValue;
     }
 }
