@@ -108,8 +108,11 @@ for (int frame = 0; !stop && (frames < 0 || frame < frames); frame++)
     // A mod's window (a canvas of its own over the screen) shows once as it opens, with its texts.
     var open = UnityEngine.Object.FindObjectsOfType<UnityEngine.Canvas>().Where(c => c.transform.parent == null && c.renderMode == UnityEngine.RenderMode.ScreenSpaceOverlay).ToList();
     foreach (var c in open)
-        if (c.GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text).Where(t => t.Length > 0).ToList() is { Count: > 0 } texts && windows.Add(c))
+        if (!windows.Contains(c) && c.GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text).Where(t => t.Length > 0).ToList() is { Count: > 0 } texts)
+        {
+            windows.Add(c);
             Console.WriteLine("[Window] " + string.Join(" | ", texts));
+        }
     windows.IntersectWith(open);
     if (frame < MenuFrames) Thread.Sleep(300);
     if (!ready && worldReady?.GetValue(null) is true) { ready = true; log.LogInfo($"World ready at frame {frame}: {CityData.Instance.cityName}"); }
