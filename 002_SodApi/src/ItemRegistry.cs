@@ -179,6 +179,7 @@ internal static class ItemRegistry
         Kit.Log?.LogInfo($"Items: {added.Count} custom item(s) added to the game.");
         // Items joining a live world go to their shops now; otherwise OnWorldReady stocks them.
         ItemShopStock.StockNow(added);
+        ItemReading.OnItemsAdded(added);
     }
 
     /// <summary>Copies the base preset, lays the item's settings over it and puts it in the item table.</summary>
