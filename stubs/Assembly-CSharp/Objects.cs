@@ -228,7 +228,8 @@ public partial class Interactable : Il2CppSystem.Object
         OnRemovedFromWorld?.Invoke();
     }
     // The game spawns a thing near the player: its model (the preset's prefab, else an empty object) at its place with its
-    // controller; a computer's with its screen (the OS canvas, a unit across in the world) and the cursor on it.
+    // controller; a computer's with its screen (the OS canvas, a unit across in the world), the cursor on it and its printer's
+    // tray half a metre to the side.
     public void LoadInteractableToWorld(bool forceSpawnImmediate = false, bool forceSpawnParentOnly = false)
     {
         if (controller != null || removedFromWorld) return;
@@ -242,6 +243,8 @@ public partial class Interactable : Il2CppSystem.Object
         pc.osCanvas.GetComponent<RectTransform>().sizeDelta = Vector2.one;
         pc.cursorImage = new GameObject("Cursor").AddComponent<UnityEngine.UI.Image>(); pc.cursorRect = pc.cursorImage.GetComponent<RectTransform>();
         pc.cursorRect.SetParent(pc.osCanvas.transform, false);
+        pc.printerParent = new GameObject("Printer").transform; pc.printerParent.SetParent(spawnedObject.transform, false);
+        pc.printerParent.localPosition = pc.printOutStartPos = new Vector3(0.5f, 0f, 0f);
     }
     public void SetLockedState(bool val, Actor actor, bool playSound = true, bool forceUpdate = false) { locked = val; }
     public void SetSwitchState(bool val, Human interactor, bool playSound = true, bool forceUpdate = false, bool executeEffects = false) { sw0 = val; }
@@ -377,7 +380,8 @@ public partial class InteractionController : UnityEngine.MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetIllegalActionActive(bool val) { if (Player.Instance != null) Player.Instance.illegalActionActive = val; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetInteractionAction(float newThreshold, float increaseRate, float decreaseRate, string dictName, bool isIllegal = false, bool useDictionary = true, Il2CppSystem.Object passed = null, bool showBar = true) { interactionActionThreshold = newThreshold; interactionActionAmount = 0f; interactionActionName = dictName; activeInteractionAction = true; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateInteractionText() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateReadingModeText() { }
+    // The game's own reading text: its clock (a thing's own text is written by the mods that give it one).
+    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateReadingModeText() { int m = (int)(SessionData.Instance.decimalClock * 60f); InterfaceControls.Instance.readingText.text = $"{m / 60:00}:{m % 60:00}"; }
     public void CancelInteractionAction() { interactionActionAmount = 0f; activeInteractionAction = false; }
     public bool GetValidPlayerActionIllegal(Interactable interactable, NewNode node, bool includeTrespassing = true, bool includeFines = true) => false;
     public void SetDialogSelection(int newSelection) { }
@@ -398,11 +402,12 @@ public partial class InteractionController : UnityEngine.MonoBehaviour
         page.UpdateListDisplay();
     }
     public enum ConversationType { Null, passive }
-    // Reading mode: when the player looks at an open book (switched on by its Read action), its text is written.
+    // Reading mode: what the player looks at is read (a note, a page; a book once opened, switched on by its Read action):
+    // its text is written.
     private void ReadingMode()
     {
         Interactable looking = currentLookingAtInteractable != null ? currentLookingAtInteractable.interactable : null;
-        if (looking != null && looking.book != null && looking.sw0) { if (looking != _reading) UpdateReadingModeText(); _reading = looking; }
+        if (looking != null && (looking.book == null || looking.sw0)) { if (looking != _reading) UpdateReadingModeText(); _reading = looking; }
         else _reading = null;
     }
     private Interactable _reading;
