@@ -53,4 +53,30 @@ public class BooksTests
         Assert.True(letter.Write(first, null));   // no text of its own: the note's text again
         Assert.Equal("Meet me at noon", letter.Read(first));
     }
+
+    [Fact]
+    public void ReadableNotesAndPrintedPagesShowTheirTextsAndAGameNoteItsOwn()
+    {
+        var memo = Sod.Content.Item("memo", "Memo", b => b.Like("Note").Readable("Buy milk"));
+        Assert.True(Game.FramesUntil(() => memo.IsRegistered));
+        var note = memo.Spawn(RoomRef.From(Player.Instance.home.rooms[1]));   // in the player's bedroom
+        // The player prints a page on the computer at home.
+        ComputerScreen screen = null;
+        Sod.Content.ComputerApp("printer", "Printer", b => b.OnOpen(s => screen = s));
+        var desk = Sod.World.FindInteractables("Computer").First(c => c.node.gameLocation == Player.Instance.home);
+        SharedTests.Hands.Use(desk, "Use");
+        Assert.True(Sod.Computers.Open(Sod.Computers.Current, "printer"));
+        Game.Frames(2);
+        screen.Print("Rent", "Due on Friday");
+        Game.Frames(2);
+        var page = desk.controller.computer.printedDocument;
+        SharedTests.Hands.Face(note.Native);
+        Assert.Equal("Buy milk", InterfaceControls.Instance.readingText.text);
+        SharedTests.Hands.Face(page);
+        Assert.Equal("<b>Rent</b>\n\nDue on Friday", InterfaceControls.Instance.readingText.text);
+        var plain = Sod.World.Spawn("Note", RoomRef.From(Player.Instance.home.rooms[2]).Position);   // the game's own, in the kitchen
+        SharedTests.Hands.Face(plain.Native);
+        Assert.DoesNotContain("Friday", InterfaceControls.Instance.readingText.text);
+        foreach (var i in new[] { note, InteractableRef.From(page), plain }) Sod.World.Despawn(i);
+    }
 }
