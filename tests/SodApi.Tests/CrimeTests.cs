@@ -37,6 +37,21 @@ public class CrimeTests
         Assert.False(run.Fail());   // a closed crime stays closed
     }
 
+    [Fact]
+    public void ACrimeLeavesTheCulpritsPrintsAndTakesAThingFromTheHome()
+    {
+        var felix = Citizen("Felix Brandt");
+        int Printed() => Sod.World.InteractablesIn(AddressRef.From(Sod.World.FindAddress("Apartment 1D"))).Sum(i => Sod.Forensics.PrintsOn(InteractableRef.From(i)).Count(p => p.Owner == felix));
+        int before = Printed();
+        var prints = StageAtGreta(Sod.Content.Crime("prints", c => c.Kind(CrimeKind.Burglary).Scene(CrimeScene.VictimHome).Prints(2)));
+        Game.Frames(3);
+        Assert.Equal(2, Printed() - before);
+        var theft = StageAtGreta(Sod.Content.Crime("theft", c => c.Kind(CrimeKind.Theft).Scene(CrimeScene.VictimHome).Take(1)));
+        Game.Frames(3);
+        Assert.Single(theft.TakenItems);
+        prints.Cancel(); theft.Cancel();
+    }
+
     [Theory]
     [InlineData("Felix Brandt", CrimeState.Solved, 50, 0)]
     [InlineData("Hugo Santos", CrimeState.Discovered, 0, 1)]   // a wrong answer: the crime stays open, one try counted
