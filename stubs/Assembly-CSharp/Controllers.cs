@@ -203,7 +203,7 @@ public partial class FurnishingsController : UnityEngine.MonoBehaviour
             foreach (FurniturePreset f in Toolbox.Instance.allFurniture)
                 if (f.purchasable && !f.disableFromDecorMenu && displayClasses.Contains(f.decorClass) && f.name.IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0) allRequired.Add(f);
         if (tabState == FurnishingsController.TabState.inStorage)
-            foreach (FurnitureLocation f in PlayerApartmentController.Instance.furnitureStorage) allRequired.Add(f.furniture);
+            foreach (PlayerApartmentController.FurniturePlacement f in PlayerApartmentController.Instance.furnitureStorage) allRequired.Add(f.preset);
     }
     // The page shows an entry for each piece of its list.
     private void Update()

@@ -297,13 +297,13 @@ public partial class PlayerApartmentController : UnityEngine.MonoBehaviour
     public bool decoratingMode;
     public bool furniturePlacementMode;
     public static PlayerApartmentController Instance { get; set; }
-    // The piece leaves its room for the apartment's storage.
+    // The piece leaves its room for the apartment's storage, kept there as its preset.
     public void MoveFurnitureToStorage(FurnitureLocation furniture)
     {
         if (furniture.anchorNode != null && furniture.anchorNode.room != null) furniture.anchorNode.room.individualFurniture.Remove(furniture);
         foreach (NewNode n in furniture.coversNodes) n.individualFurniture.Remove(furniture);
         if (furniture.spawnedObject != null) { UnityEngine.Object.Destroy(furniture.spawnedObject); furniture.spawnedObject = null; }
-        furnitureStorage.Add(furniture);
+        furnitureStorage.Add(new PlayerApartmentController.FurniturePlacement { preset = furniture.furniture });
     }
     public PlayerApartmentController.FurniturePlacement furnPlacement;
     public void SetFurniturePlacementMode(bool val, FurniturePreset newPreset) { furniturePlacementMode = val; furnPlacement = val ? new PlayerApartmentController.FurniturePlacement { preset = newPreset } : null; }
@@ -318,7 +318,7 @@ public partial class PlayerApartmentController : UnityEngine.MonoBehaviour
         GameplayController.Instance.AddMoney(-furnPlacement.preset.cost, true, "furniture");
         SetFurniturePlacementMode(false, null);
     }
-    public List<FurnitureLocation> furnitureStorage = new();
+    public List<PlayerApartmentController.FurniturePlacement> furnitureStorage = new();
     public partial class FurniturePlacement : Il2CppSystem.Object
     {
         public NewNode anchorNode;

@@ -65,6 +65,9 @@ public class HomeTests
             page.tabState = FurnishingsController.TabState.inStorage;
             page.UpdateListDisplay();
             Assert.Contains(bed.furniture, page.allRequired.ToArray());
+            // NewLife keeps the stored pet piece with the pet furniture it saves.
+            var kept = Play.Get<SaveSlot<List<SavedPetFurniture>>>("_petFurn");
+            Assert.True(Play.Until(() => kept.Value.Any(x => x.Stored && x.Preset == "Pet Bed")));
         }
         finally { window.CloseWindow(); }
     }
