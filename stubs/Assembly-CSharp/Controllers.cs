@@ -719,7 +719,7 @@ public partial class ShopSelectButtonController : UnityEngine.MonoBehaviour
     public int price;
     public Interactable sellInteractable;
     [MethodImpl(MethodImplOptions.NoInlining)] public void Setup(InteractablePreset newPreset, int newPrice, BuyInterfaceController newBuyController, bool newSellMode = false, Interactable newSellInteractable = null) { preset = newPreset; price = newPrice; buyController = newBuyController; sellInteractable = newSellInteractable; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void PurchaseExecute() { if (GameplayController.Instance != null) GameplayController.Instance.AddMoney(-price, true, "purchase"); if (preset != null && Player.Instance != null) FirstPersonItemController.Instance.PickUpItem(InteractableCreator.Instance.CreateWorldInteractable(preset, Player.Instance, null, null, Player.Instance.transform.position, Vector3.zero, null, null)); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void PurchaseExecute() { if (GameplayController.Instance != null && GameplayController.Instance.money < price) return; if (GameplayController.Instance != null) GameplayController.Instance.AddMoney(-price, true, "purchase"); if (preset != null && Player.Instance != null) FirstPersonItemController.Instance.PickUpItem(InteractableCreator.Instance.CreateWorldInteractable(preset, Player.Instance, null, null, Player.Instance.transform.position, Vector3.zero, null, null)); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SellExecute() { if (GameplayController.Instance != null) GameplayController.Instance.AddMoney(price, true, "sell"); }
 }
 

@@ -93,6 +93,16 @@ public class ContentTests
     }
 
     [Fact]
+    public void TheBuyWindowSellsNothingThePlayerCannotPay()
+    {
+        var soda = OpenShop("Lucky Mart").spawnedButtons.ToArray().First(b => b.preset.name == "Soda");
+        Sod.Player.SetMoney(soda.price - 1);
+        soda.PurchaseExecute();
+        Game.Frames(2);
+        Assert.Equal(soda.price - 1, Sod.Player.Money);
+    }
+
+    [Fact]
     public void AShopResetToItsOwnPricesListsThemAgain()
     {
         var shop = new CompanyRef(Sod.World.FindCompany("Lucky Mart").companyID);
