@@ -768,7 +768,7 @@ public partial class Toolbox : UnityEngine.MonoBehaviour
     public Dictionary<string, ClothesPreset> clothesDictionary = new();
     public Dictionary<DesignStylePreset, List<FurniturePreset>> furnitureDesignStyleRef = new();
     public Dictionary<Mesh, FurniturePreset> furnitureMeshReference = new();
-    public Dictionary<RoomTypePreset, List<FurniturePreset>> furnitureRoomTypeRef = new();
+    public Dictionary<RoomClassPreset, List<FurniturePreset>> furnitureRoomTypeRef = new();
     public static Toolbox Instance { get; set; }
     public Dictionary<string, InteractablePreset> objectPresetDictionary = new();
     public int physicalObjectsLayerMask;

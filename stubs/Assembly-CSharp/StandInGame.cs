@@ -225,9 +225,8 @@ internal static class StandInCity
             if (f == "Shelf" || f == "Counter") fp.prefab = Prefab(f);
             toolbox.allFurniture.Add(fp);
         }
-        // The furniture each room type takes (shelves in shops).
-        toolbox.furnitureRoomTypeRef[Preset<RoomTypePreset>("shop")] = new List<FurniturePreset>();
-        toolbox.furnitureRoomTypeRef[Preset<RoomTypePreset>("shop")].Add(Presets["FurniturePreset/Shelf"] as FurniturePreset);
+        // The furniture each room class takes (shelves in the game places' shop rooms).
+        foreach (RoomConfiguration rc in AssetLoader.Instance.allRoomConfigurations) if (rc.roomClass != null && rc.roomType.name == "shop") toolbox.furnitureRoomTypeRef[rc.roomClass] = new List<FurniturePreset> { Presets["FurniturePreset/Shelf"] as FurniturePreset };
         foreach (string i in new[] { "Computer", "Telephone", "Bed", "Note", "JobNote", "Battery9V", "Tracker", "Lighter", "ChocolateBar", "StarchKola" }) toolbox.objectPresetDictionary[i] = Preset<InteractablePreset>(i);
         // Pieces with interactables built in: a home's wardrobe, a counter's till, an office's corkboard.
         foreach (var (f, thing) in new[] { ("Wardrobe", "Wardrobe"), ("Counter", "CashRegister"), ("Corkboard", "Corkboard") })
@@ -722,7 +721,7 @@ internal static class StandInCity
         if (kind == "apartment") { Furnish(city, ad, "Bed", "Bed", owner); Phone(city, ad, owner); Bookshelf(city, ad, owner); }
         if (ad == Player.Instance.home || kind == "office") Furnish(city, ad, "Desk", "Computer", ad == Player.Instance.home ? Player.Instance : null);
         if (kind == "office" || kind == "diner") Phone(city, ad, null);
-        if (kind == "shop") { List<FurniturePreset> shelves = Toolbox.Instance.furnitureRoomTypeRef[ad.rooms[0].preset.roomType]; for (int i = 0; i < ShopItems.Length; i++) Furnish(city, ad, shelves[i % shelves.Count].name, ShopItems[i].Item, null); Furnish(city, ad, "Counter", "CashRegister", null); }
+        if (kind == "shop") { for (int i = 0; i < ShopItems.Length; i++) Furnish(city, ad, "Shelf", ShopItems[i].Item, null); Furnish(city, ad, "Counter", "CashRegister", null); }
         if (kind == "diner") Furnish(city, ad, "Counter", null, null);
         if (kind == "apartment" || kind == "diner") Furnish(city, ad, "Picture frame", null, null);
         if (kind == "apartment") Furnish(city, ad, "Wardrobe", null, owner);

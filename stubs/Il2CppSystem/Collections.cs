@@ -53,6 +53,9 @@ namespace Il2CppSystem.Collections.Generic
         public Dictionary() { }
 
         public int Count => _items.Count;
+        // The keys and the values as lists of their own, counted and indexed as callers read them.
+        public List<TKey> Keys => ListOf(_items.Keys);
+        public List<TValue> Values => ListOf(_items.Values);
 
         public TValue this[TKey key]
         {
@@ -65,6 +68,8 @@ namespace Il2CppSystem.Collections.Generic
         public bool ContainsKey(TKey key) => _items.ContainsKey(key);
         public bool TryGetValue(TKey key, out TValue value) => _items.TryGetValue(key, out value);
         public void Clear() => _items.Clear();
+
+        private static List<T> ListOf<T>(System.Collections.Generic.IEnumerable<T> items) { List<T> list = new List<T>(); foreach (T item in items) list.Add(item); return list; }
 
         public Enumerator GetEnumerator() => new Enumerator(_items.GetEnumerator());
 
