@@ -8,6 +8,16 @@ namespace NewLife.Tests;
 public class PlaceTests
 {
     [Fact]
+    public void APlaceTakesItsBaseKindsFurniture_ThePetPiecesAmongThem()
+    {
+        // The pet shop is made from the hardware store: its room kind takes the hardware store's pieces, the game's shelf
+        // and NewLife's pet pieces listed there.
+        var pieces = Plugin.BaseFurnitureOf("NewLifePetShop");
+        Assert.Contains(pieces, f => f.name == "Shelf");
+        Assert.Contains(pieces, f => f.name == "Pet Bed");
+    }
+
+    [Fact]
     public void TheFishingShopSellsGearForItsPrice()
     {
         Play.CloseAll();
