@@ -411,6 +411,7 @@ namespace NewLife
                 acts.Add((Lang.T("More…"), () => ShowPetOtherActions(p.Id, more)));
             }
             else acts.AddRange(rest);
+            acts.Add((Lang.T("Pet shop"), ShowPetShop));
             var labels = new List<string> { Lang.T("Close") };
             labels.AddRange(acts.Select(x => x.what));
             // Index 0 is Close, so choice i runs acts[i - 1].

@@ -36,4 +36,27 @@ public class VetTests
         }
         finally { Play.CloseAll(); pets.Update(x => { x.Pets.RemoveAll(p => p.Id == dog.Id); return x; }); }
     }
+
+    [Fact]
+    public void ThePetWindowsPetShopCallsTheVetHomeForALimpingPet()
+    {
+        var pets = Play.Get<SaveSlot<PetList>>("_pets");
+        var dog = new PetState { Id = "test-dog", Kind = "dog", Name = "Rex", Follows = true, Hurt = true };
+        try
+        {
+            pets.Update(x => { x.Pets.Add(dog); return x; });
+            Play.CloseAll();
+            Sod.Player.SetMoney(500);
+            Play.Keys("Ctrl+Alt+P");
+            Assert.Equal("Rex – your dog", Play.PopupTitle);
+            Play.Answer(4);   // Close, Stay at home, Train…, More…, Pet shop
+            Assert.Equal("Pet shop", Play.PopupTitle);
+            Play.Answer(2);   // Close, A collar, Call the vet (food and treats are sold in the city's shops)
+            Assert.Equal("The vet", Play.PopupTitle);
+            Play.Answer(1);   // Rex – 80 Crows
+            Assert.Equal(420, Sod.Player.Money);
+            Assert.False(Play.Get<List<PetState>>("MyPets").Single(p => p.Id == dog.Id).Hurt);
+        }
+        finally { Play.CloseAll(); pets.Update(x => { x.Pets.RemoveAll(p => p.Id == dog.Id); return x; }); }
+    }
 }
