@@ -129,7 +129,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                 Row(offers.Count > 0 ? Lang.T("What's on offer (only the first would still report):") : Lang.T("Nobody's calling right now."),
                     Lang.F($"You run {OpenCases().Count()} of your {MaxOpen} cases"));
                 foreach (var x in offers)
-                    ShowRequestOnPc(s, (t) => info.Text = t, () => list.Clear(), (t, a) => list.Add(t, a), x, requests);
+                    Row(CaseShort(x), x.ClientName, () => ShowRequestOnPc(s, (t) => info.Text = t, () => list.Clear(), (t, a) => list.Add(t, a), x, requests));
             }
         };
         cases = () =>
@@ -145,7 +145,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                 var open = OpenCases().ToList();
                 Row(open.Count > 0 ? Lang.T("Pick a case for the full text (a page to print):") : Lang.T("Nothing open right now."), "");
                 foreach (var x in open)
-                    ShowCaseOnPc(s, (t) => info.Text = t, () => list.Clear(), (t, a) => list.Add(t, a), x, cases);
+                    Row(CaseShort(x), x.ClientName, () => ShowCaseOnPc(s, (t) => info.Text = t, () => list.Clear(), (t, a) => list.Add(t, a), x, cases));
             }
         };
         staff = () =>

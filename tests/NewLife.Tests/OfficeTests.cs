@@ -17,6 +17,25 @@ public class OfficeTests
         Assert.Contains(texts, t => t.Contains($"0/{Play.Get<int>("MaxOpen")} cases open · solved 0"));
     });
 
+    [Fact]
+    public void TheAgencyAppListsARowPerRequestAndPerCaseThatOpensItsPage() => Play.WithOffice(() =>
+    {
+        Play.Keys("Ctrl+Alt+C");   // the agency window, opened and shut: today's requests are pinned up
+        Play.Keys("Ctrl+Alt+C");
+        var offers = Play.Office.Offers.ToList();
+        var screen = UseComputer(Play.Office.Unit.Name).osCanvas.gameObject;
+        List<string> Texts() { Game.Frames(2); return screen.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Select(t => t.text).ToList(); }
+        string Row(ClientCase c) => Play.Call<string>("CaseShort", c) + " – " + c.ClientName;
+        Play.Click(screen, "Agency");
+        Assert.All(offers, c => Assert.Contains(Row(c), Texts()));
+        Play.Click(screen, Row(offers[1]));
+        Assert.Contains(Texts(), t => t.EndsWith($"Client: {offers[1].ClientName}"));
+        Play.Click(screen, "> Take the case");
+        Play.Click(screen, "Cases");
+        Play.Click(screen, Row(offers[1]));
+        Assert.Contains("> Drop the case", Texts());
+    });
+
     [Theory]
     [InlineData(2000, true)]    // the filing system for its 2,000 Crows: one more open case
     [InlineData(1999, false)]   // short of the price: refused, nothing taken
