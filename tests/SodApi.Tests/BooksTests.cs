@@ -15,7 +15,7 @@ public class BooksTests
     {
         var diary = Mod.Books.Book("diary", "A Diary", b => b.Page("Dear diary").Page("Day two"));
         Assert.True(Game.FramesUntil(() => diary.IsRegistered));
-        var copy = diary.Spawn(Room("Apartment 2B"));
+        var copy = diary.Spawn(Room("Apartment 2B").Position + new UnityEngine.Vector3(0.5f, 0.05f, 0f));   // off the centre, where the stash coins lie
         Game.Frames(2);
         Assert.True(diary.Is(copy));
         var book = copy.Native;
@@ -59,7 +59,7 @@ public class BooksTests
     {
         var memo = Sod.Content.Item("memo", "Memo", b => b.Like("Note").Readable("Buy milk"));
         Assert.True(Game.FramesUntil(() => memo.IsRegistered));
-        var note = memo.Spawn(RoomRef.From(Player.Instance.home.rooms[1]));   // in the player's bedroom
+        var note = memo.Spawn(RoomRef.From(Player.Instance.home.rooms[1]).Position + new UnityEngine.Vector3(0.5f, 0.05f, 0f));   // in the player's bedroom, off its centre
         // The player prints a page on the computer at home.
         ComputerScreen screen = null;
         Sod.Content.ComputerApp("printer", "Printer", b => b.OnOpen(s => screen = s));
