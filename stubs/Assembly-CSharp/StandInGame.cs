@@ -387,7 +387,10 @@ internal static class StandInCity
         switch (state)
         {
             case CityConstructor.LoadState.parsingFile:
+                // A load during a session builds the city anew: what the old city filled goes.
                 Jobs.Clear(); city.roomDirectory.Clear(); city.roomDictionary.Clear();
+                city.addressDirectory.Clear(); city.addressDictionary.Clear(); city.citizenDirectory.Clear(); city.companyDirectory.Clear(); city.floorDirectory.Clear();
+                city.streetDirectory.Clear(); city.doorDictionary.Clear(); city.phoneDictionary.Clear(); CityBuildings.Instance.buildingDirectory.Clear();
                 city.cityName = Name; city.seed = Name; city.citySize = new Vector2(4, 2);
                 city.ParseFloorData();
                 PathFinder.Instance.nodeMap.Clear(); PathFinder.Instance.nodeSize = new Vector3(NodeSize, NodeSize, FloorHeight);

@@ -43,4 +43,19 @@ public class SaveTests
         Assert.NotSame(kitchen, loadedKitchen);
         Assert.Same(mine, loadedKitchen.preset);
     }
+
+    [Fact]
+    public void ALoadDuringASessionLeavesNothingOfTheOldCity_ThePlayerIsHomeInTheNewFlat()
+    {
+        Directory.CreateDirectory(Sod.Save.Directory);
+        var path = Path.Combine(Sod.Save.Directory, "Again.sod");
+        new UnityEngine.GameObject("Saver").AddComponent<SaveStateController>().CaptureSaveStateAsync(path);
+        RestartSafeController.Instance.saveStateFileInfo = new FileInfo(path);
+        CityConstructor.Instance.saveState = new StateSaveData();
+        CityConstructor.Instance.StartLoading();
+        Game.Frames(2);
+        for (int i = 0; i < 600 && !Sod.Game.IsWorldReady; i++) Game.Frames(1);
+        Assert.Single(Sod.World.Addresses, a => a.name == "Apartment 2B");
+        Assert.Equal(Sod.Player.Home, Sod.Player.Address);
+    }
 }
