@@ -499,8 +499,8 @@ internal static class StandInCity
         StreetController st = Make<StreetController>(name);
         st.streetID = city.streetDirectory.Count; st.district = district; st.isOutside = true; st.isAlley = name.Contains("Alley"); st.thisAsStreet = st;
         city.streetDirectory.Add(st);
-        NewRoom r = Room(city, st, null, null, "street", new Vector3Int(st.streetID * 10, -RoomDepth - 1, 0));
-        st.nodes.Add(r.GetNodes()[0]);
+        // The street runs the 10 nodes to the next one, each of its nodes listed.
+        foreach (NewNode n in Room(city, st, null, null, "street", new Vector3Int(st.streetID * 10, -RoomDepth - 1, 0), null, 10).GetNodes()) st.nodes.Add(n);
         return st;
     }
 
@@ -590,17 +590,17 @@ internal static class StandInCity
         b.SetupModel();
     }
 
-    // A room of the location; on the plan's cells when given, else on a block of RoomWidth by RoomDepth nodes from coord; each node in the node map by its coordinate.
-    private static NewRoom Room(CityData city, NewGameLocation location, NewBuilding b, NewFloor floor, string preset, Vector3Int coord, System.Collections.Generic.List<Vector2Int> cells = null)
+    // A room of the location; on the plan's cells when given, else on a block of width (RoomWidth) by RoomDepth nodes from coord; each node in the node map by its coordinate.
+    private static NewRoom Room(CityData city, NewGameLocation location, NewBuilding b, NewFloor floor, string preset, Vector3Int coord, System.Collections.Generic.List<Vector2Int> cells = null, int width = RoomWidth)
     {
         NewRoom room = Make<NewRoom>(preset, location.transform);
         room.roomID = city.roomDirectory.Count + 1; room.gameLocation = location; room.building = b; room.floor = floor;
         room.preset = Preset<RoomConfiguration>(preset);
         room.mainLightStatus = room.preset.lightsOnAtStart;
         location.rooms.Add(room); city.roomDirectory.Add(room); city.roomDictionary[room.roomID] = room;
-        for (int n = 0; n < (cells?.Count ?? RoomWidth * RoomDepth); n++)
+        for (int n = 0; n < (cells?.Count ?? width * RoomDepth); n++)
         {
-            Vector3Int c = cells != null ? new Vector3Int(coord.x + cells[n].x, cells[n].y, coord.z) : new Vector3Int(coord.x + n % RoomWidth, coord.y + n / RoomWidth, coord.z);
+            Vector3Int c = cells != null ? new Vector3Int(coord.x + cells[n].x, cells[n].y, coord.z) : new Vector3Int(coord.x + n % width, coord.y + n / width, coord.z);
             NewNode node = new NewNode { room = room, gameLocation = location, building = b, floor = floor, nodeCoord = c, isOutside = location.isOutside, floorCoord = cells?[n] ?? new Vector2Int(c.x, c.y) };
             node.position = new Vector3(c.x * NodeSize, c.z * FloorHeight, c.y * NodeSize);
             node.defaultSpace = new Il2CppSystem.Object();   // the node's free space: one stands on it

@@ -29,4 +29,20 @@ public class PetTests
         }
         finally { Play.Get<SaveSlot<PetList>>("_pets").Update(x => { x.Pets.Remove(pet); return x; }); }
     }
+
+    [Fact]
+    public void OutOnTheStreetAStrayComesAlongTheStreet()
+    {
+        Play.CloseAll();
+        Sod.Player.Teleport(CityData.Instance.streetDirectory[0].nodes[0].position);
+        try
+        {
+            // A cat or a dog (at night a raccoon too), on the street 12-42 m off.
+            Transform stray = null;
+            Play.Until(() => (stray = UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.gameObject.name.StartsWith("NewLife pet ") && t.parent?.gameObject.name.StartsWith("NewLife stray ") == true)) != null, 10);
+            Assert.NotNull(stray);
+            Assert.InRange(Vector3.Distance(stray.position, Sod.Player.Position), 12f, 42f);
+        }
+        finally { Play.GoTo("Apartment 2B"); }
+    }
 }
