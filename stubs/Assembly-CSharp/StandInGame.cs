@@ -499,8 +499,8 @@ internal static class StandInCity
         StreetController st = Make<StreetController>(name);
         st.streetID = city.streetDirectory.Count; st.district = district; st.isOutside = true; st.isAlley = name.Contains("Alley"); st.thisAsStreet = st;
         city.streetDirectory.Add(st);
-        // The street runs the 10 nodes to the next one, each of its nodes listed.
-        foreach (NewNode n in Room(city, st, null, null, "street", new Vector3Int(st.streetID * 10, -RoomDepth - 1, 0), null, 10).GetNodes()) st.nodes.Add(n);
+        // The street 20 nodes long, up to the next one, so from anywhere on it its far nodes are more than 12 m off; each of its nodes listed.
+        foreach (NewNode n in Room(city, st, null, null, "street", new Vector3Int(st.streetID * 20, -RoomDepth - 1, 0), null, 20).GetNodes()) st.nodes.Add(n);
         return st;
     }
 

@@ -34,10 +34,10 @@ public class PetTests
     public void OutOnTheStreetAStrayComesAlongTheStreet()
     {
         Play.CloseAll();
-        Sod.Player.Teleport(CityData.Instance.streetDirectory[0].nodes[0].position);
+        Sod.Player.Teleport(CityData.Instance.streetDirectory[0].rooms[0].middleRoomPosition);
         try
         {
-            // A cat or a dog (at night a raccoon too), on the street 12-42 m off.
+            // Midway along the street: a cat or a dog (at night a raccoon too) comes out on it 12-42 m off.
             Transform stray = null;
             Play.Until(() => (stray = UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.gameObject.name.StartsWith("NewLife pet ") && t.parent?.gameObject.name.StartsWith("NewLife stray ") == true)) != null, 10);
             Assert.NotNull(stray);
