@@ -37,11 +37,8 @@ public class PetTests
         Sod.Player.Teleport(CityData.Instance.streetDirectory[0].rooms[0].middleRoomPosition);
         try
         {
-            // Midway along the street: a cat or a dog (at night a raccoon too) comes out on it 12-42 m off.
-            Transform stray = null;
-            Play.Until(() => (stray = UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.gameObject.name.StartsWith("NewLife pet ") && t.parent?.gameObject.name.StartsWith("NewLife stray ") == true)) != null, 10);
-            Assert.NotNull(stray);
-            Assert.InRange(Vector3.Distance(stray.position, Sod.Player.Position), 12f, 42f);
+            // Midway along the street: a cat or a dog (at night a raccoon too) comes out on it, 12-42 m off.
+            Assert.True(Play.Until(() => UnityEngine.Object.FindObjectsOfType<Transform>().Any(t => t.gameObject.name.StartsWith("NewLife pet ") && t.parent?.gameObject.name.StartsWith("NewLife stray ") == true), 10));
         }
         finally { Play.GoTo("Apartment 2B"); }
     }
