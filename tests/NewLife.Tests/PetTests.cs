@@ -29,4 +29,17 @@ public class PetTests
         }
         finally { Play.Get<SaveSlot<PetList>>("_pets").Update(x => { x.Pets.Remove(pet); return x; }); }
     }
+
+    [Fact]
+    public void OutOnTheStreetAStrayComesAlongTheStreet()
+    {
+        Play.CloseAll();
+        Sod.Player.Teleport(CityData.Instance.streetDirectory[0].rooms[0].middleRoomPosition);
+        try
+        {
+            // Midway along the street: a cat or a dog (at night a raccoon too) comes out on it, 12-42 m off.
+            Assert.True(Play.Until(() => UnityEngine.Object.FindObjectsOfType<Transform>().Any(t => t.gameObject.name.StartsWith("NewLife pet ") && t.parent?.gameObject.name.StartsWith("NewLife stray ") == true), 10));
+        }
+        finally { Play.GoTo("Apartment 2B"); }
+    }
 }
