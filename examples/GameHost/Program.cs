@@ -8,6 +8,8 @@
 //   go PLACE    walk to the address called PLACE (its door, inside); the next commands wait till it is in view
 //   press KEYS  hold keys for one frame: E, F, Q (the Primary, Secondary, Alternative interactions), Ctrl+Alt+T, ...
 //   answer N    press button N (0 = first) of the popup that is open
+//   click LABEL point the mouse at the button whose label starts with LABEL (of a window open, or the computer screen in
+//               use) and, the next frame, hold Mouse0 for one frame
 //   quit
 // The screen shows on the console too: popups as "[Popup] text", notifications as "[Note] text", a mod's window as it opens
 // as "[Window] its texts".
@@ -54,7 +56,7 @@ chainloader.Execute();
 // The co-op transport stand-in, on 127.0.0.1: --host PORT or --join PORT, offline without either.
 var coop = host > 0 ? Coop.CoopTransport.Host(host) : join > 0 ? Coop.CoopTransport.Join(join) : null;
 
-bool stop = false;
+bool stop = false, click = false;
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop = true; };
 // SOD API reports the world ready through Sod.Game.IsWorldReady.
 var worldReady = chainloader.Plugins.TryGetValue("sodapi.core", out var sodApi) && sodApi.Instance != null
@@ -79,9 +81,11 @@ for (int frame = 0; !stop && (frames < 0 || frame < frames); frame++)
     if (frame == MenuFrames) { StandInGame.LoadCity(); coop?.SetWorldLive(true); }
     foreach (var k in held) UnityEngine.StandIn.Release(k);
     held.Clear();
+    // After "click" the pointer is there for a frame, then the button is held for one.
+    if (click) { UnityEngine.StandIn.Press(UnityEngine.KeyCode.Mouse0); held.Add(UnityEngine.KeyCode.Mouse0); click = false; }
     // After "go" the next commands wait half a second, while the place comes into view.
     if (walking > 0) walking--;
-    while (walking == 0 && input.TryDequeue(out var line)) Command(line.Trim());
+    while (walking == 0 && !click && input.TryDequeue(out var line)) Command(line.Trim());
     // Walking up to what "look" names: a step away from it on one side after another, a frame each, facing it, until the
     // game shows it as looked at.
     if (aim != null && InteractionController.Instance.currentLookingAtInteractable?.interactable == aim) { Console.WriteLine("[Look] " + aim.GetName()); aim = null; }
@@ -141,6 +145,24 @@ void Command(string line)
             UnityEngine.StandIn.Press(key);
             held.Add(key);
         }
+    else if (verb == "click")
+    {
+        // The button's centre; on the computer in use mapped from its screen to the player's screen.
+        var text = UnityEngine.Object.FindObjectsOfType<UnityEngine.Canvas>().Where(c => c.transform.parent == null && c.renderMode == UnityEngine.RenderMode.ScreenSpaceOverlay || c.GetComponentInParent<ComputerController>()?.playerControlled == true)
+            .SelectMany(c => c.GetComponentsInChildren<TMPro.TMP_Text>()).FirstOrDefault(t => t.text.StartsWith(arg));
+        if (text == null) { log.LogWarning("No button called " + arg); return; }
+        var corners = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<UnityEngine.Vector3>(4);
+        text.transform.parent.GetComponent<UnityEngine.RectTransform>().GetWorldCorners(corners);
+        var point = (corners[0] + corners[2]) / 2f;
+        if (text.GetComponentInParent<ComputerController>() is { } pc)
+        {
+            var screen = pc.osCanvas.GetComponent<UnityEngine.RectTransform>().rect;
+            var on = pc.osCanvas.transform.InverseTransformPoint(point);
+            point = new UnityEngine.Vector3((on.x - screen.xMin) / screen.width * UnityEngine.Screen.width, (on.y - screen.yMin) / screen.height * UnityEngine.Screen.height, 0f);
+        }
+        UnityEngine.Input.mousePosition = point;
+        click = true;
+    }
     else if (verb == "go")
     {
         NewAddress? place = null;
