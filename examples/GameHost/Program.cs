@@ -147,9 +147,10 @@ void Command(string line)
         }
     else if (verb == "click")
     {
-        // The button's centre; on the computer in use mapped from its screen to the player's screen.
+        // The button's centre, looked for on the computer in use (its screen fills the view), then in the windows, topmost
+        // first; on the computer mapped from its screen to the player's screen.
         var text = UnityEngine.Object.FindObjectsOfType<UnityEngine.Canvas>().Where(c => c.transform.parent == null && c.renderMode == UnityEngine.RenderMode.ScreenSpaceOverlay || c.GetComponentInParent<ComputerController>()?.playerControlled == true)
-            .SelectMany(c => c.GetComponentsInChildren<TMPro.TMP_Text>()).FirstOrDefault(t => t.text.StartsWith(arg));
+            .OrderByDescending(c => c.transform.parent != null ? int.MaxValue : c.sortingOrder).SelectMany(c => c.GetComponentsInChildren<TMPro.TMP_Text>()).FirstOrDefault(t => t.text.StartsWith(arg));
         if (text == null) { log.LogWarning("No button called " + arg); return; }
         var corners = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<UnityEngine.Vector3>(4);
         text.transform.parent.GetComponent<UnityEngine.RectTransform>().GetWorldCorners(corners);
