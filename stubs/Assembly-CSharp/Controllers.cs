@@ -99,8 +99,10 @@ public partial class ButtonController : UnityEngine.MonoBehaviour
 public partial class BuyInterfaceController : UnityEngine.MonoBehaviour
 {
     public Company company;
-    // The shop's list: a button per item the company sells, at its price.
+    // The shop's list on the screen: a button per item the company sells, labelled with its name and price; a click buys it.
     public List<ShopSelectButtonController> spawnedButtons = new();
+    public void Awake() { gameObject.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay; }
+    private void Update() { if (Input.GetMouseButtonDown(0)) foreach (ShopSelectButtonController b in spawnedButtons.ToArray()) if (RectTransformUtility.RectangleContainsScreenPoint(b.GetComponent<RectTransform>(), new Vector2(Input.mousePosition.x, Input.mousePosition.y), null)) b.button.onClick.Invoke(); }
     public void Setup(Company newCompany)
     {
         company = newCompany;
@@ -109,9 +111,16 @@ public partial class BuyInterfaceController : UnityEngine.MonoBehaviour
         if (company == null) return;
         foreach (var kv in company.prices)
         {
-            ShopSelectButtonController b = new GameObject(kv.Key.name).AddComponent<ShopSelectButtonController>();
-            b.transform.SetParent(transform, false);
+            RectTransform rt = new GameObject(kv.Key.name).AddComponent<RectTransform>();
+            rt.SetParent(transform, false);
+            rt.sizeDelta = new Vector2(300f, 30f); rt.anchoredPosition = new Vector2(0f, -30f * spawnedButtons.Count);
+            ShopSelectButtonController b = rt.gameObject.AddComponent<ShopSelectButtonController>();
             b.Setup(kv.Key, kv.Value, this);
+            b.button = rt.gameObject.AddComponent<UnityEngine.UI.Button>();
+            b.button.onClick.AddListener((Action)b.PurchaseExecute);
+            b.text = new GameObject("Label").AddComponent<TMPro.TextMeshProUGUI>();
+            b.text.transform.SetParent(rt, false);
+            b.text.text = $"{kv.Key.name} ${b.price}";
             spawnedButtons.Add(b);
         }
     }
@@ -712,7 +721,7 @@ public partial class SessionData : UnityEngine.MonoBehaviour
     public enum WeekDay { monday, tuesday, wednesday, thursday, friday, saturday, sunday }
 }
 
-public partial class ShopSelectButtonController : UnityEngine.MonoBehaviour
+public partial class ShopSelectButtonController : ButtonController
 {
     public BuyInterfaceController buyController;
     public InteractablePreset preset;
