@@ -97,8 +97,8 @@ public class ContentTests
     {
         var soda = OpenShop("Lucky Mart").spawnedButtons.ToArray().First(b => b.preset.name == "Soda");
         Sod.Player.SetMoney(soda.price - 1);
-        soda.PurchaseExecute();
-        Game.Frames(2);
+        UnityEngine.Input.mousePosition = soda.transform.position;   // the player's mouse on the soda's button, and a click
+        SharedTests.Hands.Press(UnityEngine.KeyCode.Mouse0);
         Assert.Equal(soda.price - 1, Sod.Player.Money);
     }
 
