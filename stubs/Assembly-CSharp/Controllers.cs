@@ -76,8 +76,17 @@ public partial class BioScreenController : UnityEngine.MonoBehaviour
     }
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateDecorEditButton() { }
     public void SelectSlot(FirstPersonItemController.InventorySlot newSlot, bool forceUpdate = false, bool instant = false) { selectedSlot = newSlot; }
+    // The bio screen over the game, shown and hidden with Tab: its Edit Decor button, a click on it the decor button (the screen
+    // closes).
+    private Canvas screen;
+    public void Awake() { screen = new GameObject("BioScreen").AddComponent<Canvas>(); screen.renderMode = RenderMode.ScreenSpaceOverlay; editDecorButton = StandInMenu.Button("EditDecor", screen.transform, "Edit Decor"); editDecorButton.button.onClick.AddListener((Action)DecorEditButton); screen.gameObject.SetActive(false); }
     // A slot's hotkey (1-4) takes that slot in hand.
-    private void Update() { if (FirstPersonItemController.Instance != null) foreach (FirstPersonItemController.InventorySlot s in FirstPersonItemController.Instance.slots) if (int.TryParse(s.hotkey, out int k) && Input.GetKeyDown(KeyCode.Alpha0 + k)) SelectSlot(s); }
+    private void Update()
+    {
+        if (FirstPersonItemController.Instance != null) foreach (FirstPersonItemController.InventorySlot s in FirstPersonItemController.Instance.slots) if (int.TryParse(s.hotkey, out int k) && Input.GetKeyDown(KeyCode.Alpha0 + k)) SelectSlot(s);
+        if (Input.GetKeyDown(KeyCode.Tab)) { screen.gameObject.SetActive(!screen.gameObject.activeSelf); UpdateDecorEditButton(); }
+        else if (screen.gameObject.activeSelf && editDecorButton.gameObject.activeSelf && Input.GetMouseButtonDown(0) && RectTransformUtility.RectangleContainsScreenPoint(editDecorButton.GetComponent<RectTransform>(), new Vector2(Input.mousePosition.x, Input.mousePosition.y), null)) { editDecorButton.button.onClick.Invoke(); screen.gameObject.SetActive(false); }
+    }
 }
 
 public partial class ButtonController : UnityEngine.MonoBehaviour
@@ -214,9 +223,12 @@ public partial class FurnishingsController : UnityEngine.MonoBehaviour
         if (tabState == FurnishingsController.TabState.inStorage)
             foreach (PlayerApartmentController.FurniturePlacement f in PlayerApartmentController.Instance.furnitureStorage) allRequired.Add(f.preset);
     }
-    // The page shows an entry for each piece of its list.
+    // The page shows a labelled entry for each piece of its list, one under another; a click on one of its buttons presses it.
+    // While a piece is being placed the window is hidden.
     private void Update()
     {
+        if (GetComponent<Canvas>().enabled && Input.GetMouseButtonDown(0)) foreach (ButtonController b in GetComponentsInChildren<ButtonController>()) if (RectTransformUtility.RectangleContainsScreenPoint(b.GetComponent<RectTransform>(), new Vector2(Input.mousePosition.x, Input.mousePosition.y), null)) b.button.onClick.Invoke();
+        GetComponent<Canvas>().enabled = !PlayerApartmentController.Instance.furniturePlacementMode;
         bool same = spawnedEntries.Count == allRequired.Count;
         for (int i = 0; same && i < allRequired.Count; i++) same = spawnedEntries[i].furniture == allRequired[i];
         if (same) return;
@@ -224,8 +236,8 @@ public partial class FurnishingsController : UnityEngine.MonoBehaviour
         spawnedEntries.Clear();
         foreach (FurniturePreset f in allRequired)
         {
-            DecorElementController e = new GameObject("Entry").AddComponent<DecorElementController>();
-            e.transform.SetParent(transform, false);
+            ButtonController b = StandInMenu.Button("Entry", transform, f.name); b.GetComponent<RectTransform>().anchoredPosition = new Vector2(0f, -64f * spawnedEntries.Count);
+            DecorElementController e = b.gameObject.AddComponent<DecorElementController>(); b.button.onClick.AddListener((Action)e.OnLeftClick);
             e.SetupFurniture(f); spawnedEntries.Add(e);
         }
     }

@@ -386,7 +386,8 @@ public partial class InteractionController : UnityEngine.MonoBehaviour
     public bool GetValidPlayerActionIllegal(Interactable interactable, NewNode node, bool includeTrespassing = true, bool includeFines = true) => false;
     public void SetDialogSelection(int newSelection) { }
     public void SetLockedInInteractionMode(Interactable val, int lockType = 0, bool setHiding = false) { lockedInInteraction = val; }
-    // The decor editor: its window with the furnishings page on the shop tab, every class ticked, for the room the player is in.
+    // The decor editor: its window over the game with the furnishings page on the shop tab, every class ticked, for the room the
+    // player is in; beside the list the Storage tab and Put in storage, for the placed piece the player faces.
     public void StartDecorEdit()
     {
         SessionData.Instance.isDecorEdit = true;
@@ -396,6 +397,10 @@ public partial class InteractionController : UnityEngine.MonoBehaviour
         FurnishingsController page = w.gameObject.AddComponent<FurnishingsController>();
         page.searchInputField = new GameObject("Search").AddComponent<TMPro.TMP_InputField>(); page.searchInputField.transform.SetParent(w.transform, false);
         page.tabState = FurnishingsController.TabState.inShop;
+        w.gameObject.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+        ButtonController tab = StandInMenu.Button("Storage", w.transform, "Storage"); tab.GetComponent<RectTransform>().anchoredPosition = new Vector2(400f, 0f); tab.button.onClick.AddListener((Action)(() => { page.tabState = FurnishingsController.TabState.inStorage; page.UpdateListDisplay(); }));
+        ButtonController store = StandInMenu.Button("Store", w.transform, "Put in storage"); store.GetComponent<RectTransform>().anchoredPosition = new Vector2(400f, -64f);
+        store.button.onClick.AddListener((Action)(() => { Player p = Player.Instance; if (PathFinder.Instance.nodeMap.TryGetValue(CityData.Instance.RealPosToNode(p.transform.position + p.transform.forward * 1.8f), out NewNode n) && n.individualFurniture.Count > 0) PlayerApartmentController.Instance.MoveFurnitureToStorage(n.individualFurniture[0]); }));
         page.room = Player.Instance.currentRoom;
         foreach (FurniturePreset.DecorClass c in Enum.GetValues(typeof(FurniturePreset.DecorClass))) page.displayClasses.Add(c);
         InterfaceController.Instance.activeWindows.Add(w);

@@ -63,7 +63,7 @@ internal static class StandInMenu
         return t;
     }
 
-    private static ButtonController Button(string name, Transform parent, string label)
+    internal static ButtonController Button(string name, Transform parent, string label)
     {
         RectTransform rt = Ui(name, parent, new Vector2(400f, 64f));
         ButtonController bc = rt.gameObject.AddComponent<ButtonController>();
