@@ -85,12 +85,14 @@ public partial class BioScreenController : UnityEngine.MonoBehaviour
     {
         if (FirstPersonItemController.Instance != null) foreach (FirstPersonItemController.InventorySlot s in FirstPersonItemController.Instance.slots) if (int.TryParse(s.hotkey, out int k) && Input.GetKeyDown(KeyCode.Alpha0 + k)) SelectSlot(s);
         if (Input.GetKeyDown(KeyCode.Tab)) { screen.gameObject.SetActive(!screen.gameObject.activeSelf); UpdateDecorEditButton(); }
-        else if (screen.gameObject.activeSelf && editDecorButton.gameObject.activeSelf && Input.GetMouseButtonDown(0) && RectTransformUtility.RectangleContainsScreenPoint(editDecorButton.GetComponent<RectTransform>(), new Vector2(Input.mousePosition.x, Input.mousePosition.y), null)) { editDecorButton.button.onClick.Invoke(); screen.gameObject.SetActive(false); }
+        else if (screen.gameObject.activeSelf && editDecorButton.gameObject.activeSelf && editDecorButton.Clicked()) { editDecorButton.button.onClick.Invoke(); screen.gameObject.SetActive(false); }
     }
 }
 
 public partial class ButtonController : UnityEngine.MonoBehaviour
 {
+    // The player's left click went down on this button this frame (the stand-in's windows press the button under the mouse).
+    internal bool Clicked() => Input.GetMouseButtonDown(0) && RectTransformUtility.RectangleContainsScreenPoint(GetComponent<RectTransform>(), new Vector2(Input.mousePosition.x, Input.mousePosition.y), null);
     public RectTransform additionalHighlightRect;
     public UnityEngine.UI.Button button;
     public ButtonController.ButtonAudioType buttonType;
@@ -111,7 +113,7 @@ public partial class BuyInterfaceController : UnityEngine.MonoBehaviour
     // The shop's list on the screen: a button per item the company sells, labelled with its name and price; a click buys it.
     public List<ShopSelectButtonController> spawnedButtons = new();
     public void Awake() { gameObject.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay; }
-    private void Update() { if (Input.GetMouseButtonDown(0)) foreach (ShopSelectButtonController b in spawnedButtons.ToArray()) if (RectTransformUtility.RectangleContainsScreenPoint(b.GetComponent<RectTransform>(), new Vector2(Input.mousePosition.x, Input.mousePosition.y), null)) b.button.onClick.Invoke(); }
+    private void Update() { foreach (ShopSelectButtonController b in spawnedButtons.ToArray()) if (b.Clicked()) b.button.onClick.Invoke(); }
     public void Setup(Company newCompany)
     {
         company = newCompany;
@@ -227,7 +229,7 @@ public partial class FurnishingsController : UnityEngine.MonoBehaviour
     // While a piece is being placed the window is hidden.
     private void Update()
     {
-        if (GetComponent<Canvas>().enabled && Input.GetMouseButtonDown(0)) foreach (ButtonController b in GetComponentsInChildren<ButtonController>()) if (RectTransformUtility.RectangleContainsScreenPoint(b.GetComponent<RectTransform>(), new Vector2(Input.mousePosition.x, Input.mousePosition.y), null)) b.button.onClick.Invoke();
+        if (GetComponent<Canvas>().enabled) foreach (ButtonController b in GetComponentsInChildren<ButtonController>()) if (b.Clicked()) b.button.onClick.Invoke();
         GetComponent<Canvas>().enabled = !PlayerApartmentController.Instance.furniturePlacementMode;
         bool same = spawnedEntries.Count == allRequired.Count;
         for (int i = 0; same && i < allRequired.Count; i++) same = spawnedEntries[i].furniture == allRequired[i];
