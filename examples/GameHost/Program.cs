@@ -8,7 +8,7 @@
 //   go PLACE    walk to the address called PLACE (its door, inside); the next commands wait till it is in view
 //   press KEYS  hold keys for one frame: E, F, Q (the Primary, Secondary, Alternative interactions), Ctrl+Alt+T, ...
 //   answer N    press button N (0 = first) of the popup that is open
-//   click LABEL point the mouse at the button whose label starts with LABEL (of a window open, or the computer screen in
+//   click LABEL point the mouse at the button whose label starts with LABEL (of a window open, the menu, or the computer screen in
 //               use) and, the next frame, hold Mouse0 for one frame
 //   quit
 // The screen shows on the console too: popups as "[Popup] text", notifications as "[Note] text", a mod's window as it opens

@@ -103,7 +103,7 @@ public partial class ButtonController : UnityEngine.MonoBehaviour
     public bool useAutomaticText;
     public bool useGenericAudioSounds;
     public void SetInteractable(bool val) { interactable = val; if (button != null) button.interactable = val; }
-    [MethodImpl(MethodImplOptions.NoInlining)] public virtual void OnPointerClick(UnityEngine.EventSystems.PointerEventData eventData) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public virtual void OnPointerClick(UnityEngine.EventSystems.PointerEventData eventData) { if (interactable && button != null) button.onClick.Invoke(); }
     public enum ButtonAudioType { BackButton, Directional, ForwardButton, TickBox }
 }
 
@@ -473,8 +473,18 @@ public partial class MainMenuController : UnityEngine.MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnNewMouseOver(ButtonController newButton) { }
     // The chosen panel comes on screen and the one it replaces goes off.
     public void SetMenuComponent(MainMenuController.Component newComponent) { foreach (MainMenuController.MenuComponent c in components) if (c.component == newComponent) { if (currentComponent != null) { previousComponent = currentComponent.component; if (currentComponent.rect != null && currentComponent != c) currentComponent.rect.gameObject.SetActive(false); } currentComponent = c; if (c.rect != null) c.rect.gameObject.SetActive(true); } }
-    // In a started game Escape opens the menu on its main page (the mouse is free in it) and closes it again.
-    private void Update() { if (SessionData.Instance == null || !SessionData.Instance.startedGame || !Input.GetKeyDown(KeyCode.Escape)) return; mainMenuActive = !mainMenuActive; InputController.Instance.SetCursorLock(!mainMenuActive); if (mainMenuActive) SetMenuComponent(MainMenuController.Component.Pages); }
+    // In a started game Escape opens the menu on its main page (the mouse is free in it) and closes it again. The menu
+    // shows while it is active; its open page's buttons and list stand one under another, as the game's layout
+    // groups put them, and the player's click presses the button under the mouse.
+    private void Update()
+    {
+        if (components.Count > 0) components[0].rect.parent.gameObject.SetActive(mainMenuActive);
+        if (SessionData.Instance != null && SessionData.Instance.startedGame && Input.GetKeyDown(KeyCode.Escape)) { mainMenuActive = !mainMenuActive; InputController.Instance.SetCursorLock(!mainMenuActive); if (mainMenuActive) SetMenuComponent(MainMenuController.Component.Pages); return; }
+        if (!mainMenuActive || currentComponent == null || currentComponent.rect == null) return;
+        foreach (Transform list in new[] { currentComponent.rect.Find("ButtonArea"), currentComponent.rect.Find("Components/Scroll View/Viewport/Content") })
+            for (int i = 0, at = 0; list != null && i < list.childCount; i++) if (list.GetChild(i).gameObject.activeSelf) list.GetChild(i).GetComponent<RectTransform>().anchoredPosition = new Vector2(0f, -70f * at++);
+        foreach (ButtonController b in currentComponent.rect.GetComponentsInChildren<ButtonController>()) if (b.Clicked()) { b.OnPointerClick(null); break; }
+    }
     public enum Component { City, DisplayContent, GameMenu, Pages, Settings }
     public partial class MenuComponent : Il2CppSystem.Object
     {

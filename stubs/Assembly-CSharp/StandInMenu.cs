@@ -10,21 +10,27 @@ internal static class StandInMenu
 {
     internal static void Build(MainMenuController mm)
     {
-        RectTransform canvas = Ui("MenuCanvas", mm.transform);
-        canvas.gameObject.AddComponent<Canvas>();
+        // The menu over the game's screen; in a game it shows while the menu is open.
+        RectTransform canvas = Ui("MenuCanvas", null);
+        Canvas over = canvas.gameObject.AddComponent<Canvas>();
+        over.renderMode = RenderMode.ScreenSpaceOverlay; over.sortingOrder = 1000;
         mm.mouseOverText = Text("MouseOverText", canvas, "");
         foreach (MainMenuController.Component c in Enum.GetValues(typeof(MainMenuController.Component)))
         {
             RectTransform panel = Ui(c.ToString(), canvas, new Vector2(1200f, 800f));
+            panel.gameObject.SetActive(false);   // on screen when it is the menu's page
             Text("PanelTitle", Ui("Header", panel), c.ToString());
             RectTransform scroll = Ui("Scroll View", Ui("Components", panel));
             scroll.gameObject.AddComponent<ScrollRect>();
             RectTransform content = Ui("Content", Ui("Viewport", scroll));
             RectTransform area = Ui("ButtonArea", panel);
+            area.anchoredPosition = new Vector2(-400f, 0f);   // the buttons on the left, the page's list beside them
             switch (c)
             {
                 case MainMenuController.Component.Pages:
+                    Button("SaveGame", area, "Save Game").button.onClick.AddListener((Action)Save);
                     mm.loadGameButton = Button("LoadGame", area, "Load Game");
+                    mm.loadGameButton.button.onClick.AddListener((Action)(() => Saves(mm, content)));
                     mm.modsButton = Button("Mods", area, "Mods");
                     mm.helpButton = Button("Help", area, "Help");
                     break;
@@ -44,6 +50,36 @@ internal static class StandInMenu
             MainMenuController.MenuComponent mc = new MainMenuController.MenuComponent { component = c, rect = panel, onscreenAnchoredPosition = panel.anchoredPosition };
             foreach (ButtonController b in panel.GetComponentsInChildren<ButtonController>(true)) mc.buttons.Add(b);
             mm.components.Add(mc);
+        }
+    }
+
+    // Save Game: the game as it stands, in the save folder under the city's name.
+    private static void Save()
+    {
+        string dir = System.IO.Path.Combine(Application.persistentDataPath, "Save");
+        System.IO.Directory.CreateDirectory(dir);
+        new GameObject("Saver").AddComponent<SaveStateController>().CaptureSaveStateAsync(System.IO.Path.Combine(dir, CityData.Instance.cityName + ".sod"));
+    }
+
+    // Load Game: the saves listed on the page, an entry each; a click on one loads it.
+    private static void Saves(MainMenuController mm, Transform list)
+    {
+        for (int i = list.childCount - 1; i >= 0; i--) UnityEngine.Object.Destroy(list.GetChild(i).gameObject);
+        System.IO.DirectoryInfo dir = new System.IO.DirectoryInfo(System.IO.Path.Combine(Application.persistentDataPath, "Save"));
+        if (!dir.Exists) return;
+        foreach (System.IO.FileInfo f in dir.GetFiles("*.sod"))
+        {
+            ButtonController b = Button(f.Name, list, System.IO.Path.GetFileNameWithoutExtension(f.Name));
+            SaveGameEntryController entry = b.gameObject.AddComponent<SaveGameEntryController>();
+            entry.info = f;
+            b.button.onClick.AddListener((Action)(() =>
+            {
+                mm.selectedSave = entry;
+                RestartSafeController.Instance.saveStateFileInfo = entry.info;
+                mm.SetMenuComponent(MainMenuController.Component.City);
+                CityConstructor.Instance.saveState = new StateSaveData();
+                CityConstructor.Instance.StartLoading();
+            }));
         }
     }
 

@@ -47,15 +47,23 @@ public class SaveTests
     [Fact]
     public void ALoadDuringASessionLeavesNothingOfTheOldCity_ThePlayerIsHomeInTheNewFlat()
     {
-        Directory.CreateDirectory(Sod.Save.Directory);
-        var path = Path.Combine(Sod.Save.Directory, "Again.sod");
-        new UnityEngine.GameObject("Saver").AddComponent<SaveStateController>().CaptureSaveStateAsync(path);
-        RestartSafeController.Instance.saveStateFileInfo = new FileInfo(path);
-        CityConstructor.Instance.saveState = new StateSaveData();
-        CityConstructor.Instance.StartLoading();
-        Game.Frames(2);
+        // The player saves and loads again through the game's menu (Escape).
+        SharedTests.Hands.Press(UnityEngine.KeyCode.Escape);
+        Click("Save Game");
+        Click("Load Game");
+        Click(CityData.Instance.cityName);
         for (int i = 0; i < 600 && !Sod.Game.IsWorldReady; i++) Game.Frames(1);
+        Assert.Equal(Path.Combine(Sod.Save.Directory, CityData.Instance.cityName + ".sod"), Sod.Save.CurrentPath);
         Assert.Single(Sod.World.Addresses, a => a.name == "Apartment 2B");
         Assert.Equal(Sod.Player.Home, Sod.Player.Address);
+    }
+
+    // The player's mouse on the menu's button of that label, and a click.
+    private static void Click(string label)
+    {
+        var button = MainMenuController.Instance.currentComponent.rect.GetComponentsInChildren<ButtonController>().First(b => b.text.text == label);
+        UnityEngine.Input.mousePosition = button.transform.position;
+        Game.Frames(1);
+        SharedTests.Hands.Press(UnityEngine.KeyCode.Mouse0);
     }
 }
