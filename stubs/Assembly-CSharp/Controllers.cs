@@ -85,14 +85,20 @@ public partial class BioScreenController : UnityEngine.MonoBehaviour
     {
         if (FirstPersonItemController.Instance != null) foreach (FirstPersonItemController.InventorySlot s in FirstPersonItemController.Instance.slots) if (int.TryParse(s.hotkey, out int k) && Input.GetKeyDown(KeyCode.Alpha0 + k)) SelectSlot(s);
         if (Input.GetKeyDown(KeyCode.Tab)) { screen.gameObject.SetActive(!screen.gameObject.activeSelf); UpdateDecorEditButton(); }
-        else if (screen.gameObject.activeSelf && editDecorButton.gameObject.activeSelf && editDecorButton.Clicked()) { editDecorButton.button.onClick.Invoke(); screen.gameObject.SetActive(false); }
+        else if (screen.gameObject.activeSelf && ButtonController.PressUnderMouse(screen)) screen.gameObject.SetActive(false);
     }
 }
 
 public partial class ButtonController : UnityEngine.MonoBehaviour
 {
-    // The player's left click went down on this button this frame (the stand-in's windows press the button under the mouse).
-    internal bool Clicked() => Input.GetMouseButtonDown(0) && RectTransformUtility.RectangleContainsScreenPoint(GetComponent<RectTransform>(), new Vector2(Input.mousePosition.x, Input.mousePosition.y), null);
+    // The player's left click in a window of the stand-in: the button it went down on this frame is pressed (true when one was).
+    internal static bool PressUnderMouse(Component window)
+    {
+        if (!Input.GetMouseButtonDown(0)) return false;
+        foreach (ButtonController b in window.GetComponentsInChildren<ButtonController>())
+            if (RectTransformUtility.RectangleContainsScreenPoint(b.GetComponent<RectTransform>(), new Vector2(Input.mousePosition.x, Input.mousePosition.y), null)) { b.OnPointerClick(null); return true; }
+        return false;
+    }
     public RectTransform additionalHighlightRect;
     public UnityEngine.UI.Button button;
     public ButtonController.ButtonAudioType buttonType;
@@ -113,7 +119,7 @@ public partial class BuyInterfaceController : UnityEngine.MonoBehaviour
     // The shop's list on the screen: a button per item the company sells, labelled with its name and price; a click buys it.
     public List<ShopSelectButtonController> spawnedButtons = new();
     public void Awake() { gameObject.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay; }
-    private void Update() { foreach (ShopSelectButtonController b in spawnedButtons.ToArray()) if (b.Clicked()) b.button.onClick.Invoke(); }
+    private void Update() => ButtonController.PressUnderMouse(this);
     public void Setup(Company newCompany)
     {
         company = newCompany;
@@ -127,7 +133,7 @@ public partial class BuyInterfaceController : UnityEngine.MonoBehaviour
             rt.sizeDelta = new Vector2(300f, 30f); rt.anchoredPosition = new Vector2(0f, -30f * spawnedButtons.Count);
             ShopSelectButtonController b = rt.gameObject.AddComponent<ShopSelectButtonController>();
             b.Setup(kv.Key, kv.Value, this);
-            b.button = rt.gameObject.AddComponent<UnityEngine.UI.Button>();
+            b.button = rt.gameObject.AddComponent<UnityEngine.UI.Button>(); b.interactable = true;
             b.button.onClick.AddListener((Action)b.PurchaseExecute);
             b.text = new GameObject("Label").AddComponent<TMPro.TextMeshProUGUI>();
             b.text.transform.SetParent(rt, false);
@@ -229,7 +235,7 @@ public partial class FurnishingsController : UnityEngine.MonoBehaviour
     // While a piece is being placed the window is hidden.
     private void Update()
     {
-        if (GetComponent<Canvas>().enabled) foreach (ButtonController b in GetComponentsInChildren<ButtonController>()) if (b.Clicked()) b.button.onClick.Invoke();
+        if (GetComponent<Canvas>().enabled) ButtonController.PressUnderMouse(this);
         GetComponent<Canvas>().enabled = !PlayerApartmentController.Instance.furniturePlacementMode;
         bool same = spawnedEntries.Count == allRequired.Count;
         for (int i = 0; same && i < allRequired.Count; i++) same = spawnedEntries[i].furniture == allRequired[i];
@@ -483,7 +489,7 @@ public partial class MainMenuController : UnityEngine.MonoBehaviour
         if (!mainMenuActive || currentComponent == null || currentComponent.rect == null) return;
         foreach (Transform list in new[] { currentComponent.rect.Find("ButtonArea"), currentComponent.rect.Find("Components/Scroll View/Viewport/Content") })
             for (int i = 0, at = 0; list != null && i < list.childCount; i++) if (list.GetChild(i).gameObject.activeSelf) list.GetChild(i).GetComponent<RectTransform>().anchoredPosition = new Vector2(0f, -70f * at++);
-        foreach (ButtonController b in currentComponent.rect.GetComponentsInChildren<ButtonController>()) if (b.Clicked()) { b.OnPointerClick(null); break; }
+        ButtonController.PressUnderMouse(currentComponent.rect);
     }
     public enum Component { City, DisplayContent, GameMenu, Pages, Settings }
     public partial class MenuComponent : Il2CppSystem.Object
