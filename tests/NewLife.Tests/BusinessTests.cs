@@ -37,7 +37,7 @@ public class BusinessTests
             {
                 Game.Frames(2);
                 Play.UseAgain(pc);   // logged in on sitting down, at the desktop
-                Play.Click(pc.osCanvas.gameObject, "Business");
+                SharedTests.Hands.Click(pc.osCanvas.gameObject, "Business");
                 Game.Frames(2);
                 var texts = pc.osCanvas.gameObject.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Select(t => t.text).ToList();
                 var b = Play.Get<SaveSlot<BusinessState>>("_biz").Value;
@@ -87,8 +87,8 @@ public class BusinessTests
         var unit = Play.Get<SaveSlot<BusinessState>>("_biz").Value.Unit;
         Assert.True(Play.Do("biz-door", Play.ThingsAt(unit.Name).First(i => i.objectRef?.TryCast<NewDoor>() != null)));
         var window = Play.Get<OverlayCanvas>("_bizWindow");
-        Play.Click(window.GameObject!, "Manage");
-        Play.Click(window.GameObject!, "Sell the business");
+        SharedTests.Hands.Click(window.GameObject!, "Manage");
+        SharedTests.Hands.Click(window.GameObject!, "Sell the business");
         Assert.False(window.Visible);
         Assert.True(Play.Until(() => PopupMessageController.Instance.active), "the sale is not asked");   // the window's choice opens on NewLife's next tick
         Play.Answer(1);

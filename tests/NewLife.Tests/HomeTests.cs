@@ -39,13 +39,13 @@ public class HomeTests
         Sod.Player.SetMoney(1000);
         // The player opens the bio screen and clicks Edit Decor: the editor opens on its shop tab, NewLife's pet furniture listed.
         Play.Keys("Tab");
-        Play.Click(BioScreenController.Instance.editDecorButton.transform.parent.gameObject, "Edit Decor");
+        SharedTests.Hands.Click(BioScreenController.Instance.editDecorButton.transform.parent.gameObject, "Edit Decor");
         var window = InterfaceController.Instance.activeWindows[InterfaceController.Instance.activeWindows.Count - 1];
         var page = window.GetComponent<FurnishingsController>();
         try
         {
             // Clicks it, turns to a free spot next to them and clicks.
-            Play.Click(window.gameObject, "Pet Bed");
+            SharedTests.Hands.Click(window.gameObject, "Pet Bed");
             var nodes = Sod.Player.Home.Native.nodes.ToArray();
             var spot = nodes.Last(n => n.individualFurniture.Count == 0 && n.interactables.Count == 0);
             var stand = nodes.First(n => Math.Abs(Vector3.Distance(n.position, spot.position) - 1.8f) < 0.1f);
@@ -57,9 +57,9 @@ public class HomeTests
             Assert.Equal(1000 - bed.furniture.cost, Sod.Player.Money);
 
             // Facing it, Put in storage: it leaves the room for the storage tab.
-            Play.Click(window.gameObject, "Put in storage");
+            SharedTests.Hands.Click(window.gameObject, "Put in storage");
             Assert.Empty(spot.individualFurniture.ToArray());
-            Play.Click(window.gameObject, "Storage");
+            SharedTests.Hands.Click(window.gameObject, "Storage");
             Assert.Contains(bed.furniture, page.allRequired.ToArray());
             // NewLife keeps the stored pet piece with the pet furniture it saves.
             var kept = Play.Get<SaveSlot<List<SavedPetFurniture>>>("_petFurn");

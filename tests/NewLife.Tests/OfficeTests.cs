@@ -10,7 +10,7 @@ public class OfficeTests
     public void TheOfficeComputerRunsTheAgencyAppWithTheOfficesNameAndCases() => Play.WithOffice(() =>
     {
         var pc = UseComputer(Play.Office.Unit.Name);   // logged in on sitting down, at the desktop
-        Play.Click(pc.osCanvas.gameObject, "Agency");
+        SharedTests.Hands.Click(pc.osCanvas.gameObject, "Agency");
         Game.Frames(2);
         var texts = pc.osCanvas.gameObject.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Select(t => t.text).ToList();
         Assert.Contains(Play.Office.Name, texts);
@@ -26,13 +26,13 @@ public class OfficeTests
         var screen = UseComputer(Play.Office.Unit.Name).osCanvas.gameObject;
         List<string> Texts() { Game.Frames(2); return screen.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Select(t => t.text).ToList(); }
         string Row(ClientCase c) => Play.Call<string>("CaseShort", c) + " – " + c.ClientName;
-        Play.Click(screen, "Agency");
+        SharedTests.Hands.Click(screen, "Agency");
         Assert.All(offers, c => Assert.Contains(Row(c), Texts()));
-        Play.Click(screen, Row(offers[1]));
+        SharedTests.Hands.Click(screen, Row(offers[1]));
         Assert.Contains(Texts(), t => t.EndsWith($"Client: {offers[1].ClientName}"));
-        Play.Click(screen, "> Take the case");
-        Play.Click(screen, "Cases");
-        Play.Click(screen, Row(offers[1]));
+        SharedTests.Hands.Click(screen, "> Take the case");
+        SharedTests.Hands.Click(screen, "Cases");
+        SharedTests.Hands.Click(screen, Row(offers[1]));
         Assert.Contains("> Drop the case", Texts());
     });
 

@@ -33,26 +33,6 @@ internal static class Play
         SharedTests.Hands.Use(pc.ic.interactable, "Use");
     }
 
-    /// <summary>Points the mouse at the button under the root whose label starts with the text and clicks it: where it is on
-    /// the screen, or on the computer the player uses (whose screen fills the view) where it is on the computer's screen.</summary>
-    internal static void Click(GameObject root, string label)
-    {
-        var text = root.GetComponentsInChildren<TMPro.TextMeshProUGUI>().First(t => t.text.StartsWith(label));
-        var corners = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(4);
-        text.transform.parent.GetComponent<RectTransform>().GetWorldCorners(corners);
-        Vector3 at = (corners[0] + corners[2]) / 2f;
-        var pc = text.GetComponentInParent<ComputerController>();
-        if (pc != null)
-        {
-            Rect screen = pc.osCanvas.GetComponent<RectTransform>().rect;
-            Vector3 on = pc.osCanvas.transform.InverseTransformPoint(at);
-            at = new Vector3((on.x - screen.xMin) / screen.width * Screen.width, (on.y - screen.yMin) / screen.height * Screen.height, 0f);
-        }
-        Input.mousePosition = at;
-        Game.Frames(1);   // the pointer moves there, then the click
-        SharedTests.Hands.Press(KeyCode.Mouse0);
-    }
-
     /// <summary>The title and text of the game popup SOD API showed last.</summary>
     internal static string PopupTitle => PopupMessageController.Instance.titleText.text;
     internal static string PopupText => Game.PopupText;

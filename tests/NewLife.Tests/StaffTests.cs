@@ -12,8 +12,8 @@ public class StaffTests
         // The agency window's Staff tab, "Hire new staff…": the applicants, then one of them, then Hire.
         Play.Keys("Ctrl+Alt+C");
         var window = Play.Get<OverlayCanvas>("_agencyWindow").GameObject!;
-        Play.Click(window, "Staff");
-        Play.Click(window, "Hire new staff…");
+        SharedTests.Hands.Click(window, "Staff");
+        SharedTests.Hands.Click(window, "Hire new staff…");
         Assert.True(Play.Until(() => PopupMessageController.Instance.active));
         Assert.Equal("Hire new staff", Play.PopupTitle);
         Play.Answer(1);

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace SharedTests;
 
 /// <summary>What a player does to a thing in the stand-in game: walks up to it, faces it, presses the key an action is
-/// shown on (the interaction keys: E primary, F secondary, Q alternative). Shared by the test projects.</summary>
+/// shown on (the interaction keys: E primary, F secondary, Q alternative), clicks a button. Shared by the test projects.</summary>
 internal static class Hands
 {
     private static readonly (InteractablePreset.InteractionKey Slot, KeyCode Key)[] Keys =
@@ -68,5 +68,25 @@ internal static class Hands
         foreach (var (slot, key) in Keys)
             if (target.currentActions.TryGetValue(slot, out var s) && s.enabled && s.currentAction?.interactionName == interaction) { Press(key); return; }
         Assert.Fail($"{target.GetName()} shows no \"{interaction}\"");
+    }
+
+    /// <summary>Points the mouse at the button under the root whose label starts with the text and clicks it: where it is on
+    /// the screen, or on the computer the player uses (whose screen fills the view) where it is on the computer's screen.</summary>
+    internal static void Click(GameObject root, string label)
+    {
+        var text = root.GetComponentsInChildren<TMPro.TextMeshProUGUI>().First(t => t.text.StartsWith(label));
+        var corners = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(4);
+        text.transform.parent.GetComponent<RectTransform>().GetWorldCorners(corners);
+        Vector3 at = (corners[0] + corners[2]) / 2f;
+        var pc = text.GetComponentInParent<ComputerController>();
+        if (pc != null)
+        {
+            Rect screen = pc.osCanvas.GetComponent<RectTransform>().rect;
+            Vector3 on = pc.osCanvas.transform.InverseTransformPoint(at);
+            at = new Vector3((on.x - screen.xMin) / screen.width * Screen.width, (on.y - screen.yMin) / screen.height * Screen.height, 0f);
+        }
+        Input.mousePosition = at;
+        Frames(1);   // the pointer moves there, then the click
+        Press(KeyCode.Mouse0);
     }
 }

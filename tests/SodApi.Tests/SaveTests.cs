@@ -59,11 +59,5 @@ public class SaveTests
     }
 
     // The player's mouse on the menu's button of that label, and a click.
-    private static void Click(string label)
-    {
-        var button = MainMenuController.Instance.currentComponent.rect.GetComponentsInChildren<ButtonController>().First(b => b.text.text == label);
-        UnityEngine.Input.mousePosition = button.transform.position;
-        Game.Frames(1);
-        SharedTests.Hands.Press(UnityEngine.KeyCode.Mouse0);
-    }
+    private static void Click(string label) => SharedTests.Hands.Click(MainMenuController.Instance.currentComponent.rect.gameObject, label);
 }
