@@ -36,10 +36,11 @@ public partial class ComputerController : UnityEngine.MonoBehaviour
             }
         OnAppLoaded();
     }
-    // The player's mouse on the computer in use, whose screen fills the view: the cursor goes where the mouse is on it, and a
-    // click on one of the desktop's icons opens that icon's app.
+    // The printer's delay runs out (in seconds) while the game plays. The player's mouse on the computer in use, whose screen
+    // fills the view: the cursor goes where the mouse is on it, and a click on one of the desktop's icons opens that icon's app.
     private void Update()
     {
+        if (SessionData.Instance.play) printTimer = Mathf.Max(0f, printTimer - Time.deltaTime);
         if (!playerControlled || cursorRect == null) return;
         Rect screen = osCanvas.GetComponent<RectTransform>().rect;
         cursorRect.localPosition = new Vector3(screen.xMin + screen.width * Input.mousePosition.x / Screen.width, screen.yMin + screen.height * Input.mousePosition.y / Screen.height, 0f);
@@ -191,6 +192,7 @@ public partial class Interactable : Il2CppSystem.Object
         if (action != null && action.specialCase == InteractablePreset.InteractionAction.SpecialCase.openBuyInterface) OpenBuyInterface();
         if (action == null || action.action == null || who == null || !who.isPlayer) return;
         if (action.action.name == "TalkTo") InteractionController.Instance.SetDialog(true, this);
+        if (action.action.name == "PickUp") FirstPersonItemController.Instance.PickUpItem(this);
         if (action.action.name == "UseComputer" && controller != null && controller.computer != null)
         {
             ComputerController pc = controller.computer;

@@ -95,7 +95,16 @@ public partial class FirstPersonItemController : UnityEngine.MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void EmptySlot(FirstPersonItemController.InventorySlot emptySlot, bool throwItem = false, bool destroyItem = false, bool playSound = true, bool forceDropWithoutAnimation = false) { if (emptySlot != null) emptySlot.interactableID = 0; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnConsumableFinished(Interactable consumableFinished) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnInteraction(InteractablePreset.InteractionKey input) { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public bool PickUpItem(Interactable pickUpThis, bool forceTakeOne = false, bool playSound = true, bool updateInteraction = true, bool silent = false, bool ignoreRestrictions = false) { if (pickUpThis == null) return false; FirstPersonItemController.InventorySlot s = null; foreach (var x in slots) if (s == null && x.interactableID <= 0 && x.isStatic == FirstPersonItemController.InventorySlot.StaticSlot.nonStatic) s = x; if (s == null) return false; s.interactableID = pickUpThis.id; pickUpThis.inInventory = Player.Instance; return true; }
+    // The player takes the thing into a free slot, and it leaves the world (a page off the printer's tray first); it stays one of the city's things.
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool PickUpItem(Interactable pickUpThis, bool forceTakeOne = false, bool playSound = true, bool updateInteraction = true, bool silent = false, bool ignoreRestrictions = false)
+    {
+        if (pickUpThis == null) return false; FirstPersonItemController.InventorySlot s = null; foreach (var x in slots) if (s == null && x.interactableID <= 0 && x.isStatic == FirstPersonItemController.InventorySlot.StaticSlot.nonStatic) s = x; if (s == null) return false; s.interactableID = pickUpThis.id; pickUpThis.inInventory = Player.Instance;
+        foreach (ComputerController pc in UnityEngine.Object.FindObjectsOfType<ComputerController>()) if (pc.printedDocument == pickUpThis) pc.printedDocument = null;
+        if (pickUpThis.node != null) pickUpThis.node.interactables.Remove(pickUpThis);
+        if (pickUpThis.worldObjectRoomParent != null) pickUpThis.worldObjectRoomParent.worldObjects.Remove(pickUpThis);
+        if (pickUpThis.spawnedObject != null) UnityEngine.Object.Destroy(pickUpThis.spawnedObject);
+        pickUpThis.OnRemovedFromWorld?.Invoke(); return true;
+    }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Smoke() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void TakeOne() { }
     public partial class InventorySlot : Il2CppSystem.Object

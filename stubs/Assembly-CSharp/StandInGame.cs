@@ -313,6 +313,9 @@ internal static class StandInCity
         // The things people touch take their prints; a book is a small thing one pockets (an inventory item, spawnable, with its model, worth something).
         foreach (string i in new[] { "Door lock", "Telephone", "Computer", "Book", "Wardrobe", "CashRegister" }) { InteractablePreset ip = Preset<InteractablePreset>(i); ip.fingerprintsEnabled = ip.enableDynamicFingerprints = true; }
         InteractablePreset pocket = Preset<InteractablePreset>("Book"); pocket.isInventoryItem = true; pocket.spawnable = true; pocket.prefab = Prefab("Book"); pocket.value = new Vector2(2, 5);
+        // What the player carries (a note, the things one pockets) is picked up, on the primary key.
+        InteractablePreset.InteractionAction pickUp = new InteractablePreset.InteractionAction { interactionName = "Pick up", action = Preset<AIActionPreset>("PickUp"), keyOverride = InteractablePreset.InteractionKey.Primary };
+        foreach (ScriptableObject o in Presets.Values) if (o is InteractablePreset ip && (ip.isInventoryItem || ip.name == "Note")) ip.actions.Add(pickUp);
         foreach (var (occupation, clothes) in Uniforms) foreach (string c in clothes) Preset<OccupationPreset>(occupation).workOutfit.Add(Preset<ClothesPreset>(c));
         GameplayControls gc = GameplayControls.Instance;
         gc.publicYearZero = 1979; gc.startingYear = 0; gc.dayZero = 6; gc.yearZeroLeapYearCycle = 1;

@@ -79,4 +79,24 @@ public class BooksTests
         Assert.DoesNotContain("Friday", InterfaceControls.Instance.readingText.text);
         foreach (var i in new[] { note, InteractableRef.From(page), plain }) Sod.World.Despawn(i);
     }
+
+    [Fact]
+    public void AComputerPrintsAgainOnceThePlayerTakesItsPage()
+    {
+        ComputerScreen screen = null;
+        Sod.Content.ComputerApp("reprint", "Reprint", b => b.OnOpen(s => screen = s));
+        var desk = Sod.World.FindInteractables("Computer").First(c => c.node.gameLocation != Player.Instance.home);   // the office's, its tray empty
+        SharedTests.Hands.Use(desk, "Use");
+        Assert.True(Sod.Computers.Open(Sod.Computers.Current, "reprint"));
+        Game.Frames(2);
+        var printed = new List<bool>();
+        for (int i = 0; i < 2; i++) { screen.Print("Memo", "Page " + i, printed.Add); Game.Frames(2); }   // the second while the first lies there
+        var page = desk.controller.computer.printedDocument;
+        SharedTests.Hands.Use(page, "Pick up");
+        Game.Frames(90);   // the printer's delay runs out
+        screen.Print("Memo", "Page 2", printed.Add);
+        Game.Frames(2);
+        Assert.Equal(new[] { true, false, true }, printed);
+        foreach (var p in new[] { page, desk.controller.computer.printedDocument }) Sod.World.Despawn(InteractableRef.From(p));
+    }
 }
