@@ -63,8 +63,12 @@ public partial class DecorElementController : UnityEngine.MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetupFurniture(FurniturePreset newFurniture) { furniture = newFurniture; }
     public FurniturePreset furniture;
-    // Picking the entry: the piece is the one to place.
-    public void OnLeftClick() { PlayerApartmentController.Instance.SetFurniturePlacementMode(true, furniture); }
+    // Picking the entry: the piece is the one to place; on the Storage tab, the stored piece itself.
+    public void OnLeftClick()
+    {
+        PlayerApartmentController c = PlayerApartmentController.Instance; c.SetFurniturePlacementMode(true, furniture);
+        if (GetComponentInParent<FurnishingsController>().tabState == FurnishingsController.TabState.inStorage) foreach (PlayerApartmentController.FurniturePlacement f in c.furnitureStorage) if (f.preset == furniture) c.furnPlacement = f;
+    }
 }
 
 public partial class ComputerIcon : UnityEngine.MonoBehaviour

@@ -307,15 +307,17 @@ public partial class PlayerApartmentController : UnityEngine.MonoBehaviour
     }
     public PlayerApartmentController.FurniturePlacement furnPlacement;
     public void SetFurniturePlacementMode(bool val, FurniturePreset newPreset) { furniturePlacementMode = val; furnPlacement = val ? new PlayerApartmentController.FurniturePlacement { preset = newPreset } : null; }
-    // Placing: a click puts the piece on the free node the player faces, for its cost.
+    // Placing: a click puts the piece on the free node the player faces: a stored piece leaves storage, a bought one is paid
+    // for (not placed when the player cannot pay its cost).
     private void Update()
     {
         if (!furniturePlacementMode || furnPlacement == null || !Input.GetKeyDown(KeyCode.Mouse0) || CityData.Instance == null) return;
+        if (!furnitureStorage.Contains(furnPlacement) && GameplayController.Instance.money < furnPlacement.preset.cost) return;
         Player p = Player.Instance;
         if (!PathFinder.Instance.nodeMap.TryGetValue(CityData.Instance.RealPosToNode(p.transform.position + p.transform.forward * 1.8f), out NewNode node) || node.room == null || node.individualFurniture.Count > 0) return;
         furnPlacement.anchorNode = node; furnPlacement.coversNodes.Add(node);
         node.room.AddFurnitureCustom(furnPlacement).SpawnObject(true);
-        GameplayController.Instance.AddMoney(-furnPlacement.preset.cost, true, "furniture");
+        if (!furnitureStorage.Remove(furnPlacement)) GameplayController.Instance.AddMoney(-furnPlacement.preset.cost, true, "furniture");
         SetFurniturePlacementMode(false, null);
     }
     public List<PlayerApartmentController.FurniturePlacement> furnitureStorage = new();

@@ -31,12 +31,12 @@ public class HomeTests
     }
 
     [Fact]
-    public void APetBedFromTheDecorShopIsPlacedAtHomeAndStored()
+    public void APetBedFromTheDecorShopIsPaidForPlacedAtHomeStoredAndTakenOutAgain()
     {
         Play.CloseAll();
         Sod.Player.Teleport(Sod.Player.Home);
         Game.Frames(2);
-        Sod.Player.SetMoney(1000);
+        Sod.Player.SetMoney(0);
         // The player opens the bio screen and clicks Edit Decor: the editor opens on its shop tab, NewLife's pet furniture listed.
         Play.Keys("Tab");
         SharedTests.Hands.Click(BioScreenController.Instance.editDecorButton.transform.parent.gameObject, "Edit Decor");
@@ -51,6 +51,11 @@ public class HomeTests
             var stand = nodes.First(n => Math.Abs(Vector3.Distance(n.position, spot.position) - 1.8f) < 0.1f);
             Sod.Player.Teleport(stand.position, Quaternion.LookRotation(spot.position - stand.position));
             Play.Keys("Mouse0");
+            // Without the money it is not placed; with it, it is, for its cost.
+            Assert.Empty(spot.individualFurniture.ToArray());
+            Assert.Equal(0, Sod.Player.Money);
+            Sod.Player.SetMoney(1000);
+            Play.Keys("Mouse0");
             var bed = spot.individualFurniture.ToArray().Single();
             Assert.Equal("Pet Bed", bed.furniture.name);
             Assert.NotNull(bed.spawnedObject);
@@ -64,6 +69,15 @@ public class HomeTests
             // NewLife keeps the stored pet piece with the pet furniture it saves.
             var kept = Play.Get<SaveSlot<List<SavedPetFurniture>>>("_petFurn");
             Assert.True(Play.Until(() => kept.Value.Any(x => x.Stored && x.Preset == "Pet Bed")));
+
+            // Clicked on the Storage tab and placed again: for nothing, out of storage, and kept by NewLife once, placed.
+            SharedTests.Hands.Click(window.gameObject, "Pet Bed");
+            Play.Keys("Mouse0");
+            Assert.Equal("Pet Bed", spot.individualFurniture.ToArray().Single().furniture.name);
+            Assert.Equal(1000 - bed.furniture.cost, Sod.Player.Money);
+            SharedTests.Hands.Click(window.gameObject, "Storage");
+            Assert.DoesNotContain(bed.furniture, page.allRequired.ToArray());
+            Assert.True(Play.Until(() => kept.Value.Count(x => x.Preset == "Pet Bed") == 1 && kept.Value.Any(x => !x.Stored && x.Preset == "Pet Bed")));
         }
         finally { window.CloseWindow(); }
     }
