@@ -7,6 +7,8 @@
 //               no interactable of that name: a thing of it (e.g. a mod's animal), eyes following it; "look" alone turns about
 //   go PLACE    walk to the address called PLACE (its door, inside); the next commands wait till it is in view
 //   press KEYS  hold keys for one frame: E, F, Q (the Primary, Secondary, Alternative interactions), Ctrl+Alt+T, ...
+//   hold KEYS SECONDS  hold keys for that many seconds of frames (W walks forward, W+Shift runs); the next commands wait till
+//               they are let go
 //   answer N    press button N (0 = first) of the popup that is open
 //   click LABEL point the mouse at the button whose label starts with LABEL (of a window open, the menu, or the computer screen in
 //               use) and, the next frame, hold Mouse0 for one frame
@@ -66,7 +68,7 @@ var input = new System.Collections.Concurrent.ConcurrentQueue<string>();
 if (frames < 0) new Thread(() => { for (string? line; (line = Console.In.ReadLine()) != null;) input.Enqueue(line); }) { IsBackground = true }.Start();
 var held = new List<UnityEngine.KeyCode>();
 Interactable? aim = null;
-int steps = 0, walking = 0;
+int steps = 0, walking = 0, holding = 0;
 UnityEngine.Transform? watch = null;
 string? seek = null;
 var windows = new HashSet<UnityEngine.Canvas>();
@@ -79,13 +81,14 @@ StandInGame.Boot();
 for (int frame = 0; !stop && (frames < 0 || frame < frames); frame++)
 {
     if (frame == MenuFrames) { StandInGame.LoadCity(); coop?.SetWorldLive(true); }
-    foreach (var k in held) UnityEngine.StandIn.Release(k);
-    held.Clear();
+    // After "hold" the keys stay down for its frames, and the next commands wait till they are let go.
+    if (holding > 0) holding--;
+    if (holding == 0) { foreach (var k in held) UnityEngine.StandIn.Release(k); held.Clear(); }
     // After "click" the pointer is there for a frame, then the button is held for one.
     if (click) { UnityEngine.StandIn.Press(UnityEngine.KeyCode.Mouse0); held.Add(UnityEngine.KeyCode.Mouse0); click = false; }
     // After "go" the next commands wait half a second, while the place comes into view.
     if (walking > 0) walking--;
-    while (walking == 0 && !click && input.TryDequeue(out var line)) Command(line.Trim());
+    while (walking == 0 && holding == 0 && !click && input.TryDequeue(out var line)) Command(line.Trim());
     // Walking up to what "look" names: a step away from it on one side after another, a frame each, facing it, until the
     // game shows it as looked at.
     if (aim != null && InteractionController.Instance.currentLookingAtInteractable?.interactable == aim) { Console.WriteLine("[Look] " + aim.GetName()); aim = null; }
@@ -138,13 +141,16 @@ void Command(string line)
     var (verb, arg) = line.IndexOf(' ') is var at && at > 0 ? (line[..at], line[(at + 1)..]) : (line, "");
     if (verb == "quit") stop = true;
     else if (verb == "answer") { if (PopupMessageController.Instance.active) PopupMessageController.Instance.OnButtonPress(int.Parse(arg)); }
-    else if (verb == "press")
-        foreach (var k in arg.Split('+'))
+    else if (verb == "press" || verb == "hold")
+    {
+        foreach (var k in arg.Split(' ')[0].Split('+'))
         {
             var key = k switch { "Ctrl" => UnityEngine.KeyCode.LeftControl, "Alt" => UnityEngine.KeyCode.LeftAlt, "Shift" => UnityEngine.KeyCode.LeftShift, _ => Enum.Parse<UnityEngine.KeyCode>(k) };
             UnityEngine.StandIn.Press(key);
             held.Add(key);
         }
+        if (verb == "hold") holding = (int)(float.Parse(arg.Split(' ')[1], System.Globalization.CultureInfo.InvariantCulture) * 60);
+    }
     else if (verb == "click")
     {
         // The button's centre, looked for on the computer in use (its screen fills the view), then in the windows, topmost

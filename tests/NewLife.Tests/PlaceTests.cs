@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace NewLife.Tests;
 
-/// <summary>Jobs 28-30: NewLife's own places, what they sell, the gym.</summary>
+/// <summary>Jobs 28-30: NewLife's own places, what they sell, the gym; the stamina meter.</summary>
 [Collection("Game")]
 public class PlaceTests
 {
@@ -86,5 +86,23 @@ public class PlaceTests
         // A treadmill trains stamina 2 and fitness 1; the gym gives 1.5 times, rounded up.
         Assert.Equal((stamina + 3, fitness + 2), (Play.Get<HobbyState>("Hb").Stamina, Play.Get<HobbyState>("Hb").Fitness));
         Assert.Contains("A good workout", Play.Since(mark));
+    }
+
+    [Fact]
+    public void RunningOnTheStreetEmptiesTheStaminaBar_OutOfBreath()
+    {
+        Play.CloseAll();
+        Plugin.Instance.Mod.Settings.Get<bool>("StaminaBar").Value = true;
+        Sod.Player.Teleport(CityData.Instance.streetDirectory[0].nodes[0].position);
+        Game.Frames(2);
+        int mark = Play.Mark();
+        // W and Shift held: the player runs until the meter is empty.
+        StandIn.Press(KeyCode.W); StandIn.Press(KeyCode.LeftShift);
+        for (int i = 0; i < 60 * 25 && !Play.Since(mark).Contains("Out of breath"); i++) Game.Frames(1);
+        StandIn.Release(KeyCode.W); StandIn.Release(KeyCode.LeftShift);
+        Assert.Contains("Out of breath – you can't run for a moment.", Play.Since(mark));
+        var bar = Play.Get<OverlayCanvas>("_staminaCanvas");
+        Assert.True(bar.Visible);
+        Assert.Contains("Out of breath", bar.GameObject!.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Select(t => t.text));
     }
 }
