@@ -5,8 +5,8 @@
 // from standard input, one command a line, done at the next frame:
 //   look NAME   go up to the thing called NAME (the nearest) and face it, "[Look] NAME" once the game shows it looked at;
 //               no interactable of that name: a thing of it (e.g. a mod's animal), eyes following it; "look" alone turns about
-//   go PLACE    walk to the address called PLACE (its door, inside); the next commands wait till it is in view
-//   press KEYS  hold keys for one frame: E, F, Q (the Primary, Secondary, Alternative interactions), Ctrl+Alt+T, ...
+//   go PLACE    walk to the address called PLACE (its door, inside), or out on the street called PLACE (midway); the next commands wait till it is in view
+//   press KEYS  hold keys for one frame: E, F, Q (the Primary, Secondary, Alternative interactions), C (crouch, stand up), Ctrl+Alt+T, ...
 //   answer N    press button N (0 = first) of the popup that is open
 //   click LABEL point the mouse at the button whose label starts with LABEL (of a window open, the menu, or the computer screen in
 //               use) and, the next frame, hold Mouse0 for one frame
@@ -168,6 +168,8 @@ void Command(string line)
     {
         NewAddress? place = null;
         foreach (NewAddress a in CityData.Instance.addressDirectory) if (a.name == arg) place = a;
+        // A street: out on it, midway along.
+        foreach (StreetController s in CityData.Instance.streetDirectory) if (s.name == arg) { Player.Instance.Teleport(s.nodes[s.nodes.Count / 2]); walking = 30; watch = null; return; }
         if (place != null) { Player.Instance.Teleport(place.GetDestinationNode()); walking = 30; watch = null; } else log.LogWarning("No place called " + arg);
     }
     else if (verb == "look")

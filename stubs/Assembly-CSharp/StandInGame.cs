@@ -38,9 +38,9 @@ public static class StandInGame
         CameraController.Instance.cam = eyes;
         for (int i = 0; i < 4; i++) FirstPersonItemController.Instance.slots.Add(new FirstPersonItemController.InventorySlot { index = i, hotkey = (i + 1).ToString() });
         SessionData.Instance.currentTimeMultiplier = 1f;
-        // The player's keys: the interaction keys.
+        // The player's keys: the interaction keys, and crouching.
         Rewired.ControllerMap keys = new Rewired.ControllerMap();
-        foreach (var (action, key) in new[] { ("Primary", KeyCode.E), ("Secondary", KeyCode.F), ("Alternative", KeyCode.Q) }) keys.AllMaps.Add(new Rewired.ActionElementMap { actionDescriptiveName = action, keyCode = key });
+        foreach (var (action, key) in new[] { ("Primary", KeyCode.E), ("Secondary", KeyCode.F), ("Alternative", KeyCode.Q), ("Crouch", KeyCode.C) }) keys.AllMaps.Add(new Rewired.ActionElementMap { actionDescriptiveName = action, keyCode = key });
         InputController.Instance.player = new Rewired.Player(); InputController.Instance.player.controllers.maps.AddMap(keys);
         SessionData.Instance.currentTimeSpeed = SessionData.TimeSpeed.normal;
         MainMenuController mm = MainMenuController.Instance;

@@ -42,4 +42,28 @@ public class PetTests
         }
         finally { Play.GoTo("Apartment 2B"); }
     }
+
+    [Fact]
+    public void CrouchedBesideAStrayItFollowsYouHomeAndIsYours()
+    {
+        Play.CloseAll();
+        if (Sod.Player.IsCrouched) SharedTests.Hands.Press(KeyCode.C);   // C also went down with Ctrl+Alt+C (the agency window)
+        Sod.Player.Teleport(CityData.Instance.streetDirectory[0].rooms[0].middleRoomPosition);
+        Transform stray = null;
+        Assert.True(Play.Until(() => (stray = UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.gameObject.name.StartsWith("NewLife pet ") && t.parent?.gameObject.name is "NewLife stray cat" or "NewLife stray dog")) != null, 20));
+        string kind = stray.parent.gameObject.name.Split(' ').Last();
+        int mark = Play.Mark();
+        // The player crouches (C), steps up beside the cat or dog and stays there (3 s, more if it is busy at a bin).
+        SharedTests.Hands.Press(KeyCode.C);
+        Player.Instance.transform.position = stray.position - Vector3.forward * 1.2f;
+        Assert.True(Play.Until(() => Play.Since(mark).Contains($"The stray {kind} trusts you and follows you. Take it home to keep it."), 20));
+        SharedTests.Hands.Press(KeyCode.C);
+        Assert.False(Sod.Player.IsCrouched);
+        Play.GoTo("Apartment 2B");
+        Assert.True(Play.Until(() => PopupMessageController.Instance.active));
+        Play.Answer(1);   // the name it suggests
+        var pet = Assert.Single(Play.Get<List<PetState>>("MyPets"), p => p.Kind == kind);
+        Assert.Contains($"{pet.Name} is your {kind} now.", Play.Since(mark));
+        Play.Get<SaveSlot<PetList>>("_pets").Update(x => { x.Pets.Remove(pet); return x; });
+    }
 }
