@@ -5,8 +5,8 @@
 // from standard input, one command a line, done at the next frame:
 //   look NAME   go up to the thing called NAME (the nearest) and face it, "[Look] NAME" once the game shows it looked at;
 //               no interactable of that name: a thing of it (e.g. a mod's animal), eyes following it; "look" alone turns about
-//   go PLACE    walk to the address called PLACE (its door, inside); the next commands wait till it is in view
-//   press KEYS  hold keys for one frame: E, F, Q (the Primary, Secondary, Alternative interactions), Ctrl+Alt+T, ...
+//   go PLACE    walk to the address called PLACE (its door, inside), or out on the street called PLACE (midway); the next commands wait till it is in view
+//   press KEYS  hold keys for one frame: E, F, Q (the Primary, Secondary, Alternative interactions), C (crouch, stand up), Ctrl+Alt+T, ...
 //   hold KEYS SECONDS  hold keys for that many seconds of frames (W walks forward, W+Shift runs); the next commands wait till
 //               they are let go
 //   answer N    press button N (0 = first) of the popup that is open
@@ -174,6 +174,8 @@ void Command(string line)
     {
         NewAddress? place = null;
         foreach (NewAddress a in CityData.Instance.addressDirectory) if (a.name == arg) place = a;
+        // A street: out on it, midway along.
+        foreach (StreetController s in CityData.Instance.streetDirectory) if (s.name == arg) { Player.Instance.Teleport(s.nodes[s.nodes.Count / 2]); walking = 30; watch = null; return; }
         if (place != null) { Player.Instance.Teleport(place.GetDestinationNode()); walking = 30; watch = null; } else log.LogWarning("No place called " + arg);
     }
     else if (verb == "look")
