@@ -92,6 +92,7 @@ public class PlaceTests
     public void RunningOnTheStreetEmptiesTheStaminaBar_OutOfBreath()
     {
         Play.CloseAll();
+        if (Sod.Player.IsCrouched) SharedTests.Hands.Press(KeyCode.C);   // C also went down with Ctrl+Alt+C (the agency window); crouched, one does not run
         Plugin.Instance.Mod.Settings.Get<bool>("StaminaBar").Value = true;
         Sod.Player.Teleport(CityData.Instance.streetDirectory[0].nodes[0].position);
         Game.Frames(2);
