@@ -227,9 +227,14 @@ public partial class Interactable : Il2CppSystem.Object
     {
         removedFromWorld = true;
         if (CityData.Instance != null) { CityData.Instance.savableInteractableDictionary.Remove(id); CityData.Instance.interactableDirectory.Remove(this); }
+        if (FirstPersonItemController.Instance != null) foreach (FirstPersonItemController.InventorySlot s in FirstPersonItemController.Instance.slots) if (s.interactableID == id) s.interactableID = 0;
+        LeaveWorld();
+    }
+    // Not a game member: the thing leaves the world (its node, its room, its model), and its OnRemovedFromWorld runs.
+    internal void LeaveWorld()
+    {
         if (node != null) node.interactables.Remove(this);
         if (worldObjectRoomParent != null) worldObjectRoomParent.worldObjects.Remove(this);
-        if (FirstPersonItemController.Instance != null) foreach (FirstPersonItemController.InventorySlot s in FirstPersonItemController.Instance.slots) if (s.interactableID == id) s.interactableID = 0;
         if (spawnedObject != null) UnityEngine.Object.Destroy(spawnedObject);
         OnRemovedFromWorld?.Invoke();
     }

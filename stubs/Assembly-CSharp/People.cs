@@ -100,10 +100,7 @@ public partial class FirstPersonItemController : UnityEngine.MonoBehaviour
     {
         if (pickUpThis == null) return false; FirstPersonItemController.InventorySlot s = null; foreach (var x in slots) if (s == null && x.interactableID <= 0 && x.isStatic == FirstPersonItemController.InventorySlot.StaticSlot.nonStatic) s = x; if (s == null) return false; s.interactableID = pickUpThis.id; pickUpThis.inInventory = Player.Instance;
         foreach (ComputerController pc in UnityEngine.Object.FindObjectsOfType<ComputerController>()) if (pc.printedDocument == pickUpThis) pc.printedDocument = null;
-        if (pickUpThis.node != null) pickUpThis.node.interactables.Remove(pickUpThis);
-        if (pickUpThis.worldObjectRoomParent != null) pickUpThis.worldObjectRoomParent.worldObjects.Remove(pickUpThis);
-        if (pickUpThis.spawnedObject != null) UnityEngine.Object.Destroy(pickUpThis.spawnedObject);
-        pickUpThis.OnRemovedFromWorld?.Invoke(); return true;
+        pickUpThis.LeaveWorld(); return true;
     }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Smoke() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void TakeOne() { }
