@@ -53,10 +53,13 @@ public class PetTests
         Assert.True(Play.Until(() => (stray = UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.gameObject.name.StartsWith("NewLife pet ") && t.parent?.gameObject.name is "NewLife stray cat" or "NewLife stray dog")) != null, 20));
         string kind = stray.parent.gameObject.name.Split(' ').Last();
         int mark = Play.Mark();
-        // The player crouches (C), steps up beside the cat or dog and stays there (3 s, more if it is busy at a bin).
+        // The player crouches (C), steps up beside the cat or dog and stays there: 3 s of game time, up to 15 s more if it is
+        // busy at a bin (counted in frames, as one takes 30-80 ms of real time here).
         SharedTests.Hands.Press(KeyCode.C);
         Player.Instance.transform.position = stray.position - Vector3.forward * 1.2f;
-        Assert.True(Play.Until(() => Play.Since(mark).Contains($"The stray {kind} trusts you and follows you. Take it home to keep it."), 20));
+        string trusts = $"The stray {kind} trusts you and follows you. Take it home to keep it.";
+        for (int i = 0; i < 60 * 20 && !Play.Since(mark).Contains(trusts); i++) Game.Frames(1);
+        Assert.Contains(trusts, Play.Since(mark));
         SharedTests.Hands.Press(KeyCode.C);
         Assert.False(Sod.Player.IsCrouched);
         Play.GoTo("Apartment 2B");

@@ -74,7 +74,7 @@ public class BooksTests
         Assert.Equal("Buy milk", InterfaceControls.Instance.readingText.text);
         SharedTests.Hands.Face(page);
         Assert.Equal("<b>Rent</b>\n\nDue on Friday", InterfaceControls.Instance.readingText.text);
-        var plain = Sod.World.Spawn("Note", RoomRef.From(Player.Instance.home.rooms[2]).Position);   // the game's own, in the kitchen
+        var plain = Sod.World.Spawn("Note", RoomRef.From(Player.Instance.home.rooms[2]).Position + new UnityEngine.Vector3(0.5f, 0f, 0f));   // the game's own, in the kitchen, off its centre (where a stash coin may lie)
         SharedTests.Hands.Face(plain.Native);
         Assert.DoesNotContain("Friday", InterfaceControls.Instance.readingText.text);
         foreach (var i in new[] { note, InteractableRef.From(page), plain }) Sod.World.Despawn(i);
