@@ -49,6 +49,7 @@ public class PetTests
         Play.CloseAll();
         if (Sod.Player.IsCrouched) SharedTests.Hands.Press(KeyCode.C);   // C also went down with Ctrl+Alt+C (the agency window)
         Sod.Player.Teleport(CityData.Instance.streetDirectory[0].rooms[0].middleRoomPosition);
+        var before = Play.Get<List<PetState>>("MyPets").Select(p => p.Id).ToList();
         Transform stray = null;
         Assert.True(Play.Until(() => (stray = UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.gameObject.name.StartsWith("NewLife pet ") && t.parent?.gameObject.name is "NewLife stray cat" or "NewLife stray dog")) != null, 20));
         string kind = stray.parent.gameObject.name.Split(' ').Last();
@@ -63,10 +64,15 @@ public class PetTests
         SharedTests.Hands.Press(KeyCode.C);
         Assert.False(Sod.Player.IsCrouched);
         Play.GoTo("Apartment 2B");
-        Assert.True(Play.Until(() => PopupMessageController.Instance.active));
-        Play.Answer(1);   // the name it suggests
-        var pet = Assert.Single(Play.Get<List<PetState>>("MyPets"), p => p.Kind == kind);
-        Assert.Contains($"{pet.Name} is your {kind} now.", Play.Since(mark));
-        Play.Get<SaveSlot<PetList>>("_pets").Update(x => { x.Pets.Remove(pet); return x; });
+        // At home each stray that came along asks for its name in turn (one beside the first may have trusted the player too).
+        int Count(string pattern) => System.Text.RegularExpressions.Regex.Matches(Play.Since(mark), pattern).Count;
+        while (Count("trusts you and follows you") > Count(@" is your \w+ now\."))
+        {
+            Assert.True(Play.Until(() => PopupMessageController.Instance.active, 10));
+            Play.Answer(1);   // the name it suggests
+        }
+        var adopted = Play.Get<List<PetState>>("MyPets").Where(p => !before.Contains(p.Id)).ToList();
+        Assert.Contains(adopted, p => p.Kind == kind && Play.Since(mark).Contains($"{p.Name} is your {kind} now."));
+        Play.Get<SaveSlot<PetList>>("_pets").Update(x => { x.Pets.RemoveAll(p => adopted.Any(a => a.Id == p.Id)); return x; });
     }
 }
