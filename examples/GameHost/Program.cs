@@ -172,11 +172,11 @@ void Command(string line)
     }
     else if (verb == "go")
     {
-        NewAddress? place = null;
-        foreach (NewAddress a in CityData.Instance.addressDirectory) if (a.name == arg) place = a;
+        NewNode? to = null;
+        foreach (NewAddress a in CityData.Instance.addressDirectory) if (a.name == arg) to = a.GetDestinationNode();
         // A street: out on it, midway along.
-        foreach (StreetController s in CityData.Instance.streetDirectory) if (s.name == arg) { Player.Instance.Teleport(s.nodes[s.nodes.Count / 2]); walking = 30; watch = null; return; }
-        if (place != null) { Player.Instance.Teleport(place.GetDestinationNode()); walking = 30; watch = null; } else log.LogWarning("No place called " + arg);
+        foreach (StreetController s in CityData.Instance.streetDirectory) if (s.name == arg) to = s.nodes[s.nodes.Count / 2];
+        if (to != null) { Player.Instance.Teleport(to); walking = 30; watch = null; } else log.LogWarning("No place called " + arg);
     }
     else if (verb == "look")
     {
