@@ -83,7 +83,7 @@ namespace NewLife
             try
             {
                 // Only one pass is used per tick, and it marks today as the pass day.
-                if (Count(_gymPass) > 0 && _gymPass!.TakeFromInventory(1) > 0)
+                if (!HasGymPassToday && Count(_gymPass) > 0 && _gymPass!.TakeFromInventory(1) > 0)
                 {
                     var today = Sod.Time.Now.DayIndex;
                     _hobbies!.Update(h => { h.PassDay = today; return h; });
