@@ -57,7 +57,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         DeclarePlayerMarriage();
         Mod.Ticks.Every(0.5, "joint money", JointMoneyTick);
         // fresh world: the joint-money baseline was set against the old game's purse
-        SodApi.Sod.Game.WorldUnloaded += _ => _jointLast = int.MinValue;
+        SodApi.Sod.Game.WorldUnloaded += _ => { _jointLast = int.MinValue; _spouseSplit = false; };
     }
 
     List<int> ChurchIds()
@@ -384,7 +384,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                 break;
             case "split":
                 if (KeyOf(from) != M.PlayerSpouseKey) break;
-                if (M.Pooled) SplitJoint();
+                if (M.Pooled) { _spouseSplit = true; SplitJoint(); }
                 break;
         }
     }
@@ -429,11 +429,15 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 
     bool SharedMoneyOn => _sharedMoney?.Value ?? true;
 
+    // Set when the spouse split the purse; this side then waits for the spouse's pool.
+    bool _spouseSplit;
+
     /// Pool now: the spouse's machine joins in, whoever acted first.
     void StartJoint(SodApi.PlayerRef p)
     {
         // A negative balance is sent as 0, so a debt is never passed to the spouse.
         var mine = Math.Max(0, Sod.Player.Money);
+        _spouseSplit = false;
         _marriage!.Update(x => { x.Pooled = true; return x; });
         // The baseline is set before sending, so our own starting balance is not sent again as a
         // delta. Both sides send their balance once. Example: 200 and 50 both end at 250.
@@ -483,7 +487,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         }
         // a toggled-off setting turned back on, the wedding night or a relaunch:
         // the purse is pooled again
-        if (!m.Pooled && SharedMoneyOn && spouse.IsValid) { StartJoint(spouse); return; }
+        if (!m.Pooled && SharedMoneyOn && spouse.IsValid && !_spouseSplit) { StartJoint(spouse); return; }
         if (!m.Pooled) return;
         var now = Sod.Player.Money;
         // int.MinValue means no baseline yet. The first look after a wedding, load or split only
