@@ -214,12 +214,12 @@ namespace NewLife
                             Sod.Hud.Popup(blk.Building, blk.Cams.Count == 0 ? Lang.T("Nothing built-in here.") : Lang.T("Watch which camera?"),
                                 spots.Append(Lang.T("Back")).ToArray(), p2 =>
                                 {
-                                    if (p2 < 1 || p2 > blk.Cams.Count) return;
-                                    InteractableRef cam = blk.Cams[p2 - 1];
+                                    if (p2 < 0 || p2 >= blk.Cams.Count) return;
+                                    InteractableRef cam = blk.Cams[p2];
                                     // A camera already on a feed is not added twice.
-                                    if (Feeds.All(z => z.ItemId != cam.Id)) Feeds.Add(new CamFeed { ItemId = cam.Id, Name = Lang.F($"{blk.Building} {p2}"), Kind = "hack", Log = new List<CamSighting>() });
+                                    if (Feeds.All(z => z.ItemId != cam.Id)) Feeds.Add(new CamFeed { ItemId = cam.Id, Name = Lang.F($"{blk.Building} {p2 + 1}"), Kind = "hack", Log = new List<CamSighting>() });
                                     SyncSurveillance(); CameraTick(); feeds();
-                                    Sod.Hud.Notify(Lang.F($"Linked to {spots[p2 - 1]} at {blk.Building} – silent, it feeds its log from now on."), NotifyStyle.Good);
+                                    Sod.Hud.Notify(Lang.F($"Linked to {spots[p2]} at {blk.Building} – silent, it feeds its log from now on."), NotifyStyle.Good);
                                 });
                         });
                     }
