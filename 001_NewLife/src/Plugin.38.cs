@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using SodApi;
 using UnityEngine;
 
@@ -396,10 +397,10 @@ public sealed partial class Plugin
                 var old = p.GetValue(obj) as string;
                 if (string.IsNullOrEmpty(old)) continue;
                 var text = old;
-                // The old names are replaced in list order, each one everywhere it occurs in the
-                // text.
-                foreach (var o in olds)
-                    if (text.Contains(o)) text = text.Replace(o, name);
+                // The old names are replaced in one pass, longest first, each one everywhere it
+                // occurs in the text.
+                var keys = olds.Where(s => !string.IsNullOrEmpty(s)).OrderByDescending(s => s.Length).Select(Regex.Escape).ToList();
+                if (keys.Count > 0) text = Regex.Replace(text, string.Join("|", keys), _ => name);
                 // Unchanged texts are not written back and are not counted.
                 if (text == old) continue;
                 p.SetValue(obj, text);
