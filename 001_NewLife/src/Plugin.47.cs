@@ -281,7 +281,7 @@ public sealed partial class Plugin
             // least 4 m up and nearly flat (normal y at least 0.9).
             if (!Physics.Raycast(new Vector3(seed.x, me.y + 32f, seed.z), Vector3.down, out var top, 40f, -1, QueryTriggerInteraction.Ignore)) continue;
             float h = top.point.y - me.y;
-            if (h < 4f || h > FishMarkH || top.normal.y < 0.9f) continue;
+            if (h < 4f || h > 26f || top.normal.y < 0.9f) continue;
             var edge = top.point; var ydir = (me - top.point); ydir.y = 0; ydir.Normalize();
             // walk toward me while the roof stays level: the perch ends up at its rim
             for (int hop = 0; hop < 40; hop++)
