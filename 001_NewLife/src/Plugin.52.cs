@@ -310,7 +310,7 @@ namespace NewLife
                     var gg = new GameObject("NewLife lost pet " + l.Name);
                     var g = MakeActor(home.Value.Item1, l.Name, "lost", gg, spot.Item1, home.Value.Item3, home.Value.Item4, home.Value.Item5);
                     if (g == null) { Object.Destroy(gg); continue; }
-                    g.CaseId = key; g.Speed *= OfficeSellBack;
+                    g.CaseId = key; g.Speed *= 0.6f;
                     LightLike(gg, place is Component pc ? pc.transform : null, spot.Item1);
                     // Roaming is limited to spots within 8 units of the spawn point.
                     g.Spots.AddRange(spots.Where(f => (f.Item1 - spot.Item1).sqrMagnitude < 8f * 8f).Select(f => f.Item1));
