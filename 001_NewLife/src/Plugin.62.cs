@@ -205,11 +205,14 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 		{
 			// With a stage corner the back pieces go over the interior instead, from its fuller half.
 			var interior = grid.Keys.Where(c => Dot(c, n) > frontDepth + 1 && Dot(c, n) < backDepth).ToList();
-			int minL = interior.Min(c => Dot(c, side)), maxL = interior.Max(c => Dot(c, side));
-			// Integer halving: side values 0 to 5 split at 2, and ties go to the lower half.
-			int stage = interior.Count(c => Dot(c, side) <= (minL + maxL) / 2), rest = interior.Count(c => Dot(c, side) > (minL + maxL) / 2);
-			bool low = stage >= rest;
-			wideBack = interior.OrderByDescending(c => Dot(c, side)).ThenBy(c => low ? c.Item2 : -c.Item2).ToList();
+			if (interior.Count > 0)
+			{
+				int minL = interior.Min(c => Dot(c, side)), maxL = interior.Max(c => Dot(c, side));
+				// Integer halving: side values 0 to 5 split at 2, and ties go to the lower half.
+				int stage = interior.Count(c => Dot(c, side) <= (minL + maxL) / 2), rest = interior.Count(c => Dot(c, side) > (minL + maxL) / 2);
+				bool low = stage >= rest;
+				wideBack = interior.OrderByDescending(c => Dot(c, side)).ThenBy(c => low ? c.Item2 : -c.Item2).ToList();
+			}
 		}
 		foreach (string piece in backPieces)
 		{
@@ -357,6 +360,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 						// An occupied cell does not advance w2, so the next free cell gets the
 						// same piece.
 						if (!Free(c)) { w2u++; continue; }
+						if (!walls.ContainsKey(c)) continue; // not by a wall
 						if (walls[c].Count >= 2) { w2n++; continue; } // a corner
 						// The wall on the n side is preferred. FirstOrDefault gives (0, 0) when
 						// there is none, and then the cell's first wall is used.
