@@ -269,14 +269,12 @@ namespace NewLife
                 SpawnInPlacedCage(s, f.id, spawned, (r as UnityEngine.Component)?.transform);
             }
 
-            var have = _actors.Count(x => x.Role == "shelter" && x.Kind == "dog");
-            var haveC = _actors.Count(x => x.Role == "shelter" && x.Kind == "cat");
             var taken = _pets?.Value?.ShelterTaken ?? new List<string>();
             // Aim for one more wanderer than there are kennels, so a shelter with no kennels still
-            // has one dog and one cat. Counting starts at the number already present, so existing
-            // slots are not spawned again.
-            for (var n = have; n < dogCages + 1; n++) SpawnShelterAnimal(a, "dog", n, taken);
-            for (var n = haveC; n < catCages + 1; n++) SpawnShelterAnimal(a, "cat", n, taken);
+            // has one dog and one cat. Every slot is walked, and a slot that already has an actor
+            // is not spawned again.
+            for (var n = 0; n < dogCages + 1; n++) SpawnShelterAnimal(a, "dog", n, taken);
+            for (var n = 0; n < catCages + 1; n++) SpawnShelterAnimal(a, "cat", n, taken);
         }
 
         private void SpawnShelterAnimal(NewAddress a, string kind, int n, List<string> taken)
@@ -285,6 +283,7 @@ namespace NewLife
             // "place:dog:0:2". Once adopted, that slot stays empty until the block changes.
             var key = $"place:{kind}:{n}:{Sod.Time.Now.DayIndex / 3}";   // a new batch every 3 days
             if (taken.Contains(key)) return;
+            if (_actors.Any(x => x.Role == "shelter" && (x.ShelterKey ?? "").StartsWith($"place:{kind}:{n}:"))) return;
 
             var s = SpeciesOf(kind);
             if (s == null) return;
