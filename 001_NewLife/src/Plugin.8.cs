@@ -335,7 +335,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     {
         // This guard prevents a second solve from paying twice.
         if (c.Status != "open") return;
-        var cut = helper != null ? c.Reward * CutPercent(helper) / CourseXp : 0; // percent of the fee (stored as e.g. 25)
+        var cut = helper != null ? c.Reward * CutPercent(helper) / 100 : 0; // percent of the fee (stored as e.g. 25)
         var pay = c.Reward - cut;
         _office.Update(o => { c.Status = "done"; o.CasesSolved++; o.WeekSolved++; o.WeekIncome += pay; o.WeekCuts += cut; return o; });
         GainXp(helper, 25, Lang.T("a solved case"));
