@@ -152,7 +152,8 @@ public sealed class AchievementBuilder
             var player = who(e);
             // An invalid player from the selector skips the count; it is not redirected to the
             // local player as a direct Add call would be.
-            if (player.IsValid) achievement.Add(amount, player);
+            if (player.IsValid && amount > 0 && !achievement.IsUnlocked(player))
+                AchievementsEngine.Values.Change(achievement.Mod, player, achievement.Key, amount, true, 0f);
         }, Run.Always));
         return this;
     }
