@@ -61,7 +61,7 @@ internal static class CitizenRules
         if (mod is null || mod.IsSessionOff || citizen < 0 || (citizen == 0 && !_forAll)) return false;
         // Off the main thread the change is queued and true is returned before it is applied, so
         // true here does not mean it took effect.
-        if (!MainThreadQueue.IsMain) { MainThreadQueue.Post(mod, () => Set(mod, citizen, rules)); return true; }
+        if (!MainThreadQueue.IsMain) { MainThreadQueue.Post(mod, () => { if (citizen == 0) SetAll(mod, rules); else Set(mod, citizen, rules); }); return true; }
         // A non-authority client only forwards the change; the authority applies it and the slot
         // change reaches this client through the save.
         if (!Sod.Session.IsAuthority) return ControlEngine.Send(new() { K = 20, C = citizen, I = (int)rules, M = mod.Id }, Net.Abstractions.Target.Host);
