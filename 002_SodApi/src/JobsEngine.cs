@@ -30,6 +30,7 @@ internal static class JobsEngine
     static bool _origEnabled;
     static bool _gotOrigEnabled;
     static readonly Dictionary<string, bool> _origDisabled = new(StringComparer.OrdinalIgnoreCase);
+    static readonly List<JobPreset> _touched = new();
     static Dictionary<string, int> _counts = new(StringComparer.OrdinalIgnoreCase);
     static readonly Dictionary<string, int> _extra = new(StringComparer.OrdinalIgnoreCase); // per type, for Create
     static bool _patched;
@@ -42,7 +43,11 @@ internal static class JobsEngine
         Sod.Game.WorldReadyEvent.Subscribe(Kit.Self, _ => Apply());
         Sod.Game.WorldUnloadedEvent.Subscribe(Kit.Self, _ =>
         {
-            // Forget the remembered originals so the next world captures its own.
+            // Put back each preset's own flag, then forget the remembered originals so the next
+            // world captures its own.
+            foreach (var p in _touched)
+                try { if (_origDisabled.TryGetValue(p.name, out var o)) p.disabled = o; } catch { }
+            _touched.Clear();
             _origDisabled.Clear();
             _gotOrigEnabled = false;
         });
@@ -226,7 +231,7 @@ internal static class JobsEngine
                 var p = t?.preset;
                 if (p == null) continue;
                 // Each preset's own flag is remembered by name on first sight for the same reason.
-                if (!_origDisabled.ContainsKey(p.name)) _origDisabled[p.name] = p.disabled;
+                if (!_origDisabled.ContainsKey(p.name)) { _origDisabled[p.name] = p.disabled; _touched.Add(p); }
                 p.disabled = _origDisabled[p.name] || disabled.Contains(p.name);
             }
         }
