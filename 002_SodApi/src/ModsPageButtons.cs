@@ -44,6 +44,7 @@ namespace SodApi
         internal static void Reset()
         {
             _made.Clear();
+            _madeFor.Clear();
             _skip.Clear();
         }
 
@@ -51,6 +52,10 @@ namespace SodApi
         /// Entry pointer to the button made for it.
         /// </summary>
         private static readonly Dictionary<IntPtr, GameObject> _made = new Dictionary<IntPtr, GameObject>();
+        /// <summary>
+        /// Entry pointer to the mod data pointer its button was made for.
+        /// </summary>
+        private static readonly Dictionary<IntPtr, IntPtr> _madeFor = new Dictionary<IntPtr, IntPtr>();
         /// <summary>
         /// Entry pointer to the mod data pointer it was rejected for. New mod data on the same
         /// entry is checked again.
@@ -75,13 +80,19 @@ namespace SodApi
             }
             // Entries are keyed by their native pointer.
             var mk = mec.Pointer;
-            // A destroyed button falls through and is made again.
-            if (_made.TryGetValue(mk, out var alive) && alive.IsAlive())
-            {
-                return;
-            }
             var ms = mec.mod;
             var mp = ms != null ? ms.Pointer : IntPtr.Zero;
+            // A destroyed button falls through and is made again; one made for other mod data is removed.
+            if (_made.TryGetValue(mk, out var alive) && alive.IsAlive())
+            {
+                if (_madeFor.TryGetValue(mk, out var forMp) && forMp == mp)
+                {
+                    return;
+                }
+                UnityEngine.Object.Destroy(alive);
+            }
+            _made.Remove(mk);
+            _madeFor.Remove(mk);
             // mp is zero when the entry has no mod data, so that case is cached too.
             if (_skip.TryGetValue(mk, out var seen) && seen == mp)
             {
@@ -129,6 +140,7 @@ namespace SodApi
             }
             SettingsHub.RegisterClick(go.name, _ => SettingsHub.OpenPage(src, 22 /* Mods */));
             _made[mk] = go;
+            _madeFor[mk] = mp;
         }
     }
 }
