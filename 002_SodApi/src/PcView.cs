@@ -237,7 +237,8 @@ public sealed class PcView : DesignView
                 {
                     // The index is stored before either event fires, so both handlers can read it
                     // through ClickedRow. The row event "id#n" fires before the list-wide one.
-                    Values[id!] = idx;
+                    if (id != null)
+                        Values[id] = idx;
                     Fire(id + "#" + idx, "click");
                     Fire(id!, "click");
                 });
