@@ -54,7 +54,7 @@ public abstract partial class PcWidget
         if (!IsShown) return false;
         // Moves the point into the rect's local space, where rect is measured around the pivot.
         var local = Rect.InverseTransformPoint(world);
-        return Rect.rect.Contains(new(local.x, local.y));
+        return Rect.rect.Contains(new Vector2(local.x, local.y));
     }
 }
 
