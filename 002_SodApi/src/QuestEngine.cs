@@ -15,8 +15,8 @@ internal static class QuestEngine
     internal const byte OpOffer = 1, OpStart = 2, OpAccept = 3, OpDecline = 4, OpControl = 5;
     internal const byte OpClaim = 6, OpFailClaim = 7, OpChoice = 8, OpAnswer = 9, OpCounts = 10;
     /// <summary>
-    /// Handle treats every op at or above OpReward as host-sent traffic. A new host-only op must be
-    /// numbered 22 or above, and a guest request must stay below 20.
+    /// Handle treats every op at or above OpState as host-sent traffic. A new host-only op must be
+    /// numbered 20 or above, and a guest request must stay below 20.
     /// </summary>
     internal const byte OpState = 20, OpSnapshot = 21, OpReward = 22, OpTake = 23, OpGive = 24;
     internal const byte OpIllegal = 25;
@@ -1962,7 +1962,7 @@ internal static class QuestEngine
         var host = Sod.Session.IsAuthority;
         var run = m.I != null ? FindRun(m.I) : null;
         // Host-sent traffic must come from the host.
-        if (m.O >= OpReward && !from.IsHost && !from.IsLocal)
+        if (m.O >= OpState && !from.IsHost && !from.IsLocal)
             return;
         // Host-sent traffic a client simulates locally: not from remote clients.
         if (m.O >= OpReward && host && !from.IsLocal)
