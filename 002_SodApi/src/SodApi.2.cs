@@ -362,6 +362,8 @@ internal static class InputSuppress
 
     static void Remove(Handle h)
     {
+        // The holder table is only touched on the game thread; a dispose from elsewhere is posted.
+        if (!MainThreadQueue.IsMain) { MainThreadQueue.Post(Kit.Self ?? ModRegistry.Unknown, () => Remove(h)); return; }
         if (!_active.TryGetValue(h.Action, out var list)) return;
         list.Remove(h);
         if (list.Count > 0) return;
