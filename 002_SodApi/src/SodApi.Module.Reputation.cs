@@ -228,8 +228,10 @@ public sealed class FactionBuilder
         // A null array gives an empty set, so nobody matches. The names are copied into the set
         // here, so later edits to the caller's array change nothing.
         var set = new HashSet<string>(jobs ?? Array.Empty<string>(), StringComparer.OrdinalIgnoreCase);
+        var prev = _f.MemberFn;
         _f.MemberFn = c =>
         {
+            if (prev != null && prev(c)) return true;
             // Any failure while reading the native citizen, job or preset makes the citizen a
             // non-member instead of throwing into the caller.
             try
@@ -249,8 +251,11 @@ public sealed class FactionBuilder
         // The rules match MembersByJob: a null array means nobody, the names are copied, and case
         // is ignored.
         var set = new HashSet<string>(companyPresets ?? Array.Empty<string>(), StringComparer.OrdinalIgnoreCase);
+        // A rule set earlier (such as MembersByJob) still counts; either one makes a member.
+        var prev = _f.MemberFn;
         _f.MemberFn = c =>
         {
+            if (prev != null && prev(c)) return true;
             try
             {
                 // A citizen with no job, or a job with no employer, comes out null here and is not
