@@ -176,6 +176,7 @@ namespace SodApi
                 catch (Exception ex)
                 {
                     Kit.Log?.LogWarning($"SyncDisks: '{d.Name}' could not be put back: {Guard.Unwrap(ex).Message}");
+                    if (!_fromGame.Exists(x => x.Name == d.Name)) _fromGame.Add(d);     // keep it parked
                 }
             }
             // Refreshes only after an insert. The refresh runs Sanitize again, which now keeps the
