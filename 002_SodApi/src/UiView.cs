@@ -249,7 +249,7 @@ public sealed class UiView : DesignView
             // A per-iteration copy, so each closure keeps its own row index.
             int idx = i;
             if (clickable)
-                l.AddButton(rows[i], () => { Values[id!] = idx; Fire(id! + "#" + idx, "click"); Fire(id!, "click"); }, h);
+                l.AddButton(rows[i], () => { if (id is null) return; Values[id] = idx; Fire(id + "#" + idx, "click"); Fire(id, "click"); }, h);
             else
                 l.AddLabel(rows[i], h, n.Size ?? 17f);
         }
