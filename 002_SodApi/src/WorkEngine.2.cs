@@ -872,6 +872,9 @@ namespace SodApi {
 
                     // A strike is only given once the whole window has gone by.
                     var cur = Window(job, now);
+                    // Until the current window has gone by, the one before it is the one checked.
+                    if (now < cur.to + 30)
+                        cur = Window(job, now - 1440);
                     // The day index is the window's start day, the same index ClockIn stores, so a
                     // night shift counts on the day it began.
                     var day = cur.from / 1440;
