@@ -145,10 +145,11 @@ public static class EdgeStore
     {
         var sb = new StringBuilder();
         // Characters not allowed in file names become '_', e.g. "a/b" gives "a_b"; a null or empty
-        // Id gives "_".
+        // Id, or one of only dots and spaces, gives "_".
         foreach (var c in id ?? "")
             sb.Append(Path.GetInvalidFileNameChars().Contains(c) ? '_' : c);
-        return sb.Length == 0 ? "_" : sb.ToString();
+        var s = sb.ToString();
+        return s.Trim('.', ' ').Length == 0 ? "_" : s;
     }
 
     /// <summary>All the folder's files (for the plugin's import record and cache key).</summary>
