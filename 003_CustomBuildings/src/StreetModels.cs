@@ -184,7 +184,10 @@ static class StreetModels
         if (source?.prefab != null)
             go = Object.Instantiate(source.prefab, _holder.transform, false);
         else
+        {
             go = new GameObject();
+            go.transform.SetParent(_holder.transform, false);
+        }
         go.name = $"CB_{def.Id}";
         go.layer = layer;
         // The borrowed prefab keeps its components, but its LODs, renderers and colliders are
@@ -353,6 +356,8 @@ static class StreetModels
         // OBJ vertex indices start at 1 and run across all objects in the file, so each renderer's
         // indices are offset by the vertices written before it.
         var baseVert = 1;
+        var baseUv = 1;
+        var baseNrm = 1;
         var objects = 0;
         foreach (var r in renderers)
         {
@@ -391,13 +396,15 @@ static class StreetModels
                         int id = baseVert + i0;
                         obj.Append(' ').Append(id);
                         // Writes "v/vt/vn", or "v//vn" when there are normals but no UVs.
-                        if (uvened || itemed) obj.Append('/').Append(uvened ? id.ToString(Inv) : "");
-                        if (itemed) obj.Append('/').Append(id);
+                        if (uvened || itemed) obj.Append('/').Append(uvened ? (baseUv + i0).ToString(Inv) : "");
+                        if (itemed) obj.Append('/').Append(baseNrm + i0);
                     }
                     obj.Append('\n');
                 }
             }
             baseVert += data.Pos.Length;
+            if (uvened) baseUv += data.Pos.Length;
+            if (itemed) baseNrm += data.Pos.Length;
         }
         if (objects == 0) return false;
         File.WriteAllText(Path.Combine(outDir, "model.obj"), obj.ToString());
