@@ -430,7 +430,7 @@ internal static class ReputationEngine
                 int d = (int)Math.Round((now - old) * share);
                 // On the host this applies at once and re-enters OnChanged for the other faction
                 // while _depth is 1. That faction raises its own events but carries nothing on.
-                if (d != 0) other.Add(d, p);
+                if (d != 0) Values.Change(other.Mod, p, other.Key, d, true, other.StartValue);
             }
         }
         finally { _depth--; }
@@ -447,7 +447,7 @@ internal static class ReputationEngine
         // who belongs to several factions costs the killer in each of them.
         foreach (var f in All())
             if (f.KillDelta != 0 && !f.Mod.IsDisabled && !f.Mod.IsSessionOff && f.IsMember(e.Victim))
-                f.Add(f.KillDelta, killer);
+                Values.Change(f.Mod, killer, f.Key, f.KillDelta, true, f.StartValue);
     }
 }
 
