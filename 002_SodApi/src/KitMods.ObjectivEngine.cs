@@ -412,6 +412,8 @@ internal static partial class ObjectiveEngine
     private static void Handle(PlayerRef from, ObjMsgDto m)
     {
         bool authority = Sod.Session.IsAuthority;
+        // States, snapshots and merges are host-sent traffic and must come from the host.
+        if (m.O >= OpState && !from.IsHost && !from.IsLocal) return;
         switch (m.O)
         {
             case OpAdd when authority:
