@@ -61,11 +61,11 @@ public static class StreetStore {
 
     /// <summary>
     /// Each invalid file-name character becomes '_'. The result is trimmed, so "a/b" becomes "a_b",
-    /// and an id that is blank after this becomes "piece".
+    /// and an id that is blank, or only dots, after this becomes "piece".
     /// </summary>
     public static string Safe(string id) {
         char[] bad = Path.GetInvalidFileNameChars();
         string s = new((id ?? "").Select(c => bad.Contains(c) ? '_' : c).ToArray());
-        return s.Trim().Length == 0 ? "piece" : s.Trim();
+        return s.Trim().Trim('.', ' ').Length == 0 ? "piece" : s.Trim();
     }
 }
