@@ -167,8 +167,8 @@ internal static class FurnitureModelExporter
         var matNames = new Dictionary<string, string>();
         System.Numerics.Vector3 min = new(float.MaxValue), max = new(float.MinValue);
         // OBJ indices start at 1; baseIdx moves on by each part's vertex count so faces index into
-        // the file-wide vertex list.
-        int baseIdx = 1, partIdx = 0;
+        // the file-wide vertex list, and baseUv and baseNrm by the UVs and normals a part wrote.
+        int baseIdx = 1, partIdx = 0, baseUv = 1, baseNrm = 1;
 
         // Both sides express positions under the prefab's own scale (mesh vertices sit in that
         // scale), so map through local space with it stripped, then apply it as the part scale.
@@ -208,8 +208,8 @@ internal static class FurnitureModelExporter
                 min = System.Numerics.Vector3.Min(min, new System.Numerics.Vector3(-v.x, v.y, v.z));
                 max = System.Numerics.Vector3.Max(max, new System.Numerics.Vector3(-v.x, v.y, v.z));
             }
-            // UVs and normals are written only with one per vertex, so one index vi serves v, vt
-            // and vn alike.
+            // UVs and normals are written only with one per vertex, so within a part one index v
+            // serves v, vt and vn alike.
             bool uvs = d.Uv != null && d.Uv.Length == d.Pos.Length;
             if (uvs) foreach (var t in d.Uv!) obj.Append("vt ").Append(F(t.x)).Append(' ').Append(F(t.y)).Append('\n');
             bool nrms = d.Nrm != null && d.Nrm.Length == d.Pos.Length;
@@ -260,14 +260,16 @@ internal static class FurnitureModelExporter
                         obj.Append(' ').Append(vi);
                         // With normals but no UVs this writes "v//vn", the empty middle slot OBJ
                         // expects.
-                        if (uvs || nrms) obj.Append('/').Append(uvs ? vi.ToString(Inv) : "");
-                        if (nrms) obj.Append('/').Append(vi);
+                        if (uvs || nrms) obj.Append('/').Append(uvs ? (baseUv + v).ToString(Inv) : "");
+                        if (nrms) obj.Append('/').Append(baseNrm + v);
                     }
                     obj.Append('\n');
                     tris++;
                 }
             }
             baseIdx += d.Pos.Length;
+            if (uvs) baseUv += d.Pos.Length;
+            if (nrms) baseNrm += d.Pos.Length;
             info.Parts.Add(new ModelPart { Name = partName, Vertices = d.Pos.Length, Triangles = tris });
         }
 

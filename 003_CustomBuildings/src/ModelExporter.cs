@@ -141,7 +141,7 @@ internal static class ModelExporter
         var materials = new Dictionary<IntPtr, string>();
         var toRoot = prefab.transform.worldToLocalMatrix;
         Vector3 min = Vector3.one * float.MaxValue, max = Vector3.one * float.MinValue;
-        int first = 1;
+        int first = 1, firstUv = 1;
         Directory.CreateDirectory(dir);
         foreach (var r in prefab.GetComponentsInChildren<MeshRenderer>(true))
         {
@@ -171,11 +171,12 @@ internal static class ModelExporter
                 for (int i = 0; i + 2 < f.Length; i += 3, tris++)
                 {
                     obj.Append('f');
-                    foreach (var c in new[] { f[i], f[i + 2], f[i + 1] }) obj.Append(' ').Append(first + c).Append(uv ? "/" + (first + c).ToString(Inv) : "");
+                    foreach (var c in new[] { f[i], f[i + 2], f[i + 1] }) obj.Append(' ').Append(first + c).Append(uv ? "/" + (firstUv + c).ToString(Inv) : "");
                     obj.Append('\n');
                 }
             }
             first += d.Pos.Length;
+            if (uv) firstUv += d.Pos.Length;
             info.Parts.Add(new ModelPart { Name = part, Vertices = d.Pos.Length, Triangles = tris });
         }
         if (info.Parts.Count == 0) return false;
