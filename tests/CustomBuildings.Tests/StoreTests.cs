@@ -55,6 +55,26 @@ public class StoreTests
     }
 
     [Fact]
+    public void PieceIdsOfOnlyDotsGetAFolderOfTheirOwn()
+    {
+        using var t = new Temp();
+        t.Write("Edge/A/piece.json", "{ \"Id\": \"A\" }");
+        t.Write("Streets/A/piece.json", "{ \"Id\": \"A\" }");
+        string edge = EdgeStore.Root(t.Dir), streets = StreetStore.Root(t.Dir);
+        foreach (var id in new[] { ".", ".." })
+        {
+            EdgeStore.SavePiece(edge, new EdgePieceDef { Id = id });
+            StreetStore.SavePiece(streets, new StreetPieceDef { Id = id });
+            Assert.Equal(new[] { "A", id }, EdgeStore.LoadPieces(edge).Select(p => p.Def.Id));
+            Assert.Equal(new[] { "A", id }, StreetStore.LoadPieces(streets).Select(p => p.Def.Id));
+            EdgeStore.DeletePiece(edge, id);
+            StreetStore.DeletePiece(streets, id);
+        }
+        Assert.Equal("A", Assert.Single(EdgeStore.LoadPieces(edge)).Def.Id);
+        Assert.Equal("A", Assert.Single(StreetStore.LoadPieces(streets)).Def.Id);
+    }
+
+    [Fact]
     public void UnreadableStreetPropsGiveAnEmptyFileAndAnError()
     {
         using var t = new Temp();
