@@ -43,6 +43,30 @@ public class PluginTests
         Assert.Empty(EdgeModel.ReadMtl(Path.Combine(t.Dir, "none.mtl")));
     }
 
+    [Fact]
+    public void ExportedModelKeepsTheUvsOfAPartAfterOneWithout()
+    {
+        using var t = new Temp();
+        Plugin.L = new ManualLogSource("CustomBuildings");
+        AssetLoader.Instance = new GameObject("AssetLoader").AddComponent<AssetLoader>();
+        var kiosk = Preset("Kiosk");
+        kiosk.prefab = new GameObject("Kiosk");
+        foreach (var uv in new[] { false, true })
+        {
+            var mesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.right, Vector3.up }, triangles = new[] { 0, 1, 2 } };
+            if (uv) mesh.uv = new[] { new Vector2(0.25f, 0.75f), Vector2.one, Vector2.one };
+            var part = new GameObject("Part");
+            part.transform.SetParent(kiosk.prefab.transform, false);
+            part.AddComponent<MeshFilter>().sharedMesh = mesh;
+            part.AddComponent<MeshRenderer>();
+        }
+
+        ModelExporter.ExportAll(t.Dir);
+
+        var model = EdgeModel.ReadObj(Path.Combine(t.Dir, "models", ModPaths.ModelFolder("Kiosk"), "model.obj"), new EdgeModelInfo());
+        Assert.Contains(new Vector2(0.25f, 0.75f), Assert.Single(model).Uv);
+    }
+
     /// <summary>The plugin's folder with the sample files, read.</summary>
     private static void ReadSamples(Temp t)
     {
