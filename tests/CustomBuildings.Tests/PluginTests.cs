@@ -132,6 +132,30 @@ public class PluginTests
     }
 
     [Fact]
+    public void StreetPiecesStayOutOfTheSceneAlsoWhenOnlyTheModsPiecesAreLeftToCopy()
+    {
+        using var t = new Temp();
+        foreach (var (id, only) in new[] { ("Road1", "true"), ("Road2", "false") })
+        {
+            t.Write($"Streets/{id}/piece.json", $"{{ \"Id\": \"{id}\", \"Section\": \"streetShort\", \"Only\": {only} }}");
+            t.Write($"Streets/{id}/model/model.obj", "v 0 0 0\nv 1 0 0\nv 0 0 1\nf 1 2 3\n");
+        }
+        Plugin.L = new ManualLogSource("CustomBuildings");
+        Plugin.ModDir = t.Dir;
+        ContentLoader.ReadFiles();
+        Toolbox.Instance = new GameObject("Toolbox").AddComponent<Toolbox>();
+        var tile = ScriptableObject.CreateInstance<StreetTilePreset>();
+        tile.prefabList.Add(new StreetTilePreset.StreetSectionModel { prefab = new GameObject("Road") });
+        Toolbox.Instance.allStreetTiles.Add(tile);
+
+        ContentLoader.RegisterAll("test");
+
+        var models = tile.prefabList.ToArray();
+        Assert.Equal(new[] { "CB_Road1", "CB_Road2" }, models.Select(m => m.prefab.name));
+        Assert.All(models, m => Assert.False(m.prefab.activeInHierarchy));
+    }
+
+    [Fact]
     public void AddressesMatchTheirPlanUnitsByTypeForReservationsAndFurniture()
     {
         using var t = new Temp();
