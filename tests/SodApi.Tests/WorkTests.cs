@@ -38,4 +38,19 @@ public class WorkTests
         Assert.Equal(hired, job.Of() != null);
         job.Quit();
     }
+
+    [Fact]
+    public void ANightShiftMissedPastMidnightGivesAStrikeOnceItsWindowHasGoneBy()
+    {
+        long day = Sod.Time.Now.DayIndex + 1;
+        Assert.True(Sod.Time.JumpTo(GameDate.FromAbsoluteMinute(day * 1440 + 12 * 60)));
+        var job = Mod.Work.Job("nightwatch", "Night watch", b => b.AnyAddress().Shift(22, 6).MaxStrikes(3));
+        try
+        {
+            Assert.True(job.Hire());   // at midday, for the night from 22:00 to 06:00
+            Assert.True(Sod.Time.JumpTo(GameDate.FromAbsoluteMinute((day + 1) * 1440 + 7 * 60)));   // the next morning, never clocked in
+            Assert.True(Game.FramesUntil(() => job.Of()?.Strikes == 1, 6));
+        }
+        finally { job.Quit(); }
+    }
 }
