@@ -130,6 +130,14 @@ public class ModJobsTests
         Assert.False(dockers.IsMember(Citizen("Hugo Santos")));
     }
 
+    [Fact]
+    public void AFactionWithAJobRuleAndACompanyRuleTakesAMatchOfEither()
+    {
+        var staff = Mod.Reputation.Faction("staff", "Staff", f => f.MembersByJob("waiter").MembersByCompany("Interpol_CompanyPreset"));
+        Assert.True(staff.IsMember(Citizen("Clara Voss")));   // a waiter, not with that company
+        Assert.False(staff.IsMember(Citizen("Hugo Santos")));
+    }
+
     [Theory]
     [InlineData(20, 0.5f, 10)]
     [InlineData(-25, 0.5f, -12)]   // halves round to even
