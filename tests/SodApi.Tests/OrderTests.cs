@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace SodApi.Tests;
 
-/// <summary>Citizen orders through the CitizenRef extensions, and the player's inventory.</summary>
+/// <summary>Citizen orders and behaviour rules through the CitizenRef extensions, and the player's inventory.</summary>
 [Collection("Game")]
 public class OrderTests
 {
@@ -96,6 +96,23 @@ public class OrderTests
         var order = Citizen("Elena Brandt").Wait(GameSpan.FromMinutes(5), new CitizenOrderOptions { Distance = asked });
         Assert.Equal(kept, order.Options.Distance);
         Assert.True(order.Cancel());
+    }
+
+    [Fact]
+    public void ABehaviourSetForEveryoneFromAWorkerThreadIsInForceAFrameLater()
+    {
+        var felix = Citizen("Felix Brandt");
+        bool set = false;
+        var worker = new Thread(() => set = Sod.Citizens.SetBehaviorForAll(CitizenBehavior.Calm));   // not a pool task, which a wait may run here
+        worker.Start();
+        worker.Join();
+        Assert.True(set);
+        try
+        {
+            for (var i = 0; i < 10 && felix.Behavior() != CitizenBehavior.Calm; i++) Game.Frames(1);
+            Assert.Equal(CitizenBehavior.Calm, felix.Behavior());
+        }
+        finally { Sod.Citizens.SetBehaviorForAll(CitizenBehavior.None); }
     }
 
     [Fact]
