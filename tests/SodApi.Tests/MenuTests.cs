@@ -24,6 +24,20 @@ public class MenuTests
         Assert.Equal("Bella", typed);
     }
 
+    [Fact]
+    public void ClickingARowOfAListWithAnActionButNoIdFaultsNothing()
+    {
+        // A modal window, so the player has the mouse.
+        var view = UiDesign.Parse("""{ "modal": true, "elements": [ { "type": "list", "action": "pick", "rows": ["Apples", "Pears"] } ] }""").Show();
+        try
+        {
+            Game.Frames(2);
+            SharedTests.Hands.Click(view.Canvas.Root.gameObject, "Apples");
+            Assert.DoesNotContain(Sod.Diagnostics.Failures, f => f.Site == "Button Apples");
+        }
+        finally { view.Close(); }
+    }
+
     private static Transform Content(MainMenuController mm) => mm.currentComponent.rect.transform.Find("Components/Scroll View/Viewport/Content");
 
     private static IEnumerable<Transform> Rows(Transform content) => Enumerable.Range(0, content.childCount).Select(content.GetChild);
