@@ -47,15 +47,33 @@ public class SaveTests
     [Fact]
     public void ALoadDuringASessionLeavesNothingOfTheOldCity_ThePlayerIsHomeInTheNewFlat()
     {
-        // The player saves and loads again through the game's menu (Escape).
+        SaveAndLoadThroughTheMenu();
+        Assert.Equal(Path.Combine(Sod.Save.Directory, CityData.Instance.cityName + ".sod"), Sod.Save.CurrentPath);
+        Assert.Single(Sod.World.Addresses, a => a.name == "Apartment 2B");
+        Assert.Equal(Sod.Player.Home, Sod.Player.Address);
+    }
+
+    [Fact]
+    public void ASideJobKindSwitchedOffBeforeALoadCanBeSwitchedOnAfterIt()
+    {
+        Sod.Jobs.Disable("Courier");
+        Game.Frames(2);
+        SaveAndLoadThroughTheMenu();
+        Sod.Jobs.Enable("Courier");
+        Game.Frames(2);
+        JobPreset courier = null;
+        foreach (var t in SideJobController.Instance.jobTracking) if (t.preset.name == "Courier") courier = t.preset;
+        Assert.False(courier.disabled);
+    }
+
+    // The player saves and loads again through the game's menu (Escape).
+    private static void SaveAndLoadThroughTheMenu()
+    {
         SharedTests.Hands.Press(UnityEngine.KeyCode.Escape);
         Click("Save Game");
         Click("Load Game");
         Click(CityData.Instance.cityName);
         for (int i = 0; i < 600 && !Sod.Game.IsWorldReady; i++) Game.Frames(1);
-        Assert.Equal(Path.Combine(Sod.Save.Directory, CityData.Instance.cityName + ".sod"), Sod.Save.CurrentPath);
-        Assert.Single(Sod.World.Addresses, a => a.name == "Apartment 2B");
-        Assert.Equal(Sod.Player.Home, Sod.Player.Address);
     }
 
     // The player's mouse on the menu's button of that label, and a click.
