@@ -63,7 +63,7 @@ public class PlaceTests
     }
 
     [Fact]
-    public void TheGymTrainsOnlyWithADayPass_ThenAtOneAndAHalfTimes()
+    public void TheGymTrainsOnlyWithADayPass_OneADay_ThenAtOneAndAHalfTimes()
     {
         Play.CloseAll();
         Play.GoTo("Iron Works Gym");
@@ -76,8 +76,9 @@ public class PlaceTests
         Assert.Contains("You need a gym day pass", Play.Since(mark));
         Assert.Equal(fitness, Play.Get<HobbyState>("Hb").Fitness);
 
-        // A pass in the pockets is used up and marks today.
-        Play.Get<ModItem>("_gymPass").Give();
+        // A pass in the pockets is used up and marks today; of two, the second is kept for another day.
+        var pass = Play.Get<ModItem>("_gymPass");
+        Assert.True(pass.Give().IsValid && pass.Give().IsValid);
         var clock = System.Diagnostics.Stopwatch.StartNew();
         while (Play.Get<HobbyState>("Hb").PassDay != Sod.Time.Now.DayIndex && clock.Elapsed.TotalSeconds < 5) { Game.Frames(1); Thread.Sleep(10); }
         Play.LookAt(treadmill);
@@ -86,6 +87,9 @@ public class PlaceTests
         // A treadmill trains stamina 2 and fitness 1; the gym gives 1.5 times, rounded up.
         Assert.Equal((stamina + 3, fitness + 2), (Play.Get<HobbyState>("Hb").Stamina, Play.Get<HobbyState>("Hb").Fitness));
         Assert.Contains("A good workout", Play.Since(mark));
+        // More hobby ticks (one a real second) on the same day leave the second pass in the pockets.
+        for (var i = 0; i < 300 && pass.CountInInventory > 0; i++) { Game.Frames(1); Thread.Sleep(10); }
+        Assert.Equal(1, pass.TakeFromInventory(2));   // and it is taken out again
     }
 
     [Fact]
