@@ -31,6 +31,31 @@ public class PetTests
     }
 
     [Fact]
+    public void AfterTheFirstShelterCatIsAdopted_NoOtherIsSpawnedTwice()
+    {
+        Play.CloseAll();
+        Sod.Player.SetMoney(500);
+        Play.Get<SaveSlot<PetList>>("_pets").Update(x => { x.ShelterTaken.Clear(); return x; });   // none adopted in this block yet
+        // The shelter's cats by their slot key "place:cat:<slot>:<block>": a cat tower gives one more slot.
+        var actors = Play.Get<System.Collections.IList>("_actors").Cast<object>();
+        object Field(object a, string name) => a.GetType().GetField(name)!.GetValue(a)!;
+        object[] Cats(string slot = "") => actors.Where(a => ((string)Field(a, "ShelterKey")).StartsWith("place:cat:" + slot)).ToArray();
+        Play.GoTo("Paws & Claws Pet Shop & Shelter");
+        Assert.True(Play.Until(() => Cats("0:").Length == 1 && Cats().Length > 1, 10));
+        // The player presses F at the first cat; over the shelter's next ticks each other cat stays the only one of its slot.
+        Play.PressAt(((GameObject)Field(Cats("0:")[0], "Root")).transform, KeyCode.F);
+        var pet = Assert.Single(Play.Get<List<PetState>>("MyPets"));
+        try
+        {
+            Assert.Empty(Cats("0:"));
+            string[] Keys() => Cats().Select(a => (string)Field(a, "ShelterKey")).ToArray();
+            for (var i = 0; i < 400 && Keys().Distinct().Count() == Keys().Length; i++) { Game.Frames(1); Thread.Sleep(10); }
+            Assert.Equal(Keys().Distinct(), Keys());
+        }
+        finally { Play.Get<SaveSlot<PetList>>("_pets").Update(x => { x.Pets.Remove(pet); return x; }); }
+    }
+
+    [Fact]
     public void OutOnTheStreetAStrayComesAlongTheStreet()
     {
         Play.CloseAll();
