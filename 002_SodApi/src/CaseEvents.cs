@@ -5,7 +5,7 @@ using HarmonyLib;
 namespace SodApi;
 
 /// <summary>
-/// The case file: cases, objectives, evidence and side jobs (SPEC section 9.5).
+/// The case file: cases, objectives, evidence and side jobs.
 ///
 /// CaseCreated, CaseStatusChanged, CaseClosed and the Objective events are observations of one live case file,
 /// so in a co-op session they fire on every machine, each firing in the machine that observed it; Origin.Remote
@@ -163,7 +163,7 @@ internal static partial class CaseEvents
         return false;
     }
 
-    /// <summary>Called from the kit frame tick (SPEC 9.5.A/9.5.B). Throttled and cheap: the case list is
+    /// <summary>Called from the kit frame tick. Throttled and cheap: the case list is
     /// short and is checked every 10 frames.</summary>
     internal static void Poll()
     {
@@ -286,7 +286,7 @@ internal static partial class CaseEvents
     private static ObjectiveArgs ObjectiveOf(Objective o)
     {
         var c = o.thisCase;
-        // queueElement.entryRef is an observed case-file key; the kit never writes it (SPEC 9.5.F).
+        // queueElement.entryRef is an observed case-file key; the kit never writes it.
         string key = "";
         // The queue element can be destroyed natively; reading it then throws and the key stays
         // empty.
@@ -422,7 +422,7 @@ internal static partial class CaseEvents
     }
 }
 
-/// <summary>CasePanelController.CreateNewCase (SPEC 9.5.A).</summary>
+/// <summary>CasePanelController.CreateNewCase.</summary>
 internal static class CreateCasePatch
 {
     private static void Postfix(Case __result)
@@ -435,7 +435,7 @@ internal static class CreateCasePatch
 }
 
 
-/// <summary>CaseComponent.SetFound (SPEC 9.5.H). Raises only for Evidence, and only when it
+/// <summary>CaseComponent.SetFound. Raises only for Evidence, and only when it
 /// turns from not found to found.</summary>
 internal static class FoundPatch
 {

@@ -7,7 +7,7 @@ using SodApi.Net.Abstractions;
 namespace SodApi;
 
 /// <summary>
-/// Tells a subscriber whether the change currently being applied is one a peer made (SPEC section 10).
+/// Tells a subscriber whether the change currently being applied is one a peer made.
 ///
 /// The kit's own replay is checked first, then the network provider's apply scope, then the replay flags
 /// SOD MP keeps on its sync classes, and last its DispatchDepth.
@@ -40,7 +40,7 @@ internal static class CoopReplay
         ("ResolveSync", "IsReplaying"),
         ("RestraintSync", "IsReplaying"),
         ("RoomLightSync", "IsReplaying"),
-        // NpcSync carries the apply marks for both npc-died and npc-event envelopes (SPEC 20.3).
+        // NpcSync carries the apply marks for both npc-died and npc-event envelopes.
         ("NpcSync", "DeathReplaying"),
         ("NpcSync", "EventReplaying"),
         ("CombatSync", "ApplyingAggroStart"),

@@ -7,7 +7,7 @@ using BepInEx.Logging;
 namespace SodApi;
 
 /// <summary>
-/// One native hook owner and the unit a subscriber pays for (SPEC sections 9.2 and 9.4.1).
+/// One native hook owner and the unit a subscriber pays for.
 ///
 /// Subscribing to a FACT EVENT mutates nothing until needed: a feature's hooks are
 /// installed when its first topic gains a subscriber and removed when the last one unsubscribes, and a
@@ -77,7 +77,7 @@ internal sealed class Feature
         Uninstall();
     }
 
-    /// <summary>Attach shared, restore-safe observation hooks to a native method (SPEC 9.2, 9.4.1).</summary>
+    /// <summary>Attach shared, restore-safe observation hooks to a native method.</summary>
     internal void Hook(Type type, string method, Action<HookArgs> before, Action<HookArgs> after,
         bool optional = false, params string[] withParams)
     {
@@ -152,7 +152,7 @@ internal sealed class Feature
     }
 }
 
-/// <summary>One fact event's feature holdings, acquired on its first subscriber (SPEC 9.4.1).</summary>
+/// <summary>One fact event's feature holdings, acquired on its first subscriber.</summary>
 internal sealed class EventBinding
 {
     private readonly Feature[] _required;

@@ -10,16 +10,16 @@ namespace SodApi;
 /// <summary>
 /// The mod-version handshake: every participant ships the same <see cref="ManifestDto"/> as the
 /// first thing it sends when a session loads, and SOD API evaluates the manifests against each
-/// other's loaded mods (⌘6–⌘9) — disabling mods that require a matching copy on a peer that lacks
+/// other's loaded mods — disabling mods that require a matching copy on a peer that lacks
 /// one, and surfacing a notice either way.
 ///
-/// What crosses the isolation seam is what the host actually inspects, descriptively (⌘11): the
+/// What crosses the isolation seam is what the host actually inspects, descriptively: the
 /// mod ids, versions and policies plus SOD API's own versions. A mod can never speak for another
 /// mod or for SOD API — only the manifest SOD API built on its behalf is sent. The manifest is
 /// kept verbatim per peer so the host can forward it: one message per player state string means a
 /// late joiner learns everyone's versions regardless of delivery order.
 ///
-/// Handshake messages for a mod that isn't loaded locally are not delivered to that mod (⌘3), but
+/// Handshake messages for a mod that isn't loaded locally are not delivered to that mod, but
 /// they still feed this state. Version strings are not trusted for safety — the wire schema hash
 /// and the host's own checks are: a peer that sends a mangled manifest can at worst claim a mod
 /// it then can't exchange data for.
@@ -29,8 +29,8 @@ internal static class Handshake {
     /// A peer still Waiting this many seconds after it was first tracked is marked NoSodApi by
     /// Tick.
     /// </summary>
-    private const double ManifestTimeout = 20;  // seconds before a silent peer is declared non-SOD (⌘8)
-    private const double ResendInterval = 1;    // coalesce local changes (⌘7)
+    private const double ManifestTimeout = 20;  // seconds before a silent peer is declared non-SOD
+    private const double ResendInterval = 1;    // coalesce local changes
     private const int MaxMods = 512;            // a manifest claiming more is dropped
     /// <summary>
     /// Checked before any parsing, and also used as the rate bucket's minimum, so one full-size
@@ -127,7 +127,7 @@ internal static class Handshake {
         }
     }
 
-    /// <summary>A registered mod was added — re-evaluate (⌘1: versions are declared in code).</summary>
+    /// <summary>A registered mod was added — re-evaluate (versions are declared in code).</summary>
     internal static void MarkDirty() => _dirty = true;
 
     /// <summary>Re-evaluate immediately (called from <see cref="NetService.SyncMods"/> on every pass).</summary>
@@ -196,7 +196,7 @@ internal static class Handshake {
         // join notice does.
         if (!_peers.ContainsKey(id)) _peers[id] = new Peer { Id = id, Since = Ticks.Now,
             Status = NetPeerStatus.Waiting, Info = NewInfo(id) };
-        if (SessionState.Role == SessionRole.Host) SendManifest(id);   // greet the newcomer (⌘5: no timing)
+        if (SessionState.Role == SessionRole.Host) SendManifest(id);   // greet the newcomer (no timing)
     }
 
     /// <summary>
@@ -222,12 +222,12 @@ internal static class Handshake {
             Kit.Log?.LogInfo(
                 $"[Net] {SessionState.NameOf(p.Id)} sent no SOD API handshake; SOD API mods will not talk to them.");
             // Without the host's manifest the client cannot trust the roster / leader / session
-            // identity it was sent (⌘5); everything waits until the host is recognised.
+            // identity it was sent; everything waits until the host is recognised.
             if (p.Id == 1) NetService.MarkSynced();   // the host is definitively not SOD API: proceed without
         }
         if (changed) Evaluate();
 
-        if (!_dirty || now - _lastSent < ResendInterval) return;          // coalesce (⌘7)
+        if (!_dirty || now - _lastSent < ResendInterval) return;          // coalesce
         _dirty = false;
         // In loopback the fresh manifest is fed straight into Accept, which already runs Evaluate,
         // so the method returns here.
@@ -253,10 +253,10 @@ internal static class Handshake {
     }
 
     /// <summary>
-    /// A manifest frame, unencrypted (⌘11): it is not Mod-addressed, so NetService.SendFrame never
+    /// A manifest frame, unencrypted: it is not Mod-addressed, so NetService.SendFrame never
     /// encrypts it — declared openly in net.md so a host's decryption failure is explainable.
     /// Unreliable: a lost manifest is recovered on the next re-evaluation or join, and the
-    /// host→client direction must not wait behind a game save's reliable queue (⌘12).
+    /// host→client direction must not wait behind a game save's reliable queue.
     /// </summary>
     private static void SendManifestFrame(byte[] raw, ushort to, ushort origin) {
         // A client's frame is addressed to the host with a zero target id; the host addresses each
@@ -307,7 +307,7 @@ internal static class Handshake {
         switch (r.Header.Type) {
             case ManifestMessage: OnManifest(in r, sender); break;
             case ReadyMessage:
-                // The host's word that a late joiner's load is complete (⌘15). Trusted from the host
+                // The host's word that a late joiner's load is complete. Trusted from the host
                 // only: clients have nothing to wait on each other for, and accepting it from anyone
                 // else would let a player un-buffer another player's traffic.
                 if (SessionState.Role != SessionRole.Client || sender != NetService.HostId
@@ -318,7 +318,7 @@ internal static class Handshake {
     }
 
     /// <summary>
-    /// A manifest, verified by who sent it over which link (⌘11) — never by the peer's word about
+    /// A manifest, verified by who sent it over which link — never by the peer's word about
     /// itself. <see cref="NetReceived.Origin"/> is the player id SOD API assigned to the real
     /// sender, and must equal it: a client's frame over host↔client is for the host and the host
     /// owns a fixed id, so a client claiming another player's id is a lie the transport must
@@ -332,7 +332,7 @@ internal static class Handshake {
         if (r.Payload.Length > MaxManifestBytes) return;
         if (!_peers.TryGetValue(id, out Peer p))
             _peers[id] = p = new Peer { Id = id, Since = Ticks.Now, Info = NewInfo(id) };
-        // ⌘12: a client can't spend more than MaxManifestBytes per second on this. The host sends
+        // A client can't spend more than MaxManifestBytes per second on this. The host sends
         // one to each peer on change, so the allowance is generous.
         if (r.FromClient && !p.ManifestRate.Take(r.Payload.Length, 1, 5,
                 MaxManifestBytes, 1024 * 1024)) {
@@ -345,7 +345,7 @@ internal static class Handshake {
         bool first = p.Status != NetPeerStatus.HasSodApi;
         if (!Accept(p, raw)) return;
 
-        // Host re-broadcast (⌘5): others may hear of an edge about this peer first, and a late
+        // Host re-broadcast: others may hear of an edge about this peer first, and a late
         // joiner must learn everyone's versions from this one message regardless of order.
         if (SessionState.Role == SessionRole.Host && r.FromClient) {
             // The host answers a first manifest with its own, in case its unreliable greeting was
@@ -362,7 +362,7 @@ internal static class Handshake {
             // The newcomer receives each manifest stored so far, with the owning peer as origin;
             // peers with no manifest yet (Raw null) are skipped.
             if (first) {
-                // A new participant learns every participant's versions (⌘1/⌘5).
+                // A new participant learns every participant's versions.
                 foreach (var kv in _peers) {
                     if (kv.Key == id || kv.Value.Raw == null) continue;
                     SendManifestFrame(kv.Value.Raw, id, kv.Key);
@@ -486,7 +486,7 @@ internal static class Handshake {
         return _peers.TryGetValue(id, out Peer p) && p.Info != null ? p.Info : NewInfo(id);
     }
 
-    // ---- evaluation (⌘6–⌘9) ----
+    // ---- evaluation ----
 
     private static void Evaluate() {
         // schemaOff is rebuilt from scratch on every pass, so a schema mismatch clears once both
@@ -514,7 +514,7 @@ internal static class Handshake {
                         if (theirs == null) why = $"{who} does not have it";
                         else if (!string.Equals(theirs.Version, mod.Version, StringComparison.Ordinal))
                             why = $"{who} has version {theirs.Version}";
-                        // Same version but a different network contract (⌘4): versions say the
+                        // Same version but a different network contract: versions say the
                         // copies agree; the wire does not. Without this the co-op features would
                         // fail only at the first message, with nothing telling the host why.
                         else if (net && theirs.UsesNetwork && theirs.Schema != n.SchemaHash) {
@@ -573,7 +573,7 @@ internal static class Handshake {
         _mismatches = distinct;
     }
 
-    /// <summary>Same API level (⌘6: a higher number is only a hint, and a different forked number isn't related at all).</summary>
+    /// <summary>Same API level (a higher number is only a hint, and a different forked number isn't related at all).</summary>
     private static bool SameApi(string api) {
         if (!ApiLevel.TryParse(api, out ApiLevel a) || !ApiLevel.TryParse(Kit.ApiVersion, out ApiLevel mine))
             return false;
@@ -581,7 +581,7 @@ internal static class Handshake {
     }
 
     internal sealed class ManifestDto {
-        public int V { get; set; } = 1;             // manifest schema, independent of the wire protocol (⌘11)
+        public int V { get; set; } = 1;             // manifest schema, independent of the wire protocol
         public string Kit { get; set; }
         public string Api { get; set; }
         public string Key { get; set; }

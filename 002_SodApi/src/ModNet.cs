@@ -5,9 +5,9 @@ using System.Linq;
 namespace SodApi;
 
 /// <summary>
-/// A mod's network surface (⌘8) — a facet of its <see cref="ModContext"/> (⌘13). Declaring any
+/// A mod's network surface — a facet of its <see cref="ModContext"/>. Declaring any
 /// endpoint makes the mod Networked; nothing here is visible to another mod, and an endpoint owned
-/// by one mod rejects a caller holding another mod's context (⌘13).
+/// by one mod rejects a caller holding another mod's context.
 /// </summary>
 public sealed class ModNet : IDisposable {
     internal readonly ModContext Mod;
@@ -16,24 +16,24 @@ public sealed class ModNet : IDisposable {
     /// Cached schema hash; cleared under the lock on every new declaration and on Dispose.
     /// </summary>
     private uint? _schema;
-    internal RateBucket OutRate;   // caller-side token bucket for Send (⌘12)
+    internal RateBucket OutRate;   // caller-side token bucket for Send
 
     internal ModNet(ModContext mod) { Mod = mod; }
 
     // ---- declarations ----
-    // Declared once, in code, so the schema (⌘1) is agreed by every compatible manifest.
+    // Declared once, in code, so the schema is agreed by every compatible manifest.
 
-    /// <summary>A one-way typed message (⌘3). <paramref name="senders"/> is enforced at the receiver.</summary>
+    /// <summary>A one-way typed message. <paramref name="senders"/> is enforced at the receiver.</summary>
     public NetMessage<T> Message<T>(string name,
         Senders senders = Senders.Anyone, NetDelivery delivery = NetDelivery.ReliableOrdered)
         => Register(name, $"senders {senders}, delivery {delivery}", () => new NetMessage<T>(this, name, senders, delivery));
 
-    /// <summary>Ask the host to do something and get an accepted/deferred/denied answer (⌘10).<br/>
+    /// <summary>Ask the host to do something and get an accepted/deferred/denied answer.<br/>
     /// Hosted by the host: declare it where <c>Networked.Authority</c> is <c>Host</c>.</summary>
     public NetCommand<T> Command<T>(string name)
         => Register(name, "", () => new NetCommand<T>(this, name));
 
-    /// <summary>A replicated value (⌘3): one authoritative owner, last-write-wins, late joiners catch up.</summary>
+    /// <summary>A replicated value: one authoritative owner, last-write-wins, late joiners catch up.</summary>
     public NetVar<T> Var<T>(string name, T initial = default, bool persist = false) {
         // The initial value is shown as JSON, or "?" if it can't be serialized. It is only
         // compared when a name is declared again.
@@ -44,25 +44,25 @@ public sealed class ModNet : IDisposable {
     private static string TrySerializeUtf8<T>(T v)
         => NetJson.TrySerialize(v, out byte[] b, out _) ? System.Text.Encoding.UTF8.GetString(b) : null;
 
-    /// <summary>A replicated counter (⌘3): any participant adds, the host totals, values sum.</summary>
+    /// <summary>A replicated counter: any participant adds, the host totals, values sum.</summary>
     public NetCounter Counter(string name, long initial = 0, bool persist = false)
         => Register(name, $"initial {initial}, persist {persist}",
             () => new NetCounter(this, name, initial, persist));
 
-    /// <summary>A replicated set (⌘3): add/remove by any participant, the host decides, per-member state.</summary>
+    /// <summary>A replicated set: add/remove by any participant, the host decides, per-member state.</summary>
     public NetSet<T> Set<T>(string name, bool persist = false)
         => Register(name, $"persist {persist}", () => new NetSet<T>(this, name, persist));
 
-    /// <summary>A keyed replicated map (⌘3): one owner per key; late joiners catch up.</summary>
+    /// <summary>A keyed replicated map: one owner per key; late joiners catch up.</summary>
     public NetMap<TKey, TValue> Map<TKey, TValue>(string name, bool persist = false)
         => Register(name, $"persist {persist}", () => new NetMap<TKey, TValue>(this, name, persist));
 
     // ---- queries ----
 
-    /// <summary>Is this mod live for the current session (⌘3)?</summary>
+    /// <summary>Is this mod live for the current session?</summary>
     public bool IsEnabled => NetGate.Networked(Mod);
 
-    /// <summary>Why <see cref="IsEnabled"/> is false, or <c>null</c> when it is true (⌘8).</summary>
+    /// <summary>Why <see cref="IsEnabled"/> is false, or <c>null</c> when it is true.</summary>
     public string DisabledReason {
         get {
             // The mod's own disabled state is checked first, then session exclusion, then
@@ -79,22 +79,22 @@ public sealed class ModNet : IDisposable {
     /// it then asserts its own fields.</summary>
     public bool IsAuthority => !(SessionState.Role == SessionRole.Client && IsEnabled) || Handshake.PeerHasMod(NetService.HostId, Mod) == false;
 
-    /// <summary>Does <paramref name="player"/> run this mod (⌘8)? Unknown and non-SOD API are <c>false</c>.</summary>
+    /// <summary>Does <paramref name="player"/> run this mod? Unknown and non-SOD API are <c>false</c>.</summary>
     public bool HasMod(PlayerRef player) => player.IsLocal || Handshake.PeerHasMod(player.Id, Mod) == true;
 
     /// <summary>This mod's co-op participants.</summary>
     public IReadOnlyList<PlayerRef> PlayersWithMod
         => Sod.Session.Players.Where(HasMod).ToArray();
 
-    /// <summary>Message/command/bootstrap counters for this mod (⌘12).</summary>
+    /// <summary>Message/command/bootstrap counters for this mod.</summary>
     public BelvaTixtats Stats => NetStats.For(Mod);
 
     internal bool HasEndpoints { get { lock (_byName) return _byName.Count > 0; } }
 
     /// <summary>
-    /// A fingerprint of every endpoint's schema — part of the handshake manifest (⌘8), so peers
+    /// A fingerprint of every endpoint's schema — part of the handshake manifest, so peers
     /// agree on the wire format before either sends data.
-    /// (⌘4): a version bump must not be the only thing standing between two differently-built
+    /// A version bump must not be the only thing standing between two differently-built
     /// "compatible" mods.
     /// </summary>
     internal uint SchemaHash {
@@ -137,11 +137,11 @@ public sealed class ModNet : IDisposable {
             _schema = null;
         }
         // Called outside the lock; the resend is coalesced by Tick.
-        Handshake.MarkDirty();                  // re-send this participant's manifest (⌘7, coalesced)
+        Handshake.MarkDirty();                  // re-send this participant's manifest (coalesced)
         return ep;
     }
 
-    // ---- shutdown (⌘14) ----
+    // ---- shutdown ----
 
     public void Dispose() {
         NetEndpoint[] all;

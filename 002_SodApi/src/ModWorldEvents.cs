@@ -17,11 +17,11 @@ public sealed class DoorChangedArgs : SodEventArgs
     internal DoorChangedArgs() { }
     /// <summary>The door (stable ref; resolve <c>.Native</c> for NewDoor).</summary>
     public DoorRef Door { get; internal set; }
-    /// <summary>Native door. Internal mirror (I3).</summary>
+    /// <summary>Native door. Internal mirror.</summary>
     public NewDoor Native { get; internal set; }
     /// <summary>Who opened/closed it (the citizen behind the actor), when known.</summary>
     public CitizenRef Actor { get; internal set; }
-    /// <summary>Raw actor delegate. Internal mirror (I3).</summary>
+    /// <summary>Raw actor delegate. Internal mirror.</summary>
     public Actor ActorNative { get; internal set; }
     public bool IsOpen { get; internal set; }
     public bool WasOpen { get; internal set; }
@@ -36,7 +36,7 @@ public sealed class RoomLightsArgs : SodEventArgs
 {
     internal RoomLightsArgs() { }
     public RoomRef Room { get; internal set; }
-    /// <summary>Native room. Internal mirror (I3).</summary>
+    /// <summary>Native room. Internal mirror.</summary>
     public NewRoom Native { get; internal set; }
     public bool IsOn { get; internal set; }
     public CitizenRef Actor { get; internal set; }
@@ -62,7 +62,7 @@ public sealed class BusinessArgs : SodEventArgs
 {
     internal BusinessArgs() { }
     public CompanyRef Company { get; internal set; }
-    /// <summary>Native company. Internal mirror (I3).</summary>
+    /// <summary>Native company. Internal mirror.</summary>
     public Company Native { get; internal set; }
     public AddressRef Address { get; internal set; }
     public string Name { get; internal set; } = "";
@@ -84,10 +84,10 @@ public sealed class CitizenDiedArgs : SodEventArgs
 {
     internal CitizenDiedArgs() { }
     public CitizenRef Victim { get; internal set; }
-    /// <summary>Native victim. Internal mirror (I3).</summary>
+    /// <summary>Native victim. Internal mirror.</summary>
     public Human VictimNative { get; internal set; }
     public CitizenRef Killer { get; internal set; }
-    /// <summary>Native killer (may be a non-citizen actor). Internal mirror (I3).</summary>
+    /// <summary>Native killer (may be a non-citizen actor). Internal mirror.</summary>
     public Human KillerNative { get; internal set; }
     public InteractableRef Weapon { get; internal set; }
     public Interactable WeaponNative { get; internal set; }
@@ -104,7 +104,7 @@ public sealed class CitizenKnockoutArgs : SodEventArgs
 {
     internal CitizenKnockoutArgs() { }
     public CitizenRef Citizen { get; internal set; }
-    /// <summary>Native citizen. Internal mirror (I3).</summary>
+    /// <summary>Native citizen. Internal mirror.</summary>
     public Human Native { get; internal set; }
     public bool IsKnockedOut { get; internal set; }
     public CitizenRef Attacker { get; internal set; }
@@ -134,7 +134,7 @@ public sealed class InteractableSpawnedArgs : SodEventArgs
     public string PresetName { get; internal set; } = "";
     public Vector3 Position { get; internal set; }
     public CitizenRef Owner { get; internal set; }
-    /// <summary>Co-op navigation key when the item is a networked world object (I10.2); -1 otherwise.</summary>
+    /// <summary>Co-op navigation key when the item is a networked world object; -1 otherwise.</summary>
     public int CoopKey { get; internal set; }
 }
 
