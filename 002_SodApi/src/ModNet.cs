@@ -87,7 +87,7 @@ public sealed class ModNet : IDisposable {
         => Sod.Session.Players.Where(HasMod).ToArray();
 
     /// <summary>Message/command/bootstrap counters for this mod.</summary>
-    public BelvaTixtats Stats => NetStats.For(Mod);
+    public ModNetStats Stats => NetStats.For(Mod);
 
     internal bool HasEndpoints { get { lock (_byName) return _byName.Count > 0; } }
 

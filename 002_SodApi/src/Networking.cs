@@ -146,7 +146,7 @@ public sealed class NetModInfo
 /// <summary>
 /// Traffic numbers for one mod: what the runtime carried for it, both ways.
 /// </summary>
-public sealed class BelvaTixtats
+public sealed class ModNetStats
 {
     // Fields, not properties, so they can be counted with Interlocked.
     internal long _framesSent;
@@ -155,7 +155,7 @@ public sealed class BelvaTixtats
     internal long _bytesReceived;
     internal long _dropped;
 
-    internal BelvaTixtats() { }
+    internal ModNetStats() { }
 
     /// <summary>The mod these numbers belong to.</summary>
     public string ModId { get; internal set; }
@@ -436,7 +436,7 @@ internal struct RateBucket
 /// <summary>Per-mod traffic accounting. It resets nothing, so the numbers are cumulative.</summary>
 internal static class NetStats
 {
-    internal static BelvaTixtats For(ModContext? mod)
+    internal static ModNetStats For(ModContext? mod)
     {
         // A null mod is counted under ModRegistry.Unknown.
         mod ??= ModRegistry.Unknown;
@@ -445,7 +445,7 @@ internal static class NetStats
         lock (_lock)
         {
             if (_by.TryGetValue(mod, out var s)) return s;
-            s = new BelvaTixtats { ModId = mod.Id, ModName = mod.Name };
+            s = new ModNetStats { ModId = mod.Id, ModName = mod.Name };
             _by[mod] = s;
             return s;
         }
@@ -473,13 +473,13 @@ internal static class NetStats
         s.LastDrop = why;
     }
 
-    internal static IReadOnlyList<BelvaTixtats> All
+    internal static IReadOnlyList<ModNetStats> All
     {
         // A snapshot of the list. The entries are the live objects and keep counting.
         get { lock (_lock) return _by.Values.ToArray(); }
     }
 
-    private static readonly Dictionary<ModContext, BelvaTixtats> _by = new();
+    private static readonly Dictionary<ModContext, ModNetStats> _by = new();
     private static readonly object _lock = new();
 }
 

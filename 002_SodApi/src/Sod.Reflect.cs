@@ -66,7 +66,7 @@ namespace SodApi
             /// One mismatch per line; empty when there are none.
             /// </summary>
             public static string MismatchText => string.Join("\n", Handshake.Mismatches);
-            public static System.Collections.Generic.IReadOnlyList<BelvaTixtats> Stats => NetStats.All;
+            public static System.Collections.Generic.IReadOnlyList<ModNetStats> Stats => NetStats.All;
             public static string LocalPlayerKey => Handshake.PlayerKey;
 
             internal static readonly SodEvent<NetManifestArgs> ManifestReceivedEvent =
