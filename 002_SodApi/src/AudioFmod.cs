@@ -36,19 +36,19 @@ namespace SodApi
         }
 
         // The game's volume sliders, read by path. A slider that cannot be read is ignored.
-        private sealed class Vcab
+        private sealed class VcaEntry
         {
             public global::FMOD.Studio.VCA H;
             public bool Ok;
             public bool Failed;
         }
 
-        private static readonly Dictionary<string, Vcab> _vca = new Dictionary<string, Vcab>();
+        private static readonly Dictionary<string, VcaEntry> _vca = new Dictionary<string, VcaEntry>();
 
         internal static float Vca(string path)
         {
             // One entry per path, created on first request and kept for good.
-            if (!_vca.TryGetValue(path, out Vcab v)) _vca[path] = v = new Vcab();
+            if (!_vca.TryGetValue(path, out VcaEntry v)) _vca[path] = v = new VcaEntry();
             // A slider that once threw always reads as full volume from then on.
             if (v.Failed) return 1f;
             try
@@ -64,7 +64,7 @@ namespace SodApi
             }
         }
 
-        private static float VcaRaw(Vcab v, string path)
+        private static float VcaRaw(VcaEntry v, string path)
         {
             // An invalid handle is looked up again on every call without being marked failed.
             if (!v.Ok)
