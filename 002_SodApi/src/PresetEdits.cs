@@ -387,7 +387,7 @@ internal static class PresetEdits
             if (so == null || p == null) { waiting = true; continue; }
             // The original is recorded only the first time a key is applied, before any write, so
             // later edits never replace it and restoring returns the game's own value.
-            try { if (!_defaults.ContainsKey(kv.Key)) _defaults[kv.Key] = Format(p.GetValue(so)); if (Parse(kv.Value.V, p.PropertyType, out var neww)) { p.SetValue(so, neww); _applied.Add(kv.Key); } }
+            try { if (!_defaults.ContainsKey(kv.Key)) _defaults[kv.Key] = Format(p.GetValue(so)); if (Parse(kv.Value.V, p.PropertyType, out var parsed)) { p.SetValue(so, parsed); _applied.Add(kv.Key); } }
             catch (Exception e) { Kit.Self.Log.Once($"preset-set:{kv.Key}", $"Presets: {kv.Key} could not be set: {Guard.Unwrap(e).Message}", LogLevel.Warning); }
         }
         // Copied to a list because keys are removed while looping. A key applied earlier that no
@@ -400,7 +400,7 @@ internal static class PresetEdits
                 var so = Find(parts[0], parts[1], out var m);
                 var p = Prop(m, parts[2]);
                 if (so != null && p != null && _defaults.TryGetValue(key, out var d))
-                    try { if (Parse(d, p.PropertyType, out var neww)) p.SetValue(so, neww); } catch { }
+                    try { if (Parse(d, p.PropertyType, out var parsed)) p.SetValue(so, parsed); } catch { }
             }
         foreach (var v in want.Values) if (v.Q > _seq) _seq = v.Q;
         // Retries run only while the world is not ready; after that a preset that still cannot be

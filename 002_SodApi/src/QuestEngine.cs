@@ -1975,9 +1975,9 @@ internal static class QuestEngine
                 var oq = QuestRegistry.Find(m.Q);
                 // The offer index is range-checked. An index out of range means an offer with no
                 // OfferDef, not a rejection.
-                var ooffer = oq != null && m.N >= 0 && m.N < oq.OfferList.Count ? oq.OfferList[m.N] : null;
+                var offer = oq != null && m.N >= 0 && m.N < oq.OfferList.Count ? oq.OfferList[m.N] : null;
                 // The "no work" banner goes only to a player who asked a named giver (H not 0).
-                if (oq != null && HostOffer(oq, from, CitizenRef.FromRaw(m.H), ooffer) == null
+                if (oq != null && HostOffer(oq, from, CitizenRef.FromRaw(m.H), offer) == null
                     && m.H != 0)
                     HudService.Send(oq.Mod, HudService.Kind.Header, QuestText.NoWork, NotifyStyle.Error, null, null, 0, Audience.Player(from));
                 break;
