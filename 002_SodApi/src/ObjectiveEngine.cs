@@ -10,7 +10,7 @@ namespace SodApi;
 /// The marker a native objective carries in its chapter string: which mod
 /// and which record it belongs to.
 /// </summary>
-internal static class Marker
+internal static class ObjectiveMarker
 {
     /// <summary>
     /// Builds the chapter-string marker: "sodapi1|" followed by the record as JSON. Parse reads
@@ -48,7 +48,7 @@ internal static class Marker
 }
 
 /// <summary>The only place that knows the shape of the native objective.</summary>
-internal static class Native
+internal static class NativeObjective
 {
     /// <summary>
     /// Filled on first use and kept for the process: the chosen constructor and its parameter list
@@ -102,7 +102,7 @@ internal static class Native
                 // probably already over anyway.
                 ["newDelay"] = 0f,
                 ["newRemoveObjectives"] = false,
-                ["newChapterString"] = Marker.Write(rec),
+                ["newChapterString"] = ObjectiveMarker.Write(rec),
                 ["newIsSilent"] = true,
                 ["newAllowCrouchPromt"] = false,
                 ["newForceBottom"] = false,
@@ -130,7 +130,7 @@ internal static class Native
         var queue = o.queueElement;
         // Rewritten only when the stored marker no longer parses. A marker that parses is kept as
         // it is, even if the record has since changed.
-        if (queue != null && Marker.Parse(queue.chapterString) == null) queue.chapterString = Marker.Write(rec);
+        if (queue != null && ObjectiveMarker.Parse(queue.chapterString) == null) queue.chapterString = ObjectiveMarker.Write(rec);
 
         var n = NameFor(rec, rec.Definition);
         // A null name leaves the game's name in place.
@@ -151,7 +151,7 @@ internal static class Native
     internal static void WriteMarker(Objective o, CaseObjective rec)
     {
         var queue = o.queueElement;
-        if (queue != null) queue.chapterString = Marker.Write(rec);
+        if (queue != null) queue.chapterString = ObjectiveMarker.Write(rec);
     }
 
     // ---- finding the native object ----------------------------------
