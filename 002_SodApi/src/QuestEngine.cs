@@ -1529,31 +1529,31 @@ internal static class QuestEngine
             var role = f.Role != null ? run.Citizen(f.Role) : CitizenRef.None;
             switch (f.Kind)
             {
-                case QuestFail.K.Dead:
+                case QuestFail.FailKind.Dead:
                     var dn = role.Native;
                     hit = dn != null && dn.isDead;
                     break;
-                case QuestFail.K.KnockedOut:
+                case QuestFail.FailKind.KnockedOut:
                     var kn = role.Native;
                     var kai = kn != null ? kn.ai : null;
                     hit = kai != null && kai.ko;
                     break;
-                case QuestFail.K.ItemLost:
+                case QuestFail.FailKind.ItemLost:
                     hit = ItemLost(run, f.Role);
                     break;
-                case QuestFail.K.Spotted:
-                case QuestFail.K.SpottedBy:
+                case QuestFail.FailKind.Spotted:
+                case QuestFail.FailKind.SpottedBy:
                     // Only spots of players still in the session, or of this peer, count.
                     // SpottedBy also needs the spotter to be the bound role.
                     foreach (var s in spotted)
                         if (SessionState.Contains(s.player.Id) || s.player.IsLocal)
-                            if (f.Kind == QuestFail.K.Spotted || s.spotter == role)
+                            if (f.Kind == QuestFail.FailKind.Spotted || s.spotter == role)
                             {
                                 hit = true;
                                 who = s.player;
                             }
                     break;
-                case QuestFail.K.NoticedBy:
+                case QuestFail.FailKind.NoticedBy:
                     var nn = role.Native;
                     if (nn != null)
                     {
@@ -1591,7 +1591,7 @@ internal static class QuestEngine
                         }
                     }
                     break;
-                case QuestFail.K.TooFar:
+                case QuestFail.FailKind.TooFar:
                     var tfn = role.Native;
                     if (tfn != null)
                     {
@@ -1614,7 +1614,7 @@ internal static class QuestEngine
                         }
                     }
                     break;
-                case QuestFail.K.Custom:
+                case QuestFail.FailKind.Custom:
                     if (f.Check != null)
                     {
                         var ctx = new QuestContext(run, run.Acceptor);
@@ -1764,7 +1764,7 @@ internal static class QuestEngine
         // The spotting feed is subscribed lazily, on the first quest with a Spotted or SpottedBy
         // fail, and only once.
         foreach (var f in AllFails(q))
-            if (f.Kind == QuestFail.K.Spotted || f.Kind == QuestFail.K.SpottedBy)
+            if (f.Kind == QuestFail.FailKind.Spotted || f.Kind == QuestFail.FailKind.SpottedBy)
                 EnsureSpotted();
         foreach (var r in Live())
             if (r.Def == null && r.D.Q == q.Key)

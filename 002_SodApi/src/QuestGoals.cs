@@ -175,9 +175,9 @@ public sealed class QuestGoal
 /// </summary>
 public sealed class QuestFail
 {
-    internal enum K : byte { Dead, KnockedOut, ItemLost, Spotted, SpottedBy, NoticedBy, PlayerKo, TooFar, Custom }
+    internal enum FailKind : byte { Dead, KnockedOut, ItemLost, Spotted, SpottedBy, NoticedBy, PlayerKo, TooFar, Custom }
 
-    internal K Kind;
+    internal FailKind Kind;
     internal string Role;
     /// <summary>
     /// TooFar replaces non-positive inputs with 60 metres and 30 seconds. For example, TooFar("x",
@@ -195,7 +195,7 @@ public sealed class QuestFail
     internal bool RetryStage;
     internal string ThenStage;
 
-    private QuestFail(K kind, string role = null)
+    private QuestFail(FailKind kind, string role = null)
     {
         Kind = kind;
         // Kinds without a citizen or item, such as Spotted and PlayerKnockedOut, keep Role as
@@ -204,34 +204,34 @@ public sealed class QuestFail
     }
 
     /// <summary>The citizen is dead.</summary>
-    public static QuestFail CitizenDead(string citizen) => new(K.Dead, citizen);
+    public static QuestFail CitizenDead(string citizen) => new(FailKind.Dead, citizen);
 
     /// <summary>The citizen is knocked out.</summary>
-    public static QuestFail CitizenKnockedOut(string citizen) => new(K.KnockedOut, citizen);
+    public static QuestFail CitizenKnockedOut(string citizen) => new(FailKind.KnockedOut, citizen);
 
     /// <summary>The item is gone.</summary>
-    public static QuestFail ItemLost(string item) => new(K.ItemLost, item);
+    public static QuestFail ItemLost(string item) => new(FailKind.ItemLost, item);
 
     /// <summary>The player has been observed by anyone.</summary>
-    public static QuestFail Spotted() => new(K.Spotted);
+    public static QuestFail Spotted() => new(FailKind.Spotted);
 
     /// <summary>The player has been observed by this citizen.</summary>
-    public static QuestFail SpottedBy(string citizen) => new(K.SpottedBy, citizen);
+    public static QuestFail SpottedBy(string citizen) => new(FailKind.SpottedBy, citizen);
 
     /// <summary>The player was noticed by this citizen.</summary>
-    public static QuestFail NoticedBy(string citizen) => new(K.NoticedBy, citizen);
+    public static QuestFail NoticedBy(string citizen) => new(FailKind.NoticedBy, citizen);
 
     /// <summary>The player is knocked out.</summary>
-    public static QuestFail PlayerKnockedOut() => new(K.PlayerKo);
+    public static QuestFail PlayerKnockedOut() => new(FailKind.PlayerKo);
 
     /// <summary>The citizen got more than <paramref name="distance"/> metres from
     /// the player for <paramref name="seconds"/>.</summary>
     public static QuestFail TooFar(string citizen, float distance = 60f, double seconds = 30)
-        => new(K.TooFar, citizen) { Distance = distance > 0 ? distance : 60f, Seconds = seconds > 0 ? seconds : 30 };
+        => new(FailKind.TooFar, citizen) { Distance = distance > 0 ? distance : 60f, Seconds = seconds > 0 ? seconds : 30 };
 
     /// <summary>A host-side check, with an optional reason.</summary>
     public static QuestFail When(Func<QuestContext, bool> check, LocalizedText reason = null)
-        => new(K.Custom) { Check = check, ReasonText = reason };
+        => new(FailKind.Custom) { Check = check, ReasonText = reason };
 
     /// <summary>On failure, retry the current stage instead of ending the quest.</summary>
     public QuestFail Retry() { RetryStage = true; ThenStage = null; return this; }
@@ -246,7 +246,7 @@ public sealed class QuestFail
     /// Only the player being knocked out and the citizen straying too far are judged for the local
     /// player. All other failure kinds are host-side checks.
     /// </summary>
-    internal bool IsLocal => Kind is K.PlayerKo or K.TooFar;
+    internal bool IsLocal => Kind is FailKind.PlayerKo or FailKind.TooFar;
 
     /// <summary>
     /// With no Role this prints the kind followed by a trailing space.
@@ -260,8 +260,8 @@ public sealed class QuestFail
 /// </summary>
 public sealed class QuestQuestion
 {
-    internal enum K : byte { Who, Where, Choice }
-    internal K Kind;
+    internal enum QuestionKind : byte { Who, Where, Choice }
+    internal QuestionKind Kind;
     internal LocalizedText TextValue;
     /// <summary>
     /// Where stores its place here too. The value is trimmed but, unlike the goal and failure
@@ -283,12 +283,12 @@ public sealed class QuestQuestion
 
     /// <summary>A question answered by a citizen.</summary>
     public static QuestQuestion Who(LocalizedText question, string citizen, int decoys = 3)
-        => new() { Kind = K.Who, TextValue = question, Role = citizen?.Trim(),
+        => new() { Kind = QuestionKind.Who, TextValue = question, Role = citizen?.Trim(),
             Decoys = Math.Clamp(decoys, 1, 3) };
 
     /// <summary>A question answered by a place.</summary>
     public static QuestQuestion Where(LocalizedText question, string place, int decoys = 3)
-        => new() { Kind = K.Where, TextValue = question, Role = place?.Trim(),
+        => new() { Kind = QuestionKind.Where, TextValue = question, Role = place?.Trim(),
             Decoys = Math.Clamp(decoys, 1, 3) };
 
     /// <summary>A question with its own options and the index of the correct one.</summary>
@@ -300,6 +300,6 @@ public sealed class QuestQuestion
             throw new ArgumentException("A choice question needs 2 to 4 options.", nameof(options));
         if (correct < 0 || correct >= options.Length)
             throw new ArgumentOutOfRangeException(nameof(correct));
-        return new() { Kind = K.Choice, TextValue = question, Correct = correct, Options = options };
+        return new() { Kind = QuestionKind.Choice, TextValue = question, Correct = correct, Options = options };
     }
 }

@@ -104,7 +104,7 @@ internal static class QuestLocal {
     /// are throttled per run the same way goal claims are.</summary>
     static void LocalFail(QuestRun run, List<QuestFail> fails, string scope) {
         for(int i = 0; i < fails.Count; i++) {
-            if(fails[i].Kind != QuestFail.K.PlayerKo) continue;
+            if(fails[i].Kind != QuestFail.FailKind.PlayerKo) continue;
             // Example: scope "s2", fail index 1, D.N 4 gives witness "f|s2|1" and throttle key
             // "fail:4:f|s2|1".
             string wit = "f|" + scope + "|" + i;
@@ -139,9 +139,9 @@ internal static class QuestLocal {
     }
 
     static IEnumerable<string> AllItemFails(ModQuest q) {
-        foreach(QuestFail f in q.FailList) if(f.Kind == QuestFail.K.ItemLost && f.Role != null) yield return f.Role;
+        foreach(QuestFail f in q.FailList) if(f.Kind == QuestFail.FailKind.ItemLost && f.Role != null) yield return f.Role;
         foreach(StageDef s in q.StageList) foreach(QuestFail f in s.Fails)
-                if(f.Kind == QuestFail.K.ItemLost && f.Role != null) yield return f.Role;
+                if(f.Kind == QuestFail.FailKind.ItemLost && f.Role != null) yield return f.Role;
     }
 
     static bool Met(QuestRun run, QuestGoal g, int i, long nowMin) {
@@ -340,12 +340,12 @@ internal static class QuestLocal {
             List<int> opts = gd.Q[k];
             LocalizedText[] choices = new LocalizedText[opts.Count];
             // Place lookup once, not per option.
-            QuestPlace where = q.Kind == QuestQuestion.K.Where ? run.Place(q.Role) : default;
+            QuestPlace where = q.Kind == QuestQuestion.QuestionKind.Where ? run.Place(q.Role) : default;
             for(int i = 0; i < opts.Count; i++) {
                 int raw = opts[i];
                 string name = q.Kind switch {
-                    QuestQuestion.K.Who => CitizenRef.FromRaw(raw).Name,
-                    QuestQuestion.K.Where => where.Kind == QuestPlaceKind.Building ? new BuildingRef(raw).Name : new AddressRef(raw).Name,
+                    QuestQuestion.QuestionKind.Who => CitizenRef.FromRaw(raw).Name,
+                    QuestQuestion.QuestionKind.Where => where.Kind == QuestPlaceKind.Building ? new BuildingRef(raw).Name : new AddressRef(raw).Name,
                     _ => raw >= 0 && raw < q.Options.Length ? (q.Options[raw]?.Resolve() ?? "") : ""
                 };
                 // An option with no resolvable name shows as "#" plus its raw value.

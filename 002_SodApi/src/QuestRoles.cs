@@ -325,7 +325,7 @@ internal static class QuestRoles
 
             switch (qq.Kind)
             {
-                case QuestQuestion.K.Who:
+                case QuestQuestion.QuestionKind.Who:
                 {
                     correctId = run.Citizen(qq.Role).Id;
                     opts.Add(correctId);
@@ -342,7 +342,7 @@ internal static class QuestRoles
                     }
                     break;
                 }
-                case QuestQuestion.K.Where:
+                case QuestQuestion.QuestionKind.Where:
                 {
                     var place = run.Place(qq.Role);
                     correctId = place.Id;

@@ -124,11 +124,11 @@ namespace SodApi
 
                                 switch (a.Kind)
                                 {
-                                    case QuestQuestion.K.Who:
+                                    case QuestQuestion.QuestionKind.Who:
                                         NeedsRoleExists(a.Role, what + " question", RoleKind.Citizen);
                                         break;
 
-                                    case QuestQuestion.K.Where:
+                                    case QuestQuestion.QuestionKind.Where:
                                         NeedsRoleExists(a.Role, what + " question", RoleKind.Place);
                                         break;
                                 }
@@ -205,17 +205,17 @@ namespace SodApi
             // checked below.
             switch (f.Kind)
             {
-                case QuestFail.K.Dead:
-                case QuestFail.K.KnockedOut:
-                case QuestFail.K.SpottedBy:
-                case QuestFail.K.NoticedBy:
-                case QuestFail.K.TooFar:
+                case QuestFail.FailKind.Dead:
+                case QuestFail.FailKind.KnockedOut:
+                case QuestFail.FailKind.SpottedBy:
+                case QuestFail.FailKind.NoticedBy:
+                case QuestFail.FailKind.TooFar:
                     // The kinds go in as an explicit array because a delegate call cannot use the
                     // params form.
                     role(f.Role, what + " " + f.Kind, new[] { RoleKind.Citizen });
                     break;
 
-                case QuestFail.K.ItemLost:
+                case QuestFail.FailKind.ItemLost:
                     role(f.Role, what + " ItemLost", new[] { RoleKind.Item });
                     break;
             }

@@ -367,14 +367,14 @@ namespace SodApi
             string who = f.Role != null ? RoleName(run, f.Role) : "";
             switch (f.Kind)
             {
-                case QuestFail.K.Dead: return string.Format(RDead.Resolve(), who);
-                case QuestFail.K.KnockedOut: return string.Format(RKo.Resolve(), who);
-                case QuestFail.K.ItemLost: return string.Format(RLost.Resolve(), who);
-                case QuestFail.K.Spotted: return RSpotted.Resolve();
-                case QuestFail.K.SpottedBy: return string.Format(RSpottedBy.Resolve(), who);
-                case QuestFail.K.NoticedBy: return string.Format(RNoticed.Resolve(), who);
-                case QuestFail.K.PlayerKo: return RPlayerKo.Resolve();
-                case QuestFail.K.TooFar: return string.Format(RFar.Resolve(), who);
+                case QuestFail.FailKind.Dead: return string.Format(RDead.Resolve(), who);
+                case QuestFail.FailKind.KnockedOut: return string.Format(RKo.Resolve(), who);
+                case QuestFail.FailKind.ItemLost: return string.Format(RLost.Resolve(), who);
+                case QuestFail.FailKind.Spotted: return RSpotted.Resolve();
+                case QuestFail.FailKind.SpottedBy: return string.Format(RSpottedBy.Resolve(), who);
+                case QuestFail.FailKind.NoticedBy: return string.Format(RNoticed.Resolve(), who);
+                case QuestFail.FailKind.PlayerKo: return RPlayerKo.Resolve();
+                case QuestFail.FailKind.TooFar: return string.Format(RFar.Resolve(), who);
                 default: return RFailed.Resolve();
             }
         }
