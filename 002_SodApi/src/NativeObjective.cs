@@ -27,7 +27,7 @@ internal static class ObjectiveMarker
             T = r.FallbackText,
             B = r.CompletedBy.Id,
         };
-        return "sodapi1|" + JsonSerializer.Serialize(dto);
+        return ObjectiveEngine.MarkerPrefix + JsonSerializer.Serialize(dto);
     }
 
     /// <summary>
@@ -36,11 +36,10 @@ internal static class ObjectiveMarker
     /// </summary>
     internal static ObjMarkerDto? Parse(string? s)
     {
-        if (s == null || !s.StartsWith("sodapi1|", StringComparison.Ordinal)) return null;
+        if (s == null || !s.StartsWith(ObjectiveEngine.MarkerPrefix, StringComparison.Ordinal)) return null;
         try
         {
-            // 8 is the length of "sodapi1|". The prefix and this number must change together.
-            var dto = JsonSerializer.Deserialize<ObjMarkerDto>(s.Substring(8));
+            var dto = JsonSerializer.Deserialize<ObjMarkerDto>(s.Substring(ObjectiveEngine.MarkerPrefix.Length));
             return dto != null && !string.IsNullOrEmpty(dto.M) && !string.IsNullOrEmpty(dto.K) ? dto : null;
         }
         catch (Exception) { return null; }
