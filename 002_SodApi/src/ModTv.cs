@@ -160,7 +160,7 @@ public sealed class TvProgrammeBuilder
       // Repeats every 1440 minutes, starting the given number of minutes after midnight.
       // Out-of-range parts are clamped, not wrapped. Example: 9:30 gives 570, and minute 75
       // becomes 59.
-      _p.Times.Add(new(1440, Math.Clamp(hour, 0, 23) * 60 + Math.Clamp(minute, 0, 59), length));
+      _p.Times.Add(new(TvEngine.MinutesPerDay, Math.Clamp(hour, 0, 23) * 60 + Math.Clamp(minute, 0, 59), length));
       return this;
    }
 
@@ -169,7 +169,7 @@ public sealed class TvProgrammeBuilder
    {
       // The repeat is one week (7 × 1440 = 10080 minutes), and the weekday's integer value is the
       // day index. Example: day value 2 at 8:15 gives 2880 + 495 = 3375.
-      _p.Times.Add(new(10080, (int)day * 1440 + Math.Clamp(hour, 0, 23) * 60 + Math.Clamp(minute, 0, 59), length));
+      _p.Times.Add(new(TvEngine.MinutesPerWeek, (int)day * TvEngine.MinutesPerDay + Math.Clamp(hour, 0, 23) * 60 + Math.Clamp(minute, 0, 59), length));
       return this;
    }
 }

@@ -182,7 +182,7 @@ internal static class QuestEngine
             return "it was already completed";
         // Compares in-game day numbers: a completion at minute 2000 (day 1) blocks until minute
         // 2880 (day 2). A completion at minute 0 is ignored by the L > 0 test.
-        if (q.RepeatValue == QuestRepeat.PerDay && st.L > 0 && st.L / 1440 == now / 1440)
+        if (q.RepeatValue == QuestRepeat.PerDay && st.L > 0 && st.L / TimeCalendar.MinutesPerDay == now / TimeCalendar.MinutesPerDay)
             return "it was already completed today";
         // X is written whenever an active run ends, so the cooldown also follows a fail or an
         // abandon. Declined offers never set it.

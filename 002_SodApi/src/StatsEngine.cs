@@ -110,7 +110,7 @@ internal static class StatsEngine
         if (minutes <= 0) return;
         _lastMinute = now;
         // Example: a rate of 3 per hour over 90 minutes adds 3 * 90 / 60 = 4.5.
-        if (minutes > 1440) minutes = 1440;                                            // at most one in-game day per drift
+        if (minutes > TimeCalendar.MinutesPerDay) minutes = TimeCalendar.MinutesPerDay;   // at most one in-game day per drift
         foreach (var s in AllStats())
         {
             if (!Live(s)) continue;
