@@ -176,7 +176,7 @@ internal static class CitizenSync {
 			var mine = OrderEngine.FindForwarded(m.I); // a host message must never resolve a local citizen that shares the number
 			if (mine == null) return;
 			OrderEngine.ApplyUpdate(mine, (CitizenOrderState)m.S, (CitizenOrderEnd)m.E, m.X ?? "", m.A, m.U,
-				m.P is { Length: 3 } ? new((float)m.P[0], (float)m.P[1], (float)m.P[2]) : null);
+				m.P is { Length: 3 } ? new(m.P[0], m.P[1], m.P[2]) : null);
 			break;
 		case OpSay:
 			OnSay(from, m);
@@ -196,7 +196,7 @@ internal static class CitizenSync {
 		case OpSpotted:
 			if (!Sod.Session.IsClient || !from.IsHost || !GameState.WorldReady) return;
 			CitizenSenses.RaiseRemoteSpotted(CitizenRef.FromRaw(m.C), new PlayerRef(m.Pl), m.Es, m.Il, m.Tr,
-				m.P is { Length: 3 } ? new((float)m.P[0], (float)m.P[1], (float)m.P[2]) : Vector3.zero, new RoomRef(m.Rm));
+				m.P is { Length: 3 } ? new(m.P[0], m.P[1], m.P[2]) : Vector3.zero, new RoomRef(m.Rm));
 			break;
 		}
 	}

@@ -43,14 +43,14 @@ public abstract class ComputerRulesBuilder<TSelf> where TSelf : ComputerRulesBui
     {
         // A null array counts as empty, so OnlyAt() with no addresses matches no computer at all.
         var set = new System.Collections.Generic.HashSet<AddressRef>(addresses ?? System.Array.Empty<AddressRef>());
-        return Where((System.Func<ComputerInfo, bool>)(c => set.Contains(c.Address)));
+        return Where(c => set.Contains(c.Address));
     }
 
     public TSelf OnlyAtAddressTypes(params string[] addressPresets)
     {
         // Preset names match ignoring case. An empty set matches nothing.
         var set = new System.Collections.Generic.HashSet<string>(addressPresets ?? System.Array.Empty<string>(), System.StringComparer.OrdinalIgnoreCase);
-        return Where((System.Func<ComputerInfo, bool>)(c =>
+        return Where(c =>
         {
             // Any exception while reading native game objects counts as no match rather than
             // reaching the caller.
@@ -63,13 +63,13 @@ public abstract class ComputerRulesBuilder<TSelf> where TSelf : ComputerRulesBui
             {
                 return false;
             }
-        }));
+        });
     }
 
     public TSelf OnlyAtCompanies(params string[] companyPresets)
     {
         var set = new System.Collections.Generic.HashSet<string>(companyPresets ?? System.Array.Empty<string>(), System.StringComparer.OrdinalIgnoreCase);
-        return Where((System.Func<ComputerInfo, bool>)(c =>
+        return Where(c =>
         {
             try
             {
@@ -80,12 +80,12 @@ public abstract class ComputerRulesBuilder<TSelf> where TSelf : ComputerRulesBui
             {
                 return false;
             }
-        }));
+        });
     }
 
     public TSelf OnlyInHomes()
     {
-        return Where((System.Func<ComputerInfo, bool>)(c =>
+        return Where(c =>
         {
             try
             {
@@ -96,12 +96,12 @@ public abstract class ComputerRulesBuilder<TSelf> where TSelf : ComputerRulesBui
             {
                 return false;
             }
-        }));
+        });
     }
 
     public TSelf OnlyAtWork()
     {
-        return Where((System.Func<ComputerInfo, bool>)(c =>
+        return Where(c =>
         {
             try
             {
@@ -112,7 +112,7 @@ public abstract class ComputerRulesBuilder<TSelf> where TSelf : ComputerRulesBui
             {
                 return false;
             }
-        }));
+        });
     }
 
     public TSelf ForAccounts(System.Func<CitizenRef, bool> filter)
@@ -121,19 +121,19 @@ public abstract class ComputerRulesBuilder<TSelf> where TSelf : ComputerRulesBui
         CheckOpen();
         // The single-argument filter is wrapped to ignore the computer, so it sits in the same
         // list as the owner and employee rules.
-        AccountRules.Add((System.Func<CitizenRef, ComputerInfo, bool>)((u, _) => filter(u)));
+        AccountRules.Add((u, _) => filter(u));
         return (TSelf)(object)this;
     }
 
     public TSelf ForAccounts(params CitizenRef[] citizens)
     {
         var set = new System.Collections.Generic.HashSet<CitizenRef>(citizens ?? System.Array.Empty<CitizenRef>());
-        return ForAccounts((System.Func<CitizenRef, bool>)(u => set.Contains(u)));
+        return ForAccounts(u => set.Contains(u));
     }
 
     public TSelf OnlyOwnerAccount()
     {
-        return Account((System.Func<CitizenRef, ComputerInfo, bool>)((u, c) =>
+        return Account((u, c) =>
         {
             try
             {
@@ -150,12 +150,12 @@ public abstract class ComputerRulesBuilder<TSelf> where TSelf : ComputerRulesBui
             {
                 return false;
             }
-        }));
+        });
     }
 
     public TSelf OnlyEmployeeAccount()
     {
-        return Account((System.Func<CitizenRef, ComputerInfo, bool>)((u, c) =>
+        return Account((u, c) =>
         {
             try
             {
@@ -170,6 +170,6 @@ public abstract class ComputerRulesBuilder<TSelf> where TSelf : ComputerRulesBui
             {
                 return false;
             }
-        }));
+        });
     }
 }

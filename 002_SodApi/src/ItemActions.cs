@@ -117,7 +117,7 @@ internal static class ItemActions
             else _giveRate[from.Id] = (now, 1);
         }
         var item = ItemRegistry.Find(wire.N);
-        if (item == null || item.Disposed) { Kit.Log?.LogWarning($"Items: {(PlayerRef)from} gave you '{wire.N}', but no mod on this machine declares that item."); return; }
+        if (item == null || item.Disposed) { Kit.Log?.LogWarning($"Items: {from} gave you '{wire.N}', but no mod on this machine declares that item."); return; }
         // Deferred rather than dropped, so a give arriving during loading is applied once the
         // world is ready.
         if (!GameState.WorldReady) { Sod.Game.WhenWorldReady(() => Give(item)); return; }

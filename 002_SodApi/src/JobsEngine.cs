@@ -195,7 +195,7 @@ internal static class JobsEngine
     /// </summary>
     internal static void Apply()
     {
-        if (!MainThreadQueue.IsMain) { MainThreadQueue.Post(Kit.Self, (Action)Apply); return; }
+        if (!MainThreadQueue.IsMain) { MainThreadQueue.Post(Kit.Self, Apply); return; }
         var jc = SideJobController.Instance;
         if (jc == null) return;
 

@@ -140,7 +140,7 @@ internal static class ActionRegistry
         {
             _byPtr = new Dictionary<IntPtr, Entry>(_byPtr) { [((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)g).Pointer] = new Entry(EntryKind.Retired, a) };
             _retiredObjects.Add(g);
-            if (a.GamePreset != null) _retiredObjects.Add((object)a.GamePreset);
+            if (a.GamePreset != null) _retiredObjects.Add(a.GamePreset);
         }
     }
 }

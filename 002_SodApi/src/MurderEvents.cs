@@ -250,7 +250,7 @@ internal static class MurderEvents
         // 1..65535 as nobody.
         Forward(EventWire.Write(KBody, 28)
             .I(args.MurderId).I(args.Victim.Id).I(args.Murderer.Id).I((int)args.Phase)
-            .I(args.DiscoveredBy.Id).I((int)args.How).I((int)by.Id));
+            .I(args.DiscoveredBy.Id).I((int)args.How).I(by.Id));
     }
 
     /// <summary>A client's report of a body: the host raises it and forwards it to every client.</summary>

@@ -284,7 +284,7 @@ internal static class NewsEngine
             if (d == null || day < d.D || day >= d.D + d.N || !Live(d)) continue;
             // Out-of-range slot values from a save are pinned to 0..3 so they can't index past the
             // array.
-            var sl = Math.Clamp((int)d.S, 0, 3);
+            var sl = Math.Clamp(d.S, 0, 3);
             // On a murder day an unforced main story moves to the Headline slot. It lands there
             // only if no newer story already holds that slot.
             if (sl == (int)NewsSlot.MainHeadline && itsMurder && !d.F) sl = (int)NewsSlot.Headline;

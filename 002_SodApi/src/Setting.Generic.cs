@@ -331,7 +331,7 @@ public sealed class Setting<T> : Setting
                         if (v == null) return _default;
                         // Flags enums accept any bit combination. Other enums must match a defined
                         // value.
-                        if (typeof(T).IsDefined(typeof(FlagsAttribute), false) || Enum.IsDefined(typeof(T), (object)v)) return v;
+                        if (typeof(T).IsDefined(typeof(FlagsAttribute), false) || Enum.IsDefined(typeof(T), v)) return v;
                         return _default;
                     }
                     return v;

@@ -183,7 +183,7 @@ public static partial class Sod
 
         /// <summary>The game's built-in debug print (Game.printDebug, level 2). Toggle-off restores
         /// the recorded values.</summary>
-        public static bool GameDebugLog { get => _gameDebug; set { _gameDebug = value; if (MainThreadQueue.IsMain) ApplyGameDebug(); else MainThreadQueue.Post(Kit.Self, (Action)ApplyGameDebug); } }
+        public static bool GameDebugLog { get => _gameDebug; set { _gameDebug = value; if (MainThreadQueue.IsMain) ApplyGameDebug(); else MainThreadQueue.Post(Kit.Self, ApplyGameDebug); } }
         /// <summary>
         /// Holds the requested toggle state. The setter records it before applying, so a deferred
         /// apply reads the latest value.

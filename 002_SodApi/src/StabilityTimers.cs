@@ -374,7 +374,7 @@ public sealed class ModTimers : IDisposable
         {
             if (_stale || s.State != TimerState.Pending || s.Waiting || s.Due > m) return;
             ushort owner = s.By == 0 ? (ushort)1 : s.By;
-            int missed = s.Repeating ? (int)Math.Min((long)int.MaxValue, (m - s.Due) / s.Interval) : 0;
+            int missed = s.Repeating ? (int)Math.Min(int.MaxValue, (m - s.Due) / s.Interval) : 0;
             args = new TimerArgs
             {
                 Owner = this,
