@@ -102,7 +102,7 @@ internal static partial class ObjectiveEngine
         if (qe == null) return;
         var entry = qe.entryRef;
         if (entry == null || !entry.StartsWith(EntryPrefix, System.StringComparison.Ordinal)) return;
-        var marker = ObjectiveMarker.Parse(qe.chapterString);
+        var marker = Marker.Parse(qe.chapterString);
         if (marker == null) return;
         var def = DefOf(marker.M, marker.K);
         if (def != null) o.name = Format(def, GoalFrom(marker.G), marker.A ?? System.Array.Empty<string>());
@@ -584,7 +584,7 @@ internal static partial class ObjectiveEngine
 
     private static CaseObjective FromNative(string id, Objective o, Case c)
     {
-        var m = ObjectiveMarker.Parse(o.queueElement.chapterString);
+        var m = Marker.Parse(o.queueElement.chapterString);
         // A marker in the game objective takes precedence; without one the id alone must split
         // into mod and key.
         if (m == null && !SplitId(id, out _, out _)) return null; // not ours
@@ -623,15 +623,15 @@ internal static partial class ObjectiveEngine
         if (c == null) return; // stays Active; Poll tries again
         rec.CaseName = c.name ?? rec.CaseName;
         // A game objective already holding this id is adopted rather than created a second time.
-        var o = NativeObjective.FindIn(c, EntryPrefix + rec.Id);
+        var o = Native.FindIn(c, EntryPrefix + rec.Id);
         // Changes that came from another peer or a save run inside KitReplay with their sender;
         // local changes do not.
         bool wrap = origin != Origin.Local;
         if (wrap) KitReplay.Enter(from);
         try
         {
-            if (o == null) o = NativeObjective.Create(c, rec);
-            else NativeObjective.Adopt(o, rec);
+            if (o == null) o = Native.Create(c, rec);
+            else Native.Adopt(o, rec);
         }
         finally
         {
@@ -646,15 +646,15 @@ internal static partial class ObjectiveEngine
         if (o == null)
         {
             var c = ResolveCase(rec);
-            if (c != null) o = rec.NativeValue = NativeObjective.FindIn(c, EntryPrefix + rec.Id);
+            if (c != null) o = rec.NativeValue = Native.FindIn(c, EntryPrefix + rec.Id);
         }
         if (o == null) return;
         // The marker is written before ending, so the save holds the final state even if the game
         // had already ended the objective.
-        NativeObjective.WriteMarker(o, rec);
+        Native.WriteMarker(o, rec);
         // An objective the game has already ended is only tidied, never completed or cancelled a
         // second time.
-        if (o.isComplete || o.isCancelled) { NativeObjective.Tidy(o); return; }
+        if (o.isComplete || o.isCancelled) { Native.Tidy(o); return; }
         bool wrap = origin != Origin.Local;
         if (wrap) KitReplay.Enter(from);
         try
@@ -666,7 +666,7 @@ internal static partial class ObjectiveEngine
         {
             if (wrap) KitReplay.Exit();
         }
-        NativeObjective.Tidy(o);
+        Native.Tidy(o);
     }
 
     internal static Case CaseOf(CaseObjective rec)
@@ -691,7 +691,7 @@ internal static partial class ObjectiveEngine
         if (c == null) return false;
         var p = CasePanelController.Instance;
         if (p == null) return false;
-        return NativeObjective.Contains(p.activeCases, c) || NativeObjective.Contains(p.archivedCases, c);
+        return Native.Contains(p.activeCases, c) || Native.Contains(p.archivedCases, c);
     }
 
     // ------------------------------------------------------------- display

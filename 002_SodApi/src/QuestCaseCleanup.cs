@@ -54,7 +54,7 @@ namespace SodApi
                 // never retried.
                 _closed.Add(run.Id);
                 Case c = CasesImpl.Find(run.D.C);
-                if (c == null || !NativeObjective.Contains<Case>(panel.activeCases, c))
+                if (c == null || !Native.Contains<Case>(panel.activeCases, c))
                     continue;
                 try
                 {

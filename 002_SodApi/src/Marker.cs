@@ -10,7 +10,7 @@ namespace SodApi;
 /// The marker a native objective carries in its chapter string: which mod
 /// and which record it belongs to.
 /// </summary>
-internal static class ObjectiveMarker
+internal static class Marker
 {
     /// <summary>
     /// Builds the chapter-string marker: "sodapi1|" followed by the record as JSON. Parse reads
@@ -47,7 +47,7 @@ internal static class ObjectiveMarker
 }
 
 /// <summary>The only place that knows the shape of the native objective.</summary>
-internal static class NativeObjective
+internal static class Native
 {
     /// <summary>
     /// Filled on first use and kept for the process: the chosen constructor and its parameter list
@@ -101,7 +101,7 @@ internal static class NativeObjective
                 // probably already over anyway.
                 ["newDelay"] = 0f,
                 ["newRemoveObjectives"] = false,
-                ["newChapterString"] = ObjectiveMarker.Write(rec),
+                ["newChapterString"] = Marker.Write(rec),
                 ["newIsSilent"] = true,
                 ["newAllowCrouchPromt"] = false,
                 ["newForceBottom"] = false,
@@ -129,7 +129,7 @@ internal static class NativeObjective
         var queue = o.queueElement;
         // Rewritten only when the stored marker no longer parses. A marker that parses is kept as
         // it is, even if the record has since changed.
-        if (queue != null && ObjectiveMarker.Parse(queue.chapterString) == null) queue.chapterString = ObjectiveMarker.Write(rec);
+        if (queue != null && Marker.Parse(queue.chapterString) == null) queue.chapterString = Marker.Write(rec);
 
         var n = NameFor(rec, rec.Definition);
         // A null name leaves the game's name in place.
@@ -150,7 +150,7 @@ internal static class NativeObjective
     internal static void WriteMarker(Objective o, CaseObjective rec)
     {
         var queue = o.queueElement;
-        if (queue != null) queue.chapterString = ObjectiveMarker.Write(rec);
+        if (queue != null) queue.chapterString = Marker.Write(rec);
     }
 
     // ---- finding the native object ----------------------------------
