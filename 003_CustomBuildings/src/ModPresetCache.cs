@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Object = UnityEngine.Object;
-using Il2CppInterop.Runtime.InteropTypes;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace CustomBuildings;
 
@@ -17,7 +15,7 @@ internal static class ModPresetCache
 	internal static void FillAll(string from)
 	{
 		Toolbox instance = Toolbox.Instance;
-		if ((Object)instance == (Object)null)
+		if (instance == null)
 		{
 			return;
 		}
@@ -36,17 +34,16 @@ internal static class ModPresetCache
 				Il2CppSystem.Collections.Generic.KeyValuePair<Il2CppSystem.Type, Il2CppSystem.Collections.Generic.Dictionary<string, ScriptableObject>> keyValuePair = enumerator.Current;
 				Il2CppSystem.Type key = keyValuePair.Key;
 				Il2CppSystem.Collections.Generic.Dictionary<string, ScriptableObject> value = keyValuePair.Value;
-				if (!(key == (Il2CppSystem.Type)null) && value != null)
+				if (key != null && value != null)
 				{
 					List<string> added = new List<string>();
 					// Each type has its own try, so one failing type doesn't stop the rest; names
 					// added before a failure stay in the cache.
 					try
 					{
-						Il2CppArrayBase<Object> array = Resources.FindObjectsOfTypeAll(key);
-						foreach (Object obj in array)
+						foreach (Object obj in Resources.FindObjectsOfTypeAll(key))
 						{
-							if ((Object)obj == (Object)null)
+							if (obj == null)
 							{
 								continue;
 							}
@@ -60,8 +57,8 @@ internal static class ModPresetCache
 							}
 							// Objects that aren't ScriptableObjects come back null here and are
 							// left out.
-							ScriptableObject preset = ((Il2CppObjectBase)obj).TryCast<ScriptableObject>();
-							if (!((Object)preset == (Object)null))
+							ScriptableObject preset = obj.TryCast<ScriptableObject>();
+							if (preset != null)
 							{
 								value.Add(name, preset);
 								added.Add(name);
@@ -70,25 +67,25 @@ internal static class ModPresetCache
 					}
 					catch (Exception ex)
 					{
-						Plugin.Verbose("[" + from + "] preset cache, " + ((Il2CppSystem.Reflection.MemberInfo)key).Name + ": " + ex.Message);
+						Plugin.Verbose("[" + from + "] preset cache, " + key.Name + ": " + ex.Message);
 					}
 					if (added.Count != 0)
 					{
 						total += added.Count;
 						// Only the first eight names are listed, e.g. 11 added shows eight names
 						// then "…".
-						summary.Add($"{((Il2CppSystem.Reflection.MemberInfo)key).Name} ×{added.Count} ({string.Join(", ", added.Take(8))}{((added.Count > 8) ? ", …" : "")})");
+						summary.Add($"{key.Name} ×{added.Count} ({string.Join(", ", added.Take(8))}{((added.Count > 8) ? ", …" : "")})");
 					}
 				}
 			}
 			if (total > 0)
 			{
-				Plugin.L.LogInfo((object)$"[{from}] put {total} preset(s) made by mods into the game's preset cache, so saved cities can find them: {string.Join("; ", summary)}");
+				Plugin.L.LogInfo($"[{from}] put {total} preset(s) made by mods into the game's preset cache, so saved cities can find them: {string.Join("; ", summary)}");
 			}
 		}
-		catch (Exception ex2)
+		catch (Exception ex)
 		{
-			Plugin.L.LogWarning((object)("[" + from + "] couldn't fill the game's preset cache: " + ex2.GetType().Name + ": " + ex2.Message));
+			Plugin.L.LogWarning("[" + from + "] couldn't fill the game's preset cache: " + ex.GetType().Name + ": " + ex.Message);
 		}
 	}
 }
