@@ -94,17 +94,17 @@ internal static class Known
     {
         parameter = null;
 
-        var day = lambda.Parent;
+        var parent = lambda.Parent;
         // An explicit cast between the lambda and the argument stops the climb, and null is
         // returned.
-        while (day is IDelegateCreationOperation or IConversionOperation { IsImplicit: true })
+        while (parent is IDelegateCreationOperation or IConversionOperation { IsImplicit: true })
         {
-            day = day.Parent;
+            parent = parent.Parent;
         }
 
         // Only invocation arguments count. A lambda passed to a constructor, as in new
         // Thread(...), gets null here.
-        if (day is IArgumentOperation argument && argument.Parent is IInvocationOperation call)
+        if (parent is IArgumentOperation argument && argument.Parent is IInvocationOperation call)
         {
             parameter = argument.Parameter;
             return call;

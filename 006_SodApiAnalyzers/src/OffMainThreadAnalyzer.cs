@@ -56,11 +56,11 @@ public sealed class OffMainThreadAnalyzer : DiagnosticAnalyzer
                 var invocation = (IInvocationOperation)op.Operation;
                 // Every argument is scanned, so the delegate is found wherever it sits in the
                 // overload.
-                if (Starter(t, invocation.TargetMethod) is { } whereIts)
+                if (Starter(t, invocation.TargetMethod) is { } starter)
                 {
                     foreach (var argument in invocation.Arguments)
                     {
-                        Scan(op.ReportDiagnostic, t, argument.Value, whereIts);
+                        Scan(op.ReportDiagnostic, t, argument.Value, starter);
                     }
                 }
             }, OperationKind.Invocation);
@@ -218,14 +218,14 @@ public sealed class OffMainThreadAnalyzer : DiagnosticAnalyzer
 
         flagged.Add(op);
 
-        var where2 = kind == "an IL2CPP object"
+        var advice = kind == "an IL2CPP object"
             ? "run the work with Sod.Background.Run, which attaches its thread to IL2CPP"
             : "copy the values you need on the main thread first, or move this into Sod.MainThread.Post";
         // Constructors read "new Type", and other members read "Owner.Member".
         var callee = member is IMethodSymbol { MethodKind: MethodKind.Constructor } ctor
             ? "new " + owner!.ToDisplayString(SymbolDisplayFormat.MinimallyQualifiedFormat)
             : owner!.Name + "." + member.Name;
-        report(Diagnostic.Create(Rules.OffMainThread, op.Syntax.GetLocation(), callee, kind, where, where2));
+        report(Diagnostic.Create(Rules.OffMainThread, op.Syntax.GetLocation(), callee, kind, where, advice));
     }
 
     // Whether the operation is or contains a call to Sod.Background.AttachThread().

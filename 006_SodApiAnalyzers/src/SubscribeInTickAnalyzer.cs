@@ -99,8 +99,8 @@ namespace SodApi.Analyzers {
                 IAnonymousFunctionOperation anonymous = walk as IAnonymousFunctionOperation;
                 if (anonymous != null) {
                     inLambda = true;
-                    IParameterSymbol lambda;
-                    IInvocationOperation host = Known.InvocationTaking(anonymous, out lambda);
+                    IParameterSymbol parameter;
+                    IInvocationOperation host = Known.InvocationTaking(anonymous, out parameter);
                     string tick = host == null ? null : TickName(known, host.TargetMethod);
                     if (tick != null) {
                         ctx.ReportDiagnostic(Diagnostic.Create(Rules.SubscribeInTick, op.Syntax.GetLocation(),
