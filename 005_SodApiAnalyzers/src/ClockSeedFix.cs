@@ -35,12 +35,11 @@ namespace SodApi.Analyzers
                 // seed; with more arguments, dropping them all would change which constructor is
                 // meant.
                 if (creation?.ArgumentList is not { } args || args.Arguments.Count != 1) continue;
-                var doc = context.Document;
                 // All these actions share one equivalence key, so fix-all applies every
                 // constructor rewrite in a single batch.
                 context.RegisterCodeFix(CodeAction.Create(
                     "Seed from the OS instead of the clock",
-                    _ => Task.FromResult(doc.WithSyntaxRoot(
+                    _ => Task.FromResult(context.Document.WithSyntaxRoot(
                         root.ReplaceNode(args, args.WithArguments(SyntaxFactory.SeparatedList<ArgumentSyntax>())))),
                     equivalenceKey: "SOD0007.entropy"), d);
             }

@@ -66,11 +66,10 @@ namespace SodApi.Analyzers
                         // property patterns are left alone. The pattern is kept and only the
                         // tested value is converted: `x is Foo f` becomes `x.As<Foo>() is Foo f`.
                         if (isPattern == null || type == null || !Directly(isPattern.Pattern, node)) continue;
-                        var whole = isPattern;
                         context.RegisterCodeFix(CodeAction.Create(
                             $"Use .As<{type}>() before the pattern",
-                            ct => Replace(context.Document, whole.Expression,
-                                Call(whole.Expression, "As", type).WithTriviaFrom(whole.Expression), true, ct),
+                            ct => Replace(context.Document, isPattern.Expression,
+                                Call(isPattern.Expression, "As", type).WithTriviaFrom(isPattern.Expression), true, ct),
                             equivalenceKey: $"SOD0002.pattern"), d);
                         break;
                     }

@@ -29,7 +29,7 @@ internal static class Known
 
         // The walk starts at the type itself, so a type derives from itself. An interface has no
         // base type, so it matches only itself.
-        for (var candidate = (ITypeSymbol?)type; candidate is not null; candidate = candidate.BaseType)
+        for (var candidate = type; candidate is not null; candidate = candidate.BaseType)
         {
             if (Same(candidate, baseType))
             {
