@@ -157,7 +157,7 @@ public sealed class GameObjectPayloadAnalyzer : DiagnosticAnalyzer
         context.RegisterCompilationStartAction(start =>
         {
             var compilation = start.Compilation;
-            var il2cpp = compilation.GetTypeByMetadataName("Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase");
+            var il2cpp = compilation.GetTypeByMetadataName(Known.Il2CppObjectBase);
             var save = compilation.GetTypeByMetadataName("SodApi.ModSave");
             var net = compilation.GetTypeByMetadataName("SodApi.ModNet");
             var jsonIgnore = compilation.GetTypeByMetadataName("System.Text.Json.Serialization.JsonIgnoreAttribute");
