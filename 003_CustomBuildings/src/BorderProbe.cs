@@ -58,16 +58,16 @@ internal static class BorderProbe
         var doc = JsonNode.Parse(File.ReadAllText(path));
         // Missing sections read as empty. A file that isn't valid JSON throws, and Postfix catches
         // it.
-        var shapes = doc?["a_d"]?.AsArray() ?? new JsonArray();
-        foreach (var s in shapes)
+        var units = doc?["a_d"]?.AsArray() ?? new JsonArray();
+        foreach (var unit in units)
         {
-            string? name = (string?)s?["p_n"];
+            string? name = (string?)unit?["p_n"];
             if (name == "Outside") continue;
-            var coords = s?["vs"]?.AsArray();
-            if (coords is null || coords.Count == 0) continue;
+            var variations = unit?["vs"]?.AsArray();
+            if (variations is null || variations.Count == 0) continue;
             // Only the first entry under vs is read.
-            var raw = coords[0]?["r_d"]?.AsArray() ?? new JsonArray();
-            foreach (var r in raw)
+            var rooms = variations[0]?["r_d"]?.AsArray() ?? new JsonArray();
+            foreach (var r in rooms)
             {
                 var nodes = r?["n_d"]?.AsArray() ?? new JsonArray();
                 foreach (var n in nodes)

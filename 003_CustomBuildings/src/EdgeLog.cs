@@ -127,8 +127,8 @@ internal static class EdgeLog
             Line(sb, $"SeaCollider '{sc.gameObject.name}' at {V(sc.transform.position)} layer {sc.gameObject.layer}: {desc}");
         }
 
-        AssetLoader api = AssetLoader.Instance;
-        if (api?.allBuildingData is Il2CppSystem.Collections.Generic.List<BuildingPreset> presets)
+        AssetLoader loader = AssetLoader.Instance;
+        if (loader?.allBuildingData is Il2CppSystem.Collections.Generic.List<BuildingPreset> presets)
         {
             foreach (BuildingPreset p in presets)
             {

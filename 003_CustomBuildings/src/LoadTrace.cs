@@ -112,10 +112,10 @@ internal static class LoadHeartbeat
             // is read.
             if (Since.ElapsedMilliseconds < 5000) return;
             Since.Restart();
-            var c2 = CityConstructor.Instance;
-            if (c2 == null) return;
+            var loader = CityConstructor.Instance;
+            if (loader == null) return;
             bool loading = false, loaded = false;
-            try { loading = c2.loadingOperationActive; loaded = c2.isLoaded; } catch { }
+            try { loading = loader.loadingOperationActive; loaded = loader.isLoaded; } catch { }
             // Resetting _lastCount makes the next load's first report count as progress.
             if (!loading && loaded) { _lastCount = -1; return; } // settled
             bool progressed = LoadTrace.Count != _lastCount;     // buildings set up since the last look
@@ -124,7 +124,7 @@ internal static class LoadHeartbeat
                 $"{LoadTrace.Count} building(s) set up, {BuildingLoadTrace.Count} building load call(s), last " +
                 $"{BuildingLoadTrace.Last}{(progressed || BuildingLoadTrace.Count != _lastLoads ? "" : " – nothing new in the last 5 s")}");
             _lastLoads = BuildingLoadTrace.Count;
-            string state = State(c2);
+            string state = State(loader);
             if (state.Length > 0) Plugin.L.LogInfo("[load] loader state: " + state);
         }
         catch { }

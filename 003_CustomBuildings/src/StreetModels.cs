@@ -32,7 +32,7 @@ static class StreetModels
         Defs.Clear();
         Defs.AddRange(StreetStore.LoadPieces(StreetStore.Root(Plugin.ModDir), e => Plugin.L.LogError($"[streets] {e}")));
         if (Defs.Count > 0)
-            Plugin.L.LogInfo($"[streets] read {Defs.Count} street piece(s): {string.Join(", ", Defs.Select(d => $"{d.Item1.Id} ({d.Item1.Section}{(d.Item1.Enabled ? "" : ", off")})"))}");
+            Plugin.L.LogInfo($"[streets] read {Defs.Count} street piece(s): {string.Join(", ", Defs.Select(d => $"{d.Def.Id} ({d.Def.Section}{(d.Def.Enabled ? "" : ", off")})"))}");
     }
 
     // Presets may be inactive, so both ways: the game's list and a search of all loaded objects.

@@ -56,16 +56,16 @@ public static class FloorCheck {
         JsonArray aArr = root["a_d"] as JsonArray;
         if (aArr != null) {
             foreach (JsonObject a in aArr.OfType<JsonObject>()) {
-                JsonArray cArr = a["vs"] as JsonArray;
-                if (cArr == null) continue;
-                foreach (JsonObject c in cArr.OfType<JsonObject>()) {
-                    JsonArray rArr = c["r_d"] as JsonArray;            // a cell's rooms
+                JsonArray vArr = a["vs"] as JsonArray;
+                if (vArr == null) continue;
+                foreach (JsonObject v in vArr.OfType<JsonObject>()) {
+                    JsonArray rArr = v["r_d"] as JsonArray;            // a variation's rooms
                     if (rArr == null) continue;
                     foreach (JsonObject r in rArr.OfType<JsonObject>()) {
 
                         // A room without a type gets "Null"; a kind of room in the place of a type
                         // gets the room type it stands for.
-                        if (r["l"] is not JsonValue lockValue || !lockValue.TryGetValue<string>(out string curType)
+                        if (r["l"] is not JsonValue typeValue || !typeValue.TryGetValue<string>(out string curType)
                             || string.IsNullOrWhiteSpace(curType)) {
                             // A type that is not a string, such as a number or an object, counts
                             // as missing and is overwritten.
@@ -121,10 +121,10 @@ public static class FloorCheck {
         foreach (JsonObject a in aArr.OfType<JsonObject>()) {
             // A room without "p_n" gets "", which is not open air, so its cells are never opened.
             string preset = a["p_n"] is JsonValue presetValue && presetValue.TryGetValue<string>(out string presetName) ? presetName : "";
-            JsonArray cArr = a["vs"] as JsonArray;
-            if (cArr == null || cArr.Count == 0) continue;
-            if (cArr[0] is not JsonObject c) continue;
-            JsonArray rArr = c["r_d"] as JsonArray;
+            JsonArray vArr = a["vs"] as JsonArray;
+            if (vArr == null || vArr.Count == 0) continue;
+            if (vArr[0] is not JsonObject v) continue;
+            JsonArray rArr = v["r_d"] as JsonArray;
             if (rArr == null) continue;
             foreach (JsonObject r in rArr.OfType<JsonObject>()) {
                 JsonArray nArr = r["n_d"] as JsonArray;
