@@ -97,7 +97,7 @@ internal static class EdgeLog
         StringBuilder sb = new();
         CityData city = CityData.Instance;
 
-        Line(sb, "===== city edge report (plugin 1.1.0) =====");
+        Line(sb, $"===== city edge report (plugin {Plugin.Version}) =====");
         Line(sb, $"city '{city.cityName}' size {city.citySize} boundary L {city.boundaryLeft:0.##} R {city.boundaryRight:0.##} U {city.boundaryUp:0.##} D {city.boundaryDown:0.##}");
 
         CityControls cc = CityControls.Instance;

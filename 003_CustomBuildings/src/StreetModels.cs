@@ -290,7 +290,7 @@ static class StreetModels
         var outDir = Path.Combine(exportDir, "streets");
         // The stamp holds the game version and the mod version; either changing forces a new
         // export.
-        var key = $"{Application.version}|1.1.0";
+        var key = $"{Application.version}|{Plugin.Version}";
         var stamp = Path.Combine(outDir, "export.txt");
         try { if (File.Exists(stamp) && File.ReadAllText(stamp).Trim() == key) return; } catch { }
 
@@ -347,7 +347,7 @@ static class StreetModels
         foreach (var f in Directory.GetFiles(outDir)) File.Delete(f);
         var obj = new StringBuilder();
         var mtl = new StringBuilder();
-        obj.AppendLine($"# Shadows of Doubt {Application.version} street piece {title}, CustomBuildings {"1.1.0"}");
+        obj.AppendLine($"# Shadows of Doubt {Application.version} street piece {title}, CustomBuildings {Plugin.Version}");
         obj.AppendLine("# Frame: the piece's own space, X mirrored. Keep it where it is; one texture for the whole piece.");
         obj.AppendLine("mtllib model.mtl");
         var materialNames = new Dictionary<IntPtr, string>();
