@@ -84,7 +84,7 @@ internal static class PropModels
     private static FurniturePreset Build(PropDef def, string dir, FurniturePreset basis)
     {
         var m = def.Model ?? new EdgeModelInfo();
-        var blenderDir = Path.Combine(dir, "model");
+        var blenderDir = Path.Combine(dir, EdgeModelInfo.Folder);
         var obj = Path.Combine(blenderDir, m.Obj ?? "model.obj");
         if (!File.Exists(obj)) { Plugin.L.LogWarning($"[props] {def.Id}: its model {obj} is missing"); return null; }
         if (basis.prefab == null) { Plugin.L.LogWarning($"[props] {def.Id}: {basis.name} has no model to copy"); return null; }

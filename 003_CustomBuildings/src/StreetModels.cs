@@ -141,7 +141,7 @@ static class StreetModels
     static StreetTilePreset.StreetSectionModel? Build(StreetPieceDef def, string dir, List<StreetTilePreset> presets)
     {
         var m = def.Model ?? new EdgeModelInfo();
-        var objPath = Path.Combine(dir, "model", m.Obj ?? "model.obj");
+        var objPath = Path.Combine(dir, EdgeModelInfo.Folder, m.Obj ?? "model.obj");
         if (!File.Exists(objPath))
         {
             Plugin.L.LogWarning($"[streets] {def.Id}: its model {objPath} is missing");
@@ -149,7 +149,7 @@ static class StreetModels
         }
         var parts = EdgeModel.ReadObj(objPath, m);
         if (parts.Count == 0) { Plugin.L.LogWarning($"[streets] {def.Id}: its model has no faces"); return null; }
-        var mats = EdgeModel.ReadMtl(Path.Combine(dir, "model", m.Mtl ?? "model.mtl"));
+        var mats = EdgeModel.ReadMtl(Path.Combine(dir, EdgeModelInfo.Folder, m.Mtl ?? "model.mtl"));
 
         // Borrowed: the first stock street model of this kind, for its materials (and
         // physics layer).
@@ -177,7 +177,7 @@ static class StreetModels
         var materials = new Dictionary<string, Material?>();
         foreach (var p in visual) if (!materials.ContainsKey(p.Material)) materials[p.Material] = null;
 
-        var mat = EdgeModel.MakeMaterial(gameMat, mats, visual[0].Material, Path.Combine(dir, "model"), def.Id);
+        var mat = EdgeModel.MakeMaterial(gameMat, mats, visual[0].Material, Path.Combine(dir, EdgeModelInfo.Folder), def.Id);
         var rainMat = gameRainMat != null ? RainMaterial(gameRainMat, mat, def.Id) : null;
 
         GameObject go;
@@ -287,7 +287,7 @@ static class StreetModels
         // the export; after that it runs at most once per session, even if the stamp below then
         // skips it.
         _exported = true;
-        var outDir = Path.Combine(exportDir, "streets");
+        var outDir = Path.Combine(exportDir, StreetStore.ExportDir);
         // The stamp holds the game version and the mod version; either changing forces a new
         // export.
         var key = $"{Application.version}|{Plugin.Version}";

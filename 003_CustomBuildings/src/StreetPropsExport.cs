@@ -177,8 +177,8 @@ internal static class StreetPropsExport
         catch { }
 
         Directory.CreateDirectory(exportDir);
-        File.WriteAllText(Path.Combine(exportDir, "streetprops.json"), System.Text.Json.JsonSerializer.Serialize(doc, Json.Options));
-        Plugin.L.LogInfo($"[street props] exported {doc.Clusters.Count} street furniture cluster(s) and {doc.Classes.Count} furniture class(es) to {Path.Combine(exportDir, "streetprops.json")}");
+        File.WriteAllText(Path.Combine(exportDir, StreetPropsStore.CatalogFile), System.Text.Json.JsonSerializer.Serialize(doc, Json.Options));
+        Plugin.L.LogInfo($"[street props] exported {doc.Clusters.Count} street furniture cluster(s) and {doc.Classes.Count} furniture class(es) to {Path.Combine(exportDir, StreetPropsStore.CatalogFile)}");
     }
 
     /// <summary>The name of every entry in the list, in their order (an empty list when there are none).</summary>
