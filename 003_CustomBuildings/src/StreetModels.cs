@@ -25,7 +25,7 @@ static class StreetModels
     // Built pieces by id, kept across scenes.
     static readonly Dictionary<string, StreetTilePreset.StreetSectionModel> Made = new(StringComparer.Ordinal);
 
-    #region Medium: the mod's pieces
+    #region The mod's pieces
 
     internal static void ReadFiles()
     {
@@ -270,7 +270,7 @@ static class StreetModels
 
     #endregion
 
-    #region Small: the game's models, exported
+    #region The game's models, exported
 
     static bool _exported;
 
