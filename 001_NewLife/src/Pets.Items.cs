@@ -266,7 +266,7 @@ namespace NewLife
             // sound keeps 35 %.
             if (dist > 1.5f && !PathClear(ear - Vector3.up * 0.3f, at, 0.3f)) gain *= 0.35f;
             // Within 0.3 the pan stays centred rather than dividing by a tiny distance.
-            float pan = dist > 0.3f ? Vector3.Dot(d / dist, right) * DesktopScale : 0f;
+            float pan = dist > 0.3f ? Vector3.Dot(d / dist, right) * 0.8f : 0f;
             return (gain, pan);
         }
 
@@ -296,7 +296,7 @@ namespace NewLife
                 case "dog":
                     if (lost) return ("bark", 35f, 8f, 18f, 0.9f);            // sucht nach euch: Bellen
                     if (a.Follow) return (UnityEngine.Random.value < 0.5f ? "pant" : "whine", 7f, 20f, 50f, 0.5f);
-                    return ("bark", 25f, 45f, 120f, DesktopScale);
+                    return ("bark", 25f, 45f, 120f, 0.8f);
                 case "raccoon": return ("chitter", 12f, 15f, 45f, 0.7f);
                 case "budgie": return ("chirp", 10f, 6f, 20f, 0.35f);
                 case "parrot": return ("squawk", 18f, 25f, 70f, OfficeSellBack);
@@ -347,7 +347,7 @@ namespace NewLife
             if (a.Kind == "cat" && !a.Fleeing && d < 1.5f && SodApi.Sod.Player.IsCrouched
                 && (a.Role != "stray" || a.Trust > 0.5f || a.Follow))
             {
-                if (a.SoundCd <= 0f) { PetSay(a, "purr", 4f, DesktopScale); a.SoundCd = 2.5f; }
+                if (a.SoundCd <= 0f) { PetSay(a, "purr", 4f, 0.8f); a.SoundCd = 2.5f; }
                 return;
             }
 
@@ -355,9 +355,9 @@ namespace NewLife
             if (a.Fleeing && !a.Hissed)
             {
                 a.Hissed = true;
-                if (a.Kind == "cat") PetSay(a, "hiss", 10f, DesktopScale);
-                else if (a.Kind == "raccoon") PetSay(a, "chitter", 12f, DesktopScale);
-                else if (a.Kind == "dog") PetSay(a, "bark", 20f, DesktopScale);
+                if (a.Kind == "cat") PetSay(a, "hiss", 10f, 0.8f);
+                else if (a.Kind == "raccoon") PetSay(a, "chitter", 12f, 0.8f);
+                else if (a.Kind == "dog") PetSay(a, "bark", 20f, 0.8f);
             }
             // Cleared once the flight ends, so the next flight hisses again.
             if (!a.Fleeing) a.Hissed = false;

@@ -47,7 +47,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                 }));
             // The agency app itself: one screen for the job.
             Sod.Content.ComputerApp("agency", Lang.TL("Agency"), b => b
-                .Where(IsOfficePc).Icon("icons/agency.png").LoadTime(DesktopScale)
+                .Where(IsOfficePc).Icon("icons/agency.png").LoadTime(0.8f)
                 .OnOpen(BuildAgencyApp));
 
             // Your own pc gets the same one-click login, for you.

@@ -72,7 +72,7 @@ public sealed partial class Plugin
                 s.Magazine = LeashPrice;
                 break;
             case "Revolver":
-                s.DelayFactor = 1f; s.DamageFactor = 1.2f; s.Accuracy = DesktopScale;
+                s.DelayFactor = 1f; s.DamageFactor = 1.2f; s.Accuracy = 0.8f;
                 s.RecoilPattern = Side; s.Recoil = 15f; s.Zoom = 0.2f; s.HandRotation = new Vector3(0, -90, 0);
                 break;
             case "SemiAutomaticPistol":

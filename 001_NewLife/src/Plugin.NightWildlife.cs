@@ -38,7 +38,7 @@ public sealed partial class Plugin
         if (pts.Count == 0) return;
         Vector3 at = pts[UnityEngine.Random.Range(0, pts.Count)];
         var go = new GameObject("NewLife rat");
-        var a = MakeActor(Rat, "", "rat", go, at, DesktopScale + UnityEngine.Random.value * 0.4f, "", "");
+        var a = MakeActor(Rat, "", "rat", go, at, 0.8f + UnityEngine.Random.value * 0.4f, "", "");
         if (a == null) { Object.Destroy(go); return; }
         LightLike(go, (loc as Component)?.transform, at);
         // Every candidate within 14 m, the spawn point included, becomes a hide spot.
@@ -169,7 +169,7 @@ public sealed partial class Plugin
             {
                 var go = new GameObject("NewLife moth");
                 var a = MakeActor(Moth, "", "moth", go, lamp + UnityEngine.Random.insideUnitSphere * 0.4f,
-                    DesktopScale + UnityEngine.Random.value * 0.5f, "", "");
+                    0.8f + UnityEngine.Random.value * 0.5f, "", "");
                 // A failed spawn drops the rest of the batch, and the return below still ends the
                 // tick.
                 if (a == null) { Object.Destroy(go); break; }

@@ -117,9 +117,9 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             var fwd = a.Root.transform.forward;
             fwd.y = 0;
             var dir = UnityEngine.Quaternion.Euler(0f, 25f, 0f) * fwd.normalized;
-            // For example, size 0.5 aims 0.225 above the root. Unless DesktopScale is larger, the
+            // For example, size 0.5 aims 0.225 above the root. Unless 0.8 is larger, the
             // camera then stands 1.1 away and 0.175 higher.
-            var from = to + dir * UnityEngine.Mathf.Max(DesktopScale, size * 2.2f)
+            var from = to + dir * UnityEngine.Mathf.Max(0.8f, size * 2.2f)
                 + UnityEngine.Vector3.up * size * 0.35f;
             // If anything lies between the pet and the camera spot, the camera moves 85% of the
             // way to the hit, staying on the pet's side of it. Mask -1 tests all layers.

@@ -70,7 +70,7 @@ namespace NewLife
             var walkBase = _speedHooks?.FirstOrDefault(k => k.Kind == "walk")?.Base ?? 0f;
             // The run threshold is halfway between the walk and run speeds when the walk speed is
             // known and slower. A walk of 3 and a run of 5.75 give 4.375.
-            var runAbove = walkBase > 0.5f && walkBase < runBase ? (walkBase + runBase) / 2f : runBase * DesktopScale;
+            var runAbove = walkBase > 0.5f && walkBase < runBase ? (walkBase + runBase) / 2f : runBase * 0.8f;
             var held = false;
             try { held = Sod.Input.ActionHeld("Sprint") || Sod.Input.ActionHeld("Run"); } catch { }
             // Running needs a smoothed speed above 2.5 and either the sprint key held or a speed

@@ -37,7 +37,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         for (int i = 0; i < n; i++)
         {
             GameObject root = new("NewLife bat");
-            PetActor a = MakeActor(Bat, "", "bat", root, at + UnityEngine.Random.insideUnitSphere, DesktopScale + UnityEngine.Random.value * 0.4f, "", "");
+            PetActor a = MakeActor(Bat, "", "bat", root, at + UnityEngine.Random.insideUnitSphere, 0.8f + UnityEngine.Random.value * 0.4f, "", "");
             // A failed actor ends the batch; bats already made stay.
             if (a == null) { UnityEngine.Object.Destroy(root); return; }
             a.Goal = at;
@@ -149,7 +149,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         if (cat == null || UnityEngine.Random.value > 0.06f) return;
         Vector3 at = Sod.Player.Position;
         Vector3 dir = UnityEngine.Camera.main != null ? Vector3.ProjectOnPlane(UnityEngine.Camera.main.transform.forward, Vector3.up).normalized : Vector3.forward;
-        if (!FloorAt(at + dir * DesktopScale + Vector3.up * 0.5f, 1f, out Vector3 floor)) return;
+        if (!FloorAt(at + dir * 0.8f + Vector3.up * 0.5f, 1f, out Vector3 floor)) return;
         _gift = PetModels.Build("mouse", Mouse.Size, null, "a present", false);
         if (_gift == null) return;
         _gift.transform.position = floor + Vector3.up * 0.02f;
@@ -160,7 +160,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         cat.Root.transform.position = floor + (cat.Root.transform.position - floor).normalized * 0.5f;
         cat.Wait = 6f;
         cat.PetT = 2f;
-        PetSay(cat, "meow", 8f, DesktopScale);
+        PetSay(cat, "meow", 8f, 0.8f);
         Sod.Hud.Notify(Lang.F($"{cat.Name} leaves you a present: a mouse."));
         _gifts++;
     }
