@@ -39,18 +39,18 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     {
         if (!HasBranch)
         {
-            _bizList.AddLabel(Lang.T("A second business: buy another empty unit – \"Open a second business here\" inside it, or \"Premises for a second business\" at a property-sale board."), FishMarkH, 17);
-            _bizList.AddLabel(Lang.F($"A manager runs it for you; every morning the takings come home ({5}% courier). Possible {3} days after you opened {B.Name}."), FishMarkH, 17);
+            _bizList.AddLabel(Lang.T("A second business: buy another empty unit – \"Open a second business here\" inside it, or \"Premises for a second business\" at a property-sale board."), 26f, 17);
+            _bizList.AddLabel(Lang.F($"A manager runs it for you; every morning the takings come home ({5}% courier). Possible {3} days after you opened {B.Name}."), 26f, 17);
             return;
         }
         var br = Br;
         var (_, kindName, _, oh, cl) = KindOf(br.Kind);
         // A closing hour past midnight shows as the next day's time, so 26 shows as 02:00.
-        _bizList.AddLabel(Lang.F($"{br.Name} – {Lang.T(kindName)} at {br.Unit.Name} · hours {oh:00}:00–{cl % 24:00}:00 · {(BranchOpenAt(SodApi.Sod.Time.Now.Hour) ? Lang.T("open now") : Lang.T("closed now"))}"), FishMarkH, 17);
-        _bizList.AddLabel(BranchManagerOk ? Lang.F($"Manager: {br.ManagerName} ({br.ManagerWage}/day)") : Lang.T("No manager – it barely sells. Hire one below."), FishMarkH, 17);
-        _bizList.AddLabel(Lang.F($"Reputation {br.Reputation}/80 · prices {Lang.T(PriceNames[br.PriceLevel])}"), FishMarkH, 17);
-        _bizList.AddLabel(Lang.F($"Yesterday: {br.YdCustomers} customers, {br.YdSales} sales, net {(br.YdNet >= 0 ? "+" : "−")}{Math.Abs(br.YdNet):N0} Crows · this week {(br.WeekNet >= 0 ? "+" : "−")}{Math.Abs(br.WeekNet):N0}"), FishMarkH, 17);
-        _bizList.AddLabel(Lang.F($"Cash there: {br.Cash:N0} Crows"), FishMarkH, 17);
+        _bizList.AddLabel(Lang.F($"{br.Name} – {Lang.T(kindName)} at {br.Unit.Name} · hours {oh:00}:00–{cl % 24:00}:00 · {(BranchOpenAt(SodApi.Sod.Time.Now.Hour) ? Lang.T("open now") : Lang.T("closed now"))}"), 26f, 17);
+        _bizList.AddLabel(BranchManagerOk ? Lang.F($"Manager: {br.ManagerName} ({br.ManagerWage}/day)") : Lang.T("No manager – it barely sells. Hire one below."), 26f, 17);
+        _bizList.AddLabel(Lang.F($"Reputation {br.Reputation}/80 · prices {Lang.T(PriceNames[br.PriceLevel])}"), 26f, 17);
+        _bizList.AddLabel(Lang.F($"Yesterday: {br.YdCustomers} customers, {br.YdSales} sales, net {(br.YdNet >= 0 ? "+" : "−")}{Math.Abs(br.YdNet):N0} Crows · this week {(br.WeekNet >= 0 ? "+" : "−")}{Math.Abs(br.WeekNet):N0}"), 26f, 17);
+        _bizList.AddLabel(Lang.F($"Cash there: {br.Cash:N0} Crows"), 26f, 17);
         if (!BranchManagerOk)
             _bizList.AddButton(Lang.T("Hire a manager"), () => { HireBranchManager(); FillBizWindow(); }, 34);
         // The price level cycles 0 → 1 → 2 → 0.

@@ -35,18 +35,18 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             {
                 var open = BizOpenAt(Sod.Time.Now.Hour) ? Lang.T("open now") : Lang.T("closed now");
                 // CloseHour may be 24 or more, so it is shown modulo 24; 24 shows as 00:00.
-                _bizList.AddLabel(Lang.F($"{Lang.T(kindInfo.label)} · {open} · hours {b.OpenHour:00}:00–{b.CloseHour % 24:00}:00"), height: FishMarkH, fontSize: 17f);
+                _bizList.AddLabel(Lang.F($"{Lang.T(kindInfo.label)} · {open} · hours {b.OpenHour:00}:00–{b.CloseHour % 24:00}:00"), height: 26f, fontSize: 17f);
                 _bizList.AddLabel(Lang.F($"Stock {b.Stock}% · prices {Lang.T(PriceNames[b.PriceLevel])} · reputation {b.Reputation}/100")
-                    + (b.CrateLeft > 0 ? Lang.F($" · {b.CrateLeft}% still in the crate") : ""), height: FishMarkH, fontSize: 17f);
+                    + (b.CrateLeft > 0 ? Lang.F($" · {b.CrateLeft}% still in the crate") : ""), height: 26f, fontSize: 17f);
                 _bizList.AddLabel(Lang.F($"Today: {b.CustomersToday} customers, {b.SalesToday} sales, till {b.Till} Crows")
-                    + (b.MissedToday > 0 ? Lang.F($", {b.MissedToday} left without buying") : ""), height: FishMarkH, fontSize: 17f);
+                    + (b.MissedToday > 0 ? Lang.F($", {b.MissedToday} left without buying") : ""), height: 26f, fontSize: 17f);
                 _bizList.AddLabel(Lang.F($"Regulars: {b.Regulars?.Count ?? 0} · cash at the business: {b.Cash:N0} Crows")
-                    + (b.Cash > SafeLimit ? Lang.T(" (risky overnight)") : ""), height: FishMarkH, fontSize: 17f);
+                    + (b.Cash > SafeLimit ? Lang.T(" (risky overnight)") : ""), height: 26f, fontSize: 17f);
                 if (b.PendingStock > 0)
-                    _bizList.AddLabel(Lang.F($"On its way: {b.PendingStock}% stock (day {b.DeliveryDay})"), height: FishMarkH, fontSize: 17f);
+                    _bizList.AddLabel(Lang.F($"On its way: {b.PendingStock}% stock (day {b.DeliveryDay})"), height: 26f, fontSize: 17f);
                 if (b.CourierAmount > 0)
-                    _bizList.AddLabel(Lang.F($"The courier brings {b.CourierAmount:N0} Crows tomorrow morning"), height: FishMarkH, fontSize: 17f);
-                _bizList.AddLabel(Lang.F($"Your money: {Sod.Player.Money:N0} Crows"), height: FishMarkH, fontSize: 17f);
+                    _bizList.AddLabel(Lang.F($"The courier brings {b.CourierAmount:N0} Crows tomorrow morning"), height: 26f, fontSize: 17f);
+                _bizList.AddLabel(Lang.F($"Your money: {Sod.Player.Money:N0} Crows"), height: 26f, fontSize: 17f);
                 AddBizEventRows();
                 if (b.Cash > 0)
                 {
@@ -73,16 +73,16 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             }
             case "staff":
             {
-                _bizList.AddLabel(Lang.T("Clerks serve customers when you're away; a manager also orders stock and mails a weekly report. Wages at midnight."), height: FishMarkH, fontSize: 17f);
+                _bizList.AddLabel(Lang.T("Clerks serve customers when you're away; a manager also orders stock and mails a weekly report. Wages at midnight."), height: 26f, fontSize: 17f);
                 if (b.Staff.Count == 0)
-                    _bizList.AddLabel(BizHas("selfserve") ? Lang.T("No staff – the self-service till sells while you're away.") : Lang.T("No staff – customers only buy while you're here."), height: FishMarkH, fontSize: 17f);
+                    _bizList.AddLabel(BizHas("selfserve") ? Lang.T("No staff – the self-service till sells while you're away.") : Lang.T("No staff – customers only buy while you're here."), height: 26f, fontSize: 17f);
                 foreach (var w in b.Staff.ToList())
                 {
                     var worker = w;
                     _bizList.AddButton(Lang.F($"{w.Name} – {w.Role}, {w.DailyWage}/day{(w.Game ? Lang.T(" (old staff)") : "")}{(w.SickDay == Sod.Time.Now.DayIndex ? Lang.T(" · off sick") : "")}"),
                         () => FromBizWindow(() => ShowBizWorker(worker)), height: 34f);
                 }
-                _bizList.AddLabel(Lang.F($"Wages: {b.Staff.Sum(w => w.DailyWage)} Crows a day."), height: FishMarkH, fontSize: 17f);
+                _bizList.AddLabel(Lang.F($"Wages: {b.Staff.Sum(w => w.DailyWage)} Crows a day."), height: 26f, fontSize: 17f);
                 // Only non-Game staff count towards the limit: up to three hires, and old staff
                 // never block hiring.
                 if (b.Staff.Count(w => !w.Game) < 3)
@@ -91,10 +91,10 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             }
             case "upgrades":
             {
-                _bizList.AddLabel(Lang.F($"Your money: {Sod.Player.Money:N0} Crows") + (b.Kind == "clinic" ? Lang.T(" · a sync clinic pays triple") : ""), height: FishMarkH, fontSize: 17f);
+                _bizList.AddLabel(Lang.F($"Your money: {Sod.Player.Money:N0} Crows") + (b.Kind == "clinic" ? Lang.T(" · a sync clinic pays triple") : ""), height: 26f, fontSize: 17f);
                 foreach (var up in BizUpgrades)
                 {
-                    if (BizHas(up.Key)) _bizList.AddLabel("✓ " + Lang.T(up.Name) + ": " + Lang.T(up.What), height: FishMarkH, fontSize: 17f);
+                    if (BizHas(up.Key)) _bizList.AddLabel("✓ " + Lang.T(up.Name) + ": " + Lang.T(up.What), height: 26f, fontSize: 17f);
                     else _bizList.AddButton(Lang.F($"Buy {Lang.T(up.Name)} – {UpgradeCost(up.Cost):N0} Crows: {Lang.T(up.What)}"), () => { BuyBizUpgrade(up); FillBizWindow(); }, height: 34f);
                 }
                 break;
@@ -105,24 +105,24 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                 // A negative WeekStart means no week has begun, shown as day 0. For example, with
                 // WeekStart 10 on day 13 this shows "3 of 7 days".
                 long weekDay = b.WeekStart < 0 ? 0 : Sod.Time.Now.DayIndex - b.WeekStart;
-                _bizList.AddLabel(Lang.F($"This week ({weekDay} of 7 days)"), height: FishMarkH, fontSize: 17f);
-                _bizList.AddLabel(Lang.F($"Takings: +{b.WeekTakings:N0} Crows"), height: FishMarkH, fontSize: 17f);
-                _bizList.AddLabel(Lang.F($"Wages: −{b.WeekWages:N0} Crows"), height: FishMarkH, fontSize: 17f);
-                _bizList.AddLabel(Lang.F($"Stock: −{b.WeekStock:N0} Crows"), height: FishMarkH, fontSize: 17f);
+                _bizList.AddLabel(Lang.F($"This week ({weekDay} of 7 days)"), height: 26f, fontSize: 17f);
+                _bizList.AddLabel(Lang.F($"Takings: +{b.WeekTakings:N0} Crows"), height: 26f, fontSize: 17f);
+                _bizList.AddLabel(Lang.F($"Wages: −{b.WeekWages:N0} Crows"), height: 26f, fontSize: 17f);
+                _bizList.AddLabel(Lang.F($"Stock: −{b.WeekStock:N0} Crows"), height: 26f, fontSize: 17f);
                 // The sign is written separately with Math.Abs so a loss uses "−": net −250 shows
                 // "−250".
-                _bizList.AddLabel(Lang.F($"Net: {(net >= 0 ? "+" : "−")}{Math.Abs(net):N0} Crows"), height: FishMarkH, fontSize: 17f);
+                _bizList.AddLabel(Lang.F($"Net: {(net >= 0 ? "+" : "−")}{Math.Abs(net):N0} Crows"), height: 26f, fontSize: 17f);
                 break;
             }
             case "manage":
             {
-                _bizList.AddLabel(RunsOwnBusiness ? Lang.T("You run it yourself (Retail Owner): your shift follows the opening hours.") : Lang.T("Someone else's job keeps you busy – your staff run the place."), height: FishMarkH, fontSize: 17f);
+                _bizList.AddLabel(RunsOwnBusiness ? Lang.T("You run it yourself (Retail Owner): your shift follows the opening hours.") : Lang.T("Someone else's job keeps you busy – your staff run the place."), height: 26f, fontSize: 17f);
                 if (!RunsOwnBusiness && L.IsActive) _bizList.AddButton(Lang.T("Work here yourself…"), () => FromBizWindow(AskRunIt), height: 34f);
                 _bizList.AddButton(Lang.T("Rename…"), () => FromBizWindow(RenameBusinessPrompt), height: 34f);
                 // The refund is Price × OfficeSellBack, rounded. For example, 10,000 at 0.5 gives
                 // 5,000.
                 _bizList.AddButton(Lang.F($"Sell the business – {(int)Math.Round(b.Price * OfficeSellBack):N0} Crows back…"), () => FromBizWindow(SellBusiness), height: 34f);
-                _bizList.AddLabel(Lang.T("Inside it, Edit Decor on your bio screen redecorates it."), height: FishMarkH, fontSize: 17f);
+                _bizList.AddLabel(Lang.T("Inside it, Edit Decor on your bio screen redecorates it."), height: 26f, fontSize: 17f);
                 break;
             }
             case "branch":

@@ -886,7 +886,7 @@ public sealed partial class Plugin
                 {
                     c.BlocksClicks = false;
                     UiPanel p = UiLayout.Place(Widgets.Panel(c, new Color(0f, 0f, 0f, 0.45f)), UiAnchor.BottomCenter, -40, 60, 300, 30);
-                    _ammoLabel = UiLayout.Place(Widgets.Label(p, "", 15, UiAnchor.Center), UiAnchor.Center, 0, 0, 290, FishMarkH);
+                    _ammoLabel = UiLayout.Place(Widgets.Label(p, "", 15, UiAnchor.Center), UiAnchor.Center, 0, 0, 290, 26f);
                     // The cached text is cleared so the first text after building is always
                     // written.
                     _ammoText = null;
