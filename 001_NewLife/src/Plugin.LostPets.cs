@@ -104,9 +104,9 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                 actor.CaseId = c.Id;
                 actor.Speed *= 0.6f;                 // a lost little thing, not a dog on a walk
                 LightLike(root, (near as Component)?.transform, spot);
-                // Wandering spots are limited to those near the spawn point. ReelWidth is compared
-                // with a squared distance.
-                actor.Spots.AddRange(spots.Where(f => (f.pos - spot).sqrMagnitude < ReelWidth).Select(f => f.pos));
+                // Wandering spots are limited to those near the spawn point. 64 is compared
+                // with a squared distance, so that is 8 m.
+                actor.Spots.AddRange(spots.Where(f => (f.pos - spot).sqrMagnitude < 64f).Select(f => f.pos));
             }
         }
     }

@@ -27,8 +27,8 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         {
             object loc = Native.Get(Player.Instance, "currentGameLocation");
             if (loc == null) return;
-            // Keeps points whose squared distance from the player exceeds ReelWidth.
-            List<(Vector3, Component)> far = FreePoints(loc, 0.2f, me, 35f, 0.5f).Where(x => (x.Item1 - me).sqrMagnitude > ReelWidth).ToList();
+            // Keeps points whose squared distance from the player exceeds 64 (8 m squared).
+            List<(Vector3, Component)> far = FreePoints(loc, 0.2f, me, 35f, 0.5f).Where(x => (x.Item1 - me).sqrMagnitude > 64f).ToList();
             if (far.Count == 0) return;
             at = far[UnityEngine.Random.Range(0, far.Count)].Item1 + Vector3.up * UnityEngine.Random.Range(6f, 9f);
         }
