@@ -216,7 +216,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         try
         {
             var seen = new HashSet<int>();
-            foreach (Collider c in Physics.OverlapSphere(around, MeterWidth,
+            foreach (Collider c in Physics.OverlapSphere(around, 16f,
                 ~0, QueryTriggerInteraction.Ignore))
             {
                 if (c == null || !seen.Add(c.GetInstanceID())) continue;

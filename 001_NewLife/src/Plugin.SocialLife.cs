@@ -122,7 +122,7 @@ namespace NewLife
                     {
                         c.BlocksClicks = false;
                         var box = UiLayout.Place(Widgets.Panel(c, new Color(0f, 0f, 0f, 0.45f)), UiAnchor.BottomCenter, 0f, 96f, 300f, 34f);
-                        _staminaLabel = UiLayout.Place(Widgets.Label(box, Lang.T("Stamina"), 13f, UiAnchor.Center), UiAnchor.TopCenter, 0f, -2f, 290f, MeterWidth);
+                        _staminaLabel = UiLayout.Place(Widgets.Label(box, Lang.T("Stamina"), 13f, UiAnchor.Center), UiAnchor.TopCenter, 0f, -2f, 290f, 16f);
                         _staminaBar = UiLayout.Place(Widgets.ProgressBar(box, 1f, UiColors.Success), UiAnchor.BottomCenter, 0f, 5f, 280f, 9f);
                     }, OverlayLayer.Hud);
                 }
