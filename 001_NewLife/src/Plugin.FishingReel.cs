@@ -217,7 +217,7 @@ namespace NewLife
             _reelFrame = UiLayout.Place(Widgets.Panel(canvas, new Color(0.10f, 0.08f, 0.05f, 0.85f)),
                 UiAnchor.Center, 330f, 0f, stripW, stripH);
             _reelWater = UiLayout.Place(Widgets.Panel(_reelFrame, new Color(0.10f, 0.28f, 0.42f, 0.95f)),
-                UiAnchor.Left, 8f, 8f, 64f, 420f);
+                UiAnchor.Left, 8f, 8f, ReelWidth, ReelHeight);
             _reelZone = UiLayout.Place(Widgets.Panel(_reelWater, new Color(0.35f, 0.85f, 0.35f, 0.65f)),
                 UiAnchor.BottomLeft, 0f, 0f, 58f, 80f);
             _reelTreasure = UiLayout.Place(Widgets.Panel(_reelWater, new Color(0.95f, 0.75f, 0.20f, 1f)),
@@ -225,12 +225,12 @@ namespace NewLife
             _reelTreasureMeter = UiLayout.Place(Widgets.Panel(_reelTreasure, new Color(1f, 1f, 1f, 0.8f)),
                 UiAnchor.Left, 0f, -5f, 0f, 3f);
             _reelFishMark = UiLayout.Place(Widgets.Panel(_reelWater, new Color(0.85f, 0.85f, 0.9f, 1f)),
-                UiAnchor.BottomLeft, 0f, 0f, 40f, 26f);
+                UiAnchor.BottomLeft, 0f, 0f, 40f, FishMarkH);
             _reelFishLabel = UiLayout.Fill(Widgets.Label(_reelFishMark, "><>", 16f), 0f);
             _reelFishLabel.Bold = true;
             _reelFishLabel.Color = new Color(0.08f, 0.1f, 0.14f, 1f);
             _reelMeterBack = UiLayout.Place(Widgets.Panel(_reelFrame, new Color(0f, 0f, 0f, 0.6f)),
-                UiAnchor.Right, -8f, 8f, 16f, 420f);
+                UiAnchor.Right, -8f, 8f, MeterWidth, ReelHeight);
             _reelMeter = UiLayout.Place(Widgets.Panel(_reelMeterBack, new Color(0.9f, 0.8f, 0.2f, 1f)),
                 UiAnchor.BottomLeft, 0f, 0f, 12f, 10f);
             _reelTitle = UiLayout.Place(Widgets.Label(_reelFrame, "", 20f), UiAnchor.Top, 0f, 34f, 260f, 28f);
@@ -274,7 +274,7 @@ namespace NewLife
             if (_reelFrame == null || !_reelFrame.IsAlive) return;
             // H must match the 420 px water panel. flap is the fish mark's height, so a fish at 1
             // has its top exactly at the edge: 1 * (420 - 26) + 26 = 420.
-            const float H = 420f, flap = 26f;
+            const float H = ReelHeight, flap = FishMarkH;
             float barPx = _barSize * H;
             UiLayout.Place(_reelZone, UiAnchor.BottomLeft, 0f, _barPos * H, 58f, barPx);
             _reelZone.Color = inZone ? new Color(0.35f, 0.9f, 0.35f, 0.7f) : new Color(0.35f, 0.7f, 0.35f, 0.45f);
