@@ -189,7 +189,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                                 && !SpawnHomePet(a, p))
                                 failed = true;
                         }
-                        if (failed) _retryAt[a.id] = Time.realtimeSinceStartup + StallRange;
+                        if (failed) _retryAt[a.id] = Time.realtimeSinceStartup + 20f;
                         continue;
                     }
                     if (!_petsOn.Value) continue;
@@ -200,7 +200,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                     if (_actors.Any(x => x.AddressId == a.id
                         && (x.Role == "home" || x.Role == "caged" || x.Role == "orphan"))) continue;
                     if (_retryAt.TryGetValue(a.id, out var at) && Time.realtimeSinceStartup < at) continue;
-                    if (!SpawnHomePet(a, null)) _retryAt[a.id] = Time.realtimeSinceStartup + StallRange;
+                    if (!SpawnHomePet(a, null)) _retryAt[a.id] = Time.realtimeSinceStartup + 20f;
                 }
             }
             // Any home, cage, orphan, guard or resting own-pet actor whose address is not wanted

@@ -366,14 +366,14 @@ namespace NewLife
             new Fish("pike", "Pike", 1, 0.9f, 3f, 15f, VetVisitPrice, 'f'), new Fish("catfish", "Catfish", 1, 1f, 4f, 25f, 48, 'f'),
             new Fish("european_eel", "European Eel", 1, 0.8f, 0.5f, 3f, 40, 'b'), new Fish("red_mullet", "Red Mullet", 1, 0.3f, 0.2f, 1f, 38, 's'),
             new Fish("gurnard", "Gurnard", 1, 0.4f, 0.3f, 1.5f, 30, 's'), new Fish("bonito", "Bonito", 1, OfficeSellBack, 2f, 6f, 42, 's'),
-            new Fish("john_dory", "John Dory", 1, 0.45f, 1f, 3f, 55, 's'), new Fish("salmon", "Salmon", 2, 0.9f, 3f, StallRange, 120, 'b'),
+            new Fish("john_dory", "John Dory", 1, 0.45f, 1f, 3f, 55, 's'), new Fish("salmon", "Salmon", 2, 0.9f, 3f, 20f, 120, 'b'),
             new Fish("halibut", "Halibut", 2, 1.5f, WorkoutSeconds, 80f, 180, 's'), new Fish("turbot", "Turbot", 2, 0.7f, 3f, 15f, 160, 's'),
             new Fish("monkfish", "Monkfish", 2, 0.9f, 5f, 30f, 140, 's'), new Fish("sturgeon", "Sturgeon", 2, 1.6f, 15f, 80f, 200, 'b'),
             new Fish("bluefin_tuna", "Bluefin Tuna", 2, 2f, 60f, 300f, 240, 's'), new Fish("swordfish", "Swordfish", 2, 2.5f, 50f, 200f, 220, 's'),
             new Fish("red_snapper", "Red Snapper", 2, OfficeSellBack, 2f, WorkoutSeconds, 110, 's'), new Fish("grouper", "Grouper", 2, 1f, 5f, 40f, 130, 's'),
             new Fish("wolffish", "Wolffish", 2, 1f, 3f, 15f, CourseXp, 's'), new Fish("lionfish", "Lionfish", 2, 0.35f, 0.5f, 1.5f, CoatPrice, 's'),
             new Fish("mahi_mahi", "Mahi-Mahi", 2, 1f, 7f, 25f, 170, 's'), new Fish("golden_koi", "Golden Koi", 3, OfficeSellBack, 2f, 8f, CoursePrice, 'f'),
-            new Fish("coelacanth", "Coelacanth", 3, 1.8f, 40f, 90f, 900, 's'), new Fish("golden_sturgeon", "Golden Sturgeon", 3, 1.8f, StallRange, 90f, 700, 'b'),
+            new Fish("coelacanth", "Coelacanth", 3, 1.8f, 40f, 90f, 900, 's'), new Fish("golden_sturgeon", "Golden Sturgeon", 3, 1.8f, 20f, 90f, 700, 'b'),
         };
         /// <summary>
         /// Four names for tiers 0 to 3, so a tier-3 fish such as golden_koi reads "legendary". A
