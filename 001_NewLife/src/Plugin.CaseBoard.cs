@@ -351,7 +351,7 @@ namespace NewLife
                     lg.transform.SetParent(root.transform, true);
                     // The light sits at the chandelier's mid-height.
                     lg.transform.position = new Vector3(spot.x, armY + armH * 0.5f, spot.z);
-                    AddHdPointLight(lg, WorkoutSeconds, 900f, new Color(1f, 0.8f, WindedRunFactor));
+                    AddHdPointLight(lg, WorkoutSeconds, 900f, new Color(1f, 0.8f, 0.55f));
                     made++;
                 }
                 catch (Exception e) { _churchLightInfo = "lights: " + e.Message; }
@@ -384,7 +384,7 @@ namespace NewLife
                 if (sh != null)
                 {
                     _glowMat = new Material(sh) { name = "NewLife glow" };
-                    var bulb = new Color(1f, 0.85f, WindedRunFactor);
+                    var bulb = new Color(1f, 0.85f, 0.55f);
                     // Only the colour properties the shader actually has are set.
                     foreach (var prop in new[] { "_UnlitColor", "_BaseColor", "_Color" })
                         if (_glowMat.HasProperty(prop)) _glowMat.SetColor(prop, bulb);

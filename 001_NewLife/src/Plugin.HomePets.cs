@@ -386,11 +386,11 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                     furn.Add(("food_bowl", 0.18f));
                 else if (sp.Id == "cat")
                 {
-                    furn.Add(("pet_bed", WindedRunFactor));
+                    furn.Add(("pet_bed", 0.55f));
                     furn.Add(("food_bowl", 0.18f));
                     furn.Add(rng.Next(2) == 0
                         ? ("cat_tower", 1.3f)
-                        : ("scratching_post", WindedRunFactor));
+                        : ("scratching_post", 0.55f));
                 }
                 else
                 {

@@ -349,7 +349,7 @@ namespace NewLife
             var t = a.Root.transform;
             var p = t.position;
             // target: the walker, dragged back the leash, a little to one side
-            var side = w.transform.right * (WindedRunFactor + 0.1f * Mathf.Sin(a.T * 0.7f + a.Seed * 6f));
+            var side = w.transform.right * (0.55f + 0.1f * Mathf.Sin(a.T * 0.7f + a.Seed * 6f));
             var back = w.transform.forward * (0.3f * Mathf.Sin(a.T * 0.4f + a.Seed * 3f));
             var goal = w.transform.position + side + back;
             var want = goal - p; want.y = 0f;
