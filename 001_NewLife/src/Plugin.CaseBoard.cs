@@ -351,7 +351,7 @@ namespace NewLife
                     lg.transform.SetParent(root.transform, true);
                     // The light sits at the chandelier's mid-height.
                     lg.transform.position = new Vector3(spot.x, armY + armH * 0.5f, spot.z);
-                    AddHdPointLight(lg, WorkoutSeconds, 900f, new Color(1f, 0.8f, 0.55f));
+                    AddHdPointLight(lg, 10f, 900f, new Color(1f, 0.8f, 0.55f));
                     made++;
                 }
                 catch (Exception e) { _churchLightInfo = "lights: " + e.Message; }

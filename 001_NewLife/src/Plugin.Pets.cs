@@ -115,7 +115,7 @@ public sealed partial class Plugin
         var o = SpawnPerched(Owl, "owl", pp.Value, me);
         if (o == null) return;
         o.Spots.Clear();                                      // he lives in his tree - no sidling to other poles
-        o.Wait = UnityEngine.Random.Range(WorkoutSeconds, 40f);
+        o.Wait = UnityEngine.Random.Range(10f, 40f);
         o.NextSound = UnityEngine.Random.Range(3f, 15f);
         _owlsSeen++;
         Mod.Log.Info($"Pets: an owl on a {pp.Value.where} at {pp.Value.pos}");
@@ -190,7 +190,7 @@ public sealed partial class Plugin
         if (crow != null) {                                  // he's seen off - watches from a level higher
             PetSay(crow, "caw", 25f, 0.9f);
             if (UnityEngine.Random.value < 0.6f) {
-                var up = PickPerch(me, OwlPerches, WorkoutSeconds, 45f, pos, 35f);
+                var up = PickPerch(me, OwlPerches, 10f, 45f, pos, 35f);
                 // 625 is 25 squared, so he only moves when the new perch is more than 25 m away.
                 if (up != null && (up.Value.pos - pos).sqrMagnitude > 625f) {
                     a.Goal = up.Value.pos; a.FlyTo = true; a.ToPerch = true; a.Perched = false;

@@ -270,11 +270,11 @@ public sealed partial class Plugin : SodApi.SodPlugin<Plugin>
             return;
         try {
             if (!_shelterBuilt) {
-                // Building is tried at most once per WorkoutSeconds of real time.
+                // Building is tried at most once per 10 seconds of real time.
                 if (UnityEngine.Time.realtimeSinceStartup < _shelterCheck) return;
                 // The next try time is set before BuildShelter runs, so a build that throws still
                 // waits out the delay.
-                _shelterCheck = UnityEngine.Time.realtimeSinceStartup + WorkoutSeconds;
+                _shelterCheck = UnityEngine.Time.realtimeSinceStartup + 10f;
                 BuildShelter();
                 // Surfaces and animals only start on the tick after the shelter is built.
                 return;

@@ -259,7 +259,7 @@ public sealed partial class Plugin
         {
             if (Time.realtimeSinceStartup >= _energyCheckAt)
             {
-                _energyCheckAt = Time.realtimeSinceStartup + WorkoutSeconds;
+                _energyCheckAt = Time.realtimeSinceStartup + 10f;
                 var p = Player.Instance;
                 if (p != null && Native.TryFloat(p, "energy", out var e))
                 {
