@@ -109,7 +109,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                 .LoadTime(0.3f)
                 .OnOpen(s =>
                 {
-                    s.Root.Label(B.Name, 0.05f, 0.22f, 0.9f, 0.12f, ReEnablePauseHours, TextAlignmentOptions.MidlineLeft);
+                    s.Root.Label(B.Name, 0.05f, 0.22f, 0.9f, 0.12f, 12f, TextAlignmentOptions.MidlineLeft);
                     s.Root.Text(Lang.T("Owner's computer"), 0.05f, 0.36f, 0.9f, 0.08f, 8);
                     s.Root.Button(Lang.T("Log in"), () =>
                     {

@@ -358,7 +358,7 @@ namespace NewLife
             new Fish("bleak", "Bleak", 0, 0.15f, 0.02f, 0.06f, 4, 'f'), new Fish("dace", "Dace", 0, 0.22f, 0.1f, 0.4f, 6, 'f'),
             new Fish("whiting", "Whiting", 0, 0.35f, 0.2f, 1f, 9, 's'), new Fish("flounder", "Flounder", 0, 0.35f, 0.3f, 1.5f, 12, 's'),
             new Fish("plaice", "Plaice", 0, 0.4f, 0.4f, 2f, 14, 's'), new Fish("pollock", "Pollock", 0, OfficeSellBack, 1f, 4f, 16, 's'),
-            new Fish("cod", "Cod", 1, 0.8f, 2f, ReEnablePauseHours, 35, 's'), new Fish("haddock", "Haddock", 1, OfficeSellBack, 1f, 4f, 30, 's'),
+            new Fish("cod", "Cod", 1, 0.8f, 2f, 12f, 35, 's'), new Fish("haddock", "Haddock", 1, OfficeSellBack, 1f, 4f, 30, 's'),
             new Fish("sea_bass", "Sea Bass", 1, OfficeSellBack, 1f, 6f, HoodiePrice, 's'), new Fish("brown_trout", "Brown Trout", 1, 0.5f, 0.5f, 4f, 35, 'f'),
             new Fish("rainbow_trout", "Rainbow Trout", 1, 0.5f, 0.5f, 4f, 35, 'f'), new Fish("common_carp", "Common Carp", 1, 0.7f, 2f, 15f, 30, 'f'),
             new Fish("tench", "Tench", 1, 0.45f, 1f, 5f, FishMediumValue, 'f'), new Fish("chub", "Chub", 1, 0.5f, 1f, 4f, 25, 'f'),

@@ -283,7 +283,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         int watchers = 0;
         // If either lookup throws, watchers stays 0 and the change counts as unseen, so sightings
         // and wanted status get cleared.
-        try { var me = Sod.Player.Citizen; watchers = Sod.Citizens.WhoIsAwareOf(me).Count() + Sod.Citizens.WhoCanSee(me, ReEnablePauseHours).Count(); } catch { }
+        try { var me = Sod.Player.Citizen; watchers = Sod.Citizens.WhoIsAwareOf(me).Count() + Sod.Citizens.WhoCanSee(me, 12f).Count(); } catch { }
         // The outfit is saved and shoes set whether or not anyone watched; only the fresh-look
         // effect depends on the watchers.
         _outfits.Update(s => { s.Worn = id; s.Changes++; return s; });

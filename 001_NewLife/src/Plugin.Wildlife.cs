@@ -346,8 +346,8 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         int crows = _actors.Count(x => x.Role == "crow");
         if (crows >= cap2 || UnityEngine.Random.value > 0.5f) return;
         List<(Vector3, Component)> all = FreePoints(cap, 0.15f, me, 40f, 0.35f);
-        List<Vector3> near = all.Where(f => { float d = (f.Item1 - me).magnitude; return d > ReEnablePauseHours && d < 38f && Mathf.Abs(f.Item1.y - me.y) < 3f; }).Select(f => f.Item1).ToList();
-        List<Vector3> bins = _trash.Where(t => { float d = (t - me).magnitude; return d > ReEnablePauseHours && d < 38f; }).ToList();
+        List<Vector3> near = all.Where(f => { float d = (f.Item1 - me).magnitude; return d > 12f && d < 38f && Mathf.Abs(f.Item1.y - me.y) < 3f; }).Select(f => f.Item1).ToList();
+        List<Vector3> bins = _trash.Where(t => { float d = (t - me).magnitude; return d > 12f && d < 38f; }).ToList();
         int n = Mathf.Min(cap2 - crows, UnityEngine.Random.Range(1, 4));
         // If SpawnBirdUpHigh reports success, all n count as spawned and ground spots are not
         // used.
