@@ -299,7 +299,7 @@ namespace NewLife
                     return ("bark", 25f, 45f, 120f, 0.8f);
                 case "raccoon": return ("chitter", 12f, 15f, 45f, 0.7f);
                 case "budgie": return ("chirp", 10f, 6f, 20f, 0.35f);
-                case "parrot": return ("squawk", 18f, 25f, 70f, OfficeSellBack);
+                case "parrot": return ("squawk", 18f, 25f, 70f, 0.6f);
                 case "hamster": return ("squeak", 6f, 25f, 80f, 0.35f);
                 case "guinea pig": return ("wheek", 12f, 25f, 70f, 0.5f);
                 case "ferret": return ("dook", 8f, 30f, 90f, 0.5f);
@@ -313,7 +313,7 @@ namespace NewLife
                 case "seagull": return a.Flying ? null : ("gull", 30f, 15f, 50f, 0.7f);
                 case "bat": return ("batchirp", 12f, 3f, 10f, 0.45f);
                 case "owl": return (!a.Flying && !a.FlyTo) ? ("hoot", 50f, 12f, 40f, 0.85f) : null;
-                case "chicken": return ("cluck", 10f, 6f, 20f, OfficeSellBack);
+                case "chicken": return ("cluck", 10f, 6f, 20f, 0.6f);
                 case "tropical fish": return ("bubbles", 4f, 6f, 15f, 0.35f);
                 default: return null;
             }

@@ -182,7 +182,7 @@ namespace NewLife
                 float pick = UnityEngine.Random.value;
                 // Strays are mostly cats and dogs, with raccoons at night.
                 Species sp = dark && pick < 0.4f ? Raccoon
-                    : pick < (dark ? 0.75f : OfficeSellBack) ? SpeciesOf("cat")
+                    : pick < (dark ? 0.75f : 0.6f) ? SpeciesOf("cat")
                     : SpeciesOf("dog");
                 Vector3 at = clear[UnityEngine.Random.Range(0, clear.Count)].pos;
                 if (sp == Raccoon && _trash.Count > 0 && UnityEngine.Random.value < 0.7f)

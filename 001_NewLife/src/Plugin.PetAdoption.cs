@@ -85,7 +85,7 @@ namespace NewLife
                 // have no direction between them, so Seed picks a per-pet one instead.
                 if (mag < 0.9f) sep += (mag > 0.01f ? away / mag : new Vector3(a.Seed - 0.5f, 0, 0.5f - a.Seed).normalized) * (0.9f - mag);
             }
-            if (!FloorAt(me, OfficeSellBack, out var mf)) mf = new Vector3(me.x, p.y, me.z);
+            if (!FloorAt(me, 0.6f, out var mf)) mf = new Vector3(me.x, p.y, me.z);
             // The pet counts as on the player's floor within 1.6 m of height.
             var samef = Mathf.Abs(p.y - mf.y) <= 1.6f;
             // A blocked step adds to Blocked (see the TryStep failure below), so after 1.5 s of
@@ -98,7 +98,7 @@ namespace NewLife
                 var anchor = mf + Quaternion.Euler(0, te > 0 ? (before - te / 2f) * 45f : 0, 0) * dir * 1.3f;
                 // If there is no floor at the anchor, or its height is too far from the player's
                 // floor, the pet is put on the player's floor height instead.
-                if (!FloorAt(new Vector3(anchor.x, mf.y, anchor.z), OfficeSellBack, out var af) || Mathf.Abs(af.y - mf.y) > OfficeSellBack) af = mf;
+                if (!FloorAt(new Vector3(anchor.x, mf.y, anchor.z), 0.6f, out var af) || Mathf.Abs(af.y - mf.y) > 0.6f) af = mf;
                 t.position = new Vector3(anchor.x, af.y, anchor.z);
                 a.Blocked = 0f; a.Moving = false; return;
             }
@@ -106,14 +106,14 @@ namespace NewLife
             // The start and stop distances differ so the pet doesn't stutter at one threshold. It
             // starts after 3 m (1.8 m leashed) and keeps going until within 1.4 m (1 m leashed).
             var move = a.Moving ? dist > (leashed ? 1f : 1.4f) : dist > (leashed ? 1.8f : 3f);
-            if (dist < OfficeSellBack) move = true;
+            if (dist < 0.6f) move = true;
             if (sep.sqrMagnitude > 0.04f) move = true;
             if (move)
             {
                 // The standoff grows by 0.25 m per other follower, up to four: from 1.3 m alone to
                 // 2.3 m with four or more others. The separation push is added on top, weighted by
                 // 1.5.
-                var anchor = (dist < OfficeSellBack ? me + dir * 1f : me + dir * (1.3f + 0.25f * Mathf.Min(te, 4))) + sep * 1.5f;
+                var anchor = (dist < 0.6f ? me + dir * 1f : me + dir * (1.3f + 0.25f * Mathf.Min(te, 4))) + sep * 1.5f;
                 var fv = new Vector3(anchor.x - p.x, 0, anchor.z - p.z);
                 var fd = fv.magnitude;
                 if (fd < 0.05f) { a.Moving = false; return; }
@@ -204,7 +204,7 @@ namespace NewLife
         private void SpawnFollower(Species sp, string name, string role, string caseId, float scale = 1f, string petId = "", string look = "", string collar = "")
         {
             if (sp == null) return;
-            FloorAt(Sod.Player.Position, OfficeSellBack, out var me);
+            FloorAt(Sod.Player.Position, 0.6f, out var me);
             var go = new GameObject("NewLife pet (with you): " + name);
             var a = MakeActor(sp, name, role, go, me - Vector3.forward * 1f, scale, look, collar);
             // Without an actor, the GameObject is destroyed so nothing is left behind.

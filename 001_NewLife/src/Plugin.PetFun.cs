@@ -232,7 +232,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                 // leaves out other floors.
                 if (b.size.y > 2.5f || Mathf.Abs(b.center.y - around.y) > 2.5f) continue;
                 if (!Physics.Raycast(new Vector3(b.center.x, b.max.y + 0.3f, b.center.z),
-                    Vector3.down, out RaycastHit hit, b.size.y + OfficeSellBack,
+                    Vector3.down, out RaycastHit hit, b.size.y + 0.6f,
                     ~0, QueryTriggerInteraction.Ignore)) continue;
                 // Tops within 0.6 m of a spot already found are merged into it.
                 if (spots.Any(s => (s.pos - hit.point).sqrMagnitude < 0.6f * 0.6f)) continue;
@@ -301,7 +301,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         try
         {
             Vector3 pos = a.Root.transform.position;
-            foreach (Collider c in Physics.OverlapSphere(pos + Vector3.up * 0.15f, OfficeSellBack, ~0, QueryTriggerInteraction.Ignore))
+            foreach (Collider c in Physics.OverlapSphere(pos + Vector3.up * 0.15f, 0.6f, ~0, QueryTriggerInteraction.Ignore))
             {
                 Rigidbody rb = c != null ? c.attachedRigidbody : null;
                 // The ball, our own models and anything heavier than 4 are left alone.
@@ -314,7 +314,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                 // The impulse is scaled by mass, so the horizontal change in speed is about 1.4
                 // m/s for anything of 0.2 kg or more. A 0.1 kg object gets 2.8 m/s because of the
                 // 0.2 floor.
-                rb.AddForce((away.normalized * 1.4f + Vector3.up * OfficeSellBack)
+                rb.AddForce((away.normalized * 1.4f + Vector3.up * 0.6f)
                     * Mathf.Max(0.2f, rb.mass), ForceMode.Impulse);
                 PetSay(a, "clatter", 14, 0.8f); _paws++;
                 // Only one object is knocked off per paw.

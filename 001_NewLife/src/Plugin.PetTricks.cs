@@ -329,7 +329,7 @@ namespace NewLife
                 if (!OnStreet(c)) continue;
                 var (sp, name, scale, look, colour) = pet.Value;
                 var go = new GameObject($"NewLife dog walk {name}");
-                FloorAt(cp, OfficeSellBack, out var g);
+                FloorAt(cp, 0.6f, out var g);
                 var act = MakeActor(sp, name, "walk", go, g - c.transform.forward * 0.8f + c.transform.right * 0.5f,
                     scale, look, string.IsNullOrEmpty(colour) ? "red" : colour);
                 if (act == null) { UnityEngine.Object.Destroy(go); continue; }
@@ -357,7 +357,7 @@ namespace NewLife
             // More than 5 m behind, the dog is put back beside the walker instead of running.
             if (dist > 5f)
             {   // fell far behind (or the walker turned onto another street)
-                if (FloorAt(goal + Vector3.up * 0.5f, OfficeSellBack, out var g)) t.position = g;
+                if (FloorAt(goal + Vector3.up * 0.5f, 0.6f, out var g)) t.position = g;
                 else t.position = goal;
                 return;
             }
@@ -367,14 +367,14 @@ namespace NewLife
             {
                 // The dog runs faster the further behind it is, e.g. 1 m behind gives 2.2 m/s, up
                 // to 4 m/s. The step below is capped at the distance so it never overshoots.
-                float speed = Mathf.Clamp(dist * 2.2f, OfficeSellBack, 4.0f);   // run ahead on the leash
+                float speed = Mathf.Clamp(dist * 2.2f, 0.6f, 4.0f);   // run ahead on the leash
                 if (!TryStep(a, p, p + (want / dist) * Mathf.Min(dist, speed * dt), false, dt, out var g))
                 {
                     a.Blocked += dt;
                     // After 1 s blocked, the dog is snapped to 0.7 m behind the walker.
                     if (a.Blocked > 1f
                         && FloorAt(w.transform.position - w.transform.forward * 0.7f + Vector3.up * 0.5f,
-                                   OfficeSellBack, out g))
+                                   0.6f, out g))
                     { t.position = g; a.Blocked = 0f; }
                     return;
                 }
@@ -419,7 +419,7 @@ namespace NewLife
             for (int i = 0; i < want; i++)
             {
                 var p = spots[UnityEngine.Random.Range(0, spots.Count)] + new Vector3(UnityEngine.Random.Range(-0.4f, 0.4f), 0f, UnityEngine.Random.Range(-0.4f, 0.4f));
-                if (FloorAt(p + Vector3.up * 0.4f, OfficeSellBack, out var g)) p = g;
+                if (FloorAt(p + Vector3.up * 0.4f, 0.6f, out var g)) p = g;
                 var go = new GameObject("NewLife pigeon");
                 var a = MakeActor(Pigeon, "", "pigeon", go, p, 0.85f + UnityEngine.Random.value * 0.3f, "", "");
                 // A failed actor ends the whole flock, and it is not counted.

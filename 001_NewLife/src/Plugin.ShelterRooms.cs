@@ -42,7 +42,7 @@ namespace NewLife
                 // ours counts, and an exception gives false.
                 foreach (var up in new[] { 1.2f })
                     foreach (var dir in new[] { move, -move })
-                        if (Physics.Raycast(at + Vector3.up * up, dir, out var hit, OfficeSellBack,
+                        if (Physics.Raycast(at + Vector3.up * up, dir, out var hit, 0.6f,
                                 Physics.AllLayers, QueryTriggerInteraction.Ignore) && hit.collider != null)
                         {
                             if (!IsOurs(hit.collider.gameObject.name)) return true;

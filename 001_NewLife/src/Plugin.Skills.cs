@@ -25,8 +25,8 @@ public sealed partial class Plugin
         // Each piece fits its share of the long side and the depth of the surface.
         var pitch = (long_ * 0.85f) / n;
         // Example: a long side of 2 with 4 items gives a pitch of 0.425. The piece is capped at
-        // 0.3825, at 85% of the short side, and at OfficeSellBack.
-        var scale = Mathf.Min(OfficeSellBack, pitch * 0.9f, shortS * 0.85f);
+        // 0.3825, at 85% of the short side, and at 0.6.
+        var scale = Mathf.Min(0.6f, pitch * 0.9f, shortS * 0.85f);
         for (int i = 0; i < n; i++)
         {
             try

@@ -352,27 +352,27 @@ namespace NewLife
             new Fish("herring", "Herring", 0, 0.3f, 0.1f, 0.4f, 8, 's'), new Fish("sardine", "Sardine", 0, 0.2f, 0.05f, 0.15f, 6, 's'),
             new Fish("anchovy", "Anchovy", 0, 0.15f, 0.02f, 0.06f, 5, 's'), new Fish("mackerel", "Mackerel", 0, 0.4f, 0.3f, 1f, 12, 's'),
             new Fish("sprat", "Sprat", 0, 0.14f, 0.02f, 0.05f, 5, 's'), new Fish("smelt", "Smelt", 0, 0.2f, 0.05f, 0.12f, 6, 'b'),
-            new Fish("roach", "Roach", 0, 0.25f, 0.1f, OfficeSellBack, 7, 'f'), new Fish("perch", "Perch", 0, 0.3f, 0.2f, 1.2f, CourierFeePercent, 'f'),
+            new Fish("roach", "Roach", 0, 0.25f, 0.1f, 0.6f, 7, 'f'), new Fish("perch", "Perch", 0, 0.3f, 0.2f, 1.2f, CourierFeePercent, 'f'),
             new Fish("bluegill", "Bluegill", 0, 0.2f, 0.1f, 0.5f, 8, 'f'), new Fish("bream", "Bream", 0, 0.4f, 0.5f, 3f, CourierFeePercent, 'f'),
             new Fish("rudd", "Rudd", 0, 0.25f, 0.1f, 0.8f, 8, 'f'), new Fish("gudgeon", "Gudgeon", 0, 0.14f, 0.03f, 0.08f, 5, 'f'),
             new Fish("bleak", "Bleak", 0, 0.15f, 0.02f, 0.06f, 4, 'f'), new Fish("dace", "Dace", 0, 0.22f, 0.1f, 0.4f, 6, 'f'),
             new Fish("whiting", "Whiting", 0, 0.35f, 0.2f, 1f, 9, 's'), new Fish("flounder", "Flounder", 0, 0.35f, 0.3f, 1.5f, 12, 's'),
-            new Fish("plaice", "Plaice", 0, 0.4f, 0.4f, 2f, 14, 's'), new Fish("pollock", "Pollock", 0, OfficeSellBack, 1f, 4f, 16, 's'),
-            new Fish("cod", "Cod", 1, 0.8f, 2f, 12f, 35, 's'), new Fish("haddock", "Haddock", 1, OfficeSellBack, 1f, 4f, 30, 's'),
-            new Fish("sea_bass", "Sea Bass", 1, OfficeSellBack, 1f, 6f, HoodiePrice, 's'), new Fish("brown_trout", "Brown Trout", 1, 0.5f, 0.5f, 4f, 35, 'f'),
+            new Fish("plaice", "Plaice", 0, 0.4f, 0.4f, 2f, 14, 's'), new Fish("pollock", "Pollock", 0, 0.6f, 1f, 4f, 16, 's'),
+            new Fish("cod", "Cod", 1, 0.8f, 2f, 12f, 35, 's'), new Fish("haddock", "Haddock", 1, 0.6f, 1f, 4f, 30, 's'),
+            new Fish("sea_bass", "Sea Bass", 1, 0.6f, 1f, 6f, HoodiePrice, 's'), new Fish("brown_trout", "Brown Trout", 1, 0.5f, 0.5f, 4f, 35, 'f'),
             new Fish("rainbow_trout", "Rainbow Trout", 1, 0.5f, 0.5f, 4f, 35, 'f'), new Fish("common_carp", "Common Carp", 1, 0.7f, 2f, 15f, 30, 'f'),
             new Fish("tench", "Tench", 1, 0.45f, 1f, 5f, FishMediumValue, 'f'), new Fish("chub", "Chub", 1, 0.5f, 1f, 4f, 25, 'f'),
             new Fish("grayling", "Grayling", 1, 0.4f, 0.5f, 2f, 32, 'f'), new Fish("zander", "Zander", 1, 0.7f, 2f, 10f, HoodiePrice, 'f'),
             new Fish("pike", "Pike", 1, 0.9f, 3f, 15f, VetVisitPrice, 'f'), new Fish("catfish", "Catfish", 1, 1f, 4f, 25f, 48, 'f'),
             new Fish("european_eel", "European Eel", 1, 0.8f, 0.5f, 3f, 40, 'b'), new Fish("red_mullet", "Red Mullet", 1, 0.3f, 0.2f, 1f, 38, 's'),
-            new Fish("gurnard", "Gurnard", 1, 0.4f, 0.3f, 1.5f, 30, 's'), new Fish("bonito", "Bonito", 1, OfficeSellBack, 2f, 6f, 42, 's'),
+            new Fish("gurnard", "Gurnard", 1, 0.4f, 0.3f, 1.5f, 30, 's'), new Fish("bonito", "Bonito", 1, 0.6f, 2f, 6f, 42, 's'),
             new Fish("john_dory", "John Dory", 1, 0.45f, 1f, 3f, 55, 's'), new Fish("salmon", "Salmon", 2, 0.9f, 3f, 20f, 120, 'b'),
             new Fish("halibut", "Halibut", 2, 1.5f, 10f, 80f, 180, 's'), new Fish("turbot", "Turbot", 2, 0.7f, 3f, 15f, 160, 's'),
             new Fish("monkfish", "Monkfish", 2, 0.9f, 5f, 30f, 140, 's'), new Fish("sturgeon", "Sturgeon", 2, 1.6f, 15f, 80f, 200, 'b'),
             new Fish("bluefin_tuna", "Bluefin Tuna", 2, 2f, 60f, 300f, 240, 's'), new Fish("swordfish", "Swordfish", 2, 2.5f, 50f, 200f, 220, 's'),
-            new Fish("red_snapper", "Red Snapper", 2, OfficeSellBack, 2f, 10f, 110, 's'), new Fish("grouper", "Grouper", 2, 1f, 5f, 40f, 130, 's'),
+            new Fish("red_snapper", "Red Snapper", 2, 0.6f, 2f, 10f, 110, 's'), new Fish("grouper", "Grouper", 2, 1f, 5f, 40f, 130, 's'),
             new Fish("wolffish", "Wolffish", 2, 1f, 3f, 15f, CourseXp, 's'), new Fish("lionfish", "Lionfish", 2, 0.35f, 0.5f, 1.5f, CoatPrice, 's'),
-            new Fish("mahi_mahi", "Mahi-Mahi", 2, 1f, 7f, 25f, 170, 's'), new Fish("golden_koi", "Golden Koi", 3, OfficeSellBack, 2f, 8f, CoursePrice, 'f'),
+            new Fish("mahi_mahi", "Mahi-Mahi", 2, 1f, 7f, 25f, 170, 's'), new Fish("golden_koi", "Golden Koi", 3, 0.6f, 2f, 8f, CoursePrice, 'f'),
             new Fish("coelacanth", "Coelacanth", 3, 1.8f, 40f, 90f, 900, 's'), new Fish("golden_sturgeon", "Golden Sturgeon", 3, 1.8f, 20f, 90f, 700, 'b'),
         };
         /// <summary>
@@ -497,7 +497,7 @@ namespace NewLife
         /// The scales are relative to 1. Two breeds take theirs from constants defined elsewhere.
         /// </summary>
         private static readonly (string Look, float Scale)[] DogBreeds = { ("dog_beagle", 0.85f), ("dog_lab", 1.15f), ("dog_golden", 1.15f), ("dog_dalmatian", 1.1f),
-            ("dog_husky", 1.1f), ("dog_dachshund", 0.8f), ("dog_poodle", 0.9f), ("dog_pug", OfficeSellBack) };
+            ("dog_husky", 1.1f), ("dog_dachshund", 0.8f), ("dog_poodle", 0.9f), ("dog_pug", 0.6f) };
         /// <summary>
         /// UnityEngine.Color takes channels from 0 to 1, not 0 to 255. A byte value has to be
         /// divided by 255, so 199/255 ≈ 0.78 gives the red here.
