@@ -195,8 +195,8 @@ namespace NewLife
             _hobbies!.Update(h =>
             {
                 h.Catches++;
-                // Skill never rises above CourseXp.
-                h.FishingSkill = Math.Min(CourseXp, h.FishingSkill + gain);
+                // Skill never rises above 100.
+                h.FishingSkill = Math.Min(100, h.FishingSkill + gain);
                 if (record) { h.BiggestKg = kg; h.BiggestName = name; }
                 h.Species ??= new List<string>();
                 if (!h.Species.Contains(fish.Id)) h.Species.Add(fish.Id);
@@ -273,7 +273,7 @@ namespace NewLife
             var ftness = hb.Fitness;
             // Fitness 60 gives milestone 50. The reward fires only when the milestone is above the
             // stored one, so each step pays once.
-            var milestone = ftness >= CourseXp ? CourseXp : ftness >= 75 ? 75 : ftness >= 50 ? 50 : ftness >= 25 ? 25 : 0;
+            var milestone = ftness >= 100 ? 100 : ftness >= 75 ? 75 : ftness >= 50 ? 50 : ftness >= 25 ? 25 : 0;
             var reached = milestone > hb.FitnessMilestone;
             _hobbies!.Update(h => { h.Workouts++; if (reached) h.FitnessMilestone = milestone; return h; });
             if (reached)
@@ -314,7 +314,7 @@ namespace NewLife
             MarkTrained("music");
             if (!atBar || listeners == 0)
             {
-                _hobbies!.Update(h => { h.MusicSkill = Math.Min(CourseXp, h.MusicSkill + 2); h.Sets++; return h; });
+                _hobbies!.Update(h => { h.MusicSkill = Math.Min(100, h.MusicSkill + 2); h.Sets++; return h; });
                 Sod.Hud.Notify(atBar ? Lang.F($"Nobody's listening tonight – good practice anyway. Music skill {Hb.MusicSkill}/100.")
                                      : Lang.F($"You practise. Music skill {Hb.MusicSkill}/100 – play at the music bar when it's open for tips."));
                 return;
@@ -327,7 +327,7 @@ namespace NewLife
             OwnMoney(tips, showMessage: false);
             _hobbies!.Update(h =>
             {
-                h.MusicSkill = Math.Min(CourseXp, h.MusicSkill + 1);
+                h.MusicSkill = Math.Min(100, h.MusicSkill + 1);
                 h.Sets++;
                 h.Tips += tips;
                 h.LastSetHour = hourStamp;
@@ -409,8 +409,8 @@ namespace NewLife
             // division.
             if (delta < 0 && MarriedToPartner) delta = Math.Min(-1, delta / 2);
             var was = PMood;
-            // Mood stays between 0 and CourseXp.
-            PMood = Math.Max(0, Math.Min(CourseXp, PMood + delta));
+            // Mood stays between 0 and 100.
+            PMood = Math.Max(0, Math.Min(100, PMood + delta));
             SavePartner();
             SyncPartnerLike();
             // The alert fires only when mood crosses below 25, not on every drop under it.

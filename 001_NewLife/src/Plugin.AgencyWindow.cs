@@ -51,8 +51,8 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             ClientName = client != null ? client.DisplayName() : Lang.F($"The family of {m.Victim.Name}"),
             ClientId = client?.humanID ?? -1,
             TargetId = victim, TargetName = m.Victim.Name, KillerId = m.Killer.Id,
-            Reward = (int)(Math.Round((kidnap ? DetectiveMoney + _rng.Next(6) * CourseXp
-                                              : 1500 + _rng.Next(11) * CourseXp) * PayFactor / 10.0) * 10),
+            Reward = (int)(Math.Round((kidnap ? DetectiveMoney + _rng.Next(6) * 100
+                                              : 1500 + _rng.Next(11) * 100) * PayFactor / 10.0) * 10),
             Credit = kidnap ? 40 : VetVisitPrice,
         };
         // The victim is marked before the notice and the mail go out. If either of those throws,

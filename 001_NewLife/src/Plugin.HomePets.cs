@@ -91,7 +91,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         // r.Next calls below is part of that result: adding, removing or reordering a draw changes
         // the name, look, size and collar at every address.
         var r = new System.Random(Hash(a.id, 4242));
-        if (r.Next(CourseXp) >= 100 * 100 / 300) return null; // a third get a pet
+        if (r.Next(100) >= 100 * 100 / 300) return null; // a third get a pet
         var weights = AllSpecies.Sum(s => s.Weight);
         // Weighted pick. With weights 5, 3 and 2 the sum is 10, and a pick of 6 gives 6 - 5 = 1,
         // which is below 3, so the second species wins.
@@ -105,7 +105,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         var name = sp.Names[r.Next(sp.Names.Length)];
         var look = PickLook(sp.Id, r);
         // Seven roaming pets in ten wear a collar; the rest read as strays.
-        var collar = sp.Roams && r.Next(CourseXp) < 70
+        var collar = sp.Roams && r.Next(100) < 70
             ? CollarColours[r.Next(CollarColours.Length)].Item1 : "";
         return (sp, name, SizeFactor(sp.Id, r, look), look, collar);
     }

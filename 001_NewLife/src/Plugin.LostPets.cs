@@ -185,7 +185,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         var sb = new System.Text.StringBuilder("== Pets\n");
         try
         {
-            sb.AppendLine($"  in homes {((_petsOn?.Value ?? false) ? "on" : "off")}, strays {((_straysOn?.Value ?? false) ? "on" : "off")}; strays {StrayCap()} at most (amount {_strayAmount?.Value ?? CourseXp} %); your pets ({OwnedCount} of {MaxPets}): {(HasPet ? string.Join(", ", MyPets.Select(p => $"{p.Name} ({p.Kind} {p.Look}, ×{p.Scale:0.00}{(p.Collar.Length > 0 ? ", " + p.Collar + " collar" : "")}{(p.Hurt ? ", hurt" : "")}{(p.Sitting ? ", sitting for " + p.SitOwner : "")}{(p.HasPhoto ? ", photo" : "")}){(p.Follows ? " with you" : " at home")}")) : "none")}");
+            sb.AppendLine($"  in homes {((_petsOn?.Value ?? false) ? "on" : "off")}, strays {((_straysOn?.Value ?? false) ? "on" : "off")}; strays {StrayCap()} at most (amount {_strayAmount?.Value ?? 100} %); your pets ({OwnedCount} of {MaxPets}): {(HasPet ? string.Join(", ", MyPets.Select(p => $"{p.Name} ({p.Kind} {p.Look}, ×{p.Scale:0.00}{(p.Collar.Length > 0 ? ", " + p.Collar + " collar" : "")}{(p.Hurt ? ", hurt" : "")}{(p.Sitting ? ", sitting for " + p.SitOwner : "")}{(p.HasPhoto ? ", photo" : "")}){(p.Follows ? " with you" : " at home")}")) : "none")}");
             sb.Append(PetModels.Info);
             sb.Append(PetDecor.Info);
             sb.Append(PetFurnitureLine());

@@ -305,7 +305,7 @@ namespace NewLife
                 && OnStreet(x.Walker) && (x.Walker.transform.position - me).sqrMagnitude <= 2500f
                 ) || !WalkHours(hour)));
             if (!onStreet || !WalkHours(hour) || _petsOn == null || !_petsOn.Value
-                || (_strayAmount?.Value ?? CourseXp) == 0) return;
+                || (_strayAmount?.Value ?? 100) == 0) return;
             int walkers = _actors.Count(a => a.Role == "walk");
             if (walkers >= 5) return;
             foreach (var c in Sod.World.Citizens)

@@ -59,8 +59,8 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     {
         _romance.Update(r =>
         {
-            // Clamped between 0 and CourseXp, so repeated snubs never go below zero.
-            r.Affection[id] = Math.Max(0, Math.Min(CourseXp, (r.Affection.TryGetValue(id, out var a) ? a : 0) + delta));
+            // Clamped between 0 and 100, so repeated snubs never go below zero.
+            r.Affection[id] = Math.Max(0, Math.Min(100, (r.Affection.TryGetValue(id, out var a) ? a : 0) + delta));
             return r;
         });
         // The game's own notion of like of the player.
@@ -125,7 +125,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             {
                 var id = ctx.Citizen.Id;
                 // The chance rises with affection: at 40 the draw must fall below 60.
-                bool flattered = _rng.Next(CourseXp) < 40 + Affection(id) / 2;
+                bool flattered = _rng.Next(100) < 40 + Affection(id) / 2;
                 ctx.Say(Lang.T("You look really nice today.")).Reply(flattered ? Lang.T("Oh! Thank you – that's sweet of you.") : Lang.T("Uh... thanks. I guess."))
                    .Then(() => AddAffection(id, flattered ? CourierFeePercent : -4)).End();
             });
@@ -318,7 +318,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         if (L.IsActive)
         {
             // The player's partner may find out - and their mood drops.
-            if (L.Partner.IsValid && L.Partner.Id != id && _rng.Next(CourseXp) < 30)
+            if (L.Partner.IsValid && L.Partner.Id != id && _rng.Next(100) < 30)
                 ChangeMood(-25, Lang.F($"{PartnerFirstName} heard about your evening with {name}!"));
         }
         // Clearing last lets the notification and log above read the date's state first.

@@ -150,7 +150,7 @@ public sealed partial class Plugin : SodApi.SodPlugin<Plugin>
             return Lang.F($"level {level} · {have}/{need}")
                 + (L.IsActive ? Lang.F($" · +{L.CreditToday} today from {L.Name}") : "");
         });
-        _creditPercent = s.Int("CreditPercent", CourseXp, Lang.TL("Earned from living your life (%) – 0 = off, 100 = normal"), 0, 300, CourierFeePercent, null, SodApi.Sync.Host, null);
+        _creditPercent = s.Int("CreditPercent", 100, Lang.TL("Earned from living your life (%) – 0 = off, 100 = normal"), 0, 300, CourierFeePercent, null, SodApi.Sync.Host, null);
         _creditCap = s.Int("CreditCap", 60, Lang.TL("Most your life can earn per game day (0 = no limit)"), 0, 2000, CourierFeePercent, null, SodApi.Sync.Host, null);
         _creditPerLife = s.Toggle("CreditPerLife", false, Lang.TL("Each life you take over has its own social credit"), null, SodApi.Sync.Host);
 
@@ -168,7 +168,7 @@ public sealed partial class Plugin : SodApi.SodPlugin<Plugin>
         _gunsOn = s.Toggle("GunsFire", true, Lang.TL("Guns can be fired: a gun in your hand shoots (left click, R reloads) – boxes of bullets from the weapons dealer; shooting is a crime"), null, SodApi.Sync.Host);
 
         s.Header(Lang.TL("Detective agency"));
-        _officePrice = s.Int("OfficePrice", 25, Lang.TL("Office price in % of the game's property value (1,500–6,000 Crows)"), 5, CourseXp, 5, null, SodApi.Sync.Host, null);
+        _officePrice = s.Int("OfficePrice", 25, Lang.TL("Office price in % of the game's property value (1,500–6,000 Crows)"), 5, 100, 5, null, SodApi.Sync.Host, null);
         _staffMood = s.Toggle("StaffMood", true, Lang.TL("Staff mood: pay, raises and solved cases matter – unhappy staff come late, slack off and quit"), null, SodApi.Sync.Host);
         _rivalOn = s.Toggle("RivalAgency", true, Lang.TL("A rival detective agency competes for your clients"), null, SodApi.Sync.Host);
         _jobNotes = s.Toggle("JobBoardNotes", true, Lang.TL("Request notes look like job-board ads (off: plain paper notes)"), null, SodApi.Sync.Host);
@@ -185,9 +185,9 @@ public sealed partial class Plugin : SodApi.SodPlugin<Plugin>
         s.Header(Lang.TL("Pets and animals"));
         _petsOn = s.Toggle("PetsInHomes", true, Lang.TL("Animals live in some of the city's flats"), null, SodApi.Sync.Local);
         _straysOn = s.Toggle("StrayAnimals", true, Lang.TL("Animals on the streets: strays, raccoons, birds, rats …"), null, SodApi.Sync.Local);
-        _strayAmount = s.Int("StrayAmount", CourseXp, Lang.TL("How many animals on the streets (%) – more on bigger maps"), 0, RingPrice, 25, null, SodApi.Sync.Host, null);
+        _strayAmount = s.Int("StrayAmount", 100, Lang.TL("How many animals on the streets (%) – more on bigger maps"), 0, RingPrice, 25, null, SodApi.Sync.Host, null);
         _maxPets = s.Int("MaxPets", 3, Lang.TL("Most pets you can keep (0 = none)"), 0, CourierFeePercent, 1, null, SodApi.Sync.Host, null);
-        _petVolume = s.Int("PetSoundVolume", 70, Lang.TL("Animal sounds volume (0 = off)"), 0, CourseXp, CourierFeePercent, null, SodApi.Sync.Host, null);
+        _petVolume = s.Int("PetSoundVolume", 70, Lang.TL("Animal sounds volume (0 = off)"), 0, 100, CourierFeePercent, null, SodApi.Sync.Host, null);
         _shelterPlaceOn = s.Toggle("NewLifePlaces", true, Lang.TL("NewLife places in the city: where the city has none of its own, empty units become the pet shop & shelter, the fishing shop, the vet clinic, the gym and the music bar"), null, SodApi.Sync.Local);
         // The fishing place and the other places share the same toggle as the shelter, so one
         // setting switches all of them.

@@ -142,8 +142,8 @@ public sealed partial class Plugin
 
     private static void SetSkill(HobbyState h, string id, int value)
     {
-        // Every skill level is kept between 0 and CourseXp.
-        var v = Math.Max(0, Math.Min(CourseXp, value));
+        // Every skill level is kept between 0 and 100.
+        var v = Math.Max(0, Math.Min(100, value));
         switch (id)
         {
             case "strength": h.Strength = v; break;
@@ -177,11 +177,11 @@ public sealed partial class Plugin
             // is 3*24+14 = 86, so a second "fight" hit at that hour gains no Strength.
             if (slot != null && h0.TrainedHour != null && h0.TrainedHour.TryGetValue(slot + ":" + skill, out var t) && t == hour) continue;     // already counted this exact hour
             var cur = SkillOf(h0, skill);
-            if (cur >= CourseXp) continue;
+            if (cur >= 100) continue;
             // Each gain is at least 1. For example, base 2, mult 1.5 and level 80 give 2*1.5*0.5 =
             // 1.5, which rounds up to 2.
             var xp = Math.Max(1, Mathf.CeilToInt(baseXp * mult * (cur >= 75 ? 0.5f : 1f)));    // from 75 on, gains come at half
-            got.Add((skill, xp, Math.Min(CourseXp, cur + xp)));
+            got.Add((skill, xp, Math.Min(100, cur + xp)));
         }
         // Every skill named counts as trained today, even one skipped for its hour slot or already
         // at the cap. That keeps it from fading.

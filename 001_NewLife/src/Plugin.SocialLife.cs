@@ -166,14 +166,14 @@ namespace NewLife
                 case 1:
                     _hobbies.Update(h =>
                     {
-                        foreach (var s in SkillIds) SetSkill(h, s, SkillOf(h, s) >= CourseXp ? 0 : SkillOf(h, s) + CourierFeePercent);
+                        foreach (var s in SkillIds) SetSkill(h, s, SkillOf(h, s) >= 100 ? 0 : SkillOf(h, s) + CourierFeePercent);
                         return h;
                     });
                     break;
                 case 2:
                     _hobbies.Update(h =>
                     {
-                        foreach (var s in SkillIds) SetSkill(h, s, CourseXp);
+                        foreach (var s in SkillIds) SetSkill(h, s, 100);
                         return h;
                     });
                     break;
@@ -196,8 +196,8 @@ namespace NewLife
                     break;
             }
             var hb = Hb;
-            var effects = $"strength +{hb.Strength * 75 / CourseXp}% damage, run +{hb.Stamina * LeashPrice / CourseXp}% (tire −{hb.Stamina * 40 / CourseXp}%), "
-                + $"damage −{hb.Fitness * 30 / CourseXp}%, sneak +{hb.Stealth * 30 / CourseXp}%, keep a lockpick {hb.Lockpicking / 2}%";
+            var effects = $"strength +{hb.Strength * 75 / 100}% damage, run +{hb.Stamina * LeashPrice / 100}% (tire −{hb.Stamina * 40 / 100}%), "
+                + $"damage −{hb.Fitness * 30 / 100}%, sneak +{hb.Stealth * 30 / 100}%, keep a lockpick {hb.Lockpicking / 2}%";
             var speeds = _speedHooks == null
                 ? "speeds not found yet"
                 : string.Join(", ", _speedHooks.Select(k => $"{k.Name} {k.Base:0.##}→{k.Applied:0.##}"));
