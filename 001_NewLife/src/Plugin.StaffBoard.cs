@@ -211,8 +211,8 @@ namespace NewLife
                 {
                     if (i >= 1 && i <= 4 && MaySpend(Lang.T("change wages")))
                     {
-                        // The new wage is clamped between LeashPrice and CoursePrice.
-                        var wage = Math.Max(LeashPrice, Math.Min(CoursePrice, s.DailyWage + steps[i]));
+                        // The new wage is clamped between LeashPrice and 500.
+                        var wage = Math.Max(LeashPrice, Math.Min(500, s.DailyWage + steps[i]));
                         // Mood reacts only for staff, and it compares the old wage to the new one
                         // before it is stored.
                         if (s.Status == "staff") WageMood(s, s.DailyWage, wage);

@@ -372,7 +372,7 @@ namespace NewLife
             new Fish("bluefin_tuna", "Bluefin Tuna", 2, 2f, 60f, 300f, 240, 's'), new Fish("swordfish", "Swordfish", 2, 2.5f, 50f, 200f, 220, 's'),
             new Fish("red_snapper", "Red Snapper", 2, 0.6f, 2f, 10f, 110, 's'), new Fish("grouper", "Grouper", 2, 1f, 5f, 40f, 130, 's'),
             new Fish("wolffish", "Wolffish", 2, 1f, 3f, 15f, 100, 's'), new Fish("lionfish", "Lionfish", 2, 0.35f, 0.5f, 1.5f, CoatPrice, 's'),
-            new Fish("mahi_mahi", "Mahi-Mahi", 2, 1f, 7f, 25f, 170, 's'), new Fish("golden_koi", "Golden Koi", 3, 0.6f, 2f, 8f, CoursePrice, 'f'),
+            new Fish("mahi_mahi", "Mahi-Mahi", 2, 1f, 7f, 25f, 170, 's'), new Fish("golden_koi", "Golden Koi", 3, 0.6f, 2f, 8f, 500, 'f'),
             new Fish("coelacanth", "Coelacanth", 3, 1.8f, 40f, 90f, 900, 's'), new Fish("golden_sturgeon", "Golden Sturgeon", 3, 1.8f, 20f, 90f, 700, 'b'),
         };
         /// <summary>
