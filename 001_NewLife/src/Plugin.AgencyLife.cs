@@ -387,7 +387,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     {
         // The counter advances on every tick, with or without an office, because the increment
         // comes before the other checks.
-        if (++_phoneTick % CourierFeePercent == 0 && HasOffice && AgencyRunsHere) PendingRaises();
+        if (++_phoneTick % 10 == 0 && HasOffice && AgencyRunsHere) PendingRaises();
         // Calls wait while any popup is up, even after you have left the office. The queue is only
         // cleared on a later free tick.
         if (_calls.Count == 0 || PopupBusy || (_phonePopup != null && !_phonePopup.IsDone)) return;

@@ -46,12 +46,12 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             // asking for a raise when underpaid and unhappy
             if (MoodOn && s.Mood < 65 && s.DailyWage < Fair(s) * 1.1 && today - s.RaiseAskedDay >= 7 && _rng.Next(100) < 8)
             {
-                // The step is CourierFeePercent times 15% of the wage over ten, never less than
+                // The step is 10 times 15% of the wage over ten, never less than
                 // one step. Math.Round rounds halves to even, so a wage of 100 gives 1.5, which
                 // rounds to 2 steps, and a wage of 20 gives 0.3, which rounds to 0 and is lifted
                 // to the one-step floor. This is only reached when mood is under 65, pay is under
                 // 110% of fair and at least seven days have passed since the last ask.
-                var ask = Math.Max(CourierFeePercent, (int)Math.Round(s.DailyWage * 0.15 / 10.0) * CourierFeePercent);
+                var ask = Math.Max(10, (int)Math.Round(s.DailyWage * 0.15 / 10.0) * 10);
                 _office.Update(o => { s.RaiseAskedDay = today; s.RaiseAsk = ask; return o; });
                 Mod.Log.Info($"Staff life: {s.Name} asks for +{ask}");
                 var who = s;

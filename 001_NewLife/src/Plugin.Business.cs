@@ -346,7 +346,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 
     /// <summary>What a full stocking costs: forty times the kind's median sale, at
     /// least 100, and 30% less with a supplier.</summary>
-    private int StockCost => (int)(Math.Max(100, KindOf(B.Kind).unitPrice * 100 * 4 / CourierFeePercent) * (BizHas("supplier") ? 0.7 : 1));
+    private int StockCost => (int)(Math.Max(100, KindOf(B.Kind).unitPrice * 100 * 4 / 10) * (BizHas("supplier") ? 0.7 : 1));
     /// <summary>How much stock (in %) an order adds to fill the stockroom.</summary>
     private int OrderAmount => HasBusiness ? Math.Max(0, 100 - B.Stock - B.PendingStock - B.CrateLeft) : 0;
     private int OrderCost => StockCost * OrderAmount / 100;

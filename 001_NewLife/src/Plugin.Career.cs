@@ -454,7 +454,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             if (c.Kind == "murder" && c.KillerId >= 0 && string.IsNullOrEmpty(c.BoardName))
             {
                 var asked = Sod.Cases.AddQuestion(board, "killer", Lang.F($"Who killed {c.TargetName}?"),
-                    (CitizenRef)c.KillerId, c.Reward, c.Reward / CourierFeePercent, false);
+                    (CitizenRef)c.KillerId, c.Reward, c.Reward / 10, false);
                 var form = asked && Sod.Cases.OpenForHandIn(board);
                 Mod.Log.Info($"Case board: resolve form for '{title}': question {asked}, open for hand-in {form}");
             }

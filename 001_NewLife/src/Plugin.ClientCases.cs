@@ -90,7 +90,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                 if (places.Count == 0) return null;
                 var house = places[_rng.Next(places.Count)];
                 o.AddressId = house.id; o.AddressName = ((UnityEngine.Object)house).name;
-                o.Reward = 150 + _rng.Next(3) * 50; o.Credit = CourierFeePercent;
+                o.Reward = 150 + _rng.Next(3) * 50; o.Credit = 10;
                 // Place-only kinds clear the target, so no TargetId or TargetName is set for them.
                 t = null;
                 break;

@@ -132,7 +132,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             .OnExecute(ctx => SendToChurch(ctx.Citizen));  // one notification, from the send itself (the game also confirms every menu pick)
         SodApi.Sod.Content.Dialog("marry-propose", Lang.TL("Will you marry me?"))
             .When(d => IsPartner(d.Citizen) && HasRing && M.EngagedTo != d.Citizen.Id && M.MarriedTo != d.Citizen.Id)
-            .Priority(CourierFeePercent)
+            .Priority(10)
             .OnChosen(ctx =>
             {
                 var id = ctx.Citizen.Id;
@@ -159,7 +159,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             });
         SodApi.Sod.Content.Dialog("marry-meet", Lang.TL("Let's get married – meet me at the church."))
             .When(d => M.EngagedTo == d.Citizen.Id && IsPartner(d.Citizen))
-            .Priority(CourierFeePercent)
+            .Priority(10)
             .OnChosen(ctx =>
             {
                 var church = NearestWeddingPlace();

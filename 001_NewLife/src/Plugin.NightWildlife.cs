@@ -149,7 +149,7 @@ public sealed partial class Plugin
             // A head within 2 m of one already cached is treated as the same lamp.
             if (_lamps.Any(x => (x - head).sqrMagnitude < 2f * 2f)) continue;
             _lamps.Add(head);
-            if (_lamps.Count >= CourierFeePercent) return;
+            if (_lamps.Count >= 10) return;
         }
     }
 

@@ -127,11 +127,11 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                 // The chance rises with affection: at 40 the draw must fall below 60.
                 bool flattered = _rng.Next(100) < 40 + Affection(id) / 2;
                 ctx.Say(Lang.T("You look really nice today.")).Reply(flattered ? Lang.T("Oh! Thank you – that's sweet of you.") : Lang.T("Uh... thanks. I guess."))
-                   .Then(() => AddAffection(id, flattered ? CourierFeePercent : -4)).End();
+                   .Then(() => AddAffection(id, flattered ? 10 : -4)).End();
             });
 
         Sod.Content.Dialog("romance-drink", Lang.TL("Can I buy you a drink? (15 Crows)"))
-            .When(t => Datable(t.Citizen) && Affection(t.Citizen.Id) >= CourierFeePercent && Sod.Player.Money >= 15 && AtEatery())
+            .When(t => Datable(t.Citizen) && Affection(t.Citizen.Id) >= 10 && Sod.Player.Money >= 15 && AtEatery())
             .Once(DialogOnce.PerCitizen).Priority(6)
             .OnChosen(ctx =>
             {
@@ -356,7 +356,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 
         SyncPartnerLike();
         RefreshPanel();
-        GiveCredit(CourierFeePercent, Lang.T("found love"));
+        GiveCredit(10, Lang.T("found love"));
         Sod.Hud.Notify(Lang.F($"You and {name} are together now. Spend time with them, bring gifts, be home in the evening."), NotifyStyle.Positive);
         Mod.Log.Info($"Dating: partners with {name}");
     }

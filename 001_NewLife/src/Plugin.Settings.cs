@@ -131,7 +131,7 @@ public sealed partial class Plugin : SodApi.SodPlugin<Plugin>
 
         s.Header(Lang.TL("Taking over a life"));
         s.Status(Lang.T("Identity"), () => L.IsActive ? L.Name + " (" + Format.Job(L.JobTitle) + ")" : Lang.T("yourself"));
-        _range = s.Int("Range", 3, Lang.TL("Take-over range (metres)"), 1, CourierFeePercent, 1, null, SodApi.Sync.Host, null);
+        _range = s.Int("Range", 3, Lang.TL("Take-over range (metres)"), 1, 10, 1, null, SodApi.Sync.Host, null);
         _copyLook = s.Toggle("Appearance", true, Lang.TL("Take over the citizen's appearance"), null, SodApi.Sync.Host);
         _takeWallet = s.Toggle("Wallet", true, Lang.TL("Take the citizen's wallet cash"), null, SodApi.Sync.Host);
         _relations = s.Toggle("Relationships", true, Lang.TL("People who knew them treat you like them – their partner trusts you fully"), null, SodApi.Sync.Host);
@@ -141,7 +141,7 @@ public sealed partial class Plugin : SodApi.SodPlugin<Plugin>
         s.Header(Lang.TL("Identity panel"));
         _showPanel = s.Toggle("ShowPanel", true, Lang.TL("Show the identity panel"), null, SodApi.Sync.Local);
         _corner = s.Choice<Corner>("Corner", Corner.TopLeft, Lang.TL("Position"), null, SodApi.Sync.Local, null);
-        _panelOffset = s.Int("PanelOffset", 140, Lang.TL("Distance from the edge (px)"), 0, 800, CourierFeePercent, null, SodApi.Sync.Host, null);
+        _panelOffset = s.Int("PanelOffset", 140, Lang.TL("Distance from the edge (px)"), 0, 800, 10, null, SodApi.Sync.Host, null);
 
         s.Header(Lang.TL("Social credit"));
         s.Status(Lang.T("Social credit"), () => {
@@ -150,8 +150,8 @@ public sealed partial class Plugin : SodApi.SodPlugin<Plugin>
             return Lang.F($"level {level} · {have}/{need}")
                 + (L.IsActive ? Lang.F($" · +{L.CreditToday} today from {L.Name}") : "");
         });
-        _creditPercent = s.Int("CreditPercent", 100, Lang.TL("Earned from living your life (%) – 0 = off, 100 = normal"), 0, 300, CourierFeePercent, null, SodApi.Sync.Host, null);
-        _creditCap = s.Int("CreditCap", 60, Lang.TL("Most your life can earn per game day (0 = no limit)"), 0, 2000, CourierFeePercent, null, SodApi.Sync.Host, null);
+        _creditPercent = s.Int("CreditPercent", 100, Lang.TL("Earned from living your life (%) – 0 = off, 100 = normal"), 0, 300, 10, null, SodApi.Sync.Host, null);
+        _creditCap = s.Int("CreditCap", 60, Lang.TL("Most your life can earn per game day (0 = no limit)"), 0, 2000, 10, null, SodApi.Sync.Host, null);
         _creditPerLife = s.Toggle("CreditPerLife", false, Lang.TL("Each life you take over has its own social credit"), null, SodApi.Sync.Host);
 
         s.Header(Lang.TL("Crime"));
@@ -186,8 +186,8 @@ public sealed partial class Plugin : SodApi.SodPlugin<Plugin>
         _petsOn = s.Toggle("PetsInHomes", true, Lang.TL("Animals live in some of the city's flats"), null, SodApi.Sync.Local);
         _straysOn = s.Toggle("StrayAnimals", true, Lang.TL("Animals on the streets: strays, raccoons, birds, rats …"), null, SodApi.Sync.Local);
         _strayAmount = s.Int("StrayAmount", 100, Lang.TL("How many animals on the streets (%) – more on bigger maps"), 0, RingPrice, 25, null, SodApi.Sync.Host, null);
-        _maxPets = s.Int("MaxPets", 3, Lang.TL("Most pets you can keep (0 = none)"), 0, CourierFeePercent, 1, null, SodApi.Sync.Host, null);
-        _petVolume = s.Int("PetSoundVolume", 70, Lang.TL("Animal sounds volume (0 = off)"), 0, 100, CourierFeePercent, null, SodApi.Sync.Host, null);
+        _maxPets = s.Int("MaxPets", 3, Lang.TL("Most pets you can keep (0 = none)"), 0, 10, 1, null, SodApi.Sync.Host, null);
+        _petVolume = s.Int("PetSoundVolume", 70, Lang.TL("Animal sounds volume (0 = off)"), 0, 100, 10, null, SodApi.Sync.Host, null);
         _shelterPlaceOn = s.Toggle("NewLifePlaces", true, Lang.TL("NewLife places in the city: where the city has none of its own, empty units become the pet shop & shelter, the fishing shop, the vet clinic, the gym and the music bar"), null, SodApi.Sync.Local);
         // The fishing place and the other places share the same toggle as the shelter, so one
         // setting switches all of them.

@@ -166,7 +166,7 @@ namespace NewLife
                 case 1:
                     _hobbies.Update(h =>
                     {
-                        foreach (var s in SkillIds) SetSkill(h, s, SkillOf(h, s) >= 100 ? 0 : SkillOf(h, s) + CourierFeePercent);
+                        foreach (var s in SkillIds) SetSkill(h, s, SkillOf(h, s) >= 100 ? 0 : SkillOf(h, s) + 10);
                         return h;
                     });
                     break;
@@ -270,7 +270,7 @@ namespace NewLife
                 // Without a game instance the credit is already counted in L but never reaches the
                 // game.
                 if (game == null) return;
-                var big = Math.Abs(scaled) >= CourierFeePercent;
+                var big = Math.Abs(scaled) >= 10;
                 game.AddSocialCredit(scaled, big, reason);
                 // Larger amounts go to the game with the big flag and get no toast here.
                 if (!big) Sod.Hud.Toast(Lang.F($"{(scaled > 0 ? "+" : "")}{scaled} social credit · {reason}"),

@@ -331,9 +331,9 @@ namespace NewLife
         }
         /// <summary>
         /// Math.Abs keeps the remainder non-negative, so the asking wage is 40 plus 0 to 5 times
-        /// CourierFeePercent. For example, id 14 gives remainder 2.
+        /// 10. For example, id 14 gives remainder 2.
         /// </summary>
-        static int AskingWage(int id) => 40 + Math.Abs(id % 6) * CourierFeePercent;
+        static int AskingWage(int id) => 40 + Math.Abs(id % 6) * 10;
         void ShowApplicants()
         {
             if (!HasOffice || PopupBusy) return;
