@@ -51,7 +51,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             ClientName = client != null ? client.DisplayName() : Lang.F($"The family of {m.Victim.Name}"),
             ClientId = client?.humanID ?? -1,
             TargetId = victim, TargetName = m.Victim.Name, KillerId = m.Killer.Id,
-            Reward = (int)(Math.Round((kidnap ? DetectiveMoney + _rng.Next(6) * 100
+            Reward = (int)(Math.Round((kidnap ? 1000 + _rng.Next(6) * 100
                                               : 1500 + _rng.Next(11) * 100) * PayFactor / 10.0) * 10),
             Credit = kidnap ? 40 : VetVisitPrice,
         };

@@ -94,7 +94,7 @@ namespace NewLife
                 any++;
                 var noom = PlaceMainRoom(a, spec.Def);
                 int sc = noom == null ? 0 : RoomSize(noom);
-                if (Regex.IsMatch(a.addressPreset.name ?? "", "roof", RegexOptions.IgnoreCase)) sc += DetectiveMoney;
+                if (Regex.IsMatch(a.addressPreset.name ?? "", "roof", RegexOptions.IgnoreCase)) sc += 1000;
                 if (sc > bestScore) { bestScore = sc; best = a; }
             }
             if (best != null) RememberUnit(spec, best);

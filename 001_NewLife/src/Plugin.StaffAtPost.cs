@@ -417,7 +417,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         try { _ring?.Give(); n++; } catch { }
         foreach (var o in _outfitDefs) try { o.Item?.Give(); n++; } catch { }
         for (int i = 0; i < 2; i++) try { _ammo?.Give(); n++; } catch { }
-        OwnMoney(DetectiveMoney, false);
+        OwnMoney(1000, false);
         TestSay($"Test kit: {n} items (ring, outfits, bullets) and 1,000 Crows.", NotifyStyle.Success);
     }
 

@@ -91,13 +91,10 @@ namespace NewLife
         /// </summary>
         private static readonly string[] PriceNames = { "cheap", "normal", "expensive" };
 
-        /// <summary>
-        /// The fittings price is the constant DetectiveMoney and follows any change to it.
-        /// </summary>
         private static readonly (string Key, string Name, int Cost, string What)[] BizUpgrades =
         {
             ("sign", "Neon sign", 800, "A bright sign over the door: one more customer every hour, +10 reputation."),
-            ("fittings", "Better fittings", DetectiveMoney, "New furniture and lights: customers buy more often and spend 15% more."),
+            ("fittings", "Better fittings", 1000, "New furniture and lights: customers buy more often and spend 15% more."),
             ("supplier", "Wholesale supplier", 700, "A deal with a wholesaler: stock costs 30% less."),
             ("selfserve", "Self-service till", 750, "Customers can pay even when nobody is serving (half as often)."),
             ("safe", "Wall safe", 600, "Cash left overnight is locked away: break-ins are rarer and much more cash is safe."),
