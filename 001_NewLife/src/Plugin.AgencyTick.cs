@@ -191,9 +191,9 @@ namespace NewLife
         void GuardScan()
         {
             var hour = Sod.Time.Now.Hour;
-            // The guard works from EveningHour until 05:59 and is idle from 06:00 up to
-            // EveningHour.
-            if (hour < EveningHour && hour >= 6) return;
+            // The guard works from 22:00 until 05:59 and is idle from 06:00 up to
+            // 22:00.
+            if (hour < 22 && hour >= 6) return;
             var guard = Guards().FirstOrDefault();
             if (guard == null) return;
             if (Slacking(guard)) { Mod.Log.Info($"Guard: {guard.Name} dozed off (mood {guard.Mood})"); return; }
