@@ -79,7 +79,7 @@ namespace NewLife
         {
             ("shop", "Shop", 30, 9, 18),
             ("cafe", "Café", 15, 7, 16),
-            ("bar", "Bar", 22, HireEnd, 2),
+            ("bar", "Bar", 22, 17, 2),
             ("restaurant", "Restaurant", 18, 11, 22),
             ("clinic", "Sync clinic", RingPrice, 9, 18),
         };

@@ -340,9 +340,9 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             for (int i = 0; i < Mathf.Min(2, around.Count); i++) SpawnBird(Crow, "crow", around[UnityEngine.Random.Range(0, around.Count)], around, cap);
             _nightInfo = "crows by the body of " + c.DisplayName();
         }
-        // From HireEnd until 6 the cap is StrayCap times 0.6, otherwise a quarter of
+        // From 17 until 6 the cap is StrayCap times 0.6, otherwise a quarter of
         // it; a stray cap of 8 gives 2 by day.
-        int cap2 = Mathf.RoundToInt(StrayCap() * (hour >= HireEnd || hour < 6 ? 0.6f : 0.25f));
+        int cap2 = Mathf.RoundToInt(StrayCap() * (hour >= 17 || hour < 6 ? 0.6f : 0.25f));
         int crows = _actors.Count(x => x.Role == "crow");
         if (crows >= cap2 || UnityEngine.Random.value > 0.5f) return;
         List<(Vector3, Component)> all = FreePoints(cap, 0.15f, me, 40f, 0.35f);
