@@ -53,9 +53,9 @@ namespace NewLife
                 int found = 0;
                 void Look(Transform t, int depth)
                 {
-                    // The stop is checked on entry, so at most RingPrice + 1 pieces are taken, and
+                    // The stop is checked on entry, so at most 401 pieces are taken, and
                     // children are not walked once the cap is passed.
-                    if (t == null || found > RingPrice) return;
+                    if (t == null || found > 400) return;
                     if (WaterObject.IsMatch(t.name ?? "")) { spots.Add(t.position); found++; }
                     if (depth >= 3) return;
                     for (int i = 0; i < t.childCount; i++) Look(t.GetChild(i), depth + 1);

@@ -185,7 +185,7 @@ public sealed partial class Plugin : SodApi.SodPlugin<Plugin>
         s.Header(Lang.TL("Pets and animals"));
         _petsOn = s.Toggle("PetsInHomes", true, Lang.TL("Animals live in some of the city's flats"), null, SodApi.Sync.Local);
         _straysOn = s.Toggle("StrayAnimals", true, Lang.TL("Animals on the streets: strays, raccoons, birds, rats …"), null, SodApi.Sync.Local);
-        _strayAmount = s.Int("StrayAmount", 100, Lang.TL("How many animals on the streets (%) – more on bigger maps"), 0, RingPrice, 25, null, SodApi.Sync.Host, null);
+        _strayAmount = s.Int("StrayAmount", 100, Lang.TL("How many animals on the streets (%) – more on bigger maps"), 0, 400, 25, null, SodApi.Sync.Host, null);
         _maxPets = s.Int("MaxPets", 3, Lang.TL("Most pets you can keep (0 = none)"), 0, 10, 1, null, SodApi.Sync.Host, null);
         _petVolume = s.Int("PetSoundVolume", 70, Lang.TL("Animal sounds volume (0 = off)"), 0, 100, 10, null, SodApi.Sync.Host, null);
         _shelterPlaceOn = s.Toggle("NewLifePlaces", true, Lang.TL("NewLife places in the city: where the city has none of its own, empty units become the pet shop & shelter, the fishing shop, the vet clinic, the gym and the music bar"), null, SodApi.Sync.Local);

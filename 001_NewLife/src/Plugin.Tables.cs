@@ -81,7 +81,7 @@ namespace NewLife
             ("cafe", "Café", 15, 7, 16),
             ("bar", "Bar", 22, 17, 2),
             ("restaurant", "Restaurant", 18, 11, 22),
-            ("clinic", "Sync clinic", RingPrice, 9, 18),
+            ("clinic", "Sync clinic", 400, 9, 18),
         };
 
         internal static int OwnedBusinessCompanyId = -1;
