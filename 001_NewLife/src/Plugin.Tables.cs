@@ -19,17 +19,13 @@ namespace NewLife
         /// </summary>
         private static readonly string[] RepNames = { "Unknown", "Known", "Respected", "Renowned" };
 
-        /// <summary>
-        /// The surveillance price is the constant TillRiskLimit, so changing that constant also
-        /// changes this price.
-        /// </summary>
         private static readonly Upgrade[] Upgrades =
         {
             new Upgrade { Id = "filing", NameEn = "Filing system", Price = 2000, HelpEn = "one more open case" },
             new Upgrade { Id = "phone", NameEn = "Second phone line", Price = 3000, HelpEn = "one more client request a day" },
             new Upgrade { Id = "staffroom", NameEn = "Staff room", Price = 2500, HelpEn = "staff mood +2 every day" },
             new Upgrade { Id = "radio", NameEn = "Radios", Price = 2500, HelpEn = "assistants and guards check every 8 minutes instead of 15" },
-            new Upgrade { Id = "surveillance", NameEn = "Surveillance kit", Price = TillRiskLimit, HelpEn = "tap and hack security cameras, plant hidden cameras – watch them in the Office app" },
+            new Upgrade { Id = "surveillance", NameEn = "Surveillance kit", Price = 4000, HelpEn = "tap and hack security cameras, plant hidden cameras – watch them in the Office app" },
         };
 
         /// <summary>
