@@ -169,8 +169,8 @@ namespace NewLife
                 if (name != null && typeof(UnityEngine.Object).IsAssignableFrom(type))
                     return $"{type.Name} '{name.GetValue(v)}'";
                 var text = v.ToString();
-                // Other values are cut to VetPrice characters and get an ellipsis.
-                return text.Length > VetPrice ? text.Substring(0, VetPrice) + "…" : text;
+                // Other values are cut to 80 characters and get an ellipsis.
+                return text.Length > 80 ? text.Substring(0, 80) + "…" : text;
             }
             catch
             {
@@ -238,7 +238,7 @@ namespace NewLife
                             if (open != null)
                             {
                                 sb.AppendLine("    (an open one: values)");
-                                foreach (var member in OwnMembers(type).Where(m => m is PropertyInfo).Take(VetPrice))
+                                foreach (var member in OwnMembers(type).Where(m => m is PropertyInfo).Take(80))
                                 {
                                     try
                                     {
@@ -268,7 +268,7 @@ namespace NewLife
                                     && !m.Name.StartsWith("get_")
                                     && !m.Name.StartsWith("set_")
                                     && m.MemberType != MemberTypes.Constructor)
-                        .Take(VetPrice);
+                        .Take(80);
                     foreach (var member in members)
                         sb.AppendLine(MemberLine(member));
                 }
@@ -434,8 +434,8 @@ namespace NewLife
                         if (rug == null && objName.IndexOf("Rug", StringComparison.OrdinalIgnoreCase) >= 0)
                             rug = wrapped;
                     }
-                    // The names are sorted alphabetically, and at most VetPrice of them are shown.
-                    sb.AppendLine("  some names: " + string.Join(", ", names.OrderBy(x => x).Take(VetPrice)));
+                    // The names are sorted alphabetically, and at most 80 of them are shown.
+                    sb.AppendLine("  some names: " + string.Join(", ", names.OrderBy(x => x).Take(80)));
                     foreach (var sample in new[] { stool, rug }.Where(x => x != null))
                     {
                         sb.AppendLine($"  -- values of {Native.Get(sample, "name")}:");

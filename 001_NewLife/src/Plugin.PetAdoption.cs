@@ -308,7 +308,7 @@ namespace NewLife
             ShowPetPage(0);
         }
 
-        private string PetLine(PetState p) => $"{p.Name} ({PetWord(p.Kind)}{(p.Sitting ? ", " + Lang.T("looking after") : "")}{(p.Hurt ? ", " + Lang.T("hurt") : "")}{(p.Sick ? ", " + Lang.T("ill") : "")}{(HasNeeds(p) && p.Hunger >= VetPrice ? ", " + Lang.T("hungry") : "")}) – {(p.Follows ? Lang.T("with you") : Lang.T("at home"))}";
+        private string PetLine(PetState p) => $"{p.Name} ({PetWord(p.Kind)}{(p.Sitting ? ", " + Lang.T("looking after") : "")}{(p.Hurt ? ", " + Lang.T("hurt") : "")}{(p.Sick ? ", " + Lang.T("ill") : "")}{(HasNeeds(p) && p.Hunger >= 80 ? ", " + Lang.T("hungry") : "")}) – {(p.Follows ? Lang.T("with you") : Lang.T("at home"))}";
 
         private void ShowPetPage(int page)
         {

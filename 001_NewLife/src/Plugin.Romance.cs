@@ -347,12 +347,12 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             }
             L.Partner = (SodApi.CitizenRef)id;
             L.PartnerName = name;
-            L.PartnerMood = VetPrice;
+            L.PartnerMood = 80;
             L.PartnerBirthday = bday;
             _life.Update(l => l);
         }
         else
-            _romance.Update(r => { r.PartnerId = id; r.PartnerName = name; r.PartnerMood = VetPrice; r.Birthday = bday; r.LivesWithYou = false; return r; });
+            _romance.Update(r => { r.PartnerId = id; r.PartnerName = name; r.PartnerMood = 80; r.Birthday = bday; r.LivesWithYou = false; return r; });
 
         SyncPartnerLike();
         RefreshPanel();

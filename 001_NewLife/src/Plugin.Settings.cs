@@ -340,10 +340,10 @@ public sealed partial class Plugin : SodApi.SodPlugin<Plugin>
                 int floor = 0;
                 // If the floor can't be read, it stays 0 and the unit is scored as ground level.
                 try { floor = System.Convert.ToInt32(Native.Get(Native.Get(unit, "floor"), "floor") ?? (object)0); } catch { }
-                // Bigger units score higher only up to the VetPrice cap. Each floor away from
+                // Bigger units score higher only up to a cap of 80. Each floor away from
                 // ground level costs 25, and a roof adds 40. So a roofed unit two floors up scores
                 // 10 less than an unroofed ground-floor unit of the same size.
-                int score = System.Math.Min(nodes, VetPrice) - System.Math.Abs(floor) * 25 + (Roofed(unit) ? 40 : 0);
+                int score = System.Math.Min(nodes, 80) - System.Math.Abs(floor) * 25 + (Roofed(unit) ? 40 : 0);
                 if (score > bestScore) { bestScore = score; best = unit; }
             }
             if ((UnityEngine.Object)best != (UnityEngine.Object)null) break;
