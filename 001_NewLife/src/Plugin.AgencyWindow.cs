@@ -53,7 +53,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             TargetId = victim, TargetName = m.Victim.Name, KillerId = m.Killer.Id,
             Reward = (int)(Math.Round((kidnap ? 1000 + _rng.Next(6) * 100
                                               : 1500 + _rng.Next(11) * 100) * PayFactor / 10.0) * 10),
-            Credit = kidnap ? 40 : VetVisitPrice,
+            Credit = kidnap ? 40 : 50,
         };
         // The victim is marked before the notice and the mail go out. If either of those throws,
         // the same victim is still not offered again.

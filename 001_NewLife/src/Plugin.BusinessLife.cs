@@ -173,7 +173,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         if (cash <= safeLimit || OwnerInShop) return;
         // Starts at 5% and adds 25 for each full safe limit of excess; Max(1, …) guards a zero
         // limit. E.g. 1,500 held over a 1,000 limit: 5 + 500*25/1000 = 17.
-        var chance = Math.Min(VetVisitPrice, 5 + (cash - safeLimit) * 25 / Math.Max(1, safeLimit));
+        var chance = Math.Min(50, 5 + (cash - safeLimit) * 25 / Math.Max(1, safeLimit));
         if (BizHas("safe")) chance /= 2;
         // Next(100) gives 0–99, so a chance of 17 robs on 17 of 100 rolls.
         if (_rng.Next(100) >= chance) return;

@@ -144,7 +144,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         LogJobSupport();
         _panel.Refresh();
         Mod.Log.Info($"Career: promoted {from} → {next}, {wage}/h");
-        GiveCredit(VetVisitPrice, Lang.F($"promoted to {Format.Job(next)}"));
+        GiveCredit(50, Lang.F($"promoted to {Format.Job(next)}"));
         Sod.Hud.Notify(Lang.F($"You are now {Format.Job(next)}. {wage} Crows an hour."), NotifyStyle.Positive);
     }
 

@@ -63,7 +63,7 @@ namespace NewLife
                         found.Add(new StaffMember
                         {
                             CitizenId = h.humanID, Name = h.DisplayName(), Job = Lang.T("former employee"),
-                            DailyWage = VetVisitPrice, Hours = $"{9:00}:00–{HireEnd:00}:00", Hired = homeless,
+                            DailyWage = 50, Hours = $"{9:00}:00–{HireEnd:00}:00", Hired = homeless,
                         });
                     }
                     if (found.Count > 0)

@@ -356,7 +356,7 @@ namespace NewLife
             new Fish("rainbow_trout", "Rainbow Trout", 1, 0.5f, 0.5f, 4f, 35, 'f'), new Fish("common_carp", "Common Carp", 1, 0.7f, 2f, 15f, 30, 'f'),
             new Fish("tench", "Tench", 1, 0.45f, 1f, 5f, FishMediumValue, 'f'), new Fish("chub", "Chub", 1, 0.5f, 1f, 4f, 25, 'f'),
             new Fish("grayling", "Grayling", 1, 0.4f, 0.5f, 2f, 32, 'f'), new Fish("zander", "Zander", 1, 0.7f, 2f, 10f, HoodiePrice, 'f'),
-            new Fish("pike", "Pike", 1, 0.9f, 3f, 15f, VetVisitPrice, 'f'), new Fish("catfish", "Catfish", 1, 1f, 4f, 25f, 48, 'f'),
+            new Fish("pike", "Pike", 1, 0.9f, 3f, 15f, 50, 'f'), new Fish("catfish", "Catfish", 1, 1f, 4f, 25f, 48, 'f'),
             new Fish("european_eel", "European Eel", 1, 0.8f, 0.5f, 3f, 40, 'b'), new Fish("red_mullet", "Red Mullet", 1, 0.3f, 0.2f, 1f, 38, 's'),
             new Fish("gurnard", "Gurnard", 1, 0.4f, 0.3f, 1.5f, 30, 's'), new Fish("bonito", "Bonito", 1, 0.6f, 2f, 6f, 42, 's'),
             new Fish("john_dory", "John Dory", 1, 0.45f, 1f, 3f, 55, 's'), new Fish("salmon", "Salmon", 2, 0.9f, 3f, 20f, 120, 'b'),
