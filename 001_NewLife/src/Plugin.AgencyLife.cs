@@ -439,9 +439,9 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             }
             catch { }
             string nm = Lang.F($"{surname} Investigations");
-            // The first read stores the name, and sets the rival's rep to LeashPrice when it isn't
+            // The first read stores the name, and sets the rival's rep to 20 when it isn't
             // positive yet. So reading it needs an office and writes to it.
-            _office.Update((o) => { o.RivalName = nm; if (o.RivalRep <= 0) o.RivalRep = LeashPrice; return o; });
+            _office.Update((o) => { o.RivalName = nm; if (o.RivalRep <= 0) o.RivalRep = 20; return o; });
             Mod.Log.Info("Rival: " + nm);
             return nm;
         }

@@ -186,7 +186,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             // Copy the id so each button switches to its own tab. A lambda that captured i would
             // see AgencyTabs.Length by the time it is clicked.
             Widgets.Button(panel, Lang.T(AgencyTabs[i].Label), () => { _agencyTab = id; FillAgencyWindow(); })
-                .Place(UiAnchor.TopLeft, LeashPrice + i * 136, -54, 128, 34);
+                .Place(UiAnchor.TopLeft, 20 + i * 136, -54, 128, 34);
         }
         _agencyList = Widgets.List(panel, spacing: 4, padding: 6).Fill(20, 100, 20, 64);
         Widgets.Button(panel, Lang.T("Close"), CloseAgencyWindow).Place(UiAnchor.Bottom, 0, 14, 180, 38);

@@ -332,7 +332,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             // the loop variable.
             var id = BizTabs[i].Item1;
             UiLayout.Place(Widgets.Button(card, Lang.T(BizTabs[i].Item2), () => { _bizTab = id; FillBizWindow(); }),
-                UiAnchor.TopLeft, x: LeashPrice + i * pitch, y: -54, width: buttonWidth, height: 34);
+                UiAnchor.TopLeft, x: 20 + i * pitch, y: -54, width: buttonWidth, height: 34);
         }
         _bizList = UiLayout.Fill(Widgets.ScrollList(card, 4, 6), 20, 100, 20, 64);
         UiLayout.Place(Widgets.Button(card, Lang.T("Close"), CloseBizWindow), UiAnchor.BottomMiddle, x: 0, y: 14, width: 180, height: 38);

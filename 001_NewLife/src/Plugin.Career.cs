@@ -339,7 +339,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         LogJobSupport();
         _panel.Refresh();
         Mod.Log.Info("Career: new job " + L.JobTitle + " at " + work.Name);
-        GiveCredit(LeashPrice, Lang.T("found work")); // work history: you show up, the city notices
+        GiveCredit(20, Lang.T("found work")); // work history: you show up, the city notices
         Sod.Hud.Notify(Lang.F($"You start as {Format.Job(L.JobTitle)} at {work.Name}. Shift {Format.Hm(L.ShiftStart)} – {Format.Hm(L.ShiftEnd)}."), NotifyStyle.Positive);
     }
 

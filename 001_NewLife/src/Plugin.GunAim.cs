@@ -69,7 +69,7 @@ public sealed partial class Plugin
             case "BattleRifle":
                 s.DelayFactor = 0.2f; s.DamageFactor = 0.7f; s.Auto = true;
                 s.RecoilPattern = Right; s.Recoil = 2.25f; s.Zoom = 0.2f; s.HandRotation = Vector3.zero;
-                s.Magazine = LeashPrice;
+                s.Magazine = 20;
                 break;
             case "Revolver":
                 s.DelayFactor = 1f; s.DamageFactor = 1.2f; s.Accuracy = 0.8f;

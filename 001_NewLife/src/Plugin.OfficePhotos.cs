@@ -234,9 +234,9 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         // Otherwise the photos are checked every 20 ticks.
         _photoSyncEvery++;
         if (_photoSyncIn > 0) { _photoSyncIn--; return; }
-        // With no countdown pending (-1), a check waits until _photoSyncEvery reaches LeashPrice.
+        // With no countdown pending (-1), a check waits until _photoSyncEvery reaches 20.
         // The counter also runs during a countdown and restarts at every check.
-        if (_photoSyncIn < 0 && _photoSyncEvery < LeashPrice) return;
+        if (_photoSyncIn < 0 && _photoSyncEvery < 20) return;
         _photoSyncIn = -1;
         _photoSyncEvery = 0;
         SyncPhotos();

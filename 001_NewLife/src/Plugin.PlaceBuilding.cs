@@ -223,7 +223,7 @@ namespace NewLife
                     try { floor = Convert.ToInt32(Native.Get(Native.Get(a, "floor"), "floor") ?? 0); } catch { }
                     if (floor < 0) continue;    // not below ground
                     // size first, then spare nodes, height and a roof
-                    int score = Math.Min(sc, 50) * 2 + Math.Min(u - sc, LeashPrice) - Math.Abs(floor) * 25 + (Roofed(a) ? 40 : 0);
+                    int score = Math.Min(sc, 50) * 2 + Math.Min(u - sc, 20) - Math.Abs(floor) * 25 + (Roofed(a) ? 40 : 0);
                     if (water.Count > 0)
                     {
                         try

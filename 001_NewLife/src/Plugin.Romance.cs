@@ -114,7 +114,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             {
                 var id = ctx.Citizen.Id;
                 int a = Affection(id);
-                ctx.Say(Lang.T("How's your day going?")).Reply(a >= 50 ? Lang.T("Better now that you're here.") : a >= LeashPrice ? Lang.T("Not bad, thanks for asking!") : Lang.T("Fine, I guess. Do I know you?"))
+                ctx.Say(Lang.T("How's your day going?")).Reply(a >= 50 ? Lang.T("Better now that you're here.") : a >= 20 ? Lang.T("Not bad, thanks for asking!") : Lang.T("Fine, I guess. Do I know you?"))
                    .Then(() => { AddAffection(id, 6); Sod.Hud.Notify($"{ctx.Citizen.Name} {Feeling(Affection(id))}."); }).End();
             });
 

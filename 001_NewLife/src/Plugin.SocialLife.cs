@@ -196,7 +196,7 @@ namespace NewLife
                     break;
             }
             var hb = Hb;
-            var effects = $"strength +{hb.Strength * 75 / 100}% damage, run +{hb.Stamina * LeashPrice / 100}% (tire −{hb.Stamina * 40 / 100}%), "
+            var effects = $"strength +{hb.Strength * 75 / 100}% damage, run +{hb.Stamina * 20 / 100}% (tire −{hb.Stamina * 40 / 100}%), "
                 + $"damage −{hb.Fitness * 30 / 100}%, sneak +{hb.Stealth * 30 / 100}%, keep a lockpick {hb.Lockpicking / 2}%";
             var speeds = _speedHooks == null
                 ? "speeds not found yet"

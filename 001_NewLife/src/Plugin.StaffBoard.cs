@@ -36,7 +36,7 @@ namespace NewLife
                             CitizenId = human.humanID,
                             Name = human.DisplayName(),
                             Job = Format.Job(occ.preset?.name ?? ""),
-                            DailyWage = Math.Max(LeashPrice, Math.Min(300, (int)Math.Round(wage / 250.0))),
+                            DailyWage = Math.Max(20, Math.Min(300, (int)Math.Round(wage / 250.0))),
                             Hours = Format.Hm(occ.startTimeDecimalHour) + "–" + Format.Hm(occ.endTimeDecialHour),
                         });
                     }
@@ -211,8 +211,8 @@ namespace NewLife
                 {
                     if (i >= 1 && i <= 4 && MaySpend(Lang.T("change wages")))
                     {
-                        // The new wage is clamped between LeashPrice and 500.
-                        var wage = Math.Max(LeashPrice, Math.Min(500, s.DailyWage + steps[i]));
+                        // The new wage is clamped between 20 and 500.
+                        var wage = Math.Max(20, Math.Min(500, s.DailyWage + steps[i]));
                         // Mood reacts only for staff, and it compares the old wage to the new one
                         // before it is stored.
                         if (s.Status == "staff") WageMood(s, s.DailyWage, wage);

@@ -435,9 +435,8 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         if (_takeWallet.Value)
         {
             // The wallet is seeded by citizen id, so taking over the same citizen always gives the
-            // same sum. Random.Next excludes its upper bound, so the range is LeashPrice to 150. A
-            // LeashPrice above 151 makes Next throw.
-            int money = new System.Random(who.Id).Next(LeashPrice, 151);
+            // same sum. Random.Next excludes its upper bound, so the range is 20 to 150.
+            int money = new System.Random(who.Id).Next(20, 151);
             OwnMoney(money);
             Sod.Hud.Notify(Lang.F($"Their wallet held {money} Crows."));
         }
