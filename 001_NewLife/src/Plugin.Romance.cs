@@ -142,7 +142,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 
         // Ask them out - at a nice place in the evening, and the happiness depends on keeping the promise.
         Sod.Content.Dialog("romance-date", Lang.TL("Would you like to go out with me sometime?"))
-            .When(t => Datable(t.Citizen) && Affection(t.Citizen.Id) >= HoodiePrice && R.DateWith < 0 && Attracted(t.Citizen.Native))
+            .When(t => Datable(t.Citizen) && Affection(t.Citizen.Id) >= 45 && R.DateWith < 0 && Attracted(t.Citizen.Native))
             .Priority(8)
             .OnChosen(ctx =>
             {
