@@ -354,7 +354,7 @@ namespace NewLife
             new Fish("cod", "Cod", 1, 0.8f, 2f, 12f, 35, 's'), new Fish("haddock", "Haddock", 1, 0.6f, 1f, 4f, 30, 's'),
             new Fish("sea_bass", "Sea Bass", 1, 0.6f, 1f, 6f, 45, 's'), new Fish("brown_trout", "Brown Trout", 1, 0.5f, 0.5f, 4f, 35, 'f'),
             new Fish("rainbow_trout", "Rainbow Trout", 1, 0.5f, 0.5f, 4f, 35, 'f'), new Fish("common_carp", "Common Carp", 1, 0.7f, 2f, 15f, 30, 'f'),
-            new Fish("tench", "Tench", 1, 0.45f, 1f, 5f, FishMediumValue, 'f'), new Fish("chub", "Chub", 1, 0.5f, 1f, 4f, 25, 'f'),
+            new Fish("tench", "Tench", 1, 0.45f, 1f, 5f, 28, 'f'), new Fish("chub", "Chub", 1, 0.5f, 1f, 4f, 25, 'f'),
             new Fish("grayling", "Grayling", 1, 0.4f, 0.5f, 2f, 32, 'f'), new Fish("zander", "Zander", 1, 0.7f, 2f, 10f, 45, 'f'),
             new Fish("pike", "Pike", 1, 0.9f, 3f, 15f, 50, 'f'), new Fish("catfish", "Catfish", 1, 1f, 4f, 25f, 48, 'f'),
             new Fish("european_eel", "European Eel", 1, 0.8f, 0.5f, 3f, 40, 'b'), new Fish("red_mullet", "Red Mullet", 1, 0.3f, 0.2f, 1f, 38, 's'),
@@ -364,7 +364,7 @@ namespace NewLife
             new Fish("monkfish", "Monkfish", 2, 0.9f, 5f, 30f, 140, 's'), new Fish("sturgeon", "Sturgeon", 2, 1.6f, 15f, 80f, 200, 'b'),
             new Fish("bluefin_tuna", "Bluefin Tuna", 2, 2f, 60f, 300f, 240, 's'), new Fish("swordfish", "Swordfish", 2, 2.5f, 50f, 200f, 220, 's'),
             new Fish("red_snapper", "Red Snapper", 2, 0.6f, 2f, 10f, 110, 's'), new Fish("grouper", "Grouper", 2, 1f, 5f, 40f, 130, 's'),
-            new Fish("wolffish", "Wolffish", 2, 1f, 3f, 15f, 100, 's'), new Fish("lionfish", "Lionfish", 2, 0.35f, 0.5f, 1.5f, CoatPrice, 's'),
+            new Fish("wolffish", "Wolffish", 2, 1f, 3f, 15f, 100, 's'), new Fish("lionfish", "Lionfish", 2, 0.35f, 0.5f, 1.5f, 150, 's'),
             new Fish("mahi_mahi", "Mahi-Mahi", 2, 1f, 7f, 25f, 170, 's'), new Fish("golden_koi", "Golden Koi", 3, 0.6f, 2f, 8f, 500, 'f'),
             new Fish("coelacanth", "Coelacanth", 3, 1.8f, 40f, 90f, 900, 's'), new Fish("golden_sturgeon", "Golden Sturgeon", 3, 1.8f, 20f, 90f, 700, 'b'),
         };
