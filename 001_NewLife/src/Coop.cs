@@ -149,7 +149,7 @@ namespace NewLife
     
             // Rows run downward from the top-left, so y grows more negative.
             float y = -Pad;
-            Widgets.Label(_panel, Lang.T("Detective"), Margin, UiAnchor.CenterLeft)
+            Widgets.Label(_panel, Lang.T("Detective"), 20f, UiAnchor.CenterLeft)
                    .Place(UiAnchor.TopLeft, Pad, y, 366f, 26f).Bold = true;
             y -= 32f;
     
