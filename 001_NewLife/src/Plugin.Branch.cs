@@ -345,7 +345,7 @@ namespace NewLife
          if (s.SendHome && s.Cash > 0)
          {
             // The courier takes 5%, rounded up: 250 Crows costs 13 and 237 come home.
-            int amt = s.Cash; int courier = (int)Math.Ceiling(amt * 5 / 100.0);
+            int amt = s.Cash; int courier = (int)Math.Ceiling(amt * BranchCourierPercent / 100.0);
             OwnMoney(amt - courier, false);
             _branch.Update(x => { x.Cash = 0; return x; });
             Sod.Hud.Notify(head + Lang.F($" – {amt - courier:N0} Crows came home."), NotifyStyle.Positive);
