@@ -133,8 +133,8 @@ namespace NewLife
          if (!HasBusiness) return false;
          // A negative BoughtDay skips the three-day wait.
          long days = Sod.Time.Now.DayIndex - B.BoughtDay;
-         if (B.BoughtDay >= 0 && days < 3)
-         { Sod.Hud.Notify(Lang.F($"Get {B.Name} going first – a second business after {3} days (it's been {days})."), NotifyStyle.Subtle); return false; }
+         if (B.BoughtDay >= 0 && days < BranchAfterDays)
+         { Sod.Hud.Notify(Lang.F($"Get {B.Name} going first – a second business after {BranchAfterDays} days (it's been {days})."), NotifyStyle.Subtle); return false; }
          return true;
       }
       void ShowBranchListings()

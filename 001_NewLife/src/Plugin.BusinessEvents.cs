@@ -40,7 +40,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         if (!HasBranch)
         {
             _bizList.AddLabel(Lang.T("A second business: buy another empty unit – \"Open a second business here\" inside it, or \"Premises for a second business\" at a property-sale board."), 26f, 17);
-            _bizList.AddLabel(Lang.F($"A manager runs it for you; every morning the takings come home ({BranchCourierPercent}% courier). Possible {3} days after you opened {B.Name}."), 26f, 17);
+            _bizList.AddLabel(Lang.F($"A manager runs it for you; every morning the takings come home ({BranchCourierPercent}% courier). Possible {BranchAfterDays} days after you opened {B.Name}."), 26f, 17);
             return;
         }
         var br = Br;
