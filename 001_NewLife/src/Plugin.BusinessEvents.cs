@@ -374,7 +374,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     /// Every read rolls a new fine of 250–400, or 750 at a clinic, so callers read it once into a
     /// local.
     /// </summary>
-    private int InspectionFine => (B.Kind == "clinic") ? 750 : 250 + _rng.Next(0, 151);
+    private int InspectionFine => (B.Kind == "clinic") ? 750 : InspectionFineBase + _rng.Next(0, 151);
     private void Inspection()                              // there, a bribe may be an option
     {
         long today = SodApi.Sod.Time.Now.DayIndex;
