@@ -470,7 +470,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         Mod.Log.Info($"Business: rival {nm} (#{best.id}, {bm:0} m), {strength}% for {days} days");
     }
 
-    private int AdvertPrice => (B.Kind == "clinic") ? 900 : 300;
+    private int AdvertPrice => (B.Kind == "clinic") ? 900 : AdvertCost;
     private void AdvertiseAgainstRival()                   // an advert: ends the war by tomorrow and adds reputation
     {
         if (!RivalActive) return;
