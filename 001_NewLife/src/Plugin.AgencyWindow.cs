@@ -262,7 +262,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                 _agencyList.AddButton(Lang.T("Rename the office…"), () => FromWindow(AskOfficeName));
                 _agencyList.AddButton(Lang.T("Office type…"), () => FromWindow(ShowUnitKinds));
                 if (Has("surveillance"))
-                    _agencyList.AddButton(Lang.F($"Buy a Linked Bloodhound tracker ({250} Crows)"),
+                    _agencyList.AddButton(Lang.F($"Buy a Linked Bloodhound tracker ({HiddenCamPrice} Crows)"),
                         () =>
                         {
                             // The purchase result goes to a notice, and the refill shows the new

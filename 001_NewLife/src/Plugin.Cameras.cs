@@ -136,16 +136,16 @@ namespace NewLife
                 say(Lang.T("The Linked Bloodhound tracker isn't available (see the log)."));
                 return;
             }
-            if (Sod.Player.Money < 250)
+            if (Sod.Player.Money < HiddenCamPrice)
             {
-                say(Lang.F($"A Linked Bloodhound tracker costs {250} Crows – you don't have enough."));
+                say(Lang.F($"A Linked Bloodhound tracker costs {HiddenCamPrice} Crows – you don't have enough."));
                 return;
             }
             // Money is taken only after the item was given, so a failed Give costs nothing.
             if (!_hiddenCam.Give().IsValid) { say(Lang.T("Couldn't get you a camera.")); return; }
             // The price also counts toward the week's spending.
-            OwnMoney(-250); _office.Update(o => { o.WeekSpent += 250; return o; });
-            say(Lang.F($"Linked Bloodhound tracker in your pocket ({250} Crows). Stick it on a wall where you want to watch."));
+            OwnMoney(-HiddenCamPrice); _office.Update(o => { o.WeekSpent += HiddenCamPrice; return o; });
+            say(Lang.F($"Linked Bloodhound tracker in your pocket ({HiddenCamPrice} Crows). Stick it on a wall where you want to watch."));
         }
 
         private void BuildCameraApp(ComputerScreen s)
@@ -300,7 +300,7 @@ namespace NewLife
         {
             info.Text = Lang.F($"Office shop · your money: {Sod.Player.Money:N0} Crows");
             list.Clear();
-            list.Add(Lang.F($"> A Linked Bloodhound tracker ({250} Crows)"), () => BuyHiddenCamera(t => info.Text = t));
+            list.Add(Lang.F($"> A Linked Bloodhound tracker ({HiddenCamPrice} Crows)"), () => BuyHiddenCamera(t => info.Text = t));
             list.Add(Lang.T("< Upgrades"), upgrades);
         }
 

@@ -302,7 +302,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                 var item = Sod.Content.Item(preset, Lang.TL("Linked Bloodhound tracker"), b =>
                 {
                     b.Like(like).Description(desc)
-                        .Value(250);
+                        .Value(HiddenCamPrice);
                     // The Lighter-based variant is not sold in police automats.
                     if (!lighter) b.SoldAt("PoliceAutomat");
                 });
