@@ -356,9 +356,9 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     {
         if (!HasOffice || !cam.IsValid || Tapped(cam.Id)) return false;
         // The cap of 24 is checked before adding, so it is never exceeded.
-        if (Feeds.Count >= 24)
+        if (Feeds.Count >= MaxFeeds)
         {
-            if (loud) Sod.Hud.Notify(Lang.F($"Your office can watch {24} cameras – remove one in the Office app first."), NotifyStyle.Warning);
+            if (loud) Sod.Hud.Notify(Lang.F($"Your office can watch {MaxFeeds} cameras – remove one in the Office app first."), NotifyStyle.Warning);
             return false;
         }
         // RoomId is -1 when the camera is in no valid room. The sweep compares against this value.
