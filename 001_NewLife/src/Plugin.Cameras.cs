@@ -69,7 +69,7 @@ namespace NewLife
             string who = h.DisplayName();
             var s = new CamSighting { Minute = now, When = Clock(), Id = h.humanID, Name = who, Dead = dead };
             // Keeps the newest 60 entries. At 61 entries, RemoveRange(0, 1) drops the oldest.
-            _cams.Update(c => { f.Log.Add(s); if (f.Log.Count > 60) f.Log.RemoveRange(0, f.Log.Count - 60); return c; });
+            _cams.Update(c => { f.Log.Add(s); if (f.Log.Count > LogLength) f.Log.RemoveRange(0, f.Log.Count - LogLength); return c; });
             if (dead) Sod.Hud.Notify(Lang.F($"Camera {f.Name}: there's a body – {who}."), NotifyStyle.Bad);
             // The !dead test means a body never solves a find case. Only the first matching open
             // case is solved.
