@@ -284,7 +284,7 @@ namespace NewLife
             // Closures happen once per save. The freed list above is still adopted on every
             // machine and at every load, before this version check. Only the authority goes on
             // from here.
-            if (_start.Value.OfficesVersion >= 2) return;
+            if (_start.Value.OfficesVersion >= OfficesVersionNow) return;
             if (!Sod.Session.IsAuthority) return;
 
             // Census, read from the citizens: how many people each firm has.
@@ -401,7 +401,7 @@ namespace NewLife
             _staffedAt = -999f;
             // The version is written only after the loop. A session that ends during the loop runs
             // the closures again on the next load.
-            _start.Update(s => { s.FreedOffices = freed; s.OfficesVersion = 2; return s; });
+            _start.Update(s => { s.FreedOffices = freed; s.OfficesVersion = OfficesVersionNow; return s; });
             Mod.Log.Info($"Offices: {closed} office(s) freed; {buildCount} buildings with businesses");
         }
 
