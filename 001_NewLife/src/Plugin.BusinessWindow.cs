@@ -210,7 +210,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                 if (cam.IsInInventory) continue;                 // carried: not a feed
                 WireCamera(cam);
                 if (_recorderOf.TryGetValue(cam.Id, out var rec))
-                    if (!_lastCapture.TryGetValue(cam.Id, out var last) || now - last >= 5)
+                    if (!_lastCapture.TryGetValue(cam.Id, out var last) || now - last >= CaptureEveryMinutes)
                     { _lastCapture[cam.Id] = now; if (!CallDefault(rec, "ExecuteCapture") && !_captureWarned) { _captureWarned = true; Mod.Log.Info("Camera wiring: ExecuteCapture didn't run – the feed may stay empty"); } }
             }
             // Only cameras that have a sceneRecorder go on the office list. _inOfficeList records
