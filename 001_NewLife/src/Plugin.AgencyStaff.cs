@@ -172,7 +172,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     /// <summary>
     /// Ranges from 3 to 5 open cases.
     /// </summary>
-    int MaxOpen => 3 + (RepLevel(Rep) >= 2 ? 1 : 0) + (Has("filing") ? 1 : 0);
+    int MaxOpen => MaxOpenCases + (RepLevel(Rep) >= 2 ? 1 : 0) + (Has("filing") ? 1 : 0);
     /// <summary>
     /// Ranges from 3 to 5 offers.
     /// </summary>
