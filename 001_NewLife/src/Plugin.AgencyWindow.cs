@@ -125,7 +125,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 
     // ---- The client board ---------------------------------------------------------------------
     private static int DaysFor(ClientCase c) => c.Kind == "murder" ? 5
-        : c.Kind is "kidnap" or "burglary" ? 3 : 2;
+        : c.Kind is "kidnap" or "burglary" ? 3 : CaseDays;
 
     private void OpenAgencyWindow(string tab)
     {
