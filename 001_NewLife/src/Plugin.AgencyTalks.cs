@@ -232,7 +232,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     /// <summary>
     /// With the radio upgrade, scans run every 8 minutes instead of 15.
     /// </summary>
-    private int ScanMinutes => Has("radio") ? 8 : 15;
+    private int ScanMinutes => Has("radio") ? 8 : ScanEveryMinutes;
 
     // ------------ Office upgrades --------------------------------------------------------
 
