@@ -335,7 +335,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         s.Log ??= new List<string>();
         s.Log.Add(line);
         // Drops the oldest lines. With 33 lines, the first 3 go and 30 remain.
-        if (s.Log.Count > 30) s.Log.RemoveRange(0, s.Log.Count - 30);
+        if (s.Log.Count > LogMax) s.Log.RemoveRange(0, s.Log.Count - LogMax);
     }
 
     /// <summary>
