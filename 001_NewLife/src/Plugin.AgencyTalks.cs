@@ -292,7 +292,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     private static int XpLevel(StaffMember s) => s.Experience >= 400 ? 2 : s.Experience >= 150 ? 1 : 0;
     private static string XpLine(StaffMember s) => Lang.F($"Experience: {Lang.T(XpNames[XpLevel(s)])} ({s.Experience})");
     /// <summary>The agency's cut of fees: 25% for the apprentice, less as they grow.</summary>
-    private static int CutPercent(StaffMember s) => 25 - 5 * (s == null ? 0 : XpLevel(s));
+    private static int CutPercent(StaffMember s) => AssistantCutPercent - 5 * (s == null ? 0 : XpLevel(s));
 
     /// <summary>
     /// Zero or negative xp is ignored. Only a level change is announced, and a jump from 0 to 2
