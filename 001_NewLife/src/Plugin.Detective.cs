@@ -233,7 +233,7 @@ public sealed partial class Plugin
             SodApi.Sod.Player.AddPasscode(home);
             if (given) MakePlayerHome(home);
         }
-        SodApi.Sod.Player.SetMoney(300);
+        SodApi.Sod.Player.SetMoney(ScratchMoney);
         string myName = "You";
         try { myName = (UnityEngine.Object)Player.Instance != null ? Player.Instance.GetCitizenName() : myName; }
         catch { }
@@ -260,7 +260,7 @@ public sealed partial class Plugin
         SyncAccess();
         RefreshPanel();
         Mod.Log.Info($"Start: from scratch, home {(home.IsValid ? home.Name : "none")}" +
-                     $"{(given ? " (given)" : "")}, {300} Crows");
+                     $"{(given ? " (given)" : "")}, {ScratchMoney} Crows");
         SodApi.Sod.Hud.Notify(home.IsValid
             ? Lang.F($"A fresh start. Your flat: {home.Name}. Find work: \"Look for work\" at a notice board or newspaper (or Ctrl+Alt+J).")
             : GiveFlatAtStart
