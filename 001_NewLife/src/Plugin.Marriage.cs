@@ -274,7 +274,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         if (M.MarriedTo < 0) return;
         // The fee is at most 300 and never more than the player holds. Example: 120 Crows pays
         // 120, and a debt pays 0.
-        var cost = Math.Min(300, Math.Max(0, SodApi.Sod.Player.Money));
+        var cost = Math.Min(DivorceFee, Math.Max(0, SodApi.Sod.Player.Money));
         if (cost > 0) OwnMoney(-cost);
         _marriage!.Update(m => { m.MarriedTo = -1; m.MarriedName = ""; return m; });
         BreakUp(why + " " + Lang.F($"(the lawyer: {cost} Crows)"));
