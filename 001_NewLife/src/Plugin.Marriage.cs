@@ -249,7 +249,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         try { guests = PeopleAt(here.Id).Count(x => x != id); } catch { }
         // Guests are capped at 12 and get 25 Crows each. Example: 5 guests give 125, and 20 guests
         // give 300.
-        var gift = Math.Min(guests, 12) * 25;
+        var gift = Math.Min(guests, 12) * GuestGift;
         _marriage!.Update(m =>
         {
             m.EngagedTo = -1;
