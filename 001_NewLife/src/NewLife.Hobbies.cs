@@ -368,14 +368,14 @@ namespace NewLife
                     PTimeDay = Sod.Time.Now.DayIndex;
                     ChangeMood(10, Lang.F($"You and {PartnerFirstName} talked about your day."));
                 });
-            Sod.Content.Action("partner-gift", Lang.FL($"Give a gift ({25} Crows)")).Targets(ActionTargets.Citizens)
+            Sod.Content.Action("partner-gift", Lang.FL($"Give a gift ({GiftCost} Crows)")).Targets(ActionTargets.Citizens)
                 .Priority(6).When(t => IsPartner(t.Citizen))
                 .Require(_ => PGiftDay != Sod.Time.Now.DayIndex, new LocalizedText(Lang.T("One gift a day is plenty")))
-                .Require(_ => Sod.Player.Money >= 25, new LocalizedText(Lang.F($"You need {25} Crows")))
+                .Require(_ => Sod.Player.Money >= GiftCost, new LocalizedText(Lang.F($"You need {GiftCost} Crows")))
                 .Long(3, Lang.TL("Handing it over"))
                 .OnCompleted(ctx =>
                 {
-                    OwnMoney(-25, showMessage: false);
+                    OwnMoney(-GiftCost, showMessage: false);
                     PGiftDay = Sod.Time.Now.DayIndex;
                     // A birthday gift gives +30 mood and 20 credit; on other days a gift gives
                     // +15.
