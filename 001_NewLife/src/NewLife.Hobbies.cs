@@ -432,7 +432,7 @@ namespace NewLife
             Relationships.SetLike(PartnerRef.Native, Sod.Player.Native, 0.2f + 0.8f * PMood / 100f);
             // The trust cut-off at 25 matches the "fed up" threshold in MoodWord and the alert in
             // ChangeMood.
-            if (PMood < 25) TrustedIds.Remove(PartnerRef.Id); else TrustedIds.Add(PartnerRef.Id);
+            if (PMood < TrustLimit) TrustedIds.Remove(PartnerRef.Id); else TrustedIds.Add(PartnerRef.Id);
         }
 
         internal static string MoodWord(int m) => m >= 80 ? Lang.T("happy") : m >= 50 ? Lang.T("fine") : m >= 25 ? Lang.T("upset") : Lang.T("fed up");

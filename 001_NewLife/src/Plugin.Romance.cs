@@ -420,7 +420,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         {
             foreach (var t in L.Trust) TrustedIds.Add(t.HumanId);
             // A partner is trusted only while their mood is at least 25.
-            if (L.Partner.IsValid && L.PartnerMood >= 25) TrustedIds.Add(L.Partner.Id);   // the invite rule for partners
+            if (L.Partner.IsValid && L.PartnerMood >= TrustLimit) TrustedIds.Add(L.Partner.Id);   // the invite rule for partners
         }
         // Outside a life the detective's home is used, if any; otherwise -1.
         OwnHomeId = L.IsActive && L.Home.IsValid ? L.Home.Id : IsDetective && _start.Value.DetectiveHome.IsValid ? _start.Value.DetectiveHome.Id : -1;
