@@ -227,7 +227,7 @@ namespace NewLife
             var total = 0; var sold = 0; var pieces = 0; var refused = new List<string>();
             // A null ready-made fish is skipped by Count returning 0, before TakeFromInventory is
             // ever reached.
-            foreach (var (item, price) in new[] { (_fishSmall!, 12), (_fishMedium!, 28), (_fishBig!, 60), (_fishGolden!, 250) }
+            foreach (var (item, price) in new[] { (_fishSmall!, FishSmallValue), (_fishMedium!, FishMediumValue), (_fishBig!, FishBigValue), (_fishGolden!, FishGoldenValue) }
                                               .Concat(AllFish.Select(f => (f.Item, f.Value))))
             {
                 var n = Count(item); if (n <= 0) continue;

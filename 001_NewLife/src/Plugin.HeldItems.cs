@@ -25,11 +25,11 @@ public sealed partial class Plugin
 
 
         // -- items: each fish has its own value
-        _fishSmall = FishItem("fish-small", Lang.TL("Small fish"), Lang.TL("A small fish, still wriggling. The fishing shop buys it."), 12, "items/fish_small.png");
+        _fishSmall = FishItem("fish-small", Lang.TL("Small fish"), Lang.TL("A small fish, still wriggling. The fishing shop buys it."), FishSmallValue, "items/fish_small.png");
         _fishMedium = FishItem("fish-medium", Lang.TL("Fish"), Lang.TL("A good-sized fish. The fishing shop buys it."), FishMediumValue, "items/fish_medium.png");
-        _fishBig = FishItem("fish-big", Lang.TL("Big fish"), Lang.TL("A big one – something to tell people about. The fishing shop pays well for it."), 60, "items/fish_big.png");
+        _fishBig = FishItem("fish-big", Lang.TL("Big fish"), Lang.TL("A big one – something to tell people about. The fishing shop pays well for it."), FishBigValue, "items/fish_big.png");
         DeclareFish();
-        _fishGolden = FishItem("fish-golden", Lang.TL("Golden carp"), Lang.TL("A rare golden carp, shining like a coin. Collectors pay a lot for one."), 250, "items/fish_golden.png");
+        _fishGolden = FishItem("fish-golden", Lang.TL("Golden carp"), Lang.TL("A rare golden carp, shining like a coin. Collectors pay a lot for one."), FishGoldenValue, "items/fish_golden.png");
         _gymPass = FishItem("gym-pass", Lang.TL("Gym day pass"), Lang.TL("A day at the gym: train on every machine as much as you like today."), 15, "items/gym_pass.png");
         _proteinBar = GymSnack("protein-bar", Lang.TL("Protein bar"), Lang.TL("Chewy, chocolatey, full of protein. Fills you up and gives you a bit of energy."), 8, "items/protein_bar.png",
             ItemStat.Nourishment, 0.25f, ItemStat.Energy, 0.15f);
