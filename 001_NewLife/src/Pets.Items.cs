@@ -24,23 +24,23 @@ namespace NewLife
             {
                 items.AddRange(new[]
                 {
-                    (Lang.F($"Pet food, {14} meals – {25} Crows"), new Action(() =>
+                    (Lang.F($"Pet food, {14} meals – {FoodPrice} Crows"), new Action(() =>
                     {
-                        if (Pay(25)) { _pets.Update(x => { x.Food += 14; return x; });
+                        if (Pay(FoodPrice)) { _pets.Update(x => { x.Food += 14; return x; });
                             SodApi.Sod.Hud.Notify(Lang.F($"Pet food in the bowls at home: {PetFood} meals."), NotifyStyle.Normal); }
                     })),
-                    (Lang.F($"10 treats – {30} Crows"), new Action(() =>
+                    (Lang.F($"10 treats – {TreatsPrice} Crows"), new Action(() =>
                     {
-                        if (Pay(30)) { _pets.Update(x => { x.Treats += 10; return x; });
+                        if (Pay(TreatsPrice)) { _pets.Update(x => { x.Treats += 10; return x; });
                             SodApi.Sod.Hud.Notify(Lang.F($"10 treats – you have {Treats} now."), NotifyStyle.Normal); }
                     }))
                 });
             }
 
             if (!HaveBall && !cheap)
-                items.Add((Lang.F($"A ball – {15} Crows"), new Action(() =>
+                items.Add((Lang.F($"A ball – {BallPrice} Crows"), new Action(() =>
                 {
-                    if (Pay(15))
+                    if (Pay(BallPrice))
                     {
                         _pets.Update(x => { x.HasBall = true; return x; });
                         SodApi.Sod.Hud.Notify(Lang.T("A ball! Look at one of your pets and press G to throw it."), NotifyStyle.Normal);
@@ -60,7 +60,7 @@ namespace NewLife
             // Halsband: nur für Katze oder Hund
             var collarPets = MyPets.Where(p => !p.Sitting && (p.Kind == "cat" || p.Kind == "dog")).ToList();
             if (collarPets.Count > 0)
-                items.Add((Lang.F($"A collar – {25} Crows"), new Action(() => PickCollarPet(collarPets.Select(p => p.Id).ToList()))));
+                items.Add((Lang.F($"A collar – {CollarPrice} Crows"), new Action(() => PickCollarPet(collarPets.Select(p => p.Id).ToList()))));
 
             items.Add((Lang.T("Call the vet"), new Action(ShowVet)));
             items.Add((Lang.T("Animal shelter"), new Action(ShowShelter)));
@@ -112,7 +112,7 @@ namespace NewLife
             var keys = CollarColours.Select(c => c.Key).ToList();
             PickFrom(Lang.T("A collar"), Lang.F($"Which colour for {PetById(petId)?.Name ?? "?"}?"), keys.Select(CollarWord).ToList(), n =>
             {
-                if (!Pay(25)) return;
+                if (!Pay(CollarPrice)) return;
                 ChangePets(l => { var one = l.FirstOrDefault(x => x.Id == petId); if (one != null) one.Collar = keys[n]; });
                 RecolorActors(petId, keys[n]);
             });

@@ -82,13 +82,13 @@ namespace NewLife
         void DeclarePetItems()
         {
             _itemFood = PetItem("pet-food", Lang.TL("Bag of pet food"),
-                Lang.TL("Pet food for the bowls at home: 14 meals."), 25, "items/pet_food.png",
+                Lang.TL("Pet food for the bowls at home: 14 meals."), FoodPrice, "items/pet_food.png",
                 "Supermarket", "SupermarketShelf");
             _itemTreats = PetItem("pet-treats", Lang.TL("Pet treats"),
-                Lang.TL("Ten treats for cats and dogs – for feeding, making friends and training."), 30,
+                Lang.TL("Ten treats for cats and dogs – for feeding, making friends and training."), TreatsPrice,
                 "items/pet_treats.png", "Supermarket", "SupermarketShelf", "Chemist");
             _itemBall = PetItem("pet-ball", Lang.TL("Rubber ball"),
-                Lang.TL("A ball for your pet: look at your cat or dog and press G to throw it."), 15,
+                Lang.TL("A ball for your pet: look at your cat or dog and press G to throw it."), BallPrice,
                 "items/pet_ball.png", "Hardware", "PawnShop");
             Mod.Ticks.Every(1.0, Lang.T("pet supplies"), PetItemsTick);
         }

@@ -500,7 +500,7 @@ namespace NewLife
         // A place's goods: its own list if it has one, pet food and treats at the vet clinic, else nothing
         List<(ModItem item, string label, int price)> StockOf(PlaceSpec s)
             => s.Goods != null ? s.Goods(this)
-                : s.Def.Id == "NewLifeVetClinic" ? new List<(ModItem, string, int)> { (_itemFood, Lang.T("Bag of pet food"), 25), (_itemTreats, Lang.T("Pet treats"), 30) }
+                : s.Def.Id == "NewLifeVetClinic" ? new List<(ModItem, string, int)> { (_itemFood, Lang.T("Bag of pet food"), FoodPrice), (_itemTreats, Lang.T("Pet treats"), TreatsPrice) }
                 : new List<(ModItem, string, int)>();
 
         // Put a place's goods on sale in its company's buy window: a price is set (by the authority

@@ -82,9 +82,9 @@ namespace NewLife
                 BuyLabel = "petshop-buy",
                 Goods = p => new List<(ModItem, string, int)>
                 {
-                    (p._itemFood, Lang.T("Bag of pet food"), 25),
-                    (p._itemTreats, Lang.T("Pet treats"), 30),
-                    (p._itemBall, Lang.T("Rubber ball"), 15),
+                    (p._itemFood, Lang.T("Bag of pet food"), FoodPrice),
+                    (p._itemTreats, Lang.T("Pet treats"), TreatsPrice),
+                    (p._itemBall, Lang.T("Rubber ball"), BallPrice),
                     (p._itemLeash, Lang.T("Pet leash"), LeashPrice),
                 },
                 Layout = new ShopLayout
