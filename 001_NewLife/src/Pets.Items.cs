@@ -24,9 +24,9 @@ namespace NewLife
             {
                 items.AddRange(new[]
                 {
-                    (Lang.F($"Pet food, {14} meals – {FoodPrice} Crows"), new Action(() =>
+                    (Lang.F($"Pet food, {FoodMeals} meals – {FoodPrice} Crows"), new Action(() =>
                     {
-                        if (Pay(FoodPrice)) { _pets.Update(x => { x.Food += 14; return x; });
+                        if (Pay(FoodPrice)) { _pets.Update(x => { x.Food += FoodMeals; return x; });
                             SodApi.Sod.Hud.Notify(Lang.F($"Pet food in the bowls at home: {PetFood} meals."), NotifyStyle.Normal); }
                     })),
                     (Lang.F($"10 treats – {TreatsPrice} Crows"), new Action(() =>

@@ -127,7 +127,7 @@ namespace NewLife
                 if (food + treats + ball + leash == 0) return;
                 // The multipliers match the shop texts: one bag gives 14 meals and one pack gives
                 // 10 treats. Extra balls or leashes only set the flag.
-                _pets!.Update(x => { x.Food += food * 14; x.Treats += treats * 10; if (ball > 0) x.HasBall = true; if (leash > 0) x.HasLeash = true; return x; });
+                _pets!.Update(x => { x.Food += food * FoodMeals; x.Treats += treats * 10; if (ball > 0) x.HasBall = true; if (leash > 0) x.HasLeash = true; return x; });
                 _petItemsBought += food + treats + ball + leash;
                 if (leash > 0) Sod.Hud.Notify(Lang.T("A leash! Look at your cat or dog while it's with you and press L."),
                     NotifyStyle.Objective, default);
