@@ -59,9 +59,9 @@ namespace NewLife
                 BuyLabel = "fishing-buy",
                 Goods = p => new List<(ModItem, string, int)>
                 {
-                    (p._itemRod, Lang.T("Fishing rod"), 120),
-                    (p._itemBait, Lang.T("Bait"), 12),
-                    (p._itemTackle, Lang.T("Tackle box"), 60),
+                    (p._itemRod, Lang.T("Fishing rod"), RodPrice),
+                    (p._itemBait, Lang.T("Bait"), BaitPrice),
+                    (p._itemTackle, Lang.T("Tackle box"), TacklePrice),
                 },
                 Layout = new ShopLayout
                 {
@@ -249,10 +249,10 @@ namespace NewLife
 
             _itemRod = PlaceItem("fishing-rod", Lang.TL("Fishing rod"),
                 Lang.TL("A rod and reel with line and a float. Fish off the piers and docks: take it in your hand by the water and left click to cast."),
-                120, "items/fishing_rod.png");
-            _itemBait = PlaceItem("fishing-bait", Lang.TL("Bait"), Lang.TL("A tin of worms: ten casts' worth of bait."), 12, "items/fishing_bait.png");
+                RodPrice, "items/fishing_rod.png");
+            _itemBait = PlaceItem("fishing-bait", Lang.TL("Bait"), Lang.TL("A tin of worms: ten casts' worth of bait."), BaitPrice, "items/fishing_bait.png");
             _itemTackle = PlaceItem("tackle-box", Lang.TL("Tackle box"),
-                Lang.TL("Hooks, floats, weights and a few lures in a green box – more bites."), 60, "items/tackle_box.png");
+                Lang.TL("Hooks, floats, weights and a few lures in a green box – more bites."), TacklePrice, "items/tackle_box.png");
 
             Sod.Content.Action("fishing-buy", Lang.TL("Buy fishing gear"))
                 .Targets(ActionTargets.Furniture | ActionTargets.Items | ActionTargets.Other)
