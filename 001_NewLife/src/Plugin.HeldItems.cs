@@ -30,10 +30,10 @@ public sealed partial class Plugin
         _fishBig = FishItem("fish-big", Lang.TL("Big fish"), Lang.TL("A big one – something to tell people about. The fishing shop pays well for it."), FishBigValue, "items/fish_big.png");
         DeclareFish();
         _fishGolden = FishItem("fish-golden", Lang.TL("Golden carp"), Lang.TL("A rare golden carp, shining like a coin. Collectors pay a lot for one."), FishGoldenValue, "items/fish_golden.png");
-        _gymPass = FishItem("gym-pass", Lang.TL("Gym day pass"), Lang.TL("A day at the gym: train on every machine as much as you like today."), 15, "items/gym_pass.png");
-        _proteinBar = GymSnack("protein-bar", Lang.TL("Protein bar"), Lang.TL("Chewy, chocolatey, full of protein. Fills you up and gives you a bit of energy."), 8, "items/protein_bar.png",
+        _gymPass = FishItem("gym-pass", Lang.TL("Gym day pass"), Lang.TL("A day at the gym: train on every machine as much as you like today."), GymPassPrice, "items/gym_pass.png");
+        _proteinBar = GymSnack("protein-bar", Lang.TL("Protein bar"), Lang.TL("Chewy, chocolatey, full of protein. Fills you up and gives you a bit of energy."), ProteinBarPrice, "items/protein_bar.png",
             ItemStat.Nourishment, 0.25f, ItemStat.Energy, 0.15f);
-        _energyDrink = GymSnack("energy-drink", Lang.TL("Energy drink"), Lang.TL("A can of fizzy green energy. Wakes you up and quenches your thirst."), 6, "items/energy_drink.png",
+        _energyDrink = GymSnack("energy-drink", Lang.TL("Energy drink"), Lang.TL("A can of fizzy green energy. Wakes you up and quenches your thirst."), EnergyDrinkPrice, "items/energy_drink.png",
             ItemStat.Energy, 0.30f, ItemStat.Hydration, 0.20f);
 
         // -- the tick

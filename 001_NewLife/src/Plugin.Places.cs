@@ -130,9 +130,9 @@ namespace NewLife
                 On = () => _morePlacesOn?.Value ?? true,
                 Goods = p => new List<(ModItem, string, int)>
                 {
-                    (p._gymPass, Lang.T("Gym day pass"), 15),
-                    (p._proteinBar, Lang.T("Protein bar"), 8),
-                    (p._energyDrink, Lang.T("Energy drink"), 6),
+                    (p._gymPass, Lang.T("Gym day pass"), GymPassPrice),
+                    (p._proteinBar, Lang.T("Protein bar"), ProteinBarPrice),
+                    (p._energyDrink, Lang.T("Energy drink"), EnergyDrinkPrice),
                 },
                 Layout = new ShopLayout
                 {
