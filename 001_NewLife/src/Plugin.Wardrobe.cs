@@ -222,10 +222,10 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     {
         // Saved per character, so each character has its own wardrobe and worn outfit.
         _outfits = Mod.Save.Slot<OutfitState>("outfits", () => new OutfitState(), scope: SaveScope.Character);
-        AddItem("suit", Lang.TL("Smart suit"), Lang.TL("A sharp suit with polished shoes. Goes into your wardrobe – change in a changing booth or at home."), 120, "normal", "smart", "formal");
-        AddItem("hoodie", Lang.TL("Hoodie and cap"), Lang.TL("A hoodie, a cap and trainers. Goes into your wardrobe – change in a changing booth or at home."), 45, "sneaker", "trainer", "flat", "normal");
-        AddItem("overalls", Lang.TL("Work overalls"), Lang.TL("Overalls and work boots. In a business while it's open, nobody minds you in the staff rooms. Goes into your wardrobe."), 90, "boot", "work");
-        AddItem("coat", Lang.TL("Long coat and hat"), Lang.TL("A long dark coat, a hat and boots. Goes into your wardrobe – change in a changing booth or at home."), 150, "boot", "normal");
+        AddItem("suit", Lang.TL("Smart suit"), Lang.TL("A sharp suit with polished shoes. Goes into your wardrobe – change in a changing booth or at home."), SuitPrice, "normal", "smart", "formal");
+        AddItem("hoodie", Lang.TL("Hoodie and cap"), Lang.TL("A hoodie, a cap and trainers. Goes into your wardrobe – change in a changing booth or at home."), HoodiePrice, "sneaker", "trainer", "flat", "normal");
+        AddItem("overalls", Lang.TL("Work overalls"), Lang.TL("Overalls and work boots. In a business while it's open, nobody minds you in the staff rooms. Goes into your wardrobe."), OverallsPrice, "boot", "work");
+        AddItem("coat", Lang.TL("Long coat and hat"), Lang.TL("A long dark coat, a hat and boots. Goes into your wardrobe – change in a changing booth or at home."), CoatPrice, "boot", "normal");
         // Runs on every tick, so bought items move into the wardrobe soon after purchase.
         Mod.Ticks.Every(1, "outfits", OutfitsTick);
         // Only offered on a wardrobe at the player's own place.
