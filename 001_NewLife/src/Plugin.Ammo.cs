@@ -561,7 +561,7 @@ namespace NewLife
                 _ammo = Sod.Content.Item("ammo-box", Lang.TL("Box of bullets"), b => b
                     .Like(PetItemBase)
                     .Description(Lang.TL("24 rounds for a pistol, a revolver, a shotgun or a rifle. In your pockets they're your spare rounds – R reloads the gun in your hand."))
-                    .Value(40, 48).IconFile("items/ammo_box.png").ImageFile("items/ammo_box.png")
+                    .Value(AmmoPrice, 48).IconFile("items/ammo_box.png").ImageFile("items/ammo_box.png")
                     .SoldAt("WeaponsDealer", "BlackmarketTrader"));
             }
             catch (Exception e) { Mod.Log.Warning("Guns: ammo item failed: " + e.Message); }

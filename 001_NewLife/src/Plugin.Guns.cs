@@ -172,10 +172,10 @@ public sealed partial class Plugin
             {
                 _guns.Update(g =>
                 {
-                    g.Rounds += boxes * 24;
+                    g.Rounds += boxes * AmmoPerBox;
                     return g;
                 });
-                Sod.Hud.Notify(Lang.F($"{boxes * 24} rounds – {Gs.Rounds} spare. Take a gun in your hand: left click fires, R reloads."), NotifyStyle.Success);
+                Sod.Hud.Notify(Lang.F($"{boxes * AmmoPerBox} rounds – {Gs.Rounds} spare. Take a gun in your hand: left click fires, R reloads."), NotifyStyle.Success);
             }
         }
         catch
