@@ -470,7 +470,7 @@ namespace NewLife
             // size.
             pivot.transform.localScale = new UnityEngine.Vector3(
                 Inv(s.x), Inv(s.y), Inv(s.z));
-            var model = PetModels.Build("held_rod", 1.5f, pivot.transform, "fishing rod");
+            var model = PetModels.Build("held_rod", RodLength, pivot.transform, "fishing rod");
             if (model == null) { _rodInfo = "no rod model"; return; }
             model.transform.localPosition = new UnityEngine.Vector3(0f, -0.12f, 0f);
             foreach (var mr in model.GetComponentsInChildren<MeshRenderer>(true))
@@ -526,7 +526,7 @@ namespace NewLife
             fwd.y = 0f;
             if (fwd.sqrMagnitude < 0.01f) fwd = Vector3.forward;
             fwd.Normalize();
-            var roots = SodApi.Sod.Player.Position + fwd * 7f;
+            var roots = SodApi.Sod.Player.Position + fwd * CastDistance;
             // If the ray hits nothing, the float lands 1.2 below the player's position.
             float ground = SodApi.Sod.Player.Position.y - 1.2f;
             try
