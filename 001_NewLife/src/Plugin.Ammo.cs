@@ -63,7 +63,7 @@ namespace NewLife
                 float sag = t < 1f ? 0.05f : Mathf.Clamp(len * 0.06f, 0.1f, 0.6f);
                 // The 14 points must match positionCount in MakeFishLine. f runs 0..1, and 4f(1−f)
                 // puts the deepest sag at the middle point.
-                for (int i = 0; i < 14; i++)
+                for (int i = 0; i < LinePoints; i++)
                 {
                     float f = i / 13f;
                     // The line ends 0.08 above the float's position.
@@ -79,7 +79,7 @@ namespace NewLife
             {
                 GameObject go = new GameObject("NewLife fishing line");
                 LineRenderer lr = go.AddComponent<LineRenderer>();
-                lr.positionCount = 14;
+                lr.positionCount = LinePoints;
                 lr.useWorldSpace = true;
                 lr.startWidth = 0.006f;
                 lr.endWidth = 0.004f;
