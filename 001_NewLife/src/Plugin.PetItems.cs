@@ -236,7 +236,7 @@ namespace NewLife
                     // The slack sags the line as the pet comes closer: at 1 m apart it is 0.08 +
                     // 1.8 × 0.22 = 0.476, and from 2.8 m onwards it stays at 0.08.
                     float slack = 0.08f + Mathf.Max(0f, 2.8f - len) * 0.22f;
-                    for (int i = 0; i < 14; i++)
+                    for (int i = 0; i < LeashPoints; i++)
                     {
                         float t = i / 13f;
                         // 4t(1 − t) is 0 at both ends and 1 at t = 0.5, so the ends sit exactly on
@@ -254,7 +254,7 @@ namespace NewLife
             try
             {
                 var line = new GameObject("NewLife leash") { layer = a.Root.layer }.AddComponent<LineRenderer>();
-                line.positionCount = 14;
+                line.positionCount = LeashPoints;
                 line.useWorldSpace = true;
                 line.startWidth = 0.014f; line.endWidth = 0.014f;
                 line.numCapVertices = 2;
