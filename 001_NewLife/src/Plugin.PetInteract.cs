@@ -313,7 +313,7 @@ namespace NewLife
                 : a.Name.Length > 0 ? Lang.F($"{a.Name} the {word}") : word;
             string keys = $"<b>[{Lang.T("Left click")}]</b> {Lang.T("Pet")}   <b>[{Lang.T("Right click")}]</b> {Lang.T("Feed")} ({Treats})";
             if (a.Role is "stray" or "orphan") keys += "   <b>[F]</b> " + Lang.T("Adopt");
-            if (a.Role == "shelter") keys += "   <b>[F]</b> " + Lang.F($"Adopt – {60} Crows");
+            if (a.Role == "shelter") keys += "   <b>[F]</b> " + Lang.F($"Adopt – {ShelterPrice} Crows");
             if (a.Role == "orphan" && !a.Follow) keys += "   <b>[T]</b> " + Lang.T("Take to the family");
             if (a.Role == "mine" && HaveBall) keys += "   <b>[G]</b> " + Lang.T("Play");
             if (a.Role == "mine" && (a.Kind == "cat" || a.Kind == "dog")) keys += "   <b>[T]</b> " + Lang.T("Trick");

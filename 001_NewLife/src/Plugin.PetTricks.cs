@@ -105,7 +105,7 @@ namespace NewLife
             var animals = ShelterToday();
             var stray = _actors.FirstOrDefault(x => x.Role == "stray" && x.Follow && (x.Kind == "cat" || x.Kind == "dog"));
             var options = animals
-                .Select(a => Lang.F($"{a.Item3}, {a.Item6} {LookOrKind(a.Item4, a.Item2.Id)} – {60} Crows"))
+                .Select(a => Lang.F($"{a.Item3}, {a.Item6} {LookOrKind(a.Item4, a.Item2.Id)} – {ShelterPrice} Crows"))
                 .ToList();
             int strayAt = -1;
             int routeAt = -1;
@@ -162,9 +162,8 @@ namespace NewLife
                 Sod.Hud.Notify(Lang.T("You need a home to keep a pet."), NotifyStyle.Info, default(Audience));
                 return;
             }
-            // Payment comes after every refusal check, so a refused adoption costs nothing. The 60
-            // here must match the price shown in the shelter list.
-            if (!Pay(60)) return;
+            // Payment comes after every refusal check, so a refused adoption costs nothing.
+            if (!Pay(ShelterPrice)) return;
             long today = Sod.Time.Now.DayIndex;
             var pet = new PetState
             {
