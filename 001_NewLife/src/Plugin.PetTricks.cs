@@ -112,7 +112,7 @@ namespace NewLife
             if (stray != null)
             {
                 strayAt = options.Count;
-                options.Add(Lang.F($"Hand in the stray {PetWord(stray.Kind)} (+{40} Crows)"));
+                options.Add(Lang.F($"Hand in the stray {PetWord(stray.Kind)} (+{ShelterReward} Crows)"));
             }
             if (ShelterUnit != null)
             {
@@ -194,9 +194,9 @@ namespace NewLife
             if (stray == null || !_actors.Contains(stray)) return;
             string word = PetWord(stray.Kind);
             RemoveActors(x => x == stray);
-            OwnMoney(40, false);
+            OwnMoney(ShelterReward, false);
             _shelterHandedIn++;
-            Sod.Hud.Notify(Lang.F($"The shelter van picks up the stray {word}. They'll find it a home – +{40} Crows."),
+            Sod.Hud.Notify(Lang.F($"The shelter van picks up the stray {word}. They'll find it a home – +{ShelterReward} Crows."),
                 NotifyStyle.Success, default(Audience));
         }
 
