@@ -312,16 +312,15 @@ namespace NewLife
 
         private void ShowPetPage(int page)
         {
-            const int size = 3;
             var pets = MyPets;
             // With no pets left, the empty-list window is shown instead.
             if (pets.Count == 0) { ShowPetWindow(); return; }
             // Rounds up: 7 pets give 3 pages.
-            var pages = (pets.Count + size - 1) / size;
+            var pages = (pets.Count + PetsPerPage - 1) / PetsPerPage;
             // Wraps any page into range, negatives too: with 3 pages, 3 becomes 0 and -1 becomes
             // 2.
             page = ((page % pages) + pages) % pages;
-            var row = pets.Skip(page * size).Take(size).ToList();
+            var row = pets.Skip(page * PetsPerPage).Take(PetsPerPage).ToList();
             var ids = row.Select(p => p.Id).ToList();
             var got = new List<string> { Lang.T("Close") };
             got.AddRange(row.Select(PetLine));
