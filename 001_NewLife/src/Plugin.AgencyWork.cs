@@ -316,7 +316,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             // Unreadable hours fall back to the default shift.
         }
         // Reached when the hours are null, have no separator, or fail to parse.
-        return (9, HireEnd);
+        return (HireStart, HireEnd);
     }
 
     private static bool OnDuty(StaffMember s, int hour)

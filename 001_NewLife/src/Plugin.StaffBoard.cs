@@ -63,7 +63,7 @@ namespace NewLife
                         found.Add(new StaffMember
                         {
                             CitizenId = h.humanID, Name = h.DisplayName(), Job = Lang.T("former employee"),
-                            DailyWage = 50, Hours = $"{9:00}:00–{HireEnd:00}:00", Hired = homeless,
+                            DailyWage = 50, Hours = $"{HireStart:00}:00–{HireEnd:00}:00", Hired = homeless,
                         });
                     }
                     if (found.Count > 0)
@@ -183,8 +183,8 @@ namespace NewLife
                         // their role is still "assistant".
                         if (s.Role == "assistant") ReleaseCasesOf(s);   // their list ends with the job
                         // Only hired staff follow the role's hours. Guards work 22:00–06:00 and
-                        // everyone else works 9 until HireEnd.
-                        _office.Update(o => { s.Role = nextRole; if (wasUndecided) { s.Status = "staff"; s.UnpaidDays = 0; } if (s.Hired) s.Hours = nextRole == "guard" ? "22:00–06:00" : $"{9:00}:00–{HireEnd:00}:00"; return o; });   // guards work at night
+                        // everyone else works HireStart until HireEnd.
+                        _office.Update(o => { s.Role = nextRole; if (wasUndecided) { s.Status = "staff"; s.UnpaidDays = 0; } if (s.Hired) s.Hours = nextRole == "guard" ? "22:00–06:00" : $"{HireStart:00}:00–{HireEnd:00}:00"; return o; });   // guards work at night
                         Mod.Log.Info($"Staff: {s.Name} is now {(nextRole.Length > 0 ? nextRole : Lang.T("without a role"))} ({s.Hours})");
                         if (wasUndecided) Sod.Hud.Notify(Lang.F($"{s.Name} is now on your staff ({s.DailyWage} Crows a day)."), NotifyStyle.Success);
                         // What the role does, every time it changes hands
@@ -351,7 +351,7 @@ namespace NewLife
             // The label at index k belongs to people[k], and button i maps to people[i - 1].
             actions.AddRange(names.Select((n, k) => $"{n} ({AskingWage(people[k])}/day)"));
             _officePopup = Sod.Hud.Popup(Lang.T("Hire new staff"),
-                Lang.F($"{people.Count} people answered your ad today.\nThey work {9}:00–{HireEnd}:00."),
+                Lang.F($"{people.Count} people answered your ad today.\nThey work {HireStart}:00–{HireEnd}:00."),
                 actions.ToArray(), i => { if (i >= 1 && i <= people.Count) { var id = people[i - 1]; _reopen = () => ShowApplicant(id); } });
         }
         void ShowApplicant(int id)
@@ -362,7 +362,7 @@ namespace NewLife
             var home = h.Home();
             var where = home.IsValid && home.Building.IsValid ? home.Building.Name : Lang.T("the city");
             var wage = AskingWage(id);
-            _officePopup = Sod.Hud.Popup(name, Lang.F($"Out of work · lives in {where}\nAsks {wage} Crows a day · {9}:00–{HireEnd}:00"),
+            _officePopup = Sod.Hud.Popup(name, Lang.F($"Out of work · lives in {where}\nAsks {wage} Crows a day · {HireStart}:00–{HireEnd}:00"),
                 new[] { "Back", "Hire" }, i =>
                 {
                     if (i == 0) { _reopen = ShowApplicants; return; }
@@ -376,13 +376,13 @@ namespace NewLife
                         return;
                     }
                     var member = new StaffMember { CitizenId = id, Name = name, Job = Lang.T("Office worker"), Status = "staff", Hired = true,
-                        DailyWage = wage, FairWage = wage, Hours = $"{9:00}:00–{HireEnd:00}:00" };
+                        DailyWage = wage, FairWage = wage, Hours = $"{HireStart:00}:00–{HireEnd:00}:00" };
                     // A rehired person is taken off Dismissed so SendDismissedHome no longer sends
                     // them away.
                     _office.Update(o => { o.Staff.Add(member); o.Dismissed.Remove(id); return o; });
                     _applicants.Remove(id); _photoSyncIn = 1;
                     Mod.Log.Info($"Hiring: hired {name} ({wage}/day)");
-                    Sod.Hud.Notify(Lang.F($"{name} starts at {9}:00 for {wage} Crows a day. Give them a role on the board."), NotifyStyle.Success);
+                    Sod.Hud.Notify(Lang.F($"{name} starts at {HireStart}:00 for {wage} Crows a day. Give them a role on the board."), NotifyStyle.Success);
                     // Commute now, so someone hired mid-shift heads to the office straight away.
                     CommuteHired(Sod.Time.Now.Hour);
                     _reopen = () => ShowStaffMember(id, -1);
