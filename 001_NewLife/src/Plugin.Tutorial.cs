@@ -327,11 +327,11 @@ public sealed partial class Plugin
             var radius = 6f + 18f * Mathf.Clamp01(loud);
             // Kind 1 carries 45% as far, and kinds 3 and 4 carry 55%. For example, 15 m at kind 1
             // becomes 6.75 m.
-            var reach = kind == 1 ? 0.45f : kind == 3 || kind == 4 ? 0.55f : 1f;
+            var reach = kind == VoiceWhisper ? 0.45f : kind == VoiceCrackle || kind == VoiceRadio ? 0.55f : 1f;
             radius *= reach;
             // Kind 1 never counts as a shout or a raised voice, however loud it is.
-            var loudEnough = loud > 0.7f && kind != 1;
-            var shout = loud > 0.5f && kind != 1;
+            var loudEnough = loud > 0.7f && kind != VoiceWhisper;
+            var shout = loud > 0.5f && kind != VoiceWhisper;
             var now = Time.realtimeSinceStartup;
             // The loop works on a copy, so changes to _actors during a reaction cannot break it.
             foreach (var a in _actors.ToList())
@@ -450,7 +450,7 @@ public sealed partial class Plugin
             return true;
         }
         // a home dog barks at the voice of a trespassing player and turns toward them
-        if (byYou && kind2 == "dog" && a.Role == "home" && Sod.Player.IsTrespassing && kind != 1)
+        if (byYou && kind2 == "dog" && a.Role == "home" && Sod.Player.IsTrespassing && kind != VoiceWhisper)
         {
             PetSay(a, "bark", 30f, 1f);
             TurnTo(a, at, 4f, false);
