@@ -265,7 +265,7 @@ namespace NewLife
             // A day pass is needed only at the gym, which also trains at 1.5×. Machines elsewhere
             // are free at the normal rate.
             if (atGym && Hb.PassDay != today) { NeedGymPass(); return; }
-            var gains = TrainSkills(SkillsOfMachine(preset), atGym ? 1.5f : 1f, "gym");
+            var gains = TrainSkills(SkillsOfMachine(preset), atGym ? GymSkillBonus : 1f, "gym");
             // Read after TrainSkills, so the heal and the milestone use the fitness just gained.
             var hb = Hb;
             // Heals 10% of max health plus fitness/10 percent: fitness 50 heals 15%.
