@@ -43,7 +43,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                     if (human == null || human.isDead || Sod.Session.IsPlayer(human)) continue;
                     staff++;
                     var cid = human.humanID;
-                    if (OnShiftNow(occ, 0.5f))
+                    if (OnShiftNow(occ, StaffLeadHours))
                     {
                         stillOn.Add(cid);
                         // Already pinned to this same address, so it is not confined again. A pin
