@@ -400,7 +400,7 @@ public sealed partial class Plugin
                 if (!h.TrainedDay.TryGetValue(sk, out var last)) { h.TrainedDay[sk] = today; continue; }   // never trained: the clock starts today
                 // Example: last trained on day 10, last look on day 14, today day 16. Idle is
                 // 16-10-3 = 3 and missed is min(2, 3) = 2, so the skill loses 2 points.
-                var idle = today - last - 3;                        // the grace runs out three days in
+                var idle = today - last - SkillFadeAfterDays;                        // the grace runs out three days in
                 var missed = Math.Min(today - from, idle);          // only days since the last look count
                 // Missed days are capped at 100 before the cast, and SetSkill keeps the result at
                 // 0 or above.
