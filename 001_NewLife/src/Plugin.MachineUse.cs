@@ -395,8 +395,8 @@ namespace NewLife
             var cam = Camera.main;
             if (cam == null) return "";
             var all = new List<RaycastHit>();
-            // All layers are tested and triggers are included, within 3 units of the camera.
-            foreach (var h in Physics.RaycastAll(cam.transform.position, cam.transform.forward, 3.0f, ~0, QueryTriggerInteraction.Collide)) all.Add(h);
+            // All layers are tested and triggers are included, within LookReach (3 units) of the camera.
+            foreach (var h in Physics.RaycastAll(cam.transform.position, cam.transform.forward, LookReach, ~0, QueryTriggerInteraction.Collide)) all.Add(h);
             // RaycastAll returns hits in no set order, so they are sorted nearest first; the loop
             // below depends on that to stop at the first solid object.
             all.Sort((x, y) => x.distance.CompareTo(y.distance));
