@@ -102,7 +102,7 @@ public sealed partial class Plugin
             .Priority(5)
             .When(t => t.PresetName == "Drum Kit" || t.PresetName == "Electric Guitar" || t.PresetName == "Microphone Stand"
                        || (t.PresetName ?? "").StartsWith("Stage: "))
-            .Long(8, Lang.TL("Playing"))
+            .Long(SetSeconds, Lang.TL("Playing"))
             .OnCompleted(ctx => PlayedSet(ctx.Address));
     }
 

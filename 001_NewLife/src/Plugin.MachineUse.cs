@@ -510,8 +510,8 @@ namespace NewLife
             // This is the starting point for the walk-away check in MachineLookFrame.
             _usingFrom = Sod.Player.Position;
             _usingStart = Time.time;
-            // A workout lasts WorkoutSeconds; everything else lasts 8 s.
-            _usingEnd = Time.time + (gym ? WorkoutSeconds : (IsPrayerSpot(preset) ? 8f : 8f));
+            // A workout lasts WorkoutSeconds; a prayer PraySeconds and everything else SetSeconds.
+            _usingEnd = Time.time + (gym ? WorkoutSeconds : (IsPrayerSpot(preset) ? PraySeconds : SetSeconds));
             if (gym) StartMachine(at, preset, WorkoutSeconds);
             _lookInfo = "using " + preset;
         }
