@@ -241,17 +241,17 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 				{
 					// The run goes away from the door. With doorLat 0, a start at lateral 3 runs
 					// along +side.
-					int cam = Tang(start, 0) > doorLat ? 1 : -1;
-					var side2 = (side.Item1 * cam, side.Item2 * cam);
+					int away = Tang(start, 0) > doorLat ? 1 : -1;
+					var side2 = (side.Item1 * away, side.Item2 * away);
 					var cells = new List<(int, int)>(); var q = start; bool ok = true;
-					foreach (var _ in cp)
+					foreach (var part in cp)
 					{
 						// Any occupied or corner cell drops this whole start, so from here the
 						// counter goes down complete or not at all.
 						if (!Free(q) || walls.TryGetValue(q, out var ws2) && ws2.Count >= 2) { ok = false; break; } // no corners
 						// Each part advances by its width rounded, at least one cell: 2.4 gives 2,
 						// 0.3 gives 1.
-						cells.Add(q); q = Ana(q, side2, Mathf.Max(1, (int)Mathf.Round(_.classes[0].objectSize.x)));
+						cells.Add(q); q = Ana(q, side2, Mathf.Max(1, (int)Mathf.Round(part.classes[0].objectSize.x)));
 					}
 					if (!ok) continue;
 					for (int ci = 0; ci < cp.Count; ci++)
@@ -408,7 +408,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 			foreach (var start in bad)
 			{
 				var cells = new List<(int, int)>(); var q = start; bool ok = true;
-				foreach (var _ in cp) { if (!Free(q)) { ok = false; break; } cells.Add(q); q = Ana(q, side, Mathf.Max(1, (int)Mathf.Round(_.classes[0].objectSize.x))); }
+				foreach (var part in cp) { if (!Free(q)) { ok = false; break; } cells.Add(q); q = Ana(q, side, Mathf.Max(1, (int)Mathf.Round(part.classes[0].objectSize.x))); }
 				if (!ok) continue;
 				for (int ci = 0; ci < cp.Count; ci++)
 				{
