@@ -296,8 +296,8 @@ namespace NewLife
                     // and "none" means no ai.
                     b.AppendLine($"  {((Human)c).GetCitizenName()}: {Vector3.Distance(c.transform.position, me):0.0} m, pos {c.transform.position:F2}, "
                         + $"ai {(ai != null ? (ai is Behaviour bh ? (bh.enabled ? "on" : "OFF") : "?") : "none")}, "
-                        + $"goal {Aj(ai, "currentGoal")}, action {Aj(ai, "currentAction")}, "
-                        + $"dead {Aj(c, "isDead")}, stunned {Aj(c, "isStunned")}, asleep {Aj(c, "isAsleep")}, in conversation {Aj(c, "inConversation")}");
+                        + $"goal {MemberText(ai, "currentGoal")}, action {MemberText(ai, "currentAction")}, "
+                        + $"dead {MemberText(c, "isDead")}, stunned {MemberText(c, "isStunned")}, asleep {MemberText(c, "isAsleep")}, in conversation {MemberText(c, "inConversation")}");
                 }
             }
             catch (Exception e) { b.AppendLine("  failed: " + e.Message); }

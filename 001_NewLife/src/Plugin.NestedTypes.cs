@@ -50,7 +50,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         });
     }
 
-    internal static string Aj(object o, string n)
+    internal static string MemberText(object o, string n)
     {
         try
         {
@@ -95,7 +95,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         _outfitDefs.Add(def);
     }
 
-    private (NewAddress Home, Vector3? Spot, (Species Sp, string Name, float Size, string Tail, string Tag)? Pet) ake(NewAddress x)
+    private (NewAddress Home, Vector3? Spot, (Species Sp, string Name, float Size, string Tail, string Tag)? Pet) HomeAndPet(NewAddress x)
     {
         return (Home: x, Spot: Anchor(x), Pet: HomePetOf(x));
     }
@@ -112,7 +112,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         return false;
     }
 
-    internal static (int X, int Z) Ana((int, int) k, (int, int) d, int n = 1)
+    internal static (int X, int Z) StepCell((int, int) k, (int, int) d, int n = 1)
     {
         // Steps n cells from k along d, for example k=(2,3), d=(1,0), n=2 gives (4,3). A negative
         // n steps backwards.
@@ -128,7 +128,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         return (int)(Mathf.Round(Mathf.Atan2(d.Item1, d.Item2) * 57.29578f / 90f) * 90f + 360f) % 360;
     }
 
-    internal static Vector3 anc(Vector3 p, (int, int) d)
+    internal static Vector3 StepPosition(Vector3 p, (int, int) d)
     {
         // One grid step is 3 world units on X and Z, and height is kept, so p=(0,1,0) with d=(0,1)
         // gives (0,1,3).

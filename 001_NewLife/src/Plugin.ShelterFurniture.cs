@@ -142,7 +142,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 		// and two or more entries mark a corner.
 		foreach (var c in grid.Keys)
 			foreach (var dd in dirs)
-				if (!grid.ContainsKey(Ana(c, dd, 1)))
+				if (!grid.ContainsKey(StepCell(c, dd, 1)))
 				{
 					if (!walls.TryGetValue(c, out var ws)) walls[c] = ws = new List<(int, int)>();
 					ws.Add(dd);
@@ -170,7 +170,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 		}
 		// The shelf pillars placed so far; a pillar cell is a free cell right next to one.
 		var pillars = new HashSet<(int, int)>();
-		bool Pillar((int, int) c) => !pillars.Contains(c) && dirs.Any(d => pillars.Contains(Ana(c, d, 1)));
+		bool Pillar((int, int) c) => !pillars.Contains(c) && dirs.Any(d => pillars.Contains(StepCell(c, d, 1)));
 		// Against a side wall a piece faces away from it; anywhere else it faces the front wall.
 		(int, int) FrontWall((int, int) c) => walls.TryGetValue(c, out var ws) && ws.Count == 1 && ws[0] != back && ws[0] != n ? (-ws[0].Item1, -ws[0].Item2) : n;
 		// With its back to the wall: the back wall first, else the cell's first wall.
@@ -251,7 +251,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 						if (!Free(q) || walls.TryGetValue(q, out var ws2) && ws2.Count >= 2) { ok = false; break; } // no corners
 						// Each part advances by its width rounded, at least one cell: 2.4 gives 2,
 						// 0.3 gives 1.
-						cells.Add(q); q = Ana(q, side2, Mathf.Max(1, (int)Mathf.Round(part.classes[0].objectSize.x)));
+						cells.Add(q); q = StepCell(q, side2, Mathf.Max(1, (int)Mathf.Round(part.classes[0].objectSize.x)));
 					}
 					if (!ok) continue;
 					for (int ci = 0; ci < cp.Count; ci++)
@@ -261,7 +261,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 						if (cf != null) { _shopPieces++; if (!anySurface) _surfaces.Add(new ShopSurface { Fl = cf, Items = counterStock, Face = FacePoint(grid[cells[ci]].p, back), Floor = floorY, AddressId = a.id }); anySurface = true; }
 					}
 					// The cells in front of the counter stay clear.
-					foreach (var rr in cells) { var ra = Ana(rr, n, 1); if (grid.ContainsKey(ra)) taken.Add(ra); }
+					foreach (var rr in cells) { var ra = StepCell(rr, n, 1); if (grid.ContainsKey(ra)) taken.Add(ra); }
 					// Only the first start whose cells are all free is used.
 					break;
 				}
@@ -408,7 +408,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 			foreach (var start in bad)
 			{
 				var cells = new List<(int, int)>(); var q = start; bool ok = true;
-				foreach (var part in cp) { if (!Free(q)) { ok = false; break; } cells.Add(q); q = Ana(q, side, Mathf.Max(1, (int)Mathf.Round(part.classes[0].objectSize.x))); }
+				foreach (var part in cp) { if (!Free(q)) { ok = false; break; } cells.Add(q); q = StepCell(q, side, Mathf.Max(1, (int)Mathf.Round(part.classes[0].objectSize.x))); }
 				if (!ok) continue;
 				for (int ci = 0; ci < cp.Count; ci++)
 				{
