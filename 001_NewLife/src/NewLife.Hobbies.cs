@@ -270,10 +270,10 @@ namespace NewLife
             var hb = Hb;
             // Heals 10% of max health plus fitness/10 percent: fitness 50 heals 15%.
             try { Sod.Player.Heal(Sod.Player.MaxHealth * (0.1f + (hb.Fitness) / 1000f)); } catch { }
-            var ftness = hb.Fitness;
+            var fitness = hb.Fitness;
             // Fitness 60 gives milestone 50. The reward fires only when the milestone is above the
             // stored one, so each step pays once.
-            var milestone = ftness >= 100 ? 100 : ftness >= 75 ? 75 : ftness >= 50 ? 50 : ftness >= 25 ? 25 : 0;
+            var milestone = fitness >= 100 ? 100 : fitness >= 75 ? 75 : fitness >= 50 ? 50 : fitness >= 25 ? 25 : 0;
             var reached = milestone > hb.FitnessMilestone;
             _hobbies!.Update(h => { h.Workouts++; if (reached) h.FitnessMilestone = milestone; return h; });
             if (reached)

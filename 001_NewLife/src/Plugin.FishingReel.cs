@@ -526,20 +526,20 @@ namespace NewLife
             fwd.y = 0f;
             if (fwd.sqrMagnitude < 0.01f) fwd = Vector3.forward;
             fwd.Normalize();
-            var roots = SodApi.Sod.Player.Position + fwd * CastDistance;
+            var target = SodApi.Sod.Player.Position + fwd * CastDistance;
             // If the ray hits nothing, the float lands 1.2 below the player's position.
             float ground = SodApi.Sod.Player.Position.y - 1.2f;
             try
             {
                 // The ray starts 3 above the target and runs 40 down, against all layers, with
                 // triggers included.
-                if (Physics.Raycast(roots + Vector3.up * 3f, Vector3.down, out RaycastHit hit, 40f, -1, QueryTriggerInteraction.Collide))
+                if (Physics.Raycast(target + Vector3.up * 3f, Vector3.down, out RaycastHit hit, 40f, -1, QueryTriggerInteraction.Collide))
                     ground = hit.point.y;
             }
             catch { }
             _floatFrom = RodTip();
             // The float is raised 0.02 above the hit so it sits on the surface.
-            _floatTo = new Vector3(roots.x, ground + 0.02f, roots.z);
+            _floatTo = new Vector3(target.x, ground + 0.02f, target.z);
             _castStart = UnityEngine.Time.time;
             _float = PetModels.Build("fishing_float", 0.11f, null, "fishing float");
             if (_float != null)

@@ -92,8 +92,8 @@ namespace NewLife
                 if (a == null || !FirmKind(a, spec) || TakenByOtherPlace(a.id, spec)) continue;
                 if (a.id == OwnedBusinessId || a.id == OwnedBranchId) continue;
                 any++;
-                var noom = PlaceMainRoom(a, spec.Def);
-                int sc = noom == null ? 0 : RoomSize(noom);
+                var room = PlaceMainRoom(a, spec.Def);
+                int sc = room == null ? 0 : RoomSize(room);
                 if (Regex.IsMatch(a.addressPreset.name ?? "", "roof", RegexOptions.IgnoreCase)) sc += 1000;
                 if (sc > bestScore) { bestScore = sc; best = a; }
             }
@@ -213,8 +213,8 @@ namespace NewLife
                 {
                     if (a == null || TakenByOtherPlace(a.id, spec) || !IsShelterUnit(a, preferWater) || FreedOfficeIds.Contains(a.id)) continue;
                     considered++;
-                    var noom = MainRoom(a);
-                    int sc = noom == null ? 0 : RoomSize(noom);
+                    var room = MainRoom(a);
+                    int sc = room == null ? 0 : RoomSize(room);
                     // A unit below the round's minimum counts as too small and is not scored.
                     if (sc < minRoom) { tooSmall++; continue; }
                     int u = UsableNodes(a);     // the furniture nodes its rooms offer
