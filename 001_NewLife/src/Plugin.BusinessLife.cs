@@ -249,7 +249,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
         get
         {
             // Cached after the first scan.
-            if (_unm.HasValue) return _unm.Value;
+            if (_otherBusinessMod.HasValue) return _otherBusinessMod.Value;
             var found = false;
             try
             {
@@ -266,7 +266,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
             }
             catch { }
             // Cached even after an exception, so the scan runs at most once.
-            _unm = found;
+            _otherBusinessMod = found;
             return found;
         }
     }

@@ -631,8 +631,8 @@ namespace NewLife
                     return false;                       // no firm, or that's a home
                 if (a.id == OwnedOfficeId || a.id == ShelterAddressId)
                     return false;                       // your own office, or the shelter
-                string nfo = a.addressPreset != null ? a.addressPreset.name : "";
-                if (NeverClose.IsMatch(nfo))
+                string presetName = a.addressPreset != null ? a.addressPreset.name : "";
+                if (NeverClose.IsMatch(presetName))
                     return false;   // city back office, not on the roster
                 // Needs at least one living employee, so a firm with an empty roster cannot be
                 // bought.

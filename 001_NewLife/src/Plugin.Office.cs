@@ -321,19 +321,19 @@ namespace NewLife
                     if (a == null || a.building == null || a.residence != null) continue;
                     int b = a.building.buildingID;
                     var (firms, hasOffice, bname) = buildings.TryGetValue(b, out var v) ? v : (new List<NewAddress>(), false, a.building.name);
-                    string pst = a.addressPreset != null ? a.addressPreset.name : "";
+                    string presetName = a.addressPreset != null ? a.addressPreset.name : "";
                     var with = a.company;
                     // A building counts as already having an office if any unit was freed earlier,
                     // uses the mod's office preset, or is an office-type firm with no staff.
                     // Closing candidates must have staff, must not match NeverClose, must not use
                     // a NewLife preset, must be the company's only address, and must not be our
                     // own company.
-                    if (FreedOfficeIds.Contains(a.id) || pst == "NewLifeDetectiveOffice")
+                    if (FreedOfficeIds.Contains(a.id) || presetName == "NewLifeDetectiveOffice")
                         hasOffice = true;
-                    else if (with != null && OfficeType.IsMatch(pst) && StaffOf(a) == 0)
+                    else if (with != null && OfficeType.IsMatch(presetName) && StaffOf(a) == 0)
                         hasOffice = true;
-                    else if (with != null && StaffOf(a) > 0 && !NeverClose.IsMatch(pst) &&
-                             !pst.StartsWith("NewLife", StringComparison.Ordinal) && firmsPerCompany.TryGetValue(with.companyID, out int k) && k == 1 &&
+                    else if (with != null && StaffOf(a) > 0 && !NeverClose.IsMatch(presetName) &&
+                             !presetName.StartsWith("NewLife", StringComparison.Ordinal) && firmsPerCompany.TryGetValue(with.companyID, out int k) && k == 1 &&
                              with.companyID != OwnCompanyId)
                         firms.Add(a);
                     buildings[b] = (firms, hasOffice, bname);

@@ -87,10 +87,10 @@ namespace NewLife
             }
             if (!FloorAt(me, 0.6f, out var mf)) mf = new Vector3(me.x, p.y, me.z);
             // The pet counts as on the player's floor within 1.6 m of height.
-            var samef = Mathf.Abs(p.y - mf.y) <= 1.6f;
+            var sameFloor = Mathf.Abs(p.y - mf.y) <= 1.6f;
             // A blocked step adds to Blocked (see the TryStep failure below), so after 1.5 s of
             // being stuck this branch puts the pet back.
-            if (dist > 14f || !samef || a.Blocked > 1.5f)
+            if (dist > 14f || !sameFloor || a.Blocked > 1.5f)
             {
                 // Followers are fanned 45° apart by rank, centred on the player's facing from the
                 // pet. With two other followers (te = 2), ranks 0, 1 and 2 land at -45°, 0° and

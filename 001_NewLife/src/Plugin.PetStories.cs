@@ -60,8 +60,8 @@ namespace NewLife
                 // TakeToFamily.
                 if (a.Follow && int.TryParse(a.CaseId, out int owner))
                 {
-                    var aho = Sod.Player.Address;
-                    if (aho.IsValid && aho.Id == owner)
+                    var here = Sod.Player.Address;
+                    if (here.IsValid && here.Id == owner)
                     {
                         // Delivery ends this actor's turn, so the growl check never runs on a
                         // removed actor.

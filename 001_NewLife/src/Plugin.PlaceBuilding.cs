@@ -39,10 +39,10 @@ namespace NewLife
                 foreach (var a in Sod.World.Addresses)
                 {
                     if (a == null || a.building == null) continue;
-                    var idn = (Native.Get(a.building, "name") as string) + " " + (Native.Get(Native.Get(a.building, "preset"), "name") as string);
+                    var names = (Native.Get(a.building, "name") as string) + " " + (Native.Get(Native.Get(a.building, "preset"), "name") as string);
                     // Spots are deduplicated by the combined name text, so two buildings with the
                     // same name and preset name add only the first one's spot.
-                    if (!PlaceWaterWords.IsMatch(idn) || !seen.Add(idn)) continue;
+                    if (!PlaceWaterWords.IsMatch(names) || !seen.Add(names)) continue;
                     var b = ((AddressRef)a).Building;
                     if (b.IsValid) spots.Add(b.Position);
                 }

@@ -297,11 +297,11 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 						if (grid.ContainsKey(c2) && Tang(c2, 0) == lat2 && Tang(c2, 1) == dep2 && !walls.ContainsKey(c2)
 							&& Tang(c2, 1) > frontDepth + 1 && Tang(c2, 1) < backDepth)
 						{
-							var ewd2 = r == 0 ? back : n;
-							FurnitureLocation fl2 = Bolt(shelfPiece, c2, ewd2);
+							var face2 = r == 0 ? back : n;
+							FurnitureLocation fl2 = Bolt(shelfPiece, c2, face2);
 							// sci counts only placed shelves, so the stocks cycle over them. Two
 							// stocks on five pillars give 0, 1, 0, 1, 0.
-							if (fl2 != null) { pillars.Add(c2); _surfaces.Add(new ShopSurface { Fl = fl2, Items = bShelves[sci % bShelves.Length], Face = FacePoint(grid[c2].p, ewd2), Floor = floorY, AddressId = a.id }); _shopPieces++; sci++; }
+							if (fl2 != null) { pillars.Add(c2); _surfaces.Add(new ShopSurface { Fl = fl2, Items = bShelves[sci % bShelves.Length], Face = FacePoint(grid[c2].p, face2), Floor = floorY, AddressId = a.id }); _shopPieces++; sci++; }
 						}
 					}
 				foreach (var c2 in grid.Keys.ToList()) if (Pillar(c2)) taken.Add(c2);
@@ -434,15 +434,15 @@ public sealed partial class Plugin : SodPlugin<Plugin>
 		if (centreW.Count == 0) centreW = (from r in grid.Keys where Mathf.Abs(Dot(r, back) - counterDepth) <= 1 orderby Mathf.Abs(Tang(r, 0)) descending select r).ToList();
 		// The tables left over get the centre spots first, then the centre pieces, each once.
 		var stockTables = new Queue<string[]>((layout.Tables ?? new string[0][]).Skip(w));
-		var stbl = shop && stockTables.Count > 0 ? ShopPiece("table", layout.PlaceId) : null;
+		var stockTable = shop && stockTables.Count > 0 ? ShopPiece("table", layout.PlaceId) : null;
 		// In island and aisle layouts the centre pieces are placed elsewhere, so none are queued
 		// here.
 		var centreItems = new Queue<string>((layout.Island || layout.Aisles ? new string[0] : layout.Center ?? new string[0]).Where(c => PetDecor.Presets.Any(p => p != null && p.name == c)));
 		foreach (var c in centreW) if (Free(c))
 		{
-			if (stbl != null && stockTables.Count > 0)
+			if (stockTable != null && stockTables.Count > 0)
 			{
-				FurnitureLocation ft = Bolt(stbl, c, n);
+				FurnitureLocation ft = Bolt(stockTable, c, n);
 				if (ft != null) { _surfaces.Add(new ShopSurface { Fl = ft, Items = stockTables.Dequeue(), Face = FacePoint(grid[c].p, n), Floor = floorY, AddressId = a.id }); _shopPieces++; }
 				// The spot is used up even if the table fails to bolt. Its stock then stays queued
 				// and ends up among the floor pieces.

@@ -30,8 +30,8 @@ public sealed partial class Plugin : SodPlugin<Plugin>
                     _togetherMsg.ToPlayer(from, new TogetherMsg("movein-no", MyName, -1, 0, ""));
                     return;
                 }
-                var partn = R.PlayerPartnerKey == key;
-                _bizPopup = Sod.Hud.Confirm(partn
+                var isPartner = R.PlayerPartnerKey == key;
+                _bizPopup = Sod.Hud.Confirm(isPartner
                         ? Lang.F($"{from.Name} asks you to move in together")
                     : Lang.F($"{from.Name} asks you to move in ({m.Text})"),
                                               Lang.F($"You get the keys and the code to {m.Text}; it counts as your home – you sleep there, your pets live there, you're never trespassing and you can redecorate it. Your own home stays yours: you can move out again any time."),

@@ -71,7 +71,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     /// 10 percent of 2,000 is 200, twice what BranchCourierPercent gives on the same sum.
     /// </summary>
     private const int CourierFeePercent = 10;
-    private static bool? _unm;
+    private static bool? _otherBusinessMod;
     private SodApi.OverlayCanvas _bizWindow;
     private IDisposable _bizCapture;
     private SodApi.UiScrollList _bizList;
