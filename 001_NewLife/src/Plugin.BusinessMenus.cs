@@ -165,7 +165,7 @@ namespace NewLife
             // The sale price is 60% of Price, rounded, so a business valued at 10,000 sells for
             // 6,000.
             _bizPopup = SodApi.Sod.Hud.Popup(b.Name,
-                Lang.F($"Selling gives back {(int)Math.Round((double)(b.Price * 0.6f)):N0} Crows (upgrades included)."),
+                Lang.F($"Selling gives back {(int)Math.Round(b.Price * 0.6f):N0} Crows (upgrades included)."),
                 buttons,
                 i =>
                 {

@@ -379,7 +379,7 @@ public sealed partial class Plugin : SodPlugin<Plugin>
     {
         var target = (ActionTarget)ctx;
         // Banker's rounding with a floor of 1: a product of 2.5 pays 2, and 0.1 pays 1.
-        int pay = Math.Max(1, (int)Math.Round((double)(L.HourlyWage * t.PayFactor)));
+        int pay = Math.Max(1, (int)Math.Round(L.HourlyWage * t.PayFactor));
         string key = CooldownKey(t, target.Citizen, target.Door, target.Item, target.Position);
         long until = Sod.Time.Now.AbsoluteMinute + t.CooldownMinutes;
         OwnMoney(pay, false);
