@@ -375,10 +375,10 @@ static class StreetModels
                 // triangle order is swapped below to match, or faces would point inward.
                 obj.Append("v ").Append(F(-v.x)).Append(' ').Append(F(v.y)).Append(' ').Append(F(v.z)).Append('\n');
             }
-            var uvened = data.Uv != null && data.Uv.Length == data.Pos.Length;
-            var itemed = data.Nrm != null && data.Nrm.Length == data.Pos.Length;
-            if (uvened) foreach (var u in data.Uv!) obj.Append("vt ").Append(F(u.x)).Append(' ').Append(F(u.y)).Append('\n');
-            if (itemed) foreach (var v in data.Nrm!) { var l = toL.MultiplyVector(v).normalized; obj.Append("vn ").Append(F(-l.x)).Append(' ').Append(F(l.y)).Append(' ').Append(F(l.z)).Append('\n'); }
+            var uvs = data.Uv != null && data.Uv.Length == data.Pos.Length;
+            var nrms = data.Nrm != null && data.Nrm.Length == data.Pos.Length;
+            if (uvs) foreach (var u in data.Uv!) obj.Append("vt ").Append(F(u.x)).Append(' ').Append(F(u.y)).Append('\n');
+            if (nrms) foreach (var v in data.Nrm!) { var l = toL.MultiplyVector(v).normalized; obj.Append("vn ").Append(F(-l.x)).Append(' ').Append(F(l.y)).Append(' ').Append(F(l.z)).Append('\n'); }
             var mats = r.sharedMaterials;
             for (var si = 0; si < data.Tris.Count; si++)
             {
@@ -396,15 +396,15 @@ static class StreetModels
                         int id = baseVert + i0;
                         obj.Append(' ').Append(id);
                         // Writes "v/vt/vn", or "v//vn" when there are normals but no UVs.
-                        if (uvened || itemed) obj.Append('/').Append(uvened ? (baseUv + i0).ToString(Inv) : "");
-                        if (itemed) obj.Append('/').Append(baseNrm + i0);
+                        if (uvs || nrms) obj.Append('/').Append(uvs ? (baseUv + i0).ToString(Inv) : "");
+                        if (nrms) obj.Append('/').Append(baseNrm + i0);
                     }
                     obj.Append('\n');
                 }
             }
             baseVert += data.Pos.Length;
-            if (uvened) baseUv += data.Pos.Length;
-            if (itemed) baseNrm += data.Pos.Length;
+            if (uvs) baseUv += data.Pos.Length;
+            if (nrms) baseNrm += data.Pos.Length;
         }
         if (objects == 0) return false;
         File.WriteAllText(Path.Combine(outDir, "model.obj"), obj.ToString());
