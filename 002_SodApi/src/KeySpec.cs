@@ -368,12 +368,7 @@ internal static class InputSuppress
         list.Remove(h);
         if (list.Count > 0) return;
         _active.Remove(h.Action);
-        // Restore touches Rewired bindings, so off the game thread it is posted instead. The
-        // queued call checks IsActive again because a new holder may have taken the action before
-        // it runs.
-        if (MainThreadQueue.IsMain) Restore(h.Action);
-        else MainThreadQueue.Post(Kit.Self ?? ModRegistry.Unknown,
-            () => { if (!IsActive(h.Action)) Restore(h.Action); });
+        Restore(h.Action);
     }
 
     // The action set barely changes at runtime, so the bindings are walked only when
