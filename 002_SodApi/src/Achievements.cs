@@ -63,12 +63,17 @@ public sealed class ModAchievement
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Add(int amount = 1, PlayerRef player = default)
     {
+        // NoInlining on these methods keeps GetCallingAssembly pointing at the mod that called
+        // them; if inlined, the frame above would be reported instead.
+        return Add(ModRegistry.ForAssembly(System.Reflection.Assembly.GetCallingAssembly()), amount, player);
+    }
+
+    /// <summary>Adds to the progress on behalf of <paramref name="mod"/>.</summary>
+    internal bool Add(ModContext mod, int amount, PlayerRef player)
+    {
         // Zero or negative amounts, and achievements already at their goal, change nothing and
         // return false.
         if (amount <= 0 || IsUnlocked(player)) return false;
-        // NoInlining on these methods keeps GetCallingAssembly pointing at the mod that called
-        // them; if inlined, the frame above would be reported instead.
-        var mod = ModRegistry.ForAssembly(System.Reflection.Assembly.GetCallingAssembly());
         return AchievementsEngine.Values.Change(mod, player.IsValid ? player : PlayerRef.Local, Key, amount, true, 0f);
     }
 
@@ -152,8 +157,7 @@ public sealed class AchievementBuilder
             var player = who(e);
             // An invalid player from the selector skips the count; it is not redirected to the
             // local player as a direct Add call would be.
-            if (player.IsValid && amount > 0 && !achievement.IsUnlocked(player))
-                AchievementsEngine.Values.Change(achievement.Mod, player, achievement.Key, amount, true, 0f);
+            if (player.IsValid) achievement.Add(achievement.Mod, amount, player);
         }, Run.Always));
         return this;
     }

@@ -151,8 +151,11 @@ public sealed class ModFaction
     /// favour. Returns whether it took — clients send it to the host.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Add(int delta, PlayerRef player = default)
-        => ReputationEngine.Values.Change(ModRegistry.ForAssembly(Assembly.GetCallingAssembly()),
-            player.IsValid ? player : PlayerRef.Local, Key, delta, true, StartValue);
+        => Add(ModRegistry.ForAssembly(Assembly.GetCallingAssembly()), delta, player);
+
+    /// <summary>Moves the standing on behalf of <paramref name="caller"/>.</summary>
+    internal bool Add(ModContext caller, int delta, PlayerRef player)
+        => ReputationEngine.Values.Change(caller, player.IsValid ? player : PlayerRef.Local, Key, delta, true, StartValue);
 
     /// <summary>Set the player's standing to a value (held on the range). Returns whether it took.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -430,7 +433,7 @@ internal static class ReputationEngine
                 int d = (int)Math.Round((now - old) * share);
                 // On the host this applies at once and re-enters OnChanged for the other faction
                 // while _depth is 1. That faction raises its own events but carries nothing on.
-                if (d != 0) Values.Change(other.Mod, p, other.Key, d, true, other.StartValue);
+                if (d != 0) other.Add(other.Mod, d, p);
             }
         }
         finally { _depth--; }
@@ -447,7 +450,7 @@ internal static class ReputationEngine
         // who belongs to several factions costs the killer in each of them.
         foreach (var f in All())
             if (f.KillDelta != 0 && !f.Mod.IsDisabled && !f.Mod.IsSessionOff && f.IsMember(e.Victim))
-                Values.Change(f.Mod, killer, f.Key, f.KillDelta, true, f.StartValue);
+                f.Add(f.Mod, f.KillDelta, killer);
     }
 }
 
