@@ -245,6 +245,7 @@ internal static class PropertyEngine {
             var who = WorkEngine.KeyOf(p); var mine = Dto(a);
             if (op == "buy") {
                 if (mine != null || !Fits(l, a)) return false;
+                if (l.CanBuyFn != null && !(l.Mod.Site("Listing " + l.Id + " requires").TryInvoke<bool>(() => l.CanBuyFn(p), out var ok) && ok)) return false;
                 int price = l.PriceOf(a);
                 // A buy over an unowned place writes a fresh title, so there is no pending credit
                 // to carry over.
