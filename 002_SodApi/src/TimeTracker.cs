@@ -598,7 +598,7 @@ internal static class TimeTracker
         var ev = play ? Sod.Time.ResumedEvent : Sod.Time.PausedEvent;
         if (!ev.HasSubscribers) return;
         var args = new PauseArgs { IsPaused = !play, At = GameDate.FromAbsoluteMinute(now) };
-        ev.Raise(args.Stamp(Origin.Local, PlayerRef.Local, isAuthoritative: true));
+        ev.Raise(StampClock(args));
     }
 
     private static void PollSpeed(SessionData sd)
