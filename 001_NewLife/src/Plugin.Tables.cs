@@ -500,6 +500,11 @@ namespace NewLife
             ("yellow", new Color(0.92f, 0.78f, 0.15f)), ("pink", new Color(0.92f, 0.45f, 0.65f)), ("purple", new Color(0.52f, 0.25f, 0.75f)),
             ("orange", new Color(0.95f, 0.5f, 0.12f)), ("black", new Color(0.1f, 0.1f, 0.12f)) };
 
+        private static readonly string[] CatNames = { "Whiskers", "Shadow", "Luna", "Mittens", "Smokey", "Tiger", "Pepper", "Oliver", "Cleo", "Felix", "Jasper", "Misty", "Ginger", "Socks", "Noodle", "Biscuit" };
+        private static readonly string[] DogNames = { "Rex", "Buddy", "Max", "Bella", "Rocky", "Daisy", "Duke", "Bruno", "Rusty", "Lady", "Scout", "Bear", "Ziggy", "Penny", "Hank", "Coco" };
+        private static readonly string[] SmallNames = { "Nibbles", "Peanut", "Squeak", "Button", "Pip", "Hazel", "Clover", "Mochi", "Pebble", "Sunny", "Kiwi", "Sprout", "Fudge", "Toffee" };
+        private static readonly string[] BirdNames = { "Polly", "Kiwi", "Tweety", "Mango", "Sky", "Pip", "Rio", "Sunny", "Pickles", "Captain" };
+        private static readonly string[] ColdNames = { "Bubbles", "Goldie", "Shelly", "Slinky", "Ziggy", "Fang", "Spike", "Noodle", "Monty", "Sheldon", "Finn", "Nemo" };
         private static readonly Species Gull = new Species { Id = "seagull", Model = "seagull", Size = 0.5f, Roams = true, Speed = 0.4f, Names = BirdNames };
         private static readonly Species Bat = new Species { Id = "bat", Model = "bat", Size = 0.22f, Roams = true, Speed = 3f, Names = BirdNames };
         private static readonly Species Chicken = new Species { Id = "chicken", Model = "chicken_white", Size = 0.42f, Roams = true, Speed = 0.35f, Names = BirdNames };
@@ -522,11 +527,6 @@ namespace NewLife
         private static readonly string[] CrowPerches = { "roof", "lamp", "tree", "tower" };
         private static readonly string[] GullPerches = { "roof", "lamp", "tower" };
         private static readonly string[] OwlPerches = { "tree", "tower", "roof", "lamp" };
-        private static readonly string[] CatNames = { "Whiskers", "Shadow", "Luna", "Mittens", "Smokey", "Tiger", "Pepper", "Oliver", "Cleo", "Felix", "Jasper", "Misty", "Ginger", "Socks", "Noodle", "Biscuit" };
-        private static readonly string[] DogNames = { "Rex", "Buddy", "Max", "Bella", "Rocky", "Daisy", "Duke", "Bruno", "Rusty", "Lady", "Scout", "Bear", "Ziggy", "Penny", "Hank", "Coco" };
-        private static readonly string[] SmallNames = { "Nibbles", "Peanut", "Squeak", "Button", "Pip", "Hazel", "Clover", "Mochi", "Pebble", "Sunny", "Kiwi", "Sprout", "Fudge", "Toffee" };
-        private static readonly string[] BirdNames = { "Polly", "Kiwi", "Tweety", "Mango", "Sky", "Pip", "Rio", "Sunny", "Pickles", "Captain" };
-        private static readonly string[] ColdNames = { "Bubbles", "Goldie", "Shelly", "Slinky", "Ziggy", "Fang", "Spike", "Noodle", "Monty", "Sheldon", "Finn", "Nemo" };
         /// <summary>
         /// Weight is set only in this list; the wild species declared separately leave it at its
         /// default. Roaming entries (cat, dog, tortoise) carry no Home, while caged ones carry
