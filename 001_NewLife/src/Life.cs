@@ -104,9 +104,11 @@ public sealed class TrustUndo
     public int HumanId { get; set; }
     /// <summary>
     /// When Created is set, the acquaintance was made for the player, so undo zeroes like and known
-    /// and clears its connections. Otherwise Like and Known hold the prior values to put back.
+    /// and clears its connections. Otherwise Like and Known hold the prior values to put back, and
+    /// Added the connections to take away.
     /// </summary>
     public bool Created { get; set; }
     public float Like { get; set; }
     public float Known { get; set; }
+    public List<Acquaintance.ConnectionType> Added { get; set; } = new();
 }

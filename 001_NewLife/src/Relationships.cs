@@ -48,8 +48,9 @@ internal static class Relationships
                 }
                 WriteFloat(current, LikeNames, like);
                 WriteFloat(current, KnownNames, known);
-                // Connections are only added, so the ones the player already had stay.
-                CopyConnections(source, current);
+                // Connections are only added, so the ones the player already had stay; Undo takes
+                // away the added ones.
+                record.Added = CopyConnections(source, current);
                 records.Add(record);
                 updated++;
             }
@@ -78,7 +79,8 @@ internal static class Relationships
 
     /// <summary>
     /// Records whose person or acquaintance can't be found are skipped and left out of the restored
-    /// count. Created acquaintances are zeroed and cleared, not removed.
+    /// count. Created acquaintances are zeroed and cleared, not removed; others lose the connections
+    /// Apply added.
     /// </summary>
     public static string Undo(List<TrustUndo> records, Player player)
     {
@@ -93,6 +95,7 @@ internal static class Relationships
                 WriteFloat(a, LikeNames, r.Created ? 0 : r.Like);
                 WriteFloat(a, KnownNames, r.Created ? 0 : r.Known);
                 if (r.Created) ClearConnections(a);
+                else foreach (var c in r.Added) a.connections.Remove(c);
                 restored++;
             }
             catch { }
@@ -164,14 +167,16 @@ internal static class Relationships
         catch { }
     }
 
-    private static void CopyConnections(Acquaintance from, Acquaintance to)
+    private static List<Acquaintance.ConnectionType> CopyConnections(Acquaintance from, Acquaintance to)
     {
+        var added = new List<Acquaintance.ConnectionType>();
         try
         {
             foreach (Acquaintance.ConnectionType c in from.connections)
-                if (!to.connections.Contains(c)) to.connections.Add(c);
+                if (!to.connections.Contains(c)) { to.connections.Add(c); added.Add(c); }
         }
         catch { }
+        return added;
     }
 
     private static void ClearConnections(Acquaintance a)

@@ -15,6 +15,10 @@ public class LifeTests
         Sod.Player.Teleport(ada.transform.position);
         Human who = Sod.World.NearestCitizen(Sod.Player.Position, 3f);
         int money = Sod.Player.Money, mark = Play.Mark();
+        // Her partner has met the player as a neighbour.
+        Human bruno = Sod.World.FindCitizen("Bruno Moreau");
+        bruno.AddAcquaintance(Sod.Player.Native, 0.5f, Acquaintance.ConnectionType.neighbor, false);
+        bruno.FindAcquaintanceExists(Sod.Player.Native, out var withMe);
         Play.Keys("Ctrl+Alt+T");
         Assert.Contains("Take over " + who.GetCitizenName(), Play.PopupTitle);
         Play.Answer(1);
@@ -24,12 +28,15 @@ public class LifeTests
         Assert.InRange(Sod.Player.Money - money, 1, 150);
         Assert.False(Play.Get<bool>("IsDetective"));
         Assert.Contains("Took over " + who.GetCitizenName(), Play.Since(mark));
+        Assert.True(withMe.connections.Contains(Acquaintance.ConnectionType.lover));
 
         Play.Keys("Ctrl+Alt+R");
         Assert.False(Play.Life.IsActive);
         Assert.True(who.gameObject.activeSelf);
         Assert.True(Play.Get<bool>("IsDetective"));
         Assert.Contains("You are the detective again.", Play.Since(mark));
+        Assert.Equal(new[] { Acquaintance.ConnectionType.neighbor }, withMe.connections.ToArray());
+        bruno.acquaintances.Remove(withMe);
     }
 
     [Fact]
