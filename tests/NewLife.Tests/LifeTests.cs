@@ -15,10 +15,11 @@ public class LifeTests
         Sod.Player.Teleport(ada.transform.position);
         Human who = Sod.World.NearestCitizen(Sod.Player.Position, 3f);
         int money = Sod.Player.Money, mark = Play.Mark();
-        // Her partner has met the player as a neighbour.
+        // Her partner has met the player (as a neighbour, unless an earlier life has made them known).
         Human bruno = Sod.World.FindCitizen("Bruno Moreau");
         bruno.AddAcquaintance(Sod.Player.Native, 0.5f, Acquaintance.ConnectionType.neighbor, false);
         bruno.FindAcquaintanceExists(Sod.Player.Native, out var withMe);
+        var connections = withMe.connections.ToArray();
         Play.Keys("Ctrl+Alt+T");
         Assert.Contains("Take over " + who.GetCitizenName(), Play.PopupTitle);
         Play.Answer(1);
@@ -35,7 +36,7 @@ public class LifeTests
         Assert.True(who.gameObject.activeSelf);
         Assert.True(Play.Get<bool>("IsDetective"));
         Assert.Contains("You are the detective again.", Play.Since(mark));
-        Assert.Equal(new[] { Acquaintance.ConnectionType.neighbor }, withMe.connections.ToArray());
+        Assert.Equal(connections, withMe.connections.ToArray());
         bruno.acquaintances.Remove(withMe);
     }
 
