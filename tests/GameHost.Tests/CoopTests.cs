@@ -98,6 +98,10 @@ public class CoopTests
             p.WaitFor("is yours – and comes home with you.");
             p.Do("go Apartment 2B");
         }
-        foreach (var p in new[] { host, client }) { p.Do("look NewLife teammate's cat"); p.WaitFor("[Look] NewLife teammate's cat"); }
+        // The other player's cat shows once their animals' snapshot has come (four a second, real time): looked for again
+        // until then.
+        foreach (var p in new[] { host, client })
+            for (int i = 0; i < 10 && !p.Log.Contains("[Look] NewLife teammate's cat"); i++) { p.Do("look NewLife teammate's cat"); Thread.Sleep(3000); }
+        foreach (var p in new[] { host, client }) p.WaitFor("[Look] NewLife teammate's cat");
     }
 }
