@@ -171,6 +171,10 @@ internal static class PropertyEngine {
         } catch { return false; }
     }
 
+    // Whether the listing's buy condition lets this player buy; a condition that throws counts as a no.
+    static bool MayBuy(ModListing l, PlayerRef p) =>
+        l.CanBuyFn == null || (l.Mod.Site("Listing " + l.Id + " requires").TryInvoke<bool>(() => l.CanBuyFn(p), out var ok) && ok);
+
     /// <summary>
     /// Net per day. Income 50 and upkeep 20 give 30. Upkeep 15 alone gives -15. A function that
     /// throws counts as 0.
@@ -204,7 +208,7 @@ internal static class PropertyEngine {
         if (op == "buy") {
             if (Dto(a) != null) { Tell(PlayerRef.Local, T("This place already has an owner.", "У этого места уже есть владелец."), NotifyStyle.Warning); return false; }
             if (!Fits(l, a)) return false;
-            if (l.CanBuyFn != null && !(l.Mod.Site("Listing " + l.Id + " requires").TryInvoke<bool>(() => l.CanBuyFn(PlayerRef.Local), out var ok) && ok)) { Tell(PlayerRef.Local, l.CanBuyReason ?? T("You can't buy this.", "Вам это не купить."), NotifyStyle.Warning); return false; }
+            if (!MayBuy(l, PlayerRef.Local)) { Tell(PlayerRef.Local, l.CanBuyReason ?? T("You can't buy this.", "Вам это не купить."), NotifyStyle.Warning); return false; }
             if (Sod.Player.Money < l.PriceOf(a)) { Tell(PlayerRef.Local, T("Not enough money.", "Не хватает денег."), NotifyStyle.Warning); return false; }
         }
         // Only a client sends. True then means the message went out, not that the deal happened.
@@ -245,7 +249,7 @@ internal static class PropertyEngine {
             var who = WorkEngine.KeyOf(p); var mine = Dto(a);
             if (op == "buy") {
                 if (mine != null || !Fits(l, a)) return false;
-                if (l.CanBuyFn != null && !(l.Mod.Site("Listing " + l.Id + " requires").TryInvoke<bool>(() => l.CanBuyFn(p), out var ok) && ok)) return false;
+                if (!MayBuy(l, p)) return false;
                 int price = l.PriceOf(a);
                 // A buy over an unowned place writes a fresh title, so there is no pending credit
                 // to carry over.
