@@ -76,7 +76,12 @@ public class PetTests
         Sod.Player.Teleport(CityData.Instance.streetDirectory[0].rooms[0].middleRoomPosition);
         var before = Play.Get<List<PetState>>("MyPets").Select(p => p.Id).ToList();
         Transform stray = null;
-        Assert.True(Play.Until(() => (stray = UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.gameObject.name.StartsWith("NewLife pet ") && t.parent?.gameObject.name is "NewLife stray cat" or "NewLife stray dog")) != null, 20));
+        // Three times the strays while one is looked for: at night raccoons come too, and may fill the street at 100 %.
+        var amount = Plugin.Instance.Mod.Settings.Get<int>("StrayAmount");
+        int kept = amount.Value;
+        amount.Value = 300;
+        try { Assert.True(Play.Until(() => (stray = UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.gameObject.name.StartsWith("NewLife pet ") && t.parent?.gameObject.name is "NewLife stray cat" or "NewLife stray dog")) != null, 20)); }
+        finally { amount.Value = kept; }
         string kind = stray.parent.gameObject.name.Split(' ').Last();
         int mark = Play.Mark();
         // The player crouches (C), steps up beside the cat or dog and stays there: 3 s of game time, up to 15 s more if it is

@@ -78,14 +78,18 @@ internal static class Play
         return cat;
     }
 
-    /// <summary>Stands a step from a thing that is no interactable (a mod's animal), looking at it in every frame as it may
-    /// walk about (as GameHost's look does), and presses a key for one frame.</summary>
+    /// <summary>Stands a step from a thing that is no interactable (a mod's animal), on the side where no other animal is
+    /// near the line of sight, looking at it in every frame as it may walk about (as GameHost's look does), and presses a
+    /// key for one frame.</summary>
     internal static void PressAt(Transform thing, KeyCode key)
     {
+        var others = UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t != thing && t.gameObject.name.StartsWith("NewLife pet ")).ToList();
+        float Clear(Vector3 d) => others.Select(o => { Vector3 p = o.position - thing.position; p.y = 0f; return (p + d * Mathf.Clamp(Vector3.Dot(p, -d), -1.4f, 1.2f)).magnitude; }).DefaultIfEmpty(9f).Min();
+        Vector3 along = new[] { Vector3.forward, Vector3.right, Vector3.back, Vector3.left }.OrderByDescending(Clear).First();
         void Eyes()
         {
-            Player.Instance.transform.position = thing.position - Vector3.forward * 1.2f;
-            Player.Instance.transform.rotation = Quaternion.LookRotation(Vector3.forward);
+            Player.Instance.transform.position = thing.position - along * 1.2f;
+            Player.Instance.transform.rotation = Quaternion.LookRotation(along);
             var eye = Camera.main.transform;
             eye.localRotation = Quaternion.Euler(Mathf.Atan2(eye.position.y - thing.position.y - 0.1f, 1.2f) * Mathf.Rad2Deg, 0f, 0f);
         }
